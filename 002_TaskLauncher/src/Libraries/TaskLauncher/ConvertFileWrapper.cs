@@ -1,0 +1,2707 @@
+using FCTaskProc;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+
+using TaskProcessor.Communicator;
+using Utils;
+using FCTaskProc.ITaskProc;
+using Utils.Archive;
+
+namespace TaskLauncher
+{
+    public partial class ConvertFileWrapper
+    {
+        public partial class Codec
+        {
+            private readonly List<FileType> src;
+            private readonly List<FileType> dst;
+            public FileType srcf;
+            public FileType dstf;
+            public EHelperID helperId;
+
+            public bool applyEditOpers;
+
+            public bool uploadingFileToInternet;
+
+            private string _tempFolder;
+            private List<string> _additionalTempFolders;
+
+            public EProcID procId = EProcID.procConvert;
+            public string convertDescription;
+
+            public Codec(EHelperID helperId, CHelperInfo helperInfo)
+            {
+                this.helperId = helperId;
+                this.src = helperInfo.srcFilesList.Cast<FileType>().ToList();
+                this.dst = helperInfo.dstFilesList.Cast<FileType>().ToList();
+                this.uploadingFileToInternet = helperInfo.uploadingFileToInternet;
+            }
+            public Codec(EProcID procId)
+            {
+                this.procId = procId;
+                this.helperId = EHelperID.helperNull;
+            }
+            public Codec(Codec rhs)
+            {
+                this.src = rhs.src;
+                this.dst = rhs.dst;
+                this.helperId = rhs.helperId;
+                this.uploadingFileToInternet = rhs.uploadingFileToInternet;
+            }
+            public void FreeResources()
+            {
+                Action<string> Delete = delegate (string folderpath)
+                {
+                    tlc.log.Trace("TL.Delete temp folder: \"" + folderpath.ShortenPathUsingMacros() + "\"");
+                    FSExtensions.DeleteFolder(folderpath);
+                };
+                if (!string.IsNullOrEmpty(this._tempFolder))
+                {
+                    Delete(this._tempFolder);
+                    this._tempFolder = null;
+                }
+                if (!this._additionalTempFolders.IsNullOrEmpty())
+                {
+                    foreach (string folder in this._additionalTempFolders)
+                        Delete(folder);
+                }
+            }
+
+            public RC Fill_DE(CFileData fd, IniFile ini, bool lastStepInChain)
+            {
+                this.cini = ini;
+                RC rc = RC.RC_CONVERTER_PROCEDURE_NOT_FOUND;
+                switch (this.procId)
+                {
+                    case EProcID.procConvert:
+                        rc = Fill_Convert(fd, lastStepInChain);
+                        break;
+                    case EProcID.procCopy:
+                        rc = Fill_Copy(fd);
+                        break;
+                    case EProcID.procOCR:
+                        rc = Fill_OCR(fd);
+                        break;
+                    default:
+                        break;
+                }
+                return rc;
+            }
+            RC Fill_Convert(CFileData fd, bool lastStepInChain)
+            {
+                this.cde = null;
+                FileType srcFileType = default;
+                RC rc = tlc.fileInfo.GetFileType(fd.m_sFileName, ref srcFileType, false);
+                if (rc != RC.RC_OK)
+                    return rc;
+
+                this.cde = new Convert_DataExchange
+                {
+                    processFilesLocallyOnly = this.cini.GetBool("Query", "ProcessFilesLocallyOnly", false),
+                    sFile = fd.m_sFileName,
+                    jobIniFile = cini,
+                    mw = fd.m_MacrosWrapper,
+                };
+                cde.saPassword.UnionWithCheckNull(this.cini.GetStringList("Query", "SrcPwd", null));
+                rc = this.Fill_FormatSaveSettings(cde, lastStepInChain, fd.m_sFileName, srcFileType);
+                if (rc != RC.RC_OK)
+                    return rc;
+
+                (cde.SaveSettings as CSaveSettings).nOverwriteExistingFile = (ExistingFileActions)this.cini.GetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
+
+                return this.applyEditOpers ? this.AddEditOpers(cde) : RC.RC_OK;
+            }
+            RC Fill_Copy(CFileData fd)
+            {
+                this.cde = new Convert_DataExchange
+                {
+                    processFilesLocallyOnly = this.cini.GetBool("Query", "ProcessFilesLocallyOnly", false),
+                    sFile = fd.m_sFileName,
+                    SaveSettings = new CCopySettings { sOutFolder = this.cini.GetString("Query", "OutFolder", "") },
+                    jobIniFile = cini,
+                    mw = fd.m_MacrosWrapper,
+                };
+
+                (cde.SaveSettings as CCopySettings).nOverwriteExistingFile = (ExistingFileActions)cini.GetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
+                return RC.RC_OK;
+            }
+            RC Fill_OCR(CFileData fd)
+            {
+                this.ocr = null;
+                FileType srcFileType = default;
+                RC rc = tlc.fileInfo.GetFileType(fd.m_sFileName, ref srcFileType, false);
+                if (rc != RC.RC_OK)
+                    return rc;
+
+                this.ocr = new OCR_DataExchange()
+                {
+                    sFile = fd.m_sFileName,
+                    // convert options
+                    sPageRange = this.cini.GetString("Query", "OcrPageRange", "all"),
+                    nOCRResolution = this.cini.GetInt("Query", "OCRRasterizationResolution", 300),
+                    nOCRTaskNumberLimit = this.cini.GetInt("Query", "OCRTaskNumberLimit", 10),
+                    // advanced
+                    removeNoise = this.cini.GetBool("Query", "OCRRemoveNoise", false),
+                    simdEnabled = this.cini.GetBool("Query", "OCRSimdEnabled", true),
+
+                    jobIniFile = cini,
+                    mw = fd.m_MacrosWrapper,
+                };
+                ocr.saPassword.UnionWithCheckNull(this.cini.GetStringList("Query", "SrcPwd", null));
+                ocr.OCRLanguages = new HashSet<OCRLanguage>();
+                List<int> langs = this.cini.GetIntList("Query", "OcrLanguages");
+                if (langs != null)
+                    langs.ForEach(delegate (int lang) { ocr.OCRLanguages.Add((OCRLanguage)lang); });
+
+                ocr.SaveSettings = new CPDFSaveSettings
+                {
+                    sPageRange = "all",
+                    sOutFolder = this.cini.GetString("Query", "OutFolder", ""),
+                };
+                ((CSaveSettings)ocr.SaveSettings).nOverwriteExistingFile = (ExistingFileActions)this.cini.GetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
+                return RC.RC_OK;
+            }
+            RC Fill_FormatSaveSettings(Convert_DataExchange cde, bool lastStepInChain, string srcFilepath, FileType srcf)
+            {
+                CSaveSettings ss;
+                switch (this.dstf)
+                {
+                    case FileType.ft_DOCX:
+                        ss = new CDOCXSaveSettings
+                        {
+                            ds = FormatSaveSettings.FromIni<DocX_SaveSettings>(cini)
+                        };
+                        break;
+
+                    case FileType.ft_ODS:
+                        ss = new CODSSaveSettings
+                        {
+                            os = FormatSaveSettings.FromIni<Ods_SaveSettings>(cini)
+                        };
+                        break;
+
+                    case FileType.ft_XLSX:
+                        ss = new CXLSXSaveSettings
+                        {
+                            ds = FormatSaveSettings.FromIni<XlsX_SaveSettings>(cini)
+                        };
+                        break;
+
+                    case FileType.ft_GIF:
+                        ss = new CGIFSaveSettings
+                        {
+                            gs = FormatSaveSettings.FromIni<Gif_SaveSettings>(cini)
+                        };
+                        break;
+
+                    case FileType.ft_JPEG:
+                        ss = new CJPEGSaveSettings
+                        {
+                            js = FormatSaveSettings.FromIni<Jpeg_SaveSettings>(cini)
+                        };
+                        break;
+
+                    case FileType.ft_PDF:
+                        {
+                            CPDFSaveSettings pdfss = new CPDFSaveSettings
+                            {
+                                ps = FormatSaveSettings.FromIni<Pdf_SaveSettings>(cini),
+                                bGrayScale = cini.GetBool("Query", "Grayscale", false),
+                            };
+                            pdfss.nPDFFileVersion = pdfss.ps.PdfFileVersion;
+                            pdfss.pdfFormat = pdfss.ps.FileFormat;
+                            pdfss.cnv2PDFA_InsidePatagamesPDFium = lastStepInChain;
+                            pdfss.bMinimumFileSize = ((FormatSaveSettings)pdfss.ps).MinSize.Value;
+                            pdfss.bRasterize = pdfss.ps.Rasterize;
+                            pdfss.bText2Curves = pdfss.ps.Text2Curves;
+                            pdfss.pageCreationWidth = pdfss.ps.PageCreationWidth;
+                            pdfss.pageCreationHeight = pdfss.ps.PageCreationHeight;
+                            pdfss.bKeepBookmarks = pdfss.ps.KeepBookmarks;
+                            pdfss.sNewFileBookmarksTitleTemplate = pdfss.ps.NewFileBookmarksTitleTemplate;
+
+                            if (lastStepInChain)
+                            {
+                                if (cini.GetBool(sn_FileReducingSettings, "PDF_MinSize", false))
+                                    pdfss.bMinimumFileSize = true;
+                                Utils.FileFormat.PDF.Format pdff = (Utils.FileFormat.PDF.Format)cini.GetInt(sn_FileReducingSettings, "PDF_FileFormat", (int)Utils.FileFormat.PDF.Format.DefaultValue);
+                                if (pdff != Utils.FileFormat.PDF.Format.DefaultValue)
+                                    pdfss.pdfFormat = pdff;
+                            }
+
+                            if (lastStepInChain && cini.GetBool("Query", "ThisIsMainDocument", false))
+                            {
+                                pdfss.filesForAttaching = pdfss.ps.filesForAttaching;
+                                pdfss.whatToDoWithExistingAttachments = pdfss.ps.whatToDoWithExistingAttachments;
+                                FileType mainDocType = default;
+                                if (pdfss.whatToDoWithExistingAttachments.action == Tp_WhatToDoWithExistingAttachments.Action.KeepMerge
+                                    && tlc.fileInfo.GetFileType(tlc.Cfw.mainDocFilepath, ref mainDocType, false) == RC.RC_OK && mainDocType != FileType.ft_PDF && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(tlc.Cfw.mainDocFilepath, cini) > 0)
+                                {
+                                    string tempAttFolder = FSExtensions.GetUniqueFolder(tlc.tempFolderPath, "att");
+                                    (this._additionalTempFolders ?? (this._additionalTempFolders = new List<string>())).Add(tempAttFolder);
+                                    if (tlc.Cfw.ExtractAllTopContentToFolder(cini, tlc.Cfw.mainDocFilepath, mainDocType, tempAttFolder, out List<Entry> extractedFiles) == RC.RC_OK && !extractedFiles.IsNullOrEmpty())
+                                    {
+                                        if (pdfss.filesForAttaching == null)
+                                            pdfss.filesForAttaching = new List<Tp_FileForAttachmentData>();
+                                        foreach (Entry att in extractedFiles)
+                                            pdfss.filesForAttaching.Add(new Tp_FileForAttachmentData { filePath = att.path });
+                                    }
+                                }
+                            }
+
+                            ss = pdfss;
+                        }
+                        break;
+
+                    case FileType.ft_BMP:
+                        ss = new CBMPSaveSettings
+                        {
+                            bs = FormatSaveSettings.FromIni<Bmp_SaveSettings>(cini)
+                        };
+                        break;
+
+                    case FileType.ft_PNG:
+                        ss = new CPNGSaveSettings
+                        {
+                            ps = FormatSaveSettings.FromIni<Png_SaveSettings>(cini)
+                        };
+                        break;
+                    case FileType.ft_RTF:
+                        ss = new CRTFSaveSettings();
+                        break;
+                    case FileType.ft_TEXT:
+                        ss = new CTEXTSaveSettings
+                        {
+                            ts = FormatSaveSettings.FromIni<Text_SaveSettings>(cini),
+                        };
+                        break;
+                    case FileType.ft_TIFF:
+                        ss = new CTIFFSaveSettings
+                        {
+                            ts = FormatSaveSettings.FromIni<Tiff_SaveSettings>(cini)
+                        };
+                        break;
+                    case FileType.ft_XPS:
+                        ss = new CXPSSaveSettings
+                        {
+                            xs = FormatSaveSettings.FromIni<Xps_SaveSettings>(cini),
+                        };
+                        break;
+                    case FileType.ft_DXF:
+                        ss = new CDXFSaveSettings();
+                        break;
+                    case FileType.ft_CSV:
+                        ss = new CCSVSaveSettings();
+                        break;
+                    case FileType.ft_SVG:
+                        ss = new CSVGSaveSettings();
+                        break;
+
+                    default:
+                        return RC.RC_INTERNAL_INVALID_DST_FILE_TYPE;
+                }
+
+                ss.metadataList = tlc.Cfw.metadataList;
+                EMultipageMode nMultipageMode;
+                if (cini.SectionExists(sn_FileReducingSettings))
+                {
+                    if (applyEditOpers)
+                    {
+                        ss.sPageRange = cini.GetString(sn_FileReducingSettings, "PageRange", "all");
+                        nMultipageMode = (EMultipageMode)cini.GetInt(sn_FileReducingSettings, "MultipageType", (int)EMultipageMode.EMM_SAME_FILE);
+                        if (ss is CPDFSaveSettings)
+                            ((CPDFSaveSettings)ss).sDstPassword = cini.GetString(sn_FileReducingSettings, "DstPwd", "");
+                    }
+                    else
+                    {
+                        ss.sPageRange = "all";
+                        nMultipageMode = EMultipageMode.EMM_SAME_FILE;
+                    }
+                }
+                else
+                {
+                    ss.sPageRange = cini.GetString("Query", "PageRange", "all");
+                    cini.RemoveEntry("Query", "PageRange");
+                    nMultipageMode = (EMultipageMode)cini.GetInt("Query", "MultipageType", (int)EMultipageMode.EMM_SAME_FILE);
+                    cini.RemoveEntry("Query", "MultipageType");
+                }
+
+                ss.sOutFolder = cini.GetString("Query", "OutFolder", "");
+
+                if (ss is CMultipageSaveSettings)
+                {
+                    var ss2 = (CMultipageSaveSettings)ss;
+                    if (!lastStepInChain && nMultipageMode == EMultipageMode.EMM_COMBINE_TO_ONE_FILE)
+                        nMultipageMode = EMultipageMode.EMM_SAME_FILE;
+                    ss2.nMultipageMode = nMultipageMode;
+
+                    ss2.splitMode = (ESplitMode)cini.GetInt("Query", "SplitMode", (int)ESplitMode.ESM_BY_PAGES);
+                    ss2.bookmarkForSplit = cini.GetStringList("Query", "BookmarkForSplit", null);
+                    ss2.splitStep = cini.GetInt("Query", "SplitStep", 1);
+
+                    if (nMultipageMode == EMultipageMode.EMM_COMBINE_TO_ONE_FILE)
+                    {
+                        cde.mw.outFileNameTemplate = cini.GetString("Query", "CombineFile", "Combine." + tlc.fileInfo.GetFileExtensionByType(this.dstf, "ext"));
+                        ss2.insertTo = cini.GetInt("Query", "InsertTo", -1);
+                    }
+                }
+                if (ss is CRasterSaveSettings)
+                {
+                    var ss2 = (CRasterSaveSettings)ss;
+                    ss2.nResolution = cini.GetInt("Query", "RasterizationResolution", 300);
+                    ss2.bUseAntialiasing = cini.GetBool("Query", "UseAntialiasing", true);
+                }
+
+                this.cde.SaveSettings = ss;
+                return RC.RC_OK;
+            }
+            public RC ProcessFile(List<CFileData> outFilesList)
+            {
+                RC rc = RC.RC_CONVERTER_PROCEDURE_NOT_FOUND;
+                switch (this.procId)
+                {
+                    case EProcID.procConvert:
+                        rc = Convert();
+                        if (rc == RC.RC_OK)
+                            outFilesList.AddRange(this.cde.saOutFilesList);
+                        break;
+
+                    case EProcID.procCopy:
+                        rc = Copy();
+                        if (rc == RC.RC_OK)
+                            outFilesList.AddRange(this.cde.saOutFilesList);
+                        break;
+
+                    case EProcID.procOCR:
+                        rc = OCR();
+                        if (rc == RC.RC_OK)
+                            outFilesList.AddRange(this.ocr.saOutFilesList);
+                        break;
+                }
+                return rc;
+            }
+            public RC Convert()
+            {
+                cde.helperID = this.helperId;
+                RC rc = tlc.tpImpl.ConvertFile(ref cde);
+                if (rc == RC.RC_OK && cde.saOutFilesList.IsEmpty())
+                    rc = RC.RC_CONVERTER_INVALID_RESULT;
+                if (rc == RC.RC_OK)
+                {
+                    string srcFilename = LongPath.GetFileName(cde.sFile);
+                    foreach (var outFile in cde.saOutFilesList)
+                        outFile.srcFileName = srcFilename;
+
+                    if (tlc.log.VerbosityLevel >= LogVerbosity.Trace)
+                    {
+                        string msg = string.Format("Codec \"{0}\" converted {1} file(s):\n", this.helperId, this.cde.saOutFilesList.Count);
+                        foreach (CFileData fd in cde.saOutFilesList)
+                            msg += string.Format("\t\"{0}\", file size: {1}\n", LongPath.GetFileName(fd.m_sFileName), fd.m_nFileSize);
+
+                        tlc.log.Trace(msg);
+                    }
+                }
+
+                return rc;
+            }
+            public RC Copy()
+            {
+                RC rc = RC.RC_COPYING_FAILED;
+                try
+                {
+                    string outFolder = LongPath.GetFullPath(((CCopySettings)this.cde.SaveSettings).sOutFolder);
+                    string fileOut = LongPath.Combine(outFolder, LongPath.GetFileName(cde.sFile));
+                    FSExtensions.CopyFileMode mode;
+                    switch (((CCopySettings)this.cde.SaveSettings).nOverwriteExistingFile)
+                    {
+                        case ExistingFileActions.EFA_Overwrite: mode = FSExtensions.CopyFileMode.CM_Overwrite; break;
+                        case ExistingFileActions.EFA_GenerateException: mode = FSExtensions.CopyFileMode.CM_DontOverwrite; break;
+                        default: mode = FSExtensions.CopyFileMode.CM_MakeUniqueName; break;
+                    }
+                    if (cde.sFile.CopyFile_Logged(fileOut, mode, tlc.log))
+                    {
+                        this.cde.saOutFilesList.Add(new CFileData { m_sFileName = fileOut, srcFileName = LongPath.GetFileName(cde.sFile) });
+                        rc = RC.RC_OK;
+                        tlc.log.Ok("\"" + cde.sFile + "\" -> \"" + fileOut.ShortenPathUsingMacros() + "\" copied");
+                    }
+                }
+                catch {}
+                return rc;
+            }
+            public RC OCR()
+            {
+                ocr.helperID = this.helperId;
+                RC rc = tlc.tpImpl.OCRFile(ref ocr);
+                if (rc == RC.RC_OK && ocr.saOutFilesList.IsEmpty())
+                    rc = RC.RC_CONVERTER_INVALID_RESULT;
+                if (rc == RC.RC_OK)
+                {
+                    string srcFilename = LongPath.GetFileName(((OCR_DataExchange)ocr).sFile);
+                    foreach (var outFile in ocr.saOutFilesList)
+                        outFile.srcFileName = srcFilename;
+                    if (tlc.log.VerbosityLevel >= LogVerbosity.Trace)
+                    {
+                        string msg = string.Format("Codec \"{0}\" OCRed {1} file(s):\n", this.helperId, this.ocr.saOutFilesList.Count);
+                        foreach (CFileData fd in ocr.saOutFilesList)
+                            msg += string.Format("\t\"{0}\", file size: {1}\n", LongPath.GetFileName(fd.m_sFileName), fd.m_nFileSize);
+
+                        tlc.log.Trace(msg);
+                    }
+                }
+
+                return rc;
+            }
+            public RC SetOutput(string tempFolder, string outFolder, bool lastStep)
+            {
+                CSaveSettings ss = null;
+                switch (this.procId)
+                {
+                    case EProcID.procConvert:
+                    case EProcID.procCopy:
+                        ss = this.cde.SaveSettings as CSaveSettings;
+                        break;
+
+                    case EProcID.procOCR:
+                        ss = this.ocr.SaveSettings as CSaveSettings;
+                        break;
+                }
+                if (ss == null)
+                    return RC.RC_CONVERTER_UNSUPPORTED_FORMAT;
+
+                if (lastStep)
+                {
+                    ss.sOutFolder = outFolder;
+                }
+                else
+                {
+                    this._tempFolder = FSExtensions.GetUniqueFolder(tempFolder, "cvc");
+                    ss.sOutFolder = this._tempFolder;
+                }
+                return RC.RC_OK;
+            }
+
+            public bool HasConversion(FileType srcFileType, FileType dstFileType)
+            {
+                return this.src.Any(x => x == srcFileType) && this.dst.Any(x => x == dstFileType);
+            }
+
+            internal string GetDescription()
+            {
+                string codecDescription;
+                if (string.IsNullOrEmpty(this.convertDescription))
+                    codecDescription = string.Format("{0} ({1})", this.procId, this.helperId);
+                else if (this.helperId == EHelperID.helperNull)
+                    codecDescription = string.Format("{0} ({1})", this.procId, this.convertDescription);
+                else 
+                    codecDescription = string.Format("{0} ({1}, {2})", this.procId, this.helperId, this.convertDescription);
+                return codecDescription;
+            }
+
+            #region private
+            TLCore tlc = TLCore.Instance;
+            IniFile cini;
+            public Convert_DataExchange cde;
+            public OCR_DataExchange ocr;
+
+            #endregion
+        }
+
+        private class CCopySettings : CSaveSettings
+        {
+        }
+
+        TPLog log;
+        Utils.ConsoleBase con;
+
+        List<FileMetadataBase> metadataList;
+        string mainDocFilepath;
+        readonly TLCore tlc = TLCore.Instance;
+
+        public ConvertFileWrapper()
+        {
+            log = tlc.log;
+            con = tlc.con;
+
+            Func<List<EFileType>, string> FilesList2Str = delegate (List<EFileType> flist)
+            {
+                if (flist == null)
+                    return "null";
+                if (flist.Count == 0)
+                    return "empty";
+                string str = "(";
+                foreach (var ft in flist)
+                {
+                    str += ft.ToString();
+                    if (ft != flist.Last())
+                        str += ",";
+                }
+                str += ")";
+                return str;
+            };
+
+            var cHelperInfo = new CHelperInfo { procedureID = EProcID.procConvert, };
+            foreach (EHelperID hid in Enum.GetValues(typeof(EHelperID)))
+            {
+                if (hid == EHelperID.helperNull)
+                    continue;
+
+                if (tlc.disabledHelpers.Contains(hid))
+                    continue;
+
+                RC rc = RC.RC_CONVERTER_UNKNOWN_ERROR_1;
+                try
+                {
+                    // try to get info
+                    cHelperInfo.procedureID = EProcID.procConvert;
+                    cHelperInfo.uploadingFileToInternet = false;
+                    rc = tlc.tpImpl.GetHelperInfo(hid, ref cHelperInfo);
+
+                    if (rc == RC.RC_CONVERTER_PROCEDURE_NOT_FOUND)
+                    {
+                        cHelperInfo.procedureID = EProcID.procOCR;
+                        rc = tlc.tpImpl.GetHelperInfo(hid, ref cHelperInfo);
+                    }
+                }
+                catch (Exception err)
+                {
+                    con.Error(string.Format("Helper {0} failed; {1}\n", hid, err.Message));
+                    continue;
+                }
+
+                if (rc != RC.RC_OK)
+                {
+                    if (!tlc.diagnoseMode)
+                        con.Warning(string.Format("Helper \"{0}\": rc={1}\n", hid, rc.GetDescription()));
+                    continue;
+                }
+
+                Codec codec = null;
+                if (cHelperInfo.srcFilesList.IsNullOrEmpty() || cHelperInfo.dstFilesList == null)
+                    con.Warning(string.Format("Helper \"{0}\": src={1}, dst={2}\n", hid, FilesList2Str(cHelperInfo.srcFilesList), FilesList2Str(cHelperInfo.dstFilesList)));
+                else
+                    codec = new Codec(hid, cHelperInfo);
+
+                if (codec != null)
+                    this.codecs.Add(codec);
+            }
+        }
+
+        internal List<Codec> codecs = new List<Codec>();
+
+        internal Dictionary<Tuple<FileType, FileType>, List<EHelperID>> userPreferences = new Dictionary<Tuple<FileType, FileType>, List<EHelperID>>();
+
+        private MacrosWrapper FillContainerInfoMacros_ForExtract(string filepath, string attachedFilenameTemplate, List<string> srcPwd)
+        {
+            if (string.IsNullOrEmpty(filepath) || (attachedFilenameTemplate?.Equals("{*SrcFilename}.{*DstFileExt}", StringComparison.InvariantCultureIgnoreCase) ?? true))
+                return null;
+            var pr = new MacrosWrapper()
+            {
+                containerName = LongPath.GetFileNameWithoutExtension(filepath),
+            };
+            if (attachedFilenameTemplate.Contains("{*Msg", StringComparison.InvariantCultureIgnoreCase) || attachedFilenameTemplate.Contains("{Msg", StringComparison.InvariantCultureIgnoreCase))
+                tlc.TryFillMacrosFromFile(pr, filepath, srcPwd);
+            return pr;
+        }
+
+        RC CopyAttachmentsAsIs(IniFile ini, string filepath, int attCount, List<Tp_ConvertedFile> commonOutFilesList, ref string errorDetails, out List<Entry> p_extractedFiles)
+        {
+            this.log.Info(string.Format("Found {0} attachment(s), CopyAttachmentsAsIs(). Extracting\n", attCount));
+            p_extractedFiles = null;
+            RC rc = RC.RC_CONVERTER_UNKNOWN_ERROR_1;
+            string tempFolder = FSExtensions.GetUniqueFolder(this.tlc.tempFolderPath, "att");
+            string outFolder = ini.GetString("Query", "OutFolder", "");
+            try
+            {
+                var iniExtract = new IniFile();
+                iniExtract.SetString("Query", "Filepath", filepath);
+                iniExtract.SetString("Query", "OutFolder", tempFolder);
+                iniExtract.CopyEntryFrom(ini, "Query", "ExtractIncludeMask");
+                iniExtract.CopyEntryFrom(ini, "Query", "ExtractExcludeMask");
+                iniExtract.CopyEntryFrom(ini, "Query", "SrcPwd");
+                iniExtract.CopyEntryFrom(ini, "Query", "SortAttachments");
+                iniExtract.CopyEntryFrom(ini, "Query", "PutMainDocFilenameBeforeItsAttachmentsInList");
+                iniExtract.SetBool("Query", "ExtractNestedArchives", true);
+                iniExtract.SetBool("Query", "ExtractAttachments", true);
+                rc = tlc.ExtractContent(iniExtract, out List<Entry> attachments);
+                if (rc == RC.RC_NOTHING_TO_EXTRACT)
+                    return RC.RC_OK;
+                if (rc != RC.RC_OK)
+                    return rc;
+                if (attachments.IsNullOrEmpty())
+                    return RC.RC_OK;
+                string attachTemplate = ini.GetString("Query", "AttachedFilenameTemplate", "{*SrcFilename}.{*DstFileExt}");
+                MacrosWrapper mw = this.FillContainerInfoMacros_ForExtract(filepath, attachTemplate, ini.GetStringList("Query", "SrcPwd", null));
+                for (int j = 0; j < attachments.Count; j++)
+                {
+                    Entry entry = attachments[j];
+                    string outFilename;
+                    if (mw != null)
+                    {
+                        mw.srcFilepath = entry.path;
+                        mw.dstFileExt = entry.path.GetExt();
+                        outFilename = mw.Expand(attachTemplate);
+                    }
+                    else
+                        outFilename = LongPath.GetFileName(entry.path);
+                    string outPath = LongPath.Combine(outFolder, outFilename);
+                    if (!entry.path.CopyFile_Logged(outPath, ((ExistingFileMode)ini.GetInt("Query", "ExistingFileActions", 0)).ExistingFileMode2CopyFileMode(), this.log))
+                        return RC.RC_CONVERTER_COPYING_FAILED;
+                    commonOutFilesList.Add(new Tp_ConvertedFile { dstFilePath = outPath, srcFileName = outFilename });
+                }
+                p_extractedFiles = attachments;
+            }
+            catch (Exception err)
+            {
+                log.Error(err.ToString());
+            }
+            finally
+            {
+                if (!string.IsNullOrEmpty(tempFolder))
+                {
+                    log.Trace("TL.Delete temp folder: \"" + tempFolder.ShortenPathUsingMacros() + "\"");
+                    FSExtensions.DeleteFolder(tempFolder);
+                }
+            }
+            return rc;
+        }
+
+        public RC ConvertAttachments(IniFile ini, string filepath, string combineFile, TreatAttachments ta, int attCount, List<Tp_ConvertedFile> commonOutFilesList, ref string errorDetails, out List<Entry> p_extractedFiles)
+        {
+            this.log.Info(string.Format("Found {0} attachment(s), Action=\"{1}\". Try to convert:\n", attCount, ta));
+            p_extractedFiles = null;
+
+            bool fileExists_convert1 = ini.GetInt("Query", "ExistingFileActions", 0) == 1;
+            FileType ff = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.ft_Unsupported);
+            string sn_OutFormat = "OutFormat_" + ff.ToString();
+            bool combine = false; // all att
+            if ((ff == FileType.ft_PDF || ff == FileType.ft_TIFF) && ini.GetInt(sn_OutFormat, "MultipageType", (int)EMultipageMode.EMM_SAME_FILE) == (int)EMultipageMode.EMM_COMBINE_TO_ONE_FILE)
+                combine = true;
+            switch (ta)
+            {
+                case TreatAttachments.TA_InsertNoRasterized:
+                case TreatAttachments.TA_InsertAfterMainRasterized:
+                case TreatAttachments.TA_InsertAfterMain:
+                    combine = true;
+                    break;
+            }
+
+
+            string tempFolder = FSExtensions.GetUniqueFolder(this.tlc.tempFolderPath, "att");
+            RC rc = RC.RC_OK;
+            try
+            {
+                var iniExtract = new IniFile();
+                iniExtract.SetString("Query", "Filepath", filepath);
+                iniExtract.SetString("Query", "OutFolder", tempFolder);
+                iniExtract.CopyEntryFrom(ini, "Query", "ExtractIncludeMask");
+                iniExtract.CopyEntryFrom(ini, "Query", "ExtractExcludeMask");
+                iniExtract.CopyEntryFrom(ini, "Query", "SrcPwd");
+                iniExtract.CopyEntryFrom(ini, "Query", "SortAttachments");
+                iniExtract.CopyEntryFrom(ini, "Query", "PutMainDocFilenameBeforeItsAttachmentsInList");
+                iniExtract.CopyEntryFrom(ini, "Query", "AttachedFilenameTemplate");
+                iniExtract.SetBool("Query", "ExtractNestedArchives", true);
+                iniExtract.SetBool("Query", "ExtractAttachments", true);
+                rc = tlc.ExtractContent(iniExtract, out List<Entry> attachments);
+                if (rc == RC.RC_NOTHING_TO_EXTRACT)
+                    return RC.RC_OK;
+                if (rc != RC.RC_OK)
+                    return rc;
+                if (attachments.IsNullOrEmpty())
+                    return RC.RC_OK;
+
+                // pick up placeholders out
+                List<string> pickup_att_masks = ini.GetStringList("Attachments", "insertPlaceholderInsteadOfAttachmentByMask", null);
+                Tp_CopyAttachmentsByMask copyatts = Tp_CopyAttachmentsByMask.FromIni(ini, "Attachments");
+                string[] copyMasks = null;
+                MacrosWrapper copymw_extract = null;
+                if (!copyatts.IsEmpty())
+                {
+                    if (!FSExtensions.CreateFolder_Logged(copyatts.outputFolder, this.log))
+                        return RC.RC_OUT_FOLDER_ERROR;
+                    copyMasks = copyatts.masks.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+                    copymw_extract = FillContainerInfoMacros_ForExtract(filepath, copyatts.outputFilenameTemplate, ini.GetStringList("Query", "SrcPwd", null));
+                }
+
+                UnknownAttachmentAction unksa = (UnknownAttachmentAction)ini.GetInt("Query", "UnknownAttachmentAction", (int)UnknownAttachmentAction.UAA_Show);
+                if (unksa != UnknownAttachmentAction.UAA_Delete)
+                {
+                    var atts_ = new List<Entry>();
+                    foreach (Entry att in attachments)
+                    {
+                        // copy matches
+                        if (copyMasks != null)
+                        {
+                            foreach (string copyMask in copyMasks)
+                            {
+                                if (LongPath.GetFileName(att.path).IsMatchFilenameWithWildCards(copyMask, caseSensitive: false))
+                                {
+                                    MacrosWrapper copymw = copymw_extract ?? new MacrosWrapper();
+                                    copymw.srcFilepath = att.path;
+                                    copymw.dstFileExt = att.path.GetExt();
+                                    string outputFilename = copymw.Expand(copyatts.outputFilenameTemplate);
+                                    if (!att.path.CopyFile_Logged(LongPath.Combine(copyatts.outputFolder, outputFilename), FSExtensions.CopyFileMode.CM_MakeUniqueName, this.log))
+                                        return RC.RC_CONVERTER_COPYING_FAILED;
+                                    log.Info("Attachment \"" + att.path.ShortenPathUsingMacros() + "\" copied to \"" + copyatts.outputFolder + "\"");
+                                    break;
+                                }
+                            }
+                        }
+
+                        // replace with placeholder
+                        if (!pickup_att_masks.IsNullOrEmpty())
+                        {
+                            bool found = false;
+                            foreach (var pickup_att_mask in pickup_att_masks)
+                            {
+                                if (LongPath.GetFileName(att.path).IsMatchFilenameWithWildCards(pickup_att_mask, caseSensitive: false))
+                                {
+                                    if ((rc = CreatePlaceholder(att.path, out string ph)) != RC.RC_OK)
+                                        return rc;
+                                    FSExtensions.DeleteFile(att.path);
+                                    att.path = ph;
+                                    atts_.Add(att);
+                                    found = true;
+                                    this.log.Info("Attachment \"" + att.path.ShortenPathUsingMacros() + "\" will be replaced with placeholder");
+                                    break;
+                                }
+                            }
+                            if (found)
+                                continue;
+                        }
+
+                        // conversion
+                        if (tlc.CanConvert(att.path, ff, out string newExt))
+                        {
+                            if (!string.IsNullOrEmpty(newExt))
+                            {
+                                string newPath = att.path + "." + newExt;
+                                if (!FSExtensions.RenameFile_Logged(att.path, newPath, ExistingFileMode.EFM_Overwrite, this.log))
+                                    return RC.RC_CONVERTER_RENAMING_FAILED;
+                                att.path = newPath;
+                            }
+                            atts_.Add(att);
+                        }
+                        else
+                        {
+                            if (unksa == UnknownAttachmentAction.UAA_Placeholder)
+                            {
+                                if ((rc = CreatePlaceholder(att.path, out string ph)) != RC.RC_OK)
+                                    return rc;
+                                FSExtensions.DeleteFile(att.path);
+                                atts_.Add(new Entry { path = ph });
+                                this.log.Warning("\"" + att.path.ShortenPathUsingMacros() + "\" unknown file format attachment will be replaced with placeholder");
+                            }
+                            else
+                                this.log.Warning("\"" + att.path.ShortenPathUsingMacros() + "\" was ignored as unknown file format");
+                        }
+                    }
+                    if (atts_.IsEmpty())
+                        return rc;
+                    attachments = atts_;
+                }
+
+                int pagesCount = -1;
+                if (ta == TreatAttachments.TA_InsertAfterMainRasterized)
+                    pagesCount = tlc.Fiwr.FastGetPagesCount(combineFile);
+
+                int j = 1;
+                foreach (Entry attachment in attachments)
+                {
+                    var iniConv = ini.Clone();
+                    iniConv.SetString("Query", "Filepath", attachment.path);
+                    iniConv.SetString("Query", "OutFileNameTemplate", "{*SrcFilename}{*WorksheetName}{*SrcFileMPageNo}.{*DstFileExt}");
+                    if (combine)
+                        iniConv.SetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
+                    switch (ta)
+                    {
+                        case TreatAttachments.TA_InsertNoRasterized:
+                        case TreatAttachments.TA_InsertAfterMainRasterized:
+                        case TreatAttachments.TA_InsertAfterMain:
+                            iniConv.SetInt(sn_OutFormat, "MultipageType", (int)EMultipageMode.EMM_COMBINE_TO_ONE_FILE);
+                            iniConv.SetString(sn_OutFormat, "CombineFile", LongPath.GetFileName(combineFile));
+                            if (ta == TreatAttachments.TA_InsertAfterMainRasterized)
+                            {
+                                iniConv.SetInt(sn_OutFormat, "InsertTo", 0);
+                                if (attachment != attachments.First() && pagesCount != -1)
+                                {
+                                    int pagesCount1 = tlc.Fiwr.FastGetPagesCount(combineFile);
+                                    if (pagesCount1 != -1)
+                                        iniConv.SetInt(sn_OutFormat, "InsertTo", pagesCount1 - pagesCount);
+                                }
+                            }
+                            PrepareIniForConvert(iniConv);
+                            break;
+                    }
+                    bool makeCallbackBeforeOpenNewFile = (j == 1 && fileExists_convert1 && combine && (ta == TreatAttachments.TA_Append));
+                    if (makeCallbackBeforeOpenNewFile)
+                        iniConv.SetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_Overwrite);
+                    iniConv.SetInt("MacrosInfo", "AttNo", j++);
+                    var commonOutFilesList_Conv = new List<Tp_ConvertedFile>();
+                    rc = Convert1(iniConv, attachment.path, ref errorDetails, commonOutFilesList_Conv);
+                    if (rc != RC.RC_OK)
+                        return rc;
+                    if (makeCallbackBeforeOpenNewFile)
+                        iniConv.SetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
+
+                    commonOutFilesList.AddRange(commonOutFilesList_Conv);
+                }
+
+                // remove dups
+                List<Tp_ConvertedFile> commonOutFilesList_NoDups = commonOutFilesList.Distinct().ToList();
+                commonOutFilesList.Clear();
+                commonOutFilesList.AddRange(commonOutFilesList_NoDups);
+
+                p_extractedFiles = attachments;
+            }
+            catch (Exception err)
+            {
+                log.Error(err.ToString());
+            }
+            finally
+            {
+                if (!string.IsNullOrEmpty(tempFolder))
+                {
+                    log.Trace("TL.Delete temp folder: \"" + tempFolder.ShortenPathUsingMacros() + "\"");
+                    FSExtensions.DeleteFolder(tempFolder);
+                }
+            }
+            return rc;
+
+            RC CreatePlaceholder(string srcFilepath, out string placeholderPdfFilepath)
+            {
+                placeholderPdfFilepath = "";
+                string ph = ini.GetString("Query", "PlaceholderPath", "");
+                if (ph.IsNullOrEmpty())
+                {
+                    this.log.Error("Invalid placeholder");
+                    return RC.RC_CONVERTER_UNSUPPORTED_FORMAT;
+                }
+                if (ph.StartsWith("*"))
+                    ph = ph.Substring(1);
+                else
+                    ph = LongPath.Combine(AppContext.BaseDirectory, "AttachmentPlaceholders\\" + ph + ".placeholder");
+                string errMsg = null;
+                rc = this.tlc.CreatePlaceholderThatReplacesAttachment(srcFilepath, ph, null, out placeholderPdfFilepath, ref errMsg);
+                if (rc != RC.RC_OK)
+                {
+                    this.log.Error("Error creating placeholder for \"" + srcFilepath.ShortenPathUsingMacros() + "\"\n" + (errMsg ?? rc.GetDescription()));
+                    return rc;
+                }
+                return RC.RC_OK;
+            }
+        }
+
+        RC ConvertDocumentWithOriginalAttachments(IniFile ini, string filepath, string mainDocument, int attCount, List<Tp_ConvertedFile> commonOutFilesList, ref string errorDetails)
+        {
+            this.log.Info(string.Format("Found {0} attachment(s), Action=\"{1}\". Try to convert:\n", attCount, TreatAttachments.TA_MergeWithOriginal));
+
+            FileType ff = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.ft_Unsupported);
+            if (ff != FileType.ft_PDF)
+                return RC.RC_OK;
+
+            RC rc = RC.RC_OK;
+            string tempFolder = FSExtensions.GetUniqueFolder(this.tlc.tempFolderPath, "att");
+            try
+            {
+                var iniExtract = new IniFile();
+                iniExtract.SetString("Query", "Filepath", filepath);
+                iniExtract.SetString("Query", "OutFolder", tempFolder);
+                iniExtract.CopyEntryFrom(ini, "Query", "ExtractIncludeMask");
+                iniExtract.CopyEntryFrom(ini, "Query", "ExtractExcludeMask");
+                iniExtract.CopyEntryFrom(ini, "Query", "SrcPwd");
+                iniExtract.CopyEntryFrom(ini, "Query", "SortAttachments");
+                iniExtract.CopyEntryFrom(ini, "Query", "PutMainDocFilenameBeforeItsAttachmentsInList");
+                iniExtract.CopyEntryFrom(ini, "Query", "AttachedFilenameTemplate");
+                iniExtract.SetBool("Query", "ExtractNestedArchives", true);
+                iniExtract.SetBool("Query", "ExtractAttachments", true);
+                rc = tlc.ExtractContent(iniExtract, out List<Entry> attachments);
+                if (rc == RC.RC_NOTHING_TO_EXTRACT)
+                    return RC.RC_OK;
+                if (rc != RC.RC_OK)
+                    return rc;
+                if (attachments.IsNullOrEmpty())
+                    return RC.RC_OK;
+                var fakeSaveSettings = new Pdf_SaveSettings
+                {
+                    filesForAttaching = new List<Tp_FileForAttachmentData>(),
+                };
+                foreach (Entry att in attachments)
+                    fakeSaveSettings.filesForAttaching.Add(new Tp_FileForAttachmentData { filePath = att.path });
+                var ini1 = new IniFile();
+                ini1.SetString("Query", "Job", "Query");
+                ini1.SetString("Query", "Verb", "ConvertFile");
+                ini1.SetString("Query", "Filepath", mainDocument);
+                ini1.SetString("Query", "OutFolder", tempFolder);
+                ini1.SetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_Overwrite);
+                ini1.SetFileType("Query", "OutFormat", tlc.fileInfo, FileType.ft_PDF);
+                ini1.SetBool("Query", "ThisIsMainDocument", true);
+                ((FormatSaveSettings)fakeSaveSettings).Set(ini1, "OutFormat_" + ff.ToString());
+                var commonOutFilesList_1 = new List<Tp_ConvertedFile>();
+                rc = Convert1(ini1, mainDocument, ref errorDetails, commonOutFilesList_1);
+                if (rc != RC.RC_OK || commonOutFilesList_1.IsEmpty())
+                {
+                    this.log.Error(string.Format("Attach {0} attachment(s) failed: \"{1}\"", attachments.Count, rc.GetDescription()));
+                    return rc;
+                }
+                if (!commonOutFilesList_1[0].dstFilePath.CopyFile_Logged(mainDocument, FSExtensions.CopyFileMode.CM_Overwrite, this.log))
+                    return RC.RC_COPYING_FAILED;
+            }
+            catch (Exception err)
+            {
+                log.Error(err.ToString());
+            }
+            finally
+            {
+                if (!string.IsNullOrEmpty(tempFolder))
+                {
+                    log.Trace("TL.Delete temp folder: \"" + tempFolder.ShortenPathUsingMacros() + "\"");
+                    FSExtensions.DeleteFolder(tempFolder);
+                }
+            }
+            return rc;
+        }
+
+        internal RC ExtractAllTopContentToFolder(
+            IniFile ini,
+            string filepath,
+            FileType srcf,
+            string outFolder,
+            out List<Entry> extractedFiles
+            )
+        {
+            extractedFiles = null;
+
+            if (!FilesInfo.CanHasAttachments(srcf))
+                return RC.RC_OK;
+
+            RC rc = RC.RC_OK;
+            try
+            {
+                var iniExtract = new IniFile();
+                iniExtract.SetString("Query", "Filepath", filepath);
+                iniExtract.SetString("Query", "OutFolder", outFolder);
+                iniExtract.SetString("Query", "ExtractIncludeMask", "*.*");
+                iniExtract.CopyEntryFrom(ini, "Query", "SrcPwd");
+                iniExtract.CopyEntryFrom(ini, "Query", "SortAttachments");
+                iniExtract.CopyEntryFrom(ini, "Query", "PutMainDocFilenameBeforeItsAttachmentsInList");
+                iniExtract.SetBool("Query", "ExtractNestedArchives", false);
+                iniExtract.SetBool("Query", "ExtractAttachments", true);
+                rc = tlc.ExtractContent(iniExtract, out extractedFiles);
+                if (rc == RC.RC_NOTHING_TO_EXTRACT)
+                    rc = RC.RC_OK;
+            }
+            catch (Exception err)
+            {
+                log.Error(err.ToString());
+            }
+            return rc;
+        }
+
+        void PrepareIniForConvert(IniFile ini)
+        {
+            ini.RemoveSection(sn_FileReducingSettings);
+
+            FileType eft = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.ft_Unsupported);
+            string sn_OutFormat = FormatSaveSettings.MakeSectionName(eft);
+            if (eft == FileType.ft_TEXT)
+            {
+                ini.CopyEntryFrom(ini, sn_OutFormat, "Query", "MultipageType");
+                ini.CopyEntryFrom(ini, sn_OutFormat, "Query", "SplitStep");
+                return;
+            }
+            string srcPassword = ini.GetString("Query", "DstPwd", "");
+            if (!string.IsNullOrEmpty(srcPassword))
+            {
+                ini.SetString(sn_FileReducingSettings, "DstPwd", srcPassword);
+                ini.RemoveEntry("Query", "DstPwd");
+                ini.AddStringList("Query", "SrcPwd", new List<string> { srcPassword });
+            }
+
+            ini.CopyEntryFrom(ini, sn_OutFormat, "Query", "Ocr");
+            ini.CopyEntryFrom(ini, sn_OutFormat, "Query", "MultipageType");
+            ini.CopyEntryFrom(ini, sn_OutFormat, "Query", "SplitMode");
+            ini.CopyEntryFrom(ini, sn_OutFormat, "Query", "SplitStep");
+            ini.CopyEntryFrom(ini, sn_OutFormat, "Query", "BookmarkForSplit");
+            ini.CopyEntryFrom(ini, sn_OutFormat, "Query", "InsertTo");
+            ini.CopyEntryFrom(ini, sn_OutFormat, "Query", "CombineFile");
+
+            if (FilesInfo.CanBeMultipage(eft))
+            {
+                string pageRange = ini.GetString("Query", "PageRange", "all");
+                if (pageRange != "all")
+                {
+                    ini.SetString(sn_FileReducingSettings, "PageRange", pageRange);
+                    ini.RemoveEntry("Query", "PageRange");
+                }
+
+                EMultipageMode multipageType = (EMultipageMode)ini.GetInt("Query", "MultipageType", (int)EMultipageMode.EMM_SAME_FILE);
+                if (multipageType != EMultipageMode.EMM_SAME_FILE)
+                {
+                    ini.SetInt(sn_FileReducingSettings, "MultipageType", (int)multipageType);
+                    ini.RemoveEntry("Query", "MultipageType");
+                }
+            }
+
+            if (eft == FileType.ft_PDF)
+            {
+                if (ini.GetBool(sn_OutFormat, "MinSize", false))
+                {
+                    ini.SetBool(sn_FileReducingSettings, "PDF_MinSize", true);
+                    ini.SetBool(sn_OutFormat, "MinSize", false);
+                }
+
+                Utils.FileFormat.PDF.Format fileFormat = (Utils.FileFormat.PDF.Format)ini.GetInt(sn_OutFormat, "FileFormat", (int)Utils.FileFormat.PDF.Format.DefaultValue);
+                if (fileFormat != Utils.FileFormat.PDF.Format.DefaultValue)
+                {
+                    ini.SetInt(sn_FileReducingSettings, "PDF_FileFormat", (int)fileFormat);
+                    ini.SetInt(sn_OutFormat, "FileFormat", (int)Utils.FileFormat.PDF.Format.DefaultValue);
+                }
+            }
+        }
+
+        public RC Convert(IniFile ini, string filepath, ref string errorDetails, List<Tp_ConvertedFile> commonOutFilesList, out List<Entry> extractedFiles)
+        {
+            extractedFiles = null;
+            RC rc = RC.RC_CONVERTER_UNKNOWN_ERROR_1;
+            try
+            {
+                PrepareIniForConvert(ini);
+                mainDocFilepath = filepath;
+                TreatAttachments ta = (TreatAttachments)ini.GetInt("Query", "ConvertAttachments", (int)TreatAttachments.TA_UseDst);
+                FileType deff = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.ft_Unsupported);
+                string combineFile = "";
+                if (ta == TreatAttachments.TA_Append || ta == TreatAttachments.TA_InsertAfterMain)
+                {
+                    combineFile = LongPath.GetFileNameWithoutExtension(filepath) + "." + deff.ToString();
+                    rc = RC.RC_OK;
+                }
+                else
+                {
+                    ini.SetBool("Query", "ThisIsMainDocument", true);
+                    rc = Convert1(ini, filepath, ref errorDetails, commonOutFilesList);
+                    ini.RemoveEntry("Query", "ThisIsMainDocument");
+                    if (rc != RC.RC_OK)
+                        return rc;
+                    combineFile = commonOutFilesList[0].dstFilePath;
+                }
+                if (ta == TreatAttachments.TA_NoAttachemnts)
+                    return RC.RC_OK;
+                switch (ta)
+                {
+                    case TreatAttachments.TA_InsertNoRasterized:
+                    case TreatAttachments.TA_InsertAfterMainRasterized:
+                    case TreatAttachments.TA_InsertAfterMain:
+                        if (commonOutFilesList.Count > 1 || (deff != FileType.ft_PDF && deff != FileType.ft_TIFF))
+                            ta = TreatAttachments.TA_UseDst;
+                        break;
+                }
+
+                FileType filetype = default;
+                tlc.fileInfo.GetFileType(filepath, ref filetype, false);
+                int numOfAttch = 0;
+                if (FilesInfo.CanHasAttachments(filetype) && ((numOfAttch = tlc.Fiwr.GetAttachmentsCount(filepath, ini)) > 0))
+                {
+                    switch (ta)
+                    {
+                        case TreatAttachments.TA_KeepOriginal:
+                            rc = this.CopyAttachmentsAsIs(ini, filepath, numOfAttch, commonOutFilesList, ref errorDetails, out extractedFiles);
+                            break;
+                        case TreatAttachments.TA_MergeWithOriginal:
+                            rc = this.ConvertDocumentWithOriginalAttachments(ini, filepath, combineFile, numOfAttch, commonOutFilesList, ref errorDetails);
+                            break;
+                        default:
+                            rc = this.ConvertAttachments(ini, filepath, combineFile, ta, numOfAttch, commonOutFilesList, ref errorDetails, out extractedFiles);
+                            break;
+                    }
+                }
+            }
+            catch (Exception err)
+            {
+                log.Error(err.ToString() + "\n");
+            }
+            finally
+            {
+                if (rc == RC.RC_OK)
+                    TryToSetOriginalFileTime();
+
+                if (rc != RC.RC_OK && !ini.GetBool("Query", "KeepOutputFilesOnAnyError", true) && !commonOutFilesList.IsEmpty())
+                {
+                    commonOutFilesList.ForEach(delegate (Tp_ConvertedFile f)
+                    {
+                        FSExtensions.DeleteFile(f.dstFilePath);
+                    });
+                    commonOutFilesList.Clear();
+                    log.Warning("All output files removed");
+                }
+            }
+            return rc;
+
+            void TryToSetOriginalFileTime()
+            {
+                Tp_KeepOriginalFileDateTime ko = Tp_KeepOriginalFileDateTime.FromIni(ini, "Query");
+                if (!ko.enabled)
+                    return;
+                DateTime ot = DateTime.MinValue;
+                bool otSet = false;
+                switch (ko.dateTimeSource)
+                {
+                    case Tp_KeepOriginalFileDateTime.DateTimeSource.LastModified:
+                        {
+                            if (LongFile.TryGetLastWriteTime(this.mainDocFilepath, ref ot))
+                                otSet = true;
+                            else
+                                log.Error("Get original file time failed");
+                        }
+                        break;
+                    case Tp_KeepOriginalFileDateTime.DateTimeSource.EMail:
+                        {
+                            FileType srcf = default;
+                            if (tlc.fileInfo.GetFileType(filepath, ref srcf, false) != RC.RC_OK || !FilesInfo.IsEMail(srcf))
+                                return;
+                            string detail_ = "";
+                            rc = tlc.GetFileMetadata(ini, out List<FileMetadataBase> mdlist, ref detail_);
+                            if ((rc == RC.RC_OK) && !mdlist.IsNullOrEmpty())
+                            {
+                                FileMetadataMSG msg1 = mdlist.Find(x => x is FileMetadataMSG) as FileMetadataMSG;
+                                if (msg1 != null && msg1.info.ContainsKey("MSG.MessageDeliveryTime"))
+                                {
+                                    if (long.TryParse(msg1.info["MSG.MessageDeliveryTime"], out long filetime))
+                                    {
+                                        try
+                                        {
+                                            ot = DateTime.FromBinary(filetime).ToLocalTime();
+                                            otSet = true;
+                                        }
+                                        catch {}
+                                    }
+                                }
+                            }
+                        }
+                        break;
+                }
+                if (otSet)
+                {
+                    foreach (Tp_ConvertedFile file in commonOutFilesList)
+                        if (!LongFile.TrySetLastWriteTime(file.dstFilePath, ot))
+                            log.Error($"Set file time failed: \"{file}\"");
+                }
+            }
+        }
+        public RC Convert1(IniFile ini, string filepath, ref string errorDetails, List<Tp_ConvertedFile> commonOutFilesList)
+        {
+            FileType i_srcFile = default;
+            RC rc = tlc.fileInfo.GetFileType(filepath, ref i_srcFile, false);
+            if (rc != RC.RC_OK)
+                return rc;
+            FileType i_dstFile = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.ft_Unsupported);
+            if (i_dstFile == FileType.ft_Unsupported)
+                return RC.RC_CONVERTER_UNSUPPORTED_FORMAT;
+
+            this.metadataList = null;
+            var saveMetadata = ini.GetIntList("Query", "SaveMetadata")?.Cast<MetadataType>().ToList();
+            bool saveIccProfile = ini.GetBool("Query", "SaveIccProfile", false);
+            if ((!saveMetadata.IsNullOrEmpty() || saveIccProfile) && FilesInfo.CanHasMetadata(i_srcFile) && FilesInfo.CanHasMetadata(i_dstFile))
+            {
+                rc = tlc.GetFileMetadata(ini, out List<FileMetadataBase> mdList, ref errorDetails);
+                if (rc == RC.RC_OK && !mdList.IsNullOrEmpty())
+                {
+                    FileMetadataBase mb;
+                    if (saveMetadata?.Contains(MetadataType.Exif) != true)
+                    {
+                        if ((mb = mdList.Find(x => x is FileMetadataExif)) != null)
+                            mdList.Remove(mb);
+                    }
+                    if (saveMetadata?.Contains(MetadataType.Iptc) != true)
+                    {
+                        if ((mb = mdList.Find(x => x is FileMetadataIptc)) != null)
+                            mdList.Remove(mb);
+                    }
+                    if (saveMetadata?.Contains(MetadataType.Xmp) != true)
+                    {
+                        if ((mb = mdList.Find(x => x is FileMetadataXmp)) != null)
+                            mdList.Remove(mb);
+                    }
+                    if (!saveIccProfile)
+                    {
+                        if ((mb = mdList.Find(x => x is FileMetadataIcc)) != null)
+                            mdList.Remove(mb);
+                    }
+
+                    if (!mdList.IsNullOrEmpty())
+                        metadataList = mdList;
+                }
+            }
+
+            if (ini.GetBool("Query", "RemoveBlankPages", false) && FilesInfo.CanBeMultipage(i_srcFile))
+            {
+                string range;
+                if (ini.EntryExists(sn_FileReducingSettings, "PageRange"))
+                    range = ini.GetString(sn_FileReducingSettings, "PageRange", "all");
+                else
+                    range = ini.GetString("Query", "PageRange", "all");
+                decimal pixelThreshold = ini.GetFloat("FileInfo", "EmptyPage_PixelThreshold", 0.5m);
+                decimal chanelThreshold = ini.GetFloat("FileInfo", "EmptyPage_ChannelThreshold", 4m);
+                rc = tlc.Fiwr.GetNotEmptyPages(ini, filepath, range, chanelThreshold, pixelThreshold, null, out string fileRange, out int gnpPagesCount, out string gnpAllRangeNotEmptyPages);
+                if (rc == RC.RC_OK)
+                {
+                    if (!string.IsNullOrEmpty(fileRange) && fileRange != "all")
+                    {
+                        ini.SetString(sn_FileReducingSettings, "PageRange", fileRange);
+                        ini.RemoveEntry("Query", "PageRange");
+                    }
+                }
+                else
+                {
+                    this.log.Error("GetNotEmptyPages() failed");
+                    return rc;
+                }
+            }
+
+            // build process pipeline
+            var pipelines = new List<List<List<Codec>>>();
+            rc = BuildCodecChain(ini, pipelines, i_srcFile, i_dstFile);
+            if (rc != RC.RC_OK)
+                return rc;
+
+            var actualCodecs = new List<Codec>();
+
+            List<CFileData> inFilesList = null;
+            rc = RC.RC_CONVERTER_UNKNOWN_ERROR_DETAILS;
+            try
+            {
+                MacrosWrapper mw_common = new MacrosWrapper
+                {
+                    srcFilepath = filepath,
+                    outFileNameTemplate = "{*SrcFilename}{*WorksheetName}{*SrcFileMPageNo}.{*DstFileExt}",
+                };
+                if (ini.EntryExists("Query", "OriginalFilepath"))
+                    mw_common.srcFilepath = ini.GetString("Query", "OriginalFilepath", "");
+                var mw1 = new MacrosWrapper
+                {
+                    srcFilepath = filepath,
+                    containerName = LongPath.GetFileNameWithoutExtension(this.mainDocFilepath),
+                    outFileNameTemplate = ini.GetString("Query", "OutFileNameTemplate", "{*SrcFilename}{*WorksheetName}{*SrcFileMPageNo}.{*DstFileExt}"),
+                    listItemNo = ini.GetInt("MacrosInfo", "ListItemNo", -1),
+                    listItems = ini.GetInt("MacrosInfo", "ListItems", -1),
+                    bates1 = ini.GetInt("MacrosInfo", "Bates1", 1),
+                    attNo = ini.GetInt("MacrosInfo", "AttNo", -1),
+                };
+                if (!this.metadataList.IsNullOrEmpty() && this.metadataList[0] is FileMetadataMSG msg && !msg.info.IsNullOrEmpty())
+                    mw1.FillEMailMacrosFromDict(msg.info);
+                var mw_ExtraInfo = new List<MacrosWrapper>();
+
+                bool firstStep = true;
+                bool abort = false;
+                foreach (var chain in pipelines)
+                {
+                    foreach (var cpl in chain)
+                    {
+                        bool lastStepInChain = (cpl == chain.Last());
+                        var sourceFilesList = cpl == chain.First()
+                            ? new List<CFileData>(1) {
+                                new CFileData()
+                                {
+                                    m_sFileName = filepath,
+                                },
+                            }
+                            : inFilesList;
+                        inFilesList = new List<CFileData>();
+                        int fd_idx = -1;
+                        foreach (var fd in sourceFilesList)
+                        {
+                            fd_idx++;
+                            if (lastStepInChain)
+                            {
+                                fd.m_MacrosWrapper = mw1.Clone();
+                                if (sourceFilesList.Count == mw_ExtraInfo.Count)
+                                {
+                                    fd.m_MacrosWrapper.srcFilepath = mw_ExtraInfo[fd_idx].srcFilepath;
+                                    fd.m_MacrosWrapper.srcFilePage = mw_ExtraInfo[fd_idx].srcFilePage;
+                                    fd.m_MacrosWrapper.srcFilePages = mw_ExtraInfo[fd_idx].srcFilePages;
+                                }
+                            }
+                            else
+                                fd.m_MacrosWrapper = mw_common.Clone();
+
+
+                            foreach (var codec in cpl)
+                            {
+                                if ((rc = codec.Fill_DE(fd, ini, lastStepInChain)) != RC.RC_OK)
+                                {
+                                    this.log.Error($"Fill_DE error: {rc.GetDescription()}");
+                                    continue;
+                                }
+
+                                if ((rc = codec.SetOutput(this.tlc.tempFolderPath, ini.GetString("Query", "OutFolder", ""), lastStepInChain)) != RC.RC_OK)
+                                {
+                                    this.log.Error($"SetOutput error: {rc.GetDescription()}");
+                                    continue;
+                                }
+
+                                {
+                                    string logMsg = codec.GetDescription();
+                                    tlc.log.Info(firstStep ? logMsg : $"{'\uE00A'}{logMsg}");
+                                }
+                                firstStep = false;
+
+                                this.tlc.SetupConsoleCallback();
+                                log.ClearTPHelperLog();
+                                Stopwatch fileConvertTimer = Stopwatch.StartNew();
+                                rc = codec.ProcessFile(inFilesList);
+                                actualCodecs.Add(codec);
+                                fileConvertTimer.Stop();
+                                string timeSpentStr = global::TaskProcessor.Communicator.Communicator.TimeSpanToShortString(fileConvertTimer.Elapsed);
+                                this.tlc.CleanupConsoleCallback();
+
+                                if (rc == RC.RC_OK)
+                                {
+                                    if (codec.procId == EProcID.procCopy)
+                                        tlc.log.Info("Done. Time spent " + timeSpentStr);
+                                    else
+                                        log.TryAppendFromTPHelperLog_IfVerbose_Expandable(rc, "Done. Time spent " + timeSpentStr, true);
+                                    log.AddEmptyLine();
+                                    if (inFilesList.Count > sourceFilesList.Count)
+                                    {
+                                        mw_ExtraInfo.Clear();
+                                        if (FilesInfo.CanHasWorksheets(i_srcFile))
+                                        {
+                                            var cpdfss = codec.cde.SaveSettings as CMultipageSaveSettings;
+                                            if ((cpdfss != null) && (cpdfss.nMultipageMode != EMultipageMode.EMM_ONE_NEW_FILE_BY_WORKSHEET))
+                                            {
+                                                inFilesList.ForEach(delegate (CFileData x)
+                                                {
+                                                    x.m_MacrosWrapper.srcFilepath = x.m_sFileName;
+                                                    mw_ExtraInfo.Add(x.m_MacrosWrapper);
+                                                });
+                                                break;
+                                            }
+                                        }
+                                        inFilesList.ForEach(delegate (CFileData x) { mw_ExtraInfo.Add(x.m_MacrosWrapper); });
+                                        break;
+                                    }
+                                    else
+                                    {
+                                        if (inFilesList.Count == 1 && inFilesList[0].m_MacrosWrapper != null)
+                                        {
+                                            if (mw_ExtraInfo.IsEmpty())
+                                                mw_ExtraInfo.Add(inFilesList[0].m_MacrosWrapper);
+                                            if (inFilesList[0].m_MacrosWrapper.srcFilePages > 1)
+                                                mw_ExtraInfo[0].srcFilePages = inFilesList[0].m_MacrosWrapper.srcFilePages;
+                                        }
+                                    }
+                                    break;
+                                }
+                                log.TryAppendFromTPHelperLog_Expandable(rc, true, "Failed: '" + rc.GetDescription() + "'. Time spent " + timeSpentStr);
+                                string errorLog = string.Format("{0}: Codec {1} of {2}, Helper: \"{3}\" rc: {4}", codec.procId, cpl.IndexOf(codec) + 1, cpl.Count, codec.helperId, rc.GetDescription());
+                                if (codec == cpl.Last())
+                                    tlc.log.Error(errorLog);
+                                else
+                                    tlc.log.Warning(errorLog);
+                                if (codec.cde != null && !string.IsNullOrEmpty(codec.cde.lastError))
+                                {
+                                    errorDetails += "\n" + codec.cde.lastError;
+                                    codec.cde.lastError = null;
+                                }
+
+
+                                if ((rc == RC.RC_CONVERTER_LICENSE_EXPIRED) || (rc == RC.RC_CONVERTER_PACKAGE_IS_NOT_NSO))
+                                    break;
+                            }
+                            if (rc != RC.RC_OK)
+                            {
+                                abort = true;
+                                break;
+                            }
+                        }
+                        if (abort)
+                            break;
+                    }
+
+                    if (abort || rc == RC.RC_OK)
+                        break;
+                }
+            }
+            catch (Exception err)
+            {
+                errorDetails += "\n" + err.Message;
+                rc = RC.RC_UNKNOWN_ERROR;
+                this.log.TryAppendFromTPHelperLog(rc, true, "TP exception log:");
+            }
+            finally
+            {
+                actualCodecs.ForEach(delegate (Codec codec)
+                {
+                    codec.FreeResources();
+                });
+            }
+
+            if (rc == RC.RC_OK)
+                inFilesList.ForEach(delegate (CFileData x) { commonOutFilesList.Add(new Tp_ConvertedFile { dstFilePath = x.m_sFileName, srcFileName = x.srcFileName }); });
+            return rc;
+        }
+
+        RC BuildCodecChain(IniFile ini, List<List<List<Codec>>> chainList, FileType src, FileType dst)
+        {
+            RC rc = BuildCodecChain1(ini, chainList, src, dst, true);
+            if (rc != RC.RC_OK)
+                return rc;
+
+            if (ini.GetBool("Query", "UseInternalEnginesWheneverPossible", false) && !TLCore.IsAspose(chainList[0][0][0].helperId))
+            {
+                for (int i = 1; i < chainList.Count; i++)
+                {
+                    if (TLCore.IsAspose(chainList[i][0][0].helperId))
+                    {
+                        var lst = chainList[i];
+                        chainList.RemoveAt(i);
+                        chainList.Insert(0, lst);
+                        break;
+                    }
+                }
+            }
+
+            // OCR
+            if (dst == FileType.ft_PDF && ini.GetBool("Query", "Ocr", false))
+                chainList.ForEach(lst => AddOCRStep(lst));
+
+            List<string> ed = ini.EnumSections("EditOper_");
+            if (ed != null || ini.SectionExists(sn_FileReducingSettings) || ConsiderAttachmentsWhenSaving(ini, dst))
+            {
+                var clist = new List<Codec>();
+                switch (dst)
+                {
+                    case FileType.ft_PDF:
+                        {
+                            object obj = this.tlc.tpImpl.LoadingSettings.GetValue("PDF.PdfPageResizeHelperId");
+                            EHelperID resizeHelperId = obj is EHelperID ? (EHelperID)obj : EHelperID.BEX_HELPER_ID_wasPdfRender;
+                            if (!this.tlc.tpImpl.m_DIHelper.m_gs.m_bUseABC)
+                                resizeHelperId = EHelperID.BEX_HELPER_ID_avlaPdfEditor;
+                            if (ed != null && resizeHelperId == EHelperID.BEX_HELPER_ID_wasPdfRender)
+                            {
+                                int qc = 0;
+                                Utils.ProcId pid = default;
+                                foreach (string ek in ed)
+                                {
+                                    if (EditOperationsHelper.TryGetProcId(ek, ref pid) && pid == Utils.ProcId.PAGE_RESIZE)
+                                        qc++;
+                                }
+                                if (ed.Count == qc)
+                                {
+                                    this.AddCodec(clist, EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_PDF, FileType.ft_PDF);
+                                    break;
+                                }
+                            }
+                            AddPdfEditor(clist);
+                        }
+                        break;
+
+                    case FileType.ft_TEXT:
+                        if (ed != null)
+                            this.AddCodec(clist, EHelperID.helperTextEditor, dst, dst);
+                        break;
+
+                    case FileType.ft_JPEG:
+                    case FileType.ft_TIFF:
+                    case FileType.ft_PNG:
+                    case FileType.ft_GIF:
+                    case FileType.ft_BMP:
+                        this.AddCodec(clist, EHelperID.helperAW_TiffEditor, dst, dst);
+                        break;
+
+                    case FileType.ft_XPS:
+                    case FileType.ft_DOCX:
+                    case FileType.ft_RTF:
+                    case FileType.ft_DXF:
+                        if (chainList.Count == 1 && ini.SectionExists(sn_FileReducingSettings))
+                        {
+                            var csvss = ini.Clone(sn_FileReducingSettings);
+                            csvss.RenameSection(sn_FileReducingSettings, "Query");
+                            ini.Add(csvss, true);
+                            ini.RemoveSection(sn_FileReducingSettings);
+                        }
+                        break;
+                }
+                if (!clist.IsNullOrEmpty())
+                {
+                    clist.ForEach(delegate (Codec x)
+                    {
+                        x.applyEditOpers = true;
+                        x.convertDescription += ". Reason: edit opers";
+                    });
+                    chainList.ForEach(lst => lst.Add(clist));
+                }
+            }
+
+            // final step for combined output
+            if (ini.GetInt("Query", "MultipageType", (int)EMultipageMode.EMM_SAME_FILE) == (int)EMultipageMode.EMM_COMBINE_TO_ONE_FILE)
+            {
+                if (dst == FileType.ft_PDF || dst == FileType.ft_TIFF)
+                {
+                    var clist = new List<Codec>();
+                    if (dst == FileType.ft_PDF)
+                        this.AddCodec(clist, EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, FileType.ft_PDF);
+                    else
+                        this.AddCodec(clist, EHelperID.helperAW_TiffEditor, FileType.ft_TIFF, FileType.ft_TIFF);
+                    if (!clist.IsNullOrEmpty())
+                        chainList.ForEach(lst => lst.Add(clist));
+                }
+            }
+
+            return RC.RC_OK;
+
+            void AddPdfEditor(List<Codec> lst)
+            {
+                object obj = this.tlc.tpImpl.LoadingSettings.GetValue("PDF_Pdf2PdfEditingHelperId");
+                EHelperID preferedHelperForPdf2PdfEditing = obj is EHelperID ? (EHelperID)obj : EHelperID.BEX_HELPER_ID_avlaPdfEditor;
+                this.AddCodec(lst, preferedHelperForPdf2PdfEditing, FileType.ft_PDF, FileType.ft_PDF);
+            }
+        }
+
+        RC BuildCodecChain1(IniFile ini, List<List<List<Codec>>> chainList, FileType src, FileType dst, bool logDetails)
+        {
+            var chain = new List<List<Codec>>();
+            var clist = new List<Codec>();
+            var missingCodecs = new List<EHelperID>();
+            RC result = RC.RC_CONVERTER_UNSUPPORTED_CONVERTION;
+            switch (dst)
+            {
+                case FileType.ft_DOCX:
+                    switch (src)
+                    {
+                        case FileType.ft_DOC:
+                        case FileType.ft_DOCX:
+                        case FileType.ft_ODT:
+                        case FileType.ft_HTML:
+                        case FileType.ft_XML:
+                        case FileType.ft_MHTML:
+                            AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
+                            break;
+                        case FileType.ft_WPD:
+                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_RTF, logDetails);
+                            if (result != RC.RC_OK)
+                                return result;
+                            AppendToLastChain(new[] { Tuple.Create(EHelperID.helperAW_ImageConverter, FileType.ft_RTF, dst) });
+                            break;
+                        case FileType.ft_MSG:
+                        case FileType.ft_EML:
+                        case FileType.ft_EMLX:
+                            AddHelper(EHelperID.BEX_HELPER_ID_pdfmEmail2PdfConverter, src, dst);
+                            AddHelper(EHelperID.helperQA_EmailEditor, src, dst);
+                            break;
+                        case FileType.ft_MBOX:
+                            AddHelper(EHelperID.helperQA_EmailEditor, src, dst);
+                            break;
+                        case FileType.ft_MARKDOWN:
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
+                            break;
+                        case FileType.ft_WORDML:
+                            AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                            break;
+                        case FileType.ft_PDF:
+                        case FileType.ft_JPEG:
+                        case FileType.ft_TIFF:
+                        case FileType.ft_PNG:
+                        case FileType.ft_GIF:
+                        case FileType.ft_BMP:
+                            AddHelper(EHelperID.helperQA_ImageConverter, src, dst);
+                            break;
+                        case FileType.ft_RTF:
+                        case FileType.ft_TEXT:
+                            AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
+                            AddHelper(EHelperID.helperQA_ImageConverter, src, dst);
+                            break;
+                    }
+                    break;
+
+                case FileType.ft_RTF:
+                    switch (src)
+                    {
+                        case FileType.ft_WPD:
+                            AddHelper(EHelperID.helperWordPerfectConverter, src, dst);
+                            break;
+                        case FileType.ft_ODT:
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            break;
+                    }
+                    break;
+
+                case FileType.ft_PDF:
+                    switch (src)
+                    {
+                        case FileType.ft_CGM:
+                        case FileType.ft_WPG:
+                        case FileType.ft_PCT:
+                            AddHelper(EHelperID.helperVectorImageConverter, src, dst);
+                            break;
+                        case FileType.ft_TEX:
+                            AddHelper(EHelperID.helperTexConverter, src, dst);
+                            break;
+                        case FileType.ft_DOC:
+                        case FileType.ft_DOCX:
+                        case FileType.ft_ODT:
+                        case FileType.ft_RTF:
+                            AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_WORDML:
+                            AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_PUB:
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            break;
+                        case FileType.ft_TEXT:
+                            AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            AddHelper(EHelperID.helperTextEditor, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
+                            break;
+                        case FileType.ft_CSV:
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
+                            AddHelper(EHelperID.helperAsposeCellsConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_XLS:
+                        case FileType.ft_XLSX:
+                        case FileType.ft_ODS:
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
+                            AddHelper(EHelperID.helperAsposeCellsConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_XLSB:
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            break;
+                        case FileType.ft_PPT:
+                        case FileType.ft_PPTX:
+                            AddHelper(EHelperID.helperAsposeSlidesConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_PDF:
+                            AddHelper(EHelperID.BEX_HELPER_ID_avlaPdfEditor, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            AddHelper(EHelperID.helperQA_ImageConverter, src, dst);
+                            break;
+                        case FileType.ft_DJVU:
+                            AddHelper(EHelperID.helperDjvuConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_JPEG:
+                        case FileType.ft_TIFF:
+                        case FileType.ft_PNG:
+                        case FileType.ft_GIF:
+                        case FileType.ft_BMP:
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_avlaPdfEditor, src, dst);
+                            AddHelper(EHelperID.helperQA_ImageConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            break;
+                        case FileType.ft_DWG:
+                        case FileType.ft_DXF:
+                            AddHelper(EHelperID.helperCadVectorizer, src, dst);
+                            AddHelper(EHelperID.helperDwg2DxfConverter, src, dst);
+                            AddHelper(EHelperID.helperQAPDF_CadConverter, src, dst);
+                            AddHelper(EHelperID.helperPostScriptConverter, src, dst);
+                            AddHelper(EHelperID.helperAsposeCadConverter, src, dst);
+                            break;
+                        case FileType.ft_PLT:
+                        case FileType.ft_HPGL:
+                            AddHelper(EHelperID.helperCadVectorizer, src, dst);
+                            break;
+                        case FileType.ft_PS:
+                        case FileType.ft_EPS:
+                        case FileType.ft_AI:
+                        case FileType.ft_PRN:
+                            AddHelper(EHelperID.helperPostScriptConverter, src, dst);
+                            break;
+                        case FileType.ft_HTML:
+                            AddHelper(EHelperID.BEX_HELPER_ID_aspHTML2Renderer, src, dst);
+                            AddHelper(EHelperID.helperHtmlConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
+                            break;
+                        case FileType.ft_ODP:
+                        case FileType.ft_ODG:
+                        case FileType.ft_ODF:
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_SXW:
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            break;
+                        case FileType.ft_PCL:
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_OXPS:
+                            AddHelper(EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, src, dst);
+                            AddHelper(EHelperID.helperXpsRenderer, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            AddHelper(EHelperID.helperXps2PdfConverter, src, dst);
+                            break;
+                        case FileType.ft_XPS:
+                            AddHelper(EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, src, dst);
+                            AddHelper(EHelperID.helperXpsRenderer, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            AddHelper(EHelperID.helperXps2PdfConverter, src, dst);
+                            AddHelper(EHelperID.helperXpsConverter, src, dst);
+                            break;
+                        case FileType.ft_JBIG2:
+                            AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_wasPdfRender });
+                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_TIFF, logDetails);
+                            if (result != RC.RC_OK)
+                                return result;
+                            AppendToLastChain(new[]
+                            {
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_TIFF, dst),
+                                Tuple.Create(EHelperID.helperQA_ImageConverter, FileType.ft_TIFF, dst),
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_apireMSOConverter, FileType.ft_TIFF, dst),
+                            });
+                            break;
+                        case FileType.ft_DWFX:
+                        case FileType.ft_XAML:
+                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_XPS, logDetails);
+                            if (result != RC.RC_OK)
+                                return result;
+                            AppendToLastChain(new[]
+                            {
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_XPS, dst),
+                                Tuple.Create(EHelperID.helperXps2PdfConverter, FileType.ft_XPS, dst),
+                                Tuple.Create(EHelperID.helperXpsConverter, FileType.ft_XPS, dst),
+                            });
+                            break;
+                        case FileType.ft_CHM:
+                            AddHelper(EHelperID.helperChmConverter, src, dst);
+                            break;
+                        case FileType.ft_MOBI:
+                        case FileType.ft_AZW3:
+                        case FileType.ft_FB2:
+                            AddHelper(EHelperID.helperEbookConverter, src, dst);
+                            break;
+                        case FileType.ft_MSG:
+                        case FileType.ft_EML:
+                        case FileType.ft_EMLX:
+                            AddHelper(EHelperID.BEX_HELPER_ID_pdfmEmail2PdfConverter, src, dst);
+                            AddHelper(EHelperID.helperQA_EmailEditor, src, dst);
+                            break;
+                        case FileType.ft_MBOX:
+                            AddHelper(EHelperID.helperQA_EmailEditor, src, dst);
+                            AddHelper(EHelperID.helperMailboxConverter, src, dst);
+                            break;
+                        case FileType.ft_EPUB:
+                            AddHelper(EHelperID.helperEpubConverter, src, dst);
+                            break;
+                        case FileType.ft_MHTML:
+                            AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
+                            break;
+                        case FileType.ft_DWT:
+                        case FileType.ft_DWF:
+                        case FileType.ft_DGN:
+                        case FileType.ft_IFC:
+                        case FileType.ft_STL:
+                        case FileType.ft_IGES:
+                        case FileType.ft_STEP:
+                        case FileType.ft_OBJ:
+                        case FileType.ft_FBX:
+                        case FileType.ft_3DS:
+                        case FileType.ft_DAE:
+                        case FileType.ft_GLB:
+                        case FileType.ft_GLTF:
+                        case FileType.ft_U3D:
+                        case FileType.ft_PLY:
+                        case FileType.ft_DRC:
+                        case FileType.ft_CF2:
+                        case FileType.ft_RVT:
+                        case FileType.ft_RFA:
+                        case FileType.ft_SAT:
+                            AddHelper(EHelperID.helperQAPDF_CadConverter, src, dst);
+                            AddHelper(EHelperID.helperAsposeCadConverter, src, dst);
+                            break;
+                        case FileType.ft_SVG:
+                            AddHelper(EHelperID.BEX_HELPER_ID_aspHTML2Renderer, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            AddHelper(EHelperID.helperVectorImageConverter, src, dst);
+                            break;
+                        case FileType.ft_EMF:
+                        case FileType.ft_WMF:
+                            AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_apireMSOConverter });
+                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_TIFF, logDetails);
+                            if (result != RC.RC_OK)
+                                return result;
+                            AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_TIFF, dst) });
+                            break;
+                        case FileType.ft_PSD:
+                        case FileType.ft_ICO:
+                        case FileType.ft_TGA:
+                        case FileType.ft_PCX:
+                        case FileType.ft_WEBP:
+                        case FileType.ft_PBM:
+                        case FileType.ft_AVIF:
+                        case FileType.ft_DDS:
+                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_TIFF, logDetails);
+                            if (result != RC.RC_OK)
+                                return result;
+                            AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_TIFF, dst) });
+                            break;
+                        case FileType.ft_DICOM:
+                        case FileType.ft_DICOMDIR:
+                            AddHelper(EHelperID.helperDicomConverter, src, dst);
+                            break;
+                        case FileType.ft_HEIC:
+                            if ((int)OSVersionInfo.VersionNumber >= 19)
+                            {
+                                result = BuildCodecChain1(ini, chainList, src, FileType.ft_TIFF, logDetails);
+                                if (result != RC.RC_OK)
+                                    return result;
+                                AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_TIFF, dst) });
+                                AddAlternativeChain(src, dst, new[] { EHelperID.helperWicConverter });
+                            }
+                            else
+                                AddHelper(EHelperID.helperWicConverter, src, dst);
+                            break;
+                        case FileType.ft_ONE:
+                            AddHelper(EHelperID.helperAsposeNoteConverter, src, dst);
+                            break;
+                        case FileType.ft_WPD:
+                            AddHelper(EHelperID.helperWordPerfectConverter, src, dst);
+                            break;
+                        case FileType.ft_VSD:
+                        case FileType.ft_VSDX:
+                            AddHelper(EHelperID.helperAsposeDiagramConverter, src, dst);
+                            break;
+                        case FileType.ft_JP2:
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_avlaPdfEditor, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                            break;
+                        case FileType.ft_XML:
+                            AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
+                            AddHelper(EHelperID.helperTextEditor, src, dst);
+                            break;
+                        case FileType.ft_MARKDOWN:
+                        case FileType.ft_WPS:
+                            AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
+                            break;
+                        case FileType.ft_MPP:
+                            AddHelper(EHelperID.helperQA_Project2Raster, src, dst);
+                            break;
+                        case FileType.ft_CDR:
+                            AddHelper(EHelperID.helperCdrConverter, src, dst);
+                            break;
+                    }
+                    break;
+
+                case FileType.ft_TEXT:
+                    if (ini?.GetBool(string.Format("OutFormat_{0}", FileType.ft_TEXT), "Ocr", false) == true || FilesInfo.IsRaster(src))
+                    {
+                        result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                        if (result != RC.RC_OK)
+                            return result;
+                        result = AddOCRStep(chainList.Last());
+                        if (result != RC.RC_OK)
+                            return result;
+                        AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, dst) });
+                    }
+                    else
+                    {
+                        switch (src)
+                        {
+                            case FileType.ft_DOC:
+                            case FileType.ft_DOCX:
+                            case FileType.ft_ODT:
+                            case FileType.ft_RTF:
+                                AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                                AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
+                                AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                                AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                                break;
+                            case FileType.ft_WORDML:
+                                AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                                AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
+                                AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                                break;
+                            case FileType.ft_PDF:
+                                AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                                AddHelper(EHelperID.BEX_HELPER_ID_avlaPdfEditor, src, dst);
+                                break;
+                            case FileType.ft_XML:
+                                AddHelper(EHelperID.helperXml2TextConverter, src, dst);
+                                AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                                AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
+                                break;
+                            case FileType.ft_MARKDOWN:
+                                AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
+                                break;
+                            case FileType.ft_XPS:
+                            case FileType.ft_OXPS:
+                                AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_wasPdfRender });
+                                result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                                if (result != RC.RC_OK)
+                                    return result;
+                                AppendToLastChain(new[]
+                                {
+                                    Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_PDF, dst),
+                                    Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, dst),
+                                });
+                                break;
+                            case FileType.ft_WPD:
+                                AddHelper(EHelperID.helperWordPerfectConverter, src, dst);
+                                break;
+                            case FileType.ft_HTML:
+                            case FileType.ft_MHTML:
+                                AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                                AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                                break;
+                            case FileType.ft_TEXT:
+                                if ((int)EMultipageMode.EMM_ONE_NEW_FILE_BY_WORKSHEET == (ini?.GetInt(sn_FileReducingSettings, "MultipageType", (int)EMultipageMode.EMM_SAME_FILE) ?? (int)EMultipageMode.EMM_SAME_FILE))
+                                    AddHelper(EHelperID.helperTextEditor, src, dst);
+                                else
+                                    AddDirectCopy();
+                                break;
+                            case FileType.ft_XLS:
+                            case FileType.ft_PPT:
+                            case FileType.ft_MSG:
+                            case FileType.ft_EML:
+                            case FileType.ft_XLSX:
+                            case FileType.ft_PPTX:
+                            case FileType.ft_EMLX:
+                            case FileType.ft_ODS:
+                            case FileType.ft_ODP:
+                            case FileType.ft_ODG:
+                            case FileType.ft_ODF:
+                            case FileType.ft_DWG:
+                            case FileType.ft_DXF:
+                            case FileType.ft_STEP:
+                            case FileType.ft_OBJ:
+                            case FileType.ft_FBX:
+                            case FileType.ft_SVG:
+                            case FileType.ft_DJVU:
+                            case FileType.ft_DWFX:
+                            case FileType.ft_XAML:
+                            case FileType.ft_EPUB:
+                                result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                                if (result != RC.RC_OK)
+                                    return result;
+                                AppendToLastChain(new[]
+                                {
+                                    Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_PDF, dst),
+                                    Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, dst),
+                                });
+                                break;
+                        }
+                    }
+                    break;
+
+                case FileType.ft_XPS:
+                    switch (src)
+                    {
+                        case FileType.ft_JP2:
+                        case FileType.ft_JPEG:
+                        case FileType.ft_TIFF:
+                        case FileType.ft_PNG:
+                        case FileType.ft_GIF:
+                        case FileType.ft_BMP:
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_XML:
+                            AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                            break;
+                        case FileType.ft_DWFX:
+                        case FileType.ft_XAML:
+                            AddHelper(EHelperID.helperXpsPackageConverter, src, dst);
+                            break;
+                        case FileType.ft_DOC:
+                        case FileType.ft_DOCX:
+                        case FileType.ft_ODT:
+                        case FileType.ft_HTML:
+                        case FileType.ft_MHTML:
+                        case FileType.ft_RTF:
+                        case FileType.ft_WORDML:
+                        case FileType.ft_TEXT:
+                            AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_XLS:
+                        case FileType.ft_XLSX:
+                        case FileType.ft_ODS:
+                        case FileType.ft_CSV:
+                            AddHelper(EHelperID.helperAsposeCellsConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_PPT:
+                        case FileType.ft_PPTX:
+                            AddHelper(EHelperID.helperAsposeSlidesConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_WPD:
+                            AddHelper(EHelperID.helperWordPerfectConverter, src, dst);
+                            break;
+                        case FileType.ft_MSG:
+                        case FileType.ft_EML:
+                        case FileType.ft_EMLX:
+                            AddHelper(EHelperID.BEX_HELPER_ID_pdfmEmail2PdfConverter, src, dst);
+                            AddHelper(EHelperID.helperQA_EmailEditor, src, dst);
+                            break;
+                        case FileType.ft_MBOX:
+                            AddAlternativeChain(src, dst, new[] { EHelperID.helperQA_EmailEditor, EHelperID.helperMailboxConverter });
+                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                            if (result != RC.RC_OK)
+                                return result;
+                            AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_PDF, dst) });
+                            break;
+                        case FileType.ft_XPS:
+                            AddDirectCopy();
+                            break;
+                        case FileType.ft_ODP:
+                        case FileType.ft_ODG:
+                        case FileType.ft_ODF:
+                        case FileType.ft_PDF:
+                        case FileType.ft_DJVU:
+                        case FileType.ft_JBIG2:
+                        case FileType.ft_PCL:
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                    }
+                    break;
+
+                case FileType.ft_GIF:
+                case FileType.ft_BMP:
+                    if (src == FileType.ft_JP2 || src == FileType.ft_JPEG || src == FileType.ft_TIFF || src == FileType.ft_PNG || src == FileType.ft_GIF || src == FileType.ft_BMP)
+                    {
+                        AddHelper(EHelperID.helperAW_TiffEditor, src, dst);
+                    }
+                    else if (src == FileType.ft_HEIC)
+                    {
+                        if ((int)OSVersionInfo.VersionNumber >= 19)
+                            AddHelper(EHelperID.helperAW_TiffEditor, src, dst);
+                        AddHelper(EHelperID.helperWicConverter, src, dst);
+                    }
+                    else
+                    {
+                        result = BuildCodecChain1(ini, chainList, src, FileType.ft_TIFF, logDetails);
+                        if (result != RC.RC_OK)
+                            return result;
+                        AppendToLastChain(new[] { Tuple.Create(EHelperID.helperAW_TiffEditor, FileType.ft_TIFF, dst) });
+                    }
+                    break;
+
+                case FileType.ft_JPEG:
+                case FileType.ft_TIFF:
+                case FileType.ft_PNG:
+                    switch (src)
+                    {
+                        case FileType.ft_DOC:
+                        case FileType.ft_XLS:
+                        case FileType.ft_PPT:
+                        case FileType.ft_OXPS:
+                        case FileType.ft_DOCX:
+                        case FileType.ft_XLSX:
+                        case FileType.ft_PPTX:
+                        case FileType.ft_ODT:
+                        case FileType.ft_ODS:
+                        case FileType.ft_ODP:
+                        case FileType.ft_ODG:
+                        case FileType.ft_ODF:
+                        case FileType.ft_HTML:
+                        case FileType.ft_MHTML:
+                        case FileType.ft_RTF:
+                        case FileType.ft_WORDML:
+                        case FileType.ft_TEXT:
+                        case FileType.ft_CSV:
+                        case FileType.ft_DJVU:
+                        case FileType.ft_PCL:
+                            AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_wasPdfRender });
+                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                            if (result != RC.RC_OK)
+                                return result;
+                            AppendToLastChain(new[]
+                            {
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_PDF, dst),
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, dst),
+                            });
+                            break;
+                        case FileType.ft_XPS:
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            AddHelper(EHelperID.helperXpsConverter, src, dst);
+                            break;
+                        case FileType.ft_PDF:
+                            AddHelper(EHelperID.BEX_HELPER_ID_avlaPdfEditor, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            AddHelper(EHelperID.helperWicConverter, src, dst);
+                            break;
+                        case FileType.ft_JP2:
+                        case FileType.ft_JPEG:
+                        case FileType.ft_TIFF:
+                        case FileType.ft_PNG:
+                        case FileType.ft_GIF:
+                        case FileType.ft_BMP:
+                            AddHelper(EHelperID.helperAW_TiffEditor, src, dst);
+                            AddHelper(EHelperID.helperRasterImageConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_avlaPdfEditor, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
+                            break;
+                        case FileType.ft_PSD:
+                        case FileType.ft_ICO:
+                        case FileType.ft_EMF:
+                        case FileType.ft_WMF:
+                        case FileType.ft_TGA:
+                        case FileType.ft_PCX:
+                        case FileType.ft_WEBP:
+                        case FileType.ft_PBM:
+                        case FileType.ft_DDS:
+                            AddHelper(EHelperID.helperAW_TiffEditor, src, dst);
+                            break;
+                        case FileType.ft_HEIC:
+                            if ((int)OSVersionInfo.VersionNumber >= 19)
+                                AddHelper(EHelperID.helperAW_TiffEditor, src, dst);
+                            AddHelper(EHelperID.helperWicConverter, src, dst);
+                            break;
+                        case FileType.ft_AVIF:
+                            AddHelper(EHelperID.helperWicConverter, src, dst);
+                            break;
+                        case FileType.ft_JBIG2:
+                            AddHelper(EHelperID.helperAW_TiffEditor, src, dst);
+                            AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_wasPdfRender });
+                            break;
+                        case FileType.ft_WPD:
+                        case FileType.ft_VSD:
+                        case FileType.ft_MSG:
+                        case FileType.ft_EML:
+                        case FileType.ft_MBOX:
+                        case FileType.ft_VSDX:
+                        case FileType.ft_EMLX:
+                        case FileType.ft_XML:
+                        case FileType.ft_MARKDOWN:
+                        case FileType.ft_DWG:
+                        case FileType.ft_DXF:
+                        case FileType.ft_STEP:
+                        case FileType.ft_OBJ:
+                        case FileType.ft_FBX:
+                        case FileType.ft_SVG:
+                        case FileType.ft_MPP:
+                        case FileType.ft_DWFX:
+                        case FileType.ft_XAML:
+                        case FileType.ft_EPUB:
+                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                            if (result != RC.RC_OK)
+                                return result;
+                            AppendToLastChain(new[]
+                            {
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, dst),
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_PDF, dst),
+                            });
+                            break;
+                        case FileType.ft_CDR:
+                        case FileType.ft_PCT:
+                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                            if (result != RC.RC_OK)
+                                return result;
+                            AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, dst) });
+                            break;
+                        case FileType.ft_DICOM:
+                        case FileType.ft_DICOMDIR:
+                            AddHelper(EHelperID.helperDicomConverter, src, dst);
+                            break;
+                    }
+                    break;
+
+                case FileType.ft_XLSX:
+                    switch (src)
+                    {
+                        case FileType.ft_XLS:
+                            AddHelper(EHelperID.helperAsposeCellsConverter, src, dst);
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
+                            break;
+                        case FileType.ft_XLSX:
+                        case FileType.ft_ODS:
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
+                            break;
+                        case FileType.ft_CSV:
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
+                            AddHelper(EHelperID.helperAsposeCellsConverter, src, dst);
+                            break;
+                    }
+                    break;
+
+                case FileType.ft_ODS:
+                case FileType.ft_CSV:
+                    switch (src)
+                    {
+                        case FileType.ft_XLS:
+                        case FileType.ft_XLSX:
+                        case FileType.ft_ODS:
+                        case FileType.ft_CSV:
+                            AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
+                            break;
+                    }
+                    break;
+
+                case FileType.ft_DXF:
+                    if (src == FileType.ft_DWG)
+                        AddHelper(EHelperID.helperDwg2DxfConverter, src, dst);
+                    break;
+
+                case FileType.ft_SVG:
+                    switch (src)
+                    {
+                        case FileType.ft_DWG:
+                        case FileType.ft_DXF:
+                        case FileType.ft_PLT:
+                        case FileType.ft_HPGL:
+                            AddHelper(EHelperID.helperCadVectorizer, src, dst);
+                            break;
+                    }
+                    break;
+
+                default:
+                    return RC.RC_INTERNAL_INVALID_DST_FILE_TYPE;
+            }
+
+            if (clist.Count > 0)
+            {
+                if (ini?.GetBool("Query", "UseInternalEnginesWheneverPossible", false) == true)
+                {
+                    if (src != FileType.ft_HTML || dst != FileType.ft_PDF)
+                    {
+                        if (dst != FileType.ft_XLSX)
+                        {
+                            for (int i = 1; i < clist.Count; i++)
+                            {
+                                if (TLCore.IsAspose(clist[i].helperId))
+                                {
+                                    Codec c = clist[i];
+                                    clist.RemoveAt(i);
+                                    clist.Insert(0, c);
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                }
+
+
+                Tuple<FileType, FileType> cnv = new Tuple<FileType, FileType>(clist[0].srcf, clist[0].dstf);
+                if (userPreferences.ContainsKey(cnv))
+                {
+                    var preferences = userPreferences[cnv];
+                    int idx = 0;
+                    foreach (var h in preferences)
+                    {
+                        var codec = clist.Find(x => (x.helperId == h));
+                        if (codec != null)
+                        {
+                            clist.Remove(codec);
+                            clist.Insert(idx++, codec);
+                        }
+                    }
+                    if (idx > 0)
+                        clist.RemoveRange(idx, clist.Count - idx);
+                }
+
+                chain.Add(clist);
+                chainList.Add(chain);
+                return RC.RC_OK;
+            }
+
+            if ((result == RC.RC_CONVERTER_UNSUPPORTED_CONVERTION) && logDetails)
+            {
+                if (missingCodecs.IsNullOrEmpty())
+                {
+                    this.tlc.log.Error("Conversion from " + src.ToString().ToUpperInvariant() + " to " + dst.ToString().ToUpperInvariant() + " is not supported");
+                    this.tlc.log.Warning("Please contact support for assistance");
+                }
+                else
+                {
+                    string str = "";
+                    foreach (EHelperID helperID in missingCodecs)
+                        AppendRequiredApps(helperID, ref str);
+                    this.tlc.log.Error("Conversion from " + src.ToString().ToUpperInvariant() + " to " + dst.ToString().ToUpperInvariant() + " failed");
+                    this.tlc.log.Warning("You need to install: " + str);
+                }
+            }
+
+            return result;
+
+            bool AddHelper(EHelperID hid, FileType src1, FileType dst1)
+            {
+                bool added = this.AddCodec(clist, hid, src1, dst1);
+                if (!added)
+                    missingCodecs.Add(hid);
+                return added;
+            }
+            void AddDirectCopy()
+            {
+                clist.Add(new Codec(EProcID.procCopy) { convertDescription = "direct copying" });
+            }
+            void AddAlternativeChain(FileType src1, FileType dst1, EHelperID[] hids)
+            {
+                var lst1 = new List<Codec>();
+                foreach (EHelperID h in hids)
+                    AddCodec(lst1, h, src1, dst1);
+                if (!lst1.IsNullOrEmpty())
+                    chainList.Add(new List<List<Codec>>(1) { lst1 });
+            }
+            void AppendToLastChain(Tuple<EHelperID, FileType, FileType>[] cnvs)
+            {
+                var lst1 = new List<Codec>();
+                foreach (var step in cnvs)
+                    AddCodec(lst1, step.Item1, step.Item2, step.Item3);
+                if (lst1.Count > 0)
+                    chainList.Last().Add(lst1);
+            }
+            void AppendRequiredApps(EHelperID hid, ref string str)
+            {
+                try
+                {
+                    var helperInfo = new CHelperInfo { procedureID = EProcID.procConvert, checkInstalledApps = false };
+                    if ((this.tlc.tpImpl.GetHelperInfo(hid, ref helperInfo) == RC.RC_OK) && !helperInfo.externalAppsIDs.IsNullOrEmpty())
+                    {
+                        foreach (AppId appid in helperInfo.externalAppsIDs)
+                        {
+                            AppsInfo.AppItemInfo appInfo = this.tlc.appInfo.GetAppInfo(appid);
+                            if (appInfo != null)
+                            {
+                                if (!str.IsEmpty())
+                                    str += " or ";
+                                str = str + "\"" + appInfo.fullname + "\"";
+                            }
+                        }
+                    }
+                }
+                catch {}
+            }
+        }
+        bool AddCodec(List<Codec> clist, EHelperID hid, FileType src, FileType dst)
+        {
+            Codec codec = codecs.Find(x => (x.helperId == hid));
+            if (codec != null)
+            {
+                if (codec.HasConversion(src, dst))
+                {
+                    clist.Add(new Codec(codec) { srcf = src, dstf = dst, convertDescription = string.Format("{0} -> {1}", src, dst) });
+                    return true;
+                }
+                else
+                    this.con.Debug(string.Format("{0}->{1}: Invalid conversion for helper {2}\n", src, dst, codec.helperId));
+            }
+            return false;
+        }
+        RC AddOCRStep(List<List<Codec>> chain)
+        {
+            var lst_OCR = new List<Codec>();
+            var ocr_id =  EHelperID.BEX_HELPER_ID_aspOCRAuto;
+            object obj = this.tlc.tpImpl.LoadingSettings.GetValue("OcrHelperId");
+            if (obj is EHelperID preferedOcrId)
+            {
+                switch (preferedOcrId)
+                {
+                    case EHelperID.BEX_HELPER_ID_aspOCRAuto:
+                    case EHelperID.helperQA_ImageConverter:
+                        ocr_id = this.tlc.IsHelperPresent(EProcID.procConvert, EHelperID.helperQA_ImageConverter) && (preferedOcrId == EHelperID.helperQA_ImageConverter) ? EHelperID.helperQA_ImageConverter : EHelperID.BEX_HELPER_ID_aspOCRAuto;
+                        break;
+                }
+            }
+            if (this.AddCodec(lst_OCR, ocr_id, FileType.ft_PDF,FileType.ft_PDF))
+            {
+                lst_OCR.ForEach(delegate (Codec x) { x.procId = EProcID.procOCR; });
+                chain.Add(lst_OCR);
+            }
+
+            if (lst_OCR.Count <= 0)
+            {
+                return RC.RC_CONVERTER_UNSUPPORTED_CONVERTION;
+            }
+
+            return RC.RC_OK;
+        }
+        public List<EHelperID> GetConvertHelpers(FileType src, FileType dst)
+        {
+            var helpers = new List<EHelperID>();
+            foreach (var codec in codecs)
+            {
+                if (codec.HasConversion(src, dst))
+                    helpers.Add(codec.helperId);
+            }
+            return helpers;
+        }
+        public bool HasConversion(FileType src, FileType dst)
+        {
+            foreach (var codec in codecs)
+            {
+                if (codec.HasConversion(src, dst))
+                    return true;
+            }
+            return false;
+        }
+        public bool CanConvert(FileType src, FileType dst, out List<List<List<Codec>>> chainList)
+        {
+            chainList = new List<List<List<Codec>>>();
+            var rc = this.BuildCodecChain1(null, chainList, src, dst, false);
+            if (rc != RC.RC_OK)
+                return false;
+            return true;
+        }
+        public RC GetConversionsForFormatList(
+            List<FileType> dstFormats,
+            out List<List<Tp_SourceFileFormatSettings>> srcFormats
+            )
+        {
+            srcFormats = new List<List<Tp_SourceFileFormatSettings>>();
+            foreach (FileType dstf in dstFormats)
+            {
+                var lst1 = new List<Tp_SourceFileFormatSettings>();
+                srcFormats.Add(lst1);
+                foreach (FileType srcf in Enum.GetValues(typeof(FileType)))
+                {
+                    if (this.CanConvert(srcf, dstf, out List<List<List<Codec>>> clist))
+                    {
+                        var srf = new Tp_SourceFileFormatSettings
+                        {
+                            format = srcf,
+                            uploadingFileToInternet = false,
+                        };
+                        List<List<Codec>> clist1 = clist[0];
+                        if (clist1 != null)
+                        {
+                            foreach (List<Codec> cds in clist1)
+                            {
+                                if (cds[0].uploadingFileToInternet)
+                                {
+                                    srf.uploadingFileToInternet = true;
+                                    break;
+                                }
+                            }
+                        }
+                        lst1.Add(srf);
+                    }
+                }
+            }
+            if (srcFormats.IsEmpty() == false)
+                return RC.RC_OK;
+            return RC.RC_UNSUPPORTED_FORMAT;
+        }
+        public RC GetConversionsForFormat(
+            FileType dst,
+            out List<Tuple<FileType, List<EHelperID>>> srcFormats
+            )
+        {
+            srcFormats = null;
+            foreach (FileType srcf in Enum.GetValues(typeof(FileType)))
+            {
+                List<EHelperID> helperIDList = new List<EHelperID>();
+                foreach (Codec codec in this.codecs)
+                {
+                    if (codec.HasConversion(srcf, dst))
+                        helperIDList.Add(codec.helperId);
+                }
+                if (helperIDList.Count > 0)
+                {
+                    if (srcFormats == null)
+                        srcFormats = new List<Tuple<FileType, List<EHelperID>>>();
+                    srcFormats.Add(new Tuple<FileType, List<EHelperID>>(srcf, helperIDList));
+                }
+            }
+
+            if (srcFormats == null)
+                return RC.RC_UNSUPPORTED_FORMAT;
+            return RC.RC_OK;
+        }
+        public RC GetConversionsForFormat(out List<Tuple<FileType, List<List<List<Codec>>>>> cnv, FileType dst)
+        {
+            cnv = null;
+            foreach (FileType srcf in Enum.GetValues(typeof(FileType)))
+            {
+                if (this.CanConvert(srcf, dst, out var clist))
+                {
+                    if (cnv == null)
+                        cnv = new List<Tuple<FileType, List<List<List<Codec>>>>>();
+                    cnv.Add(new Tuple<FileType, List<List<List<Codec>>>>(srcf, clist));
+                }
+            }
+
+            if (cnv == null)
+                return RC.RC_UNSUPPORTED_FORMAT;
+            return RC.RC_OK;
+        }
+
+        const string sn_FileReducingSettings = "FileReducingSettings";
+
+        internal void SetConvertSettings(IniFile ini, ref string result, ref string errorDetails)
+        {
+            this.userPreferences.Clear();
+            List<string> preferences = ini.EnumNames("ConvertSettings", "SetHelper_");
+            if (preferences != null)
+            {
+                foreach (string preference in preferences)
+                {
+                    if (preference.Length > 13)
+                    {
+                        string[] types = preference.Substring(10).Split('_');
+                        FileType src = default;
+                        FileType dst = default;
+                        if (types.Length >= 2)
+                        {
+                            if (tlc.fileInfo.GetFileType("A." + types[0], ref src, false) == RC.RC_OK && tlc.fileInfo.GetFileType("A." + types[1], ref dst, false) == RC.RC_OK)
+                            {
+                                List<EHelperID> hids = new List<EHelperID>();
+                                int idx = 0;
+                                while (true)
+                                {
+                                    string h_str = ini.GetString("ConvertSettings", preference, "", idx);
+                                    if (string.IsNullOrEmpty(h_str))
+                                        break;
+                                    EHelperID hid = h_str.TryEnumParse(EHelperID.helperNull, true);
+                                    if (hid != EHelperID.helperNull)
+                                        hids.Add(hid);
+                                    idx++;
+                                }
+                                if (hids.Count > 0)
+                                {
+                                    var cnv = new Tuple<FileType, FileType>(src, dst);
+                                    if (!this.userPreferences.ContainsKey(cnv))
+                                        this.userPreferences.Add(cnv, hids);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private bool ConsiderAttachmentsWhenSaving(IniFile ini, FileType dstf)
+        {
+            if (dstf == FileType.ft_PDF && ini.GetBool("Query", "ThisIsMainDocument", false))
+            {
+                Tp_WhatToDoWithExistingAttachments.Action a = FormatSaveSettings.FromIni<Pdf_SaveSettings>(ini).whatToDoWithExistingAttachments.action;
+                FileType mainDocType = default;
+                switch (a)
+                {
+                    case Tp_WhatToDoWithExistingAttachments.Action.KeepMerge:
+                        if (this.tlc.fileInfo.GetFileType(mainDocFilepath, ref mainDocType, false) == RC.RC_OK && mainDocType != FileType.ft_PDF && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(mainDocFilepath, ini) > 0)
+                            return true;
+                        break;
+                    case Tp_WhatToDoWithExistingAttachments.Action.RemoveAll:
+                        return true;
+                }
+            }
+            return false;
+        }
+
+        private RC TryGenerateCover(string filepath, string outFolder, string bookmarkName, out string result)
+        {
+            result = null;
+            string errMsg = "";
+            RC rc = this.tlc.CreatePlaceholderThatReplacesAttachment(mainDocFilepath, filepath, outFolder, out string placeholderPdfFilepath, ref errMsg);
+            if (rc != RC.RC_OK)
+            {
+                this.log.Error("TGC.Create cover file failed(1): \"" + errMsg + "\"");
+                return rc;
+            }
+
+            result = placeholderPdfFilepath;
+            return RC.RC_OK;
+        }
+
+        private RC TryConvert2PDF(string filepath, IniFile cini, string outFolder, out string result)
+        {
+            result = null;
+            if (FSExtensions.GetExtLower(filepath) == "cover") // no need to call helper - it is already PDF at least
+            {
+                IniFile coverCfg = IniFile.FromFile(filepath);
+                if (!coverCfg.IsNullOrEmpty())
+                {
+                    bool hasBookmarkMacro = false;
+                    EditOperationsHelper.EnumAllEditOperations(coverCfg, delegate (Utils.ProcId pid, string section, int idx, Tp_Base data)
+                    {
+                        switch (pid)
+                        {
+                            case Utils.ProcId.WATERMARK_TEXT:
+                            case Utils.ProcId.PAGEOVERLAY_TEXT:
+                                Tp_TextWatermark watTemplate = data as Tp_TextWatermark;
+                                if (watTemplate != null && watTemplate.template.Contains("{BookmarkName}", StringComparison.InvariantCultureIgnoreCase))
+                                {
+                                    hasBookmarkMacro = true;
+                                    return false;
+                                }
+                                break;
+                            case Utils.ProcId.PAGEOVERLAY_BARCODE:
+                                Tp_BarcodeWatermark wat = data as Tp_BarcodeWatermark;
+                                if (wat != null && wat.contents.Contains("{BookmarkName}", StringComparison.InvariantCultureIgnoreCase))
+                                {
+                                    hasBookmarkMacro = true;
+                                    return false;
+                                }
+                                break;
+                        }
+                        return true;
+
+                    }, false, "EditOper_");
+                    if (hasBookmarkMacro)
+                    {
+                        result = filepath;
+                        return RC.RC_OK;
+                    }
+                }
+
+                string errMsg = "";
+                RC rc = this.tlc.CreateServicePage(mainDocFilepath, filepath, outFolder, null, out var pdfPath, out errMsg);
+                if (rc != RC.RC_OK)
+                {
+                    this.log.Error("TC2P.Create cover file failed(1): \"" + errMsg + "\"");
+                    return rc;
+                }
+
+                result = pdfPath;
+                return RC.RC_OK;
+            }
+
+            FileType dstf_ext = default;
+            if (FilesInfo.TryGetFileType(filepath, ref dstf_ext, false) && (dstf_ext == FileType.ft_PDF))
+            {
+                result = filepath;
+                return RC.RC_OK;
+            }
+            var iniConv = new IniFile();
+            iniConv.SetString("Query", "Verb", "ConvertFile");
+            iniConv.SetString("Query", "OutFolder", outFolder);
+            iniConv.SetFileType("Query", "OutFormat", tlc.fileInfo, FileType.ft_PDF);
+            iniConv.SetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
+            iniConv.CopyEntryFrom(cini, "Query", "RasterizationResolution");
+            iniConv.CopyEntryFrom(cini, "Query", "SrcPwd");
+            iniConv.SetInt("Query", "ConvertAttachments", (int)TreatAttachments.TA_NoAttachemnts);
+            iniConv.SetString("Query", "Filepath", filepath);     // ->Query/Filepath should appear after other keys!
+            var commonOutFilesList = new List<Tp_ConvertedFile>();
+            this.log.Info("TC2P.Convert2PDF \"" + filepath.ShortenPathUsingMacros() + "\"");
+            string str = "";
+            RC rc2 = tlc.ConvertFile(iniConv, commonOutFilesList, ref str, out List<Entry> attachments);
+            if (rc2 != RC.RC_OK)
+            {
+                this.log.Error("TC2P.Create cover file failed(2): \"" + str + "\"");
+                return rc2;
+            }
+            if (commonOutFilesList.IsNullOrEmpty())
+                return RC.RC_CONVERTER_INVALID_RESULT;
+            result = commonOutFilesList[0].dstFilePath;
+            return RC.RC_OK;
+        }
+    }
+}

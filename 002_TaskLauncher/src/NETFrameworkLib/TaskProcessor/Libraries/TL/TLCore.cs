@@ -1,0 +1,621 @@
+using Utils;
+using System;
+using TaskProcessor.Communicator;
+using FCUtils;
+using System.IO;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Globalization;
+using System.Text;
+using FCTaskProc;
+using ITaskProc = FCTaskProc.ITaskProc;
+using IPrintProc = FCTaskProc.IPrintProc;
+using TaskProcessor;
+
+namespace TaskLauncher
+{
+internal partial class TLCore
+{
+	/// <summary>
+	/// Обработчик команды.
+	/// </summary>
+	/// <param name="job">Ini-файл со всеми параметрами</param>
+	/// <param name="result">Результат, который TL возвращает обратно. Включает все выходные параметры и информацию об ошибках (агументов овтета)</param>
+	/// <param name="errorDetails">Это то, что пишется также в STDERROR в консоли</param>
+	/// <param name="debugMsg">Это то, что пишется в CON и дублируется журналом TL: это сообщения, которых по идее не должно быть</param>
+	/// <param name="closeTL">Признак, показывающий, что надо закрываться</param>
+	Utils.RC Call_TaskProcessor(string job, ref string result, ref string errorDetails, ref string debugMsg, out bool closeTL)
+	{
+		closeTL = false;
+		this.currentJob = null;
+		var ini = new Utils.IniFile();
+		if (!ini.LoadFromString(job)) {
+			errorDetails += "Read job-ini file failed";
+			return Utils.RC.TaskProcessorUnexpectedError;
+		}
+		
+		this.currentJob = job;
+		
+		if (this.tpImpl == null)
+			return Init_TaskProc(ini, ref errorDetails, ref debugMsg);
+		
+		// Отладка: запуск внешнего скрипта для отображения полученных параметров ini-файла задачи
+		if (ini.GetBool("Interface", "DbgDumpScript") is var wb && wb != null)
+		{
+			var b = wb.Value;
+			this.dbgDumpScript = b;
+		}
+		if (dbgDumpScript)
+		{
+			try {
+				var scriptFilepath = LongPath.GetTempPath().GetUniqueFilepath("script", "tscript");
+				System.IO.File.WriteAllText(scriptFilepath, job);
+				System.Diagnostics.Process.Start("notepad.exe", scriptFilepath);
+			} catch { }
+		}
+		
+		
+		//Загрузка основных настроек
+		var success = 0;
+		if (ini.SectionExists("LoadingSettings")) {
+			this.SetLoadingSettings(ini);
+			success++;
+		}
+		if (ini.SectionExists("ConvertSettings")) {
+			var r = SetConvertSettings(ini, ref result, ref errorDetails);
+			if (!ini.SectionExists("Query")) {
+				return r;
+			}
+		}
+		if (!log.Setup(out var errorType, out var filepathForDiag)) {
+			errorDetails += errorType + "\nFilepath: " + filepathForDiag;
+			return Utils.RC.TlLogInitFailed;
+		}
+		if (ini.SectionExists("Interface")) {
+			this.Interface(ini);
+			success++;
+		}
+		if (ini.GetBool("Query", "CloseAfterJob"))
+			closeTL = true;
+		this.unresolvedMacros = (Utils.WhatToDoWithUnresolvedMacros)ini.GetInt("General", "UnresolvedMacros");
+
+		//Если у COMBINE не указан выходной файл, определим его
+		if (ini.GetInt("Query", "MultipageType", 2) == 3) {
+			var filepath = ini.GetString("Query", "CombineFile");
+			bool addedOut = true;
+			if (filepath.IsNullOrEmpty()) {
+				filepath = "Combined";
+				addedOut = false;
+			}
+			var nmbr = LongPath.GetFileNameWithoutExtension(filepath);
+			if (nmbr.IsNullOrEmpty()) {
+				nmbr = "Combined";		// только если нет имени, но указаная расширение
+				addedOut = false;
+			}
+			var extLower = LongPath.GetExtension(filepath);
+			if (extLower.IsNullOrEmpty()) {
+				var OutFormat = Utils.Func.GetFileType(ini, "Query", "OutFormat", fileInfo);
+				extLower = "." + fileInfo.GetFileExtensionByType(OutFormat);
+				addedOut = false;
+			}
+			if (!addedOut) {
+				ini.SetString("Query", "CombineFile", nmbr + extLower);
+			}
+		}
+		//Additional external settings
+		var ret = this.HandleAdditionalSettings(ini, ref errorDetails);
+		if (ret != Utils.RC.OK)
+			return ret;
+
+		//AdditionalExt
+		ret = this.HandleAdditionalExt(ini);
+		if (ret != Utils.RC.OK) {
+			errorDetails += "HandleAdditionalExt() failed";
+			return ret;
+		}
+
+		if (ini.EntryExists("Query", "Job") == true)
+		{
+			var jobList = ini.GetStringList("Query", "Job");
+			string UserOutFolder = ini.GetString("Query", "OutFolder");
+			var LastConvFileList = new List<global::TaskProcessor.Communicator.Tp_ConvertedFile>() {
+				new global::TaskProcessor.Communicator.Tp_ConvertedFile() { dstFilePath = ini.GetString("Query", "Filepath") } };
+			var foldersToDelete = new List<string>();
+			List<Archive.Entry> GetInfo = null;
+			foreach (var jobItem in jobList) {
+				var jobItemIni  = ini.Clone ( jobItem );
+				jobItemIni.RenameSection ( jobItem, "Query" );
+				jobItemIni.Add ( ini, "MacrosInfo" );
+				foreach (var lastConvFile in LastConvFileList) {
+					jobItemIni.SetString ( "Query", "Filepath", lastConvFile.dstFilePath );
+					jobItemIni.CopyEntryFrom ( ini, "Query", "ExistingFileActions" );
+					string tempWorkFolder;
+					if (jobItem != jobList.Last())
+					{
+						tempWorkFolder = tempFolderPath.GetUniqueFolder("job-" + jobItem);
+						foldersToDelete.Add(tempWorkFolder);
+					}
+					else
+						tempWorkFolder = UserOutFolder;
+					jobItemIni.SetString ( "Query", "OutFolder", tempWorkFolder );
+				    	var newConvFileList = new List<global::TaskProcessor.Communicator.Tp_ConvertedFile>();
+					switch ( jobItemIni.GetString ( "Query", "Verb" ) ) {
+						case "ConvertFile":
+							if (jobItem == jobList.First()) {
+								jobItemIni.Add ( ini.Clone ( "EditOper_" ) );
+								jobItemIni.Add ( ini.Clone ( "OutFormat_" ) );
+							}
+							jobItemIni.Add ( ini.Clone ( "Attachments" ) );
+							jobItemIni.Add ( ini.Clone ( "FileInfo" ) );
+							ret = ConvertFile ( jobItemIni, newConvFileList, ref errorDetails, out GetInfo );
+							break;
+						case "AddWatermark":
+							jobItemIni.Add ( ini.Clone ( "Watermark_" ) );
+							jobItemIni.CopyEntryFrom ( ini, "Query", "MultipageType" );
+							jobItemIni.CopyEntryFrom ( ini, "Query", "InsertTo" );
+							jobItemIni.CopyEntryFrom ( ini, "Query", "CombineFile" );
+							jobItemIni.Add ( ini.Clone ( "OutFormat_" ) );
+							ret = this.AddWatermark ( jobItemIni, ini, newConvFileList, ref errorDetails );
+							break;
+						default:
+							ret = Utils.RC.FcTaskLauncherUnexpectedValue;
+							this.con.Warning ( "Illegal job item: " + jobItem + "\n" ); 
+							break;
+					}
+					if (ret != Utils.RC.OK)
+						break;
+					LastConvFileList = newConvFileList;
+				}
+				if (ret != Utils.RC.OK)
+					break;
+			}
+			if (ret == Utils.RC.OK) {
+				result = this.GetOutFilesAsString_IfSuccess ( LastConvFileList );
+				if (ini.GetBool("Query", "GetDetailedInfo") && !GetInfo.IsNullOrEmpty()) {
+					var r1 = new IniFile();
+					r1.SetInt("Result", "ExtractedFiles", GetInfo.Count);
+					for (int i = 0; i < GetInfo.Count; ++i)
+						r1.SetString("Result", "E_" + i.ToString(), GetInfo[i].path);
+					result += "\n" + r1.ToString().Substring(2);
+				}
+			}
+			foreach(var folder in foldersToDelete){
+				((IXLogger)log).Trace("TL.Delete temp folder: \"" + folder.ShortenPathUsingMacros() + "\"\n");
+				folder.DeleteFolder();
+			}
+		}
+		else {	//	single command mode
+			switch ( ini.GetString ( "Query", "Verb" ) ) {
+				case "PagesCount": ret = this.Fiwr.GetPageCount(ini, ref result, ref errorDetails); break;
+				case "ColorBWPagesCount": ret = this.Fiwr.GetColorBWPageCount(ini, ref result, ref errorDetails); break;
+				case "NotEmptyPages": ret = this.Fiwr.GetNotEmptyPages(ini, ref result, ref errorDetails); break;
+				case "PagesWithBarcodes": ret = this.Fiwr.GetPagesWithBarcodes(ini, ref result, ref errorDetails); break;
+				case "PageSizes": ret = this.Fiwr.GetPageSizes(ini, ref result, ref errorDetails); break;
+				case "PageColors": ret = this.Fiwr.GetPageColors(ini, ref result, ref errorDetails); break;
+				case "AttachmentsCount": ret = this.Fiwr.GetEmbeddedFileList(ini, ref result, ref errorDetails); break;
+				case "ConvertExcelToIniFile": ret = this.ConvertExcelToIniFile(ini, ref result, ref errorDetails); break;
+				case "ConvertFile": ret = this.ConvertFile(ini, ref result, ref errorDetails); break;
+				case "CombineFiles": ret = this.CombineFiles(ini, ref result, ref errorDetails); break;
+				case "CollageFiles": ret = this.CollageFiles(ini, ref result, ref errorDetails); break;
+				case "ExtractContent": ret = this.ExtractContent(ini, ref result, ref errorDetails); break;
+				case "GetConversionsForFormat": ret = this.GetConversionsForFormat(ini, ref result, ref errorDetails); break;
+				case "AddWatermark": ret = this.AddWatermark(ini, ref result, ref errorDetails); break;
+				case "GetWebFile": ret = this.GetWebFile(ini, ref result, ref errorDetails); break;
+				case "GetDocumentPreview": ret = this.GetDocumentPreview(ini, ref result, ref errorDetails); break;
+				case "GetFileMetadata": ret = this.GetFileMetadata(ini, ref result, ref errorDetails); break;
+				case "GetFileBookmarkList": ret = this.GetFileBookmarkList(ini, ref result, ref errorDetails); break;
+				case "GetFileType": ret = this.GetFileType(ini, ref result, ref errorDetails); break;
+				case "GetEMailMessages": ret = this.GetEMailMessages(ini, ref result, ref errorDetails); break;
+				case "CheckMailBoxSettings": ret = this.CheckMailBoxSettings(ini, ref result, ref errorDetails); break;
+				case "CheckSmtpSettings": ret = this.CheckSmtpSettings(ini, ref result, ref errorDetails); break;
+				case "SendEMail": ret = this.SendEMail(ini, ref result, ref errorDetails); break;
+				case "DoEMailMessagesAction": ret = this.DoEMailMessagesAction(ini, ref result, ref errorDetails); break;
+				case "GetFtpItemsList": ret = this.GetFtpItemsList(ini, ref result, ref errorDetails); break;
+				case "GetFtpFiles": ret = this.GetFtpFiles(ini, ref result, ref errorDetails); break;
+				case "UploadFilesToFtp": ret = this.UploadFilesToFtp(ini, ref result, ref errorDetails); break;
+				case "CheckHttpConnection": ret = this.CheckHttpConnection(ini, ref result, ref errorDetails); break;
+				case "UploadFilesToHttp": ret = this.UploadFilesToHttp(ini, ref result, ref errorDetails); break;	
+				case "GetPrintFormats": ret = this.Pwr.GetPrintFormats(ini, ref result, ref errorDetails); break;
+				case "GetResolvedPrintSettingsForFile": ret = this.Pwr.GetResolvedPrintSettingsForFile(ini, ref result, ref errorDetails); break;
+				case "PrintFile": ret = this.Pwr.PrintFile(ini, ref result, ref errorDetails); break;
+				case "PrintFileList": ret = this.Plwr.PrintFileList(ini, ref result, ref errorDetails); break;
+				case "PrintFileListAsCollage": ret = this.Plwr.PrintFileListAsCollage(ini, ref result, ref errorDetails); break;
+				case "ConvertToCmyk": ret = this.ConvertToCmyk(ini, ref result, ref errorDetails); break;
+				case "AppendPDFToPDFViaAcrobat": ret = this.AppendPDFToPDFViaAcrobat(ini, ref result, ref errorDetails); break;
+				case "CsScript": ret = RC.DeprecatedFunctionNotSupported; break;
+				case "Restart": ret = RC.StopAndProgramRestart; break;
+				default:
+					ret = (success > 0 ? Utils.RC.OK : Utils.RC.DeprecatedFunctionNotSupported);
+					break;
+			}
+		}
+		
+		garbageFolders?.ForEach( f => f.DeleteFolder());
+		garbageFolders?.Clear();
+
+		// ручной сбор мусора и контроль памяти
+		GC.Collect();
+		GC.WaitForPendingFinalizers();
+		GC.Collect();
+		var processMemory1 = GetProcessMemory();
+		long diff = processMemory1 - this.processMemory0;
+		if (diff > this.leaksLimit) {
+			((IXLogger)log).Warning($"TL.Memory leaks limit exceeded: {diff.ByteSize2ShortString()} > {leaksLimit.ByteSize2ShortString()}. TL will be reload");
+			var r02 = new IniFile();
+			if (!result.IsNullOrEmpty())
+				r02.LoadFromString(result);
+			r02.SetInt("Result", "Retcode", (int)ret);
+			result = r02.ToString();
+			ret = Utils.RC.StopAndProgramRestart;	// возвращаеь значение, что требуется перезагрузка
+		} else if (diff > 0)
+			((IXLogger)log).Info("TL.Memory overhead " + diff.ByteSize2ShortString());
+
+		if ( ++this.jobCount >= this.restartAfterJobs && !ini.SectionExists("LoadingSettings")) {
+			// журнал еще доступен
+			((IXLogger)log).Warning($"TL.Maximum job count ({jobCount}) exceeded. TL will be reload\n");
+			var r02 = new IniFile();
+			if (!result.IsNullOrEmpty())
+				r02.LoadFromString(result);
+			r02.SetInt("Result", "Retcode", (int)ret);
+			result = r02.ToString();
+			ret = Utils.RC.StopAndProgramRestart;	// возвращаеь значение, что требуется перезагрузка
+		}
+		return ret;
+	}
+
+	/// <summary>
+	/// Добавить к списку папок, подлежащих удалению после формирования результата
+	/// </summary>
+	void AddToGarbage(string folder)
+	{
+		if (this.garbageFolders == null)
+			this.garbageFolders = new List<string>();
+		this.garbageFolders.Add(folder);
+	}
+
+	/// <summary>
+	/// Получить объем выделенной памяти
+	/// </summary>
+	long GetProcessMemory()
+	{
+		var proc = Process.GetCurrentProcess();
+		return proc.PrivateMemorySize64;
+	}
+
+
+	internal string GetOutFilesAsString_IfSuccess ( List < global::TaskProcessor.Communicator.Tp_ConvertedFile > commonOutFilesList ) {
+			var r = new IniFile();
+			r.SetInt("Result", "Retcode", 0);
+			r.SetInt("Result", "Files", commonOutFilesList.Count);
+			r.SetConvertedFileList(commonOutFilesList);
+			return r.ToString();
+	}
+
+	internal bool DbgStop { get; set; }
+	internal void DebugStop()
+		{
+			if (this.DbgStop) {
+				Debugger.Launch();
+				if (IsStandalone)
+					Debugger.Break();
+			}
+		}
+
+	internal List<ITaskProc.EHelperID> GetEnabledHelperIdList()
+	{
+		return Enum.GetValues(typeof(ITaskProc.EHelperID)).OfType<ITaskProc.EHelperID>()
+			.Where(x => x != ITaskProc.EHelperID.Unknown && !this.disabledHelpers.Contains(x))
+			.ToList();
+	}
+
+	internal static bool IsAspose(ITaskProc.EHelperID hid)
+	{
+		return (int)hid >= 100 && (int)hid <= 101;
+	}
+
+	internal bool IsHelperPresent(ITaskProc.EProcID pid, ITaskProc.EHelperID hid)
+	{
+		try {
+			var helperInfo = new ITaskProc.CHelperInfo() { procedureID = pid, checkInstalledApps = true };
+			return this.tpImpl.GetHelperInfo(hid, ref helperInfo) == Utils.RC.OK;
+		} catch { }
+		return false;
+	}
+
+	internal Utils.RC GetFileType(string filepath, out Utils.FileType result, out bool wrongExtension)
+	{
+		result = Utils.FileType.Unknown;
+		wrongExtension = false;
+		var ext = filepath.GetExtLower();
+		if (ext == null)
+			return Utils.RC.TaskProcessorUnexpectedError;
+		if (this.additionalExts.ContainsKey(ext)) {
+			ext = this.additionalExts[ext];
+			wrongExtension = true;
+		}
+		var rc = this.fileInfo.GetFileType(ext, ref result);
+		if (rc == Utils.RC.OK)
+			return rc;
+		rc = this.fileInfo.GetFileType(filepath, ref result, true);
+		if (rc == Utils.RC.OK) {
+			wrongExtension = true;
+			return rc;
+		}
+		return Utils.RC.UnknownFileType;
+	}
+
+	[Conditional("DEBUG")]
+	void X()
+	{
+		con.Print("it is DEBUG!\n", uint.MaxValue, 0xFF000000u);
+	}
+
+	void Test()
+	{
+		con.Print("Release build\n", uint.MaxValue, 0xFF000000u);
+		var optimized = OptimizationDetector.IsAssemblyOptimized(Assembly.GetExecutingAssembly());
+		con.Print($"Эта сборка оптимизирована: {optimized}\n", uint.MaxValue, 0xFF000000u);
+	}
+
+	void Tp_IntegralTestConf(List<string> argv)
+	{
+		if (argv.Count < 3) {
+			con.Print("itestconf: Out folder: \"" + TpTest.OutFolder + "\", Sample folder: \"" + TpTest.SampleFolder + "\"\n", uint.MaxValue, 0xFF000000u);
+			return;
+		}
+		TpTest.OutFolder = argv[1].Trim("'", true, StringComparison.OrdinalIgnoreCase);
+		TpTest.SampleFolder = argv[2].Trim("'", true, StringComparison.OrdinalIgnoreCase);
+		con.Print("set itest config: Out folder: \"" + TpTest.OutFolder + "\", Sample folder: \"" + TpTest.SampleFolder + "\"\n", uint.MaxValue, 0xFF000000u);
+	}
+
+	void Tp_IntegralTest(List<string> argv)
+	{
+		if (!Init_Standalone())
+			return;
+		SetLoadingSettings(new IniFile());
+		disableConsoleCallback = true;
+		new TpTest().TestAllMethods(argv);
+		disableConsoleCallback = false;
+	}
+
+
+	/// <summary>
+	/// Parses a GPS coordinate in DMS format (e.g., "51°31'23.76\"", "0°7'39.72\"") 
+	/// and converts it to a decimal degree value using an InvariantCulture.
+	/// It handles comma/period replacement for decimal values and applies the correct sign.
+	/// </summary>
+	/// <returns>True if conversion was successful, otherwise false.</returns>
+	static bool TryConvertGpdDmsToDecimal(string dmsString, string direction, out decimal result, XmlLogger log)
+	{
+		result = -1;
+		try {
+			if (string.IsNullOrEmpty(dmsString) || string.IsNullOrEmpty(direction)) {
+				((IXLogger)log).Warning("GPS latitude/logitude (latituderef/logituderef) missing: \"" + dmsString + "\" \"" + direction + "\"");
+				return false;
+			}
+			dmsString = dmsString.Trim().Replace(",", ".");
+			var parts = dmsString.Split(new[] { '°', '\'', '\"' }, StringSplitOptions.RemoveEmptyEntries);
+			if (parts.Length < 3)
+				return false;
+
+			double degrees = double.Parse(parts[0], CultureInfo.InvariantCulture);
+			double minutes = double.Parse(parts[1], CultureInfo.InvariantCulture);
+			double seconds = double.Parse(parts[2], CultureInfo.InvariantCulture);
+
+			double decimalDegrees = degrees + (minutes / 60) + (seconds / 3600);
+			direction = direction.ToUpperInvariant();
+			if (direction[0] == 'S' || direction[0] == 'W') {
+				decimalDegrees = -decimalDegrees;
+			}
+			result = (decimal)decimalDegrees;
+			return true;
+		} catch (Exception ex) {
+			((IXLogger)log).Error("GPS coordinate conversion failed: " + ex.Message);
+		}
+		return false;
+	}
+
+
+	string ExpandMacro(string template, Utils.MacrosWrapper mwr)
+	{
+		var exifDict = null as Dictionary<ExifTagEnum, string>;
+		var emailMetadataWasRead = false;
+		var isAdditionalMacroshandler = mwr.AdditionalMacroshandler != null;
+		var isOnCustomProcessMacro = mwr.OnCustomProcessMacro != null;
+		Func<string, string[], string> additionalMacrosHandler = null;
+		Func<string, string[], string> customProcessMacroHandler = null;
+		try {
+			mwr.AdditionalMacroshandler += additionalMacrosHandler = (s, a) => {
+				string str = s.Substring(1);
+				if (str != "DetectedSplitBarcodes") {
+					this.spia.NumberOfBarcodesAndsplitAndQrPresent(str, out bool hasBarcode, out int SplitMacro, out bool hasAnyQrBarcode);
+					var i = 0;
+					switch (str) {
+					case "HasAnyBarcode":
+						return hasBarcode ? "1" : "0";
+					case "SplitMacro":
+						return SplitMacro > 0 ? "1" : "0";
+					case "PagesWithBarcodesCnt":
+						return SplitMacro.ToString();
+					case "HasQrBarcode":
+						return hasAnyQrBarcode ? "1" : "0";
+					default:
+						if (str.StartsWith("Barcode")) {
+							if (!int.TryParse(str.Substring(7), out i)) {
+								((IXLogger)log).Error("Barcode incorrect number: " + str + " is macro: " + s);
+								return "";
+							}
+							if (!this.spia.DetailedBarcodesAndSplit(str, out var sameBarcodes, out var endPage, out var docBarcodesCount, out var fblocks)) {
+								((IXLogger)log).Error("Method with error: " + str + " of macro: " + s);
+								return "";
+							}
+							if (i < 1) {
+								((IXLogger)log).Error("Barcode number less than 1: " + str + " is macro: " + s);
+								return "";
+							}
+							if (i > docBarcodesCount) {
+								((IXLogger)log).Warning("Barcode number more than amount: " + i + "/" + docBarcodesCount +
+									". TL use empty string [" + str + "] for macro: " + s);
+								return "";
+							}
+							var withLower = ".pdf .docx .doc .tif .tiff .png .jpg .jpeg .jp2".Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+							if (withLower.Contains(this.mOutFileExtension))
+								return (sameBarcodes?[i - 1] ?? "").ToLowerInvariant().IsValidFilename(restrictPreprintedSymbols: true, true);
+
+							return (sameBarcodes?[i - 1] ?? "").IsValidFilename(restrictPreprintedSymbols: true, true)	;
+						} else {
+							((IXLogger)log).Warning("Barcode macro not fond: " + s);
+							return "";
+						}
+					case "AllMacros":
+						((IXLogger)log).Warning(s + " = AllMacros = " + string.Join(", ", mwr.GetKnownMacros()));
+						return "";
+					case "AllNotEmptyMacros":
+						((IXLogger)log).Warning(s + " = AllNotEmptyMacros = " + string.Join(", ", mwr.GetNonEmptyMacros().AddCnt().Select((kvp) => kvp.Key + "=" + kvp.Value)));
+						return "";
+					case "AllEMailMsgMacros":
+						((IXLogger)log).Warning(s + " = AllNotEmptyMacros = " + string.Join(", ", mwr.GetEMailMsgMacros().Select((kvp) => kvp.Key + "=" + kvp.Value)));
+						return "";
+					case "AllEMailAttMacros":
+						((IXLogger)log).Warning(s + " = AllNotEmptyMacros = " + string.Join(", ", mwr.GetEMailAttMacros().Select((kvp) =>
+							kvp.Key + ".Name=" + kvp.Value.Name +
+							(kvp.Value.ReceiveDate == DateTime.MinValue ? "" : ", ReceiveDate=" + kvp.Value.ReceiveDate.ToString("s")) +
+							(kvp.Value.Size == -1 ? "" : ", Size=" + kvp.Value.Size.ToString()) +
+							(kvp.Value.Checksum == 0u ? "" : ", Checksum=CRC" + Checksums.Crc32(kvp.Value.FileData).ToString("x8")) +
+							(string.IsNullOrWhiteSpace(kvp.Value.ContentId) ? "" : ", ContentId=" + kvp.Value.ContentId) +
+							", Data=" + kvp.Value.FileData.ByteSize2ShortString())));
+						return "";
+					}
+				} else {
+					if (!mwr.TemporaryMacro.ContainsKey(s)) {
+						var targetfile = mwr.DataSource ?? "";
+						var fblocks = LaunchRecognForFile(ref targetfile, out var pagesWithBarcodesCnt,
+							pwd: this.Fiwr.GetArchivePwd(),
+							splitBarcodes: true);
+						if (string.IsNullOrEmpty(targetfile)) {
+							((IXLogger)log).Error("Recognition call failed for: \"" + mwr.DataSource + "\"");
+							mwr.TemporaryMacro["(DetectedSplitBarcodes)"] = "Call_Recognition";
+							return "(DetectedSplitBarcodes)";
+						}
+						this.CountBarcodesAndCacheStampInfo(targetfile, fblocks, pagesWithBarcodesCnt,
+							out int docBarcodesCount, out int trueDocBarcodesCount, out var _, out var _,
+							out var stampBlocksAreFound, out string[] SplitSameBarcodes, out int[] SplitSameBarcodes_EndPage);
+						mwr.TemporaryMacro[s] = string.Join(", ", SplitSameBarcodes.AddCnt());
+						int j = 0;
+						mwr.TemporaryMacro["(SplitEndPage)"] = string.Join(", ", SplitSameBarcodes_EndPage.Select((i) => (++j) + "=" + i));
+					}
+					var val = mwr.TemporaryMacro[s];
+					if (val != null && val.StartsWith("Call_Recognition")) {
+						((IXLogger)log).Error("1Macro not fond: " + s);
+						return null;
+					}
+					return val;
+				}
+			};
+			mwr.OnCustomProcessMacro += customProcessMacroHandler = (template1, args) => {
+				if (template1 == "EXIF") {
+					if (!emailMetadataWasRead && this.TryFillMacrosFromFile(mwr, mwr.DataSource, this.Fiwr.GetArchivePwd())) {
+						emailMetadataWasRead = true;
+					}
+					if (exifDict == null) {
+						exifDict = new Dictionary<ExifTagEnum, string>();
+
+						var startIndex = args.Length == 0 ? 0 : 1;
+						var data = "";
+
+						if (args.Length == 1) {
+							data = args[0];
+						} else if (args.Length == 2) {
+							data = args[0] + "_" + args[1];
+						}
+
+						for (var i = startIndex; i < args.Length; i++) {
+							if (ExifEx.ExifFromDataMap.ContainsKey(args[i])) {
+								data += "_" + args[i];
+							} else {
+								((IXLogger)log).Warning("Invalid exif macro arg: " + args[i]);
+							}
+						}
+
+						if (args.Length == 0 || startIndex == 1) {
+							exifDict = this.Fiwr.GetExif(this.mInp, ExifEx.ExifFromDataMap[data]);
+						} else {
+							exifDict = this.Fiwr.GetExif(this.mInp, args.Length == 3 ? ExifEx.ExifFromDataMap[data] :
+							ExifEx.ExifFromDataMap[data], ExifTagEnum.DateTimeOriginal, ExifTagEnum.CreateDate, ExifTagEnum.GPSLatitude, ExifTagEnum.GPSLatitudeRef,
+							ExifTagEnum.GPSLongitude, ExifTagEnum.GPSLongitudeRef);
+						}
+					}
+
+					if (exifDict.Count == 0) {
+						return null;
+					}
+
+					if (args.Length == 1) {
+						return exifDict[ExifEx.ExifFromDataMap[args[0]]];
+					} else if (args.Length == 2) {
+						if (args[0] == "GPS" && args[1] == "LatLong" && exifDict.ContainsKey(ExifTagEnum.GPSLatitude) && exifDict.ContainsKey(ExifTagEnum.GPSLongitude) && exifDict.ContainsKey(ExifTagEnum.GPSLatitudeRef)) {
+							if (!TryConvertGpdDmsToDecimal(exifDict[ExifTagEnum.GPSLatitude], exifDict[ExifTagEnum.GPSLatitudeRef], out var latitudeValue, this.log))
+								return null;
+							if (!TryConvertGpdDmsToDecimal(exifDict[ExifTagEnum.GPSLongitude], exifDict[ExifTagEnum.GPSLongitudeRef], out var longitudeValue, this.log))
+								return null;
+							return $"{latitudeValue:0.########};{longitudeValue:0.########}";
+						}
+						return exifDict[ExifEx.ExifFromDataMap[args[0] + "_" + args[1]]];
+					} else {
+						var data = "";
+						for (var i = 0; i < args.Length; i++) {
+							data += args[i];
+						}
+						return this.ExpandTextMacros(data, exifDict[ExifEx.ExifFromDataMap[args[0]]], exifDict[ExifEx.ExifFromDataMap[args[1]]], exifDict[ExifEx.ExifFromDataMap[args[2]]]);
+					}
+				}
+				return null;
+			};
+			return mwr.Expand(template);
+		} catch {
+		} finally {
+			if (isAdditionalMacroshandler) {
+				mwr.AdditionalMacroshandler -= additionalMacrosHandler;
+			} else {
+				mwr.AdditionalMacroshandler = null;
+			}
+			if (isOnCustomProcessMacro) {
+				mwr.OnCustomProcessMacro -= customProcessMacroHandler;
+			} else {
+				mwr.OnCustomProcessMacro = null;
+			}
+		}
+		return null;
+	}
+
+
+	public bool TryFillMacrosFromFile(Utils.MacrosWrapper mrs, string filepath, List<string> srcPwd)
+	{
+		if (filepath.IsNullOrEmpty())
+			return false;
+		Utils.FileType fileType = default;
+		if (this.fileInfo.GetFileType(filepath, ref fileType, false) != Utils.RC.OK)
+			return false;
+		if (fileType.IsEMail() && this.GetFileMetadata(filepath, in srcPwd, true, out var metadata) == Utils.RC.OK
+			&& !metadata.IsNullOrEmpty() && metadata.Find((x) => x is ITaskProc.FileMetadataMSG) is ITaskProc.FileMetadataMSG msg && !msg.info.IsNullOrEmpty()) {
+			mrs.FillEMailMacrosFromDict(msg.info);
+			return true;
+		}
+		return false;
+	}
+
+
+	Utils.RC AddWatermark(Utils.IniFile ini, ref string result, ref string errorDetails)
+	{
+		var TheOriginalOutFilesList = new List<global::TaskProcessor.Communicator.Tp_ConvertedFile>();
+		var ret = AddWatermark(ini, ini, TheOriginalOutFilesList, ref errorDetails);
+		if (ret == Utils.RC.OK)
+			result = this.GetOutFilesAsString_IfSuccess(TheOriginalOutFilesList);
+		return ret;
+	}
+
+}
+}

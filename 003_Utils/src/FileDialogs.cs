@@ -1,0 +1,5 @@
+using System.Windows;
+
+using Utils;
+
+using Microsoft.Win32;

@@ -1,0 +1,4 @@
+namespace Utils.Controls
+{
+    public delegate void TimeSelectedChangedEventHandler(object sender, TimeSelectedChangedRoutedEventArgs e);
+}

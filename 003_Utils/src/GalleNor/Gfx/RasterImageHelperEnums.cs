@@ -1,0 +1,8 @@
+namespace Utils
+{
+    public enum RasterImageHelperId
+    {
+        GDIPlus,
+        GP,
+    }
+}

@@ -1,0 +1,7 @@
+namespace System.Diagnostics.CodeAnalysis
+{
+  public sealed class NotNullIfNotNullAttribute(string parameterName) : Attribute
+  {
+    public string? ParameterName { get; } = parameterName;
+  }
+}
