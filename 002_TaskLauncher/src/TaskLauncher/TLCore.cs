@@ -41,7 +41,7 @@ namespace TaskLauncher
 		private static TLCore _tlc = null;
 		private Utils.WhatToDoWithUnresolvedMacros unresolvedMacros = Utils.WhatToDoWithUnresolvedMacros.Ignore;
 		internal ConvertFileWrapper _cfw = null;
-		internal ExtractContentWrapper _ecw = new ExtractContentWrapper();
+		internal ExtractContentWrapper _ecw = null;
 		private FileInfoWrapper _fiwr = null;
 		private PrintWrapper _pwr = null;
 		private PrintListWrapper _plwr = null;
@@ -428,6 +428,14 @@ namespace TaskLauncher
 
 			case "test":
 				Test();
+				break;
+
+			case "itestconf":
+				Tp_IntegralTestConf(argv);
+				break;
+
+			case "itest":
+				Tp_IntegralTest(argv);
 				break;
 
 			default:

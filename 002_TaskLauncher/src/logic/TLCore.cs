@@ -8,7 +8,7 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using FCTaskProc;
 using Utils;
-using Utils.Archive;
+using static Utils.Archive;
 using Utils.Atomic;
 using TaskProcessor.Communicator;
 

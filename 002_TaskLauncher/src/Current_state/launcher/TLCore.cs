@@ -11,12 +11,6 @@ namespace TaskLauncher
 {
     internal partial class TLCore
     {
-        internal CTaskProc tpImpl;
-        internal HashSet<ITaskProc.EHelperID> disabledHelpers;
-        internal Dictionary<String, String> additionalExts;
-        internal AppsInfo appInfo;
-		public Boolean enableCustomScripts;
-
         private void SetLoadingSettings(IniFile ini)
         {
             tpImpl.LoadingSettings.SetValue("DOC.UpdateFields", ini.GetBool("LoadingSettings", "DOC.UpdateFields", false));

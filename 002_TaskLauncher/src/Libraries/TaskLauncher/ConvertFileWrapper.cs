@@ -10,7 +10,7 @@ using System.Runtime.CompilerServices;
 using TaskProcessor.Communicator;
 using Utils;
 using FCTaskProc.ITaskProc;
-using Utils.Archive;
+using static Utils.Archive;
 
 namespace TaskLauncher
 {

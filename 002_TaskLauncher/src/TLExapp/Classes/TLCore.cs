@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 using TaskProcessor.Communicator;
 using Utils;
-using Utils.Archive;
+using static Utils.Archive;
 using FCTaskProc;
 using static FCTaskProc.ITaskProc;
 

@@ -17,38 +17,6 @@ namespace TaskLauncher
 {
   partial class TLCore
   {
-    internal const string AppName = "TaskLauncher";
-
-    internal DateTime tm2;
-    internal DateTime tm3;
-    internal TPLog log;
-    internal CTaskProc tpImpl;
-    internal IntPtr thisHWND;
-    internal IntPtr ownerHWND;
-    internal bool terminating;
-    internal ITLApp tlapp;
-    internal ConsoleBase con;
-
-#region From config
-    internal string tempFolderPath;
-    private long leaksLimit;
-    private int restartAfterJobs;
-
-    internal bool IsStandalone
-    {
-      get;
-      set;
-    }
-#endregion From config
-
-    internal long processMemory0;
-
-#region Start state
-
-    internal DateTime tm1;
-    internal Utils.AppsInfo appInfo;
-#endregion
-
     [HandleProcessCorruptedStateExceptions]
     [System.Security.SecurityCritical]
     private void UnhandledException_Handler(Object sender, UnhandledExceptionEventArgs args)

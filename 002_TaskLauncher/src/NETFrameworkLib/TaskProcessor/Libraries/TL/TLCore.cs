@@ -106,12 +106,12 @@ internal partial class TLCore
 			}
 		}
 		//Additional external settings
-		var ret = this.HandleAdditionalSettings(ini, ref errorDetails);
+		var ret = this.ExtractFromArchive(ref errorDetails, ini);
 		if (ret != Utils.RC.OK)
 			return ret;
 
 		//AdditionalExt
-		ret = this.HandleAdditionalExt(ini);
+		ret = this.ApplyAdditionalExtension(ini);
 		if (ret != Utils.RC.OK) {
 			errorDetails += "HandleAdditionalExt() failed";
 			return ret;
