@@ -6,7 +6,7 @@ using Utils;
 using FCTaskProc;
 using TaskLauncher.TaskProcessor.Communicator;
 using TaskProcessor.Communicator;
-using FCTaskProc.ITaskProc;
+using static FCTaskProc.ITaskProc;
 using TaskLauncher.TaskProcessor.Communicator;
 
 namespace TaskLauncher

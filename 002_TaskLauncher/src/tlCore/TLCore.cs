@@ -7,7 +7,7 @@ using System.ComponentModel.Design;
 using EngineNG;
 using Utils;
 using FCTaskProc;
-using FCTaskProc.ITaskProc;
+using static FCTaskProc.ITaskProc;
 using TaskProcessor.Communicator;
 
 namespace TaskLauncher

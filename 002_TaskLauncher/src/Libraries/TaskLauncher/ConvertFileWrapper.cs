@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 
 using TaskProcessor.Communicator;
 using Utils;
-using FCTaskProc.ITaskProc;
+using static FCTaskProc.ITaskProc;
 using static Utils.Archive;
 
 namespace TaskLauncher

@@ -1,4 +1,4 @@
-using FCTaskProc.ITaskProc;
+using static FCTaskProc.ITaskProc;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Printing;

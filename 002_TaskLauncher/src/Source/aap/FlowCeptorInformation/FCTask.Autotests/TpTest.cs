@@ -1,5 +1,5 @@
 using FCTask.Communicator;
-using FCTaskProc.ITaskProc;
+using static FCTaskProc.ITaskProc;
 using Utils;
 using System;
 using System.Collections.Generic;
