@@ -1,0 +1,374 @@
+// Stand-in for the document engine FCTaskProc (not part of this project): what a plain reading of a file tells, its attachments, file lists.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using Utils;
+using static FCTaskProc.ITaskProc;
+
+namespace FCTaskProc
+{
+	public partial class CTaskProc
+	{
+		public RC GetFileInfo(ref GetInfo_DataExchange de) => GetDocInfo(ref de);
+
+		public RC GetDocInfo(ref GetInfo_DataExchange de) => DocInfo(de);
+
+		RC DocInfo(GetInfo_DataExchange de)
+		{
+			if (string.IsNullOrEmpty(de.sFile))
+				return RC.InvalidParameter;
+			if (!File.Exists(de.sFile))
+				return RC.FileNotFound;
+			EFileType type = TypeOf(de.sFile);
+			RC rc = CheckHelper(de.helperID, EProcID.procGetDocInfo, type);
+			if (rc != RC.Ok)
+				return rc;
+			switch (de.nMode)
+			{
+				case EGetInfoMode.GetFileTypeByFilenameExtension:
+				case EGetInfoMode.GetFileTypeFromDocContent:
+					de.nFileType = TypeOf(de.sFile, de.nMode == EGetInfoMode.GetFileTypeFromDocContent);
+					return RC.Ok;
+				case EGetInfoMode.GetAttachmentsCount:
+					de.saEmbeddedFilesList = Attachments(de.sFile, type, de.saPassword).Select(a => new CFileData { m_sFileName = a.name, m_nFileSize = a.data.Length, m_nLastModifiedTime = a.time }).ToList();
+					return RC.Ok;
+				case EGetInfoMode.GetFileMetadata:
+				case EGetInfoMode.gimGetMetadataList_Complex:
+					de.metadataList = Metadata(de.sFile, type, de.saPassword);
+					return RC.Ok;
+				case EGetInfoMode.GetFileBookmarkList:
+					if (type != EFileType.ftPdf)
+						return RC.FileFormatNotSupported;
+					using (PdfDocument doc = OpenPdf(de.sFile, de.saPassword))
+					{
+						if (doc == null)
+							return RC.BadDocumentFile;
+						de.bookmarkList = new List<string>();
+						void Walk(PdfOutlineCollection ol) { foreach (PdfOutline o in ol) { de.bookmarkList.Add(o.Title); Walk(o.Outlines); } }
+						Walk(doc.Outlines);
+					}
+					return RC.Ok;
+				case EGetInfoMode.EImpReturn_AsPageRange:
+					return RC.UnsupportedFeature;
+			}
+			// the modes that look at pages
+			if ((rc = ReadPages(de.sFile, type, de.saPassword, out List<Page> all)) != RC.Ok)
+				return rc;
+			List<Page> pages = PageIndexes(de.sPageRange, all.Count).Select(i => all[i]).ToList();
+			de.nPages = pages.Count;
+			switch (de.nMode)
+			{
+				case EGetInfoMode.GetPageSizes:
+					de.pageSizesList = pages.Select(p => Tuple.Create(p.index + 1, de.getPageSizeUnits == EUnitMeasure.Pixel
+						? new SizeF((float)Math.Round(p.w * p.dpi), (float)Math.Round(p.h * p.dpi)) : new SizeF((float)p.w, (float)p.h))).ToList();
+					break;
+				case EGetInfoMode.GetPageColors:
+				case EGetInfoMode.GetPagesCountByColorType:
+					de.colorInfoPageList = pages.Select(p => Tuple.Create(p.index + 1, IsColor(p, de.minColorChannelsDifferencePercentThreshold, de.minColorPixelsQtyPercentThreshold))).ToList();
+					de.nColorPages = de.colorInfoPageList.Count(x => x.Item2);
+					de.nGrayPages = de.nPages - de.nColorPages;
+					break;
+				case EGetInfoMode.GetEmptyPages:
+					de.sNotEmptyPages = CompactRange(pages.Where(p => !IsEmpty(p, de.minColorChannelsDifferencePercentThreshold, de.minEmptyPagePixelsQtyPercentThreshold)).Select(p => p.index + 1).ToList());
+					de.nPages = all.Count;
+					break;
+				case EGetInfoMode.GetPagesWithBarcodes:
+					de.saPagesWithBarcodes = new List<Tuple<int, List<string>>>();
+					foreach (Page p in pages.Where(p => Raster.Contains(p.type)))	// barcodes are read from images only
+					{
+						var found = Barcodes(p, de.naAcceptableBarcodeFormats);
+						if (found.Count > 0)
+							de.saPagesWithBarcodes.Add(Tuple.Create(p.index + 1, found));
+					}
+					break;
+			}
+			return RC.Ok;
+		}
+
+		#region pages: colour, emptiness, barcodes
+		/// <summary>Counts the sampled pixels that pass the test; returns their share in percent.</summary>
+		static decimal PixelShare(Page p, Func<Color, bool> test)
+		{
+			using (Bitmap b = Render(p, 72))
+			{
+				int step = Math.Max(1, (int)Math.Sqrt((double)b.Width * b.Height / 250000)), n = 0, hit = 0;
+				for (int y = 0; y < b.Height; y += step)
+					for (int x = 0; x < b.Width; x += step, n++)
+						if (test(b.GetPixel(x, y)))
+							hit++;
+				return n == 0 ? 0 : 100m * hit / n;
+			}
+		}
+
+		/// <summary>The content operators of a PDF page, as text.</summary>
+		static string PdfContent(Page p, out PdfDictionary resources)
+		{
+			using (PdfDocument doc = OpenPdf(p.file, null))
+			{
+				PdfPage page = doc.Pages[p.index];
+				resources = page.Elements.GetDictionary("/Resources");
+				var sb = new StringBuilder();
+				foreach (PdfItem item in page.Contents.Elements)
+					if (((item as PdfReference)?.Value ?? item) is PdfDictionary d && d.Stream != null)
+						sb.Append(Encoding.GetEncoding("ISO-8859-1").GetString(d.Stream.UnfilteredValue)).Append('\n');
+				return sb.ToString();
+			}
+		}
+
+		/// <summary>An image page: enough pixels whose channels differ; a PDF page: a chromatic colour operator or an RGB/CMYK image.</summary>
+		static bool IsColor(Page p, decimal channelPercent, decimal pixelPercent)
+		{
+			if (Raster.Contains(p.type))
+				return PixelShare(p, c => Math.Max(c.R, Math.Max(c.G, c.B)) - Math.Min(c.R, Math.Min(c.G, c.B)) > 255 * channelPercent / 100) > pixelPercent;
+			if (p.type != EFileType.ftPdf)
+				return false;
+			string s = PdfContent(p, out PdfDictionary res);
+			const string num = @"(-?[\d.]+)\s+";
+			foreach (Match m in Regex.Matches(s, num + num + num + @"(rg|RG)\b"))
+				if (m.Groups[1].Value != m.Groups[2].Value || m.Groups[2].Value != m.Groups[3].Value)
+					return true;
+			foreach (Match m in Regex.Matches(s, num + num + num + num + @"(k|K)\b"))
+				if (m.Groups.Cast<Group>().Skip(1).Take(3).Any(g => double.TryParse(g.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v) && v != 0))
+					return true;
+			var xobjects = res?.Elements.GetDictionary("/XObject");
+			return xobjects != null && xobjects.Elements.Values.Any(v => ((v as PdfReference)?.Value as PdfDictionary)?.Elements["/ColorSpace"] is PdfItem cs
+				&& Regex.IsMatch(cs.ToString(), "DeviceRGB|DeviceCMYK|ICCBased|Indexed"));
+		}
+
+		/// <summary>An image page: few enough non-white pixels; a PDF page: no painting operator; other pages count as not empty.</summary>
+		static bool IsEmpty(Page p, decimal channelPercent, decimal pixelPercent)
+		{
+			if (Raster.Contains(p.type))
+				return PixelShare(p, c => Math.Min(c.R, Math.Min(c.G, c.B)) < 255 - 255 * channelPercent / 100) <= pixelPercent;
+			if (p.type != EFileType.ftPdf)
+				return false;
+			return !Regex.IsMatch(PdfContent(p, out _), @"(^|\s)(Tj|TJ|'|""|Do|f\*?|F|B\*?|b\*?|S|s|sh|BI)(\s|$)");
+		}
+
+		static List<string> Barcodes(Page p, List<int> formats)
+		{
+			var reader = new ZXing.BarcodeReader { AutoRotate = true };
+			reader.Options.TryHarder = true;
+			if (formats != null && formats.Count > 0)
+				reader.Options.PossibleFormats = formats.Select(f => (ZXing.BarcodeFormat)f).ToList();
+			using (Bitmap b = Render(p, 150))
+				return (reader.DecodeMultiple(b) ?? new ZXing.Result[0]).Select(r => r.Text).ToList();
+		}
+		#endregion
+
+		#region attachments and metadata
+		/// <summary>The files a PDF (embedded files, file annotations), an EML (MIME attachments) or a ZIP holds; an MSG's need a compound-file reader, so none.</summary>
+		static List<(string name, byte[] data, DateTime time)> Attachments(string path, EFileType type, IEnumerable<string> passwords)
+		{
+			var list = new List<(string name, byte[] data, DateTime time)>();
+			DateTime ft = File.GetLastWriteTime(path);
+			switch (type)
+			{
+				case EFileType.ftZip:
+					using (ZipArchive zip = ZipFile.OpenRead(path))
+						foreach (ZipArchiveEntry e in zip.Entries.Where(e => e.Name != ""))
+							using (var ms = new MemoryStream())
+							{
+								e.Open().CopyTo(ms);
+								list.Add((e.FullName, ms.ToArray(), e.LastWriteTime.LocalDateTime));
+							}
+					break;
+				case EFileType.ftEml:
+					foreach (var part in MimeParts(File.ReadAllText(path, Encoding.GetEncoding("ISO-8859-1"))).Where(x => x.fileName != null))
+						list.Add((part.fileName, part.data, ft));
+					break;
+				case EFileType.ftPdf:
+					using (PdfDocument doc = OpenPdf(path, passwords))
+					{
+						if (doc == null)
+							break;
+						void FileSpec(PdfItem item, string fallback)
+						{
+							var fs = (item as PdfReference)?.Value as PdfDictionary ?? item as PdfDictionary;
+							var ef = fs?.Elements.GetDictionary("/EF");
+							var stream = ((ef?.Elements["/F"] as PdfReference)?.Value as PdfDictionary)?.Stream;
+							if (stream != null)
+								list.Add((fs.Elements.GetString("/UF") is string uf && uf != "" ? uf : fs.Elements.GetString("/F") is string f && f != "" ? f : fallback, stream.UnfilteredValue, ft));
+						}
+						void NameTree(PdfDictionary node)
+						{
+							if (node == null)
+								return;
+							var names = node.Elements.GetArray("/Names");
+							for (int i = 0; names != null && i + 1 < names.Elements.Count; i += 2)
+								FileSpec(names.Elements[i + 1], names.Elements.GetString(i));
+							foreach (PdfItem kid in node.Elements.GetArray("/Kids")?.Elements ?? Enumerable.Empty<PdfItem>())
+								NameTree((kid as PdfReference)?.Value as PdfDictionary);
+						}
+						NameTree(doc.Internals.Catalog.Elements.GetDictionary("/Names")?.Elements.GetDictionary("/EmbeddedFiles"));
+						foreach (PdfPage page in doc.Pages)
+							foreach (PdfItem a in page.Elements.GetArray("/Annots")?.Elements ?? Enumerable.Empty<PdfItem>())
+								if ((a as PdfReference)?.Value is PdfDictionary annot && annot.Elements.GetName("/Subtype") == "/FileAttachment")
+									FileSpec(annot.Elements["/FS"], "attachment");
+					}
+					break;
+			}
+			return list;
+		}
+
+		/// <summary>The leaf parts of a MIME message: their headers, decoded bytes and file name (null for the message's own text).</summary>
+		static List<(Dictionary<string, string> headers, byte[] data, string fileName)> MimeParts(string raw)
+		{
+			var result = new List<(Dictionary<string, string>, byte[], string)>();
+			var headers = MimeHeaders(raw, out string body);
+			string ct = headers.TryGetValue("content-type", out string v) ? v : "text/plain";
+			string boundary = Regex.Match(ct, @"boundary=""?([^"";]+)""?", RegexOptions.IgnoreCase).Groups[1].Value;
+			if (ct.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase) && boundary != "")
+			{
+				string[] parts = body.Split(new[] { "--" + boundary }, StringSplitOptions.None);
+				foreach (string part in parts.Skip(1).Where(x => !x.StartsWith("--")))
+					result.AddRange(MimeParts(part.TrimStart('\r', '\n')));
+				return result;
+			}
+			string cd = headers.TryGetValue("content-disposition", out string d) ? d : "";
+			string name = Regex.Match(cd + ";" + ct, @"(?:file)?name\*?=""?([^"";]+)""?", RegexOptions.IgnoreCase).Groups[1].Value;
+			string cte = headers.TryGetValue("content-transfer-encoding", out string e) ? e.Trim().ToLowerInvariant() : "";
+			byte[] data = cte == "base64" ? System.Convert.FromBase64String(Regex.Replace(body, @"\s", ""))
+				: cte == "quoted-printable" ? Encoding.GetEncoding("ISO-8859-1").GetBytes(Regex.Replace(Regex.Replace(body, "=\r?\n", ""), "=([0-9A-Fa-f]{2})", m => ((char)System.Convert.ToByte(m.Groups[1].Value, 16)).ToString()))
+				: Encoding.GetEncoding("ISO-8859-1").GetBytes(body);
+			bool isFile = cd.StartsWith("attachment", StringComparison.OrdinalIgnoreCase) || name != "";
+			result.Add((headers, data, isFile ? (name != "" ? DecodeWord(name) : "attachment") : null));
+			return result;
+		}
+
+		static Dictionary<string, string> MimeHeaders(string raw, out string body)
+		{
+			var m = Regex.Match(raw, @"\r?\n\r?\n");
+			string head = m.Success ? raw.Substring(0, m.Index) : raw;
+			body = m.Success ? raw.Substring(m.Index + m.Length) : "";
+			var headers = new Dictionary<string, string>();
+			foreach (string line in Regex.Replace(head, @"\r?\n[ \t]+", " ").Split('\n'))
+			{
+				int i = line.IndexOf(':');
+				if (i > 0 && !headers.ContainsKey(line.Substring(0, i).Trim().ToLowerInvariant()))
+					headers[line.Substring(0, i).Trim().ToLowerInvariant()] = line.Substring(i + 1).Trim();
+			}
+			return headers;
+		}
+
+		/// <summary>Decodes =?charset?B|Q?...?= words of a header.</summary>
+		static string DecodeWord(string s) => Regex.Replace(s, @"=\?([^?]+)\?([BbQq])\?([^?]*)\?=", m =>
+		{
+			Encoding enc;
+			try { enc = Encoding.GetEncoding(m.Groups[1].Value); } catch (Exception) { enc = Encoding.UTF8; }
+			byte[] b = m.Groups[2].Value.ToUpperInvariant() == "B" ? System.Convert.FromBase64String(m.Groups[3].Value)
+				: Encoding.GetEncoding("ISO-8859-1").GetBytes(Regex.Replace(m.Groups[3].Value.Replace('_', ' '), "=([0-9A-Fa-f]{2})", h => ((char)System.Convert.ToByte(h.Groups[1].Value, 16)).ToString()));
+			return enc.GetString(b);
+		});
+
+		/// <summary>The header facts of an EML as the MSG.* keys that TaskLauncher's macros read.</summary>
+		static Dictionary<string, string> MailInfo(string path)
+		{
+			var h = MimeHeaders(File.ReadAllText(path, Encoding.GetEncoding("ISO-8859-1")), out _);
+			string Get(string k) => h.TryGetValue(k, out string v) ? DecodeWord(v) : "";
+			string Addr(string s) => Regex.Match(s, @"<([^>]+)>").Success ? Regex.Match(s, @"<([^>]+)>").Groups[1].Value : s.Trim();
+			string Name(string s) => Regex.Match(s, @"^\s*""?([^""<]*?)""?\s*<").Groups[1].Value;
+			var info = new Dictionary<string, string>
+			{
+				["MSG.Subject"] = Get("subject"), ["MSG.FromAddress"] = Addr(Get("from")), ["MSG.FromName"] = Name(Get("from")),
+				["MSG.ToAddress"] = Addr(Get("to")), ["MSG.ToName"] = Name(Get("to")), ["MSG.CcAddress"] = Addr(Get("cc")),
+			};
+			if (DateTime.TryParse(Regex.Replace(Get("date"), @"\s*\([^)]*\)$", ""), out DateTime date))
+				info["MSG.MessageDeliveryTime"] = date.ToUniversalTime().ToBinary().ToString();
+			return info;
+		}
+
+		static List<FileMetadataBase> Metadata(string path, EFileType type, IEnumerable<string> passwords)
+		{
+			var list = new List<FileMetadataBase>();
+			if (type == EFileType.ftEml)
+				list.Add(new FileMetadataMSG { info = MailInfo(path) });
+			else if (type == EFileType.ftPdf)
+				using (PdfDocument doc = OpenPdf(path, passwords))
+				{
+					if (doc == null)
+						return list;
+					var md = new FileMetadataPdf();
+					foreach (var kv in doc.Info.Elements)
+						md.info[kv.Key.TrimStart('/')] = doc.Info.Elements.GetString(kv.Key);
+					list.Add(md);
+				}
+			return list;
+		}
+
+		public RC ExtractEmbeddedFiles(ref Extract_DataExchange de)
+		{
+			if (!File.Exists(de.sFile ?? ""))
+				return RC.FileNotFound;
+			EFileType type = TypeOf(de.sFile);
+			RC rc = CheckHelper(de.helperID, EProcID.procExtractEmbeddedFiles, type);
+			if (rc != RC.Ok)
+				return rc;
+			string folder = string.IsNullOrEmpty(de.sOutFolder) ? Path.GetDirectoryName(Path.GetFullPath(de.sFile)) : de.sOutFolder;
+			Directory.CreateDirectory(folder);
+			IEnumerable<string> Masks(HashSet<string> set) => (set ?? new HashSet<string>()).Select(m => m.StartsWith("(_|_)") ? m.Substring(m.LastIndexOf('>') + 1) : m);
+			try
+			{
+				foreach (var a in Attachments(de.sFile, type, de.saPassword))
+				{
+					string name = Path.GetFileName(a.name.Replace('\\', '/'));
+					if ((de.saAttachmentFilesIncludeMasks?.Count > 0 && !MatchesMask(name, Masks(de.saAttachmentFilesIncludeMasks))) || MatchesMask(name, Masks(de.saAttachmentFilesExcludeMasks)))
+						continue;
+					var mw = de.mw.Clone();
+					mw.srcFilepath = name;
+					mw.dstFileExt = Path.GetExtension(name).TrimStart('.');
+					string template = mw.attachmentFileNameTemplate;
+					string outName = string.IsNullOrEmpty(template) ? name : ExpandMacro?.Invoke(template, mw) ?? mw.Expand(template);
+					string stem = Path.Combine(folder, Path.GetFileNameWithoutExtension(outName)), ext = Path.GetExtension(outName), path = stem + ext;
+					for (int i = 1; File.Exists(path); i++)
+						path = $"{stem} ({i}){ext}";
+					File.WriteAllBytes(path, a.data);
+					de.saExtractedFilesList.Add(FileData(path, de.sFile));
+				}
+				return RC.Ok;
+			}
+			catch (Exception ex)
+			{
+				de.lastError = ex.Message;
+				return RC.ExtractEmbeddedFileListError;
+			}
+		}
+		#endregion
+
+		/// <summary>The rows of a spreadsheet written to an INI: one section F_n per row, keyed by the asked headers found in the first row.</summary>
+		public RC GetFilesList(ref GetList_DataExchange de) => FilesList(de);
+
+		RC FilesList(GetList_DataExchange de)
+		{
+			if (!File.Exists(de.sFile ?? ""))
+				return RC.FileNotFound;
+			RC rc = CheckHelper(de.helperID, EProcID.procFileListToIni, TypeOf(de.sFile));
+			if (rc != RC.Ok)
+				return rc;
+			List<List<string>> rows;
+			try { rows = ReadSheet(de.sFile); }
+			catch (Exception) { return RC.BadDocumentFile; }
+			if (rows.Count == 0)
+				return RC.FileListIsEmpty;
+			var cols = rows[0].Select((h, i) => (h: h.Trim(), i)).Where(c => de.headers.Count == 0 || de.headers.Any(m => MatchesMask(c.h, new[] { m }))).ToList();
+			var ini = new IniFile();
+			int n = 0;
+			foreach (var row in rows.Skip(1).Where(r => r.Any(c => c != "")))
+			{
+				foreach (var c in cols.Where(c => c.i < row.Count))
+					ini.SetString($"F_{n}", c.h.TrimStart('#'), row[c.i]);
+				n++;
+			}
+			ini.SetInt("General", "Items", n);
+			return ini.SaveToFile(de.sINIFilePath) ? RC.Ok : RC.FileSavingFailed;
+		}
+	}
+}
