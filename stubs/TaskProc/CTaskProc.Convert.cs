@@ -327,7 +327,7 @@ namespace FCTaskProc
 		#endregion
 
 		#region writing
-		/// <summary>The page drawn as a bitmap: an image frame as it is, any other page white.</summary>
+		/// <summary>The page drawn as a bitmap: an image frame as it is, a PDF page that draws one image as that image, any other page white.</summary>
 		static Bitmap Render(Page p, int dpi)
 		{
 			if (p.file != null && (p.type == EFileType.ftTiff || p.type == EFileType.ftPng || p.type == EFileType.ftJpeg || p.type == EFileType.ftBmp || p.type == EFileType.ftGif))
@@ -340,7 +340,11 @@ namespace FCTaskProc
 			var b = new Bitmap(Math.Max(1, Math.Min(10000, (int)(p.w * dpi))), Math.Max(1, Math.Min(10000, (int)(p.h * dpi))));
 			b.SetResolution(dpi, dpi);
 			using (var g = Graphics.FromImage(b))
+			{
 				g.Clear(Color.White);
+				if (p.type == EFileType.ftPdf && p.file != null)
+					OnPdfPage(p, (s, images) => { if (images.Count == 1 && images[0].img != null) g.DrawImage(images[0].img, 0, 0, b.Width, b.Height); return 0; });
+			}
 			return b;
 		}
 
@@ -390,20 +394,10 @@ namespace FCTaskProc
 					var bitmaps = pages.Select(p => Render(p, dpi)).ToList();
 					try
 					{
-						if (dst != EFileType.ftTiff || bitmaps.Count == 1)
-							bitmaps[0].Save(path, dst == EFileType.ftTiff ? ImageFormat.Tiff : dst == EFileType.ftPng ? ImageFormat.Png : dst == EFileType.ftJpeg ? ImageFormat.Jpeg : dst == EFileType.ftBmp ? ImageFormat.Bmp : ImageFormat.Gif);
+						if (dst == EFileType.ftTiff)
+							WriteTiff(path, bitmaps, dpi);
 						else
-						{
-							ImageCodecInfo tiff = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Tiff.Guid);
-							var ep = new EncoderParameters(1);
-							ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
-							bitmaps[0].Save(path, tiff, ep);
-							ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
-							foreach (Bitmap b in bitmaps.Skip(1))
-								bitmaps[0].SaveAdd(b, ep);
-							ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.Flush);
-							bitmaps[0].SaveAdd(ep);
-						}
+							bitmaps[0].Save(path, dst == EFileType.ftPng ? ImageFormat.Png : dst == EFileType.ftJpeg ? ImageFormat.Jpeg : dst == EFileType.ftBmp ? ImageFormat.Bmp : ImageFormat.Gif);
 					}
 					finally
 					{
@@ -436,6 +430,79 @@ namespace FCTaskProc
 					return RC.Ok;
 				default:
 					return RC.FileFormatNotSupported;
+			}
+		}
+
+		/// <summary>A multipage TIFF: one IFD per page, 8-bit RGB, PackBits rows (GDI+ on Mono cannot add frames).</summary>
+		static void WriteTiff(string path, List<Bitmap> pages, int dpi)
+		{
+			using (var w = new BinaryWriter(File.Create(path)))
+			{
+				w.Write(new byte[] { (byte)'I', (byte)'I', 42, 0 });
+				long nextIfdAt = w.BaseStream.Position;
+				w.Write(0);
+				foreach (Bitmap b in pages)
+				{
+					long dataAt = w.BaseStream.Position;
+					byte[] bgr = Bgr(b, out int stride);
+					for (int y = 0; y < b.Height; y++)
+					{
+						var row = new byte[b.Width * 3];
+						for (int x = 0; x < b.Width; x++)
+						{
+							row[x * 3] = bgr[y * stride + x * 3 + 2]; row[x * 3 + 1] = bgr[y * stride + x * 3 + 1]; row[x * 3 + 2] = bgr[y * stride + x * 3];
+						}
+						for (int i = 0; i < row.Length;)
+						{	// PackBits: a run of up to 128 equal bytes, else up to 128 literal bytes
+							int run = 1;
+							while (i + run < row.Length && run < 128 && row[i + run] == row[i])
+								run++;
+							if (run > 1)
+							{
+								w.Write((sbyte)(1 - run)); w.Write(row[i]); i += run;
+								continue;
+							}
+							int lit = 1;
+							while (i + lit < row.Length && lit < 128 && (i + lit + 1 >= row.Length || row[i + lit] != row[i + lit + 1]))
+								lit++;
+							w.Write((sbyte)(lit - 1)); w.Write(row, i, lit); i += lit;
+						}
+					}
+					long dataLen = w.BaseStream.Position - dataAt, extraAt = w.BaseStream.Position;
+					w.Write((short)8); w.Write((short)8); w.Write((short)8); w.Write(dpi); w.Write(1);	// BitsPerSample values, resolution rational
+					if (w.BaseStream.Position % 2 != 0)
+						w.Write((byte)0);
+					long ifdAt = w.BaseStream.Position;
+					w.BaseStream.Position = nextIfdAt; w.Write((int)ifdAt); w.BaseStream.Position = ifdAt;
+					var tags = new (short tag, short type, int count, int value)[] {
+						(256, 4, 1, b.Width), (257, 4, 1, b.Height), (258, 3, 3, (int)extraAt), (259, 3, 1, 32773), (262, 3, 1, 2), (273, 4, 1, (int)dataAt),
+						(277, 3, 1, 3), (278, 4, 1, b.Height), (279, 4, 1, (int)dataLen), (282, 5, 1, (int)extraAt + 6), (283, 5, 1, (int)extraAt + 6), (296, 3, 1, 2) };
+					w.Write((short)tags.Length);
+					foreach (var t in tags)
+					{
+						w.Write(t.tag); w.Write(t.type); w.Write(t.count);
+						if (t.type == 3 && t.count == 1) { w.Write((short)t.value); w.Write((short)0); } else w.Write(t.value);
+					}
+					nextIfdAt = w.BaseStream.Position;
+					w.Write(0);
+				}
+			}
+		}
+
+		/// <summary>The pixels as 24-bit BGR rows.</summary>
+		static byte[] Bgr(Bitmap b, out int stride)
+		{
+			BitmapData d = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+			try
+			{
+				stride = d.Stride;
+				var buf = new byte[d.Stride * b.Height];
+				System.Runtime.InteropServices.Marshal.Copy(d.Scan0, buf, 0, buf.Length);
+				return buf;
+			}
+			finally
+			{
+				b.UnlockBits(d);
 			}
 		}
 

@@ -94,63 +94,99 @@ namespace FCTaskProc
 		}
 
 		#region pages: colour, emptiness, barcodes
-		/// <summary>Counts the sampled pixels that pass the test; returns their share in percent.</summary>
-		static decimal PixelShare(Page p, Func<Color, bool> test)
+		/// <summary>The share (percent) of the sampled pixels that pass the test (r, g, b).</summary>
+		static decimal PixelShare(Bitmap b, Func<byte, byte, byte, bool> test)
 		{
-			using (Bitmap b = Render(p, 72))
-			{
-				int step = Math.Max(1, (int)Math.Sqrt((double)b.Width * b.Height / 250000)), n = 0, hit = 0;
-				for (int y = 0; y < b.Height; y += step)
-					for (int x = 0; x < b.Width; x += step, n++)
-						if (test(b.GetPixel(x, y)))
-							hit++;
-				return n == 0 ? 0 : 100m * hit / n;
-			}
+			byte[] px = Bgr(b, out int stride);
+			int step = Math.Max(1, (int)Math.Sqrt((double)b.Width * b.Height / 250000)), n = 0, hit = 0;
+			for (int y = 0; y < b.Height; y += step)
+				for (int x = 0, o = y * stride; x < b.Width; x += step, n++, o += 3 * step)
+					if (test(px[o + 2], px[o + 1], px[o]))
+						hit++;
+			return n == 0 ? 0 : 100m * hit / n;
 		}
 
-		/// <summary>The content operators of a PDF page, as text.</summary>
-		static string PdfContent(Page p, out PdfDictionary resources)
+		static Func<byte, byte, byte, bool> Chromatic(decimal channelPercent) => (r, g, b) => Math.Max(r, Math.Max(g, b)) - Math.Min(r, Math.Min(g, b)) > 255 * channelPercent / 100;
+		static Func<byte, byte, byte, bool> Dark(decimal channelPercent) => (r, g, b) => Math.Min(r, Math.Min(g, b)) < 255 - 255 * channelPercent / 100;
+
+		/// <summary>Runs f on a PDF page's content operators (as text), the images it draws (null: not decodable here) and their colour spaces.</summary>
+		static T OnPdfPage<T>(Page p, Func<string, List<(Bitmap img, string colorSpace)>, T> f)
 		{
 			using (PdfDocument doc = OpenPdf(p.file, null))
 			{
 				PdfPage page = doc.Pages[p.index];
-				resources = page.Elements.GetDictionary("/Resources");
 				var sb = new StringBuilder();
 				foreach (PdfItem item in page.Contents.Elements)
 					if (((item as PdfReference)?.Value ?? item) is PdfDictionary d && d.Stream != null)
 						sb.Append(Encoding.GetEncoding("ISO-8859-1").GetString(d.Stream.UnfilteredValue)).Append('\n');
-				return sb.ToString();
+				var images = new List<(Bitmap, string)>();
+				var xobjects = page.Elements.GetDictionary("/Resources")?.Elements.GetDictionary("/XObject");
+				foreach (PdfItem v in xobjects?.Elements.Values ?? Enumerable.Empty<PdfItem>())
+					if ((v as PdfReference)?.Value is PdfDictionary img && img.Elements.GetName("/Subtype") == "/Image" && img.Stream != null)
+						images.Add((PdfImage(img), img.Elements["/ColorSpace"]?.ToString() ?? ""));
+				try { return f(sb.ToString(), images); }
+				finally { images.ForEach(i => i.Item1?.Dispose()); }
 			}
 		}
 
-		/// <summary>An image page: enough pixels whose channels differ; a PDF page: a chromatic colour operator or an RGB/CMYK image.</summary>
+		/// <summary>A PDF image as a bitmap where a plain reading decodes it: JPEG data, or 8-bit RGB/grey samples.</summary>
+		static Bitmap PdfImage(PdfDictionary img)
+		{
+			try
+			{
+				string filter = img.Elements["/Filter"]?.ToString() ?? "", cs = img.Elements["/ColorSpace"]?.ToString() ?? "";
+				if (filter == "/DCTDecode")
+					return new Bitmap(new MemoryStream(img.Stream.Value));
+				int w = img.Elements.GetInteger("/Width"), h = img.Elements.GetInteger("/Height"), comps = cs == "/DeviceRGB" ? 3 : cs == "/DeviceGray" ? 1 : 0;
+				byte[] raw = filter.Contains("DCT") ? null : img.Stream.UnfilteredValue;
+				if (img.Elements.GetInteger("/BitsPerComponent") != 8 || comps == 0 || raw == null || raw.Length < w * h * comps)
+					return null;
+				var b = new Bitmap(w, h, PixelFormat.Format24bppRgb);
+				BitmapData d = b.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+				var buf = new byte[d.Stride * h];
+				for (int y = 0; y < h; y++)
+					for (int x = 0; x < w; x++)
+						for (int c = 0; c < 3; c++)
+							buf[y * d.Stride + x * 3 + 2 - c] = raw[(y * w + x) * comps + (comps == 3 ? c : 0)];
+				System.Runtime.InteropServices.Marshal.Copy(buf, 0, d.Scan0, buf.Length);
+				b.UnlockBits(d);
+				return b;
+			}
+			catch (Exception)
+			{
+				return null;
+			}
+		}
+
+		/// <summary>An image page: enough pixels whose channels differ. A PDF page: a chromatic colour operator, or such an image
+		/// (an image that cannot be decoded here counts as colour when its colour space is not grey).</summary>
 		static bool IsColor(Page p, decimal channelPercent, decimal pixelPercent)
 		{
 			if (Raster.Contains(p.type))
-				return PixelShare(p, c => Math.Max(c.R, Math.Max(c.G, c.B)) - Math.Min(c.R, Math.Min(c.G, c.B)) > 255 * channelPercent / 100) > pixelPercent;
+				using (Bitmap b = Render(p, 72))
+					return PixelShare(b, Chromatic(channelPercent)) > pixelPercent;
 			if (p.type != EFileType.ftPdf)
 				return false;
-			string s = PdfContent(p, out PdfDictionary res);
-			const string num = @"(-?[\d.]+)\s+";
-			foreach (Match m in Regex.Matches(s, num + num + num + @"(rg|RG)\b"))
-				if (m.Groups[1].Value != m.Groups[2].Value || m.Groups[2].Value != m.Groups[3].Value)
-					return true;
-			foreach (Match m in Regex.Matches(s, num + num + num + num + @"(k|K)\b"))
-				if (m.Groups.Cast<Group>().Skip(1).Take(3).Any(g => double.TryParse(g.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v) && v != 0))
-					return true;
-			var xobjects = res?.Elements.GetDictionary("/XObject");
-			return xobjects != null && xobjects.Elements.Values.Any(v => ((v as PdfReference)?.Value as PdfDictionary)?.Elements["/ColorSpace"] is PdfItem cs
-				&& Regex.IsMatch(cs.ToString(), "DeviceRGB|DeviceCMYK|ICCBased|Indexed"));
+			return OnPdfPage(p, (s, images) =>
+			{
+				const string num = @"(-?[\d.]+)\s+";
+				bool Num(string v) => double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) && d != 0;
+				return Regex.Matches(s, num + num + num + @"(rg|RG)\b").Cast<Match>().Any(m => m.Groups[1].Value != m.Groups[2].Value || m.Groups[2].Value != m.Groups[3].Value)
+					|| Regex.Matches(s, num + num + num + num + @"(k|K)\b").Cast<Match>().Any(m => Num(m.Groups[1].Value) || Num(m.Groups[2].Value) || Num(m.Groups[3].Value))
+					|| images.Any(i => i.img == null ? !i.colorSpace.Contains("Gray") : PixelShare(i.img, Chromatic(channelPercent)) > pixelPercent);
+			});
 		}
 
-		/// <summary>An image page: few enough non-white pixels; a PDF page: no painting operator; other pages count as not empty.</summary>
+		/// <summary>An image page: few enough dark pixels. A PDF page: nothing drawn but images that are such pages. Other pages count as not empty.</summary>
 		static bool IsEmpty(Page p, decimal channelPercent, decimal pixelPercent)
 		{
 			if (Raster.Contains(p.type))
-				return PixelShare(p, c => Math.Min(c.R, Math.Min(c.G, c.B)) < 255 - 255 * channelPercent / 100) <= pixelPercent;
+				using (Bitmap b = Render(p, 72))
+					return PixelShare(b, Dark(channelPercent)) <= pixelPercent;
 			if (p.type != EFileType.ftPdf)
 				return false;
-			return !Regex.IsMatch(PdfContent(p, out _), @"(^|\s)(Tj|TJ|'|""|Do|f\*?|F|B\*?|b\*?|S|s|sh|BI)(\s|$)");
+			return OnPdfPage(p, (s, images) => !Regex.IsMatch(s, @"(^|\s)(Tj|TJ|'|""|f\*?|F|B\*?|b\*?|S|s|sh|BI)(\s|$)")
+				&& images.All(i => i.img != null && PixelShare(i.img, Dark(channelPercent)) <= pixelPercent));
 		}
 
 		static List<string> Barcodes(Page p, List<int> formats)

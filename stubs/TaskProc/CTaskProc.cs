@@ -55,7 +55,7 @@ namespace FCTaskProc
 			new Row(H(EHelperID.BEX_HELPER_ID_avlaPdfEditor, EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, EHelperID.PdfSharp, EHelperID.HID_PDFCore,
 				EHelperID.ecPDFHelper32, EHelperID.PDF2PDFAcrobat), P(EProcID.procConvertFile), F(EFileType.ftPdf, Raster), F(EFileType.ftPdf, EFileType.ftTxt, Raster)),
 			new Row(H(EHelperID.helperAW_ImageConverter, EHelperID.BEX_HELPER_ID_apireTextConverter, EHelperID.BEX_HELPER_ID_apireMSOConverter), P(EProcID.procConvertFile),
-				F(EFileType.ftDocx, EFileType.ftTxt, EFileType.ftHtml, EFileType.ftRtf, EFileType.ftXml), F(EFileType.ftPdf, EFileType.ftDocx, EFileType.ftTxt, EFileType.ftHtml)),
+				F(EFileType.ftDocx, EFileType.ftTxt, EFileType.ftHtml, EFileType.ftRtf, EFileType.ftXml), F(EFileType.ftPdf, EFileType.ftDocx, EFileType.ftTxt, EFileType.ftRtf)),
 			new Row(H(EHelperID.helperAW_TiffEditor, EHelperID.ec_Def_ImageHelper32, EHelperID.helperRasterImageConverter), P(EProcID.procConvertFile), Raster, Raster),
 			new Row(H(EHelperID.BEX_HELPER_ID_wasCellsConverter, EHelperID.helperAsposeCellsConverter), P(EProcID.procConvertFile),
 				F(EFileType.ftXlsx, EFileType.ftCsv), F(EFileType.ftPdf, EFileType.ftXlsx, EFileType.ftCsv)),
