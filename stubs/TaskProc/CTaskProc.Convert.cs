@@ -1,5 +1,4 @@
 // Stand-in for the document engine FCTaskProc (not part of this project): conversion, OCR, combining and collages.
-// A page keeps what a plain reading knows of it: PDF pages are copied, raster frames redrawn, other pages stay blank.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -19,6 +18,7 @@ using static FCTaskProc.ITaskProc;
 
 namespace FCTaskProc
 {
+	// A page keeps what a plain reading knows of it: PDF pages are copied, raster frames redrawn, other pages stay blank.
 	public partial class CTaskProc
 	{
 		class Page { public string file; public EFileType type; public int index; public double w = 8.27, h = 11.69, dpi = 72; }	// size in inches
@@ -70,9 +70,11 @@ namespace FCTaskProc
 			{
 				if (wholeCopy)
 				{
-					string path = OutPath(de, ss.sOutFolder, dst, ss.nOverwriteExistingFile);
+					string path = Free(OutName(de, ss.sOutFolder, dst), ss.nOverwriteExistingFile);
+					if (path == null)
+						return RC.FileAlreadyExists;
 					File.Copy(de.sFile, path);
-					de.saOutFilesList.Add(FileData(path, de.sFile));
+					de.saOutFilesList.Add(FileData(path, de.sFile, de.mw));
 					return RC.Ok;
 				}
 				if ((rc = ReadPages(de.sFile, src, de.saPassword, out List<Page> all)) != RC.Ok)
@@ -92,24 +94,28 @@ namespace FCTaskProc
 				string text = TextOf(de.sFile, src);
 				for (int g = 0; g < groups.Count; g++)
 				{
-					string path;
 					var group = groups[g];
-					if (mode == EMultipageMode.EMM_COMBINE_TO_ONE_FILE && (dst == EFileType.ftPdf || dst == EFileType.ftTiff))
-					{	// append to the file the caller names, or start it
-						path = OutPath(de, ss.sOutFolder, dst, ExistingFileActions.EFA_MakeUniqueName);
-						string existing = Regex.Replace(path, @" \(\d+\)(\.[^.]*)$", "$1");
-						if (File.Exists(existing) && ReadPages(existing, dst, de.saPassword, out List<Page> old) == RC.Ok)
-						{
-							int at = mp.insertTo < 0 || mp.insertTo > old.Count ? old.Count : mp.insertTo;
-							group = old.Take(at).Concat(group).Concat(old.Skip(at)).ToList();
-							path = existing;
-						}
+					string path = OutName(de, ss.sOutFolder, dst, g + 1, groups.Count);
+					if (mode == EMultipageMode.EMM_COMBINE_TO_ONE_FILE && (dst == EFileType.ftPdf || dst == EFileType.ftTiff) && File.Exists(path))
+					{	// add the pages to the file the caller names
+						if ((rc = ReadPages(path, dst, de.saPassword, out List<Page> old)) != RC.Ok)
+							return rc;
+						string tmp = path + ".tmp";
+						File.Copy(path, tmp, true);
+						old.ForEach(p => p.file = tmp);
+						int at = mp.insertTo < 0 || mp.insertTo > old.Count ? old.Count : mp.insertTo;
+						group = old.Take(at).Concat(group).Concat(old.Skip(at)).ToList();
+						File.Delete(path);
+						try { rc = WritePages(path, dst, group, text, (ss as CRasterSaveSettings)?.nResolution ?? 150, de.saPassword); }
+						finally { File.Delete(tmp); }
 					}
+					else if ((path = Free(path, ss.nOverwriteExistingFile)) == null)
+						return RC.FileAlreadyExists;
 					else
-						path = OutPath(de, ss.sOutFolder, dst, ss.nOverwriteExistingFile, g + 1, groups.Count);
-					if ((rc = WritePages(path, dst, group, text, (ss as CRasterSaveSettings)?.nResolution ?? 150, de.saPassword)) != RC.Ok)
+						rc = WritePages(path, dst, group, text, (ss as CRasterSaveSettings)?.nResolution ?? 150, de.saPassword);
+					if (rc != RC.Ok)
 						return rc;
-					de.saOutFilesList.Add(FileData(path, de.sFile));
+					de.saOutFilesList.Add(FileData(path, de.sFile, de.mw));
 					if (!Progress(CDataCallback.EProcStage.PS_GrainInProcess, pid, g + 1, groups.Count))
 						return RC.UserAbort;
 				}
@@ -188,10 +194,12 @@ namespace FCTaskProc
 				de.mw.srcFilepath = files[0];
 			try
 			{
-				string path = OutPath(de, ss?.sOutFolder, dst, ss?.nOverwriteExistingFile ?? ExistingFileActions.EFA_MakeUniqueName);
+				string path = Free(OutName(de, ss?.sOutFolder, dst), ss?.nOverwriteExistingFile ?? ExistingFileActions.EFA_MakeUniqueName);
+				if (path == null)
+					return RC.FileAlreadyExists;
 				RC rc = write(path, pages);
 				if (rc == RC.Ok)
-					de.saOutFilesList.Add(FileData(path, files[0]));
+					de.saOutFilesList.Add(FileData(path, files[0], de.mw));
 				return rc;
 			}
 			catch (Exception ex)

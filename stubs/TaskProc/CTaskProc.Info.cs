@@ -201,7 +201,7 @@ namespace FCTaskProc
 		#endregion
 
 		#region attachments and metadata
-		/// <summary>The files a PDF (embedded files, file annotations), an EML (MIME attachments) or a ZIP holds; an MSG's need a compound-file reader, so none.</summary>
+		/// <summary>The files a PDF (embedded files, file annotations), an EML (MIME attachments), an MSG (attachment storages) or a ZIP holds.</summary>
 		static List<(string name, byte[] data, DateTime time)> Attachments(string path, EFileType type, IEnumerable<string> passwords)
 		{
 			var list = new List<(string name, byte[] data, DateTime time)>();
@@ -216,6 +216,15 @@ namespace FCTaskProc
 								e.Open().CopyTo(ms);
 								list.Add((e.FullName, ms.ToArray(), e.LastWriteTime.LocalDateTime));
 							}
+					break;
+				case EFileType.ftMsg:
+					using (var root = OpenMcdf.RootStorage.OpenRead(path))
+						foreach (var e in root.EnumerateEntries().Where(e => e.Type == OpenMcdf.EntryType.Storage && e.Name.StartsWith("__attach_version1.0_")).ToList())
+						{
+							OpenMcdf.Storage st = root.OpenStorage(e.Name);
+							if (MsgStream(st, "37010102") is byte[] data)	// attached by value (an attached message is a storage: not taken)
+								list.Add((MsgString(st, "3707") ?? MsgString(st, "3704") ?? "attachment", data, ft));
+						}
 					break;
 				case EFileType.ftEml:
 					foreach (var part in MimeParts(File.ReadAllText(path, Encoding.GetEncoding("ISO-8859-1"))).Where(x => x.fileName != null))
@@ -305,6 +314,42 @@ namespace FCTaskProc
 			return enc.GetString(b);
 		});
 
+		static byte[] MsgStream(OpenMcdf.Storage st, string tagType)
+		{
+			return st.TryOpenStream("__substg1.0_" + tagType, out OpenMcdf.CfbStream s) ? ReadAll(s) : null;
+		}
+
+		static string MsgString(OpenMcdf.Storage st, string tag) => MsgStream(st, tag + "001F") is byte[] u ? Encoding.Unicode.GetString(u).TrimEnd('\0')
+			: MsgStream(st, tag + "001E") is byte[] a ? Encoding.Default.GetString(a).TrimEnd('\0') : null;
+
+		/// <summary>The properties of an MSG (subject, sender, recipients, delivery time) as the MSG.* keys that TaskLauncher's macros read.</summary>
+		static Dictionary<string, string> MsgInfo(string path)
+		{
+			using (var root = OpenMcdf.RootStorage.OpenRead(path))
+			{
+				var info = new Dictionary<string, string>
+				{
+					["MSG.Subject"] = MsgString(root, "0037") ?? "", ["MSG.FromName"] = MsgString(root, "0C1A") ?? "",
+					["MSG.FromAddress"] = MsgString(root, "5D01") ?? MsgString(root, "0C1F") ?? "", ["MSG.ToName"] = MsgString(root, "0E04") ?? "",
+				};
+				byte[] props = root.TryOpenStream("__properties_version1.0", out OpenMcdf.CfbStream ps) ? ReadAll(ps) : null;
+				for (int i = 32; props != null && i + 16 <= props.Length; i += 16)	// 32-byte header, then tag, flags, 8-byte value
+					if (BitConverter.ToUInt32(props, i) == 0x0E060040)	// PR_MESSAGE_DELIVERY_TIME
+						info["MSG.MessageDeliveryTime"] = DateTime.FromFileTimeUtc(BitConverter.ToInt64(props, i + 8)).ToBinary().ToString();
+				return info;
+			}
+		}
+
+		static byte[] ReadAll(Stream s)
+		{
+			using (s)
+			using (var ms = new MemoryStream())
+			{
+				s.CopyTo(ms);
+				return ms.ToArray();
+			}
+		}
+
 		/// <summary>The header facts of an EML as the MSG.* keys that TaskLauncher's macros read.</summary>
 		static Dictionary<string, string> MailInfo(string path)
 		{
@@ -325,8 +370,8 @@ namespace FCTaskProc
 		static List<FileMetadataBase> Metadata(string path, EFileType type, IEnumerable<string> passwords)
 		{
 			var list = new List<FileMetadataBase>();
-			if (type == EFileType.ftEml)
-				list.Add(new FileMetadataMSG { info = MailInfo(path) });
+			if (type == EFileType.ftEml || type == EFileType.ftMsg)
+				list.Add(new FileMetadataMSG { info = type == EFileType.ftMsg ? MsgInfo(path) : MailInfo(path) });
 			else if (type == EFileType.ftPdf)
 				using (PdfDocument doc = OpenPdf(path, passwords))
 				{

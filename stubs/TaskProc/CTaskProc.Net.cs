@@ -1,5 +1,4 @@
 // Stand-in for the document engine FCTaskProc (not part of this project): FTP/SFTP, POP3/IMAP and SMTP.
-// No network: a local folder that the job's host setting names stands for the server; mail is kept there as .eml files.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,6 +10,7 @@ using static FCTaskProc.ITaskProc;
 
 namespace FCTaskProc
 {
+	// No network: a local folder that the job's host setting names stands for the server; mail is kept there as .eml files.
 	public partial class CTaskProc
 	{
 		static RC ServerFolder(CServerDataExchange de, string host, out string root)
@@ -141,7 +141,7 @@ namespace FCTaskProc
 		void Fetch(CMailServerDataExchange de, string file)
 		{
 			de.mw.srcFilepath = file;
-			string path = OutPath(de, de.sOutFolder, EFileType.ftEml, de.nOverwriteExistingFile);
+			string path = Free(OutName(de, de.sOutFolder, EFileType.ftEml), de.nOverwriteExistingFile) ?? throw new IOException("File exists");
 			File.Copy(file, path, true);
 			var fd = FileData(path, file);
 			de.saOutFilesList.Add(new CMessageFileData { m_sFileName = path, m_nFileSize = fd.m_nFileSize, m_nLastModifiedTime = fd.m_nLastModifiedTime, srcFileName = fd.srcFileName, m_sMessageUniqueID = Path.GetFileName(file) });

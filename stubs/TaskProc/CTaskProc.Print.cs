@@ -1,5 +1,4 @@
 // Stand-in for the document engine FCTaskProc (not part of this project): printing without a device.
-// A print job counts the pages that would print; print-to-file writes those pages in the format the printout file's extension names.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,6 +8,7 @@ using static FCTaskProc.ITaskProc;
 
 namespace FCTaskProc
 {
+	// A print job counts the pages that would print; print-to-file writes those pages in the format the printout file's extension names.
 	public partial class CTaskProc
 	{
 		/// <summary>The pages of a file that the settings select: page range, then odd/even pages.</summary>

@@ -133,21 +133,29 @@ namespace FCTaskProc
 			return cb(ref cd);
 		}
 
-		/// <summary>The output path that the caller's macros give for page (1-based) of pages, made unique or freed as the settings say.</summary>
-		string OutPath(CDataExchange de, string folder, EFileType dst, ExistingFileActions efa, int page = 1, int pages = 1)
+		/// <summary>The output path that the caller's macros give; page (1-based) of pages is set when one input gives several files.</summary>
+		string OutName(CDataExchange de, string folder, EFileType dst, int page = 0, int pages = 0)
 		{
 			MacrosWrapper mw = de.mw ?? (de.mw = new MacrosWrapper());
 			if (string.IsNullOrEmpty(mw.srcFilepath))
 				mw.srcFilepath = de.sFile;
 			mw.dstFileExt = Ext(dst);
-			mw.srcFilePage = page;
-			mw.srcFilePages = pages;
+			if (pages > 1)
+			{
+				mw.srcFilePage = page;
+				mw.srcFilePages = pages;
+			}
 			string template = string.IsNullOrEmpty(mw.outFileNameTemplate) ? "{*SrcFilename}{*SrcFileMPageNo}.{*DstFileExt}" : mw.outFileNameTemplate;
 			string name = ExpandMacro?.Invoke(template, mw) ?? mw.Expand(template);
 			if (string.IsNullOrEmpty(folder))
 				folder = Path.GetDirectoryName(Path.GetFullPath(de.sFile));
 			Directory.CreateDirectory(folder);
-			string path = Path.Combine(folder, name);
+			return Path.Combine(folder, name);
+		}
+
+		/// <summary>The path to write: the same once an existing file is removed, a unique one, or null when an existing file is an error.</summary>
+		static string Free(string path, ExistingFileActions efa)
+		{
 			if (!File.Exists(path))
 				return path;
 			switch (efa)
@@ -156,18 +164,18 @@ namespace FCTaskProc
 					File.Delete(path);
 					return path;
 				case ExistingFileActions.EFA_GenerateException:
-					throw new IOException("File exists: " + path);
+					return null;
 			}
-			string stem = Path.Combine(folder, Path.GetFileNameWithoutExtension(name)), ext = Path.GetExtension(name);
+			string stem = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path)), ext = Path.GetExtension(path);
 			for (int i = 1; ; i++)
 				if (!File.Exists(path = $"{stem} ({i}){ext}"))
 					return path;
 		}
 
-		static CFileData FileData(string path, string srcFile = null)
+		static CFileData FileData(string path, string srcFile = null, MacrosWrapper mw = null)
 		{
 			var fi = new FileInfo(path);
-			return new CFileData { m_sFileName = path, m_nFileSize = fi.Length, m_nLastModifiedTime = fi.LastWriteTime, srcFileName = srcFile == null ? null : Path.GetFileName(srcFile) };
+			return new CFileData { m_sFileName = path, m_nFileSize = fi.Length, m_nLastModifiedTime = fi.LastWriteTime, srcFileName = srcFile == null ? null : Path.GetFileName(srcFile), m_MacrosWrapper = mw?.Clone() };
 		}
 
 		/// <summary>0-based page indexes of a range such as "all", "1-3,5", "7-" within pages.</summary>
