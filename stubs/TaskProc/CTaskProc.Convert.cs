@@ -83,7 +83,7 @@ namespace FCTaskProc
 				if (pages.Count == 0)
 					return RC.NoPagesInRange;
 				foreach (var ins in (ops ?? new List<CPerPageAction>()).OfType<CInsertBlankPages>())
-					foreach (var kv in ins.pagesToInsert.OrderByDescending(x => int.Parse(x.Key)))
+					foreach (var kv in (ins.pagesToInsert ?? new Dictionary<string, List<CPageSizeToInsert>>()).OrderByDescending(x => int.Parse(x.Key)))
 						pages.InsertRange(Math.Min(int.Parse(kv.Key), pages.Count), kv.Value.Select(p => p.bUseExistingPageSize && p.nExistingPageIndex < all.Count
 							? new Page { w = all[p.nExistingPageIndex].w, h = all[p.nExistingPageIndex].h }
 							: new Page { w = (double)(p.size?.width ?? 8.27m), h = (double)(p.size?.height ?? 11.69m) }));
