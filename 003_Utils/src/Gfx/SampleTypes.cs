@@ -21,6 +21,7 @@ namespace Utils.Gfx
         Lab = 11,
         KYMC = 12,
         Unknown = 63,
+        ALPHA = 128,
     }
 
     public enum SampleDataType : int

@@ -51,7 +51,7 @@ namespace Utils.Gfx
             if (pixmap.IsIndexed)
             {
                 using (var pal256 = new MemoryPixmap(MemoryPixmap
-                    .RGBA32_2_ByteArray(pixmap.Palette), PixelType.RGBA_32, 256, 1))
+                    .RGBA32_2_ByteArray(pixmap.Palette), PixelType.RGBA_32, 256, 1, 0, null))
                 {
                     Apply(pal256);
                 }

@@ -331,7 +331,7 @@ namespace Utils.Gfx
                 *(ushort*)(rgb) = gs;
                 *(ushort*)(rgb + 1) = gs;
                 *(ushort*)(rgb + 2) = gs;
-                rgb += bypp;
+                rgb = (ushort*)((byte*)rgb + bypp);
             }//for i
         }
 
