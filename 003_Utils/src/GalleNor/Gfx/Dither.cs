@@ -39,8 +39,8 @@ namespace Utils.Gfx
             Type p_type = Type.FloydSteinberg,
             int p_threshold = 127)
         {
-            Debug.Assert(p_width > 0 && p_width <= int.MaxValue);
-            Debug.Assert(!srcPalette.IsNullOrEmpty());
+            System.Diagnostics.Debug.Assert(p_width > 0 && p_width <= int.MaxValue);
+            System.Diagnostics.Debug.Assert(!srcPalette.IsNullOrEmpty());
             this.dpt = dpt;
             this.sbpp = spt.PT_BitsPerPixel();
             this.dbpp = dpt.PT_BitsPerPixel();
