@@ -15,9 +15,7 @@ using Microsoft.Win32;
 using System.Security.Principal;
 using System.ServiceProcess;
 
-using Printing;
-using static Printing.NativeMethods;
-using static Printing.NativePrintMethods;
+using static Utils.NativeMethods;
 
 
 namespace Utils {
