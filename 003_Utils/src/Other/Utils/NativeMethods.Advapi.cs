@@ -64,7 +64,7 @@ namespace Utils
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-		public struct QUERY_SERVICE_CONFIG
+		public class QUERY_SERVICE_CONFIG
 		{
 			public uint dwServiceType;
 			public uint dwStartType;

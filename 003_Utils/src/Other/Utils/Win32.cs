@@ -523,9 +523,9 @@ namespace Utils
         {
             try
             {
-                if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.Vista)
+                if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.WinVista)
                 {
-                    if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.win8_1)
+                    if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.Win81)
                     {
                         if (OSVersionInfo.VersionNumber > OSVersionInfo.WinVersion.Win10  ||
                             (OSVersionInfo.VersionNumber == OSVersionInfo.WinVersion.Win10 && OSVersionInfo.Build >= 15063))      //15063: Windows v10.0.15063
@@ -823,7 +823,7 @@ namespace Utils
         {
             selectedFolder = null;
             bool selectedOk = false;
-            if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.Vista)
+            if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.WinVista)
             {
                 var fc = new Win32.VistaFolderBrowser { Title = title, SelectedFolder = initialFolder, Filter = allFilters, FilterLabel = filterLabel, AllFilesText = allFilesText, AllowMultiselect = false };
                 if (fc.ShowDialog(hwndOwner) == Win32.VistaFolderBrowser.DialogResult.OK)
@@ -852,7 +852,7 @@ namespace Utils
         {
             selectedFolders = null;
             bool selectedOk = false;
-            if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.Vista)
+            if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.WinVista)
             {
                 var fc = new Win32.VistaFolderBrowser { Title = title, SelectedFolder = initialFolder, Filter = allFilters, SelectedFilter = filter, FilterLabel = filterLabel, CustomFilterLabel = customFilterLabel, AllFilesText = allFilesText, AllowMultiselect = true };
                 if (fc.ShowDialog(hwndOwner) == Win32.VistaFolderBrowser.DialogResult.OK)
@@ -885,7 +885,7 @@ namespace Utils
             selectedFile = null;
             filterIndex = 0;
             bool selectedOk = false;
-            if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.Vista)
+            if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.WinVista)
             {
                 var fc = new Win32.VistaFileSaveDialogWithExtraButton { ButtonText = buttonText, OnButtonClicked = OnButtonClicked };
                 if (!string.IsNullOrEmpty(title)) fc.Title = title;
@@ -1023,7 +1023,7 @@ namespace Utils
 
         #region Registry
 
-        public static bool RegKeyExists(RegistryHive hive, string path, RegistryView regView)
+        public static bool RegKeyExists(RegistryHive hive, string path, RegistryView regView = RegistryView.Default)
         {
             try
             {
@@ -1048,7 +1048,7 @@ namespace Utils
             return RegistryValueKind.Unknown;
         }
 
-        public static object RegGetValue(RegistryHive hive, string path, string name, object defaultValue, RegistryView regView)
+        public static object RegGetValue(RegistryHive hive, string path, string name, object defaultValue, RegistryView regView = RegistryView.Default)
         {
             try
             {
@@ -1071,7 +1071,7 @@ namespace Utils
             return r;
         }
 
-        public static string RegGetStringOrExpandString(RegistryHive hive, string path, string name, string defaultValue, RegistryView regView)
+        public static string RegGetStringOrExpandString(RegistryHive hive, string path, string name, string defaultValue, RegistryView regView = RegistryView.Default)
         {
             try
             {
@@ -1910,7 +1910,7 @@ namespace Utils
             string mime = "application/unknown";
             try
             {
-                var regKey = Registry.ClassesRoot.OpenSubKey(ext.StartsWith('.') ? ext : '.' + ext);
+                var regKey = Registry.ClassesRoot.OpenSubKey(ext.StartsWith(".") ? ext : "." + ext);
                 if (regKey != null && regKey.GetValue("Content Type") != null)
                 {
                     mime = regKey.GetValue("Content Type").ToString();
@@ -1931,7 +1931,7 @@ namespace Utils
             bool remote = false;
             if (NativeMethods.GetSystemMetrics(NativeMethods.SM_REMOTESESSION) != 0)
                 remote = true;
-            else if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.Vista)
+            else if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.WinVista)
             {
                 // GetSystemMetrics(SM_REMOTESESSION) does not work with fast user switching or with the Remote Assistance feature because the user is already logged on to the console session.
                 // HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Terminal Server\GlassSessionId. It matches the session ID of the user that is logged onto the console.
@@ -1952,7 +1952,7 @@ namespace Utils
             string name = Environment.GetEnvironmentVariable("SESSIONNAME");
             if (!name.IsNullOrEmpty()) return name;
 
-            if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.Vista && WTSQuerySessionInformation(System.IntPtr.Zero, -1, 6, out name, out _)) // -1: current session; 6: WTSWinStationName
+            if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.WinVista && WTSQuerySessionInformation(System.IntPtr.Zero, -1, 6, out name, out _)) // -1: current session; 6: WTSWinStationName
                 return name;
             return "";
         }
