@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Utils;
-using Utils.Measurement;
+using static Utils.Measurement;
 
 namespace TaskProcessor.Communicator
 {

@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 
-using Scripting;
 
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Utils.XAML;
 
 namespace Utils.Localization
 {

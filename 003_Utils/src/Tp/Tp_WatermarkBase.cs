@@ -4,7 +4,6 @@ using System.Windows;
 
 using Utils;
 using System.Drawing;
-using GalleNor.Converters;
 
 using System.Xml.Serialization;
 

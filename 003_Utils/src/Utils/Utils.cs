@@ -1,4 +1,3 @@
-using FCUtils;
 using SharpCompress.Readers;
 using System;
 using System.Collections.Concurrent;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing.Printing;
 using System.Linq;
+using Utils;
 
 using Microsoft.Win32;
 using System.ServiceProcess;

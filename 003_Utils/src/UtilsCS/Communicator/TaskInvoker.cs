@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using Utils;
 using Utils.Controls;
 using static Utils.Controls.Tp_DataStructExtender;
-using static Utils.Localization;
+using Utils.Localization;
 
 namespace TaskProcessor.Communicator
 {

@@ -11,7 +11,7 @@ using Utils.Compression;
 namespace Utils
 {
 	[DebuggerDisplay( "Sections: {GetSectionCount()}" )]
-	public class IniFile : IniFileBase
+	public class IniFile : IniFileBase, System.Collections.IEnumerable
 	{
 		public Encoding Encoding { get; set; } = Encoding.Unicode;
 
@@ -252,6 +252,8 @@ namespace Utils
 
 		public ulong GetULong( string section, string name, ulong defValue, int index = 0 ) => (ulong)GetLong( section, name, (long)defValue, index );
 
+		public int GetInt( string section, string name ) => GetInt( section, name, 0 );
+
 		public int GetInt( string section, string name, int defValue, int index = 0 ) => (int)GetLong( section, name, defValue, index );
 
 		public int? GetInt( string section, string name, int? defValue, int index = 0 )
@@ -294,6 +296,8 @@ namespace Utils
 			return list;
 		}
 
+		public T GetEnum<T>( string section, string name ) where T : struct, Enum => GetEnum( section, name, default( T ) );
+
 		public T GetEnum<T>( string section, string name, T defValue, int index = 0 )
 			where T : struct, Enum
 		{
@@ -330,6 +334,8 @@ namespace Utils
 		}
 
 
+		public bool GetBool( string section, string name ) => GetBool( section, name, false );
+
 		public bool GetBool( string section, string name, bool defValue, int index = 0 )
 		{
 			var val = FindExisting( section, name, index );
@@ -364,6 +370,8 @@ namespace Utils
 			catch { }
 			return null;
 		}
+
+		public decimal GetFloat( string section, string name ) => GetFloat( section, name, 0m );
 
 		public decimal GetFloat( string section, string name, decimal defValue, int index = 0 )
 		{
@@ -678,6 +686,11 @@ namespace Utils
 				val.value = value;
 			}
 		}
+
+		// for collection initialisers: new IniFile { { "Query", "Verb", "PrintFile" } }
+		public void Add( string section, string name, object value ) => SetValue( section, name, value );
+
+		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => body.Values.GetEnumerator();
 
 		public void SetValue( string section, string name, object value, int index = 0 )
 		{

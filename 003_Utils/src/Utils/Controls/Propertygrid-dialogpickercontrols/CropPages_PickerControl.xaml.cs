@@ -8,11 +8,9 @@ using Utils.Properties;
 using Utils.Types;
 using Utils.XamlUtils;
 using static Utils.Measurement;
-using X360.IO;
 
 using static Utils.Dbg;
 using static Utils.Misc;
-using static Utils.Objects;
 
 using static Utils.Other;
 

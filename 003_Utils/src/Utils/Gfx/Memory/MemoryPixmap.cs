@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
-using Utils.Objects;
-using Utils.Reflection;
 
 namespace Utils.Gfx
 {
