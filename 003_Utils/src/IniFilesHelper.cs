@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Utils;
-using static Utils.Misc;
-using static Utils.Logger;
 
 namespace TaskProcessor.Communicator
 {
