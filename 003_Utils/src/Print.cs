@@ -65,7 +65,7 @@ public class Printer : TaskInvoker
         string title = fileLength == 0 ? $"Print \"{fs.filepath.ShortenPathUsingMacros()}\" to \"{ps.PrinterName}\"" :
             $"Print {fileLength.ByteSize2ShortString()} \"{fs.filepath.ShortenPathUsingMacros()}\" to \"{ps.PrinterName}\"";
         RC rc = RC.UndefinedError;
-        var logtl = log?.RedirectOutputTo(log?.NewRec(title));
+        var logtl = log?.RedirectOutputTo(log?.NewRec(title, "?"));
 
         try
         {

@@ -1,5 +1,6 @@
 using System.Text;
 using Utils;
+using Gfx = Utils.Gfx;
 
 namespace TaskProcessor.Communicator
 {

@@ -4,6 +4,7 @@ using System.Text;
 using System.Windows;
 
 using Utils;
+using ZXing;
 using System.Xml.Serialization;
 using System.Drawing;
 
@@ -59,7 +60,7 @@ namespace TaskProcessor.Communicator
         /// This should be overridden to load additional settings
         /// Make sure to call to Tp_Base.Get in your override
         /// </summary>
-        public override void Get(IniFile ini, string section, string name)
+        public override void Get(IniFile ini, string section, string name = "")
         {
             base.Get(ini, section, name);
 
@@ -80,7 +81,7 @@ namespace TaskProcessor.Communicator
         /// This should be overridden to save additional settings
         /// Make sure to call to Tp_Base.Set in your override
         /// </summary>
-        public override void Set(IniFile ini, string section, string name)
+        public override void Set(IniFile ini, string section, string name = "")
         {
             base.Set(ini, section, name);
 

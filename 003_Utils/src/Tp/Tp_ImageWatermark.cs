@@ -42,7 +42,7 @@ namespace TaskProcessor.Communicator
         /// This should be overridden to load additional settings
         /// Make sure to call to Tp_Base.Get in your override
         /// </summary>
-        public override void Get(IniFile ini, string section, string name)
+        public override void Get(IniFile ini, string section, string name = "")
         {
             base.Get(ini, section, name);
             imagePath = ini.GetString(section, "ImagePath");
@@ -54,7 +54,7 @@ namespace TaskProcessor.Communicator
         /// This should be overridden to save additional settings
         /// Make sure to call to Tp_Base.Set in your override
         /// </summary>
-        public override void Set(IniFile ini, string section, string name)
+        public override void Set(IniFile ini, string section, string name = "")
         {
             base.Set(ini, section, name);
 

@@ -75,7 +75,7 @@ namespace TaskProcessor.Communicator
         /// This should be overridden to load additional settings
         /// Make sure to call to Tp_Base.Get in your override
         /// </summary>
-        public override void Get(IniFile ini, string section, string name)
+        public override void Get(IniFile ini, string section, string name = "")
         {
             base.Get(ini, section, name);
 
@@ -107,14 +107,14 @@ namespace TaskProcessor.Communicator
         /// This should be overridden to save additional settings
         /// Make sure to call to Tp_Base.Set in your override
         /// </summary>
-        public override void Set(IniFile ini, string section, string name)
+        public override void Set(IniFile ini, string section, string name = "")
         {
             base.Set(ini, section, name);
 
             ini.SetBool(section, "Enabled", enabled);
             ini.SetString(section, "PageRange", pageRange);
             ini.SetInt(section, "PageRangeSelection", (int)pageRangeSelection);
-            ini.SetUInt(section, "BackgroundColor", backgroundColor, "{0:X8}");
+            ini.SetUInt(section, "BackgroundColor", backgroundColor, 0, "{0:X8}");
             ini.SetInt(section, "RotationAngle", rotationAngle);
             ini.SetBool(section, "RotationClockwise", rotationClockwise);
             ini.SetInt(section, "HorPos", (int)horPos);

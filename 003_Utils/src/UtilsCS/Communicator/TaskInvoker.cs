@@ -4,6 +4,7 @@ using System.Linq;
 using System.Globalization;
 using System.Collections.Generic;
 using Utils;
+using Gfx = Utils.Gfx;
 using Utils.Controls;
 using static Utils.Controls.Tp_DataStructExtender;
 using Utils.Localization;

@@ -52,7 +52,7 @@ namespace TaskProcessor.Communicator
             };
         }
 
-        public override void Get(IniFile ini, string section, string name)
+        public override void Get(IniFile ini, string section, string name = "")
         {
             pageRange  = ini.GetString(section, "PageRange",  "all");
             command    = (Command)ini.GetInt(section, "Command",  (int)Command.FillRectangle);
@@ -72,7 +72,7 @@ namespace TaskProcessor.Communicator
             zOrderForeground = ini.GetBool(section, "ZOrderForeground", true);
         }
 
-        public override void Set(IniFile ini, string section, string name)
+        public override void Set(IniFile ini, string section, string name = "")
         {
             ini.SetString(section, "PageRange",  pageRange);
             ini.SetInt   (section, "Command",    (int)command);

@@ -65,7 +65,7 @@ namespace TaskProcessor.Communicator
 
         #region Ini file access
 
-        public override void Get(IniFile ini, string section, string name)
+        public override void Get(IniFile ini, string section, string name = "")
         {
             enabled   = ini.GetBool(section, Utils.StringExtensions.CapitalizeFirstLetter("enabled"), false);
             algorithm = (Algorithm)ini.GetInt(section, Utils.StringExtensions.CapitalizeFirstLetter("algorithm"), (int)Algorithm.LeastLoadedPrinter);
@@ -89,7 +89,7 @@ namespace TaskProcessor.Communicator
             }
         }
 
-        public override void Set(IniFile ini, string section, string name)
+        public override void Set(IniFile ini, string section, string name = "")
         {
             ini.SetBool(section, Utils.StringExtensions.CapitalizeFirstLetter("enabled"), enabled);
             ini.SetInt(section, Utils.StringExtensions.CapitalizeFirstLetter("algorithm"), (int)algorithm);
