@@ -30,6 +30,9 @@ public class Printer : TaskInvoker
     public string Def_AttachmentsCoverPagePageTemplate = "Blank";
     public string Def_FailedFilePlaceholderTemplate = "Failed file placeholder";
 
+    // engine that renders the HTML report page
+    public HelperId printReportHelperId = HelperId.EOPdf;
+
     public string CoverPageTemplate { get; set; } = "";
     public string EndCoverPageTemplate { get; set; } = "";
     public string FolderCoverPageTemplate { get; set; } = "";
@@ -169,7 +172,7 @@ public class Printer : TaskInvoker
         if (executorDoing) return RC.ProcessBusy;
 
         RC rc = RC.UndefinedError;
-        var logtl = log?.RedirectOutputTo(log?.NewRec($"Single-print-job: Print file list to \"{ps.PrinterName}\""));
+        var logtl = log?.RedirectOutputTo(log?.NewRec($"Single-print-job: Print file list to \"{ps.PrinterName}\"", "?"));
         try
         {
             IniFile ini = new IniFile
@@ -247,7 +250,7 @@ public class Printer : TaskInvoker
         if (executorDoing) return RC.ProcessBusy;
 
         RC rc = RC.UndefinedError;
-        var logtl = log?.RedirectOutputTo(log?.NewRec($"Single-print-job: Print file list as collage to \"{ps.PrinterName}\""));
+        var logtl = log?.RedirectOutputTo(log?.NewRec($"Single-print-job: Print file list as collage to \"{ps.PrinterName}\"", "?"));
         try
         {
             IniFile ini = new IniFile
@@ -367,7 +370,7 @@ public class Printer : TaskInvoker
         bool cover = (PrintCoverPage || PrintEndCoverPage) && this.CoverInTheSamePrintJob;
 
         bool printAttachments = false;
-        if (ps.printAttachments != PrintAttachmentsFlag.PrintNone && ps.attachmentsInTheSamePrintJob)
+        if (ps.printAttachments != PrintAttachments.Ignore && ps.attachmentsInTheSamePrintJob)
         {
             fileInfo.GetFileType(fs.filepath, out FileType srcFileType, false);
             if (FilesInfo.CanHasAttachments(srcFileType))
@@ -378,7 +381,7 @@ public class Printer : TaskInvoker
             return false;
 
         SinglePrintJob spj = null;
-        var logtl = log?.RedirectOutputTo(log?.NewRec($"Print \"{fs.filepath.ShortenPathUsingMacros()}\" to \"{ps.PrinterName}\""));
+        var logtl = log?.RedirectOutputTo(log?.NewRec($"Print \"{fs.filepath.ShortenPathUsingMacros()}\" to \"{ps.PrinterName}\"", "?"));
         try
         {
             log?.Warning($"Print as single print job due to: cover={cover}, attachments={printAttachments}");
@@ -717,7 +720,7 @@ public class Printer : TaskInvoker
             newset.SetInt("P_Save", "SourceTrayID", (int)ps.paperSourceForDocument);
         else
             newset.SetInt("P_Save", "SourceTrayID", (int)ps.paperSourceForReport);
-        newset.SetInt("P_Save", "DuplexMode", (int)Duplex.DoubleSided_LongEdge);
+        newset.SetInt("P_Save", "DuplexMode", (int)DuplexMode.Vertical);
 
         {
             newset.SetString("P_Save", "SetHelper_Html", printReportHelperId.ToString());

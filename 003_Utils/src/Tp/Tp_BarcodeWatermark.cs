@@ -4,7 +4,6 @@ using System.Text;
 using System.Windows;
 
 using Utils;
-using ZXing;
 using System.Xml.Serialization;
 using System.Drawing;
 

@@ -194,7 +194,7 @@ namespace TaskProcessor.Communicator
 
             lst.AddMacrosPicker(g, section, "NewFileBookmarksTitleTemplate", T._("New file bookmarks title template"),
                 from.GetString(section, "NewFileBookmarksTitleTemplate", ""), "",
-                MacrosWrapper.Get_OutFilepathTemplate_MacroList()).
+                MacrosWrapper.Get_OutFilepathTemplate_MacroList(true, false, false)).
                 HelpTooltip = T._("Use the filenames of source files as bookmarks");
 
             lst.AddBool(g, section, "UseAnnotationInsteadOfWatermark", T._("Use annotation instead of watermark"),

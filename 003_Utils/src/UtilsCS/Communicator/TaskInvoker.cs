@@ -11,7 +11,7 @@ using Utils.Localization;
 
 namespace TaskProcessor.Communicator
 {
-	public class TaskInvoker : Communicator
+	public partial class TaskInvoker : Communicator
 	{
         #region Properties
 
