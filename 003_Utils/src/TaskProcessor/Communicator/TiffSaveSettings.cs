@@ -29,8 +29,8 @@ namespace TaskProcessor.Communicator
             PictureFormat = PictureFormat.TIFF;
             PixelType = DefPixelType = PixelType.RGB24;
             FlateCompressionLevel = 70;
-            MultipageType = MultipageType.AsIs;
-            SplitMode = SplitMode.ByPages;
+            MultipageType = Utils.MultipageType.AsIs;
+            SplitMode = Utils.SplitMode.ByPages;
             InsertTo = -1;
             DefaultCombineFile = CombineFile = "Combined.tif";
 
