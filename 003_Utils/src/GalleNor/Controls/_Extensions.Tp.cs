@@ -10,7 +10,7 @@ using Utils.Localization;
 
 namespace Utils.Controls
 {
-	public static class Tp_DataStructExtender
+	public static partial class Tp_DataStructExtender
 	{
 		static public List<Tuple<string, int>> Dict2IniUIList(Dictionary<int, string> from, int? exclude)
 		{
