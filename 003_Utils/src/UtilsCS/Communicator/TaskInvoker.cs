@@ -34,7 +34,7 @@ namespace TaskProcessor.Communicator
 		internal List<string> extractIncludeMask = new List<string> { "*.*" };
 		internal List<string> extractExcludeMask;
 		public SortAttachments sortAttachments = SortAttachments.Name;
-		public UnknownAttachmentAction unknownAttachmentAction = UnknownAttachmentAction.SkipFile;
+		public UnknownAttachmentAction unknownAttachmentAction = UnknownAttachmentAction.Ignore;
 		public string placeholderPath = "Filename";
 		public List<string> insertPlaceholderInsteadOfAttachmentByMask;
 		public Tp_CopyAttachmentsByMask copyAttachmentsByMask = new Tp_CopyAttachmentsByMask();
@@ -1626,14 +1626,14 @@ namespace TaskProcessor.Communicator
 			sortAttachments = (SortAttachments)ini.GetInt(section, "SortAttachments",         (int)SortAttachments.Name);
 			extractIncludeMask = ini.GetStringList(section, "ExtractIncludeMask", new List<string>{"*.*"});
 			extractExcludeMask = ini.GetStringList(section, "ExtractExcludeMask",         null);
-			unknownAttachmentAction    = (UnknownAttachmentAction)ini.GetInt(section, "UnknownAttachmentAction",     (int)UnknownAttachmentAction.SkipFile);
+			unknownAttachmentAction    = (UnknownAttachmentAction)ini.GetInt(section, "UnknownAttachmentAction",     (int)UnknownAttachmentAction.Ignore);
 			placeholderPath            = ini.GetString(section, "PlaceholderPath", "Filename");
 			insertPlaceholderInsteadOfAttachmentByMask = ini.GetStringList("Attachments", "insertPlaceholderInsteadOfAttachmentByMask", null);
 			copyAttachmentsByMask.Get(ini, "Attachments");
 
 			killHangingProcesses = ini.GetBool(section, "KillHangingProcesses", true);
 			useInternalEnginesWheneverPossible = ini.GetBool(section, "UseInternalEnginesWheneverPossible", false);
-			unresolvedMacros = (WhatToDoWithUnresolvedMacros)ini.GetInt(section, "UnresolvedMacros", (int)WhatToDoWithUnresolvedMacros.ContinueProcessing);
+			unresolvedMacros = (WhatToDoWithUnresolvedMacros)ini.GetInt(section, "UnresolvedMacros", (int)WhatToDoWithUnresolvedMacros.LeaveTheMacroName);
 		}
 
 

@@ -46,7 +46,7 @@ namespace TaskProcessor.Communicator
 						LocalizedEnums.NamesOf<SortAttachments>(LocalizedEnums.GetNameOf_SortAttachments));
 					break;
 				case "UnknownAttachmentAction":
-					lst.AddListBox(group, sect, entry, T._("Unknown attachment action"), from.GetInt(sect, entry, (int)UnknownAttachmentAction.SkipFile), (int)UnknownAttachmentAction.SkipFile,
+					lst.AddListBox(group, sect, entry, T._("Unknown attachment action"), from.GetInt(sect, entry, (int)UnknownAttachmentAction.Ignore), (int)UnknownAttachmentAction.Ignore,
 						LocalizedEnums.NamesOf<UnknownAttachmentAction>(x => x.ToString().SplitToWordsByCamelCase()));
 					break;
 				case "PlaceholderPath":
