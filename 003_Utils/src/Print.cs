@@ -669,7 +669,7 @@ public class Printer : TaskInvoker
                 foreach (var item in NeedInstallApps[fileType])
                 {
                     needApp = item.Item1;
-                    rc = item.Item2 == AppStatus.WrongVersion ? RC.NeedNewHelperVersion : RC.NeedHelperInstall;
+                    rc = item.Item2 == AppStatus.WrongVersion ? RC.UnsupportedAppVersion : RC.ApplicationIsNotInstalled;
                     break;
                 }
             }

@@ -165,7 +165,7 @@ namespace TaskProcessor.Communicator
                 var thisDocumentHasCoverPage = tpp.PrintCoverPage;
                 if (thisDocumentHasCoverPage)
                 {
-                    rc = CreateCoverPage(thisIsMainDocument ? CoverPageType.Document : CoverPageType.Attachment, thisFileSourcePath, htmlTemplate_coverPage, separateSettings, out beginCoverSect);
+                    rc = CreateCoverPage(thisIsMainDocument ? CoverPageType.Cover : CoverPageType.AttachmentCover, thisFileSourcePath, htmlTemplate_coverPage, separateSettings, out beginCoverSect);
                     if (rc != RC.Ok)
                         return rc;
                 }
@@ -280,7 +280,7 @@ namespace TaskProcessor.Communicator
                 }
                 if (tpp.PrintEndCoverPage)
                 {
-                    rc = CreateCoverPage(thisIsMainDocument ? CoverPageType.EndDocument : CoverPageType.EndAttachment, thisFileSourcePath, htmlTemplate_endCoverPage, separateSettings, out endCoverSect);
+                    rc = CreateCoverPage(thisIsMainDocument ? CoverPageType.EndCover : CoverPageType.AttachmentEndCover, thisFileSourcePath, htmlTemplate_endCoverPage, separateSettings, out endCoverSect);
                     if (rc != RC.Ok)
                         return rc;
                 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Utils;
-using Utils.Measurement;
+using static Utils.Measurement;
 
 namespace TaskProcessor.Communicator
 {
@@ -651,7 +651,7 @@ namespace TaskProcessor.Communicator
 			deleteEmptySubfolders		= ini.GetBool(section, "DeleteEmptySubfolders");
 			keepOriginalSubfolders		= ini.GetBool(section, "KeepOriginalSubfolders", true);
 			sslMode						= (SslMode)ini.GetInt(section, "SslMode", (int)SslMode.Explicit);
-			existingFileMode			= (ExistingFileMode)ini.GetInt(section, "ExistingFileActions", (int)ExistingFileMode.AddUnique);
+			existingFileMode			= (ExistingFileMode)ini.GetInt(section, "ExistingFileActions", (int)ExistingFileMode.CreateNewFile);
 			authentication				= (SFtpAuthentication)ini.GetInt(section, "Authentication", (int)SFtpAuthentication.UsernameAndPassword);
 			keyFile						= ini.GetString(section, "KeyFile");
 			keyFilePassword				= ini.GetEncryptedString(section, "KeyFilePassword");

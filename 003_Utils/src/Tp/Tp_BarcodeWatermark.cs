@@ -4,6 +4,7 @@ using System.Text;
 using System.Windows;
 
 using Utils;
+using BarcodeFormat = ZXing.BarcodeFormat;
 using System.Xml.Serialization;
 using System.Drawing;
 

@@ -15,7 +15,7 @@ namespace TaskProcessor.Communicator
         #region ====== implementation ====
         public bool enabled;
         public string   pageRange = "all";
-        public PageRangeSelection pageRangeSelection = PageRangeSelection.AllPages;
+        public PageRangeSelection pageRangeSelection = PageRangeSelection.All;
         public Position horPos = Position.super;
         public Position verPos = Position.super;
 
@@ -86,12 +86,12 @@ namespace TaskProcessor.Communicator
             backgroundColor = ini.GetUInt(section, "BackgroundColor", defBackgroundColor);
             rotationAngle = ini.GetInt(section, "RotationAngle");
             rotationClockwise = ini.GetBool(section, "RotationClockwise", true);
-            horPos = (Position)ini.GetInt(section, "HorPos", (int)Position.central);
-            verPos = (Position)ini.GetInt(section, "VerPos", (int)Position.central);
+            horPos = (Position)ini.GetInt(section, "HorPos", (int)Position.center);
+            verPos = (Position)ini.GetInt(section, "VerPos", (int)Position.center);
             horOffset = ini.GetFloat(section, "HorOffset");
             verOffset = ini.GetFloat(section, "VerOffset");
             boxWidth = ini.GetFloat(section, "Size");
-            units = (Measurement.Unit)ini.GetInt(section, "Units", (int)Measurement.Unit.Points);
+            units = (Measurement.Unit)ini.GetInt(section, "Units", (int)Measurement.Unit.Point_72i);
             zOrderForeground = ini.GetBool(section, "ZOrderForeground", true);
             url = ini.GetString(section, "Url", null);
             setOpacity = ini.GetBool(section, "SetOpacity");

@@ -73,7 +73,7 @@ namespace TaskProcessor.Communicator
         public        Dictionary<string, int>                                              trayIdForPages = new Dictionary<string, int>();
         public        Dictionary<string, int>                                              colorModeForPages = new Dictionary<string, int>();
         public        Dictionary<Utils.FileType, Tuple<Utils.HelperId/*choice*/, bool/*set*/>> helperPreferences = new Dictionary<Utils.FileType, Tuple<Utils.HelperId, bool>>();
-        public        Utils.CoverPageMode                                                  coverPageMode = Utils.CoverPageMode.PerDocument;
+        public        Utils.CoverPageMode                                                  coverPageMode = Utils.CoverPageMode.OneCoverForAllCopies;
         public        Tp_PagesCollage                                                      pagesCollage = new Tp_PagesCollage();
         public        bool                                                                 msg_pageBreakAfterMessageHeader;
         public        Utils.ScaleMode                                                      excel_scaleMode = Utils.ScaleMode.AsIs;
@@ -306,8 +306,8 @@ namespace TaskProcessor.Communicator
             data.GetDefaultColumnValue = (int columnIdx) => {
                 switch (columnIdx)
                 {
-                    case 1: return ((int)Utils.Position.Center).ToString(); // default Hor position
-                    case 2: return ((int)Utils.Position.Center).ToString(); // default Ver position
+                    case 1: return ((int)Utils.Position.center).ToString(); // default Hor position
+                    case 2: return ((int)Utils.Position.center).ToString(); // default Ver position
                     default: return "";
                 }
             };
@@ -322,8 +322,8 @@ namespace TaskProcessor.Communicator
                         pa.alignments.Add(new Tp_PageAlignment.Alignment
                         {
                             pageRange = r.Value[0],
-                            horPos = (Utils.Position)(int.TryParse(r.Value[1], out var val) ? val : (int)Utils.Position.Center),
-                            verPos = (Utils.Position)(int.TryParse(r.Value[2], out var val1) ? val1 : (int)Utils.Position.Center),
+                            horPos = (Utils.Position)(int.TryParse(r.Value[1], out var val) ? val : (int)Utils.Position.center),
+                            verPos = (Utils.Position)(int.TryParse(r.Value[2], out var val1) ? val1 : (int)Utils.Position.center),
                         });
                         ++count;
                     }
@@ -566,7 +566,7 @@ namespace TaskProcessor.Communicator
             var coverInTheSamePrintJob = lst.AddBool(gr_sp, "Interface", "CoverInTheSamePrintJob", Utils.Localization.T._("In the same print job with document"), from.GetBool("Interface", "CoverInTheSamePrintJob", false), false
                 );
             coverInTheSamePrintJob.HelpTooltip = Utils.Localization.T._("Print service pages in the same print job as the document. Otherwise, service pages will be processed as separate print jobs");
-            lst.AddListBox(gr_sp, "Print", "CoverPageMode", Utils.Localization.T._("Cover page mode"), from.GetInt("Print", "CoverPageMode", (int)Utils.CoverPageMode.PerDocument), (int)Utils.CoverPageMode.PerDocument, Utils.LocalizedEnums.NamesOf(Utils.LocalizedEnums.GetNameOf_CoverPageMode)
+            lst.AddListBox(gr_sp, "Print", "CoverPageMode", Utils.Localization.T._("Cover page mode"), from.GetInt("Print", "CoverPageMode", (int)Utils.CoverPageMode.OneCoverForAllCopies), (int)Utils.CoverPageMode.OneCoverForAllCopies, Utils.LocalizedEnums.NamesOf(Utils.LocalizedEnums.GetNameOf_CoverPageMode)
                 ).HelpTooltip = Utils.Localization.T._("Insert cover pages either between each document plus all its copies or between each copy");
             Utils.Controls.Tp_DataStructExtender.AddCoverPageTemplate(lst, gr_sp, "Interface", "CoverPageTemplate", Utils.Localization.T._("Cover page template"), from.GetString("Interface", "CoverPageTemplate", defaultCoverPageTemplate), defaultCoverPageTemplate, tpp.EnumCoverPages()?.ToList(), dialogParentWindow, coverPageDesignerBlueTheme: coverPageDesigner_BlueTheme
                 ).HelpTooltip = Utils.Localization.T._("Set a cover page template with various page layouts, or select your file to be used as a cover page");
@@ -949,7 +949,7 @@ namespace TaskProcessor.Communicator
             if (!ini.GetBool("General", "CanUseTaskLauncher", true))
             {
                 ini.EnumNames(section, /*startswith*/"SetHelper_")?.ForEach((string name) => {
-                    if (name.Length >= 12 && tpp.fileInfo.GetFileType("A." + name.Substring(10), out Utils.FileType t) == Utils.ErrorCode.Ok)
+                    if (name.Length >= 12 && tpp.fileInfo.GetFileType("A." + name.Substring(10), out Utils.FileType t) == Utils.RC.Ok)
                     {
                         var choice = ini.GetEnum<Utils.HelperId>(section, name);
                         bool set = ini.GetBool(section, name, true, 1);
@@ -960,7 +960,7 @@ namespace TaskProcessor.Communicator
             else
             {
                 ini.EnumNames(section, /*startswith*/"SetHelper_")?.ForEach((string name) => {
-                    if (name.Length >= 12 && tpp.fileInfo.GetFileType("A." + name.Substring(10), out Utils.FileType t) == Utils.ErrorCode.Ok && tpp.AvailablePrintFormats.ContainsKey(t))
+                    if (name.Length >= 12 && tpp.fileInfo.GetFileType("A." + name.Substring(10), out Utils.FileType t) == Utils.RC.Ok && tpp.AvailablePrintFormats.ContainsKey(t))
                     {
                         var choice = ini.GetEnum<Utils.HelperId>(section, name);
                         bool set = ini.GetBool(section, name, true, 1);

@@ -12,6 +12,7 @@ using Utils.IO;
 using Utils.Localization;
 using Utils.Gfx;
 using TaskProcessor.Communicator;
+using BarcodeFormat = ZXing.BarcodeFormat;
 using static Utils.NativeMethods;
 using static Utils.Gfx.GfxExtensions;
 
@@ -252,7 +253,7 @@ namespace Utils.Controls {
 				IsEnabled = false;
 				try {
 					RC rc = CreateBarcodeAsPngFile(out string imageFilepath, out string detailedInfo, data);
-					if(rc == RC.OK) {
+					if(rc == RC.Ok) {
 						BitmapImage bmp = Func.BitmapImageFromFile(imageFilepath);
 						Preview_img.MaxWidth = PreviewColumnUsefulWidth();
 						Preview_img.MaxHeight = PreviewColumnUsefulHeight();
@@ -312,7 +313,7 @@ namespace Utils.Controls {
 				tpc.existingFileActions = backupEfa;
 				tpc.EditOperSettings = backupIni;
 
-				if(rc != RC.OK) {
+				if(rc != RC.Ok) {
 					try {
 						using(MemoryStream ms = new MemoryStream(tpc.MemoryLogAsString().ToUtf8ByteArray())) {
 							string detailedInfo = "";

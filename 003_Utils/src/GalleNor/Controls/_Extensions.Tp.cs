@@ -190,7 +190,7 @@ namespace Utils.Controls
 			lst.AddListBox(groupName, section, "SslMode", T._("TLS/SSL mode"), (int) ims.sslMode, null, names);
 
 			lst.AddString(groupName, section, "Server", T._("Incoming server"), ims.server, null);
-			var names2 = new List<Tuple<string, int>> { new Tuple<string, int>(T._("Username and password"), 4), new Tuple<string, int>(T._("OAuth20"), (int)TaskProcessor.Communicator.Tp_IncomingEMailSettings.Authentication.OAuth20) };
+			var names2 = new List<Tuple<string, int>> { new Tuple<string, int>(T._("Username and password"), 4), new Tuple<string, int>(T._("OAuth20"), (int)TaskProcessor.Communicator.Authentication.OAuth20) };
 			lst.AddListBox(groupName, section, "Authentication", T._("Authentication"), (int) ims.authentication, null, names2);
 			lst.AddString(groupName, section, "UserName", T._("User name"), ims.userName, null);
 			lst.AddPasswordEdit(groupName, section, "Password", T._("Password"), ims.password, null);

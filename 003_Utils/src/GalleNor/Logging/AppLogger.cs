@@ -72,8 +72,8 @@ namespace Utils
 
         public void LoadSetting(IniFile ini, string section)
         {
-            VerbosityLevel          = (IXLogger.Verbosity)ini.GetInt(    section, en_Verbosity, (int)IXLogger.Verbosity.MAX, 0);
-            ClearLogEvent           = (FileLogger.ClearLogfileEvent)ini.GetInt(section, en_ClearEvent, (int)ClearLogfileEvent.FILE_SIZE_EXCEEDS, 0);
+            VerbosityLevel          = (IXLogger.Verbosity)ini.GetInt(    section, en_Verbosity, (int)IXLogger.Verbosity.Trace, 0);
+            ClearLogEvent           = (FileLogger.ClearLogfileEvent)ini.GetInt(section, en_ClearEvent, (int)ClearLogfileEvent.FileSizeLimitExceed, 0);
             SizeLimit               = ini.GetLong(       section, en_SizeLimit, Def_SizeLimit, 0);
             HistorySize             = ini.GetInt(        section, en_HistorySize, Def_HistorySize, 0);
             LogFolderTemplate       = ini.GetString(     section, en_LogFolderTemplate, Def_LogFolderTemplate, 0);
@@ -96,14 +96,14 @@ namespace Utils
                 return mb == 0 ? 1 : mb;
             }
             lst.AddListBox(   groupName, section, en_Verbosity, T._("Verbosity level", "Context: Logging type: Verbosity level: Verbose, Normal, Laconic"),
-                                                                                                      (int)from.GetInt(section, en_Verbosity, (int)IXLogger.Verbosity.MAX, 0),
-                                                                                                                 (int)IXLogger.Verbosity.MAX, LocalizedEnums.NamesOf<IXLogger.Verbosity>(LocalizedEnums.GetNameOf_LogVerbosity))
+                                                                                                      (int)from.GetInt(section, en_Verbosity, (int)IXLogger.Verbosity.Trace, 0),
+                                                                                                                 (int)IXLogger.Verbosity.Trace, LocalizedEnums.NamesOf<IXLogger.Verbosity>(LocalizedEnums.GetNameOf_LogVerbosity))
                 .HelpTooltip = T._("Select the type of log created by the program. You can select between \"Verbose\", \"Regular\", and \"Laconic\"");
 
-            lst.AddListBox(   groupName, section, en_ClearEvent, T._("Create new log file after"),  (int)from.GetInt(section, en_ClearEvent, (int)ClearLogfileEvent.FILE_SIZE_EXCEEDS, 0),
-                                                                                                                 (int)ClearLogfileEvent.FILE_SIZE_EXCEEDS, new List<Tuple<string,int>>() {
-                                                                                                                    Tuple.Create(T._("File size limit exceeds", "Context: Create new log file after"), (int)ClearLogfileEvent.FILE_SIZE_EXCEEDS),
-                                                                                                                    Tuple.Create(T._("Every day"),                                          (int)ClearLogfileEvent.EVERY_DAY)})
+            lst.AddListBox(   groupName, section, en_ClearEvent, T._("Create new log file after"),  (int)from.GetInt(section, en_ClearEvent, (int)ClearLogfileEvent.FileSizeLimitExceed, 0),
+                                                                                                                 (int)ClearLogfileEvent.FileSizeLimitExceed, new List<Tuple<string,int>>() {
+                                                                                                                    Tuple.Create(T._("File size limit exceeds", "Context: Create new log file after"), (int)ClearLogfileEvent.FileSizeLimitExceed),
+                                                                                                                    Tuple.Create(T._("Every day"),                                          (int)ClearLogfileEvent.Everyday)})
                 .HelpTooltip = T._("Choose when a new log file should be created (and the old log removed). You can select between \"File size limit exceeds\" and \"Every day\"");
 
                 lst.AddLongUpDown(groupName, section, en_SizeLimit,         T._("File size limit"),  GetMB(from.GetLong(section, en_SizeLimit, Def_SizeLimit, 0)),

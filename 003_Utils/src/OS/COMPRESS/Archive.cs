@@ -288,7 +288,7 @@ namespace Utils
                             switch (efp.efm)
                             {
                                 case ExistingFileMode.Skip:
-                                case ExistingFileMode.MakeFilenameUnique:
+                                case ExistingFileMode.CreateNewFile:
                                     if (FSExtensions.FileExists(resultFilepath2)) // such a file already exists => skip it
                                     {
                                         if (efp.efm == ExistingFileMode.Skip)

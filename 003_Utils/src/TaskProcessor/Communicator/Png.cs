@@ -12,7 +12,7 @@ namespace TaskProcessor.Communicator
         public Png_SaveSettings()
         {
             PictureFormat = PictureFormat.PNG;
-            PixelType = DefPixelType = PixelType.RGB24;
+            PixelType = DefPixelType = PixelType.RGB_24;
             FlateCompressionLevel = 70;
 
             MinSize = Ocr = default;
@@ -53,7 +53,7 @@ namespace TaskProcessor.Communicator
         public Bmp_SaveSettings()
         {
             PictureFormat = PictureFormat.BMP;
-            PixelType = DefPixelType = PixelType.RGB24;
+            PixelType = DefPixelType = PixelType.RGB_24;
             FlateCompressionLevel = default;
 
             MinSize = Ocr = default;

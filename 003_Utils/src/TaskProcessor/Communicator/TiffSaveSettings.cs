@@ -27,7 +27,7 @@ namespace TaskProcessor.Communicator
         public Tiff_SaveSettings()
         {
             PictureFormat = PictureFormat.TIFF;
-            PixelType = DefPixelType = PixelType.RGB24;
+            PixelType = DefPixelType = PixelType.RGB_24;
             FlateCompressionLevel = 70;
             MultipageType = MultipageType.AsIs;
             SplitMode = SplitMode.ByPages;

@@ -375,8 +375,8 @@ namespace TaskProcessor.Communicator
 				{
 					needApp = appStatus.Item1;
 					rc = appStatus.Item2 == AppStatus.WrongVersion ?
-						RC.AppVersionNotSupported :
-						RC.AppNotFound;
+						RC.UnsupportedAppVersion :
+						RC.ApplicationIsNotInstalled;
 
 					break;
 				}
@@ -1373,7 +1373,7 @@ namespace TaskProcessor.Communicator
             subfolderExcludeMasks = ini.GetStringList(section, "SubfolderExcludeMasks", null);
             convertAttachments = (TreatAttachments)ini.GetInt(section, "ConvertAttachments", (int)TreatAttachments.Separate);
             grayscale = ini.GetBool(section, "Grayscale", false);
-            existingFileActions = (ExistingFileMode)ini.GetInt(section, "ExistingFileActions", (int)ExistingFileMode.Create);
+            existingFileActions = (ExistingFileMode)ini.GetInt(section, "ExistingFileActions", (int)ExistingFileMode.CreateNewFile);
             saveMetadata = ini
                 .GetIntList(section, "SaveMetadata")
                 ?.Cast<MetadataType>()

@@ -591,7 +591,7 @@ namespace Utils
       private Rec _Add(RewindableXmlReader rxr, IXLogger.Verbosity? verbosity, Rec le = null)
       {
         string attr = rxr.GetAttribute("A");
-        if ((verbosity ?? this.p.VerbosityLevel) < IXLogger.Verbosity.Debug)
+        if ((verbosity ?? this.p.VerbosityLevel) < IXLogger.Verbosity.Trace)
           if (attr.StartsWith("r"))
             return null;
 
@@ -815,7 +815,7 @@ namespace Utils
 
     public XmlLogger Traced
     {
-      get { return VerbosityLevel >= IXLogger.Verbosity.Debug ? this : null; }
+      get { return VerbosityLevel >= IXLogger.Verbosity.Trace ? this : null; }
     }
 
     #region XmlLogger implementation of IXLogger interface 
@@ -827,37 +827,37 @@ namespace Utils
 
     public override void Info(string text)
     {
-      if (VerbosityLevel >= IXLogger.Verbosity.Step)
+      if (VerbosityLevel >= IXLogger.Verbosity.Regular)
         PrintRecord(text, Sign_Info);
     }
 
     public void Info(string text, string subattr)
     {
-      if (VerbosityLevel >= IXLogger.Verbosity.Step)
+      if (VerbosityLevel >= IXLogger.Verbosity.Regular)
         PrintRecord(text, Sign_Info + subattr);
     }
 
     public override void Ok(string text)
     {
-      if (VerbosityLevel >= IXLogger.Verbosity.Step)
+      if (VerbosityLevel >= IXLogger.Verbosity.Regular)
         PrintRecord(text, Sign_Ok);
     }
 
     public override void Details(string text)
     {
-      if (VerbosityLevel >= IXLogger.Verbosity.Details)
+      if (VerbosityLevel >= IXLogger.Verbosity.Verbose)
         PrintRecord(text, Sign_Details);
     }
 
     public override void Trace(string text)
     {
-      if (VerbosityLevel >= IXLogger.Verbosity.Debug)
+      if (VerbosityLevel >= IXLogger.Verbosity.Trace)
         PrintRecord(text, Sign_Trace);
     }
 
     public override void Warning(string text)
     {
-      if (VerbosityLevel >= IXLogger.Verbosity.Step)
+      if (VerbosityLevel >= IXLogger.Verbosity.Regular)
         PrintRecord(text, Sign_Warning);
     }
 

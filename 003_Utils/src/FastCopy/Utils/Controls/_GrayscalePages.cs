@@ -18,11 +18,11 @@ namespace Utils.Controls {
 
 		public bool Grayscale {
 			get { return grayscaleData.pixelType != PixelType.MONO; }
-			set { grayscaleData.pixelType = (PixelType) (value ? PixelType.GRAYX8 : PixelType.MONO); }
+			set { grayscaleData.pixelType = (PixelType) (value ? PixelType.GRAY_8 : PixelType.MONO); }
 		}
 		public bool Mono {
 			get { return grayscaleData.pixelType == PixelType.MONO; }
-			set { grayscaleData.pixelType = (PixelType) (value ? PixelType.MONO : PixelType.GRAYX8); }
+			set { grayscaleData.pixelType = (PixelType) (value ? PixelType.MONO : PixelType.GRAY_8); }
 		}
 
 		public bool Dithering {

@@ -445,7 +445,7 @@ namespace Utils.Gfx
                         var dith = new Dither();
                         rc = dith.Setup(
                             pixelType, GfxExtensions.MakePixelType(SampleColorType.GRAY, SampleDataType.UINT, 1, bpp),
-                            width, palette, tempPal, dcolors, dither ? Dither.Type.FloydSteinberg : Dither.Type.Ordered4x4, 127
+                            width, palette, tempPal, dcolors, dither ? Dither.Type.FloydSteinberg : Dither.Type.BayerMatrix4x4, 127
                             );
                         if (rc != RC.Ok)
                         { return rc; }

@@ -42,7 +42,7 @@ namespace Utils
 
 		public static void OkWithDetails(this XmlLogger log, string text, string details, string detailSign = "i")
 		{
-			if (log.VerbosityLevel <= IXLogger.Verbosity.Qiet) return;
+			if (log.VerbosityLevel <= IXLogger.Verbosity.Laconic) return;
 			if (details.IsNullOrEmpty()) { log.Ok(text); return; }
 			var savedrec = log.RedirectOutputTo(log.NewRec(text, "io"));
 			log.PrintRecord(details, detailSign);
@@ -58,7 +58,7 @@ namespace Utils
 
 		public static void WarningWithDetails(this XmlLogger log, string warning, string details)
 		{
-			if (log.VerbosityLevel > IXLogger.Verbosity.Qiet)
+			if (log.VerbosityLevel > IXLogger.Verbosity.Laconic)
 			{
 				if (details.IsNullOrEmpty()) { log.Warning(warning); return; }
 				var savedrec = log.RedirectOutputTo(log.NewRec(warning, "w"));
@@ -69,7 +69,7 @@ namespace Utils
 
 		public static void WarningWithInfoDetails(this XmlLogger log, string warning, string details)
 		{
-			if (log.VerbosityLevel > IXLogger.Verbosity.Qiet)
+			if (log.VerbosityLevel > IXLogger.Verbosity.Laconic)
 			{
 				if (details.IsNullOrEmpty()) { log.Warning(warning); return; }
 				var savedrec = log.RedirectOutputTo(log.NewRec(warning, "w"));

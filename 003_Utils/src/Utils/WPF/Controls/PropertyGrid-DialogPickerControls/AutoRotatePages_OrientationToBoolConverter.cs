@@ -6,7 +6,7 @@ using System.Windows.Data;
 namespace Utils.Controls
 {
 	/// <summary>
-	/// Converts a TaskProcessor.Communicator.PageOrientation enumeration value into bool and vice-versa.
+	/// Converts a Utils.PageOrientation enumeration value into bool and vice-versa.
 	/// Please note that this class is useful when bound to one radio button of a group.
 	/// </summary>
 	public class AutoRotatePages_OrientationToBoolConverter : IValueConverter
@@ -23,9 +23,9 @@ namespace Utils.Controls
 		/// <returns></returns>
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			if (value is TaskProcessor.Communicator.PageOrientation)
+			if (value is Utils.PageOrientation)
 			{
-				TaskProcessor.Communicator.PageOrientation orientation = (TaskProcessor.Communicator.PageOrientation)value;
+				Utils.PageOrientation orientation = (Utils.PageOrientation)value;
 
 				if (parameter is string par)
 				{
@@ -35,16 +35,16 @@ namespace Utils.Controls
 					switch (result)
 					{
 						case 0:
-							return orientation == TaskProcessor.Communicator.PageOrientation.AsInDocument;
+							return orientation == Utils.PageOrientation.AsInDocument;
 
 						case 1:
-							return orientation == TaskProcessor.Communicator.PageOrientation.Portrait;
+							return orientation == Utils.PageOrientation.Portrait;
 
 						case 2:
-							return orientation == TaskProcessor.Communicator.PageOrientation.Landscape;
+							return orientation == Utils.PageOrientation.Landscape;
 
 						case 3:
-							return orientation == TaskProcessor.Communicator.PageOrientation.AsInPrinter;
+							return orientation == Utils.PageOrientation.AsInPrinter;
 
 						default:
 							return false;
@@ -76,16 +76,16 @@ namespace Utils.Controls
 					switch (result)
 					{
 						case 0:
-							return (TaskProcessor.Communicator.PageOrientation)(flag ? 3 : UnknownPageOrientation);
+							return (Utils.PageOrientation)(flag ? 3 : UnknownPageOrientation);
 
 						case 1:
-							return (TaskProcessor.Communicator.PageOrientation)(flag ? 1 : UnknownPageOrientation);
+							return (Utils.PageOrientation)(flag ? 1 : UnknownPageOrientation);
 
 						case 2:
-							return (TaskProcessor.Communicator.PageOrientation)(flag ? 2 : UnknownPageOrientation);
+							return (Utils.PageOrientation)(flag ? 2 : UnknownPageOrientation);
 
 						case 3:
-							return (TaskProcessor.Communicator.PageOrientation)(flag ? -1 : UnknownPageOrientation);
+							return (Utils.PageOrientation)(flag ? -1 : UnknownPageOrientation);
 					}
 				}
 			}

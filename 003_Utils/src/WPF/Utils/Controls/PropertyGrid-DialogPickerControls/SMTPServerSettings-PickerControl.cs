@@ -36,7 +36,7 @@ namespace Utils.Controls
       InitializeComponent();
 
       Authentication_cbx.Items.Add(new ComboBoxItem() { Content = T._("None"), Tag = Authentication.None });
-      Authentication_cbx.Items.Add(new ComboBoxItem() { Content = T._("Username and password"), Tag = Authentication.Login });
+      Authentication_cbx.Items.Add(new ComboBoxItem() { Content = T._("Username and password"), Tag = Authentication.UsernamePassword });
       Authentication_cbx.Items.Add(new ComboBoxItem() { Content = "OAuth20", Tag = Authentication.OAuth20 });
 
       TlsSslMode_cbx.Items.Add(new ComboBoxItem() { Content = T._("None"), Tag = SslMode.None });

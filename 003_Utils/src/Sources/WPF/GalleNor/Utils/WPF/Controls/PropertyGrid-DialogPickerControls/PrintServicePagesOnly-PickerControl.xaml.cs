@@ -54,7 +54,7 @@ namespace Utils.Controls
                 foreach (string s in strs)
                 {
                     FileType ft;
-                    if (tf.GetFileType(s.Trim(), out ft) == ReturnCode.OK)
+                    if (tf.GetFileType(s.Trim(), out ft) == RC.Ok)
                     {
                         if (data.selectedFormats == null)
                             data.selectedFormats = new List<FileType>();
