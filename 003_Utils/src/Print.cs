@@ -367,7 +367,7 @@ public class Printer : TaskInvoker
         bool cover = (PrintCoverPage || PrintEndCoverPage) && this.CoverInTheSamePrintJob;
 
         bool printAttachments = false;
-        if (ps.printAttachments != PrintAttachmentsFlag.PrintNone && ps.attachmentsInTheSamePrintJob)
+        if (ps.printAttachments != PrintAttachments.Ignore && ps.attachmentsInTheSamePrintJob)
         {
             fileInfo.GetFileType(fs.filepath, out FileType srcFileType, false);
             if (FilesInfo.CanHasAttachments(srcFileType))
@@ -717,7 +717,7 @@ public class Printer : TaskInvoker
             newset.SetInt("P_Save", "SourceTrayID", (int)ps.paperSourceForDocument);
         else
             newset.SetInt("P_Save", "SourceTrayID", (int)ps.paperSourceForReport);
-        newset.SetInt("P_Save", "DuplexMode", (int)Duplex.DoubleSided_LongEdge);
+        newset.SetInt("P_Save", "DuplexMode", (int)DuplexMode.Vertical);
 
         {
             newset.SetString("P_Save", "SetHelper_Html", printReportHelperId.ToString());

@@ -291,7 +291,7 @@ namespace TaskProcessor.Communicator
                     log.Info(string.Format(CultureInfo.InvariantCulture, "Set copies from DEVMODE: {0}", copyCount));
                 switch (tpp.ps.collate)
                 {
-                    case PrintCollate.NoCollate:
+                    case CollationMode.ByPages:
                         jobIni.SetInt(currentSect, "Copies", copyCount);
                         jobIni.SetInt(currentSect, "OriginalCopies", copyCount);
                         jobIni.SetInt(currentSect, "Copy", -1);
@@ -307,7 +307,7 @@ namespace TaskProcessor.Communicator
                 {
                     var copyBeginCover = thisDocumentHasCoverPage;
                     var copyEndCover = tpp.PrintEndCoverPage;
-                    if (tpp.ps.coverPageMode == CoverPrintMode.Copy1_Only)
+                    if (tpp.ps.coverPageMode == CoverPageMode.OneCoverForAllCopies)
                     {
                         copyBeginCover = false;
                         copyEndCover = false;

@@ -171,7 +171,7 @@ namespace Utils
                 if (filled)
                     return;
 
-                if (log != null && log.VerbosityLevel >= 4)
+                if (log != null && log.VerbosityLevel >= IXLogger.Verbosity.Trace)
                 {
                     this.log = log;
                     var rec = log.RedirectOutputTo(log.NewRec_Trace(string.Format("Fill appinfo for {0}", type)));

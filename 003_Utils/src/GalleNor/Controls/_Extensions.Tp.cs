@@ -229,7 +229,7 @@ namespace Utils.Controls
 		{
 			int def_Timeout = 1;
 			lst.AddString(groupName, section, "Server", T._("SMTP server"), smtp.server, null);
-			var names = new List<Tuple<string, int>> { new Tuple<string, int>(T._("None"), -1), new Tuple<string, int>(T._("Username and password"), 4), new Tuple<string, int>(T._("OAuth20"), (int)TaskProcessor.Communicator.Tp_SMTPServerSettings.SaslMechanism.OAuth20) };
+			var names = new List<Tuple<string, int>> { new Tuple<string, int>(T._("None"), -1), new Tuple<string, int>(T._("Username and password"), 4), new Tuple<string, int>(T._("OAuth20"), (int)TaskProcessor.Communicator.Authentication.OAuth20) };
 			lst.AddListBox(groupName, section, "Authentication", T._("Authentication"), (int)smtp.authentication, null, names);
 
 			lst.AddInt(groupName, section, "Port", T._("Port"), smtp.port, null);

@@ -29,7 +29,7 @@ namespace TaskProcessor.Communicator
             PictureFormat = PictureFormat.TIFF;
             PixelType = DefPixelType = PixelType.RGB_24;
             FlateCompressionLevel = 70;
-            MultipageType = MultipageType.AsIs;
+            MultipageType = Utils.MultipageType.AsIs;
             SplitMode = SplitMode.ByPages;
             InsertTo = -1;
             DefaultCombineFile = CombineFile = "Combined.tif";
