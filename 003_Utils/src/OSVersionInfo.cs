@@ -34,10 +34,7 @@ namespace Utils
 			Win2022,
 			Win2025,
 
-			Unknown = -1,
-
-			Vista = WinVista,
-			win8_1 = Win81,
+			Unknown = -1
 		}
 		private static XmlLogger log;
 		public static WinVersion VersionNumber { get; private set; } = WinVersion.Unknown;
