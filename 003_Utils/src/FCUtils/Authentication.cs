@@ -6,7 +6,5 @@ namespace TaskProcessor.Communicator
 		None = -1,
 		UsernamePassword = 4,
 		OAuth20 = 5,
-
-		Login = UsernamePassword,
 	}
 }
