@@ -165,7 +165,7 @@ namespace TaskProcessor.Communicator
                 var thisDocumentHasCoverPage = tpp.PrintCoverPage;
                 if (thisDocumentHasCoverPage)
                 {
-                    rc = CreateCoverPage(thisIsMainDocument ? CoverPageType.Document : CoverPageType.Attachment, thisFileSourcePath, htmlTemplate_coverPage, separateSettings, out beginCoverSect);
+                    rc = CreateCoverPage(thisIsMainDocument ? CoverPageType.Cover : CoverPageType.AttachmentCover, thisFileSourcePath, htmlTemplate_coverPage, separateSettings, out beginCoverSect);
                     if (rc != RC.Ok)
                         return rc;
                 }
@@ -280,7 +280,7 @@ namespace TaskProcessor.Communicator
                 }
                 if (tpp.PrintEndCoverPage)
                 {
-                    rc = CreateCoverPage(thisIsMainDocument ? CoverPageType.EndDocument : CoverPageType.EndAttachment, thisFileSourcePath, htmlTemplate_endCoverPage, separateSettings, out endCoverSect);
+                    rc = CreateCoverPage(thisIsMainDocument ? CoverPageType.EndCover : CoverPageType.AttachmentEndCover, thisFileSourcePath, htmlTemplate_endCoverPage, separateSettings, out endCoverSect);
                     if (rc != RC.Ok)
                         return rc;
                 }
@@ -291,7 +291,7 @@ namespace TaskProcessor.Communicator
                     log.Info(string.Format(CultureInfo.InvariantCulture, "Set copies from DEVMODE: {0}", copyCount));
                 switch (tpp.ps.collate)
                 {
-                    case PrintCollate.NoCollate:
+                    case CollationMode.ByPages:
                         jobIni.SetInt(currentSect, "Copies", copyCount);
                         jobIni.SetInt(currentSect, "OriginalCopies", copyCount);
                         jobIni.SetInt(currentSect, "Copy", -1);
@@ -307,7 +307,7 @@ namespace TaskProcessor.Communicator
                 {
                     var copyBeginCover = thisDocumentHasCoverPage;
                     var copyEndCover = tpp.PrintEndCoverPage;
-                    if (tpp.ps.coverPageMode == CoverPrintMode.Copy1_Only)
+                    if (tpp.ps.coverPageMode == CoverPageMode.OneCoverForAllCopies)
                     {
                         copyBeginCover = false;
                         copyEndCover = false;

@@ -10,7 +10,7 @@ using Utils.Localization;
 
 namespace Utils.Controls
 {
-	public static class Tp_DataStructExtender
+	public static partial class Tp_DataStructExtender
 	{
 		static public List<Tuple<string, int>> Dict2IniUIList(Dictionary<int, string> from, int? exclude)
 		{
@@ -190,7 +190,7 @@ namespace Utils.Controls
 			lst.AddListBox(groupName, section, "SslMode", T._("TLS/SSL mode"), (int) ims.sslMode, null, names);
 
 			lst.AddString(groupName, section, "Server", T._("Incoming server"), ims.server, null);
-			var names2 = new List<Tuple<string, int>> { new Tuple<string, int>(T._("Username and password"), 4), new Tuple<string, int>(T._("OAuth20"), (int)TaskProcessor.Communicator.Tp_IncomingEMailSettings.Authentication.OAuth20) };
+			var names2 = new List<Tuple<string, int>> { new Tuple<string, int>(T._("Username and password"), 4), new Tuple<string, int>(T._("OAuth20"), (int)TaskProcessor.Communicator.Authentication.OAuth20) };
 			lst.AddListBox(groupName, section, "Authentication", T._("Authentication"), (int) ims.authentication, null, names2);
 			lst.AddString(groupName, section, "UserName", T._("User name"), ims.userName, null);
 			lst.AddPasswordEdit(groupName, section, "Password", T._("Password"), ims.password, null);
@@ -229,7 +229,7 @@ namespace Utils.Controls
 		{
 			int def_Timeout = 1;
 			lst.AddString(groupName, section, "Server", T._("SMTP server"), smtp.server, null);
-			var names = new List<Tuple<string, int>> { new Tuple<string, int>(T._("None"), -1), new Tuple<string, int>(T._("Username and password"), 4), new Tuple<string, int>(T._("OAuth20"), (int)TaskProcessor.Communicator.Tp_SMTPServerSettings.SaslMechanism.OAuth20) };
+			var names = new List<Tuple<string, int>> { new Tuple<string, int>(T._("None"), -1), new Tuple<string, int>(T._("Username and password"), 4), new Tuple<string, int>(T._("OAuth20"), (int)TaskProcessor.Communicator.Authentication.OAuth20) };
 			lst.AddListBox(groupName, section, "Authentication", T._("Authentication"), (int)smtp.authentication, null, names);
 
 			lst.AddInt(groupName, section, "Port", T._("Port"), smtp.port, null);

@@ -27,10 +27,10 @@ namespace TaskProcessor.Communicator
         public Tiff_SaveSettings()
         {
             PictureFormat = PictureFormat.TIFF;
-            PixelType = DefPixelType = PixelType.RGB24;
+            PixelType = DefPixelType = PixelType.RGB_24;
             FlateCompressionLevel = 70;
-            MultipageType = MultipageType.AsIs;
-            SplitMode = SplitMode.ByPages;
+            MultipageType = Utils.MultipageType.AsIs;
+            SplitMode = Utils.SplitMode.ByPages;
             InsertTo = -1;
             DefaultCombineFile = CombineFile = "Combined.tif";
 
