@@ -12,11 +12,12 @@ namespace FCTaskProc
 		public enum EHelperID
 		{
 			Unknown = -1, helperNull = Unknown, Invalid = Unknown, DefaultHelper = Unknown,
-			BEX_HELPER_ID_apireMSOConverter, BEX_HELPER_ID_apireTextConverter, BEX_HELPER_ID_aspHTML2Renderer, BEX_HELPER_ID_aspOCRAuto,
+			MSOffice = (int)HelperId.MSOffice, Can2 = (int)HelperId.Can2,	// the print helpers that Utils.HelperId names too: same values
+			BEX_HELPER_ID_apireMSOConverter = 100, BEX_HELPER_ID_apireTextConverter, BEX_HELPER_ID_aspHTML2Renderer, BEX_HELPER_ID_aspOCRAuto,
 			BEX_HELPER_ID_avlaPdfEditor, BEX_HELPER_ID_pdfmEmail2PdfConverter, BEX_HELPER_ID_pdfmPdf2PdfConverter, BEX_HELPER_ID_wasCellsConverter,
-			BEX_HELPER_ID_wasPdfRender, Can2, Collage_FCImgLib, Collage_FreeImage, ENThumbnailer, Excel, Excel2IniFile, ExtractAttachmentsMSG,
+			BEX_HELPER_ID_wasPdfRender, Collage_FCImgLib, Collage_FreeImage, ENThumbnailer, Excel, Excel2IniFile, ExtractAttachmentsMSG,
 			ExtractAttachmentsPDFct2, ExtractFromArchive, ExtractNotEmptyPages, ExtractPDFMetaData, FileList2Ini, HID_PDFCore, HTML2IniFile,
-			HelperID_PrintCollagesOnePagePerJob, HelperID_PrintListOnePagePerJob, HelperID_TestFragmentOnePagePerJob, MSOffice, Merge_FreeImage,
+			HelperID_PrintCollagesOnePagePerJob, HelperID_PrintListOnePagePerJob, HelperID_TestFragmentOnePagePerJob, Merge_FreeImage,
 			MuPdf, PDF2PDFAcrobat, PdfConv32, PdfSharp, PrintFileList, ProcessLauncher, TesseractOcr, ecPDFHelper32, ec_Def_ImageHelper32,
 			helperAW_ImageConverter, helperAW_TiffEditor, helperAsposeCadConverter, helperAsposeCellsConverter, helperAsposeDiagramConverter,
 			helperAsposeNoteConverter, helperAsposeSlidesConverter, helperCadVectorizer, helperCdrConverter, helperChmConverter, helperDicomConverter,
