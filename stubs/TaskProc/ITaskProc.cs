@@ -65,13 +65,13 @@ namespace FCTaskProc
 			EImpReturn_AsPageRange,
 		}
 
-		// values as the job INI's MultipageType: 0 as is, 1 split, 2 all into one file
+		// values as Utils.MultipageType (the job INI's MultipageType): 1 split, 2 as is, 3 all into one file
 		public enum EMultipageMode
 		{
-			EMM_SAME_FILE, TIFF = EMM_SAME_FILE,
-			EMM_ONE_NEW_FILE_BY_PAGE,
-			EMM_COMBINE_TO_ONE_FILE, ecmpMultipage = EMM_COMBINE_TO_ONE_FILE, AppendPages = EMM_COMBINE_TO_ONE_FILE,
-			EMM_ONE_NEW_FILE_BY_WORKSHEET,
+			EMM_ONE_NEW_FILE_BY_PAGE = 1,
+			EMM_SAME_FILE = 2, TIFF = EMM_SAME_FILE,
+			EMM_COMBINE_TO_ONE_FILE = 3, ecmpMultipage = EMM_COMBINE_TO_ONE_FILE, AppendPages = EMM_COMBINE_TO_ONE_FILE,
+			EMM_ONE_NEW_FILE_BY_WORKSHEET = 4,
 		}
 
 		public enum ESplitMode { ESM_BY_PAGES, ESM_BY_BOOKMARKS }
@@ -202,7 +202,7 @@ namespace FCTaskProc
 		}
 		public class CMultipageSaveSettings : CSaveSettings
 		{
-			public EMultipageMode nMultipageMode;
+			public EMultipageMode nMultipageMode = EMultipageMode.EMM_SAME_FILE;
 			public ESplitMode splitMode;
 			public List<string> bookmarkForSplit;
 			public int splitStep = 1, insertTo = -1;
@@ -428,7 +428,7 @@ namespace FCTaskProc
 			public string sHostName, sUserName, sPassword, sAccessToken, sOutFolder;
 			public int nServerPort;
 			public SslMode ssl;
-			public Enum authentication;
+			public Authentication authentication;
 		}
 		public class FTP_ItemsList_DataExchange : CServerDataExchange
 		{
