@@ -165,6 +165,11 @@ namespace FCTaskProc
 					return path;
 				case ExistingFileActions.EFA_GenerateException:
 					return null;
+				case ExistingFileActions.EFA_ClearExistingFile_AND_IfFailed_TryCreateUniqueFilename:
+					try { File.Delete(path); return path; }
+					catch (IOException) { }
+					catch (UnauthorizedAccessException) { }
+					break;
 			}
 			string stem = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path)), ext = Path.GetExtension(path);
 			for (int i = 1; ; i++)

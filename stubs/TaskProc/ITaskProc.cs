@@ -76,11 +76,13 @@ namespace FCTaskProc
 
 		public enum ESplitMode { ESM_BY_PAGES, ESM_BY_BOOKMARKS }
 
+		// values as Utils.ExistingFileMode (the job INI's ExistingFileActions)
 		public enum ExistingFileActions
 		{
 			EFA_MakeUniqueName,
 			EFA_Overwrite, Overwrite = EFA_Overwrite, ReplaceExisting = EFA_Overwrite, Dot_Replace_File = EFA_Overwrite,
 			EFA_GenerateException,
+			EFA_ClearExistingFile_AND_IfFailed_TryCreateUniqueFilename,
 		}
 
 		// same values as Utils.FileType
