@@ -104,8 +104,8 @@ namespace FCTaskProc
 		public enum EUnitMeasure { Inch, Pixel }
 		public enum EHtmlToPdfAutoFitMode { Never, Always, IfLarger }
 		public enum EDisplayLineWeight { Default, Show, Hide }
-		public enum EScaleMode { None_, ScaleMode_Fit, ScaleMode_Fill, Zoom10To500Percent }
-		[Flags] public enum EPageOrientation { PageOrientation_PrinterDef, Portrait, Landscape }
+		public enum EScaleMode { ScaleMode_Shrink, ScaleMode_Fit, None_, ScaleMode_Fill, Zoom10To500Percent = 8 }	// values as Utils.ScaleMode
+		public enum EPageOrientation { PageOrientation_PrinterDef = -1, Portrait = 1, Landscape = 2 }	// Portrait | Landscape: as in the document
 		public enum EDuplexMode { Default = -1, DuplexMode_PrinterDefault = Default, Simplex = 1, Vertical, Horizontal }
 		public enum ESourceTrayId { SourceTray_EmptyTrayForJob = -3, SourceTray_Unset = -2 }
 		public enum EPaperSizeId { PaperSizeUnset = -2 }
@@ -116,8 +116,8 @@ namespace FCTaskProc
 		public enum EPrintOrder { OrderDirect, OrderReverse }
 		public enum ECollationMode { CollationMode_Off, CollationMode_On }
 		public enum EAutoRotation { AutoRotation_Disabled, AutoRotation_Allowed }
-		public enum EHAlign { HAlign_Left, HAlign_Middle, HAlign_Right }
-		public enum EVAlign { VAlign_Top, VAlign_Middle, VAlign_Bottom }
+		public enum EHAlign { HAlign_Left = -1, HAlign_Middle, HAlign_Right }	// values as Utils.Position
+		public enum EVAlign { VAlign_Top = -1, VAlign_Middle, VAlign_Bottom }
 
 		public delegate bool DataCallback(ref CDataCallback cbData);
 
