@@ -436,8 +436,37 @@ namespace FCTaskProc
 							string.Concat(text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => "<row>" + string.Concat(l.Split(';').Select(c => $"<c t=\"inlineStr\"><is><t>{Xml(c)}</t></is></c>")) + "</row>")) +
 							"</sheetData></worksheet>"));
 					return RC.Ok;
+				case EFileType.ftXps:
+					WriteXps(path, pages);
+					return RC.Ok;
+				case EFileType.ftPs: case EFileType.ftPrn:
+					File.WriteAllText(path, $"%!PS-Adobe-3.0\n%%Pages: {pages.Count}\n%%EndComments\n" + string.Concat(pages.Select((p, i) =>
+						FormattableString.Invariant($"%%Page: {i + 1} {i + 1}\n<< /PageSize [{p.w * 72:0.##} {p.h * 72:0.##}] >> setpagedevice\nshowpage\n"))) + "%%EOF\n", Encoding.ASCII);
+					return RC.Ok;
 				default:
 					return RC.FileFormatNotSupported;
+			}
+		}
+
+		/// <summary>An XPS package of blank fixed pages of the pages' sizes.</summary>
+		static void WriteXps(string path, List<Page> pages)
+		{
+			const string ns = "http://schemas.microsoft.com/xps/2005/06";
+			using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
+			{
+				void Add(string name, string xml)
+				{
+					using (var w = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false)))
+						w.Write(xml);
+				}
+				Add("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>" +
+					"<Default Extension=\"fdseq\" ContentType=\"application/vnd.ms-package.xps-fixeddocumentsequence+xml\"/><Default Extension=\"fdoc\" ContentType=\"application/vnd.ms-package.xps-fixeddocument+xml\"/>" +
+					"<Default Extension=\"fpage\" ContentType=\"application/vnd.ms-package.xps-fixedpage+xml\"/></Types>");
+				Add("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"R0\" Type=\"http://schemas.microsoft.com/xps/2005/06/fixedrepresentation\" Target=\"/FixedDocSeq.fdseq\"/></Relationships>");
+				Add("FixedDocSeq.fdseq", $"<FixedDocumentSequence xmlns=\"{ns}\"><DocumentReference Source=\"/Documents/1/FixedDoc.fdoc\"/></FixedDocumentSequence>");
+				Add("Documents/1/FixedDoc.fdoc", $"<FixedDocument xmlns=\"{ns}\">" + string.Concat(pages.Select((p, i) => $"<PageContent Source=\"Pages/{i + 1}.fpage\"/>")) + "</FixedDocument>");
+				for (int i = 0; i < pages.Count; i++)
+					Add($"Documents/1/Pages/{i + 1}.fpage", FormattableString.Invariant($"<FixedPage xmlns=\"{ns}\" Width=\"{pages[i].w * 96:0.##}\" Height=\"{pages[i].h * 96:0.##}\" xml:lang=\"en-US\"/>"));
 			}
 		}
 

@@ -51,7 +51,7 @@ namespace FCTaskProc
 		static readonly Row[] Table = {
 			new Row(H(EHelperID.BEX_HELPER_ID_wasPdfRender), P(EProcID.procConvertFile),
 				F(EFileType.ftPdf, EFileType.ftXps, EFileType.ftDocx, EFileType.ftXlsx, EFileType.ftPptx, EFileType.ftTxt, EFileType.ftHtml, Raster),
-				F(EFileType.ftPdf, EFileType.ftTxt, Raster)),
+				F(EFileType.ftPdf, EFileType.ftTxt, EFileType.ftXps, Raster)),
 			new Row(H(EHelperID.BEX_HELPER_ID_avlaPdfEditor, EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, EHelperID.PdfSharp, EHelperID.HID_PDFCore,
 				EHelperID.ecPDFHelper32, EHelperID.PDF2PDFAcrobat), P(EProcID.procConvertFile), F(EFileType.ftPdf, Raster), F(EFileType.ftPdf, EFileType.ftTxt, Raster)),
 			new Row(H(EHelperID.helperAW_ImageConverter, EHelperID.BEX_HELPER_ID_apireTextConverter, EHelperID.BEX_HELPER_ID_apireMSOConverter), P(EProcID.procConvertFile),

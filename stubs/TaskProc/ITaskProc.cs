@@ -91,7 +91,7 @@ namespace FCTaskProc
 			ftPdf = FileType.Pdf, PDF = ftPdf, ftTiff = FileType.Tiff, ftPng = FileType.Png, ftJpeg = FileType.Jpeg, ftBmp = FileType.Bmp,
 			ftGif = FileType.Gif, ftTxt = FileType.Text, ftDocx = FileType.DocX, ftXlsx = FileType.XlsX, ftPptx = FileType.PptX,
 			ftRtf = FileType.Rtf, ftXml = FileType.Xml, ftHtml = FileType.Html, ftMsg = FileType.Msg, ftEml = FileType.Eml, ftZip = FileType.Zip,
-			ftXps = FileType.Xps, XPS = ftXps, ftCsv = FileType.Csv,
+			ftXps = FileType.Xps, XPS = ftXps, ftCsv = FileType.Csv, ftPs = FileType.Ps, ftPrn = FileType.Prn,
 		}
 
 		public enum EFTPItemType { ecFile, File = ecFile, ecSubFolder, Folder = ecSubFolder }
