@@ -252,6 +252,8 @@ namespace FCTaskProc
 						}
 						break;
 					default:
+						if ((int)type < 0)
+							return RC.UnknownFileFormat;
 						int count = 1;
 						if (type == EFileType.ftDocx || type == EFileType.ftXps)
 							using (ZipArchive zip = ZipFile.OpenRead(path))
