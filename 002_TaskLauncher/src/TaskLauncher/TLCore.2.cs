@@ -18,8 +18,8 @@ namespace TaskLauncher {
 
 			FileType filetype = default(FileType);
 			fileInfo.GetFileType(filepath, ref filetype, false);
-			if(filetype != FileType.Raster_PNG && filetype != FileType.Raster_TIFF && filetype != FileType.Raster_JPG &&
-			   filetype != FileType.PDF) {
+			if(filetype != FileType.Png && filetype != FileType.Tiff && filetype != FileType.Jpeg &&
+			   filetype != FileType.Pdf) {
 				((IXLogger)log).Warning($"Watermark on {filetype} not supported yet");
 				return RC.eOk;
 			}
@@ -29,7 +29,7 @@ namespace TaskLauncher {
 			ITaskProc.Convert_DataExchange dEx = new ITaskProc.Convert_DataExchange {
 				sFile = filepath,
 				jobIniFile = jobIniFile,
-				helperID = filetype == FileType.PDF ? ITaskProc.EHelperID.ecPDFHelper32 : ITaskProc.EHelperID.ec_Def_ImageHelper32
+				helperID = filetype == FileType.Pdf ? ITaskProc.EHelperID.ecPDFHelper32 : ITaskProc.EHelperID.ec_Def_ImageHelper32
 			};
 
 			dEx.mw.srcFilepath = filepath;
@@ -37,24 +37,24 @@ namespace TaskLauncher {
 			dEx.saPassword.UnionWithCheckNull(ini.GetStringList("Query", "SrcPwd"));
 
 			switch(filetype) {
-				case FileType.Raster_PNG:
+				case FileType.Png:
 					dEx.SaveSettings = new ITaskProc.CPNGSaveSettings {
 						ps = FormatSaveSettings.FromIni<Png_SaveSettings>(ini)
 					};
 					(dEx.SaveSettings as ITaskProc.CPNGSaveSettings).nResolution = ini.GetInt("Query", "RasterizationResolution", 300);
 					break;
-				case FileType.Raster_TIFF:
+				case FileType.Tiff:
 					dEx.SaveSettings = new ITaskProc.CTIFFSaveSettings {
 						ts = FormatSaveSettings.FromIni<Tiff_SaveSettings>(ini)
 					};
 					(dEx.SaveSettings as ITaskProc.CTIFFSaveSettings).nResolution = ini.GetInt("Query", "RasterizationResolution", 300);
 					break;
-				case FileType.Raster_JPG:
+				case FileType.Jpeg:
 					dEx.SaveSettings = new ITaskProc.CJPEGSaveSettings {
 						js = FormatSaveSettings.FromIni<Jpeg_SaveSettings>(ini)
 					};
 					break;
-				case FileType.PDF:
+				case FileType.Pdf:
 					dEx.SaveSettings = new ITaskProc.CPDFSaveSettings {
 						ps = FormatSaveSettings.FromIni<Pdf_SaveSettings>(ini)
 					};
@@ -482,7 +482,7 @@ namespace TaskLauncher {
 			ini.SetString("Query", "Verb", "ConvertFile");
 			ini.SetString("Query", "Filepath", filepath);
 			ini.SetString("Query", "OutFolder", outFolder);
-			ini.SetFileType("Query", "OutFormat", fileInfo, FileType.Raster_PNG);
+			ini.SetFileType("Query", "OutFormat", fileInfo, FileType.Png);
 			ini.SetInt("Query", "ExistingFileActions", 1);
 			ini.SetInt("Query", "RasterizationResolution", 200);
 			ini.SetString("Query", "PageRange", "1");

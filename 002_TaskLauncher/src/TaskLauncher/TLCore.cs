@@ -58,10 +58,10 @@ namespace TaskLauncher
 				var outFormat = Utils.Func.GetFileType(ini, "Query", "OutFormat", fileInfo, 0, Utils.FileType.Unknown);
 				ITaskProc.EHelperID helperId;
 				switch(outFormat) {
-					case Utils.FileType.PDF:
+					case Utils.FileType.Pdf:
 						helperId = ITaskProc.EHelperID.Collage_FreeImage;
 						break;
-					case Utils.FileType.TIFF:
+					case Utils.FileType.Tiff:
 						helperId = ITaskProc.EHelperID.Collage_FCImgLib;
 						break;
 					default:
@@ -90,7 +90,7 @@ namespace TaskLauncher
 				var tmpIni = new Utils.IniFile();
 				tmpIni.SetString("Query", "Verb", "ConvertFile");
 				tmpIni.SetString("Query", "OutFolder", dstDir);
-				Utils.Func.SetFileType(tmpIni, "Query", "OutFormat", fileInfo, Utils.FileType.TIFF);
+				Utils.Func.SetFileType(tmpIni, "Query", "OutFormat", fileInfo, Utils.FileType.Tiff);
 				tmpIni.SetInt("Query", "ExistingFileActions", 0);
 				tmpIni.SetInt("Query", "MultipageType", 2);
 				tmpIni.CopyEntryFrom(ini, "Query", "RasterizationResolution");

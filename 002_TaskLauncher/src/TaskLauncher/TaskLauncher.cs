@@ -25,27 +25,26 @@ namespace TaskLauncher
 
 					switch (srcf)
 					{
-						case FileType.eftPDF:
+						case FileType.Pdf:
 							{
 								var iniHelperID = tlc.tpImpl.LoadingSettings.GetValue("PDF.ExtractAttachmentsHelperId");
 								if (iniHelperID is ITaskProc.EHelperID idValue) helperID = idValue;
 								else helperID = ITaskProc.EHelperID.ExtractAttachmentsPDFct2;
 							}
 							break;
-						case FileType.eftMSG_OUTLOOK:
-						case FileType.eftMSG_SMALLSOFT:
-						case FileType.eftRFC_EML:
+						case FileType.Msg:
+						case FileType.Eml:
 							{
 								var iniHelperID = tlc.tpImpl.LoadingSettings.GetValue("MsgExtractAttachmentsHelperId");
 								if (iniHelperID is ITaskProc.EHelperID idValue) helperID = idValue;
 								else helperID = ITaskProc.EHelperID.ExtractAttachmentsMSG;
 							}
 							break;
-						case FileType.eftZIP:
-						case FileType.eftRAR:
+						case FileType.Zip:
+						case FileType.Rar:
 							helperID = ITaskProc.EHelperID.ExtractFromArchive;
 							break;
-						case FileType.eftCAD_DWG:
+						case FileType.Dwg:
 							helperID = ITaskProc.EHelperID.ExtractPDFMetaData;
 							break;
 						default:

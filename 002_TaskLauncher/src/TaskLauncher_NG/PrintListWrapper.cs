@@ -31,7 +31,7 @@ namespace TaskLauncher
         //
         internal RC PrintFileList(IniFile ini, ref String result, ref String errorDetails)
         {
-            FileType fileType = FileType.NONE;
+            FileType fileType = FileType.Unknown;
 
             var startTime = DateTime.Now;
             int nFilesInList = ini.GetInt("Query", "FileListItems", 0);
@@ -256,7 +256,7 @@ namespace TaskLauncher
 
         internal RC PrintFileListAsCollage(IniFile ini, ref String result, ref String errorDetails)
         {
-            FileType fileType = FileType.NONE;
+            FileType fileType = FileType.Unknown;
             var startTime = DateTime.Now;
             int nFilesInList = ini.GetInt("Query", "FileListItems", 0);
             if (nFilesInList == 0)

@@ -623,7 +623,7 @@ namespace TaskLauncher
             query.SetString("Query", "Verb", "ConvertFile");
             query.SetString("Query", "Filepath", filepath);
             query.CopyEntryFrom(ini, "Query", "OutFolder");
-            query.SetFileType("Query", "OutFormat", fileInfo, FileType.PNG);
+            query.SetFileType("Query", "OutFormat", fileInfo, FileType.Png);
             query.SetInt("Query", "ExistingFileActions", 1);
             query.CopyEntryFrom(ini, "Query", "OutFileNameTemplate");
             query.SetString("Query", "PageRange", "1");
@@ -714,7 +714,7 @@ namespace TaskLauncher
 
                 EditOperationsHelper.EnumAllEditOperations(templateFile, (pid, sect, _, baseWmrk) =>
                 {
-                    if (pid == ProcId.Real_TextWmrk || pid == ProcId.Real_ImageWmrk) // may need stamps
+                    if (pid == ProcId.AddTextWatermark || pid == ProcId.AddImageWatermark) // may need stamps
                     {
                         templateFile.SetBool(sect, "ForPrinting", false);
                         templateFile.SetString(sect, "Template", mrs.Expand(templateFile.GetString(sect, "Template", "")));
@@ -735,7 +735,7 @@ namespace TaskLauncher
                 output.SetString("Query", "Verb",         "ConvertFile");
                 output.SetString("Query", "Filepath",      tempFile);
                 output.SetString("Query", "OutFolder",     dstFolder);
-                output.SetFileType("Query", "OutFormat",      fileInfo, FileType.PDF);
+                output.SetFileType("Query", "OutFormat",      fileInfo, FileType.Pdf);
                 output.SetInt("Query", "ExistingFileActions", 0);
                 output.SetInt("Query", "RasterizationResolution", 54);
                 output.SetInt("Query", "MultipageType",     2);

@@ -45,7 +45,7 @@ namespace TaskLauncher
             tpImpl.LoadingSettings.SetValue("CAD.LoadAsGrayscale", ini.GetBool("LoadingSettings", "CAD.LoadAsGrayscale", false));
             tpImpl.LoadingSettings.SetValue("CAD.CTBFilepath", ini.GetString("LoadingSettings", "CAD.CTBFilepath", null));
 
-            AppsInfo.AppItemInfo eDrawingsInfo = appInfo.GetAppInfo(AppId.ED567);
+            AppsInfo.AppItemInfo eDrawingsInfo = appInfo.GetAppInfo(AppId.EDrawings);
             if (eDrawingsInfo != null && !eDrawingsInfo.fullname.IsNullOrEmpty())
             {
                 String eDrawingsHelperPath = eDrawingsInfo.x64

@@ -171,42 +171,42 @@ namespace TaskLauncher
                 CSaveSettings ss;
                 switch (this.dstf)
                 {
-                    case FileType.ft_DOCX:
+                    case FileType.DocX:
                         ss = new CDOCXSaveSettings
                         {
                             ds = FormatSaveSettings.FromIni<DocX_SaveSettings>(cini)
                         };
                         break;
 
-                    case FileType.ft_ODS:
+                    case FileType.Ods:
                         ss = new CODSSaveSettings
                         {
                             os = FormatSaveSettings.FromIni<Ods_SaveSettings>(cini)
                         };
                         break;
 
-                    case FileType.ft_XLSX:
+                    case FileType.XlsX:
                         ss = new CXLSXSaveSettings
                         {
                             ds = FormatSaveSettings.FromIni<XlsX_SaveSettings>(cini)
                         };
                         break;
 
-                    case FileType.ft_GIF:
+                    case FileType.Gif:
                         ss = new CGIFSaveSettings
                         {
                             gs = FormatSaveSettings.FromIni<Gif_SaveSettings>(cini)
                         };
                         break;
 
-                    case FileType.ft_JPEG:
+                    case FileType.Jpeg:
                         ss = new CJPEGSaveSettings
                         {
                             js = FormatSaveSettings.FromIni<Jpeg_SaveSettings>(cini)
                         };
                         break;
 
-                    case FileType.ft_PDF:
+                    case FileType.Pdf:
                         {
                             CPDFSaveSettings pdfss = new CPDFSaveSettings
                             {
@@ -239,7 +239,7 @@ namespace TaskLauncher
                                 pdfss.whatToDoWithExistingAttachments = pdfss.ps.whatToDoWithExistingAttachments;
                                 FileType mainDocType = default;
                                 if (pdfss.whatToDoWithExistingAttachments.action == Tp_WhatToDoWithExistingAttachments.Action.KeepMerge
-                                    && tlc.fileInfo.GetFileType(tlc.Cfw.mainDocFilepath, ref mainDocType, false) == RC.RC_OK && mainDocType != FileType.ft_PDF && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(tlc.Cfw.mainDocFilepath, cini) > 0)
+                                    && tlc.fileInfo.GetFileType(tlc.Cfw.mainDocFilepath, ref mainDocType, false) == RC.RC_OK && mainDocType != FileType.Pdf && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(tlc.Cfw.mainDocFilepath, cini) > 0)
                                 {
                                     string tempAttFolder = FSExtensions.GetUniqueFolder(tlc.tempFolderPath, "att");
                                     (this._additionalTempFolders ?? (this._additionalTempFolders = new List<string>())).Add(tempAttFolder);
@@ -257,47 +257,47 @@ namespace TaskLauncher
                         }
                         break;
 
-                    case FileType.ft_BMP:
+                    case FileType.Bmp:
                         ss = new CBMPSaveSettings
                         {
                             bs = FormatSaveSettings.FromIni<Bmp_SaveSettings>(cini)
                         };
                         break;
 
-                    case FileType.ft_PNG:
+                    case FileType.Png:
                         ss = new CPNGSaveSettings
                         {
                             ps = FormatSaveSettings.FromIni<Png_SaveSettings>(cini)
                         };
                         break;
-                    case FileType.ft_RTF:
+                    case FileType.Rtf:
                         ss = new CRTFSaveSettings();
                         break;
-                    case FileType.ft_TEXT:
+                    case FileType.Text:
                         ss = new CTEXTSaveSettings
                         {
                             ts = FormatSaveSettings.FromIni<Text_SaveSettings>(cini),
                         };
                         break;
-                    case FileType.ft_TIFF:
+                    case FileType.Tiff:
                         ss = new CTIFFSaveSettings
                         {
                             ts = FormatSaveSettings.FromIni<Tiff_SaveSettings>(cini)
                         };
                         break;
-                    case FileType.ft_XPS:
+                    case FileType.Xps:
                         ss = new CXPSSaveSettings
                         {
                             xs = FormatSaveSettings.FromIni<Xps_SaveSettings>(cini),
                         };
                         break;
-                    case FileType.ft_DXF:
+                    case FileType.Dxf:
                         ss = new CDXFSaveSettings();
                         break;
-                    case FileType.ft_CSV:
+                    case FileType.Csv:
                         ss = new CCSVSaveSettings();
                         break;
-                    case FileType.ft_SVG:
+                    case FileType.Svg:
                         ss = new CSVGSaveSettings();
                         break;
 
@@ -675,10 +675,10 @@ namespace TaskLauncher
             p_extractedFiles = null;
 
             bool fileExists_convert1 = ini.GetInt("Query", "ExistingFileActions", 0) == 1;
-            FileType ff = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.ft_Unsupported);
+            FileType ff = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.Unknown);
             string sn_OutFormat = "OutFormat_" + ff.ToString();
             bool combine = false; // all att
-            if ((ff == FileType.ft_PDF || ff == FileType.ft_TIFF) && ini.GetInt(sn_OutFormat, "MultipageType", (int)EMultipageMode.EMM_SAME_FILE) == (int)EMultipageMode.EMM_COMBINE_TO_ONE_FILE)
+            if ((ff == FileType.Pdf || ff == FileType.Tiff) && ini.GetInt(sn_OutFormat, "MultipageType", (int)EMultipageMode.EMM_SAME_FILE) == (int)EMultipageMode.EMM_COMBINE_TO_ONE_FILE)
                 combine = true;
             switch (ta)
             {
@@ -779,7 +779,7 @@ namespace TaskLauncher
                             if (!string.IsNullOrEmpty(newExt))
                             {
                                 string newPath = att.path + "." + newExt;
-                                if (!FSExtensions.RenameFile_Logged(att.path, newPath, ExistingFileMode.EFM_Overwrite, this.log))
+                                if (!FSExtensions.RenameFile_Logged(att.path, newPath, ExistingFileMode.Overwrite, this.log))
                                     return RC.RC_CONVERTER_RENAMING_FAILED;
                                 att.path = newPath;
                             }
@@ -899,8 +899,8 @@ namespace TaskLauncher
         {
             this.log.Info(string.Format("Found {0} attachment(s), Action=\"{1}\". Try to convert:\n", attCount, TreatAttachments.TA_MergeWithOriginal));
 
-            FileType ff = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.ft_Unsupported);
-            if (ff != FileType.ft_PDF)
+            FileType ff = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.Unknown);
+            if (ff != FileType.Pdf)
                 return RC.RC_OK;
 
             RC rc = RC.RC_OK;
@@ -937,7 +937,7 @@ namespace TaskLauncher
                 ini1.SetString("Query", "Filepath", mainDocument);
                 ini1.SetString("Query", "OutFolder", tempFolder);
                 ini1.SetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_Overwrite);
-                ini1.SetFileType("Query", "OutFormat", tlc.fileInfo, FileType.ft_PDF);
+                ini1.SetFileType("Query", "OutFormat", tlc.fileInfo, FileType.Pdf);
                 ini1.SetBool("Query", "ThisIsMainDocument", true);
                 ((FormatSaveSettings)fakeSaveSettings).Set(ini1, "OutFormat_" + ff.ToString());
                 var commonOutFilesList_1 = new List<Tp_ConvertedFile>();
@@ -1005,9 +1005,9 @@ namespace TaskLauncher
         {
             ini.RemoveSection(sn_FileReducingSettings);
 
-            FileType eft = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.ft_Unsupported);
+            FileType eft = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.Unknown);
             string sn_OutFormat = FormatSaveSettings.MakeSectionName(eft);
-            if (eft == FileType.ft_TEXT)
+            if (eft == FileType.Text)
             {
                 ini.CopyEntryFrom(ini, sn_OutFormat, "Query", "MultipageType");
                 ini.CopyEntryFrom(ini, sn_OutFormat, "Query", "SplitStep");
@@ -1046,7 +1046,7 @@ namespace TaskLauncher
                 }
             }
 
-            if (eft == FileType.ft_PDF)
+            if (eft == FileType.Pdf)
             {
                 if (ini.GetBool(sn_OutFormat, "MinSize", false))
                 {
@@ -1072,7 +1072,7 @@ namespace TaskLauncher
                 PrepareIniForConvert(ini);
                 mainDocFilepath = filepath;
                 TreatAttachments ta = (TreatAttachments)ini.GetInt("Query", "ConvertAttachments", (int)TreatAttachments.TA_UseDst);
-                FileType deff = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.ft_Unsupported);
+                FileType deff = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.Unknown);
                 string combineFile = "";
                 if (ta == TreatAttachments.TA_Append || ta == TreatAttachments.TA_InsertAfterMain)
                 {
@@ -1095,7 +1095,7 @@ namespace TaskLauncher
                     case TreatAttachments.TA_InsertNoRasterized:
                     case TreatAttachments.TA_InsertAfterMainRasterized:
                     case TreatAttachments.TA_InsertAfterMain:
-                        if (commonOutFilesList.Count > 1 || (deff != FileType.ft_PDF && deff != FileType.ft_TIFF))
+                        if (commonOutFilesList.Count > 1 || (deff != FileType.Pdf && deff != FileType.Tiff))
                             ta = TreatAttachments.TA_UseDst;
                         break;
                 }
@@ -1197,8 +1197,8 @@ namespace TaskLauncher
             RC rc = tlc.fileInfo.GetFileType(filepath, ref i_srcFile, false);
             if (rc != RC.RC_OK)
                 return rc;
-            FileType i_dstFile = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.ft_Unsupported);
-            if (i_dstFile == FileType.ft_Unsupported)
+            FileType i_dstFile = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.Unknown);
+            if (i_dstFile == FileType.Unknown)
                 return RC.RC_CONVERTER_UNSUPPORTED_FORMAT;
 
             this.metadataList = null;
@@ -1210,17 +1210,17 @@ namespace TaskLauncher
                 if (rc == RC.RC_OK && !mdList.IsNullOrEmpty())
                 {
                     FileMetadataBase mb;
-                    if (saveMetadata?.Contains(MetadataType.Exif) != true)
+                    if (saveMetadata?.Contains(MetadataType.EXIF) != true)
                     {
                         if ((mb = mdList.Find(x => x is FileMetadataExif)) != null)
                             mdList.Remove(mb);
                     }
-                    if (saveMetadata?.Contains(MetadataType.Iptc) != true)
+                    if (saveMetadata?.Contains(MetadataType.IPTC) != true)
                     {
                         if ((mb = mdList.Find(x => x is FileMetadataIptc)) != null)
                             mdList.Remove(mb);
                     }
-                    if (saveMetadata?.Contains(MetadataType.Xmp) != true)
+                    if (saveMetadata?.Contains(MetadataType.XMP) != true)
                     {
                         if ((mb = mdList.Find(x => x is FileMetadataXmp)) != null)
                             mdList.Remove(mb);
@@ -1465,7 +1465,7 @@ namespace TaskLauncher
             }
 
             // OCR
-            if (dst == FileType.ft_PDF && ini.GetBool("Query", "Ocr", false))
+            if (dst == FileType.Pdf && ini.GetBool("Query", "Ocr", false))
                 chainList.ForEach(lst => AddOCRStep(lst));
 
             List<string> ed = ini.EnumSections("EditOper_");
@@ -1474,7 +1474,7 @@ namespace TaskLauncher
                 var clist = new List<Codec>();
                 switch (dst)
                 {
-                    case FileType.ft_PDF:
+                    case FileType.Pdf:
                         {
                             object obj = this.tlc.tpImpl.LoadingSettings.GetValue("PDF.PdfPageResizeHelperId");
                             EHelperID resizeHelperId = obj is EHelperID ? (EHelperID)obj : EHelperID.BEX_HELPER_ID_wasPdfRender;
@@ -1486,12 +1486,12 @@ namespace TaskLauncher
                                 Utils.ProcId pid = default;
                                 foreach (string ek in ed)
                                 {
-                                    if (EditOperationsHelper.TryGetProcId(ek, ref pid) && pid == Utils.ProcId.PAGE_RESIZE)
+                                    if (EditOperationsHelper.TryGetProcId(ek, ref pid) && pid == Utils.ProcId.PageResize)
                                         qc++;
                                 }
                                 if (ed.Count == qc)
                                 {
-                                    this.AddCodec(clist, EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_PDF, FileType.ft_PDF);
+                                    this.AddCodec(clist, EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.Pdf, FileType.Pdf);
                                     break;
                                 }
                             }
@@ -1499,23 +1499,23 @@ namespace TaskLauncher
                         }
                         break;
 
-                    case FileType.ft_TEXT:
+                    case FileType.Text:
                         if (ed != null)
                             this.AddCodec(clist, EHelperID.helperTextEditor, dst, dst);
                         break;
 
-                    case FileType.ft_JPEG:
-                    case FileType.ft_TIFF:
-                    case FileType.ft_PNG:
-                    case FileType.ft_GIF:
-                    case FileType.ft_BMP:
+                    case FileType.Jpeg:
+                    case FileType.Tiff:
+                    case FileType.Png:
+                    case FileType.Gif:
+                    case FileType.Bmp:
                         this.AddCodec(clist, EHelperID.helperAW_TiffEditor, dst, dst);
                         break;
 
-                    case FileType.ft_XPS:
-                    case FileType.ft_DOCX:
-                    case FileType.ft_RTF:
-                    case FileType.ft_DXF:
+                    case FileType.Xps:
+                    case FileType.DocX:
+                    case FileType.Rtf:
+                    case FileType.Dxf:
                         if (chainList.Count == 1 && ini.SectionExists(sn_FileReducingSettings))
                         {
                             var csvss = ini.Clone(sn_FileReducingSettings);
@@ -1539,13 +1539,13 @@ namespace TaskLauncher
             // final step for combined output
             if (ini.GetInt("Query", "MultipageType", (int)EMultipageMode.EMM_SAME_FILE) == (int)EMultipageMode.EMM_COMBINE_TO_ONE_FILE)
             {
-                if (dst == FileType.ft_PDF || dst == FileType.ft_TIFF)
+                if (dst == FileType.Pdf || dst == FileType.Tiff)
                 {
                     var clist = new List<Codec>();
-                    if (dst == FileType.ft_PDF)
-                        this.AddCodec(clist, EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, FileType.ft_PDF);
+                    if (dst == FileType.Pdf)
+                        this.AddCodec(clist, EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Pdf, FileType.Pdf);
                     else
-                        this.AddCodec(clist, EHelperID.helperAW_TiffEditor, FileType.ft_TIFF, FileType.ft_TIFF);
+                        this.AddCodec(clist, EHelperID.helperAW_TiffEditor, FileType.Tiff, FileType.Tiff);
                     if (!clist.IsNullOrEmpty())
                         chainList.ForEach(lst => lst.Add(clist));
                 }
@@ -1557,7 +1557,7 @@ namespace TaskLauncher
             {
                 object obj = this.tlc.tpImpl.LoadingSettings.GetValue("PDF_Pdf2PdfEditingHelperId");
                 EHelperID preferedHelperForPdf2PdfEditing = obj is EHelperID ? (EHelperID)obj : EHelperID.BEX_HELPER_ID_avlaPdfEditor;
-                this.AddCodec(lst, preferedHelperForPdf2PdfEditing, FileType.ft_PDF, FileType.ft_PDF);
+                this.AddCodec(lst, preferedHelperForPdf2PdfEditing, FileType.Pdf, FileType.Pdf);
             }
         }
 
@@ -1569,49 +1569,49 @@ namespace TaskLauncher
             RC result = RC.RC_CONVERTER_UNSUPPORTED_CONVERTION;
             switch (dst)
             {
-                case FileType.ft_DOCX:
+                case FileType.DocX:
                     switch (src)
                     {
-                        case FileType.ft_DOC:
-                        case FileType.ft_DOCX:
-                        case FileType.ft_ODT:
-                        case FileType.ft_HTML:
-                        case FileType.ft_XML:
-                        case FileType.ft_MHTML:
+                        case FileType.Doc:
+                        case FileType.DocX:
+                        case FileType.Odt:
+                        case FileType.Html:
+                        case FileType.Xml:
+                        case FileType.Mht:
                             AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
                             break;
-                        case FileType.ft_WPD:
-                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_RTF, logDetails);
+                        case FileType.Wpd:
+                            result = BuildCodecChain1(ini, chainList, src, FileType.Rtf, logDetails);
                             if (result != RC.RC_OK)
                                 return result;
-                            AppendToLastChain(new[] { Tuple.Create(EHelperID.helperAW_ImageConverter, FileType.ft_RTF, dst) });
+                            AppendToLastChain(new[] { Tuple.Create(EHelperID.helperAW_ImageConverter, FileType.Rtf, dst) });
                             break;
-                        case FileType.ft_MSG:
-                        case FileType.ft_EML:
-                        case FileType.ft_EMLX:
+                        case FileType.Msg:
+                        case FileType.Eml:
+                        case FileType.EmlX:
                             AddHelper(EHelperID.BEX_HELPER_ID_pdfmEmail2PdfConverter, src, dst);
                             AddHelper(EHelperID.helperQA_EmailEditor, src, dst);
                             break;
-                        case FileType.ft_MBOX:
+                        case FileType.Mbox:
                             AddHelper(EHelperID.helperQA_EmailEditor, src, dst);
                             break;
-                        case FileType.ft_MARKDOWN:
+                        case FileType.Md:
                             AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
                             break;
-                        case FileType.ft_WORDML:
+                        case FileType.WordMl:
                             AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                             break;
-                        case FileType.ft_PDF:
-                        case FileType.ft_JPEG:
-                        case FileType.ft_TIFF:
-                        case FileType.ft_PNG:
-                        case FileType.ft_GIF:
-                        case FileType.ft_BMP:
+                        case FileType.Pdf:
+                        case FileType.Jpeg:
+                        case FileType.Tiff:
+                        case FileType.Png:
+                        case FileType.Gif:
+                        case FileType.Bmp:
                             AddHelper(EHelperID.helperQA_ImageConverter, src, dst);
                             break;
-                        case FileType.ft_RTF:
-                        case FileType.ft_TEXT:
+                        case FileType.Rtf:
+                        case FileType.Text:
                             AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
                             AddHelper(EHelperID.helperQA_ImageConverter, src, dst);
@@ -1619,116 +1619,116 @@ namespace TaskLauncher
                     }
                     break;
 
-                case FileType.ft_RTF:
+                case FileType.Rtf:
                     switch (src)
                     {
-                        case FileType.ft_WPD:
+                        case FileType.Wpd:
                             AddHelper(EHelperID.helperWordPerfectConverter, src, dst);
                             break;
-                        case FileType.ft_ODT:
+                        case FileType.Odt:
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             break;
                     }
                     break;
 
-                case FileType.ft_PDF:
+                case FileType.Pdf:
                     switch (src)
                     {
-                        case FileType.ft_CGM:
-                        case FileType.ft_WPG:
-                        case FileType.ft_PCT:
+                        case FileType.Cgm:
+                        case FileType.Wpg:
+                        case FileType.Pct:
                             AddHelper(EHelperID.helperVectorImageConverter, src, dst);
                             break;
-                        case FileType.ft_TEX:
+                        case FileType.Tex:
                             AddHelper(EHelperID.helperTexConverter, src, dst);
                             break;
-                        case FileType.ft_DOC:
-                        case FileType.ft_DOCX:
-                        case FileType.ft_ODT:
-                        case FileType.ft_RTF:
+                        case FileType.Doc:
+                        case FileType.DocX:
+                        case FileType.Odt:
+                        case FileType.Rtf:
                             AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_WORDML:
+                        case FileType.WordMl:
                             AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_PUB:
+                        case FileType.Pub:
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             break;
-                        case FileType.ft_TEXT:
+                        case FileType.Text:
                             AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             AddHelper(EHelperID.helperTextEditor, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
                             break;
-                        case FileType.ft_CSV:
+                        case FileType.Csv:
                             AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
                             AddHelper(EHelperID.helperAsposeCellsConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_XLS:
-                        case FileType.ft_XLSX:
-                        case FileType.ft_ODS:
+                        case FileType.Xls:
+                        case FileType.XlsX:
+                        case FileType.Ods:
                             AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
                             AddHelper(EHelperID.helperAsposeCellsConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_XLSB:
+                        case FileType.XlsB:
                             AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             break;
-                        case FileType.ft_PPT:
-                        case FileType.ft_PPTX:
+                        case FileType.Ppt:
+                        case FileType.PptX:
                             AddHelper(EHelperID.helperAsposeSlidesConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_PDF:
+                        case FileType.Pdf:
                             AddHelper(EHelperID.BEX_HELPER_ID_avlaPdfEditor, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             AddHelper(EHelperID.helperQA_ImageConverter, src, dst);
                             break;
-                        case FileType.ft_DJVU:
+                        case FileType.DjVu:
                             AddHelper(EHelperID.helperDjvuConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_JPEG:
-                        case FileType.ft_TIFF:
-                        case FileType.ft_PNG:
-                        case FileType.ft_GIF:
-                        case FileType.ft_BMP:
+                        case FileType.Jpeg:
+                        case FileType.Tiff:
+                        case FileType.Png:
+                        case FileType.Gif:
+                        case FileType.Bmp:
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_avlaPdfEditor, src, dst);
                             AddHelper(EHelperID.helperQA_ImageConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             break;
-                        case FileType.ft_DWG:
-                        case FileType.ft_DXF:
+                        case FileType.Dwg:
+                        case FileType.Dxf:
                             AddHelper(EHelperID.helperCadVectorizer, src, dst);
                             AddHelper(EHelperID.helperDwg2DxfConverter, src, dst);
                             AddHelper(EHelperID.helperQAPDF_CadConverter, src, dst);
                             AddHelper(EHelperID.helperPostScriptConverter, src, dst);
                             AddHelper(EHelperID.helperAsposeCadConverter, src, dst);
                             break;
-                        case FileType.ft_PLT:
-                        case FileType.ft_HPGL:
+                        case FileType.Plt:
+                        case FileType.Hpgl:
                             AddHelper(EHelperID.helperCadVectorizer, src, dst);
                             break;
-                        case FileType.ft_PS:
-                        case FileType.ft_EPS:
-                        case FileType.ft_AI:
-                        case FileType.ft_PRN:
+                        case FileType.Ps:
+                        case FileType.Eps:
+                        case FileType.Ai:
+                        case FileType.Prn:
                             AddHelper(EHelperID.helperPostScriptConverter, src, dst);
                             break;
-                        case FileType.ft_HTML:
+                        case FileType.Html:
                             AddHelper(EHelperID.BEX_HELPER_ID_aspHTML2Renderer, src, dst);
                             AddHelper(EHelperID.helperHtmlConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
@@ -1736,359 +1736,359 @@ namespace TaskLauncher
                             AddHelper(EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
                             break;
-                        case FileType.ft_ODP:
-                        case FileType.ft_ODG:
-                        case FileType.ft_ODF:
+                        case FileType.Odp:
+                        case FileType.Odg:
+                        case FileType.Odf:
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_SXW:
+                        case FileType.Sxw:
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             break;
-                        case FileType.ft_PCL:
+                        case FileType.Pcl:
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_OXPS:
+                        case FileType.OXps:
                             AddHelper(EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, src, dst);
                             AddHelper(EHelperID.helperXpsRenderer, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             AddHelper(EHelperID.helperXps2PdfConverter, src, dst);
                             break;
-                        case FileType.ft_XPS:
+                        case FileType.Xps:
                             AddHelper(EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, src, dst);
                             AddHelper(EHelperID.helperXpsRenderer, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             AddHelper(EHelperID.helperXps2PdfConverter, src, dst);
                             AddHelper(EHelperID.helperXpsConverter, src, dst);
                             break;
-                        case FileType.ft_JBIG2:
+                        case FileType.Jbig2:
                             AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_wasPdfRender });
-                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_TIFF, logDetails);
+                            result = BuildCodecChain1(ini, chainList, src, FileType.Tiff, logDetails);
                             if (result != RC.RC_OK)
                                 return result;
                             AppendToLastChain(new[]
                             {
-                                Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_TIFF, dst),
-                                Tuple.Create(EHelperID.helperQA_ImageConverter, FileType.ft_TIFF, dst),
-                                Tuple.Create(EHelperID.BEX_HELPER_ID_apireMSOConverter, FileType.ft_TIFF, dst),
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Tiff, dst),
+                                Tuple.Create(EHelperID.helperQA_ImageConverter, FileType.Tiff, dst),
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_apireMSOConverter, FileType.Tiff, dst),
                             });
                             break;
-                        case FileType.ft_DWFX:
-                        case FileType.ft_XAML:
-                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_XPS, logDetails);
+                        case FileType.Dwfx:
+                        case FileType.Xaml:
+                            result = BuildCodecChain1(ini, chainList, src, FileType.Xps, logDetails);
                             if (result != RC.RC_OK)
                                 return result;
                             AppendToLastChain(new[]
                             {
-                                Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_XPS, dst),
-                                Tuple.Create(EHelperID.helperXps2PdfConverter, FileType.ft_XPS, dst),
-                                Tuple.Create(EHelperID.helperXpsConverter, FileType.ft_XPS, dst),
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.Xps, dst),
+                                Tuple.Create(EHelperID.helperXps2PdfConverter, FileType.Xps, dst),
+                                Tuple.Create(EHelperID.helperXpsConverter, FileType.Xps, dst),
                             });
                             break;
-                        case FileType.ft_CHM:
+                        case FileType.Chm:
                             AddHelper(EHelperID.helperChmConverter, src, dst);
                             break;
-                        case FileType.ft_MOBI:
-                        case FileType.ft_AZW3:
-                        case FileType.ft_FB2:
+                        case FileType.Mobi:
+                        case FileType.Azw3:
+                        case FileType.Fb2:
                             AddHelper(EHelperID.helperEbookConverter, src, dst);
                             break;
-                        case FileType.ft_MSG:
-                        case FileType.ft_EML:
-                        case FileType.ft_EMLX:
+                        case FileType.Msg:
+                        case FileType.Eml:
+                        case FileType.EmlX:
                             AddHelper(EHelperID.BEX_HELPER_ID_pdfmEmail2PdfConverter, src, dst);
                             AddHelper(EHelperID.helperQA_EmailEditor, src, dst);
                             break;
-                        case FileType.ft_MBOX:
+                        case FileType.Mbox:
                             AddHelper(EHelperID.helperQA_EmailEditor, src, dst);
                             AddHelper(EHelperID.helperMailboxConverter, src, dst);
                             break;
-                        case FileType.ft_EPUB:
+                        case FileType.Epub:
                             AddHelper(EHelperID.helperEpubConverter, src, dst);
                             break;
-                        case FileType.ft_MHTML:
+                        case FileType.Mht:
                             AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
                             break;
-                        case FileType.ft_DWT:
-                        case FileType.ft_DWF:
-                        case FileType.ft_DGN:
-                        case FileType.ft_IFC:
-                        case FileType.ft_STL:
-                        case FileType.ft_IGES:
-                        case FileType.ft_STEP:
-                        case FileType.ft_OBJ:
-                        case FileType.ft_FBX:
-                        case FileType.ft_3DS:
-                        case FileType.ft_DAE:
-                        case FileType.ft_GLB:
-                        case FileType.ft_GLTF:
-                        case FileType.ft_U3D:
-                        case FileType.ft_PLY:
-                        case FileType.ft_DRC:
-                        case FileType.ft_CF2:
-                        case FileType.ft_RVT:
-                        case FileType.ft_RFA:
-                        case FileType.ft_SAT:
+                        case FileType.Dwt:
+                        case FileType.Dwf:
+                        case FileType.Dgn:
+                        case FileType.Ifc:
+                        case FileType.Stl:
+                        case FileType.Iges:
+                        case FileType.Stp:
+                        case FileType.Obj:
+                        case FileType.Fbx:
+                        case FileType.ThreeDs:
+                        case FileType.Dae:
+                        case FileType.Glb:
+                        case FileType.Gltf:
+                        case FileType.U3d:
+                        case FileType.Ply:
+                        case FileType.Drc:
+                        case FileType.Cf2:
+                        case FileType.Rvt:
+                        case FileType.Rfa:
+                        case FileType.Sat:
                             AddHelper(EHelperID.helperQAPDF_CadConverter, src, dst);
                             AddHelper(EHelperID.helperAsposeCadConverter, src, dst);
                             break;
-                        case FileType.ft_SVG:
+                        case FileType.Svg:
                             AddHelper(EHelperID.BEX_HELPER_ID_aspHTML2Renderer, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             AddHelper(EHelperID.helperVectorImageConverter, src, dst);
                             break;
-                        case FileType.ft_EMF:
-                        case FileType.ft_WMF:
+                        case FileType.Emf:
+                        case FileType.Wmf:
                             AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_apireMSOConverter });
-                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_TIFF, logDetails);
+                            result = BuildCodecChain1(ini, chainList, src, FileType.Tiff, logDetails);
                             if (result != RC.RC_OK)
                                 return result;
-                            AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_TIFF, dst) });
+                            AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Tiff, dst) });
                             break;
-                        case FileType.ft_PSD:
-                        case FileType.ft_ICO:
-                        case FileType.ft_TGA:
-                        case FileType.ft_PCX:
-                        case FileType.ft_WEBP:
-                        case FileType.ft_PBM:
-                        case FileType.ft_AVIF:
-                        case FileType.ft_DDS:
-                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_TIFF, logDetails);
+                        case FileType.Psd:
+                        case FileType.Ico:
+                        case FileType.Tga:
+                        case FileType.Pcx:
+                        case FileType.WebP:
+                        case FileType.Pbm:
+                        case FileType.Avif:
+                        case FileType.Dds:
+                            result = BuildCodecChain1(ini, chainList, src, FileType.Tiff, logDetails);
                             if (result != RC.RC_OK)
                                 return result;
-                            AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_TIFF, dst) });
+                            AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Tiff, dst) });
                             break;
-                        case FileType.ft_DICOM:
-                        case FileType.ft_DICOMDIR:
+                        case FileType.Dicom:
+                        case FileType.DicomDir:
                             AddHelper(EHelperID.helperDicomConverter, src, dst);
                             break;
-                        case FileType.ft_HEIC:
+                        case FileType.Heif:
                             if ((int)OSVersionInfo.VersionNumber >= 19)
                             {
-                                result = BuildCodecChain1(ini, chainList, src, FileType.ft_TIFF, logDetails);
+                                result = BuildCodecChain1(ini, chainList, src, FileType.Tiff, logDetails);
                                 if (result != RC.RC_OK)
                                     return result;
-                                AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_TIFF, dst) });
+                                AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Tiff, dst) });
                                 AddAlternativeChain(src, dst, new[] { EHelperID.helperWicConverter });
                             }
                             else
                                 AddHelper(EHelperID.helperWicConverter, src, dst);
                             break;
-                        case FileType.ft_ONE:
+                        case FileType.One:
                             AddHelper(EHelperID.helperAsposeNoteConverter, src, dst);
                             break;
-                        case FileType.ft_WPD:
+                        case FileType.Wpd:
                             AddHelper(EHelperID.helperWordPerfectConverter, src, dst);
                             break;
-                        case FileType.ft_VSD:
-                        case FileType.ft_VSDX:
+                        case FileType.Vsd:
+                        case FileType.VsdX:
                             AddHelper(EHelperID.helperAsposeDiagramConverter, src, dst);
                             break;
-                        case FileType.ft_JP2:
+                        case FileType.Jp2:
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_avlaPdfEditor, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                             break;
-                        case FileType.ft_XML:
+                        case FileType.Xml:
                             AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
                             AddHelper(EHelperID.helperTextEditor, src, dst);
                             break;
-                        case FileType.ft_MARKDOWN:
-                        case FileType.ft_WPS:
+                        case FileType.Md:
+                        case FileType.Wps:
                             AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
                             break;
-                        case FileType.ft_MPP:
+                        case FileType.Mpp:
                             AddHelper(EHelperID.helperQA_Project2Raster, src, dst);
                             break;
-                        case FileType.ft_CDR:
+                        case FileType.Cdr:
                             AddHelper(EHelperID.helperCdrConverter, src, dst);
                             break;
                     }
                     break;
 
-                case FileType.ft_TEXT:
-                    if (ini?.GetBool(string.Format("OutFormat_{0}", FileType.ft_TEXT), "Ocr", false) == true || FilesInfo.IsRaster(src))
+                case FileType.Text:
+                    if (ini?.GetBool(string.Format("OutFormat_{0}", FileType.Text), "Ocr", false) == true || FilesInfo.IsRaster(src))
                     {
-                        result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                        result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
                         if (result != RC.RC_OK)
                             return result;
                         result = AddOCRStep(chainList.Last());
                         if (result != RC.RC_OK)
                             return result;
-                        AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, dst) });
+                        AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Pdf, dst) });
                     }
                     else
                     {
                         switch (src)
                         {
-                            case FileType.ft_DOC:
-                            case FileType.ft_DOCX:
-                            case FileType.ft_ODT:
-                            case FileType.ft_RTF:
+                            case FileType.Doc:
+                            case FileType.DocX:
+                            case FileType.Odt:
+                            case FileType.Rtf:
                                 AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                                 AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
                                 AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                                 AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                                 break;
-                            case FileType.ft_WORDML:
+                            case FileType.WordMl:
                                 AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                                 AddHelper(EHelperID.BEX_HELPER_ID_apireMSOConverter, src, dst);
                                 AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                                 break;
-                            case FileType.ft_PDF:
+                            case FileType.Pdf:
                                 AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                                 AddHelper(EHelperID.BEX_HELPER_ID_avlaPdfEditor, src, dst);
                                 break;
-                            case FileType.ft_XML:
+                            case FileType.Xml:
                                 AddHelper(EHelperID.helperXml2TextConverter, src, dst);
                                 AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                                 AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
                                 break;
-                            case FileType.ft_MARKDOWN:
+                            case FileType.Md:
                                 AddHelper(EHelperID.BEX_HELPER_ID_apireTextConverter, src, dst);
                                 break;
-                            case FileType.ft_XPS:
-                            case FileType.ft_OXPS:
+                            case FileType.Xps:
+                            case FileType.OXps:
                                 AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_wasPdfRender });
-                                result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                                result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
                                 if (result != RC.RC_OK)
                                     return result;
                                 AppendToLastChain(new[]
                                 {
-                                    Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_PDF, dst),
-                                    Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, dst),
+                                    Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.Pdf, dst),
+                                    Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Pdf, dst),
                                 });
                                 break;
-                            case FileType.ft_WPD:
+                            case FileType.Wpd:
                                 AddHelper(EHelperID.helperWordPerfectConverter, src, dst);
                                 break;
-                            case FileType.ft_HTML:
-                            case FileType.ft_MHTML:
+                            case FileType.Html:
+                            case FileType.Mht:
                                 AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                                 AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                                 break;
-                            case FileType.ft_TEXT:
+                            case FileType.Text:
                                 if ((int)EMultipageMode.EMM_ONE_NEW_FILE_BY_WORKSHEET == (ini?.GetInt(sn_FileReducingSettings, "MultipageType", (int)EMultipageMode.EMM_SAME_FILE) ?? (int)EMultipageMode.EMM_SAME_FILE))
                                     AddHelper(EHelperID.helperTextEditor, src, dst);
                                 else
                                     AddDirectCopy();
                                 break;
-                            case FileType.ft_XLS:
-                            case FileType.ft_PPT:
-                            case FileType.ft_MSG:
-                            case FileType.ft_EML:
-                            case FileType.ft_XLSX:
-                            case FileType.ft_PPTX:
-                            case FileType.ft_EMLX:
-                            case FileType.ft_ODS:
-                            case FileType.ft_ODP:
-                            case FileType.ft_ODG:
-                            case FileType.ft_ODF:
-                            case FileType.ft_DWG:
-                            case FileType.ft_DXF:
-                            case FileType.ft_STEP:
-                            case FileType.ft_OBJ:
-                            case FileType.ft_FBX:
-                            case FileType.ft_SVG:
-                            case FileType.ft_DJVU:
-                            case FileType.ft_DWFX:
-                            case FileType.ft_XAML:
-                            case FileType.ft_EPUB:
-                                result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                            case FileType.Xls:
+                            case FileType.Ppt:
+                            case FileType.Msg:
+                            case FileType.Eml:
+                            case FileType.XlsX:
+                            case FileType.PptX:
+                            case FileType.EmlX:
+                            case FileType.Ods:
+                            case FileType.Odp:
+                            case FileType.Odg:
+                            case FileType.Odf:
+                            case FileType.Dwg:
+                            case FileType.Dxf:
+                            case FileType.Stp:
+                            case FileType.Obj:
+                            case FileType.Fbx:
+                            case FileType.Svg:
+                            case FileType.DjVu:
+                            case FileType.Dwfx:
+                            case FileType.Xaml:
+                            case FileType.Epub:
+                                result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
                                 if (result != RC.RC_OK)
                                     return result;
                                 AppendToLastChain(new[]
                                 {
-                                    Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_PDF, dst),
-                                    Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, dst),
+                                    Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.Pdf, dst),
+                                    Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Pdf, dst),
                                 });
                                 break;
                         }
                     }
                     break;
 
-                case FileType.ft_XPS:
+                case FileType.Xps:
                     switch (src)
                     {
-                        case FileType.ft_JP2:
-                        case FileType.ft_JPEG:
-                        case FileType.ft_TIFF:
-                        case FileType.ft_PNG:
-                        case FileType.ft_GIF:
-                        case FileType.ft_BMP:
+                        case FileType.Jp2:
+                        case FileType.Jpeg:
+                        case FileType.Tiff:
+                        case FileType.Png:
+                        case FileType.Gif:
+                        case FileType.Bmp:
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_XML:
+                        case FileType.Xml:
                             AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                             break;
-                        case FileType.ft_DWFX:
-                        case FileType.ft_XAML:
+                        case FileType.Dwfx:
+                        case FileType.Xaml:
                             AddHelper(EHelperID.helperXpsPackageConverter, src, dst);
                             break;
-                        case FileType.ft_DOC:
-                        case FileType.ft_DOCX:
-                        case FileType.ft_ODT:
-                        case FileType.ft_HTML:
-                        case FileType.ft_MHTML:
-                        case FileType.ft_RTF:
-                        case FileType.ft_WORDML:
-                        case FileType.ft_TEXT:
+                        case FileType.Doc:
+                        case FileType.DocX:
+                        case FileType.Odt:
+                        case FileType.Html:
+                        case FileType.Mht:
+                        case FileType.Rtf:
+                        case FileType.WordMl:
+                        case FileType.Text:
                             AddHelper(EHelperID.helperAW_ImageConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_XLS:
-                        case FileType.ft_XLSX:
-                        case FileType.ft_ODS:
-                        case FileType.ft_CSV:
+                        case FileType.Xls:
+                        case FileType.XlsX:
+                        case FileType.Ods:
+                        case FileType.Csv:
                             AddHelper(EHelperID.helperAsposeCellsConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_PPT:
-                        case FileType.ft_PPTX:
+                        case FileType.Ppt:
+                        case FileType.PptX:
                             AddHelper(EHelperID.helperAsposeSlidesConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_WPD:
+                        case FileType.Wpd:
                             AddHelper(EHelperID.helperWordPerfectConverter, src, dst);
                             break;
-                        case FileType.ft_MSG:
-                        case FileType.ft_EML:
-                        case FileType.ft_EMLX:
+                        case FileType.Msg:
+                        case FileType.Eml:
+                        case FileType.EmlX:
                             AddHelper(EHelperID.BEX_HELPER_ID_pdfmEmail2PdfConverter, src, dst);
                             AddHelper(EHelperID.helperQA_EmailEditor, src, dst);
                             break;
-                        case FileType.ft_MBOX:
+                        case FileType.Mbox:
                             AddAlternativeChain(src, dst, new[] { EHelperID.helperQA_EmailEditor, EHelperID.helperMailboxConverter });
-                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                            result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
                             if (result != RC.RC_OK)
                                 return result;
-                            AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_PDF, dst) });
+                            AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.Pdf, dst) });
                             break;
-                        case FileType.ft_XPS:
+                        case FileType.Xps:
                             AddDirectCopy();
                             break;
-                        case FileType.ft_ODP:
-                        case FileType.ft_ODG:
-                        case FileType.ft_ODF:
-                        case FileType.ft_PDF:
-                        case FileType.ft_DJVU:
-                        case FileType.ft_JBIG2:
-                        case FileType.ft_PCL:
+                        case FileType.Odp:
+                        case FileType.Odg:
+                        case FileType.Odf:
+                        case FileType.Pdf:
+                        case FileType.DjVu:
+                        case FileType.Jbig2:
+                        case FileType.Pcl:
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
                     }
                     break;
 
-                case FileType.ft_GIF:
-                case FileType.ft_BMP:
-                    if (src == FileType.ft_JP2 || src == FileType.ft_JPEG || src == FileType.ft_TIFF || src == FileType.ft_PNG || src == FileType.ft_GIF || src == FileType.ft_BMP)
+                case FileType.Gif:
+                case FileType.Bmp:
+                    if (src == FileType.Jp2 || src == FileType.Jpeg || src == FileType.Tiff || src == FileType.Png || src == FileType.Gif || src == FileType.Bmp)
                     {
                         AddHelper(EHelperID.helperAW_TiffEditor, src, dst);
                     }
-                    else if (src == FileType.ft_HEIC)
+                    else if (src == FileType.Heif)
                     {
                         if ((int)OSVersionInfo.VersionNumber >= 19)
                             AddHelper(EHelperID.helperAW_TiffEditor, src, dst);
@@ -2096,177 +2096,177 @@ namespace TaskLauncher
                     }
                     else
                     {
-                        result = BuildCodecChain1(ini, chainList, src, FileType.ft_TIFF, logDetails);
+                        result = BuildCodecChain1(ini, chainList, src, FileType.Tiff, logDetails);
                         if (result != RC.RC_OK)
                             return result;
-                        AppendToLastChain(new[] { Tuple.Create(EHelperID.helperAW_TiffEditor, FileType.ft_TIFF, dst) });
+                        AppendToLastChain(new[] { Tuple.Create(EHelperID.helperAW_TiffEditor, FileType.Tiff, dst) });
                     }
                     break;
 
-                case FileType.ft_JPEG:
-                case FileType.ft_TIFF:
-                case FileType.ft_PNG:
+                case FileType.Jpeg:
+                case FileType.Tiff:
+                case FileType.Png:
                     switch (src)
                     {
-                        case FileType.ft_DOC:
-                        case FileType.ft_XLS:
-                        case FileType.ft_PPT:
-                        case FileType.ft_OXPS:
-                        case FileType.ft_DOCX:
-                        case FileType.ft_XLSX:
-                        case FileType.ft_PPTX:
-                        case FileType.ft_ODT:
-                        case FileType.ft_ODS:
-                        case FileType.ft_ODP:
-                        case FileType.ft_ODG:
-                        case FileType.ft_ODF:
-                        case FileType.ft_HTML:
-                        case FileType.ft_MHTML:
-                        case FileType.ft_RTF:
-                        case FileType.ft_WORDML:
-                        case FileType.ft_TEXT:
-                        case FileType.ft_CSV:
-                        case FileType.ft_DJVU:
-                        case FileType.ft_PCL:
+                        case FileType.Doc:
+                        case FileType.Xls:
+                        case FileType.Ppt:
+                        case FileType.OXps:
+                        case FileType.DocX:
+                        case FileType.XlsX:
+                        case FileType.PptX:
+                        case FileType.Odt:
+                        case FileType.Ods:
+                        case FileType.Odp:
+                        case FileType.Odg:
+                        case FileType.Odf:
+                        case FileType.Html:
+                        case FileType.Mht:
+                        case FileType.Rtf:
+                        case FileType.WordMl:
+                        case FileType.Text:
+                        case FileType.Csv:
+                        case FileType.DjVu:
+                        case FileType.Pcl:
                             AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_wasPdfRender });
-                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                            result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
                             if (result != RC.RC_OK)
                                 return result;
                             AppendToLastChain(new[]
                             {
-                                Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_PDF, dst),
-                                Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, dst),
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.Pdf, dst),
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Pdf, dst),
                             });
                             break;
-                        case FileType.ft_XPS:
+                        case FileType.Xps:
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             AddHelper(EHelperID.helperXpsConverter, src, dst);
                             break;
-                        case FileType.ft_PDF:
+                        case FileType.Pdf:
                             AddHelper(EHelperID.BEX_HELPER_ID_avlaPdfEditor, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_pdfmPdf2PdfConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             AddHelper(EHelperID.helperWicConverter, src, dst);
                             break;
-                        case FileType.ft_JP2:
-                        case FileType.ft_JPEG:
-                        case FileType.ft_TIFF:
-                        case FileType.ft_PNG:
-                        case FileType.ft_GIF:
-                        case FileType.ft_BMP:
+                        case FileType.Jp2:
+                        case FileType.Jpeg:
+                        case FileType.Tiff:
+                        case FileType.Png:
+                        case FileType.Gif:
+                        case FileType.Bmp:
                             AddHelper(EHelperID.helperAW_TiffEditor, src, dst);
                             AddHelper(EHelperID.helperRasterImageConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_avlaPdfEditor, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasPdfRender, src, dst);
                             break;
-                        case FileType.ft_PSD:
-                        case FileType.ft_ICO:
-                        case FileType.ft_EMF:
-                        case FileType.ft_WMF:
-                        case FileType.ft_TGA:
-                        case FileType.ft_PCX:
-                        case FileType.ft_WEBP:
-                        case FileType.ft_PBM:
-                        case FileType.ft_DDS:
+                        case FileType.Psd:
+                        case FileType.Ico:
+                        case FileType.Emf:
+                        case FileType.Wmf:
+                        case FileType.Tga:
+                        case FileType.Pcx:
+                        case FileType.WebP:
+                        case FileType.Pbm:
+                        case FileType.Dds:
                             AddHelper(EHelperID.helperAW_TiffEditor, src, dst);
                             break;
-                        case FileType.ft_HEIC:
+                        case FileType.Heif:
                             if ((int)OSVersionInfo.VersionNumber >= 19)
                                 AddHelper(EHelperID.helperAW_TiffEditor, src, dst);
                             AddHelper(EHelperID.helperWicConverter, src, dst);
                             break;
-                        case FileType.ft_AVIF:
+                        case FileType.Avif:
                             AddHelper(EHelperID.helperWicConverter, src, dst);
                             break;
-                        case FileType.ft_JBIG2:
+                        case FileType.Jbig2:
                             AddHelper(EHelperID.helperAW_TiffEditor, src, dst);
                             AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_wasPdfRender });
                             break;
-                        case FileType.ft_WPD:
-                        case FileType.ft_VSD:
-                        case FileType.ft_MSG:
-                        case FileType.ft_EML:
-                        case FileType.ft_MBOX:
-                        case FileType.ft_VSDX:
-                        case FileType.ft_EMLX:
-                        case FileType.ft_XML:
-                        case FileType.ft_MARKDOWN:
-                        case FileType.ft_DWG:
-                        case FileType.ft_DXF:
-                        case FileType.ft_STEP:
-                        case FileType.ft_OBJ:
-                        case FileType.ft_FBX:
-                        case FileType.ft_SVG:
-                        case FileType.ft_MPP:
-                        case FileType.ft_DWFX:
-                        case FileType.ft_XAML:
-                        case FileType.ft_EPUB:
-                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                        case FileType.Wpd:
+                        case FileType.Vsd:
+                        case FileType.Msg:
+                        case FileType.Eml:
+                        case FileType.Mbox:
+                        case FileType.VsdX:
+                        case FileType.EmlX:
+                        case FileType.Xml:
+                        case FileType.Md:
+                        case FileType.Dwg:
+                        case FileType.Dxf:
+                        case FileType.Stp:
+                        case FileType.Obj:
+                        case FileType.Fbx:
+                        case FileType.Svg:
+                        case FileType.Mpp:
+                        case FileType.Dwfx:
+                        case FileType.Xaml:
+                        case FileType.Epub:
+                            result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
                             if (result != RC.RC_OK)
                                 return result;
                             AppendToLastChain(new[]
                             {
-                                Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, dst),
-                                Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.ft_PDF, dst),
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Pdf, dst),
+                                Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.Pdf, dst),
                             });
                             break;
-                        case FileType.ft_CDR:
-                        case FileType.ft_PCT:
-                            result = BuildCodecChain1(ini, chainList, src, FileType.ft_PDF, logDetails);
+                        case FileType.Cdr:
+                        case FileType.Pct:
+                            result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
                             if (result != RC.RC_OK)
                                 return result;
-                            AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.ft_PDF, dst) });
+                            AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Pdf, dst) });
                             break;
-                        case FileType.ft_DICOM:
-                        case FileType.ft_DICOMDIR:
+                        case FileType.Dicom:
+                        case FileType.DicomDir:
                             AddHelper(EHelperID.helperDicomConverter, src, dst);
                             break;
                     }
                     break;
 
-                case FileType.ft_XLSX:
+                case FileType.XlsX:
                     switch (src)
                     {
-                        case FileType.ft_XLS:
+                        case FileType.Xls:
                             AddHelper(EHelperID.helperAsposeCellsConverter, src, dst);
                             AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
                             break;
-                        case FileType.ft_XLSX:
-                        case FileType.ft_ODS:
+                        case FileType.XlsX:
+                        case FileType.Ods:
                             AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
                             break;
-                        case FileType.ft_CSV:
+                        case FileType.Csv:
                             AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
                             AddHelper(EHelperID.helperAsposeCellsConverter, src, dst);
                             break;
                     }
                     break;
 
-                case FileType.ft_ODS:
-                case FileType.ft_CSV:
+                case FileType.Ods:
+                case FileType.Csv:
                     switch (src)
                     {
-                        case FileType.ft_XLS:
-                        case FileType.ft_XLSX:
-                        case FileType.ft_ODS:
-                        case FileType.ft_CSV:
+                        case FileType.Xls:
+                        case FileType.XlsX:
+                        case FileType.Ods:
+                        case FileType.Csv:
                             AddHelper(EHelperID.BEX_HELPER_ID_wasCellsConverter, src, dst);
                             break;
                     }
                     break;
 
-                case FileType.ft_DXF:
-                    if (src == FileType.ft_DWG)
+                case FileType.Dxf:
+                    if (src == FileType.Dwg)
                         AddHelper(EHelperID.helperDwg2DxfConverter, src, dst);
                     break;
 
-                case FileType.ft_SVG:
+                case FileType.Svg:
                     switch (src)
                     {
-                        case FileType.ft_DWG:
-                        case FileType.ft_DXF:
-                        case FileType.ft_PLT:
-                        case FileType.ft_HPGL:
+                        case FileType.Dwg:
+                        case FileType.Dxf:
+                        case FileType.Plt:
+                        case FileType.Hpgl:
                             AddHelper(EHelperID.helperCadVectorizer, src, dst);
                             break;
                     }
@@ -2280,9 +2280,9 @@ namespace TaskLauncher
             {
                 if (ini?.GetBool("Query", "UseInternalEnginesWheneverPossible", false) == true)
                 {
-                    if (src != FileType.ft_HTML || dst != FileType.ft_PDF)
+                    if (src != FileType.Html || dst != FileType.Pdf)
                     {
-                        if (dst != FileType.ft_XLSX)
+                        if (dst != FileType.XlsX)
                         {
                             for (int i = 1; i < clist.Count; i++)
                             {
@@ -2420,7 +2420,7 @@ namespace TaskLauncher
                         break;
                 }
             }
-            if (this.AddCodec(lst_OCR, ocr_id, FileType.ft_PDF,FileType.ft_PDF))
+            if (this.AddCodec(lst_OCR, ocr_id, FileType.Pdf,FileType.Pdf))
             {
                 lst_OCR.ForEach(delegate (Codec x) { x.procId = EProcID.procOCR; });
                 chain.Add(lst_OCR);
@@ -2589,14 +2589,14 @@ namespace TaskLauncher
 
         private bool ConsiderAttachmentsWhenSaving(IniFile ini, FileType dstf)
         {
-            if (dstf == FileType.ft_PDF && ini.GetBool("Query", "ThisIsMainDocument", false))
+            if (dstf == FileType.Pdf && ini.GetBool("Query", "ThisIsMainDocument", false))
             {
                 Tp_WhatToDoWithExistingAttachments.Action a = FormatSaveSettings.FromIni<Pdf_SaveSettings>(ini).whatToDoWithExistingAttachments.action;
                 FileType mainDocType = default;
                 switch (a)
                 {
                     case Tp_WhatToDoWithExistingAttachments.Action.KeepMerge:
-                        if (this.tlc.fileInfo.GetFileType(mainDocFilepath, ref mainDocType, false) == RC.RC_OK && mainDocType != FileType.ft_PDF && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(mainDocFilepath, ini) > 0)
+                        if (this.tlc.fileInfo.GetFileType(mainDocFilepath, ref mainDocType, false) == RC.RC_OK && mainDocType != FileType.Pdf && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(mainDocFilepath, ini) > 0)
                             return true;
                         break;
                     case Tp_WhatToDoWithExistingAttachments.Action.RemoveAll:
@@ -2634,8 +2634,7 @@ namespace TaskLauncher
                     {
                         switch (pid)
                         {
-                            case Utils.ProcId.WATERMARK_TEXT:
-                            case Utils.ProcId.PAGEOVERLAY_TEXT:
+                            case Utils.ProcId.AddTextWatermark:
                                 Tp_TextWatermark watTemplate = data as Tp_TextWatermark;
                                 if (watTemplate != null && watTemplate.template.Contains("{BookmarkName}", StringComparison.InvariantCultureIgnoreCase))
                                 {
@@ -2643,7 +2642,7 @@ namespace TaskLauncher
                                     return false;
                                 }
                                 break;
-                            case Utils.ProcId.PAGEOVERLAY_BARCODE:
+                            case Utils.ProcId.AddBarcode:
                                 Tp_BarcodeWatermark wat = data as Tp_BarcodeWatermark;
                                 if (wat != null && wat.contents.Contains("{BookmarkName}", StringComparison.InvariantCultureIgnoreCase))
                                 {
@@ -2675,7 +2674,7 @@ namespace TaskLauncher
             }
 
             FileType dstf_ext = default;
-            if (FilesInfo.TryGetFileType(filepath, ref dstf_ext, false) && (dstf_ext == FileType.ft_PDF))
+            if (FilesInfo.TryGetFileType(filepath, ref dstf_ext, false) && (dstf_ext == FileType.Pdf))
             {
                 result = filepath;
                 return RC.RC_OK;
@@ -2683,7 +2682,7 @@ namespace TaskLauncher
             var iniConv = new IniFile();
             iniConv.SetString("Query", "Verb", "ConvertFile");
             iniConv.SetString("Query", "OutFolder", outFolder);
-            iniConv.SetFileType("Query", "OutFormat", tlc.fileInfo, FileType.ft_PDF);
+            iniConv.SetFileType("Query", "OutFormat", tlc.fileInfo, FileType.Pdf);
             iniConv.SetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
             iniConv.CopyEntryFrom(cini, "Query", "RasterizationResolution");
             iniConv.CopyEntryFrom(cini, "Query", "SrcPwd");

@@ -115,8 +115,8 @@ namespace TaskLauncher
                 List<HelperId> helperIdList = FormatsAndHelpers_GetPagesCount[type];
 
                 if (pagesNumber_ExactButSlowly &&
-                    (type != FileType.PDF && helperIdList.Contains(FileInfoWrapper.QuickPageCountHelper) ||
-                    type == FileType.PDF && pagesNumber_ConsiderEmbeddedFiles))
+                    (type != FileType.Pdf && helperIdList.Contains(FileInfoWrapper.QuickPageCountHelper) ||
+                    type == FileType.Pdf && pagesNumber_ConsiderEmbeddedFiles))
                 {
                     helperIdList = new List<HelperId>() { FileInfoWrapper.QuickPageCountHelper };
                 }
@@ -306,16 +306,16 @@ namespace TaskLauncher
 
             string outFolderToDelete = null;
 
-            if (FilesInfo.IsRaster(type) == false && type != FileType.PDF)
+            if (FilesInfo.IsRaster(type) == false && type != FileType.Pdf)
             {
-                rc = Convert2PDF_TIFF(FileType.PDF, filepath, false, ini, ref errorDetails, out outFolderToDelete);
+                rc = Convert2PDF_TIFF(FileType.Pdf, filepath, false, ini, ref errorDetails, out outFolderToDelete);
 
                 if (rc != RC.Ok)
                     return rc;
 
                 filepath = outFolderToDelete;
 
-                type = FileType.PDF;
+                type = FileType.Pdf;
             }
 
             ITaskProc.GetInfo_DataExchange gidx = new ITaskProc.GetInfo_DataExchange()
@@ -467,9 +467,9 @@ namespace TaskLauncher
                 {
                     helperId = ITaskProc.EHelperID.ProcessLauncher;
 
-                    if (type != FileType.PDF)
+                    if (type != FileType.Pdf)
                     {
-                        rc = Convert2PDF_TIFF(FileType.PDF, filepath, false, null, ref errorDetails, out outFileToDelete);
+                        rc = Convert2PDF_TIFF(FileType.Pdf, filepath, false, null, ref errorDetails, out outFileToDelete);
 
                         if (rc != RC.Ok)
                             return rc;
@@ -481,7 +481,7 @@ namespace TaskLauncher
                 {
                     helperId = ITaskProc.EHelperID.ExtractNotEmptyPages;
 
-                    rc = Convert2PDF_TIFF(FileType.TIF, filepath, false, null, ref errorDetails, out outFileToDelete);
+                    rc = Convert2PDF_TIFF(FileType.Tiff, filepath, false, null, ref errorDetails, out outFileToDelete);
 
                     if (rc != RC.Ok)
                         return rc;
@@ -763,7 +763,7 @@ namespace TaskLauncher
         {
             pages = -1;
 
-            RC rc = Convert2PDF_TIFF(FileType.PDF, filepath, considerEmbeddedFiles, ini, ref errorDetails, out string outFile);
+            RC rc = Convert2PDF_TIFF(FileType.Pdf, filepath, considerEmbeddedFiles, ini, ref errorDetails, out string outFile);
 
             if (rc != RC.Ok)
                 return rc;
@@ -781,7 +781,7 @@ namespace TaskLauncher
 
                 gidx.saPassword.UnionWithCheckNull(ini.GetStringList("Query", "SrcPwd"));
 
-                foreach (HelperId helperId in FormatsAndHelpers_GetPagesCount[FileType.PDF])
+                foreach (HelperId helperId in FormatsAndHelpers_GetPagesCount[FileType.Pdf])
                 {
                     gidx.helperID = (ITaskProc.EHelperID)helperId;
 

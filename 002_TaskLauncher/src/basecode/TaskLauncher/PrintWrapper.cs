@@ -82,7 +82,7 @@ namespace TaskLauncher
             CoverPageType servcpt = CoverPageType.ServicePage;
             if (ppo.enabled)
             {
-                printAttachments = PrintAttachments.DontPrint;
+                printAttachments = PrintAttachments.Ignore;
 
                 printCoverPage = true;
                 coverPageTemplate = ini.GetBlobRef("Query", "CoverPageTemplate")?.ToUnicodeString();
@@ -91,9 +91,9 @@ namespace TaskLauncher
             }
             copies = ini.GetInt("Query", "Copies", 1);
             cpm = (CoverPageMode)ini.GetInt("Query", "CoverPageMode", 0);
-            if (cpm == CoverPageMode.PrintCoverPageForEveryCopy)
+            if (cpm == CoverPageMode.CoverForEachCopy)
                 if (copies == 1 || (!printCoverPage && !printEndCoverPage || StringExtensions.IsNullOrEmpty(coverPageTemplate) && StringExtensions.IsNullOrEmpty(endCoverPageTemplate)))
-                    cpm = CoverPageMode.PrintCoverPageOnce;
+                    cpm = CoverPageMode.OneCoverForAllCopies;
 
             originalIni = ini.Clone();
 
@@ -105,7 +105,7 @@ namespace TaskLauncher
             int attCount = -1;
             RC prrc = RC.UNKNOWN_ERROR;
 
-            if (printAttachments == PrintAttachments.Print_Before || printAttachments == PrintAttachments.PrintAttachments_Only)
+            if (printAttachments == PrintAttachments.BeforeMainDocument || printAttachments == PrintAttachments.PrintOnlyAttachments)
             {
                 prrc = TryPrintAttachments(ini, stat, ref errorDetails, out attCount);
                 if (prrc != RC.OK)
@@ -114,7 +114,7 @@ namespace TaskLauncher
                 ini = originalIni.Clone();
             }
 
-            if (printAttachments == PrintAttachments.PrintAttachments_Only)
+            if (printAttachments == PrintAttachments.PrintOnlyAttachments)
             {
                 if (attCount == 0)
                 {
@@ -126,7 +126,7 @@ namespace TaskLauncher
 
             if (printCoverPage || printEndCoverPage)
             {
-                if (cpm == CoverPageMode.PrintCoverPageForEveryCopy)
+                if (cpm == CoverPageMode.CoverForEachCopy)
                 {
                     //substitute for cover
                     ini.SetInt("Query", "Copies", 1 /*copies*/);
@@ -191,7 +191,7 @@ namespace TaskLauncher
                 }
             }
 
-            if (printAttachments == PrintAttachments.Print_Followed)
+            if (printAttachments == PrintAttachments.AfterMainDocument)
             {
                 if (attCount == -1)
                 {
@@ -298,7 +298,7 @@ namespace TaskLauncher
                     else
                     {
                         FileType ft = default;
-                        if (tlc.fileInfo.GetFileType(ext, ref ft) == RC.OK && ft != FileType.INI)
+                        if (tlc.fileInfo.GetFileType(ext, ref ft) == RC.OK && ft != FileType.Ini)
                         {
                             //print attachment
                             return HandleRegularAttachedFile(coverfilepath, ref errorDetails);
@@ -406,11 +406,11 @@ namespace TaskLauncher
                 {
                     switch (pid)
                     {
-                        case ProcId.AddText:
+                        case ProcId.AddTextWatermark:
                             cover.SetBool(sect, "ForPrinting", true);
                             cover.SetString(sect, "Template", mrs.Expand(cover.GetString(sect, "Template")));
                             break;
-                        case ProcId.AddImageFile:
+                        case ProcId.AddImageWatermark:
                         case ProcId.AddBarcode:
                             cover.SetBool(sect, "ForPrinting", true);
                             break;
@@ -471,7 +471,7 @@ namespace TaskLauncher
             attCount = 0;
 
             PrintAttachments printAttachments = (PrintAttachments)ini.GetInt("Query", "PrintAttachments", 1);
-            if (printAttachments == PrintAttachments.DontPrint)
+            if (printAttachments == PrintAttachments.Ignore)
                 return RC.OK;
 
             string exdir = null;
@@ -495,7 +495,7 @@ namespace TaskLauncher
                             , ini.GetStringList("Query", "ExtractIncludeMask")
                             , ini.GetStringList("Query", "ExtractExcludeMask")
                             , (SortAttachments)ini.GetInt("Query", "SortAttachments", 1)
-                            , printAttachments != PrintAttachments.Print_Before
+                            , printAttachments != PrintAttachments.BeforeMainDocument
                         );
                         if (rc != RC.OK || tmpFileLst.IsNullOrEmpty())
                             return rc;
@@ -570,7 +570,7 @@ namespace TaskLauncher
 
                             if (printCoverPage || printEndCoverPage)
                             {
-                                if (cpm == CoverPageMode.PrintCoverPageForEveryCopy)
+                                if (cpm == CoverPageMode.CoverForEachCopy)
                                 {
                                     //substitute for cover
                                     ini.SetInt("Query", "Copies", 1 /*copies*/);
@@ -661,9 +661,9 @@ namespace TaskLauncher
                         return false;
                     switch (pi)
                     {
-                        case ProcId.AddText:
+                        case ProcId.AddTextWatermark:
                         case ProcId.AddBarcode:
-                        case ProcId.AddImageFile:
+                        case ProcId.AddImageWatermark:
                             var wmrk = new global::TaskProcessor.Communicator.Tp_WatermarkBase();
                             wmrk.Get(ini, oper);
                             if (wmrk.forPrinting)
@@ -706,7 +706,7 @@ namespace TaskLauncher
                             return false;
                         switch (pi)
                         {
-                            case ProcId.RotatePages:
+                            case ProcId.PageRotate:
                                 global::TaskProcessor.Communicator.Tp_RotatePages rp = global::TaskProcessor.Communicator.Tp_RotatePages.FromIni(ini, oper);
                                 if (rp != null && !IsRightAngle(rp.angle))
                                     return false;
@@ -715,16 +715,16 @@ namespace TaskLauncher
                             case ProcId.MergePDF:
                             case ProcId.CheckPagesCount:
                             case ProcId.ReDoOCR:
-                            case ProcId.Grayscale:
+                            case ProcId.PageGrayscale:
                             case ProcId.Posterize:
                             case ProcId.Flattern:
                             case ProcId.FlatternNoCleanup:
                             case ProcId.RemoveUnusedResources:
                             case ProcId.RedactPages:
-                            case ProcId.CropPages:
-                            case ProcId.AddText:
+                            case ProcId.PageCropMargins:
+                            case ProcId.AddTextWatermark:
                             case ProcId.AdvRedaction:
-                            case ProcId.AddImageFile:
+                            case ProcId.AddImageWatermark:
                                 break;
                             default:
                                 return false;
@@ -965,13 +965,13 @@ namespace TaskLauncher
 
             RC PrintByConvertingToAnotherFormat(string sourcePath, Print_DataExchange printData, FileType sourceType, HelperId cnvHelper)
             {
-                FileType dstFormat = cnvHelper == HelperId.CanvasImaging ? FileType.PDF : FileType.TIFF;
+                FileType dstFormat = cnvHelper == HelperId.CanvasImaging ? FileType.Pdf : FileType.Tiff;
 
                 //watermarks are applied while printing the converted file
                 IniFile sav = new IniFile();
                 global::TaskProcessor.Communicator.EditOperationsHelper.EnumAllEditOperations(ini, (pid, sect, idx, baseWmrk) =>
                 {
-                    if (pid == ProcId.AddText || pid == ProcId.AddImageFile || pid == ProcId.AddBarcode)
+                    if (pid == ProcId.AddTextWatermark || pid == ProcId.AddImageWatermark || pid == ProcId.AddBarcode)
                     {
                         sav.Add(ini, sect, true);
                         ini.RemoveSection(sect);
@@ -1064,7 +1064,7 @@ namespace TaskLauncher
         {
             hlpList = null;
             autoSelectMostSuitableEngine = true;
-            HelperId userSelectedPrintHelperId = HelperId.Invalid;
+            HelperId userSelectedPrintHelperId = HelperId.Unknown;
             List<string> helpers = ini.EnumNames("Query", "SetHelper_");
             if (helpers != null)
             {
@@ -1072,7 +1072,7 @@ namespace TaskLauncher
                 {
                     if (srcf.ToString().Equals(s.Substring("SetHelper_".Length), StringComparison.InvariantCultureIgnoreCase))
                     {
-                        userSelectedPrintHelperId = ini.GetEnum<HelperId>("Query", s, HelperId.Invalid);
+                        userSelectedPrintHelperId = ini.GetEnum<HelperId>("Query", s, HelperId.Unknown);
                         autoSelectMostSuitableEngine = ini.GetBool("Query", s, true, 1);
                         break;
                     }
@@ -1115,7 +1115,7 @@ namespace TaskLauncher
                         continue;
                     }
                     var pgsz = (PaperSizeId)ini.GetInt("Query", "PaperSizeID", -2);
-                    if (pgsz != PaperSizeId.PaperSize_NotSet && pgsz != PaperSizeId.PaperSize_DoNotChangePaperSize && !HasFeatureForFormat(hid, EProcID.PaperSizeID, fileType))
+                    if (pgsz != PaperSizeId.PageSizeBased && pgsz != PaperSizeId.AsInPrinter && !HasFeatureForFormat(hid, EProcID.PaperSizeID, fileType))
                     {
                         defered.Add(hid);
                         log.Warning($"PrintHelper{suffix} \"{hid}\" postponed due to: PaperSizeID\n");
@@ -1237,7 +1237,7 @@ namespace TaskLauncher
                 }
             }
             hids.InsertRange(0, ord);
-            if ((originalIni?.GetBool("Query", "UseInternalEnginesWheneverPossible") ?? false) && from != FileType.INI)
+            if ((originalIni?.GetBool("Query", "UseInternalEnginesWheneverPossible") ?? false) && from != FileType.Ini)
             {
                 for (int i = 1; i < hids.Count; i++) //preserve the first helper in hids
                 {
@@ -1344,7 +1344,7 @@ namespace TaskLauncher
             bool result;
             if (tlc.GetFileType(filepath, out fileType, out result) == RC.OK && FormatsAndHelpers.ContainsKey(fileType))
             {
-                if(fileType == FileType.WEBP && (int)OSVersionInfo.VersionNumber < 19)
+                if(fileType == FileType.WebP && (int)OSVersionInfo.VersionNumber < 19)
                     return false;
 
                 if (result)
@@ -1413,7 +1413,7 @@ namespace TaskLauncher
             {
                 switch (pid)
                 {
-                    case ProcId.AddText:
+                    case ProcId.AddTextWatermark:
                         if (tpObj is global::TaskProcessor.Communicator.Tp_TextWatermark twm && twm.forPrinting)
                         {
                             CTextOnPageWatermark cpwm = new CTextOnPageWatermark(null);
@@ -1421,7 +1421,7 @@ namespace TaskLauncher
                             perPageWatermarks.Add(cpwm);
                         }
                         break;
-                    case ProcId.AddImageFile:
+                    case ProcId.AddImageWatermark:
                         if (tpObj is global::TaskProcessor.Communicator.Tp_ImageWatermark iwm && iwm.forPrinting)
                         {
                             CImageFileOnPageWatermark cpwm = new CImageFileOnPageWatermark(null);
@@ -1470,7 +1470,7 @@ namespace TaskLauncher
                     else
                         pde.PrintSettings.nCopies = maxCopiesPerJob;
                     pde.nPrintedPages = 0;
-                    if (i > 0 && printCoverPage && cpm == CoverPageMode.PrintCoverPageForEveryJob)//substitute for cover
+                    if (i > 0 && printCoverPage && cpm == CoverPageMode.BetweenPrintJobIfMaxCopiesPerJobIsSet)//substitute for cover
                     {
                         rc = PrintCoverPage(filepath, originalFilepath, CoverPageType.ServicePage, stat, ref dummy);
                         if (rc != RC.OK)
@@ -1479,7 +1479,7 @@ namespace TaskLauncher
                     rc = tlc.tpImpl.PrintFile(ref pde);
                     if (rc != RC.OK)
                         break;
-                    if (i < (count - 1) && printEndCoverPage && cpm == CoverPageMode.PrintCoverPageForEveryJob)//substitute for cover
+                    if (i < (count - 1) && printEndCoverPage && cpm == CoverPageMode.BetweenPrintJobIfMaxCopiesPerJobIsSet)//substitute for cover
                     {
                         rc = PrintCoverPage(filepath, originalFilepath, CoverPageType.EndCoverPage, stat, ref dummy);
                         if (rc != RC.OK)
@@ -1508,7 +1508,7 @@ namespace TaskLauncher
                     return RC.INTERNAL_ERROR;
                 FileType srcf = default;
                 tlc.fileInfo.GetFileType(filepath, ref srcf);
-                if (srcf == FileType.DOC || srcf == FileType.DOCX)
+                if (srcf == FileType.Doc || srcf == FileType.DocX)
                 {
                     GetInfo_DataExchange gi = new GetInfo_DataExchange(null)
                     {

@@ -198,9 +198,9 @@ namespace TaskLauncher {
 					continue;
 				}
 
-				if( appData.status== AppStatus.Ok ) {
+				if( appData.status== AppStatus.CanUsed ) {
 					sb.Append(string.Format("{0} {1}\n", (char)0xE009, appData.fullname));
-				} else if( appData.status== AppStatus.Unsupported ) {
+				} else if( appData.status== AppStatus.WrongVersion ) {
 					sb.Append(string.Format("{0} {1}. This version is not supported! Please contact support for detail.\n", (char)0xE009, appData.fullname));
 				}
 			}

@@ -248,8 +248,8 @@ namespace TaskLauncher
           // готовим
           state = "Init() CTaskProc";
           tpImpl.Init(gs);
-          tpImpl.LoadingSettings.SetValue("PCL.GhostPCLPath", appInfo.GetAppInfo(AppId.GHOST_PCL)?.exePath);
-          tpImpl.LoadingSettings.SetValue("XPS.GhostXPSPath", appInfo.GetAppInfo(AppId.GHOST_XPS)?.exePath);
+          tpImpl.LoadingSettings.SetValue("PCL.GhostPCLPath", appInfo.GetAppInfo(AppId.GhostPCL)?.exePath);
+          tpImpl.LoadingSettings.SetValue("XPS.GhostXPSPath", appInfo.GetAppInfo(AppId.GhostXPS)?.exePath);
 
           // получим настройки инициализации
           state = "Get settings part2";
@@ -268,7 +268,7 @@ namespace TaskLauncher
           else
             tpImpl.LoadingSettings.SetValue("CAD.FontsFolders", null);
           tpImpl.LoadingSettings.SetValue("CAD.IVHelperPath", LongPath.Combine(AppContext.BaseDirectory, "IVHelper.exe"));
-          tpImpl.LoadingSettings.SetValue("KOMPAS.ExecutablePath", appInfo.GetAppInfo(AppId.KOMPAS_AUTOMATON)?.exePath);
+          tpImpl.LoadingSettings.SetValue("KOMPAS.ExecutablePath", appInfo.GetAppInfo(AppId.KOMPAS)?.exePath);
           tpImpl.LoadingSettings.SetValue("CAD.DRHelperPath", LongPath.Combine(AppContext.BaseDirectory, "DRHelper.exe"));
           state = "PostSetup";
           tlapp.SetBuildInfoText($"Config: {Win32.GetAssemblyTargetFramework()} {(IntPtr.Size == 8 ? "x64" : "x32")}, " +

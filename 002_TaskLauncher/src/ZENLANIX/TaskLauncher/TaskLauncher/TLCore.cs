@@ -103,7 +103,7 @@ namespace TaskLauncher
         {
             accessToken = "";
 
-            if (adata.authentication != Authentication.Oauth2_0)
+            if (adata.authentication != Authentication.OAuth20)
                 return RC.Ok;
 
             const RC rcIgnoreKnownRC = (RC)1430614642;

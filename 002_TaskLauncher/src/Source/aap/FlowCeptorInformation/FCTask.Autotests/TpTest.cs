@@ -423,7 +423,7 @@ namespace TaskLauncher
 						sFile = file,
 						SaveSettings = ss,
 						helperID = hid,
-						OCRLanguages = new HashSet<OCRLanguage>() { OCRLanguage.olEnglish }
+						OCRLanguages = new HashSet<OCRLanguage>() { OCRLanguage.English }
 					};
 					ocr.mw.srcFilepath = ocr.sFile;
 					ocr.mw.outFileNameTemplate = $"{hid}.{U(ft)}-to-{U(ftd)}" + "{*SrcFileMPageNo}.{*DstFileExt}";
