@@ -36,7 +36,7 @@ namespace TaskLauncher
             RC rc;
             List<Tuple<FileType, List<List<List<ConvertFileWrapper.Codec>>>>> allHelpers;
             rc = Cfw.GetConversionsForFormat(out allHelpers, dstFmt);
-            if (rc == RC.SUCCESS)
+            if (rc == RC.Ok)
             {
                 foreach (var item in allHelpers)
                     if (srcFmt == (FileType)(-1) || item.Item1 == srcFmt)
@@ -321,10 +321,10 @@ namespace TaskLauncher
             catch (Exception ex)
             {
                 errorDetails += "\n" + ex.Message;
-                return RC.TP_UNHANDLED_EXCEPTION;
+                return RC.InternalError;
             }
 
-            if (rc == RC.SUCCESS)
+            if (rc == RC.Ok)
             {
                 con.Ok("Ok\n");
                 ini.Clear();
@@ -344,14 +344,14 @@ namespace TaskLauncher
             if (gsPath.IsNullOrEmpty())
             {
                 log.Error("GhostScript is not installed");
-                return RC.GS_NOT_INSTALLED;
+                return RC.ApplicationIsNotInstalled;
             }
 
             var gsTempFolderPath = LongPath.Combine(tempFolderPath, "GS2");
             if (!FSExtensions.CreateFolder(gsTempFolderPath))
             {
                 log.Error("Create \"" + gsTempFolderPath + "\" failed");
-                return RC.FAILED_TO_CREATE_FOLDER;
+                return RC.CantCreateFolder;
             }
 
             var dstFilepath = ini.GetString("Query", "DstFilepath");
@@ -360,7 +360,7 @@ namespace TaskLauncher
             if (new[] { profilepath, dstFilepath, pdfFilepath }.Any(x => x != null && x.IndexOf('"') >= 0))
             {
                 log.Error("Invalid character in path");
-                return RC.TP_WRONG_PARAMETR;
+                return RC.InvalidParameter;
             }
             var args = string.Format("-q -dNOPAUSE -sDEVICE=tiff32nc -dTextAlphaBits=4 -dDOINTERPOLATE " +
                 "-sOutputICCProfile=\"{0}\" -sOutputFile=\"{1}\" -r{2} \"{3}\" -c quit", profilepath, dstFilepath, resolution, pdfFilepath);
@@ -384,15 +384,15 @@ namespace TaskLauncher
                 gsProcess.BeginErrorReadLine();
                 gsProcess.WaitForExit(timeoutInMilliseconds);
                 if (!gsProcess.HasExited)
-                    return RC.GS_NONZERO_EXIT_CODE;
+                    return RC.ExeLaunchError;
 
-                var rc = gsProcess.ExitCode == 0 ? RC.SUCCESS : RC.GHOSTSCRIPT_EXECUTION_ERROR;
-                if (rc == RC.SUCCESS)
+                var rc = gsProcess.ExitCode == 0 ? RC.Ok : RC.ExeLaunchError;
+                if (rc == RC.Ok)
                 {
                     List<Tp_ConvertedFile> outFiles;
                     rc = Convert2Tiff(dstFilepath, out outFiles, gsTempFolderPath);
-                    if (rc == RC.SUCCESS && !FSExtensions.CopyFile_Logged(outFiles[0].dstFilePath, dstFilepath, FSExtensions.CopyFileMode.ReplaceIfExisted, log))
-                        rc = RC.COPY_FILE_FAIL;
+                    if (rc == RC.Ok && !FSExtensions.CopyFile_Logged(outFiles[0].dstFilePath, dstFilepath, FSExtensions.CopyFileMode.ReplaceIfExisted, log))
+                        rc = RC.CopyFileFailed;
                 }
                 return rc;
             }
@@ -402,7 +402,7 @@ namespace TaskLauncher
                 FSExtensions.DeleteFolder(gsTempFolderPath);
                 errorDetails += err;
             }
-            return RC.GHOSTSCRIPT_EXECUTION_ERROR;
+            return RC.ExeLaunchError;
         }
 
         private RC Convert2Tiff(string filepath, out List<Tp_ConvertedFile> outFiles, string tempFolder)
@@ -426,17 +426,17 @@ namespace TaskLauncher
             string err2 = "";
             List<Utils.Archive.Entry> ef;
             var rc = ConvertFile(ini2, outFiles2, ref err2, out ef);
-            if (rc != RC.SUCCESS)
+            if (rc != RC.Ok)
             {
                 log.Error("Recompress failed: " + rc.GetDescription());
                 return rc;
             }
 
             if (outFiles2.IsNullOrEmpty())
-                return RC.GS_RECOMPRESS_FAILED;
+                return RC.FileListIsEmpty;
 
             outFiles = outFiles2;
-            return RC.SUCCESS;
+            return RC.Ok;
         }
 
         RC AppendPDFToPDFViaAcrobat(IniFile ini, ref string result, ref string errorDetails)
@@ -488,16 +488,16 @@ namespace TaskLauncher
                 };
 
                 rc = tpImpl.ConvertFile(ref dxData2);
-                if (rc == RC.SUCCESS && !dxData2.saOutFilesList.IsNullOrEmpty())
+                if (rc == RC.Ok && !dxData2.saOutFilesList.IsNullOrEmpty())
                     dstFilepath = dxData2.saOutFilesList[0].m_sFileName;
             }
             catch (Exception ex)
             {
                 errorDetails += "\n" + ex.Message;
-                return RC.TP_UNHANDLED_EXCEPTION;
+                return RC.InternalError;
             }
 
-            if (rc == RC.SUCCESS)
+            if (rc == RC.Ok)
             {
                 con.Ok("Ok\n");
                 ini.Clear();
@@ -530,7 +530,7 @@ namespace TaskLauncher
                 procedureID = FCTaskProc.ITaskProc.EProcID.Excel2IniFile,
                 checkInstalledApps = true
             };
-            if (tpImpl.GetHelperInfo(FCTaskProc.ITaskProc.EHelperID.Excel2IniFile, ref hinfo) == RC.SUCCESS)
+            if (tpImpl.GetHelperInfo(FCTaskProc.ITaskProc.EHelperID.Excel2IniFile, ref hinfo) == RC.Ok)
                 isExcelInstalled = true;
 
             var ht = tpImpl.LoadingSettings.GetValue("FileList2IniHelperId");
@@ -542,20 +542,20 @@ namespace TaskLauncher
                 dxData.helperID = isExcelInstalled ? FCTaskProc.ITaskProc.EHelperID.Excel2IniFile : FCTaskProc.ITaskProc.EHelperID.HTML2IniFile;
 
             if (dxData.sFile.IsNullOrEmpty())
-                return RC.TP_WRONG_PARAMETR;
+                return RC.InvalidParameter;
 
             con.Print("Processing: " + dxData.sFile + "\n", uint.MaxValue);
 
-            RC rc = RC.TP_PROC_FAIL;
+            RC rc = RC.Error;
             try { rc = tpImpl.GetFilesList(ref dxData); }
             catch (Exception exc)
             {
                 errorDetails += "\n" + exc.Message;
-                log.TryAppendFromTPHelperLog(RC.TP_UNHANDLED_EXCEPTION, true, "TP exception log:");
-                return RC.TP_UNHANDLED_EXCEPTION;
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
+                return RC.InternalError;
             }
 
-            if (rc == RC.SUCCESS)
+            if (rc == RC.Ok)
             {
                 con.Ok("Ok\n");
                 log.TryAppendFromTPHelperLog_IfVerbose(rc, true);
@@ -582,7 +582,7 @@ namespace TaskLauncher
             con.Print("SetConvertSettings\n", uint.MaxValue);
             Cfw.SetConvertSettings(ini, ref result, ref errorDetails);
             tlapp.ForceRefreshUI();
-            return RC.SUCCESS;
+            return RC.Ok;
         }
 
         private RC ConvertFile(IniFile ini, ref string result, ref string errorDetails)
@@ -590,7 +590,7 @@ namespace TaskLauncher
             var outFilesList = new List<Tp_ConvertedFile>();
             List<Utils.Archive.Entry> extractedFiles; 
             var rc = ConvertFile(ini, outFilesList, ref errorDetails, out extractedFiles);
-            if (rc == RC.SUCCESS)
+            if (rc == RC.Ok)
                 result = GetOutFilesAsString_IfSuccess(outFilesList);
             return rc;
         }
@@ -600,13 +600,13 @@ namespace TaskLauncher
             extractedFiles = null;
             var srcFilepath = ini.GetString("Query", "Filepath");
             if (srcFilepath.IsNullOrEmpty())
-                return RC.TP_WRONG_PARAMETR;
+                return RC.InvalidParameter;
 
             con.Print(string.Format("Convert \"{0}\" to {1}\n", srcFilepath,
                 ini.GetFileType("Query", "OutFormat", fileInfo, 0, (FileType)(-1))), uint.MaxValue);
 
             var rc = Cfw.Convert(ini, srcFilepath, ref errorDetails, commonOutFilesList, out extractedFiles);
-            if (rc == RC.SUCCESS)
+            if (rc == RC.Ok)
                 con.Ok(" Ok \n");
             else
             {

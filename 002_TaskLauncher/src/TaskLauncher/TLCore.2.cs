@@ -14,14 +14,14 @@ namespace TaskLauncher {
 
 			string filepath = ini.GetString("Query", "Filepath");
 			if(filepath.IsNullOrEmpty())
-				return RC.eInternalError;
+				return RC.InternalError;
 
 			FileType filetype = default(FileType);
 			fileInfo.GetFileType(filepath, ref filetype, false);
 			if(filetype != FileType.Png && filetype != FileType.Tiff && filetype != FileType.Jpeg &&
 			   filetype != FileType.Pdf) {
 				((IXLogger)log).Warning($"Watermark on {filetype} not supported yet");
-				return RC.eOk;
+				return RC.Ok;
 			}
 
 			ini.SetFileType("Query", "OutFormat", fileInfo, filetype);
@@ -98,21 +98,21 @@ namespace TaskLauncher {
 			// NB: Now try to convert
 			con.Print($"Adding watermark: {dEx.sFile}\n", ConsoleBase.White, ConsoleBase.Black);
 
-			RC rc = RC.Default; 
+			RC rc = RC.UndefinedError; 
 			try {
 				log.ClearTPHelperLog();	
 				rc = tpImpl.ConvertFile(ref dEx);
 				log.TryAppendFromTPHelperLog(rc, true);
-				if(rc == RC.eOk && dEx.saOutFilesList.IsEmpty())
-					rc = RC.eEmptyFile;
+				if(rc == RC.Ok && dEx.saOutFilesList.IsEmpty())
+					rc = RC.FileListIsEmpty;
 			}
 			catch(Exception ex) {
 				errorDetails += "\n" + ex.Message;
-				log.TryAppendFromTPHelperLog(RC.eFileModuleEx, true, "TP exception log:");
-				return RC.eFileModuleEx;
+				log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
+				return RC.InternalError;
 			}
 
-			if(rc == RC.eOk) {
+			if(rc == RC.Ok) {
 				con.Ok(" Ok \n");
 				for(int i = 0; i < dEx.saOutFilesList.Count; i++)
 					commonOutFilesList.Add(new Tp_ConvertedFile() { dstFilePath = dEx.saOutFilesList[i].m_sFileName });
@@ -133,7 +133,7 @@ namespace TaskLauncher {
 				((wmr.embedImage && !wmr.embeddedImageData.IsNullOrEmpty()) ? ((long)wmr.embeddedImageData.Length).ByteSize2ShortString() : "No"));
 
 			FileType filetype = default(FileType);
-			if(fileInfo.GetFileType(wmr.sImageFilePath, ref filetype, false) != RC.eOk) {
+			if(fileInfo.GetFileType(wmr.sImageFilePath, ref filetype, false) != RC.Ok) {
 				((IXLogger)log).Error($"Unknown file type: \"{wmr.sImageFilePath}\"");
 				ClearWatermarkImage(wmr);
 				return false;
@@ -156,7 +156,7 @@ namespace TaskLauncher {
 			}
 
 			string result;
-			if(ConvertWatermarkImageToPng(wmr.sImageFilePath, out result) != RC.eOk) {
+			if(ConvertWatermarkImageToPng(wmr.sImageFilePath, out result) != RC.Ok) {
 				ClearWatermarkImage(wmr);
 				return false;
 			}
@@ -170,7 +170,7 @@ namespace TaskLauncher {
 			string strUseragent = ini.GetString("Query", "UserAgent");
 
 			if(strUrl.IsNullOrEmpty() || strOutFolder.IsNullOrEmpty())
-				return RC.eBadArgs;
+				return RC.InvalidParameter;
 
 			WebClientEx wc = new WebClientEx {
 				timeout = ini.GetInt("Query", "Timeout", 300000)
@@ -178,14 +178,14 @@ namespace TaskLauncher {
 
 			con.Print("Downloading: " + strUrl + "\n", ConsoleBase.White, ConsoleBase.Black);
 
-			RC rc = RC.Default;
+			RC rc = RC.UndefinedError;
 			string outfile;
 			if(wc.SaveFileToFolder(strOutFolder, strUrl, strUseragent, out outfile)) {
-				rc = RC.eOk;
+				rc = RC.Ok;
 				con.Ok(" Ok \n");
 			}
 			else {
-				rc = RC.eFileIOError;
+				rc = RC.FileIOError;
 				errorDetails += "\n" + wc.errorMsg;
 				con.Error(" Error: " + rc.GetDescription() + "\n" + errorDetails + "\n");
 			}
@@ -210,22 +210,22 @@ namespace TaskLauncher {
 				
 				string filepath = ini.GetString("Query", "Filepath");
 				if(filepath.IsNullOrEmpty())
-					return RC.eBadArgs;
+					return RC.InvalidParameter;
 
 				if(!FSExtensions.FileExists(filepath))
-					return RC.eFileNotFound;
+					return RC.FileNotFound;
 
 				FileType filetype = default(FileType);
 				tlc.fileInfo.GetFileType(filepath, ref filetype, false);
 				if(filetype == FileType.Unknown || (!FilesInfo.IsArchive(filetype) && !FilesInfo.CanHasAttachments(filetype)))
-					return RC.eFileIncompatible;
+					return RC.FileFormatNotSupported;
 
 				string strOutFolder = ini.GetString("Query", "OutFolder");
 				if(strOutFolder.IsNullOrEmpty())
-					return RC.eBadArgs;
+					return RC.InvalidParameter;
 
 				if(!strOutFolder.CreateFolder())
-					return RC.eCannotCreateFolder;
+					return RC.CantCreateOutputFolder;
 			
 				sortAttachments = (SortAttachments)ini.GetInt("Query", "SortAttachments", 1);
 				Archive.ExtractFilesParam extParams = new Archive.ExtractFilesParam {
@@ -243,7 +243,7 @@ namespace TaskLauncher {
 					// copy file to outFolder
 					string fileInOutDir = LongPath.Combine(strOutFolder, LongPath.GetFileName(filepath));
 					if(!FSExtensions.CopyFile(filepath, fileInOutDir))
-						return RC.eFileIOError;
+						return RC.FileIOError;
 					
 					Archive.Entry fileInOutDirEntry = new Archive.Entry {
 						path = fileInOutDir,
@@ -251,7 +251,7 @@ namespace TaskLauncher {
 					};
 
 					rc = RecursiveExtractContent(fileInOutDirEntry, extParams);
-					if(rc == RC.eOk)
+					if(rc == RC.Ok)
 						extractedFiles = fileInOutDirEntry.extra;
 				}
 				else
@@ -259,15 +259,15 @@ namespace TaskLauncher {
 
 				if(extractedFiles.IsNullOrEmpty()) {
 					FSExtensions.DeleteFolder(strOutFolder);
-					if(rc == RC.eOk)
-						rc = RC.eFileIncompatible;
+					if(rc == RC.Ok)
+						rc = RC.FileFormatNotSupported;
 				}
 
 				return rc; // returns the first error
 			}
 
 			RC RecursiveExtractContent(Archive.Entry file, Archive.ExtractFilesParam param) {
-				RC rc = RC.eOk;
+				RC rc = RC.Ok;
 				FileType filetype = default(FileType);
 
 				tlc.fileInfo.GetFileType(file.path, ref filetype, false);
@@ -275,7 +275,7 @@ namespace TaskLauncher {
 				if(FilesInfo.CanHasAttachments(filetype)) {
 					List<Archive.Entry> filesList;
 					rc = ExtractAttachments(file, LongPath.GetDirectoryName(file.path), filetype, out filesList, param);
-					if(rc != RC.eOk || filesList == null)
+					if(rc != RC.Ok || filesList == null)
 						return rc;
 
 					filesList = Archive.SortBy(filesList, sortAttachments);
@@ -296,7 +296,7 @@ namespace TaskLauncher {
 						if(FilesInfo.IsArchive(filetype)) { // and extract archives inside
 							rc = Archive.ExtractFilesByMaskTo(af.path, LongPath.GetDirectoryName(af.path),
 								ref extractedFiles, param);
-							if(rc != RC.eOk)
+							if(rc != RC.Ok)
 								return rc;
 
 							extractedFiles = Archive.SortBy(extractedFiles, sortAttachments);
@@ -313,7 +313,7 @@ namespace TaskLauncher {
 
 							// extract attachments
 							rc = RecursiveExtractContent(af, param);
-							if(rc != RC.eOk)
+							if(rc != RC.Ok)
 								return rc;
 							
 							// merge ALL children files with 'file' results
@@ -381,9 +381,9 @@ namespace TaskLauncher {
 			string filepathInArchive = null;
 			string strArchive = ini.GetString("Query", "Archive");
 			if(strArchive.IsNullOrEmpty())
-				return RC.eOk;
+				return RC.Ok;
 
-			RC rc = RC.eOk;
+			RC rc = RC.Ok;
 			List<string> foldersToDelete = null;
 			try {
 				var archiveSrcPwd = ini.GetStringList("Query", "SrcPwd");
@@ -404,7 +404,7 @@ namespace TaskLauncher {
 						if(foldersToDelete == null)
 							foldersToDelete = new List<string>();
 						foldersToDelete.Add(LongPath.GetDirectoryName(tmp));
-						if(rc != RC.eOk)
+						if(rc != RC.Ok)
 							return rc;
 						src = tmp;
 					}
@@ -423,13 +423,13 @@ namespace TaskLauncher {
 				if(!filepathInArchive.IsNullOrEmpty())
 					AddToGarbage(LongPath.GetDirectoryName(filepathInArchive));
 
-				if(rc == RC.eOk)
+				if(rc == RC.Ok)
 					ini.SetString("Query", "Filepath", filepathInArchive);
 				else if(!extractParam.errorDetails.IsNullOrEmpty())
 					errorDetails = extractParam.errorDetails;
 			}
 			catch {
-				return RC.eFileIOError;
+				return RC.FileIOError;
 			}
 			finally {
 				foldersToDelete?.ForEach(f => f.DeleteFolder());
@@ -440,7 +440,7 @@ namespace TaskLauncher {
 
 		private RC ApplyAdditionalExtension(IniFile ini) {
 			if(ini.GetBool("Query", "DisableAdditionalExts", false))
-				return RC.eOk;
+				return RC.Ok;
 			string filepath = ini.GetString("Query", "Filepath");
 			if(!filepath.IsNullOrEmpty()) {
 				string ext = FSExtensions.GetExtLower(filepath);
@@ -448,23 +448,23 @@ namespace TaskLauncher {
 					string dir = FSExtensions.GetUniqueFolder(tempFolderPath, "addext");
 					AddToGarbage(dir);
 					if(!FSExtensions.CopyFile(filepath, dir = LongPath.Combine(dir, LongPath.GetFileName(filepath) + "." + additionalExts[ext])))
-						return RC.eCopyFileFailed;
+						return RC.CopyFileFailed;
 					ini.SetString("Query", "Filepath", dir);
 					ini.SetString("Query", "OriginalFilepath", filepath);
-					return RC.eOk;
+					return RC.Ok;
 				}
 				FileType ft = default(FileType);
-				if(fileInfo.GetFileType(ext, ref ft) != RC.eOk
-				   && fileInfo.GetFileType(filepath, ref ft, true) == RC.eOk) {
+				if(fileInfo.GetFileType(ext, ref ft) != RC.Ok
+				   && fileInfo.GetFileType(filepath, ref ft, true) == RC.Ok) {
 					string dir = FSExtensions.GetUniqueFolder(tempFolderPath, "defext");
 					AddToGarbage(dir);
 					if(!FSExtensions.CopyFile(filepath, dir = LongPath.Combine(dir, LongPath.GetFileName(filepath) + "." + ft)))
-						return RC.eCopyFileFailed;
+						return RC.CopyFileFailed;
 					ini.SetString("Query", "Filepath", dir);
 					ini.SetString("Query", "OriginalFilepath", filepath);
 				}
 			}
-			return RC.eOk;
+			return RC.Ok;
 		}
 
 		private void ClearWatermarkImage(ITaskProc.CImageFileOnPageWatermarkBase wmr) {
@@ -494,16 +494,16 @@ namespace TaskLauncher {
 			string original1 = "";
 			List<Archive.Entry> extractedFiles;
 			RC rc = ConvertFile(ini, outFilesList, ref original1, out extractedFiles);
-			if(rc != RC.eOk) {
+			if(rc != RC.Ok) {
 				((IXLogger)log).Error("Watermark convert failed: " + rc.GetDescription());
 				return rc;
 			}
 
 			if(outFilesList.IsNullOrEmpty())
-				return RC.eEmptyFile;
+				return RC.FileListIsEmpty;
 
 			outFile = outFilesList[0].dstFilePath;
-			return RC.eOk;
+			return RC.Ok;
 		}
 	}
 }

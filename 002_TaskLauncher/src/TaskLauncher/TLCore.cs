@@ -51,7 +51,7 @@ namespace TaskLauncher
 		public Utils.RC CollageFiles(Utils.IniFile ini, ref string result, ref string errorDetails)
 		{
 			Utils.FileType ft = default;
-			Utils.RC rc = Utils.RC.UnknownError;
+			Utils.RC rc = Utils.RC.UndefinedError;
 			string dstDir = null;
 			try {
 				con.Print("Collage files:\n");
@@ -65,11 +65,11 @@ namespace TaskLauncher
 						helperId = ITaskProc.EHelperID.Collage_FCImgLib;
 						break;
 					default:
-						return Utils.RC.IllegalArgument;
+						return Utils.RC.InvalidParameter;
 				}
 				var fileList = ini.GetStringEntriesList("Query", "F_");
 				if(fileList.IsNullOrEmpty()) {
-					return Utils.RC.NoAnyFilesToProcess;
+					return Utils.RC.FileListIsEmpty;
 				}
 				// Определить callback
 				var _steps = new List<ITaskProc.CDataCallback.CGrain>();
@@ -97,7 +97,7 @@ namespace TaskLauncher
 				tmpIni.CopyEntryFrom(ini, "Query", "SrcPwd");
 				foreach(string fpath in fileList) {
 					if(!CallbackImpl(ref cd)) {
-						return Utils.RC.Cancelled;
+						return Utils.RC.Cancel;
 					}
 					fileInfo.GetFileType(fpath, ref ft);
 					if(Utils.FilesInfo.IsRaster(ft)) {
@@ -110,7 +110,7 @@ namespace TaskLauncher
 					ConvertFile(tmpIni, convertedFileList, ref __tempFpath, out var __allEntries);
 				}
 				if(convertedFileList.IsNullOrEmpty()) {
-					return Utils.RC.NoSuitableFilesFound;
+					return Utils.RC.FilesNotFound;
 				}
 
                 // Инициализировать запрос и запустить операцию
@@ -130,7 +130,7 @@ namespace TaskLauncher
 					// buildMode == 0: "Biulding per lines"
 					foreach(var cfe in convertedFileList) {
 						if(!CallbackImpl(ref cd)) {
-							return Utils.RC.Cancelled;
+							return Utils.RC.Cancel;
 						}
 						con.Print($"{cfe}\n");
 						// ⏬ Настроить выходной файл
@@ -139,7 +139,7 @@ namespace TaskLauncher
 						// ⏬ Запустить операцию
 						rc = tpImpl.CollageFilesList(ref de);
 						if(rc == 0 && de.saOutFilesList.IsEmpty()) {
-							rc = Utils.RC.NoAnyFilesToProcess;
+							rc = Utils.RC.FileListIsEmpty;
 						}
 						if(rc != 0) {
 							break;
@@ -147,14 +147,14 @@ namespace TaskLauncher
 					}
 				} else {
 					if(!CallbackImpl(ref cd)) {
-						return Utils.RC.Cancelled;
+						return Utils.RC.Cancel;
 					}
 					de.jobIniFile.SetConvertedFileList(convertedFileList, "Collage");
 					// ⏬ Запустить операцию
 					rc = tpImpl.CollageFilesList(ref de);
 				}
 				if(rc == 0 && de.saOutFilesList.IsEmpty()) {
-					rc = Utils.RC.NoAnyFilesToProcess;
+					rc = Utils.RC.FileListIsEmpty;
 				}
 				if(rc == 0) {
 					con.Ok(" Ok \n");
@@ -172,8 +172,8 @@ namespace TaskLauncher
 				return rc;
 			} catch(Sys.Exception ex) {
 				errorDetails += $"\n{ex.Message}";
-				log.TryAppendFromTPHelperLog(Utils.RC.Exception, true, "TP exception log:");
-				return Utils.RC.Exception;
+				log.TryAppendFromTPHelperLog(Utils.RC.InternalError, true, "TP exception log:");
+				return Utils.RC.InternalError;
 			} finally {
 				dstDir.DeleteFolder();
 			}
@@ -181,7 +181,7 @@ namespace TaskLauncher
 
 		public Utils.RC CombineFiles(Utils.IniFile ini, ref string result, ref string errorDetails) {
 			Utils.FileType t = default;
-			Utils.RC rc = Utils.RC.UnknownError;
+			Utils.RC rc = Utils.RC.UndefinedError;
 			ITaskProc.CHelperInfo hi = new ITaskProc.CHelperInfo() {
 				procedureID = ITaskProc.EProcID.ConvertFile,
 				checkInstalledApps = true,
@@ -190,8 +190,8 @@ namespace TaskLauncher
 				tpImpl.GetHelperInfo(ITaskProc.EHelperID.Merge_FreeImage, ref hi);
 			} catch(Sys.Exception ex) {
 				log?.Error(ex.ToString());
-				log.TryAppendFromTPHelperLog(Utils.RC.Exception, true, "TP exception log:");
-				return Utils.RC.Exception;
+				log.TryAppendFromTPHelperLog(Utils.RC.InternalError, true, "TP exception log:");
+				return Utils.RC.InternalError;
 			}
 			var dontMergeFilepaths = new List<string>();
 			var filesList = new List<ITaskProc.Combine_DataExchange.InputFileInfo>();
@@ -210,7 +210,7 @@ namespace TaskLauncher
 				}
 			}
 			if(filesList.IsNullOrEmpty()) {
-				return Utils.RC.NoAnyFilesToProcess;
+				return Utils.RC.FileListIsEmpty;
 			}
 			con.Print($"CombineFiles: {filesList.Count}\n");
 			var de = new ITaskProc.Combine_DataExchange() {
@@ -230,7 +230,7 @@ namespace TaskLauncher
 				errorDetails = $"{ex}\n";
 			}
 			if(rc == 0 && de.saOutFilesList.IsEmpty()) {
-				rc = Utils.RC.NoAnyFilesToProcess;
+				rc = Utils.RC.FileListIsEmpty;
 			}
 			if(rc == 0) {
 				con.Ok(" Ok \n");

@@ -17,7 +17,7 @@ namespace TaskLauncher
 			{
 				filesList = null;
 
-				RC ret = RC.UnxError;
+				RC ret = RC.UndefinedError;
 
 				try
 				{
@@ -48,7 +48,7 @@ namespace TaskLauncher
 							helperID = ITaskProc.EHelperID.ExtractPDFMetaData;
 							break;
 						default:
-							return RC.FileUnsupportedType;
+							return RC.FileFormatNotSupported;
 					}
 
 					var dataExchange = new ITaskProc.Extract_DataExchange(null)
@@ -93,7 +93,7 @@ namespace TaskLauncher
 				catch (Exception ex)
 				{
 					log.Error(string.Format("Extract error: \"{0}\"\n", ex));
-					ret = RC.PdfAttachmentExtractionFailed;
+					ret = RC.ExtractEmbeddedFileListError;
 				}
 				return ret;
 			}

@@ -38,17 +38,17 @@ namespace TaskLauncher
             if (nFilesInList == 0)
             { // The list is empty
                 // No files in the list
-                return RC.TlPrintListError;
+                return RC.FileListIsEmpty;
             }
 
             // The "Print to file" section is common for all sections
             var printToFile = Tp_PrintToFile.FromIni(ini, "PrintToFile");
             if (printToFile.enabled && (!printToFile.folder.FolderExists()) && (!printToFile.folder.CreateFolder_Logged(log)))
             { // Error creating the print to file folder
-                return RC.TlPrintJobTmpFolderCreateError;
+                return RC.CantCreateOutputFolder;
             }
 
-            RC iRet = RC.Fail;
+            RC iRet = RC.Error;
             try
             {
                 var pl = new ITaskProc.PrintList_DataExchange()
@@ -64,7 +64,7 @@ namespace TaskLauncher
 
                 if (pl.CommonPrintSettings.sPrinterName.IsNullOrEmpty())
                 {
-                    return RC.TlPrintListNoPrinter;
+                    return RC.InvalidPrinterName;
                 }
 
                 String jobName = ini.GetString("Query", "PrintJobName");
@@ -201,7 +201,7 @@ namespace TaskLauncher
                     else
                     {
                         log.Error("TL.Internal data exchange error");
-                        return RC.TlIniFileSectionMissing;
+                        return RC.BadOrMissingSettingsFile;
                     }
                 }
 
@@ -213,7 +213,7 @@ namespace TaskLauncher
                 log.TryAppendFromTPHelperLog(iRet, true);
                 pl.bStartNewPrintSession = false;
 
-                if (iRet == RC.Success)
+                if (iRet == RC.Ok)
                 {
                     tlc.con.Ok(" Ok \n");
                     log.Info($"TL.Time spent: {DateTime.Now - startTime:hh\\:mm\\:ss\\.fff}");
@@ -244,8 +244,8 @@ namespace TaskLauncher
             catch (Exception e)
             {
                 errorDetails += "\n" + e.Message;
-                log.TryAppendFromTPHelperLog(RC.TpINTERNALERROR, true, "TP exception log:");
-                return RC.TpINTERNALERROR;
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
+                return RC.InternalError;
             }
 
             // Refresh the UI of TL2
@@ -262,10 +262,10 @@ namespace TaskLauncher
             if (nFilesInList == 0)
             { // The list is empty
                 // No files in the list
-                return RC.TlPrintListError;
+                return RC.FileListIsEmpty;
             }
 
-            RC iRet = RC.Fail;
+            RC iRet = RC.Error;
             try
             {
                 var pl = new ITaskProc.CombineAndPrintList_DataExchange()
@@ -280,7 +280,7 @@ namespace TaskLauncher
 
                 if (pl.PrintSettings.sPrinterName.IsNullOrEmpty())
                 {
-                    return RC.TlPrintListNoPrinter;
+                    return RC.InvalidPrinterName;
                 }
 
                 String jobName = ini.GetString("Query", "PrintJobName");
@@ -353,7 +353,7 @@ namespace TaskLauncher
                     else
                     {
                         log.Error("TL.Internal data exchange error");
-                        return RC.TlIniFileSectionMissing;
+                        return RC.BadOrMissingSettingsFile;
                     }
                 }
                 pl.PrintSettings.nCopies = ini.GetInt("Query", "PrintListTimes", 1);
@@ -362,7 +362,7 @@ namespace TaskLauncher
                 iRet = tlc.tpImpl.PrintFiles(ref pl);
                 log.TryAppendFromTPHelperLog(iRet, true);
                 pl.bStartNewPrintSession = false;
-                if (iRet == RC.Success)
+                if (iRet == RC.Ok)
                 {
                     tlc.con.Ok(" Ok \n");
                     log.Info($"TL.Time spent: {DateTime.Now - startTime:hh\\:mm\\:ss\\.fff}");
@@ -393,8 +393,8 @@ namespace TaskLauncher
             catch (Exception e)
             {
                 errorDetails += "\n" + e.Message;
-                log.TryAppendFromTPHelperLog(RC.TpINTERNALERROR, true, "TP exception log:");
-                return RC.TpINTERNALERROR;
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
+                return RC.InternalError;
             }
 
             // Refresh the UI of TL2

@@ -408,8 +408,8 @@ namespace TaskLauncher
             catch (Exception e)
             {
                 errorDetails += "\n" + e.Message;
-                log.TryAppendFromTPHelperLog(RC.TPException, true, "TP exception log:");
-                rc = RC.TPException;
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
+                rc = RC.InternalError;
                 return rc;
             }
             finally
@@ -438,7 +438,7 @@ namespace TaskLauncher
 
         public virtual RC UploadFilesToFtp(Utils.IniFile ini, ref string result, ref string errorDetails)
         {
-            var rc = RC.UnknownError;
+            var rc = RC.UndefinedError;
             List<ITaskProc.CFTPUploadItem> sharedItemsList = null;
 
             var s = Tp_FtpSettings.FromIni(ini, "Query");
@@ -461,7 +461,7 @@ namespace TaskLauncher
                 }
                 if (filePairs.IsNullOrEmpty())
                 {
-                    return RC.TLNoFtpItemsReceived;
+                    return RC.FileListIsEmpty;
                 }
                 if (s.type == Tp_FtpSettings.ProtocolType.Sftp)
                 {
@@ -553,8 +553,8 @@ namespace TaskLauncher
             catch (Exception e)
             {
                 errorDetails += "\n" + e.Message;
-                log.TryAppendFromTPHelperLog(RC.TPException, true, "TP exception log:");
-                return RC.TPException;
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
+                return RC.InternalError;
             }
             finally
             {
@@ -615,7 +615,7 @@ namespace TaskLauncher
             var filepath = ini.GetString("Query", "Filepath", "");
             if (filepath.IsNullOrEmpty())
             {
-                return RC.TLInvalidArguments;
+                return RC.InvalidParameter;
             }
             con.Print("GetDocumentPreview: " + filepath + "\n", uint.MaxValue, 0xFF000000u);
 
@@ -636,7 +636,7 @@ namespace TaskLauncher
 
             var convFiles = new List<Tp_ConvertedFile>();
             var rc = ConvertFile(query, convFiles, ref errorDetails, out var _);
-            if (rc == RC.Ok && convFiles.IsEmpty()) rc = RC.TLNoConvFilesReceived;
+            if (rc == RC.Ok && convFiles.IsEmpty()) rc = RC.FileListIsEmpty;
 
             if (rc == RC.Ok)
             {
@@ -678,7 +678,7 @@ namespace TaskLauncher
 
             string tempFile = null;
 
-            var rc = RC.UnknownError;
+            var rc = RC.UndefinedError;
             try
             {
                 var templateFile = IniFile.FromFile(templateFilepath);
@@ -687,16 +687,16 @@ namespace TaskLauncher
                     if (templateFilepath.FileExists() == false)
                     {
                         errorDetails += "Service page template file not found" + errorDetails;
-                        return RC.TLFileNotFound;
+                        return RC.FileNotFound;
                     }
                     errorDetails += "Service page template file is not in the correct format" + errorDetails;
-                    return RC.TLUnableToParsePageTemplateRecipe;
+                    return RC.BadOrMissingSettingsFile;
                 }
 
                 if (templateFile.GetBool("General", "CoverPage", false) == false && templateFile.GetBool("General", "Placeholder", false) == false)
                 {
                     errorDetails += "Service page template file is not in the correct format" + errorDetails;
-                    return RC.TLUnableToParsePageTemplateRecipe;
+                    return RC.BadOrMissingSettingsFile;
                 }
 
                 var mrs = new MacrosWrapper()
@@ -746,7 +746,7 @@ namespace TaskLauncher
                 ((IXLogger)log).Info($"Service page Cnv2PDF \"{originalFilepath.ShortenPathUsingMacros()}\", out folder: \"{dstFolder.ShortenPathUsingMacros()}\"");
                 var convFiles = new List<Tp_ConvertedFile>();
                 rc = ConvertFile(output, convFiles, ref errorDetails, out var _);
-                if (rc == RC.Ok && convFiles.IsNullOrEmpty()) rc = RC.TLNoConvFilesReceived;
+                if (rc == RC.Ok && convFiles.IsNullOrEmpty()) rc = RC.FileListIsEmpty;
                 if (rc == RC.Ok)
                 {
                     placeholderPdfFilepath = convFiles[0].dstFilePath;
@@ -755,7 +755,7 @@ namespace TaskLauncher
             catch (Exception e)
             {
                 errorDetails += $"{e}\n";
-                return RC.TLException;
+                return RC.InternalError;
             }
             finally
             {

@@ -16,15 +16,15 @@ namespace TaskLauncher
     {
         RC GetEMailMessages(IniFile ini, ref string result, ref string errorDetails)
         {
-            RC retCode = RC.UNKNOWN_ERROR;
+            RC retCode = RC.UndefinedError;
             List<CMessageFileData> saOutFilesList = null;
             bool tpExceptionLogShown = false;
 
             try
             {
                 Tp_IncomingEMailSettings ims = Tp_IncomingEMailSettings.FromIni(ini, "IncomingEMail");
-                if (TryGenerateOAuth20Token(ims, ref errorDetails, out string sAccessToken) != RC.OK)
-                    return RC.COULD_NOT_GENERATE_TEA_TOKEN;
+                if (TryGenerateOAuth20Token(ims, ref errorDetails, out string sAccessToken) != RC.Ok)
+                    return RC.GenerateOAuth20AccessTokenFailed;
 
                 if (ims.serverType == Tp_IncomingEMailSettings.ServerType.POP3)
                 {
@@ -49,10 +49,10 @@ namespace TaskLauncher
                     };
 
                     retCode = tpImpl.GetPOP3MessageInfoList(ref de);
-                    if (retCode != RC.OK)
+                    if (retCode != RC.Ok)
                         return retCode;
                     if (de.messageInfoList.IsNullOrEmpty())
-                        return RC.OK;
+                        return RC.Ok;
 
                     // 2. get the messages
 
@@ -85,7 +85,7 @@ namespace TaskLauncher
                         dm.saMessageUniqueIDs.Add(m.sUniqueID);
 
                     retCode = tpImpl.GetPOP3Messages(ref dm);
-                    if (retCode == RC.OK)
+                    if (retCode == RC.Ok)
                         saOutFilesList = dm.saOutFilesList;
                 }
                 else
@@ -150,7 +150,7 @@ namespace TaskLauncher
 
                     log.TryAppendFromTPHelperLog(retCode);
 
-                    if (retCode != RC.OK)
+                    if (retCode != RC.Ok)
                     {
                         log.Error($"GetIMAPMessagesList() failed: {retCode.GetDescription()}");
                         return retCode; // TRICK
@@ -159,7 +159,7 @@ namespace TaskLauncher
                     if (de.messagesList.IsNullOrEmpty())
                     {
                         log.Info(ims.enhancedFiltering ? "No email(s) found, using 'date' and 'unread' filters only" : "No email(s) found");
-                        return RC.OK; // TRICK
+                        return RC.Ok; // TRICK
                     }
 
                     int count = de.messagesList.Count;
@@ -211,7 +211,7 @@ namespace TaskLauncher
                         if (de.messagesList.IsEmpty())
                         {
                             log.Info("0 messages left after enchanced filtering");
-                            return RC.OK; // TRICK
+                            return RC.Ok; // TRICK
                         }
 
                         if (de.messagesList.Count != count)
@@ -348,7 +348,7 @@ namespace TaskLauncher
                     }
 
                     retCode = tpImpl.GetIMAPMessages(ref dm);
-                    if (retCode != RC.OK)
+                    if (retCode != RC.Ok)
                         return retCode; // TRICK
 
                     saOutFilesList = dm.saOutFilesList;
@@ -360,14 +360,14 @@ namespace TaskLauncher
             {
                 errorDetails += "\n" + ex.Message;
 
-                log.TryAppendFromTPHelperLog(RC.GENERAL_EXCEPTION_IN_TASKPROC, true, "TP exception log:");
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
                 tpExceptionLogShown = true;
 
-                return RC.GENERAL_EXCEPTION_IN_TASKPROC; // TRICK
+                return RC.InternalError; // TRICK
             }
             finally
             {
-                if (retCode == RC.OK)
+                if (retCode == RC.Ok)
                 {
                     if (!saOutFilesList.IsNullOrEmpty())
                         con.Ok($"Ok; {saOutFilesList.Count} message(s) received\n");
@@ -398,14 +398,14 @@ namespace TaskLauncher
 
         RC DoEMailMessagesAction(IniFile ini, ref string result, ref string errorDetails)
         {
-            RC retCode = RC.UNKNOWN_ERROR;
+            RC retCode = RC.UndefinedError;
             bool tpExceptionLogShown = false;
 
             try
             {
                 Tp_IncomingEMailSettings ims = Tp_IncomingEMailSettings.FromIni(ini, "IncomingEMail");
-                if (TryGenerateOAuth20Token(ims, ref errorDetails, out string sAccessToken) != RC.OK)
-                    return RC.COULD_NOT_GENERATE_TEA_TOKEN;
+                if (TryGenerateOAuth20Token(ims, ref errorDetails, out string sAccessToken) != RC.Ok)
+                    return RC.GenerateOAuth20AccessTokenFailed;
 
                 if (ims.serverType == Tp_IncomingEMailSettings.ServerType.POP3)
                 {
@@ -477,14 +477,14 @@ namespace TaskLauncher
             {
                 errorDetails += "\n" + ex.Message;
 
-                log.TryAppendFromTPHelperLog(RC.GENERAL_EXCEPTION_IN_TASKPROC, true, "TP exception log:");
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
                 tpExceptionLogShown = true;
 
-                return RC.GENERAL_EXCEPTION_IN_TASKPROC; // TRICK
+                return RC.InternalError; // TRICK
             }
             finally
             {
-                if (retCode == RC.OK)
+                if (retCode == RC.Ok)
                 {
                     con.Ok("Ok\n");
 
@@ -506,15 +506,15 @@ namespace TaskLauncher
 
         RC CheckSmtpSettings(IniFile ini, ref string result, ref string errorDetails)
         {
-            RC retCode = RC.UNKNOWN_ERROR;
+            RC retCode = RC.UndefinedError;
             bool tpExceptionLogShown = false;
 
             try
             {
                 Tp_SMTPServerSettings ts = Tp_SMTPServerSettings.FromIni(ini, "Query");
 
-                if (TryGenerateOAuth20Token(ts, ref errorDetails, out string sAccessToken) != RC.OK)
-                    return RC.COULD_NOT_GENERATE_SMTP_TOKEN;
+                if (TryGenerateOAuth20Token(ts, ref errorDetails, out string sAccessToken) != RC.Ok)
+                    return RC.GenerateOAuth20AccessTokenFailed;
 
                 ITaskProc.SMTP_SendMessages_DataExchange de = new ITaskProc.SMTP_SendMessages_DataExchange
                 {
@@ -529,7 +529,7 @@ namespace TaskLauncher
                 };
 
                 retCode = tpImpl.CheckSMTPConnection(ref de);
-                if (retCode != RC.OK)
+                if (retCode != RC.Ok)
                 {
                     if (!errorDetails.IsEmpty())
                         errorDetails += "\n";
@@ -540,13 +540,13 @@ namespace TaskLauncher
             {
                 errorDetails += "\n" + ex.Message;
 
-                log.TryAppendFromTPHelperLog(RC.GENERAL_EXCEPTION_IN_TASKPROC, true, "TP exception log:");
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
                 tpExceptionLogShown = true;
 
-                return RC.GENERAL_EXCEPTION_IN_TASKPROC; // TRICK
+                return RC.InternalError; // TRICK
             }
 
-            if (retCode == RC.OK)
+            if (retCode == RC.Ok)
             {
                 con.Ok("Ok\n");
 

@@ -75,7 +75,7 @@ namespace TaskLauncher
             public RC Fill_DE(CFileData fd, IniFile ini, bool lastStepInChain)
             {
                 this.cini = ini;
-                RC rc = RC.RC_CONVERTER_PROCEDURE_NOT_FOUND;
+                RC rc = RC.UnsupportedFeature;
                 switch (this.procId)
                 {
                     case EProcID.procConvert:
@@ -97,7 +97,7 @@ namespace TaskLauncher
                 this.cde = null;
                 FileType srcFileType = default;
                 RC rc = tlc.fileInfo.GetFileType(fd.m_sFileName, ref srcFileType, false);
-                if (rc != RC.RC_OK)
+                if (rc != RC.Ok)
                     return rc;
 
                 this.cde = new Convert_DataExchange
@@ -109,12 +109,12 @@ namespace TaskLauncher
                 };
                 cde.saPassword.UnionWithCheckNull(this.cini.GetStringList("Query", "SrcPwd", null));
                 rc = this.Fill_FormatSaveSettings(cde, lastStepInChain, fd.m_sFileName, srcFileType);
-                if (rc != RC.RC_OK)
+                if (rc != RC.Ok)
                     return rc;
 
                 (cde.SaveSettings as CSaveSettings).nOverwriteExistingFile = (ExistingFileActions)this.cini.GetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
 
-                return this.applyEditOpers ? this.AddEditOpers(cde) : RC.RC_OK;
+                return this.applyEditOpers ? this.AddEditOpers(cde) : RC.Ok;
             }
             RC Fill_Copy(CFileData fd)
             {
@@ -128,14 +128,14 @@ namespace TaskLauncher
                 };
 
                 (cde.SaveSettings as CCopySettings).nOverwriteExistingFile = (ExistingFileActions)cini.GetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
-                return RC.RC_OK;
+                return RC.Ok;
             }
             RC Fill_OCR(CFileData fd)
             {
                 this.ocr = null;
                 FileType srcFileType = default;
                 RC rc = tlc.fileInfo.GetFileType(fd.m_sFileName, ref srcFileType, false);
-                if (rc != RC.RC_OK)
+                if (rc != RC.Ok)
                     return rc;
 
                 this.ocr = new OCR_DataExchange()
@@ -164,7 +164,7 @@ namespace TaskLauncher
                     sOutFolder = this.cini.GetString("Query", "OutFolder", ""),
                 };
                 ((CSaveSettings)ocr.SaveSettings).nOverwriteExistingFile = (ExistingFileActions)this.cini.GetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
-                return RC.RC_OK;
+                return RC.Ok;
             }
             RC Fill_FormatSaveSettings(Convert_DataExchange cde, bool lastStepInChain, string srcFilepath, FileType srcf)
             {
@@ -239,11 +239,11 @@ namespace TaskLauncher
                                 pdfss.whatToDoWithExistingAttachments = pdfss.ps.whatToDoWithExistingAttachments;
                                 FileType mainDocType = default;
                                 if (pdfss.whatToDoWithExistingAttachments.action == Tp_WhatToDoWithExistingAttachments.Action.KeepMerge
-                                    && tlc.fileInfo.GetFileType(tlc.Cfw.mainDocFilepath, ref mainDocType, false) == RC.RC_OK && mainDocType != FileType.Pdf && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(tlc.Cfw.mainDocFilepath, cini) > 0)
+                                    && tlc.fileInfo.GetFileType(tlc.Cfw.mainDocFilepath, ref mainDocType, false) == RC.Ok && mainDocType != FileType.Pdf && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(tlc.Cfw.mainDocFilepath, cini) > 0)
                                 {
                                     string tempAttFolder = FSExtensions.GetUniqueFolder(tlc.tempFolderPath, "att");
                                     (this._additionalTempFolders ?? (this._additionalTempFolders = new List<string>())).Add(tempAttFolder);
-                                    if (tlc.Cfw.ExtractAllTopContentToFolder(cini, tlc.Cfw.mainDocFilepath, mainDocType, tempAttFolder, out List<Entry> extractedFiles) == RC.RC_OK && !extractedFiles.IsNullOrEmpty())
+                                    if (tlc.Cfw.ExtractAllTopContentToFolder(cini, tlc.Cfw.mainDocFilepath, mainDocType, tempAttFolder, out List<Entry> extractedFiles) == RC.Ok && !extractedFiles.IsNullOrEmpty())
                                     {
                                         if (pdfss.filesForAttaching == null)
                                             pdfss.filesForAttaching = new List<Tp_FileForAttachmentData>();
@@ -302,7 +302,7 @@ namespace TaskLauncher
                         break;
 
                     default:
-                        return RC.RC_INTERNAL_INVALID_DST_FILE_TYPE;
+                        return RC.UnsupportedDocumentType;
                 }
 
                 ss.metadataList = tlc.Cfw.metadataList;
@@ -357,28 +357,28 @@ namespace TaskLauncher
                 }
 
                 this.cde.SaveSettings = ss;
-                return RC.RC_OK;
+                return RC.Ok;
             }
             public RC ProcessFile(List<CFileData> outFilesList)
             {
-                RC rc = RC.RC_CONVERTER_PROCEDURE_NOT_FOUND;
+                RC rc = RC.UnsupportedFeature;
                 switch (this.procId)
                 {
                     case EProcID.procConvert:
                         rc = Convert();
-                        if (rc == RC.RC_OK)
+                        if (rc == RC.Ok)
                             outFilesList.AddRange(this.cde.saOutFilesList);
                         break;
 
                     case EProcID.procCopy:
                         rc = Copy();
-                        if (rc == RC.RC_OK)
+                        if (rc == RC.Ok)
                             outFilesList.AddRange(this.cde.saOutFilesList);
                         break;
 
                     case EProcID.procOCR:
                         rc = OCR();
-                        if (rc == RC.RC_OK)
+                        if (rc == RC.Ok)
                             outFilesList.AddRange(this.ocr.saOutFilesList);
                         break;
                 }
@@ -388,9 +388,9 @@ namespace TaskLauncher
             {
                 cde.helperID = this.helperId;
                 RC rc = tlc.tpImpl.ConvertFile(ref cde);
-                if (rc == RC.RC_OK && cde.saOutFilesList.IsEmpty())
-                    rc = RC.RC_CONVERTER_INVALID_RESULT;
-                if (rc == RC.RC_OK)
+                if (rc == RC.Ok && cde.saOutFilesList.IsEmpty())
+                    rc = RC.FileListIsEmpty;
+                if (rc == RC.Ok)
                 {
                     string srcFilename = LongPath.GetFileName(cde.sFile);
                     foreach (var outFile in cde.saOutFilesList)
@@ -410,7 +410,7 @@ namespace TaskLauncher
             }
             public RC Copy()
             {
-                RC rc = RC.RC_COPYING_FAILED;
+                RC rc = RC.CopyFileFailed;
                 try
                 {
                     string outFolder = LongPath.GetFullPath(((CCopySettings)this.cde.SaveSettings).sOutFolder);
@@ -425,7 +425,7 @@ namespace TaskLauncher
                     if (cde.sFile.CopyFile_Logged(fileOut, mode, tlc.log))
                     {
                         this.cde.saOutFilesList.Add(new CFileData { m_sFileName = fileOut, srcFileName = LongPath.GetFileName(cde.sFile) });
-                        rc = RC.RC_OK;
+                        rc = RC.Ok;
                         tlc.log.Ok("\"" + cde.sFile + "\" -> \"" + fileOut.ShortenPathUsingMacros() + "\" copied");
                     }
                 }
@@ -436,9 +436,9 @@ namespace TaskLauncher
             {
                 ocr.helperID = this.helperId;
                 RC rc = tlc.tpImpl.OCRFile(ref ocr);
-                if (rc == RC.RC_OK && ocr.saOutFilesList.IsEmpty())
-                    rc = RC.RC_CONVERTER_INVALID_RESULT;
-                if (rc == RC.RC_OK)
+                if (rc == RC.Ok && ocr.saOutFilesList.IsEmpty())
+                    rc = RC.FileListIsEmpty;
+                if (rc == RC.Ok)
                 {
                     string srcFilename = LongPath.GetFileName(((OCR_DataExchange)ocr).sFile);
                     foreach (var outFile in ocr.saOutFilesList)
@@ -470,7 +470,7 @@ namespace TaskLauncher
                         break;
                 }
                 if (ss == null)
-                    return RC.RC_CONVERTER_UNSUPPORTED_FORMAT;
+                    return RC.FileFormatNotSupported;
 
                 if (lastStep)
                 {
@@ -481,7 +481,7 @@ namespace TaskLauncher
                     this._tempFolder = FSExtensions.GetUniqueFolder(tempFolder, "cvc");
                     ss.sOutFolder = this._tempFolder;
                 }
-                return RC.RC_OK;
+                return RC.Ok;
             }
 
             public bool HasConversion(FileType srcFileType, FileType dstFileType)
@@ -552,7 +552,7 @@ namespace TaskLauncher
                 if (tlc.disabledHelpers.Contains(hid))
                     continue;
 
-                RC rc = RC.RC_CONVERTER_UNKNOWN_ERROR_1;
+                RC rc = RC.UndefinedError;
                 try
                 {
                     // try to get info
@@ -560,7 +560,7 @@ namespace TaskLauncher
                     cHelperInfo.uploadingFileToInternet = false;
                     rc = tlc.tpImpl.GetHelperInfo(hid, ref cHelperInfo);
 
-                    if (rc == RC.RC_CONVERTER_PROCEDURE_NOT_FOUND)
+                    if (rc == RC.UnsupportedFeature)
                     {
                         cHelperInfo.procedureID = EProcID.procOCR;
                         rc = tlc.tpImpl.GetHelperInfo(hid, ref cHelperInfo);
@@ -572,7 +572,7 @@ namespace TaskLauncher
                     continue;
                 }
 
-                if (rc != RC.RC_OK)
+                if (rc != RC.Ok)
                 {
                     if (!tlc.diagnoseMode)
                         con.Warning(string.Format("Helper \"{0}\": rc={1}\n", hid, rc.GetDescription()));
@@ -611,7 +611,7 @@ namespace TaskLauncher
         {
             this.log.Info(string.Format("Found {0} attachment(s), CopyAttachmentsAsIs(). Extracting\n", attCount));
             p_extractedFiles = null;
-            RC rc = RC.RC_CONVERTER_UNKNOWN_ERROR_1;
+            RC rc = RC.UndefinedError;
             string tempFolder = FSExtensions.GetUniqueFolder(this.tlc.tempFolderPath, "att");
             string outFolder = ini.GetString("Query", "OutFolder", "");
             try
@@ -627,12 +627,12 @@ namespace TaskLauncher
                 iniExtract.SetBool("Query", "ExtractNestedArchives", true);
                 iniExtract.SetBool("Query", "ExtractAttachments", true);
                 rc = tlc.ExtractContent(iniExtract, out List<Entry> attachments);
-                if (rc == RC.RC_NOTHING_TO_EXTRACT)
-                    return RC.RC_OK;
-                if (rc != RC.RC_OK)
+                if (rc == RC.NoErr_NothingToDo)
+                    return RC.Ok;
+                if (rc != RC.Ok)
                     return rc;
                 if (attachments.IsNullOrEmpty())
-                    return RC.RC_OK;
+                    return RC.Ok;
                 string attachTemplate = ini.GetString("Query", "AttachedFilenameTemplate", "{*SrcFilename}.{*DstFileExt}");
                 MacrosWrapper mw = this.FillContainerInfoMacros_ForExtract(filepath, attachTemplate, ini.GetStringList("Query", "SrcPwd", null));
                 for (int j = 0; j < attachments.Count; j++)
@@ -649,7 +649,7 @@ namespace TaskLauncher
                         outFilename = LongPath.GetFileName(entry.path);
                     string outPath = LongPath.Combine(outFolder, outFilename);
                     if (!entry.path.CopyFile_Logged(outPath, ((ExistingFileMode)ini.GetInt("Query", "ExistingFileActions", 0)).ExistingFileMode2CopyFileMode(), this.log))
-                        return RC.RC_CONVERTER_COPYING_FAILED;
+                        return RC.CopyFileFailed;
                     commonOutFilesList.Add(new Tp_ConvertedFile { dstFilePath = outPath, srcFileName = outFilename });
                 }
                 p_extractedFiles = attachments;
@@ -691,7 +691,7 @@ namespace TaskLauncher
 
 
             string tempFolder = FSExtensions.GetUniqueFolder(this.tlc.tempFolderPath, "att");
-            RC rc = RC.RC_OK;
+            RC rc = RC.Ok;
             try
             {
                 var iniExtract = new IniFile();
@@ -706,12 +706,12 @@ namespace TaskLauncher
                 iniExtract.SetBool("Query", "ExtractNestedArchives", true);
                 iniExtract.SetBool("Query", "ExtractAttachments", true);
                 rc = tlc.ExtractContent(iniExtract, out List<Entry> attachments);
-                if (rc == RC.RC_NOTHING_TO_EXTRACT)
-                    return RC.RC_OK;
-                if (rc != RC.RC_OK)
+                if (rc == RC.NoErr_NothingToDo)
+                    return RC.Ok;
+                if (rc != RC.Ok)
                     return rc;
                 if (attachments.IsNullOrEmpty())
-                    return RC.RC_OK;
+                    return RC.Ok;
 
                 // pick up placeholders out
                 List<string> pickup_att_masks = ini.GetStringList("Attachments", "insertPlaceholderInsteadOfAttachmentByMask", null);
@@ -721,7 +721,7 @@ namespace TaskLauncher
                 if (!copyatts.IsEmpty())
                 {
                     if (!FSExtensions.CreateFolder_Logged(copyatts.outputFolder, this.log))
-                        return RC.RC_OUT_FOLDER_ERROR;
+                        return RC.CantCreateOutputFolder;
                     copyMasks = copyatts.masks.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
                     copymw_extract = FillContainerInfoMacros_ForExtract(filepath, copyatts.outputFilenameTemplate, ini.GetStringList("Query", "SrcPwd", null));
                 }
@@ -744,7 +744,7 @@ namespace TaskLauncher
                                     copymw.dstFileExt = att.path.GetExt();
                                     string outputFilename = copymw.Expand(copyatts.outputFilenameTemplate);
                                     if (!att.path.CopyFile_Logged(LongPath.Combine(copyatts.outputFolder, outputFilename), FSExtensions.CopyFileMode.CM_MakeUniqueName, this.log))
-                                        return RC.RC_CONVERTER_COPYING_FAILED;
+                                        return RC.CopyFileFailed;
                                     log.Info("Attachment \"" + att.path.ShortenPathUsingMacros() + "\" copied to \"" + copyatts.outputFolder + "\"");
                                     break;
                                 }
@@ -759,7 +759,7 @@ namespace TaskLauncher
                             {
                                 if (LongPath.GetFileName(att.path).IsMatchFilenameWithWildCards(pickup_att_mask, caseSensitive: false))
                                 {
-                                    if ((rc = CreatePlaceholder(att.path, out string ph)) != RC.RC_OK)
+                                    if ((rc = CreatePlaceholder(att.path, out string ph)) != RC.Ok)
                                         return rc;
                                     FSExtensions.DeleteFile(att.path);
                                     att.path = ph;
@@ -780,7 +780,7 @@ namespace TaskLauncher
                             {
                                 string newPath = att.path + "." + newExt;
                                 if (!FSExtensions.RenameFile_Logged(att.path, newPath, ExistingFileMode.Overwrite, this.log))
-                                    return RC.RC_CONVERTER_RENAMING_FAILED;
+                                    return RC.FileIOError;
                                 att.path = newPath;
                             }
                             atts_.Add(att);
@@ -789,7 +789,7 @@ namespace TaskLauncher
                         {
                             if (unksa == UnknownAttachmentAction.UAA_Placeholder)
                             {
-                                if ((rc = CreatePlaceholder(att.path, out string ph)) != RC.RC_OK)
+                                if ((rc = CreatePlaceholder(att.path, out string ph)) != RC.Ok)
                                     return rc;
                                 FSExtensions.DeleteFile(att.path);
                                 atts_.Add(new Entry { path = ph });
@@ -842,7 +842,7 @@ namespace TaskLauncher
                     iniConv.SetInt("MacrosInfo", "AttNo", j++);
                     var commonOutFilesList_Conv = new List<Tp_ConvertedFile>();
                     rc = Convert1(iniConv, attachment.path, ref errorDetails, commonOutFilesList_Conv);
-                    if (rc != RC.RC_OK)
+                    if (rc != RC.Ok)
                         return rc;
                     if (makeCallbackBeforeOpenNewFile)
                         iniConv.SetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
@@ -878,7 +878,7 @@ namespace TaskLauncher
                 if (ph.IsNullOrEmpty())
                 {
                     this.log.Error("Invalid placeholder");
-                    return RC.RC_CONVERTER_UNSUPPORTED_FORMAT;
+                    return RC.FileFormatNotSupported;
                 }
                 if (ph.StartsWith("*"))
                     ph = ph.Substring(1);
@@ -886,12 +886,12 @@ namespace TaskLauncher
                     ph = LongPath.Combine(AppContext.BaseDirectory, "AttachmentPlaceholders\\" + ph + ".placeholder");
                 string errMsg = null;
                 rc = this.tlc.CreatePlaceholderThatReplacesAttachment(srcFilepath, ph, null, out placeholderPdfFilepath, ref errMsg);
-                if (rc != RC.RC_OK)
+                if (rc != RC.Ok)
                 {
                     this.log.Error("Error creating placeholder for \"" + srcFilepath.ShortenPathUsingMacros() + "\"\n" + (errMsg ?? rc.GetDescription()));
                     return rc;
                 }
-                return RC.RC_OK;
+                return RC.Ok;
             }
         }
 
@@ -901,9 +901,9 @@ namespace TaskLauncher
 
             FileType ff = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.Unknown);
             if (ff != FileType.Pdf)
-                return RC.RC_OK;
+                return RC.Ok;
 
-            RC rc = RC.RC_OK;
+            RC rc = RC.Ok;
             string tempFolder = FSExtensions.GetUniqueFolder(this.tlc.tempFolderPath, "att");
             try
             {
@@ -919,12 +919,12 @@ namespace TaskLauncher
                 iniExtract.SetBool("Query", "ExtractNestedArchives", true);
                 iniExtract.SetBool("Query", "ExtractAttachments", true);
                 rc = tlc.ExtractContent(iniExtract, out List<Entry> attachments);
-                if (rc == RC.RC_NOTHING_TO_EXTRACT)
-                    return RC.RC_OK;
-                if (rc != RC.RC_OK)
+                if (rc == RC.NoErr_NothingToDo)
+                    return RC.Ok;
+                if (rc != RC.Ok)
                     return rc;
                 if (attachments.IsNullOrEmpty())
-                    return RC.RC_OK;
+                    return RC.Ok;
                 var fakeSaveSettings = new Pdf_SaveSettings
                 {
                     filesForAttaching = new List<Tp_FileForAttachmentData>(),
@@ -942,13 +942,13 @@ namespace TaskLauncher
                 ((FormatSaveSettings)fakeSaveSettings).Set(ini1, "OutFormat_" + ff.ToString());
                 var commonOutFilesList_1 = new List<Tp_ConvertedFile>();
                 rc = Convert1(ini1, mainDocument, ref errorDetails, commonOutFilesList_1);
-                if (rc != RC.RC_OK || commonOutFilesList_1.IsEmpty())
+                if (rc != RC.Ok || commonOutFilesList_1.IsEmpty())
                 {
                     this.log.Error(string.Format("Attach {0} attachment(s) failed: \"{1}\"", attachments.Count, rc.GetDescription()));
                     return rc;
                 }
                 if (!commonOutFilesList_1[0].dstFilePath.CopyFile_Logged(mainDocument, FSExtensions.CopyFileMode.CM_Overwrite, this.log))
-                    return RC.RC_COPYING_FAILED;
+                    return RC.CopyFileFailed;
             }
             catch (Exception err)
             {
@@ -976,9 +976,9 @@ namespace TaskLauncher
             extractedFiles = null;
 
             if (!FilesInfo.CanHasAttachments(srcf))
-                return RC.RC_OK;
+                return RC.Ok;
 
-            RC rc = RC.RC_OK;
+            RC rc = RC.Ok;
             try
             {
                 var iniExtract = new IniFile();
@@ -991,8 +991,8 @@ namespace TaskLauncher
                 iniExtract.SetBool("Query", "ExtractNestedArchives", false);
                 iniExtract.SetBool("Query", "ExtractAttachments", true);
                 rc = tlc.ExtractContent(iniExtract, out extractedFiles);
-                if (rc == RC.RC_NOTHING_TO_EXTRACT)
-                    rc = RC.RC_OK;
+                if (rc == RC.NoErr_NothingToDo)
+                    rc = RC.Ok;
             }
             catch (Exception err)
             {
@@ -1066,7 +1066,7 @@ namespace TaskLauncher
         public RC Convert(IniFile ini, string filepath, ref string errorDetails, List<Tp_ConvertedFile> commonOutFilesList, out List<Entry> extractedFiles)
         {
             extractedFiles = null;
-            RC rc = RC.RC_CONVERTER_UNKNOWN_ERROR_1;
+            RC rc = RC.UndefinedError;
             try
             {
                 PrepareIniForConvert(ini);
@@ -1077,19 +1077,19 @@ namespace TaskLauncher
                 if (ta == TreatAttachments.TA_Append || ta == TreatAttachments.TA_InsertAfterMain)
                 {
                     combineFile = LongPath.GetFileNameWithoutExtension(filepath) + "." + deff.ToString();
-                    rc = RC.RC_OK;
+                    rc = RC.Ok;
                 }
                 else
                 {
                     ini.SetBool("Query", "ThisIsMainDocument", true);
                     rc = Convert1(ini, filepath, ref errorDetails, commonOutFilesList);
                     ini.RemoveEntry("Query", "ThisIsMainDocument");
-                    if (rc != RC.RC_OK)
+                    if (rc != RC.Ok)
                         return rc;
                     combineFile = commonOutFilesList[0].dstFilePath;
                 }
                 if (ta == TreatAttachments.TA_NoAttachemnts)
-                    return RC.RC_OK;
+                    return RC.Ok;
                 switch (ta)
                 {
                     case TreatAttachments.TA_InsertNoRasterized:
@@ -1125,10 +1125,10 @@ namespace TaskLauncher
             }
             finally
             {
-                if (rc == RC.RC_OK)
+                if (rc == RC.Ok)
                     TryToSetOriginalFileTime();
 
-                if (rc != RC.RC_OK && !ini.GetBool("Query", "KeepOutputFilesOnAnyError", true) && !commonOutFilesList.IsEmpty())
+                if (rc != RC.Ok && !ini.GetBool("Query", "KeepOutputFilesOnAnyError", true) && !commonOutFilesList.IsEmpty())
                 {
                     commonOutFilesList.ForEach(delegate (Tp_ConvertedFile f)
                     {
@@ -1160,11 +1160,11 @@ namespace TaskLauncher
                     case Tp_KeepOriginalFileDateTime.DateTimeSource.EMail:
                         {
                             FileType srcf = default;
-                            if (tlc.fileInfo.GetFileType(filepath, ref srcf, false) != RC.RC_OK || !FilesInfo.IsEMail(srcf))
+                            if (tlc.fileInfo.GetFileType(filepath, ref srcf, false) != RC.Ok || !FilesInfo.IsEMail(srcf))
                                 return;
                             string detail_ = "";
                             rc = tlc.GetFileMetadata(ini, out List<FileMetadataBase> mdlist, ref detail_);
-                            if ((rc == RC.RC_OK) && !mdlist.IsNullOrEmpty())
+                            if ((rc == RC.Ok) && !mdlist.IsNullOrEmpty())
                             {
                                 FileMetadataMSG msg1 = mdlist.Find(x => x is FileMetadataMSG) as FileMetadataMSG;
                                 if (msg1 != null && msg1.info.ContainsKey("MSG.MessageDeliveryTime"))
@@ -1195,11 +1195,11 @@ namespace TaskLauncher
         {
             FileType i_srcFile = default;
             RC rc = tlc.fileInfo.GetFileType(filepath, ref i_srcFile, false);
-            if (rc != RC.RC_OK)
+            if (rc != RC.Ok)
                 return rc;
             FileType i_dstFile = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.Unknown);
             if (i_dstFile == FileType.Unknown)
-                return RC.RC_CONVERTER_UNSUPPORTED_FORMAT;
+                return RC.FileFormatNotSupported;
 
             this.metadataList = null;
             var saveMetadata = ini.GetIntList("Query", "SaveMetadata")?.Cast<MetadataType>().ToList();
@@ -1207,7 +1207,7 @@ namespace TaskLauncher
             if ((!saveMetadata.IsNullOrEmpty() || saveIccProfile) && FilesInfo.CanHasMetadata(i_srcFile) && FilesInfo.CanHasMetadata(i_dstFile))
             {
                 rc = tlc.GetFileMetadata(ini, out List<FileMetadataBase> mdList, ref errorDetails);
-                if (rc == RC.RC_OK && !mdList.IsNullOrEmpty())
+                if (rc == RC.Ok && !mdList.IsNullOrEmpty())
                 {
                     FileMetadataBase mb;
                     if (saveMetadata?.Contains(MetadataType.EXIF) != true)
@@ -1246,7 +1246,7 @@ namespace TaskLauncher
                 decimal pixelThreshold = ini.GetFloat("FileInfo", "EmptyPage_PixelThreshold", 0.5m);
                 decimal chanelThreshold = ini.GetFloat("FileInfo", "EmptyPage_ChannelThreshold", 4m);
                 rc = tlc.Fiwr.GetNotEmptyPages(ini, filepath, range, chanelThreshold, pixelThreshold, null, out string fileRange, out int gnpPagesCount, out string gnpAllRangeNotEmptyPages);
-                if (rc == RC.RC_OK)
+                if (rc == RC.Ok)
                 {
                     if (!string.IsNullOrEmpty(fileRange) && fileRange != "all")
                     {
@@ -1264,13 +1264,13 @@ namespace TaskLauncher
             // build process pipeline
             var pipelines = new List<List<List<Codec>>>();
             rc = BuildCodecChain(ini, pipelines, i_srcFile, i_dstFile);
-            if (rc != RC.RC_OK)
+            if (rc != RC.Ok)
                 return rc;
 
             var actualCodecs = new List<Codec>();
 
             List<CFileData> inFilesList = null;
-            rc = RC.RC_CONVERTER_UNKNOWN_ERROR_DETAILS;
+            rc = RC.UndefinedError;
             try
             {
                 MacrosWrapper mw_common = new MacrosWrapper
@@ -1330,13 +1330,13 @@ namespace TaskLauncher
 
                             foreach (var codec in cpl)
                             {
-                                if ((rc = codec.Fill_DE(fd, ini, lastStepInChain)) != RC.RC_OK)
+                                if ((rc = codec.Fill_DE(fd, ini, lastStepInChain)) != RC.Ok)
                                 {
                                     this.log.Error($"Fill_DE error: {rc.GetDescription()}");
                                     continue;
                                 }
 
-                                if ((rc = codec.SetOutput(this.tlc.tempFolderPath, ini.GetString("Query", "OutFolder", ""), lastStepInChain)) != RC.RC_OK)
+                                if ((rc = codec.SetOutput(this.tlc.tempFolderPath, ini.GetString("Query", "OutFolder", ""), lastStepInChain)) != RC.Ok)
                                 {
                                     this.log.Error($"SetOutput error: {rc.GetDescription()}");
                                     continue;
@@ -1357,7 +1357,7 @@ namespace TaskLauncher
                                 string timeSpentStr = global::TaskProcessor.Communicator.Communicator.TimeSpanToShortString(fileConvertTimer.Elapsed);
                                 this.tlc.CleanupConsoleCallback();
 
-                                if (rc == RC.RC_OK)
+                                if (rc == RC.Ok)
                                 {
                                     if (codec.procId == EProcID.procCopy)
                                         tlc.log.Info("Done. Time spent " + timeSpentStr);
@@ -1408,10 +1408,10 @@ namespace TaskLauncher
                                 }
 
 
-                                if ((rc == RC.RC_CONVERTER_LICENSE_EXPIRED) || (rc == RC.RC_CONVERTER_PACKAGE_IS_NOT_NSO))
+                                if ((rc == RC.LicenseError) || (rc == RC.FreeVersionLimit))
                                     break;
                             }
-                            if (rc != RC.RC_OK)
+                            if (rc != RC.Ok)
                             {
                                 abort = true;
                                 break;
@@ -1421,14 +1421,14 @@ namespace TaskLauncher
                             break;
                     }
 
-                    if (abort || rc == RC.RC_OK)
+                    if (abort || rc == RC.Ok)
                         break;
                 }
             }
             catch (Exception err)
             {
                 errorDetails += "\n" + err.Message;
-                rc = RC.RC_UNKNOWN_ERROR;
+                rc = RC.UndefinedError;
                 this.log.TryAppendFromTPHelperLog(rc, true, "TP exception log:");
             }
             finally
@@ -1439,7 +1439,7 @@ namespace TaskLauncher
                 });
             }
 
-            if (rc == RC.RC_OK)
+            if (rc == RC.Ok)
                 inFilesList.ForEach(delegate (CFileData x) { commonOutFilesList.Add(new Tp_ConvertedFile { dstFilePath = x.m_sFileName, srcFileName = x.srcFileName }); });
             return rc;
         }
@@ -1447,7 +1447,7 @@ namespace TaskLauncher
         RC BuildCodecChain(IniFile ini, List<List<List<Codec>>> chainList, FileType src, FileType dst)
         {
             RC rc = BuildCodecChain1(ini, chainList, src, dst, true);
-            if (rc != RC.RC_OK)
+            if (rc != RC.Ok)
                 return rc;
 
             if (ini.GetBool("Query", "UseInternalEnginesWheneverPossible", false) && !TLCore.IsAspose(chainList[0][0][0].helperId))
@@ -1551,7 +1551,7 @@ namespace TaskLauncher
                 }
             }
 
-            return RC.RC_OK;
+            return RC.Ok;
 
             void AddPdfEditor(List<Codec> lst)
             {
@@ -1566,7 +1566,7 @@ namespace TaskLauncher
             var chain = new List<List<Codec>>();
             var clist = new List<Codec>();
             var missingCodecs = new List<EHelperID>();
-            RC result = RC.RC_CONVERTER_UNSUPPORTED_CONVERTION;
+            RC result = RC.InvalidConversion;
             switch (dst)
             {
                 case FileType.DocX:
@@ -1583,7 +1583,7 @@ namespace TaskLauncher
                             break;
                         case FileType.Wpd:
                             result = BuildCodecChain1(ini, chainList, src, FileType.Rtf, logDetails);
-                            if (result != RC.RC_OK)
+                            if (result != RC.Ok)
                                 return result;
                             AppendToLastChain(new[] { Tuple.Create(EHelperID.helperAW_ImageConverter, FileType.Rtf, dst) });
                             break;
@@ -1764,7 +1764,7 @@ namespace TaskLauncher
                         case FileType.Jbig2:
                             AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_wasPdfRender });
                             result = BuildCodecChain1(ini, chainList, src, FileType.Tiff, logDetails);
-                            if (result != RC.RC_OK)
+                            if (result != RC.Ok)
                                 return result;
                             AppendToLastChain(new[]
                             {
@@ -1776,7 +1776,7 @@ namespace TaskLauncher
                         case FileType.Dwfx:
                         case FileType.Xaml:
                             result = BuildCodecChain1(ini, chainList, src, FileType.Xps, logDetails);
-                            if (result != RC.RC_OK)
+                            if (result != RC.Ok)
                                 return result;
                             AppendToLastChain(new[]
                             {
@@ -1843,7 +1843,7 @@ namespace TaskLauncher
                         case FileType.Wmf:
                             AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_apireMSOConverter });
                             result = BuildCodecChain1(ini, chainList, src, FileType.Tiff, logDetails);
-                            if (result != RC.RC_OK)
+                            if (result != RC.Ok)
                                 return result;
                             AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Tiff, dst) });
                             break;
@@ -1856,7 +1856,7 @@ namespace TaskLauncher
                         case FileType.Avif:
                         case FileType.Dds:
                             result = BuildCodecChain1(ini, chainList, src, FileType.Tiff, logDetails);
-                            if (result != RC.RC_OK)
+                            if (result != RC.Ok)
                                 return result;
                             AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Tiff, dst) });
                             break;
@@ -1868,7 +1868,7 @@ namespace TaskLauncher
                             if ((int)OSVersionInfo.VersionNumber >= 19)
                             {
                                 result = BuildCodecChain1(ini, chainList, src, FileType.Tiff, logDetails);
-                                if (result != RC.RC_OK)
+                                if (result != RC.Ok)
                                     return result;
                                 AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Tiff, dst) });
                                 AddAlternativeChain(src, dst, new[] { EHelperID.helperWicConverter });
@@ -1913,10 +1913,10 @@ namespace TaskLauncher
                     if (ini?.GetBool(string.Format("OutFormat_{0}", FileType.Text), "Ocr", false) == true || FilesInfo.IsRaster(src))
                     {
                         result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
-                        if (result != RC.RC_OK)
+                        if (result != RC.Ok)
                             return result;
                         result = AddOCRStep(chainList.Last());
-                        if (result != RC.RC_OK)
+                        if (result != RC.Ok)
                             return result;
                         AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Pdf, dst) });
                     }
@@ -1954,7 +1954,7 @@ namespace TaskLauncher
                             case FileType.OXps:
                                 AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_wasPdfRender });
                                 result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
-                                if (result != RC.RC_OK)
+                                if (result != RC.Ok)
                                     return result;
                                 AppendToLastChain(new[]
                                 {
@@ -1998,7 +1998,7 @@ namespace TaskLauncher
                             case FileType.Xaml:
                             case FileType.Epub:
                                 result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
-                                if (result != RC.RC_OK)
+                                if (result != RC.Ok)
                                     return result;
                                 AppendToLastChain(new[]
                                 {
@@ -2063,7 +2063,7 @@ namespace TaskLauncher
                         case FileType.Mbox:
                             AddAlternativeChain(src, dst, new[] { EHelperID.helperQA_EmailEditor, EHelperID.helperMailboxConverter });
                             result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
-                            if (result != RC.RC_OK)
+                            if (result != RC.Ok)
                                 return result;
                             AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_wasPdfRender, FileType.Pdf, dst) });
                             break;
@@ -2097,7 +2097,7 @@ namespace TaskLauncher
                     else
                     {
                         result = BuildCodecChain1(ini, chainList, src, FileType.Tiff, logDetails);
-                        if (result != RC.RC_OK)
+                        if (result != RC.Ok)
                             return result;
                         AppendToLastChain(new[] { Tuple.Create(EHelperID.helperAW_TiffEditor, FileType.Tiff, dst) });
                     }
@@ -2130,7 +2130,7 @@ namespace TaskLauncher
                         case FileType.Pcl:
                             AddAlternativeChain(src, dst, new[] { EHelperID.BEX_HELPER_ID_wasPdfRender });
                             result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
-                            if (result != RC.RC_OK)
+                            if (result != RC.Ok)
                                 return result;
                             AppendToLastChain(new[]
                             {
@@ -2202,7 +2202,7 @@ namespace TaskLauncher
                         case FileType.Xaml:
                         case FileType.Epub:
                             result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
-                            if (result != RC.RC_OK)
+                            if (result != RC.Ok)
                                 return result;
                             AppendToLastChain(new[]
                             {
@@ -2213,7 +2213,7 @@ namespace TaskLauncher
                         case FileType.Cdr:
                         case FileType.Pct:
                             result = BuildCodecChain1(ini, chainList, src, FileType.Pdf, logDetails);
-                            if (result != RC.RC_OK)
+                            if (result != RC.Ok)
                                 return result;
                             AppendToLastChain(new[] { Tuple.Create(EHelperID.BEX_HELPER_ID_avlaPdfEditor, FileType.Pdf, dst) });
                             break;
@@ -2273,7 +2273,7 @@ namespace TaskLauncher
                     break;
 
                 default:
-                    return RC.RC_INTERNAL_INVALID_DST_FILE_TYPE;
+                    return RC.UnsupportedDocumentType;
             }
 
             if (clist.Count > 0)
@@ -2319,10 +2319,10 @@ namespace TaskLauncher
 
                 chain.Add(clist);
                 chainList.Add(chain);
-                return RC.RC_OK;
+                return RC.Ok;
             }
 
-            if ((result == RC.RC_CONVERTER_UNSUPPORTED_CONVERTION) && logDetails)
+            if ((result == RC.InvalidConversion) && logDetails)
             {
                 if (missingCodecs.IsNullOrEmpty())
                 {
@@ -2373,7 +2373,7 @@ namespace TaskLauncher
                 try
                 {
                     var helperInfo = new CHelperInfo { procedureID = EProcID.procConvert, checkInstalledApps = false };
-                    if ((this.tlc.tpImpl.GetHelperInfo(hid, ref helperInfo) == RC.RC_OK) && !helperInfo.externalAppsIDs.IsNullOrEmpty())
+                    if ((this.tlc.tpImpl.GetHelperInfo(hid, ref helperInfo) == RC.Ok) && !helperInfo.externalAppsIDs.IsNullOrEmpty())
                     {
                         foreach (AppId appid in helperInfo.externalAppsIDs)
                         {
@@ -2428,10 +2428,10 @@ namespace TaskLauncher
 
             if (lst_OCR.Count <= 0)
             {
-                return RC.RC_CONVERTER_UNSUPPORTED_CONVERTION;
+                return RC.InvalidConversion;
             }
 
-            return RC.RC_OK;
+            return RC.Ok;
         }
         public List<EHelperID> GetConvertHelpers(FileType src, FileType dst)
         {
@@ -2456,7 +2456,7 @@ namespace TaskLauncher
         {
             chainList = new List<List<List<Codec>>>();
             var rc = this.BuildCodecChain1(null, chainList, src, dst, false);
-            if (rc != RC.RC_OK)
+            if (rc != RC.Ok)
                 return false;
             return true;
         }
@@ -2496,8 +2496,8 @@ namespace TaskLauncher
                 }
             }
             if (srcFormats.IsEmpty() == false)
-                return RC.RC_OK;
-            return RC.RC_UNSUPPORTED_FORMAT;
+                return RC.Ok;
+            return RC.FileFormatNotSupported;
         }
         public RC GetConversionsForFormat(
             FileType dst,
@@ -2522,8 +2522,8 @@ namespace TaskLauncher
             }
 
             if (srcFormats == null)
-                return RC.RC_UNSUPPORTED_FORMAT;
-            return RC.RC_OK;
+                return RC.FileFormatNotSupported;
+            return RC.Ok;
         }
         public RC GetConversionsForFormat(out List<Tuple<FileType, List<List<List<Codec>>>>> cnv, FileType dst)
         {
@@ -2539,8 +2539,8 @@ namespace TaskLauncher
             }
 
             if (cnv == null)
-                return RC.RC_UNSUPPORTED_FORMAT;
-            return RC.RC_OK;
+                return RC.FileFormatNotSupported;
+            return RC.Ok;
         }
 
         const string sn_FileReducingSettings = "FileReducingSettings";
@@ -2560,7 +2560,7 @@ namespace TaskLauncher
                         FileType dst = default;
                         if (types.Length >= 2)
                         {
-                            if (tlc.fileInfo.GetFileType("A." + types[0], ref src, false) == RC.RC_OK && tlc.fileInfo.GetFileType("A." + types[1], ref dst, false) == RC.RC_OK)
+                            if (tlc.fileInfo.GetFileType("A." + types[0], ref src, false) == RC.Ok && tlc.fileInfo.GetFileType("A." + types[1], ref dst, false) == RC.Ok)
                             {
                                 List<EHelperID> hids = new List<EHelperID>();
                                 int idx = 0;
@@ -2596,7 +2596,7 @@ namespace TaskLauncher
                 switch (a)
                 {
                     case Tp_WhatToDoWithExistingAttachments.Action.KeepMerge:
-                        if (this.tlc.fileInfo.GetFileType(mainDocFilepath, ref mainDocType, false) == RC.RC_OK && mainDocType != FileType.Pdf && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(mainDocFilepath, ini) > 0)
+                        if (this.tlc.fileInfo.GetFileType(mainDocFilepath, ref mainDocType, false) == RC.Ok && mainDocType != FileType.Pdf && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(mainDocFilepath, ini) > 0)
                             return true;
                         break;
                     case Tp_WhatToDoWithExistingAttachments.Action.RemoveAll:
@@ -2611,14 +2611,14 @@ namespace TaskLauncher
             result = null;
             string errMsg = "";
             RC rc = this.tlc.CreatePlaceholderThatReplacesAttachment(mainDocFilepath, filepath, outFolder, out string placeholderPdfFilepath, ref errMsg);
-            if (rc != RC.RC_OK)
+            if (rc != RC.Ok)
             {
                 this.log.Error("TGC.Create cover file failed(1): \"" + errMsg + "\"");
                 return rc;
             }
 
             result = placeholderPdfFilepath;
-            return RC.RC_OK;
+            return RC.Ok;
         }
 
         private RC TryConvert2PDF(string filepath, IniFile cini, string outFolder, out string result)
@@ -2657,27 +2657,27 @@ namespace TaskLauncher
                     if (hasBookmarkMacro)
                     {
                         result = filepath;
-                        return RC.RC_OK;
+                        return RC.Ok;
                     }
                 }
 
                 string errMsg = "";
                 RC rc = this.tlc.CreateServicePage(mainDocFilepath, filepath, outFolder, null, out var pdfPath, out errMsg);
-                if (rc != RC.RC_OK)
+                if (rc != RC.Ok)
                 {
                     this.log.Error("TC2P.Create cover file failed(1): \"" + errMsg + "\"");
                     return rc;
                 }
 
                 result = pdfPath;
-                return RC.RC_OK;
+                return RC.Ok;
             }
 
             FileType dstf_ext = default;
             if (FilesInfo.TryGetFileType(filepath, ref dstf_ext, false) && (dstf_ext == FileType.Pdf))
             {
                 result = filepath;
-                return RC.RC_OK;
+                return RC.Ok;
             }
             var iniConv = new IniFile();
             iniConv.SetString("Query", "Verb", "ConvertFile");
@@ -2692,15 +2692,15 @@ namespace TaskLauncher
             this.log.Info("TC2P.Convert2PDF \"" + filepath.ShortenPathUsingMacros() + "\"");
             string str = "";
             RC rc2 = tlc.ConvertFile(iniConv, commonOutFilesList, ref str, out List<Entry> attachments);
-            if (rc2 != RC.RC_OK)
+            if (rc2 != RC.Ok)
             {
                 this.log.Error("TC2P.Create cover file failed(2): \"" + str + "\"");
                 return rc2;
             }
             if (commonOutFilesList.IsNullOrEmpty())
-                return RC.RC_CONVERTER_INVALID_RESULT;
+                return RC.FileListIsEmpty;
             result = commonOutFilesList[0].dstFilePath;
-            return RC.RC_OK;
+            return RC.Ok;
         }
     }
 }

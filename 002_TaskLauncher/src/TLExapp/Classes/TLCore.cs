@@ -40,7 +40,7 @@ namespace TaskLauncher
         /// <returns></returns>
         private RC SendEMail(IniFile ini, ref string result, ref string errorDetails)
         {
-            var rc = RC.ReturnUnexpected;
+            var rc = RC.UndefinedError;
             var errorLogGot = false;
             try
             {
@@ -50,7 +50,7 @@ namespace TaskLauncher
                     TryGenerateOAuth20Token(stg, out string accessToken, out errorDetails), 
                     RC.GenerateOAuth20AccessTokenFailed, 
                     out rc);
-                if (rc != RC.OK)
+                if (rc != RC.Ok)
                 {
                     return rc;
                 }
@@ -109,21 +109,21 @@ namespace TaskLauncher
                 }
 
                 rc = tpImpl.SendSMTPMessages(ref sse);
-                if (rc != RC.OK)
+                if (rc != RC.Ok)
                 {
                     errorDetails = errorDetails.AddNewLine(sse.loginErrorDetails);
                 }
             }
             catch (Exception x)
             {
-                rc = RC.ExMessage;
+                rc = RC.InternalError;
                 errorDetails = errorDetails.AddNewLine(x.ToString());
                 log.TryAppendFromTPHelperLog(rc, true, "TP exception log:");
                 errorLogGot = true;
             }
             finally
             {
-                if (rc == RC.OK)
+                if (rc == RC.Ok)
                 {
                     con.Ok("Ok\n");
                     ini.Clear();
@@ -151,7 +151,7 @@ namespace TaskLauncher
         public RC ExtractContent(IniFile ini, ref string result, ref string errorDetails)
         {
             RC rc = ExtractContent(ini, out List<Entry> extractedFiles);
-            if (rc == RC.OK)
+            if (rc == RC.Ok)
             {
                 ini.Clear();
                 ini.SetInt("Result", "Retcode", (int)rc);
@@ -172,7 +172,7 @@ namespace TaskLauncher
 
             con.Print("ExtractContent\n", 0xFFFFFFFFu, 0xFF000000u);
             RC rc = Ecw.ExtractContent(ini, ref extractedFiles);
-            if (rc == RC.OK)
+            if (rc == RC.Ok)
             {
                 con.Ok(" Ok \n");
             }
@@ -196,7 +196,7 @@ namespace TaskLauncher
 
             if (stg.authentication != global::TaskProcessor.Communicator.TP_AuthenticationMode.PlainWithOAuth2)
             {
-                return Utils.RC.OK;
+                return Utils.RC.Ok;
             }
 
             TokenInfo_ByFields ti = TLApp.tokenMgr.Find(stg.t_host, stg.t_id, stg.t_tenant);
@@ -215,14 +215,14 @@ namespace TaskLauncher
                         tenant_: stg.t_tenant,
                         out ti,
                         out string errorDetails_ik);
-                    if (rc != Utils.RC.OK && rc != Utils.RC.TokenAlreadyExists)
+                    if (rc != Utils.RC.Ok && rc != Utils.RC.TokenAlreadyExists)
                     {
                         errorDetails = errorDetails_ik;
                         return rc;
                     }
 
                     rc = ti.BeginGetNewTokenByCode_ForSMTP(out string urlForAuthorizationCode);
-                    if (rc != Utils.RC.OK)
+                    if (rc != Utils.RC.Ok)
                     {
                         return rc;
                     }
@@ -253,7 +253,7 @@ namespace TaskLauncher
                 accessToken = ti.outData.tokenOrCode;
             }
 
-            return Utils.RC.OK;
+            return Utils.RC.Ok;
         }
 
         public RC ExtractContentToTempFolder(
@@ -284,7 +284,7 @@ namespace TaskLauncher
             RC rc = ExtractContent(ini, out extractedFiles);
             if (rc == RC.AttachmentsWithDarkWatermarkFound)
             {
-                return RC.OK;
+                return RC.Ok;
             }
             return rc;
         }
@@ -309,11 +309,11 @@ namespace TaskLauncher
             ini.SetBool("Query", "ExtractAttachments", true);
 
             RC rc = ExtractContent(ini, out List<Entry> extractedFiles);
-            if (rc == RC.OK)
+            if (rc == RC.Ok)
             {
                 if (extractedFiles.IsNullOrEmpty())
                 {
-                    rc = RC.EmptyFolder;
+                    rc = RC.FileNotFound;
                 }
                 else
                 {
@@ -323,7 +323,7 @@ namespace TaskLauncher
 
             if (rc == RC.AttachmentsWithDarkWatermarkFound)
             {
-                return RC.OK;
+                return RC.Ok;
             }
             return rc;
         }
@@ -333,7 +333,7 @@ namespace TaskLauncher
             string filepath = ini.GetString("Query", "Filepath", "");
             if (String.IsNullOrEmpty(filepath))
             {
-                return RC.EmptyDocumentPath;
+                return RC.InputFileMissing;
             }
 
             var gide = new GetInfo_DataExchange
@@ -354,11 +354,11 @@ namespace TaskLauncher
             catch (Exception x)
             {
                 errorDetails = errorDetails + "\n" + x.Message;
-                log.TryAppendFromTPHelperLog(RC.ExMessage, true, "TP exception log:");
-                return RC.ExMessage;
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
+                return RC.InternalError;
             }
 
-            if (rc == RC.OK)
+            if (rc == RC.Ok)
             {
                 con.Ok("Ok\n");
 
@@ -388,7 +388,7 @@ namespace TaskLauncher
     {
         bool expandBinaryToReadable = ini.GetBool("Query", "ExpandBinaryToReadable", false);
         RC rc = GetFileMetadata(ini, out List<FileMetadataBase> metadataList, ref errorDetails);
-        if (rc == RC.OK)
+        if (rc == RC.Ok)
         {
             ini.Clear();
             ini.SetInt("Result", "Retcode", (int)rc);
@@ -467,7 +467,7 @@ namespace TaskLauncher
             string filepath = ini.GetString("Query", "Filepath", "");
             if (String.IsNullOrEmpty(filepath))
             {
-                return RC.EmptyDocumentPath;
+                return RC.InputFileMissing;
             }
 
             ide = new GetInfo_DataExchange
@@ -480,7 +480,7 @@ namespace TaskLauncher
 
             con.Print("Get metadata: " + filepath + "\n", 0xFFFFFFFFu, 0xFF000000u);
 
-            RC rc = RC.ReturnUnexpected;
+            RC rc = RC.UndefinedError;
             try
             {
                 rc = tpImpl.GetDocInfo(ref ide);
@@ -488,11 +488,11 @@ namespace TaskLauncher
             catch (Exception x)
             {
                 errorDetails = errorDetails + "\n" + x.Message;
-                log.TryAppendFromTPHelperLog(RC.ExMessage, true, "TP exception log:");
-                return RC.ExMessage;
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
+                return RC.InternalError;
             }
 
-            if (rc == RC.OK)
+            if (rc == RC.Ok)
             {
                 con.Ok("Ok\n");
             }
@@ -510,7 +510,7 @@ namespace TaskLauncher
             result = default;
 
             RC rc = GetFileMetadata(ini, out GetInfo_DataExchange ide, ref errorDetails);
-            if (rc == RC.OK)
+            if (rc == RC.Ok)
             {
                 result = ide.metadataList;
             }
@@ -555,14 +555,14 @@ namespace TaskLauncher
 
             if (String.IsNullOrEmpty(filepath))
             {
-                return RC.CannotAppendExtraBlankPage;
+                return RC.FileProcessingError;
             }
 
             Utils.FileType type = default;
             if (fileInfo.GetFileType(filepath, ref type, false).IsOK() &&
                 !FilesInfo.CanBeMultipage(type))
             {
-                return RC.CannotAppendExtraBlankPage_IncorrectFiletype;
+                return RC.FileFormatNotSupported;
             }
 
             int pc = Fiwr.FastGetPagesCount(filepath);
@@ -570,7 +570,7 @@ namespace TaskLauncher
             {
                 return RC.BadDocumentFile;
             }
-            RC rc = RC.CannotAppendExtraBlankPage;
+            RC rc = RC.FileProcessingError;
             string tmpFolder = FSExtensions.GetUniqueFolder(tempFolderPath, "aebp");
             try
             {
@@ -608,21 +608,21 @@ namespace TaskLauncher
                     }
                 };
                 rc = tpImpl.ConvertFile(ref ce_dx);
-                if (rc == RC.OK && ce_dx.saOutFilesList.IsNullOrEmpty())
+                if (rc == RC.Ok && ce_dx.saOutFilesList.IsNullOrEmpty())
                 {
-                    rc = RC.CannotAppendExtraBlankPage_DXFailed;
+                    rc = RC.FileListIsEmpty;
                 }
-                if (rc == RC.OK)
+                if (rc == RC.Ok)
                 {
                     // Overwriting original document.
                     rc = FSExtensions.CopyFile(ce_dx.saOutFilesList[0].m_sFileName, filepath,
                         FSExtensions.CopyFileMode.failIfOriginalIsNewer) ?
-                        RC.OK : RC.CannotAppendExtraBlankPage_FileCopyingError;
+                        RC.Ok : RC.CopyFileFailed;
                 }
             }
             catch
             {
-                rc = RC.CannotAppendExtraBlankPage;
+                rc = RC.FileProcessingError;
             }
             finally
             {
@@ -643,7 +643,7 @@ namespace TaskLauncher
             };
             if (String.IsNullOrEmpty(gide.sFile))
             {
-                return RC.EmptyDocumentPath;
+                return RC.InputFileMissing;
             }
 
             gide.nMode = ini.GetBool("Query", "CheckBySign", false) ?
@@ -659,11 +659,11 @@ namespace TaskLauncher
             catch (Exception x)
             {
                 errorDetails = errorDetails + "\n" + x.Message;
-                log.TryAppendFromTPHelperLog(RC.ExMessage, true, "TP exception log:");
-                return RC.ExMessage;
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
+                return RC.InternalError;
             }
 
-            if (rc == RC.OK)
+            if (rc == RC.Ok)
             {
                 con.Ok("Ok\n");
 
@@ -685,7 +685,7 @@ namespace TaskLauncher
         {
             list = default;
 
-            var rc = RC.ReturnUnexpected;
+            var rc = RC.UndefinedError;
             var itemsList = default(List<CFTPItemData>);
             try
             {
@@ -702,7 +702,7 @@ namespace TaskLauncher
                         fts = fts
                     };
                     rc = tpImpl.GetSFTPItemsList(ref ssfte);
-                    if (rc != RC.OK)
+                    if (rc != RC.Ok)
                     {
                         if (!String.IsNullOrEmpty(errorDetails))
                         {
@@ -728,7 +728,7 @@ namespace TaskLauncher
                         bRecurseSubFolders = fts.recurseSubFolders,
                     };
                     rc = tpImpl.GetFTPItemsList(ref fie);
-                    if (rc != RC.OK)
+                    if (rc != RC.Ok)
                     {
                         if (!String.IsNullOrEmpty(errorDetails))
                         {
@@ -743,12 +743,12 @@ namespace TaskLauncher
             catch (Exception x)
             {
                 errorDetails += "\n" + x.Message;
-                log.TryAppendFromTPHelperLog(RC.ExMessage, true, "TP exception log:");
-                return RC.ExMessage;
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
+                return RC.InternalError;
             }
             finally
             {
-                if (rc == RC.OK)
+                if (rc == RC.Ok)
                 {
                     con.Ok("Ok\n");
 
@@ -802,7 +802,7 @@ namespace TaskLauncher
         {
             Tp_FtpSettings sMenu = Tp_FtpSettings.FromIni(ini, "Query");
             RC rc = GetFtpItemsList(sMenu, out List<string> list, ref errorDetails);
-            if (rc == RC.OK)
+            if (rc == RC.Ok)
             {
                 ini.Clear();
                 ini.SetInt("Result", "Retcode", (int)rc);

@@ -85,9 +85,9 @@ namespace TaskLauncher
             string filepath = ini.GetString("Query", "Filepath");
 
             if (filepath.IsNullOrEmpty())
-                return RC.QueryValueNotInRange;
+                return RC.InvalidParameter;
 
-            RC rc = RC.NoHelperAvailable;
+            RC rc = RC.UnknownOrDisabledHelper;
 
             string pageRange = ini.GetString("Query", "PageRange", "all");
 
@@ -110,7 +110,7 @@ namespace TaskLauncher
             else
             {
                 if (FormatsAndHelpers_GetPagesCount.ContainsKey(type) == false)
-                    return RC.QueryValueNotInRange;
+                    return RC.InvalidParameter;
 
                 List<HelperId> helperIdList = FormatsAndHelpers_GetPagesCount[type];
 
@@ -189,9 +189,9 @@ namespace TaskLauncher
                         catch (Exception ex)
                         {
                             errorDetails += "\n" + ex.Message;
-                            log.TryAppendFromTPHelperLog(RC.TpCallSucceededWOutput, true, "TP exception log:");
+                            log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
 
-                            return RC.TpCallSucceededWOutput;
+                            return RC.InternalError;
                         }
                     }
                 } // foreach
@@ -220,9 +220,9 @@ namespace TaskLauncher
             string filepath = ini.GetString("Query", "Filepath");
 
             if (filepath.IsNullOrEmpty())
-                return RC.QueryValueNotInRange;
+                return RC.InvalidParameter;
 
-            RC rc = RC.NoHelperAvailable;
+            RC rc = RC.UnknownOrDisabledHelper;
 
             ITaskProc.GetInfo_DataExchange gidx = new ITaskProc.GetInfo_DataExchange()
             {
@@ -247,13 +247,13 @@ namespace TaskLauncher
             catch (Exception ex)
             {
                 errorDetails += "\n" + ex.Message;
-                log.TryAppendFromTPHelperLog(RC.TpCallSucceededWOutput, true, "TP exception log:");
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
 
-                return RC.TpCallSucceededWOutput;
+                return RC.InternalError;
             }
 
             if (rc == RC.Ok && gidx.colorInfoPageList.IsNullOrEmpty())
-                rc = RC.PropNotFoundInFile;
+                rc = RC.ItemNotFound;
 
             if (rc == RC.Ok)
             {
@@ -297,9 +297,9 @@ namespace TaskLauncher
             string filepath = ini.GetString("Query", "Filepath");
 
             if (filepath.IsNullOrEmpty())
-                return RC.QueryValueNotInRange;
+                return RC.InvalidParameter;
 
-            RC rc = RC.NoHelperAvailable;
+            RC rc = RC.UnknownOrDisabledHelper;
 
             FileType type = default;
             tlc.fileInfo.GetFileType(filepath, ref type);
@@ -343,9 +343,9 @@ namespace TaskLauncher
             catch (Exception ex)
             {
                 errorDetails += "\n" + ex.Message;
-                log.TryAppendFromTPHelperLog(RC.TpCallSucceededWOutput, true, "TP exception log:");
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
 
-                return RC.TpCallSucceededWOutput;
+                return RC.InternalError;
             }
             finally
             {
@@ -353,7 +353,7 @@ namespace TaskLauncher
             }
 
             if (rc == RC.Ok && gidx.pageSizesList.IsNullOrEmpty())
-                rc = RC.PropNotFoundInFile;
+                rc = RC.ItemNotFound;
 
             if (rc == RC.Ok)
             {
@@ -402,7 +402,7 @@ namespace TaskLauncher
             string filepath = ini.GetString("Query", "Filepath");
 
             if (filepath.IsNullOrEmpty())
-                return RC.QueryValueNotInRange;
+                return RC.InvalidParameter;
 
             RC rc = GetNotEmptyPages(ini, filepath,
                 ini.GetString("Query", "PageRange", "all"),
@@ -513,9 +513,9 @@ namespace TaskLauncher
             catch (Exception ex)
             {
                 log.Error($"{ex}\n");
-                log.TryAppendFromTPHelperLog(RC.TpCallSucceededWOutput, true, "TP exception log:");
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
 
-                return RC.TpCallSucceededWOutput;
+                return RC.InternalError;
             }
 
             LongPath.GetDirectoryName(outFileToDelete).DeleteFolder();
@@ -542,7 +542,7 @@ namespace TaskLauncher
             string filepath = ini.GetString("Query", "Filepath");
 
             if (filepath.IsNullOrEmpty())
-                return RC.QueryValueNotInRange;
+                return RC.InvalidParameter;
 
             ITaskProc.GetInfo_DataExchange gidx = new ITaskProc.GetInfo_DataExchange()
             {
@@ -569,9 +569,9 @@ namespace TaskLauncher
             catch (Exception ex)
             {
                 errorDetails += "\n" + ex.Message;
-                log.TryAppendFromTPHelperLog(RC.TpCallSucceededWOutput, true, "TP exception log:");
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
 
-                return RC.TpCallSucceededWOutput;
+                return RC.InternalError;
             }
 
             if (rc == RC.Ok)
@@ -609,7 +609,7 @@ namespace TaskLauncher
             string filepath = ini.GetString("Query", "Filepath");
 
             if (filepath.IsNullOrEmpty())
-                return RC.QueryValueNotInRange;
+                return RC.InvalidParameter;
 
             FileType type = default;
             tlc.fileInfo.GetFileType(filepath, ref type);
@@ -639,9 +639,9 @@ namespace TaskLauncher
             catch (Exception ex)
             {
                 errorDetails += "\n" + ex.Message;
-                log.TryAppendFromTPHelperLog(RC.TpCallSucceededWOutput, true, "TP exception log:");
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
 
-                return RC.TpCallSucceededWOutput;
+                return RC.InternalError;
             }
 
             if (rc == RC.Ok)
@@ -671,15 +671,15 @@ namespace TaskLauncher
             string filepath = ini.GetString("Query", "Filepath");
 
             if (filepath.IsNullOrEmpty())
-                return RC.QueryValueNotInRange;
+                return RC.InvalidParameter;
 
-            RC rc = RC.NoHelperAvailable;
+            RC rc = RC.UnknownOrDisabledHelper;
 
             FileType type = default;
             tlc.fileInfo.GetFileType(filepath, ref type);
 
             if (FilesInfo.CanHasAttachments(type) == false)
-                rc = RC.NotImplementedForFileFormat;
+                rc = RC.FileFormatNotSupported;
             else
             {
                 ITaskProc.GetInfo_DataExchange gidx = new ITaskProc.GetInfo_DataExchange()
@@ -728,9 +728,9 @@ namespace TaskLauncher
                 catch (Exception ex)
                 {
                     errorDetails += "\n" + ex.Message;
-                    log.TryAppendFromTPHelperLog(RC.TpCallSucceededWOutput, true, "TP exception log:");
+                    log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
 
-                    return RC.TpCallSucceededWOutput;
+                    return RC.InternalError;
                 }
             }
 
@@ -799,9 +799,9 @@ namespace TaskLauncher
                     catch (Exception ex)
                     {
                         errorDetails += "\n" + ex.Message;
-                        log.TryAppendFromTPHelperLog(RC.TpCallSucceededWOutput, true, "TP exception log:");
+                        log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
 
-                        return RC.TpCallSucceededWOutput;
+                        return RC.InternalError;
                     }
                 } // foreach
             }
@@ -845,7 +845,7 @@ namespace TaskLauncher
                 return rc;
 
             if (convertedFileList.IsNullOrEmpty())
-                return RC.PropNotFoundInFile;
+                return RC.ItemNotFound;
 
             outFile = convertedFileList[0].dstFilePath;
 

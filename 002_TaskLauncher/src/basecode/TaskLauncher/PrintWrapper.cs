@@ -50,7 +50,7 @@ namespace TaskLauncher
 
             var ptp = global::TaskProcessor.Communicator.Tp_PrintToFile.FromIni(ini);
             if(ptp.enabled && !ptp.folder.FolderExists() && !ptp.folder.CreateFolder_Logged(log))
-                return RC.TL_PrintFile_PrintToFile_M_D_F_FAILED;
+                return RC.CantCreateOutputFolder;
 
             string sPrinterName = ini.GetString("Query", "PrinterName");
             if (printerSettings.PrinterName != sPrinterName)
@@ -76,7 +76,7 @@ namespace TaskLauncher
             var ppo = global::TaskProcessor.Communicator.Tp_PrintServicePagesOnly.FromIni(ini, "Query");
             if (ppo.enabled && !ppo.allFormats && !ppo.selectedFormats.IsNullOrEmpty())
             {
-                if(tlc.fileInfo.GetFileType(initialSrcFilepath, ref srcFileType) == RC.OK && !ppo.selectedFormats.Contains(srcFileType))
+                if(tlc.fileInfo.GetFileType(initialSrcFilepath, ref srcFileType) == RC.Ok && !ppo.selectedFormats.Contains(srcFileType))
                     ppo.enabled = false;
             }
             CoverPageType servcpt = CoverPageType.ServicePage;
@@ -103,12 +103,12 @@ namespace TaskLauncher
             List<Tuple<string, FileType, int>> stat = new List<Tuple<string, FileType, int>>();
 
             int attCount = -1;
-            RC prrc = RC.UNKNOWN_ERROR;
+            RC prrc = RC.UndefinedError;
 
             if (printAttachments == PrintAttachments.BeforeMainDocument || printAttachments == PrintAttachments.PrintOnlyAttachments)
             {
                 prrc = TryPrintAttachments(ini, stat, ref errorDetails, out attCount);
-                if (prrc != RC.OK)
+                if (prrc != RC.Ok)
                     return prrc;
 
                 ini = originalIni.Clone();
@@ -119,7 +119,7 @@ namespace TaskLauncher
                 if (attCount == 0)
                 {
                     log.Warning("With the \"Print only attachments\" setting set, no attachments are found and there is nothing to print");
-                    return RC.PrintFile_Warning_NOTHING_TO_PRINT;
+                    return RC.NoErr_NothingToDo;
                 }
                 return prrc;
             }
@@ -135,21 +135,21 @@ namespace TaskLauncher
                         if (printCoverPage)
                         {
                             prrc = PrintCoverPage(initialSrcFilepath, originalFilepath, servcpt, stat, ref errorDetails);
-                            if (prrc != RC.OK)
+                            if (prrc != RC.Ok)
                                 return prrc;
                         }
 
                         if (!ppo.enabled)
                         {
                             prrc = print_content(ini, stat, ref errorDetails, originalFilepath);
-                            if (prrc != RC.OK)
+                            if (prrc != RC.Ok)
                                 return prrc;
                         }
 
                         if (printEndCoverPage)
                         {
                             prrc = PrintCoverPage(initialSrcFilepath, originalFilepath, CoverPageType.EndCoverPage, stat, ref errorDetails);
-                            if (prrc != RC.OK)
+                            if (prrc != RC.Ok)
                                 return prrc;
                         }
                     }
@@ -162,21 +162,21 @@ namespace TaskLauncher
                     if (printCoverPage)
                     {
                         prrc = PrintCoverPage(initialSrcFilepath, originalFilepath, servcpt, stat, ref errorDetails);
-                        if (prrc != RC.OK)
+                        if (prrc != RC.Ok)
                             return prrc;
                     }
 
                     if (!ppo.enabled)
                     {
                         prrc = print_content(ini, stat, ref errorDetails, originalFilepath);
-                        if (prrc != RC.OK)
+                        if (prrc != RC.Ok)
                             return prrc;
                     }
 
                     if (printEndCoverPage)
                     {
                         prrc = PrintCoverPage(initialSrcFilepath, originalFilepath, CoverPageType.EndCoverPage, stat, ref errorDetails);
-                        if (prrc != RC.OK)
+                        if (prrc != RC.Ok)
                             return prrc;
                     }
                 }
@@ -186,7 +186,7 @@ namespace TaskLauncher
                 if (!ppo.enabled)
                 {
                     prrc = print_content(ini, stat, ref errorDetails, originalFilepath);
-                    if (prrc != RC.OK)
+                    if (prrc != RC.Ok)
                         return prrc;
                 }
             }
@@ -203,7 +203,7 @@ namespace TaskLauncher
                     catch (Exception ex)
                     {
                         log.Error(ex.ToString());
-                        return RC.TL_ExtractContentToTempFolder_M_D_F_FAILED;
+                        return RC.ExtractEmbeddedFileListError;
                     }
                 }
 
@@ -212,12 +212,12 @@ namespace TaskLauncher
                     if (ini.GetBool("Query", "PrintCoverPageBeforeAttachments"))
                     {
                         prrc = PrintCoverPage(initialSrcFilepath, originalFilepath, CoverPageType.AllAttachmentsCover, stat, ref errorDetails);
-                        if (prrc != RC.OK)
+                        if (prrc != RC.Ok)
                             return prrc;
                     }
 
                     prrc = TryPrintAttachments(ini, stat, ref errorDetails, out attCount);
-                    if (prrc != RC.OK)
+                    if (prrc != RC.Ok)
                         return prrc;
                 }
             }
@@ -238,7 +238,7 @@ namespace TaskLauncher
             }
 
             result = ini.ToString();
-            return RC.OK;
+            return RC.Ok;
         }
 
         RC PrintCoverPage(string filepath, string originalFilepath, CoverPageType coverPageType, List<Tuple<string, FileType, int>> stat, ref string errorDetails)
@@ -249,7 +249,7 @@ namespace TaskLauncher
                 case CoverPageType.ServicePage:
                 case CoverPageType.AttachmentPage:
                     if (!printCoverPage || coverPageTemplate.IsNullOrEmpty())
-                        return RC.OK;
+                        return RC.Ok;
                     body = coverPageTemplate;
                     break;
                 case CoverPageType.ServicePage_PrintServicePagesOnly:
@@ -258,16 +258,16 @@ namespace TaskLauncher
                 case CoverPageType.EndCoverPage:
                 case CoverPageType.AttachmentEndPage:
                     if (!printEndCoverPage || endCoverPageTemplate.IsNullOrEmpty())
-                        return RC.OK;
+                        return RC.Ok;
                     body = endCoverPageTemplate;
                     break;
                 case CoverPageType.AllAttachmentsCover:
                     if (!printCoverPageBeforeAttachments || attachmentsCoverPagePageTemplate.IsNullOrEmpty())
-                        return RC.OK;
+                        return RC.Ok;
                     body = attachmentsCoverPagePageTemplate;
                     break;
                 default:
-                    return RC.INTERNAL_ERROR;
+                    return RC.InternalError;
             }
 
             var mrs = new MacrosWrapper
@@ -281,7 +281,7 @@ namespace TaskLauncher
                 printPageNumbering = global::TaskProcessor.Communicator.Tp_PrintPageNumbering.FromIni(originalIni, "MacrosInfo")
             };
 
-            RC rc = RC.TL_ExtractContentToTempFolder_M_D_F_FAILED;
+            RC rc = RC.ExtractEmbeddedFileListError;
             string tmpFile = default;
             
             try
@@ -298,7 +298,7 @@ namespace TaskLauncher
                     else
                     {
                         FileType ft = default;
-                        if (tlc.fileInfo.GetFileType(ext, ref ft) == RC.OK && ft != FileType.Ini)
+                        if (tlc.fileInfo.GetFileType(ext, ref ft) == RC.Ok && ft != FileType.Ini)
                         {
                             //print attachment
                             return HandleRegularAttachedFile(coverfilepath, ref errorDetails);
@@ -351,15 +351,15 @@ namespace TaskLauncher
                         if (!FSExtensions.FileExists(coverPath))
                         {
                             errorDetails1 += "Cover page file not found";
-                            return RC.FILE_NOT_FOUND;
+                            return RC.FileNotFound;
                         }
                         errorDetails1 += "The cover page file is not in the correct format";
-                        return RC.WRONG_FILE_FORMAT;
+                        return RC.BadOrMissingSettingsFile;
                     }
                     if (!cover.GetBool("General", "CoverPage") && !cover.GetBool("General", "Placeholder"))
                     {
                         errorDetails1 += "The cover page file is not in the correct format";
-                        return RC.WRONG_FILE_FORMAT;
+                        return RC.BadOrMissingSettingsFile;
                     }
                 }
                 else
@@ -425,7 +425,7 @@ namespace TaskLauncher
             {
                 tmpFile = LongPath.Combine(tlc.tempFolderPath, global::TaskProcessor.Communicator.Printer.MakeCoverFilename(LongPath.GetFileNameWithoutExtension(coverPath), coverPageType, LongPath.GetExtension(coverPath)));
                 if (!FSExtensions.CopyFile(coverPath, tmpFile, FSExtensions.CopyFileMode.Overwrite))
-                    return RC.TL_ExtractContentToTempFolder_M_D_F_FAILED;
+                    return RC.ExtractEmbeddedFileListError;
 
                 IniFile attached = new IniFile();
                 attached.SetString("Query", "Filepath", tmpFile);
@@ -472,11 +472,11 @@ namespace TaskLauncher
 
             PrintAttachments printAttachments = (PrintAttachments)ini.GetInt("Query", "PrintAttachments", 1);
             if (printAttachments == PrintAttachments.Ignore)
-                return RC.OK;
+                return RC.Ok;
 
             string exdir = null;
 
-            RC rc = RC.OK;
+            RC rc = RC.Ok;
             try
             {
                 string filepath = ini.GetString("Query", "Filepath");
@@ -497,7 +497,7 @@ namespace TaskLauncher
                             , (SortAttachments)ini.GetInt("Query", "SortAttachments", 1)
                             , printAttachments != PrintAttachments.BeforeMainDocument
                         );
-                        if (rc != RC.OK || tmpFileLst.IsNullOrEmpty())
+                        if (rc != RC.Ok || tmpFileLst.IsNullOrEmpty())
                             return rc;
 
                         if (ini.GetInt("Query", "UnknownAttachmentAction", 0) != (int)UnknownAttachmentAction.Keep_Original) {
@@ -508,7 +508,7 @@ namespace TaskLauncher
                                     if (!correctExtension.IsNullOrEmpty()) {
                                         var newPath = $"{f.path}.{correctExtension}";
                                         if (!Utils.FSExtensions.RenameFile_Logged(f.path, newPath, ExistingFileMode.ClearExistingFile_AND_IfFailed_TryCreateUniqueFilename, log)) {
-                                            return RC.TL_PrintAttachments_RENAME_FAILED;
+                                            return RC.FileIOError;
                                         }
                                         f.path = newPath;
                                     }
@@ -546,7 +546,7 @@ namespace TaskLauncher
                                     {
                                         string placeholder;
                                         rc = tlc.CreatePlaceholderThatReplacesAttachment(fpan, placeholderpath, null, out placeholder, ref errorDetails);
-                                        if (rc == RC.OK)
+                                        if (rc == RC.Ok)
                                         {
                                             tmpFileLst[i].path = placeholder;
                                             tmpFileLst[i].data ??= new Dictionary<string, object>();
@@ -579,16 +579,16 @@ namespace TaskLauncher
                                         if (printCoverPage)
                                         {
                                             rc = PrintCoverPage(file.path, pth, CoverPageType.AttachmentPage, stat, ref errorDetails);
-                                            if (rc != RC.OK)
+                                            if (rc != RC.Ok)
                                                 return rc;
                                         }
                                         rc = print_attachment(ref errorDetails, ini, stat, file);
-                                        if (rc != RC.OK)
+                                        if (rc != RC.Ok)
                                             return rc;
                                         if(printEndCoverPage)
                                         {
                                             rc = PrintCoverPage(file.path, pth, CoverPageType.AttachmentEndPage, stat, ref errorDetails);
-                                            if (rc != RC.OK)
+                                            if (rc != RC.Ok)
                                                 return rc;
                                         }
                                     }
@@ -601,16 +601,16 @@ namespace TaskLauncher
                                     if (printCoverPage)
                                     {
                                         rc = PrintCoverPage(file.path, pth, CoverPageType.AttachmentPage, stat, ref errorDetails);
-                                        if (rc != RC.OK)
+                                        if (rc != RC.Ok)
                                             return rc;
                                     }
                                     rc = print_attachment(ref errorDetails, ini, stat, file);
-                                    if (rc != RC.OK)
+                                    if (rc != RC.Ok)
                                         return rc;
                                     if (printEndCoverPage)
                                     {
                                         rc = PrintCoverPage(file.path, pth, CoverPageType.AttachmentEndPage, stat, ref errorDetails);
-                                        if (rc != RC.OK)
+                                        if (rc != RC.Ok)
                                             return rc;
                                     }
                                 }
@@ -620,16 +620,16 @@ namespace TaskLauncher
                                 if (printCoverPage)
                                 {
                                     rc = PrintCoverPage(file.path, pth, CoverPageType.AttachmentPage, stat, ref errorDetails);
-                                    if (rc != RC.OK)
+                                    if (rc != RC.Ok)
                                         return rc;
                                 }
                                 rc = print_attachment(ref errorDetails, ini, stat, file);
-                                if (rc != RC.OK)
+                                if (rc != RC.Ok)
                                     return rc;
                                 if (printEndCoverPage)
                                 {
                                     rc = PrintCoverPage(file.path, pth, CoverPageType.AttachmentEndPage, stat, ref errorDetails);
-                                    if (rc != RC.OK)
+                                    if (rc != RC.Ok)
                                         return rc;
                                 }
                             }
@@ -640,7 +640,7 @@ namespace TaskLauncher
             catch (Exception ex)
             {
                 log.Error(ex.ToString());
-                rc = RC.TL_ExtractContentToTempFolder_M_D_F_FAILED;
+                rc = RC.ExtractEmbeddedFileListError;
             }
             finally
             {
@@ -770,26 +770,26 @@ namespace TaskLauncher
 
             var tiStart = DateTime.Now;
 
-            RC rc = RC.UNKNOWN_ERROR;
+            RC rc = RC.UndefinedError;
             List<string> tempFolders = new List<string>();
             try
             {
                 string filepath = ini.GetString("Query", "Filepath");
                 if (filepath.IsNullOrEmpty())
-                    return RC.INTERNAL_ERROR;
+                    return RC.InternalError;
 
                 tlc.fileInfo.GetFileType(filepath, ref srcFileType);
 
                 List<HelperId> hlpList;
                 bool autoSelectMostSuitableEngine;
                 rc = GetHelperListForFormat(ini, srcFileType, out hlpList, out autoSelectMostSuitableEngine, "");
-                if (rc != RC.OK)
+                if (rc != RC.Ok)
                 {
                     log.Warning($"TL.\"{LongPath.GetFileName(filepath)}\" can't detect print engine");
                     return rc;
                 }
                 if(hlpList.IsNullOrEmpty())
-                    return RC.TL_PrintFile_NO_PRINT_ENGINES_WORK_WITH_THIS_FILE;
+                    return RC.FileFormatNotSupported;
 
                 log.Info($"TL.Print \"{FSExtensions.ShortenPathUsingMacros(filepath)}\" on \"{ini.GetString("Query", "PrinterName", "?")}\", Helper={hlpList[0]}");
 
@@ -824,7 +824,7 @@ namespace TaskLauncher
                         , out int notEmptyPagesCount
                         , out string outputFile
                     );
-                    if (rc != RC.OK)
+                    if (rc != RC.Ok)
                     {
                         log.Error($"Get not empty pages failed: {rc.GetDescription()}");
                         return rc;
@@ -858,7 +858,7 @@ namespace TaskLauncher
                         ps.ColorModeForPages[pair.Key] = (EPrinterColorMode)pair.Value;
 
                 if(ps.sPrinterName.IsNullOrEmpty())
-                    return RC.TL_PrintFile_NO_PRINTER_NAME;
+                    return RC.InvalidPrinterName;
 
                 var opers = ini.EnumSections("EditOper_");
                 if(!opers.IsNullOrEmpty())
@@ -902,7 +902,7 @@ namespace TaskLauncher
                     {
                         log.Info($"({helperCount})Try print using {hid}\n");
                         rc = PrintByConvertingToAnotherFormat(filepath, pde, srcFileType, hid);
-                        if (rc == RC.OK)
+                        if (rc == RC.Ok)
                             break;
                         continue;
                     }
@@ -922,14 +922,14 @@ namespace TaskLauncher
                     log.ClearTPHelperLog();
                     rc = Tp_Print(pde, stat);
                     log.TryAppendFromTPHelperLog(rc, true);
-                    if (rc == RC.OK)
+                    if (rc == RC.Ok)
                     {
                         stat.Add(new Tuple<string, FileType, int>(filepath, srcFileType, pde.nPrintedPages));
                         break;
                     }
                     else
                     {
-                        if (rc == RC.PRINT_DigitalTacho_Print_NO_RESIZETOFIT || rc == RC.PRINT_ELogbook_Print_NO_RESIZETOFIT || !pde.bCanTryAnotherHelper)
+                        if (rc == RC.DigitalTachoPrintNoResizeToFit || rc == RC.ELogbookPrintNoResizeToFit || !pde.bCanTryAnotherHelper)
                             break;
 
                         if (hid == hlpList.Last())
@@ -942,15 +942,15 @@ namespace TaskLauncher
             catch (System.Exception ex)
             {
                 errorDetails += $"\n{ex.Message}";
-                log.TryAppendFromTPHelperLog(RC.TP_EXCEPTION, true, "TP exception log:");
-                return RC.TP_EXCEPTION;
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
+                return RC.InternalError;
             }
             finally
             {
                 tempFolders.ForEach(x => FSExtensions.DeleteFolder(x));
             }
 
-            if (rc == RC.OK)
+            if (rc == RC.Ok)
             {
                 tlc.con.Ok(" Ok \n");
                 log.Info($"TL.Time spent: {DateTime.Now - tiStart:hh\\:mm\\:ss\\.fff}\n");
@@ -980,13 +980,13 @@ namespace TaskLauncher
                 }, false, "EditOper_");
 
                 RC convRc = ConvertForPrinting(printData.sFile, dstFormat, out List<global::TaskProcessor.Communicator.Tp_ConvertedFile> convertedFiles);
-                if (convRc != RC.OK)
+                if (convRc != RC.Ok)
                     return convRc;
 
                 ini.Add(sav, true);
 
                 convRc = GetHelperListForFormat(ini, dstFormat, out List<HelperId> convHelpers, out bool convAutoSelect, "2");
-                if (convRc != RC.OK)
+                if (convRc != RC.Ok)
                 {
                     log.Warning($"TL.\"{LongPath.GetFileName(sourcePath)}\" can't detect print engine-PDF-TIFF\n");
                     return convRc;
@@ -1001,7 +1001,7 @@ namespace TaskLauncher
                         log.ClearTPHelperLog();
                         convRc = Tp_Print(printData, stat);
                         log.TryAppendFromTPHelperLog(rc, false);
-                        if (convRc == RC.OK)
+                        if (convRc == RC.Ok)
                         {
                             stat.Add(new Tuple<string, FileType, int>(printData.sFile, sourceType, printData.nPrintedPages));
                             break;
@@ -1050,13 +1050,13 @@ namespace TaskLauncher
                 var convertedFiles = new List<global::TaskProcessor.Communicator.Tp_ConvertedFile>();
                 log.Info($"Print-Convert2{dstf} \"{FSExtensions.ShortenPathUsingMacros(sourcePath)}\", out folder: \"{FSExtensions.ShortenPathUsingMacros(outFolder)}\"");
                 rc = tlc.ConvertFile(cnv, convertedFiles, ref convErrorDetails, out List<Utils.Archive.Entry> convertedEntries);
-                if (rc != RC.OK)
+                if (rc != RC.Ok)
                     return rc;
                 if (convertedFiles.IsNullOrEmpty())
-                    return RC.NO_OUTPUT_FILES;
+                    return RC.FileListIsEmpty;
 
                 outFiles = convertedFiles;
-                return RC.OK;
+                return RC.Ok;
             }
         }
 
@@ -1087,7 +1087,7 @@ namespace TaskLauncher
             result = null;
             if (!FormatsAndHelpers.ContainsKey(fileType))
             {
-                return RC.TL_PrintFile_NO_PRINT_ENGINES_WORK_WITH_THIS_FILE;
+                return RC.FileFormatNotSupported;
             }
             result = new List<HelperId>();
             
@@ -1204,13 +1204,13 @@ namespace TaskLauncher
             foreach (var hid in result)
                 str += $"\"{hid}\" ";
             log.Info(str);
-            return RC.OK;
+            return RC.Ok;
         }
 
         bool HasFeatureForFormat(HelperId hid, EProcID pid, FileType ft)
         {
             var req = new CHelperInfo { procedureID = pid, checkInstalledApps = true };
-            if (tlc.tpImpl.GetHelperInfo((EHelperID)hid, ref req) == RC.OK)
+            if (tlc.tpImpl.GetHelperInfo((EHelperID)hid, ref req) == RC.Ok)
             {
                 return req.srcFilesList?.Contains(ft) ?? false;
             }
@@ -1265,17 +1265,17 @@ namespace TaskLauncher
                 try
                 {
                     rc = tlc.tpImpl.GetHelperInfo(hid, ref r);
-                    if (rc == RC.OK)
+                    if (rc == RC.Ok)
                     {
                         if (r.externalAppsIDs != null)
                             foreach (var appId in r.externalAppsIDs)
                                 appIds.Add(appId);
                     }
-                    else if (rc == RC.UNSUPPORTED_FUNCTION)
+                    else if (rc == RC.UnsupportedFeature)
                     {
                         var rp = new CHelperInfo { procedureID = EProcID.GetDocInfo, checkInstalledApps = false };
                         rc = tlc.tpImpl.GetHelperInfo(hid, ref rp);
-                        if (rc == RC.OK)
+                        if (rc == RC.Ok)
                         {
                             if (rp.dstFilesList.Contains(EFileType.PDF) || rp.dstFilesList.Contains(EFileType.XPS))
                             {
@@ -1287,8 +1287,8 @@ namespace TaskLauncher
                     }
                 }catch(Exception ex) { log?.Error(ex.ToString()); }
             }
-            rc = FormatsAndHelpers.Count > 0 ? RC.OK : RC.INTERNAL_ERROR;
-            if (rc == RC.OK)
+            rc = FormatsAndHelpers.Count > 0 ? RC.Ok : RC.InternalError;
+            if (rc == RC.Ok)
             {
                 tlc.con.Ok(" Ok \n");
                 ini.Clear();
@@ -1315,19 +1315,19 @@ namespace TaskLauncher
             RC rc;
             string filepath = ini.GetString("Query", "Filepath");
             if (filepath.IsNullOrEmpty())
-                return RC.INTERNAL_ERROR;
+                return RC.InternalError;
 
             bool defaultExtNotValid, autoSelectMostSuitableEngine;
             
             rc = tlc.GetFileType(filepath, out FileType srcf, out defaultExtNotValid);
-            if (rc == RC.OK)
+            if (rc == RC.Ok)
             {
                 List<HelperId> hlpList;
                 rc = GetHelperListForFormat(ini, srcf, out hlpList, out autoSelectMostSuitableEngine, "");
-                if (rc != RC.OK)
+                if (rc != RC.Ok)
                     return rc;
                 if(hlpList.IsNullOrEmpty())
-                    return RC.TL_PrintFile_NO_PRINT_ENGINES_WORK_WITH_THIS_FILE;
+                    return RC.FileFormatNotSupported;
                 ini.Clear();
                 ini.SetInt("Result", "Retcode", (int)rc);
                 ini.SetInt("Result", "HelperId", (int)hlpList[0]);
@@ -1342,7 +1342,7 @@ namespace TaskLauncher
             correctExtension = null;
             FileType fileType;
             bool result;
-            if (tlc.GetFileType(filepath, out fileType, out result) == RC.OK && FormatsAndHelpers.ContainsKey(fileType))
+            if (tlc.GetFileType(filepath, out fileType, out result) == RC.Ok && FormatsAndHelpers.ContainsKey(fileType))
             {
                 if(fileType == FileType.WebP && (int)OSVersionInfo.VersionNumber < 19)
                     return false;
@@ -1462,7 +1462,7 @@ namespace TaskLauncher
                 string originalFilepath = originalIni.GetString("Query", "OriginalFilepath", null) ?? filepath;
                 string dummy = "";
                 int printedPages = 0;
-                RC rc = RC.UNKNOWN_ERROR;
+                RC rc = RC.UndefinedError;
                 for (int i = 0; i < count; ++i)
                 {
                     if (lastPartCopies != 0 && i == count - 1)
@@ -1473,16 +1473,16 @@ namespace TaskLauncher
                     if (i > 0 && printCoverPage && cpm == CoverPageMode.BetweenPrintJobIfMaxCopiesPerJobIsSet)//substitute for cover
                     {
                         rc = PrintCoverPage(filepath, originalFilepath, CoverPageType.ServicePage, stat, ref dummy);
-                        if (rc != RC.OK)
+                        if (rc != RC.Ok)
                             return rc;
                     }
                     rc = tlc.tpImpl.PrintFile(ref pde);
-                    if (rc != RC.OK)
+                    if (rc != RC.Ok)
                         break;
                     if (i < (count - 1) && printEndCoverPage && cpm == CoverPageMode.BetweenPrintJobIfMaxCopiesPerJobIsSet)//substitute for cover
                     {
                         rc = PrintCoverPage(filepath, originalFilepath, CoverPageType.EndCoverPage, stat, ref dummy);
-                        if (rc != RC.OK)
+                        if (rc != RC.Ok)
                             return rc;
                     }
                     printedPages += pde.nPrintedPages;
@@ -1505,7 +1505,7 @@ namespace TaskLauncher
                 //get real pagerange value
                 string filepath = originalIni.GetString("Query", "Filepath");
                 if (filepath.IsNullOrEmpty())
-                    return RC.INTERNAL_ERROR;
+                    return RC.InternalError;
                 FileType srcf = default;
                 tlc.fileInfo.GetFileType(filepath, ref srcf);
                 if (srcf == FileType.Doc || srcf == FileType.DocX)
@@ -1524,7 +1524,7 @@ namespace TaskLauncher
                     {
                         log.Info($"Try to transform Page Range: \"{pagerange}\"");
                         RC giRc = tlc.tpImpl.GetDocInfo(ref gi);
-                        if (giRc == RC.OK)
+                        if (giRc == RC.Ok)
                         {
                             log.Info($"Page Range transformed: \"{pagerange}\" -> \"{gi.sPageRange}\"");
                             ini2.SetString("Query", "PageRange", gi.sPageRange);
@@ -1532,7 +1532,7 @@ namespace TaskLauncher
                         else
                         {
                             log.Error($"Invalid Page Range \"{pagerange}\": \"{giRc.GetDescription()}\"");
-                            return RC.TL_PrintFile_Invalid_Page_Range;
+                            return RC.InvalidPageRange;
                         }
 
                     }
@@ -1540,13 +1540,13 @@ namespace TaskLauncher
                     {
                         log.Error(ex.ToString());
                         log.Error($"Invalid Page Range: \"{pagerange}\"");
-                        return RC.TL_PrintFile_Invalid_Page_Range;
+                        return RC.InvalidPageRange;
                     }
                 }
                 else
                 {
                     log.Error($"MsWord style Page Range applicable for .DOC and .DOCX files only! \"{LongPath.GetFileName(filepath)}\"");
-                    return RC.TL_PrintFile_Invalid_Page_Range;
+                    return RC.InvalidPageRange;
                 }
             }
 
@@ -1554,7 +1554,7 @@ namespace TaskLauncher
             ini2.CopyEntryFrom(originalIni, "Query", "OriginalFilepath");//need for macros "name" expantion
             RC rc = PrintFile1(ini2, stat2, ref errorDetails2);
             ini2.RemoveEntry("Query", "OriginalFilepath");
-            if (rc != RC.OK && printPlaceholderInsteadOfFailedFile)
+            if (rc != RC.Ok && printPlaceholderInsteadOfFailedFile)
             {
                 HandleFailedFile(out string placeholderErrorDetails);
                 errorDetails2 += placeholderErrorDetails;
@@ -1564,13 +1564,13 @@ namespace TaskLauncher
             RC HandleFailedFile(out string placeholderErrorDetails)
             {
                 placeholderErrorDetails = null;
-                RC prc = RC.UNKNOWN_ERROR;
+                RC prc = RC.UndefinedError;
                 string placeholderFolder = "";
                 try
                 {
                     string placeholderPath = ini2.GetString("Query", "FailedFilePlaceholderPath");
                     if (placeholderPath.IsNullOrEmpty())
-                        return RC.OK;
+                        return RC.Ok;
                     if (placeholderPath.StartsWith("*"))
                         placeholderPath = placeholderPath.Substring(1);
                     else
@@ -1580,7 +1580,7 @@ namespace TaskLauncher
                     prc = tlc.CreateServicePage(originalFilepath, placeholderPath, placeholderFolder
                         , mrs => mrs.AdditionalMacroshandler = (macro, parameters) => macro == "retcode" ? rc.GetDescription() : null
                         , out string placeholder, out placeholderErrorDetails);
-                    if (prc == RC.OK)
+                    if (prc == RC.Ok)
                     {
                         log.Warning($"\"{FSExtensions.ShortenPathUsingMacros(originalFilepath)}\" will be replaced with placeholder");
                     }

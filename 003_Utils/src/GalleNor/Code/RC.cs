@@ -14,6 +14,8 @@ namespace Utils
         NoErr_NothingToDo = 0x1001,
         [RCDescription("Info:Object not found", RCFlags.Info)]
         NoErr_ObjectNotFound = 0x1002,
+        [RCDescription("Info:Token already exists", RCFlags.Info)]
+        TokenAlreadyExists = 0x1003,
         [RCDescription("Inner:NoErr CallbackData", RCFlags.Internal)]
         NoErr_CallbackData = 0x1000,
         [RCDescription("Inner:OkLoadedAnotherFilter", RCFlags.Internal)]
@@ -221,6 +223,10 @@ namespace Utils
         SmtpAuthenticationFailed = 0x536D4146,
         [RCDescription("Smtp send failed", RCFlags.Error)]
         SmtpSendFailed = 0x536D5346,
+        [RCDescription("Generate OAuth 2.0 access token failed", RCFlags.Error)]
+        GenerateOAuth20AccessTokenFailed = 0x474F5446,
+        [RCDescription("OAuth 2.0 token not in cache or expired: must be acquired again", RCFlags.Error)]
+        CacheForcesOAuth2Reacquire = 0x4F415271,
 
         [RCDescription("Shell exec error", RCFlags.Error)]
         ShellExecError = 0x53454572,
@@ -251,6 +257,10 @@ namespace Utils
         SetSelectedPrinterError = 0x53535045,
         [RCDescription("Print page range is missing from the file", RCFlags.Error)]
         PrintPageRangeIsMissingFromFile = 0x50524D46,
+        [RCDescription("Digital tachograph print: resize to fit not supported", RCFlags.Error)]
+        DigitalTachoPrintNoResizeToFit = 0x44544E52,
+        [RCDescription("E-logbook print: resize to fit not supported", RCFlags.Error)]
+        ELogbookPrintNoResizeToFit = 0x454C4E52,
 
         [RCDescription("COM exception", RCFlags.Error)]
         COMExcept = 0x436F6D45,
@@ -331,6 +341,8 @@ namespace Utils
         FileListIsEmpty = 0x464C4945,
         [RCDescription("Extract embedded file list error", RCFlags.Error)]
         ExtractEmbeddedFileListError = 0x45464C45,
+        [RCDescription("Attachments with dark watermark found", RCFlags.Warning)]
+        AttachmentsWithDarkWatermarkFound = 0x41445746,
 
         // -----------------------------------------------
         // conversion

@@ -36,7 +36,7 @@ namespace TaskLauncher {
 				string xmlBody, ex;
 				if( result= XmlLogger.ReadXmlLogBody(HelperLogPath, out xmlBody, out ex) ) {
 					string title= titleText +" From: \""+ HelperLogPath.ShortenPathUsingMacros() +'"';
-					XmlLogger.Rec origin= RedirectOutputTo(NewRec(title, rc== RC.Out ? "exo" : "exe"));
+					XmlLogger.Rec origin= RedirectOutputTo(NewRec(title, rc== RC.Ok ? "exo" : "exe"));
 					if( VerbosityLevel>= Verbosity.Full ) {
 						origin.AddRaw(xmlBody);
 					} else {
@@ -54,7 +54,7 @@ namespace TaskLauncher {
 						// Also print on console only exec messages
 						try {
 							string contentForConsole= xmlBody.ReplaceBetween('<', '>', "");
-							if( rc== RC.Out ) {
+							if( rc== RC.Ok ) {
 								con.Print(contentForConsole+"\n", 0xff005032, 0xff000000);
 							} else {
 								con.Print(contentForConsole+"\n", 0xff1F7FB3, 0xff000000);
@@ -80,7 +80,7 @@ namespace TaskLauncher {
 			if( IsOpened ) {
 				string xmlBody, ex;
 				if( result= XmlLogger.ReadXmlLogBody(HelperLogPath, out xmlBody, out ex) ) {
-					var origin= RedirectOutputTo(NewRec(titleText, (rc== RC.Out ? "exo" : "exe")+".+"));
+					var origin= RedirectOutputTo(NewRec(titleText, (rc== RC.Ok ? "exo" : "exe")+".+"));
 					origin.Add("From: \""+ HelperLogPath.ShortenPathUsingMacros() +'"', "t");
 					if( VerbosityLevel>= Verbosity.Full ) {
 						origin.AddRaw(xmlBody);
@@ -99,7 +99,7 @@ namespace TaskLauncher {
 						// Also print on console only exec messages
 						try {
 							string contentForConsole= xmlBody.ReplaceBetween('<', '>', "");
-							if( rc== RC.Out ) {
+							if( rc== RC.Ok ) {
 								con.Print(contentForConsole+"\n", 0xff005032, 0xff000000);
 							} else {
 								con.Print(contentForConsole+"\n", 0xff1F7FB3, 0xff000000);

@@ -26,7 +26,7 @@ namespace TaskLauncher
         var logRec = log.RedirectOutputTo(
           log.NewRec_Fatal("TL.An unhandled exception occurred. TaskLauncher crashed"));
 
-        log.TryAppendFromTPHelperLog(RC.S_FALSE, true, "TP Crash log:");
+        log.TryAppendFromTPHelperLog(RC.PluginTerminatedUnexpectedly, true, "TP Crash log:");
 
         var ex = args.ExceptionObject as Exception;
         if (ex != null)
@@ -37,8 +37,8 @@ namespace TaskLauncher
         if (!IsStandalone)
         {
           var answer = new IniFile();
-          answer.SetInt("Result", "Retcode", (int)RC.E_FAIL);
-          SendResultToOwner(answer.ToString(), RC.E_FAIL, true);
+          answer.SetInt("Result", "Retcode", (int)RC.PluginTerminatedUnexpectedly);
+          SendResultToOwner(answer.ToString(), RC.PluginTerminatedUnexpectedly, true);
         }
         if (tpImpl != null)
           tpImpl.Release();
@@ -83,7 +83,7 @@ namespace TaskLauncher
 
     private RC RunJob(string job, out string p_errorDetails)
     {
-      var retcode = RC.E_UNEXPECTED;
+      var retcode = RC.UndefinedError;
       string errorDetails = "";
       string retmsg = "";
       string debugMsg = "";
@@ -96,7 +96,7 @@ namespace TaskLauncher
       catch (Exception ex)
       {
         errorDetails += "\n" + ex;
-        retcode = RC.E_UNEXPECTED;
+        retcode = RC.UndefinedError;
       }
       finally
       {
@@ -112,7 +112,7 @@ namespace TaskLauncher
               answ.SetBlob("Result", "DebugMsg", debugMsg.ToUtf16ByteArray());
             retmsg = answ.ToString();
           }
-          else if ((retcode != RC.OK) && !errorDetails.IsNullOrEmpty())
+          else if ((retcode != RC.Ok) && !errorDetails.IsNullOrEmpty())
           {
             var answ = IniFile.FromString(retmsg) ?? new IniFile();
             if (answ.EntryExists("Result", "ErrorDetails"))
@@ -184,7 +184,7 @@ namespace TaskLauncher
             cbdata.SetFloat("Callback", "Pos", 0);
             break;
         }
-        SendResultToOwner(cbdata.ToString(), RC.PROGRESS, false);
+        SendResultToOwner(cbdata.ToString(), RC.NoErr_CallbackData, false);
       }
       return (!terminating);
     }
@@ -302,14 +302,14 @@ namespace TaskLauncher
             if (!log.Setup(out devnull, out logPath))
             {
               errorDetails += txt;
-              return RC.E_CANT_CREATE_LOGFILE;
+              return RC.CantCreateLogFile;
             }
           }
 
           log.Trace(string.Concat("TL.Started=", tm1.ToString(@"yyyy-MM-dd HH:mm:ss.fff"),
             "\nTL.ctor-exit=", tm2.ToString(@"yyyy-MM-dd HH:mm:ss.fff"), "\nTL.SendMsg=", tm3.ToString(@"yyyy-MM-dd HH:mm:ss.fff")));
 
-          log.TryAppendFromTPHelperLog(RC.OK, true, "TL.TaskProc initialized! ");
+          log.TryAppendFromTPHelperLog(RC.Ok, true, "TL.TaskProc initialized! ");
         }
         catch (Exception ex)
         {
@@ -318,10 +318,10 @@ namespace TaskLauncher
               "\nTL.ctor-exit=" + tm2.ToString(@"yyyy-MM-dd HH:mm:ss.fff") +
               "\nTL.SendMsg=" + tm3.ToString(@"yyyy-MM-dd HH:mm:ss.fff");
           con.Error(errorDetails + "\n");
-          return RC.E_FAIL;
+          return RC.TaskProcInitFailed;
         }
       }
-      return RC.OK;
+      return RC.Ok;
     }
 
     private int InchToHundredthsOfInchI(decimal inches) => (int)(100 * inches + 0.5m);

@@ -133,7 +133,7 @@ namespace TaskLauncher
                 tmpProcess.WaitForExit();
 
                 rc = (RC)tmpProcess.ExitCode;
-                if (rc == RC.Input_WindowClosed)
+                if (rc == RC.UserAbort)
                     return RC.Ok;
 
                 ini.Clear();
@@ -161,7 +161,7 @@ namespace TaskLauncher
             catch (Exception e)
             {
                 errorDetails += "\nGenerateOAuth20Token failed: " + e;
-                rc = RC.Exception;
+                rc = RC.InternalError;
             }
             finally
             {
@@ -187,7 +187,7 @@ namespace TaskLauncher
 
                 if (TryGenerateOAuth20Token(ims, ref errorDetails, out var accessToken) != RC.Ok)
                 {
-                    return RC.Exception;
+                    return RC.InternalError;
                 }
 
                 if (ims.serverType == Tp_IncomingEMailSettings.ServerType.Pop ) // POP3 server

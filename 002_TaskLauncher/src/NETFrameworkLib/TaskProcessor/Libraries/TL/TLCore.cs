@@ -34,7 +34,7 @@ internal partial class TLCore
 		var ini = new Utils.IniFile();
 		if (!ini.LoadFromString(job)) {
 			errorDetails += "Read job-ini file failed";
-			return Utils.RC.TaskProcessorUnexpectedError;
+			return Utils.RC.UndefinedError;
 		}
 		
 		this.currentJob = job;
@@ -72,7 +72,7 @@ internal partial class TLCore
 		}
 		if (!log.Setup(out var errorType, out var filepathForDiag)) {
 			errorDetails += errorType + "\nFilepath: " + filepathForDiag;
-			return Utils.RC.TlLogInitFailed;
+			return Utils.RC.CantCreateLogFile;
 		}
 		if (ini.SectionExists("Interface")) {
 			this.Interface(ini);
@@ -107,12 +107,12 @@ internal partial class TLCore
 		}
 		//Additional external settings
 		var ret = this.ExtractFromArchive(ref errorDetails, ini);
-		if (ret != Utils.RC.OK)
+		if (ret != Utils.RC.Ok)
 			return ret;
 
 		//AdditionalExt
 		ret = this.ApplyAdditionalExtension(ini);
-		if (ret != Utils.RC.OK) {
+		if (ret != Utils.RC.Ok) {
 			errorDetails += "HandleAdditionalExt() failed";
 			return ret;
 		}
@@ -161,18 +161,18 @@ internal partial class TLCore
 							ret = this.AddWatermark ( jobItemIni, ini, newConvFileList, ref errorDetails );
 							break;
 						default:
-							ret = Utils.RC.FcTaskLauncherUnexpectedValue;
+							ret = Utils.RC.UndefinedAction;
 							this.con.Warning ( "Illegal job item: " + jobItem + "\n" ); 
 							break;
 					}
-					if (ret != Utils.RC.OK)
+					if (ret != Utils.RC.Ok)
 						break;
 					LastConvFileList = newConvFileList;
 				}
-				if (ret != Utils.RC.OK)
+				if (ret != Utils.RC.Ok)
 					break;
 			}
-			if (ret == Utils.RC.OK) {
+			if (ret == Utils.RC.Ok) {
 				result = this.GetOutFilesAsString_IfSuccess ( LastConvFileList );
 				if (ini.GetBool("Query", "GetDetailedInfo") && !GetInfo.IsNullOrEmpty()) {
 					var r1 = new IniFile();
@@ -225,10 +225,10 @@ internal partial class TLCore
 				case "PrintFileListAsCollage": ret = this.Plwr.PrintFileListAsCollage(ini, ref result, ref errorDetails); break;
 				case "ConvertToCmyk": ret = this.ConvertToCmyk(ini, ref result, ref errorDetails); break;
 				case "AppendPDFToPDFViaAcrobat": ret = this.AppendPDFToPDFViaAcrobat(ini, ref result, ref errorDetails); break;
-				case "CsScript": ret = RC.DeprecatedFunctionNotSupported; break;
-				case "Restart": ret = RC.StopAndProgramRestart; break;
+				case "CsScript": ret = RC.UnsupportedFeature; break;
+				case "Restart": ret = RC.PluginRestartRequest; break;
 				default:
-					ret = (success > 0 ? Utils.RC.OK : Utils.RC.DeprecatedFunctionNotSupported);
+					ret = (success > 0 ? Utils.RC.Ok : Utils.RC.UnsupportedFeature);
 					break;
 			}
 		}
@@ -249,7 +249,7 @@ internal partial class TLCore
 				r02.LoadFromString(result);
 			r02.SetInt("Result", "Retcode", (int)ret);
 			result = r02.ToString();
-			ret = Utils.RC.StopAndProgramRestart;	// возвращаеь значение, что требуется перезагрузка
+			ret = Utils.RC.PluginRestartRequest;	// возвращаеь значение, что требуется перезагрузка
 		} else if (diff > 0)
 			((IXLogger)log).Info("TL.Memory overhead " + diff.ByteSize2ShortString());
 
@@ -261,7 +261,7 @@ internal partial class TLCore
 				r02.LoadFromString(result);
 			r02.SetInt("Result", "Retcode", (int)ret);
 			result = r02.ToString();
-			ret = Utils.RC.StopAndProgramRestart;	// возвращаеь значение, что требуется перезагрузка
+			ret = Utils.RC.PluginRestartRequest;	// возвращаеь значение, что требуется перезагрузка
 		}
 		return ret;
 	}
@@ -320,7 +320,7 @@ internal partial class TLCore
 	{
 		try {
 			var helperInfo = new ITaskProc.CHelperInfo() { procedureID = pid, checkInstalledApps = true };
-			return this.tpImpl.GetHelperInfo(hid, ref helperInfo) == Utils.RC.OK;
+			return this.tpImpl.GetHelperInfo(hid, ref helperInfo) == Utils.RC.Ok;
 		} catch { }
 		return false;
 	}
@@ -331,20 +331,20 @@ internal partial class TLCore
 		wrongExtension = false;
 		var ext = filepath.GetExtLower();
 		if (ext == null)
-			return Utils.RC.TaskProcessorUnexpectedError;
+			return Utils.RC.UndefinedError;
 		if (this.additionalExts.ContainsKey(ext)) {
 			ext = this.additionalExts[ext];
 			wrongExtension = true;
 		}
 		var rc = this.fileInfo.GetFileType(ext, ref result);
-		if (rc == Utils.RC.OK)
+		if (rc == Utils.RC.Ok)
 			return rc;
 		rc = this.fileInfo.GetFileType(filepath, ref result, true);
-		if (rc == Utils.RC.OK) {
+		if (rc == Utils.RC.Ok) {
 			wrongExtension = true;
 			return rc;
 		}
-		return Utils.RC.UnknownFileType;
+		return Utils.RC.UnknownFileFormat;
 	}
 
 	[Conditional("DEBUG")]
@@ -597,9 +597,9 @@ internal partial class TLCore
 		if (filepath.IsNullOrEmpty())
 			return false;
 		Utils.FileType fileType = default;
-		if (this.fileInfo.GetFileType(filepath, ref fileType, false) != Utils.RC.OK)
+		if (this.fileInfo.GetFileType(filepath, ref fileType, false) != Utils.RC.Ok)
 			return false;
-		if (fileType.IsEMail() && this.GetFileMetadata(filepath, in srcPwd, true, out var metadata) == Utils.RC.OK
+		if (fileType.IsEMail() && this.GetFileMetadata(filepath, in srcPwd, true, out var metadata) == Utils.RC.Ok
 			&& !metadata.IsNullOrEmpty() && metadata.Find((x) => x is ITaskProc.FileMetadataMSG) is ITaskProc.FileMetadataMSG msg && !msg.info.IsNullOrEmpty()) {
 			mrs.FillEMailMacrosFromDict(msg.info);
 			return true;
@@ -612,7 +612,7 @@ internal partial class TLCore
 	{
 		var TheOriginalOutFilesList = new List<global::TaskProcessor.Communicator.Tp_ConvertedFile>();
 		var ret = AddWatermark(ini, ini, TheOriginalOutFilesList, ref errorDetails);
-		if (ret == Utils.RC.OK)
+		if (ret == Utils.RC.Ok)
 			result = this.GetOutFilesAsString_IfSuccess(TheOriginalOutFilesList);
 		return ret;
 	}

@@ -108,7 +108,7 @@ namespace TaskLauncher
 						continue;
 
 					RC rc = TestMethod(h, p, s_srcf, s_dstf);
-					if (rc == RC.InvalidDataInput)
+					if (rc == RC.InvalidParameter)
 					{
 						dlog.Fatal2("Test finished: " + rc.GetDescription());
 						finished = true;
@@ -147,17 +147,17 @@ namespace TaskLauncher
 				RC rc = tlc.tpImpl.GetHelperInfo(hid, ref de);
 				switch (rc)
 				{
-					case RC.OK:
+					case RC.Ok:
 						break;
-					case RC.AppNotInstalled:
+					case RC.ApplicationIsNotInstalled:
 						dlog.Warning($"3-d party application for \"{hid}\" is not installed");
 						inactiveHelpers.Add(hid);
 						return rc;
-					case RC.CustomAppNotAllowed:
+					case RC.UnsupportedAppVersion:
 						dlog.Warning($"3-d party application for \"{hid}\" has unsupported version");
 						inactiveHelpers.Add(hid);
 						return rc;
-					case RC.HelperNotAvailable:
+					case RC.UnknownOrDisabledHelper:
 						dlog.Warning($"\"{hid}\": {rc.GetDescription()}");
 						inactiveHelpers.Add(hid);
 						return rc;
@@ -175,17 +175,17 @@ namespace TaskLauncher
 					rc = tlc.tpImpl.GetHelperInfo(hid, ref de);
 					switch (rc)
 					{
-						case RC.OK:
+						case RC.Ok:
 							break;
-						case RC.AppNotInstalled:
+						case RC.ApplicationIsNotInstalled:
 							dlog.Warning($"3-d party application for \"{hid}\" is not installed");
 							inactiveHelpers.Add(hid);
 							return rc;
-						case RC.CustomAppNotAllowed:
+						case RC.UnsupportedAppVersion:
 							dlog.Warning($"3-d party application for \"{hid}\" has unsupported version");
 							inactiveHelpers.Add(hid);
 							return rc;
-						case RC.HelperNotAvailable:
+						case RC.UnknownOrDisabledHelper:
 							dlog.Warning($"\"{hid}\": {rc.GetDescription()}");
 							inactiveHelpers.Add(hid);
 							return rc;
@@ -208,7 +208,7 @@ namespace TaskLauncher
 				else if (s_srcf != "*")
 				{
 					dlog.Error2("Invalid file format name: " + s_srcf);
-					return RC.InvalidDataInput;
+					return RC.InvalidParameter;
 				}
 
 				if (Enum.TryParse(s_dstf, true, out EFileType dst_ft))
@@ -234,7 +234,7 @@ namespace TaskLauncher
 					else if (s_dstf != "*")
 					{
 						dlog.Error2("Invalid file format or GetInfoMode name: " + s_dstf);
-						return RC.InvalidDataInput;
+						return RC.InvalidParameter;
 					}
 				}
 
@@ -250,13 +250,13 @@ namespace TaskLauncher
 					case EProcID.procFileListToIni:		return TestFilesList2INI(hid, de);
 					default:
 						dlog.Warning2($"Test for \"{pid}\" not implemented yet");
-						return RC.NotImplemented;
+						return RC.NotImplementedYet;
 				}
 			}
 			catch (Exception e)
 			{
 				dlog.Error2(e.ToString());
-				return RC.InvalidDataInput;
+				return RC.InvalidParameter;
 			}
 		}
 
@@ -289,7 +289,7 @@ namespace TaskLauncher
 					dlog.Info($"Try to get info: {U(ft)}, mode: {mode}");
 					FSExtensions.DeleteFile(tlc.log.HelperLogPath);
 
-					RC rc = RC.NotImplemented;
+					RC rc = RC.NotImplementedYet;
 					if (mode == EGetInfoMode.gimGetEveryPageImageIntegrity || mode == EGetInfoMode.gimGetEveryPageBarcodes)
 						rc = tlc.tpImpl.GetFileInfo(ref info);
 					else
@@ -297,16 +297,16 @@ namespace TaskLauncher
 						rc = tlc.tpImpl.GetDocInfo(ref info);
 						if (mode == EGetInfoMode.gimGetMetadataList_Complex)		
 						{
-							if (rc == RC.TargetInvocationException)					rc = RC.OK;
-							else if (rc == RC.ExtractorNotImplemented)				rc = RC.ProcessingImpossibleOperation;
+							if (rc == RC.InternalError)					rc = RC.Ok;
+							else if (rc == RC.NotImplementedYet)				rc = RC.ImpossibleOperation;
 						}
-						else if (mode == EGetInfoMode.gimGetEmbeddedFilesList && rc == RC.ExtractorNotImplemented)
-							rc = RC.ProcessingImpossibleOperation;
+						else if (mode == EGetInfoMode.gimGetEmbeddedFilesList && rc == RC.NotImplementedYet)
+							rc = RC.ImpossibleOperation;
 					}
 
 					switch (rc)
 					{
-						case RC.OK:
+						case RC.Ok:
 							string logs = "";
 							switch (mode)
 							{
@@ -334,7 +334,7 @@ namespace TaskLauncher
 							TryAppendFromTPHelperLog_Ok(logs);
 							success++;
 							break;
-						case RC.ProcessingImpossibleOperation:
+						case RC.ImpossibleOperation:
 							dlog.Warning($"{U(ft)}: {rc.GetDescription()}");
 							impossibleOperation++;
 							break;
@@ -346,7 +346,7 @@ namespace TaskLauncher
 				}
 				Progress();
 			}
-			return RC.OK;
+			return RC.Ok;
 		}
 
 		private RC TestExtractEmbeddedFiles(EHelperID hid, CHelperInfo de)
@@ -377,14 +377,14 @@ namespace TaskLauncher
 
 				switch (rc)
 				{
-					case RC.OK:
+					case RC.Ok:
 						string logs = "";
 						if (ext.saExtractedFilesList.IsNullOrEmpty())	logs = $"{U(ft)} -> has no attachments for extract";
 						else logs = $"{U(ft)} -> successfully extracted {ext.saExtractedFilesList.Count} attachments";
 						TryAppendFromTPHelperLog_Ok(logs);
 						success++;
 						break;
-					case RC.ProcessingImpossibleOperation:
+					case RC.ImpossibleOperation:
 						dlog.Warning($"{U(ft)}: {rc.GetDescription()}");
 						impossibleOperation++;
 						break;
@@ -396,7 +396,7 @@ namespace TaskLauncher
 
 				Progress();
 			}
-			return RC.OK;
+			return RC.Ok;
 		}
 
 		private RC TestOCR(EHelperID hid, CHelperInfo de)
@@ -437,11 +437,11 @@ namespace TaskLauncher
 
 					switch (rc)
 					{
-						case RC.OK:
+						case RC.Ok:
 							TryAppendFromTPHelperLog_Ok(U(ft) + $" -> " + U(ftd));
 							success++;
 							break;
-						case RC.ProcessingImpossibleOperation:
+						case RC.ImpossibleOperation:
 							dlog.Warning($"{U(ft)} -> {U(ftd)}: {rc.GetDescription()}");
 							impossibleOperation++;
 							break;
@@ -453,7 +453,7 @@ namespace TaskLauncher
 				}
 				Progress();
 			}
-			return RC.OK;
+			return RC.Ok;
 		}
 
 		private RC TestPrint(EHelperID hid, CHelperInfo de)
@@ -484,11 +484,11 @@ namespace TaskLauncher
 
 				switch (rc)
 				{
-					case RC.OK:
+					case RC.Ok:
 						TryAppendFromTPHelperLog_Ok(U(ft) + $" -> \"{printer}\"");
 						success++;
 						break;
-					case RC.ProcessingImpossibleOperation:
+					case RC.ImpossibleOperation:
 						dlog.Warning($"{U(ft)} -> \"{printer}\": {rc.GetDescription()}");
 						impossibleOperation++;
 						break;
@@ -500,7 +500,7 @@ namespace TaskLauncher
 
 				Progress();
 			}
-			return RC.OK;
+			return RC.Ok;
 		}
 
 		private RC TestPrintList(EHelperID hid, CHelperInfo de)
@@ -525,7 +525,7 @@ namespace TaskLauncher
 			if (l.IsNullOrEmpty())
 			{
 				dlog.Error2("Empty file list");
-				return RC.NoDataToProceed;
+				return RC.FileListIsEmpty;
 			}
 
 			string printer = "Universal Document Converter";        // no matter what
@@ -544,11 +544,11 @@ namespace TaskLauncher
 
 			switch (rc) 
 			{
-				case RC.OK:
+				case RC.Ok:
 					TryAppendFromTPHelperLog_Ok("File list printed successfully " + $"\"{printer}\"");
 					success++;
 					break;
-				case RC.ProcessingImpossibleOperation:
+				case RC.ImpossibleOperation:
 					dlog.Warning("File list" + $" -> \"{printer}\": {rc.GetDescription()}");
 					impossibleOperation++;
 					break;
@@ -559,7 +559,7 @@ namespace TaskLauncher
 			}
 
 			Progress();
-			return RC.OK;
+			return RC.Ok;
 		}
 
 		private RC TestCombineList(EHelperID hid, CHelperInfo de)
@@ -598,15 +598,15 @@ namespace TaskLauncher
 				RC rc = tlc.tpImpl.CombineFilesList(ref comb);
 
 				// No results as valid fact
-				if (comb.saOutFilesList.IsNullOrEmpty())		rc = RC.NoDataToProceed;
+				if (comb.saOutFilesList.IsNullOrEmpty())		rc = RC.FileListIsEmpty;
 
 				switch (rc)
 				{
-					case RC.OK:
+					case RC.Ok:
 						TryAppendFromTPHelperLog_Ok($"{U(ft)} -> successfully combined {comb.saOutFilesList.Count}");
 						success++;
 						break;
-					case RC.ProcessingImpossibleOperation:
+					case RC.ImpossibleOperation:
 						dlog.Warning($"{U(ft)}: {rc.GetDescription()}");
 						impossibleOperation++;
 						break;
@@ -618,13 +618,13 @@ namespace TaskLauncher
 
 				Progress();
 			}
-			return RC.OK;
+			return RC.Ok;
 		}
 
 		private RC TestFilesList2INI(EHelperID hid, CHelperInfo de)
 		{
 			string folder = LongPath.Combine(OutFolder, "TestFilesList2INI");
-			if (!FSExtensions.CreateFolder_Logged(folder, dlog, null))	return RC.CreateDirFailed;
+			if (!FSExtensions.CreateFolder_Logged(folder, dlog, null))	return RC.CantCreateFolder;
 
 			GetList_DataExchange list = new GetList_DataExchange()
 			{
@@ -655,11 +655,11 @@ namespace TaskLauncher
 
 			switch (rc)
 			{
-				case RC.OK:
+				case RC.Ok:
 					TryAppendFromTPHelperLog_Ok("File list 2 INI created successfully " + $"\"{list.sINIFilePath}\"");
 					success++;
 					break;
-				case RC.ProcessingImpossibleOperation:
+				case RC.ImpossibleOperation:
 					dlog.Warning("File files list 2 INI" + $": {rc.GetDescription()}");
 					impossibleOperation++;
 					break;
@@ -670,7 +670,7 @@ namespace TaskLauncher
 			}
 
 			Progress();
-			return RC.OK;
+			return RC.Ok;
 		}
 
 		private void Progress()
