@@ -247,10 +247,10 @@ namespace TaskLauncher
             catch (Exception e)
             {
                 errorDetails += "\n" + e.Message;
-                log.TryAppendFromTPHelperLog(RetCodes.TL_InternalError, true, "TP exception log:");
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
 
                 rcIsReady = true;
-                return RetCodes.TL_InternalError;
+                return RC.InternalError;
             }
             finally
             {
