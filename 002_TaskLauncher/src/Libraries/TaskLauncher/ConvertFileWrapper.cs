@@ -396,7 +396,7 @@ namespace TaskLauncher
                     foreach (var outFile in cde.saOutFilesList)
                         outFile.srcFileName = srcFilename;
 
-                    if (tlc.log.VerbosityLevel >= LogVerbosity.Trace)
+                    if (tlc.log.VerbosityLevel >= IXLogger.Verbosity.Trace)
                     {
                         string msg = string.Format("Codec \"{0}\" converted {1} file(s):\n", this.helperId, this.cde.saOutFilesList.Count);
                         foreach (CFileData fd in cde.saOutFilesList)
@@ -443,7 +443,7 @@ namespace TaskLauncher
                     string srcFilename = LongPath.GetFileName(((OCR_DataExchange)ocr).sFile);
                     foreach (var outFile in ocr.saOutFilesList)
                         outFile.srcFileName = srcFilename;
-                    if (tlc.log.VerbosityLevel >= LogVerbosity.Trace)
+                    if (tlc.log.VerbosityLevel >= IXLogger.Verbosity.Trace)
                     {
                         string msg = string.Format("Codec \"{0}\" OCRed {1} file(s):\n", this.helperId, this.ocr.saOutFilesList.Count);
                         foreach (CFileData fd in ocr.saOutFilesList)

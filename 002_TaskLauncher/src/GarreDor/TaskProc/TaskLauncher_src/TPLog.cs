@@ -14,8 +14,8 @@ namespace TaskLauncher {
 		internal TPLog(TLCore tlc) {
 			this.tlc= tlc;
 			WriteMLFormatHeaders= false;
-			Loc= Location.Temp;
-			DupFilenameMode= DuplicateFilenameMode.Override;
+			Loc= Location.tempFolder;
+			DupFilenameMode= DuplicateFilenameMode.OverwriteExistingLog;
 		}
 
 		internal bool Setup(out string errorDetails, out string errorFilepath) {
@@ -27,7 +27,7 @@ namespace TaskLauncher {
 		}
 
 		internal bool TryAppendFromTPHelperLog_IfVerbose(RC rc, bool tpLogMustExists) {
-			return VerbosityLevel< Verbosity.Full || TryAppendFromTPHelperLog(rc, tpLogMustExists);
+			return VerbosityLevel< Verbosity.Trace || TryAppendFromTPHelperLog(rc, tpLogMustExists);
 		}
 
 		internal bool TryAppendFromTPHelperLog(RC rc, bool tpLogMustExists, string titleText= null) {
@@ -37,7 +37,7 @@ namespace TaskLauncher {
 				if( result= XmlLogger.ReadXmlLogBody(HelperLogPath, out xmlBody, out ex) ) {
 					string title= titleText +" From: \""+ HelperLogPath.ShortenPathUsingMacros() +'"';
 					XmlLogger.Rec origin= RedirectOutputTo(NewRec(title, rc== RC.Ok ? "exo" : "exe"));
-					if( VerbosityLevel>= Verbosity.Full ) {
+					if( VerbosityLevel>= Verbosity.Trace ) {
 						origin.AddRaw(xmlBody);
 					} else {
 						try {
@@ -72,7 +72,7 @@ namespace TaskLauncher {
 		}
 
 		internal bool TryAppendFromTPHelperLog_IfVerbose_Expandable(RC rc, string titleText, bool tpLogMustExists) {
-			return VerbosityLevel< Verbosity.Full || TryAppendFromTPHelperLog_Expandable(rc, tpLogMustExists, titleText);
+			return VerbosityLevel< Verbosity.Trace || TryAppendFromTPHelperLog_Expandable(rc, tpLogMustExists, titleText);
 		}
 
 		internal bool TryAppendFromTPHelperLog_Expandable(RC rc, bool tpLogMustExists, string titleText) {
@@ -82,7 +82,7 @@ namespace TaskLauncher {
 				if( result= XmlLogger.ReadXmlLogBody(HelperLogPath, out xmlBody, out ex) ) {
 					var origin= RedirectOutputTo(NewRec(titleText, (rc== RC.Ok ? "exo" : "exe")+".+"));
 					origin.Add("From: \""+ HelperLogPath.ShortenPathUsingMacros() +'"', "t");
-					if( VerbosityLevel>= Verbosity.Full ) {
+					if( VerbosityLevel>= Verbosity.Trace ) {
 						origin.AddRaw(xmlBody);
 					} else {
 						try {
@@ -171,11 +171,11 @@ namespace TaskLauncher {
 			var tlc= TLCore.Instance;
 			this.con= tlc.con;
 
-			Def_SizeLimit= 64*1024*1024;
-			Loc= FileLogger.Location.Temp;
-			DupFilenameMode= FileLogger.DuplicateFilenameMode.Increment;
+			SizeLimit= 64*1024*1024;
+			Loc= FileLogger.Location.tempFolder;
+			DupFilenameMode= FileLogger.DuplicateFilenameMode.MakeNewLogUnique;
 			RemoveAtExit= false;
-			VerbosityLevel= IXLogger.Verbosity.Full;
+			VerbosityLevel= IXLogger.Verbosity.Trace;
 			string ex1, ex2;
 			if( !Open(logFilepath, out ex1, out ex2) ) {
 				con.Error("Bad open for \""+ logFilepath +"\":\n"+ ex1);

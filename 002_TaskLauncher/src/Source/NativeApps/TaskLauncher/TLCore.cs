@@ -217,7 +217,7 @@ namespace TaskLauncher
           }
           else
             log.HelperLogPath = ini?.GetString("Settings", "LogFilePath_TP", "");
-          log.VerbosityLevel = ini?.GetEnum<IXLogger.Verbosity>("Settings", "LogVerbosity", IXLogger.Verbosity.Default) ?? IXLogger.Verbosity.Warning;
+          log.VerbosityLevel = ini?.GetEnum<IXLogger.Verbosity>("Settings", "LogVerbosity", IXLogger.Verbosity.Verbose) ?? IXLogger.Verbosity.Laconic;
 
           gs = new ITaskProc.CGlobalSettings()
           {
