@@ -272,7 +272,7 @@ namespace Utils
 			return !processes.IsNullOrEmpty();
 		}
 
-		public static string WhoIsLockingAsString(string filepath)
+		public static string WhoIsLockingAsString(this string filepath)
 		{
 			string ret = "";
 			try

@@ -4,12 +4,12 @@ namespace Utils
 {
 	public static class LanguageExtension
 	{
-		public static string ByteSize2ShortString(ulong size)
+		public static string ByteSize2ShortString(this ulong size)
 		{
 			return ByteSize2ShortString((long)size);
 		}
 
-		public static string ByteSize2ShortString(long size)
+		public static string ByteSize2ShortString(this long size)
 		{
 			string _size;
 
@@ -39,7 +39,7 @@ namespace Utils
 		}
 
 
-		public static string NumberToWords(int number, string langId)
+		public static string NumberToWords(this int number, string langId)
 		{
 			string res;
 			switch (langId)

@@ -79,7 +79,7 @@ namespace Utils
             return true;
         }
 
-        public static bool ListsEqual2<T>(List<T>? list1, List<T>? list2) where T : System.Collections.IStructuralEquatable
+        public static bool ListsEqual2<T>(this List<T>? list1, List<T>? list2) where T : System.Collections.IStructuralEquatable
         {
             if (ReferenceEquals(list1, list2))
                 return true;
