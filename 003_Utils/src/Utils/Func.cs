@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Windows.Threading;
 
 namespace Utils
 {
@@ -43,12 +42,6 @@ namespace Utils
 			{
 				return "";
 			}
-		}
-
-		/// <summary>Lets the current dispatcher process its pending (UI) work</summary>
-		public static void DoEvents()
-		{
-			Dispatcher.CurrentDispatcher.Invoke(DispatcherPriority.Background, new Action(delegate { }));
 		}
 	}
 }

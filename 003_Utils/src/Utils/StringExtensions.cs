@@ -29,6 +29,7 @@ namespace Utils
 		public static string JoinAsString<T>(this IEnumerable<T> items, string separator) => string.Join(separator, items);
 
 		public static byte[] ToUtf8ByteArray(this string s) => Encoding.UTF8.GetBytes(s);
+		public static byte[] ToUtf16ByteArray(this string s) => Encoding.Unicode.GetBytes(s);
 		public static string FromUtf8ToUnicodeString(this byte[] bytes) => Encoding.UTF8.GetString(bytes);
 		public static string? ToUnicodeString(this byte[] bytes, string? onError = null)
 		{
@@ -89,6 +90,22 @@ namespace Utils
 				if (!repeat) break;
 			}
 			return s;
+		}
+
+		public static string Trim(this string s, string chars, bool repeat, StringComparison comparison = StringComparison.Ordinal) =>
+			s.TrimStart(chars, repeat, comparison).TrimEnd(chars, repeat, comparison);
+
+		/// <summary>Replaces every span from open to close (both included) by the replacement, e.g. strips XML tags</summary>
+		public static string ReplaceBetween(this string s, char open, char close, string replacement)
+		{
+			var sb = new StringBuilder();
+			int pos = 0, a, b;
+			while ((a = s.IndexOf(open, pos)) >= 0 && (b = s.IndexOf(close, a + 1)) >= 0)
+			{
+				sb.Append(s, pos, a - pos).Append(replacement);
+				pos = b + 1;
+			}
+			return sb.Append(s, pos, s.Length - pos).ToString();
 		}
 
 		/// <summary>sscanf-like: %d gives int, %g/%f decimal, %s a word; literal characters must match. Returns the values read until the first mismatch.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
@@ -91,6 +92,7 @@ namespace Utils
 		/// <summary>Extension without the dot</summary>
 		public static string GetExt(this string path) => LongPath.GetExtension(path).TrimStart('.');
 		public static string GetExtLower(this string path) => path.GetExt().ToLowerInvariant();
+		public static string GetFileNameWithoutExtension(this string path) => LongPath.GetFileNameWithoutExtension(path);
 
 		public static string AppendTrailingSlash(string path) =>
 			path.IsNullOrEmpty() || path.EndsWith(Path.DirectorySeparatorChar) || path.EndsWith(Path.AltDirectorySeparatorChar) ? path : path + Path.DirectorySeparatorChar;
@@ -123,7 +125,7 @@ namespace Utils
 		}
 
 		/// <summary>Replaces the characters not allowed in file names</summary>
-		public static string MakeSafeFilename(this string name, char replacement)
+		public static string MakeSafeFilename(this string name, char replacement = '_')
 		{
 			var invalid = Path.GetInvalidFileNameChars().Concat(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' }).ToArray();
 			return new string(name.Select(c => invalid.Contains(c) ? replacement : c).ToArray());
@@ -258,6 +260,21 @@ namespace Utils
 				return true;
 			}
 			catch { return false; }
+		}
+
+		/// <summary>Deletes the file; if it is locked, kills the locking processes first (killResult: process name, terminated, error details)</summary>
+		public static bool TryDeleteLockedFile(this string path, ref List<Tuple<string, bool, string>> killResult)
+		{
+			if (path.DeleteFile())
+				return true;
+			if (ProcessExtensions.WhoIsLocking(path, out List<Process> procs, out _))
+				foreach (var proc in procs)
+				{
+					string name = proc.ProcessName;
+					bool killed = proc.KillProcess(out string details, true);
+					(killResult ??= new List<Tuple<string, bool, string>>()).Add(Tuple.Create(name, killed, details));
+				}
+			return path.DeleteFile();
 		}
 
 		/// <summary>Deletes the folder with its contents; true if it is gone (or was not there)</summary>
