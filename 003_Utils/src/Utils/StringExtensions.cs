@@ -16,9 +16,6 @@ namespace Utils
 		/// <summary>Null and empty strings are the same state</summary>
 		public static bool StatesEqual(string? a, string? b) => a.IsNullOrEmpty() ? b.IsNullOrEmpty() : a == b;
 
-		/// <summary>Translated text (see Localization.T)</summary>
-		public static string lngz(this string text, string context = "") => Localization.T._(text, context);
-
 		public static string CapitalizeFirstLetter(this string s) => s.IsNullOrEmpty() ? s : char.ToUpper(s[0]) + s.Substring(1);
 
 		/// <summary>Appends the line, on a new line if the text is not empty</summary>

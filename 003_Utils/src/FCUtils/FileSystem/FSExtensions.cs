@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
@@ -10,7 +9,7 @@ using System.Text.RegularExpressions;
 // File and folder helpers on path strings: they return false/empty instead of throwing.
 namespace Utils
 {
-	public static class FSExtensions
+	public static partial class FSExtensions
 	{
 		public enum CopyFileMode
 		{
@@ -220,14 +219,6 @@ namespace Utils
 			}
 		}
 
-		public static bool CreateFolder_Logged(this string path, IXLogger log, string? errorMessage = null)
-		{
-			if (path.CreateFolder(out Exception? e))
-				return true;
-			log?.Error((errorMessage ?? $"Create folder \"{path.ShortenPathUsingMacros()}\" failed") + ": " + e?.Message);
-			return false;
-		}
-
 		/// <summary>Creates the folder and gives everyone full access to it (Windows ACL; elsewhere only creates)</summary>
 		public static bool Folder_GrantAccess(string path)
 		{
@@ -262,21 +253,6 @@ namespace Utils
 			catch { return false; }
 		}
 
-		/// <summary>Deletes the file; if it is locked, kills the locking processes first (killResult: process name, terminated, error details)</summary>
-		public static bool TryDeleteLockedFile(this string path, ref List<Tuple<string, bool, string>> killResult)
-		{
-			if (path.DeleteFile())
-				return true;
-			if (ProcessExtensions.WhoIsLocking(path, out List<Process> procs, out _))
-				foreach (var proc in procs)
-				{
-					string name = proc.ProcessName;
-					bool killed = proc.KillProcess(out string details, true);
-					(killResult ??= new List<Tuple<string, bool, string>>()).Add(Tuple.Create(name, killed, details));
-				}
-			return path.DeleteFile();
-		}
-
 		/// <summary>Deletes the folder with its contents; true if it is gone (or was not there)</summary>
 		public static bool DeleteFolder(this string path) => path.DeleteFolder(out _);
 
@@ -296,34 +272,7 @@ namespace Utils
 			}
 		}
 
-		public static bool DeleteFolder_Logged(this string path, IXLogger log)
-		{
-			if (path.DeleteFolder(out Exception? e))
-				return true;
-			log?.Error($"Delete folder \"{path.ShortenPathUsingMacros()}\" failed: {e?.Message}");
-			return false;
-		}
-
 		public static bool CopyFile(string src, string dst, CopyFileMode mode = CopyFileMode.CM_Overwrite) => CopyOrMove(src, dst, mode, false, out _);
-
-		public static bool CopyFile_Logged(this string src, string dst, CopyFileMode mode, IXLogger log)
-		{
-			if (CopyOrMove(src, dst, mode, false, out string? error))
-				return true;
-			log?.Error($"Copy \"{src.ShortenPathUsingMacros()}\" to \"{dst.ShortenPathUsingMacros()}\" failed: {error}");
-			return false;
-		}
-
-		public static bool RenameFile(this string src, string dst, ExistingFileMode mode) =>
-			CopyOrMove(src, dst, mode.ExistingFileMode2CopyFileMode(), true, out _);
-
-		public static bool RenameFile_Logged(string src, string dst, ExistingFileMode mode, IXLogger log)
-		{
-			if (CopyOrMove(src, dst, mode.ExistingFileMode2CopyFileMode(), true, out string? error))
-				return true;
-			log?.Error($"Rename \"{src.ShortenPathUsingMacros()}\" to \"{dst.ShortenPathUsingMacros()}\" failed: {error}");
-			return false;
-		}
 
 		private static bool CopyOrMove(string src, string dst, CopyFileMode mode, bool move, out string? error)
 		{
