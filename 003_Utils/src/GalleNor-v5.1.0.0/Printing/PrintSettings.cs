@@ -7,6 +7,7 @@ using Microsoft.Win32;
 using System.ServiceProcess;
 using System.Text;
 using System.Windows;
+using Utils;
 
 namespace TaskProcessor.Communicator
 {
