@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 
@@ -38,6 +39,13 @@ namespace Utils
 			a.CopyTo(r, 0);
 			b.CopyTo(r, a.Length);
 			return r;
+		}
+
+		public static void Swap<T>(this IList<T> list, int i, int j)
+		{
+			T t = list[i];
+			list[i] = list[j];
+			list[j] = t;
 		}
 
 		public static void MemSet(this byte[] array, int offset, int length, byte value)
