@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Utils.Localization;
-using Utils.Wpf.Extensions;
 using TaskProcessor.Communicator;
 using Measurement = Utils.Measurement;
 

@@ -7,6 +7,7 @@ namespace Utils.Controls
     using System.Windows.Threading;
     using System.Windows.Controls;
     using TaskProcessor.Communicator;
+    using Localization = Utils.Localization;
 
     /// <summary>
     /// Interaction logic for CopyAttachmentsByMask_PickerControl.xaml

@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Utils.IO;
 using Utils.Localization;
 using Utils.Gfx;
 using TaskProcessor.Communicator;

@@ -5,7 +5,7 @@ using System.Windows;
 using System.ComponentModel;
 using System.Windows.Controls;
 using System.Collections.ObjectModel;
-using Utils.Dialogs;
+using TabPicker = TaskProcessor.Communicator.Tp_Base; // the settings object of a picker tab (EnabledForDisplay)
 using Utils.Localization;
 
 namespace Utils.Controls

@@ -376,7 +376,7 @@ namespace Utils.Controls
 
 		private bool inTestingMode;
 
-		private async void Test_btn_Click(object sender, RoutedEventArgs e) => DoTest(out _);
+		private async void Test_btn_Click(object sender, RoutedEventArgs e) => DoTest(out bool _);
 
 		private void DoTest(out bool certIsReadyForSigning)
 		{

@@ -4,17 +4,9 @@ using System.Windows;
 using System.Windows.Controls;
 using Utils.Controls;
 using Utils.Localization;
-using Utils.Properties;
-using Utils.Types;
-using Utils.XamlUtils;
 using static Utils.Measurement;
-using X360.IO;
 
-using static Utils.Dbg;
-using static Utils.Misc;
-using static Utils.Objects;
 
-using static Utils.Other;
 
 namespace Utils.Controls
 {

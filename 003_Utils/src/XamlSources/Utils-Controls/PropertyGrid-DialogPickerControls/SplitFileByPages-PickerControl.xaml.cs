@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
 using Utils.Localization;
-using TaskProcessor.Tasks;
 using TaskProcessor.Communicator;
 
 namespace Utils.Controls

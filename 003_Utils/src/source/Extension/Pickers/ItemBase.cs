@@ -8,7 +8,7 @@ namespace Utils.Controls
 	public abstract class ItemBase : INotifyPropertyChanged
 	{
 		// Replaces the item's own behaviour for a verb (e.g. "SaveToIni", param = the IniFile); returns true when done.
-		public delegate bool CustomizableBehaviorDelegate(UserControl sender, string verb, object param, out object result);
+		public delegate bool CustomizableBehaviorEventHandler(UserControl sender, string verb, object param, out object result);
 
 		public event PropertyChangedEventHandler PropertyChanged;
 
@@ -27,7 +27,7 @@ namespace Utils.Controls
 
 		// Converts the entered value into the value saved to the INI file.
 		public Func<ItemBase, object> ValueConverter { get; set; }
-		public CustomizableBehaviorDelegate CustomizableBehavior { get; set; }
+		public CustomizableBehaviorEventHandler CustomizableBehavior { get; set; }
 
 		public virtual string DisplayValue => "";
 		public virtual bool IsDefault => true;

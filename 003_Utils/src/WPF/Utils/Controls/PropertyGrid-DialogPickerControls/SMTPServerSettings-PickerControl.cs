@@ -1,4 +1,3 @@
-using Stuff;
 using System;
 using System.Windows.Controls;
 using System.Net;

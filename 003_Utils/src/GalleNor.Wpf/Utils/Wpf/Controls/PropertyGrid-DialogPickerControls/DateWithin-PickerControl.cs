@@ -6,7 +6,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 
 using TaskProcessor.Communicator;
-using static Utils.Localization;
+using Utils.Localization;
 
 namespace Utils.Controls
 {

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Data;
-using TaskProcessor.Abstract;
 using TaskProcessor.Communicator;
 
 namespace Utils.Controls
