@@ -29,6 +29,11 @@ namespace Utils.Controls
 		public Func<bool> OnOkBtnClicked;			// false keeps the dialog open
 		public Action<ActualData> BeforeUpdateData;
 
+		protected CustomDialogPickerBase()
+		{
+			DataContext = this;	// the XAML of the pickers binds to their own properties
+		}
+
 		public abstract void Deserialize(IniFile ini, string section, string name);
 		public abstract void Serialize(IniFile ini, string section, string name);
 		public abstract void UpdateData(ActualData ad);
