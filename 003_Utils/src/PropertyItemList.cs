@@ -39,7 +39,7 @@ public class PropertyItemList : List<ItemBase>
         string name,
         string displayName,
         bool value,
-        bool? defaultValue
+        bool? defaultValue = null
         )
     {
         BoolItem bl = new BoolItem()
@@ -550,7 +550,7 @@ public class PropertyItemList : List<ItemBase>
         List<Tuple<string, int, bool>> choices,
         string boolText,
         bool boolValue,
-        bool? defaultBoolValue
+        bool? defaultBoolValue = null
         )
     {
         ListBoxWithCheckBoxItem li = new ListBoxWithCheckBoxItem()

@@ -164,7 +164,7 @@ namespace Utils.Controls
                         ini.SetInt(Section, Name, int.Parse(List[n].Value));
                     else
                         ini.SetString(Section, Name, List[n].Value);
-                    ini.SetBool(Section, Name, Condition, saveIndex: 1);
+                    ini.SetBool(Section, Name, Condition, index: 1);
                 }
             }
         }
@@ -314,7 +314,7 @@ namespace Utils.Controls
 
         public override void SaveToIni(IniFile ini)
         {
-            ini.SetBool(Section, Name, InverseOnSave?!Condition:Condition, saveIndex: SaveIndex);
+            ini.SetBool(Section, Name, InverseOnSave?!Condition:Condition, index: SaveIndex);
         }
 
         public override ItemBase Clone() { var clone = new BoolItem(); clone.Assign(this); return clone; }
@@ -370,7 +370,7 @@ namespace Utils.Controls
 
         public override void SaveToIni(IniFile ini)
         {
-            ini.SetLong(Section, Name, Value, saveIndex: SaveIndex);
+            ini.SetLong(Section, Name, Value, index: SaveIndex);
         }
 
         public override ItemBase Clone() { var clone = new LongItem(); clone.Assign(this); return clone; }
@@ -562,7 +562,7 @@ namespace Utils.Controls
         public override void SaveToIni(IniFile ini)
         {
             var savedValue = (ValueConverter == null) ? Value : (decimal)ValueConverter(this);
-            ini.SetFloat(Section, Name, savedValue, saveIndex: SaveIndex);
+            ini.SetFloat(Section, Name, savedValue, index: SaveIndex);
         }
 
         public override ItemBase Clone() { var clone = new DecimalItem(); clone.Assign(this); return clone; }
@@ -682,7 +682,7 @@ namespace Utils.Controls
     public class CustomDialogData<T> : CustomDialogData where T : CustomDialogPickerBase, new()
     {
         private readonly IniFile from;
-        public CustomDialogData(IniFile from, object userData = null)
+        public CustomDialogData(in IniFile from, object userData = null)
         {
             this.from = from;
 

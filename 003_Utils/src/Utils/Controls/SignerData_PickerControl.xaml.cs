@@ -204,7 +204,7 @@ namespace Utils.Controls
 
             foreach (StoreName storeName in Enum.GetValues(typeof(StoreName)))
             {
-                var name = storeName.GetCertmgrDisplayName();
+                var name = CertificateHelper.GetCertmgrDisplayName(storeName);
                 if (HasCertificatesForSigning(StoreLocation.LocalMachine, storeName))
                 {
                     StoreName_LocalMachine_cbx.Items.Add(new ComboBoxItem { Content = name, Tag = storeName });

@@ -98,11 +98,11 @@ namespace Utils.Controls {
 			LocalizedEnums.GetNamesOf_VerticalPosition_T().ForEach(x => AlignY_cbx.Items.Add(
 				new ComboBoxItem { Content = x.Item1, Tag = x.Item2 }
 			));
-			ZOrder_cbx.Items.Add(new ComboBoxItem { Content = "".T("In the foreground"), Tag = true  });
-			ZOrder_cbx.Items.Add(new ComboBoxItem { Content = "".T("In the background"), Tag = false });
-			PageRangeSelection_cbx.Items.Add(new ComboBoxItem { Content = "".T("All" ), Tag = PageRangeSelection.All  });
-			PageRangeSelection_cbx.Items.Add(new ComboBoxItem { Content = "".T("Even"), Tag = PageRangeSelection.Even });
-			PageRangeSelection_cbx.Items.Add(new ComboBoxItem { Content = "".T("Odd" ), Tag = PageRangeSelection.Odd  });
+			ZOrder_cbx.Items.Add(new ComboBoxItem { Content = T._("In the foreground"), Tag = true  });
+			ZOrder_cbx.Items.Add(new ComboBoxItem { Content = T._("In the background"), Tag = false });
+			PageRangeSelection_cbx.Items.Add(new ComboBoxItem { Content = T._("All" ), Tag = PageRangeSelection.All  });
+			PageRangeSelection_cbx.Items.Add(new ComboBoxItem { Content = T._("Even"), Tag = PageRangeSelection.Even });
+			PageRangeSelection_cbx.Items.Add(new ComboBoxItem { Content = T._("Odd" ), Tag = PageRangeSelection.Odd  });
 
 			ImagePath_edt.OnFileButtonClick_Hook1 += () => { // when extended file dlg displayed
 				BeforeOpenModalDialog();
@@ -171,10 +171,10 @@ namespace Utils.Controls {
 			get {
 				string title;
 				if (!data.IsDataFilledIn(out title))
-					return "".T("Click here to configure…");
+					return T._("Click here to configure…");
 
 				if (data.embedImage && !data.embeddedImageData.IsNullOrEmpty())
-					return string.Format("".T("Embedded image \"{0}\". {1}"), LongPath.GetFileName(data.imagePath), LanguageExtension.ByteSize2ShortString(data.embeddedImageData.Length));
+					return string.Format(T._("Embedded image \"{0}\". {1}"), LongPath.GetFileName(data.imagePath), LanguageExtension.ByteSize2ShortString(data.embeddedImageData.Length));
 				return data.imagePath;
 			}
 		}

@@ -52,7 +52,7 @@ namespace Utils.Controls {
 			}
 		}
 
-		public override string Title   => ( !InitialFolder.IsNullOrEmpty() ? InitialFolder : "".T("Last opened folder"));
+		public override string Title   => ( !InitialFolder.IsNullOrEmpty() ? InitialFolder : T._("Last opened folder"));
 		public override bool   IsDefault => InitialFolder.IsNullOrEmpty() && RememberLastOpenedFolder;
 		#endregion
 	}

@@ -69,7 +69,7 @@ namespace Utils.Controls {
 			}
 		}
 
-		public override string Title => "".T("Page range:") + " " + (grayscaleData.pageRange.IsNullOrEmpty() ? "".T("All") : grayscaleData.pageRange);
+		public override string Title => T._("Page range:") + " " + (grayscaleData.pageRange.IsNullOrEmpty() ? T._("All") : grayscaleData.pageRange);
 		public override bool    IsDefault => defaultGrayscaleData?.Equals(grayscaleData) ?? true;
 
 		public override Tp_Base TpObj => grayscaleData;

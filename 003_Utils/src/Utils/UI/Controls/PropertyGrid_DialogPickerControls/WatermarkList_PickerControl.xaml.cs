@@ -35,7 +35,7 @@ namespace Utils.Controls
 			if (ini != null)
 			{
 				this.wml.Get(ini, section, name);
-				this.wml.Set(this.currentSettings);
+				this.wml.Set(this.currentSettings, null);
 			}
 
 			this.EditOper_pg.FromList(GetWatermarks(this.currentSettings));
@@ -47,7 +47,7 @@ namespace Utils.Controls
 		{
 			this.DeleteAllOpers();
 			this.EditOper_pg.ToIni(this.currentSettings);
-			this.wml.Get(this.currentSettings);
+			this.wml.Get(this.currentSettings, null);
 			var sections = this.currentSettings.EnumSections();
 			if (sections != null)
 			{
@@ -67,7 +67,7 @@ namespace Utils.Controls
 				case ActualData.Save:
 					this._s_wml.Assign(this.wml);
 					this.currentSettings.Clear();
-					this.wml.Set(this.currentSettings);
+					this.wml.Set(this.currentSettings, null);
 					{
 						var list2 = this.GetWatermarks(this.currentSettings);
 						if (list2.IsNullOrEmpty())
@@ -84,7 +84,7 @@ namespace Utils.Controls
 					this.wml.Assign(this._s_wml);
 					break;
 				case ActualData.GetFromControls:
-					this.wml.Get(this.currentSettings);
+					this.wml.Get(this.currentSettings, null);
 					this.parent.RefreshGUI();
 					break;
 			}
@@ -174,13 +174,13 @@ namespace Utils.Controls
 							case ProcId.AddImageWatermark:
 								{
 									var twmpc2 = Tp_ImageWatermark.FromIni(from, item);
-									list.AddImageWatermarkPicker("", item, "", T._("Image watermark"), twmpc2);
+									list.AddImageWatermarkPicker("", item, "", T._("Image watermark"), twmpc2, null);
 									break;
 								}
 							case ProcId.AddTextWatermark:
 								{
 									var twpc1 = Tp_TextWatermark.FromIni(from, item);
-									var wmrc1 = (list.AddTextWatermarkPicker("", item, "", T._("Text watermark"), twpc1)
+									var wmrc1 = (list.AddTextWatermarkPicker("", item, "", T._("Text watermark"), twpc1, null)
 										.Dialog as TextWatermark_PickerControl);
 									wmrc1.AdditionalMacros = new List<Tuple<string, object>>() {
 										null,
