@@ -90,7 +90,7 @@ namespace Utils.Controls
 					case FitMode.FitHeight: locName = T._("Fit height"); break;
 					case FitMode.FillInSize: locName = T._("Fill in rectangle"); break;
 					case FitMode.None_or_Stretch: names.Add(new Tuple<string,int>("---", -2)); locName = T._("Stretch (does not keep proportions)"); break;
-					default: Debug.Assert(false); break;
+					default: System.Diagnostics.Debug.Assert(false); break;
 				}
 				names.Add(new Tuple<string, int>(locName, (int) i));
 			}
@@ -157,7 +157,7 @@ namespace Utils.Controls
 					new Tuple<string, int>(T._("Username and SSH private key file"), 2) };
 			lst.AddListBox(groupName, section, "Authentication", T._("SFTP authentication"), (int) ftp.authentication, null, names);
 
-			lst.AddFilePicker(groupName, section, "KeyFile", T._("SFTP SSH Key filepath"), ftp.keyFile);
+			lst.AddFilePicker(groupName, section, "KeyFile", T._("SFTP SSH Key filepath"), ftp.keyFile, null, null);
 			lst.AddPasswordEdit(groupName, section, "KeyFilePassword", T._("SFTP Key file password"), ftp.keyFilePassword, null);
 
 			names = new List<Tuple<string, int>> { new Tuple<string, int>(T._("None"), 0), new Tuple<string, int>(T._("Implicit (port 990)"), 1), new Tuple<string, int>(T._("Explicit"), 2) };
@@ -257,7 +257,7 @@ namespace Utils.Controls
 			BoolItem bi = lst.AddBool(groupName, section, "Enabled".CapitalizeFirstLetter(), T._("Enabled"), plb.enabled, false);
 			bi.HelpTooltip = T._("Printer load balancing distributes the printing workload among two or more printers. When enabled, it automatically sends documents to the least busy printer. For systems with multiple printers, this feature efficiently manages sending print jobs across available devices. The system prioritizes printers as follows:\n\n• The least loaded printer\n• If printer load is equal, then each least loaded printer is chosen in turn sequentially \n\nTo apply printer load balancing, enable this feature and select a range of printers in the printer selection box on the program's main window.");
 			ItemBase f_algorithm = lst.AddListBox(groupName, section, "Algorithm".CapitalizeFirstLetter(), T._("Algorithm"), (int)plb.algorithm, (int)Tp_PrinterLoadBalancing.Algorithm.LeastLoadedPrinter,
-				new List<Tuple<string, int>> { new Tuple<string, int>("Sequential printing (Round robin)", (int)Tp_PrinterLoadBalancing.Algorithm.SequentialPrinting), new Tuple<string, int>("Least loaded printer", (int)Tp_PrinterLoadBalancing.Algorithm.LeastLoadedPrinter) });
+				new List<Tuple<string, int>> { new Tuple<string, int>("Sequential printing (Round robin)", (int)Tp_PrinterLoadBalancing.Algorithm.RoundRobin), new Tuple<string, int>("Least loaded printer", (int)Tp_PrinterLoadBalancing.Algorithm.LeastLoadedPrinter) });
 			f_algorithm.HelpTooltip = T._("Select the algorithm of \"Printer load balancing\" – how the printer will be selected: \"Round robin\", \"Least loaded printer\"");
 			bi.AddDependencyItem(f_algorithm);
 
@@ -329,7 +329,7 @@ namespace Utils.Controls
 		#region Cover page templates
 		/// <param name="parentWindow">Needed for dialog owner</param>
 		public static SelfModifyingListTextItem AddCoverPageTemplate(this PropertyItemList lst, string groupName, string section, string name, string displayName, string selectedValue, string defaultValue,
-			List<string> choices, Window parentWindow, string designerName, bool coverPageDesigner_BlueTheme)
+			List<string> choices, Window parentWindow, string designerName = null, bool coverPageDesignerBlueTheme = false)
 		{
 			return lst.AddSelfModifyingListBox(groupName, section, name, displayName,
 				lti =>
@@ -379,7 +379,7 @@ namespace Utils.Controls
 						case "cpd":
 							{
 								string filepath;
-								if (coverPageDesigner_BlueTheme)
+								if (coverPageDesignerBlueTheme)
 								{
 									var cpb = new Utils.Net.CoverPageDesignerBlueTheme(null, null) { Owner = parentWindow };
 									cpb.ShowDialog();
