@@ -204,7 +204,7 @@ namespace Utils.Controls
 
             foreach (StoreName storeName in Enum.GetValues(typeof(StoreName)))
             {
-                var name = storeName.GetCertmgrDisplayName();
+                var name = CertificateHelper.GetCertmgrDisplayName(storeName);
                 if (HasCertificatesForSigning(StoreLocation.LocalMachine, storeName))
                 {
                     StoreName_LocalMachine_cbx.Items.Add(new ComboBoxItem { Content = name, Tag = storeName });
@@ -376,7 +376,7 @@ namespace Utils.Controls
 
 		private bool inTestingMode;
 
-		private async void Test_btn_Click(object sender, RoutedEventArgs e) => DoTest(out _);
+		private async void Test_btn_Click(object sender, RoutedEventArgs e) => DoTest(out bool _);
 
 		private void DoTest(out bool certIsReadyForSigning)
 		{
