@@ -103,7 +103,7 @@ namespace TaskLauncher
         {
             accessToken = "";
 
-            if (adata.authentication != Authentication.Oauth2_0)
+            if (adata.authentication != Authentication.OAuth20)
                 return RC.Ok;
 
             const RC rcIgnoreKnownRC = (RC)1430614642;
@@ -133,7 +133,7 @@ namespace TaskLauncher
                 tmpProcess.WaitForExit();
 
                 rc = (RC)tmpProcess.ExitCode;
-                if (rc == RC.Input_WindowClosed)
+                if (rc == RC.UserAbort)
                     return RC.Ok;
 
                 ini.Clear();
@@ -161,7 +161,7 @@ namespace TaskLauncher
             catch (Exception e)
             {
                 errorDetails += "\nGenerateOAuth20Token failed: " + e;
-                rc = RC.Exception;
+                rc = RC.InternalError;
             }
             finally
             {
@@ -187,7 +187,7 @@ namespace TaskLauncher
 
                 if (TryGenerateOAuth20Token(ims, ref errorDetails, out var accessToken) != RC.Ok)
                 {
-                    return RC.Exception;
+                    return RC.InternalError;
                 }
 
                 if (ims.serverType == Tp_IncomingEMailSettings.ServerType.Pop ) // POP3 server
@@ -247,10 +247,10 @@ namespace TaskLauncher
             catch (Exception e)
             {
                 errorDetails += "\n" + e.Message;
-                log.TryAppendFromTPHelperLog(RetCodes.TL_InternalError, true, "TP exception log:");
+                log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
 
                 rcIsReady = true;
-                return RetCodes.TL_InternalError;
+                return RC.InternalError;
             }
             finally
             {
