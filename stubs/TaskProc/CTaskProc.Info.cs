@@ -82,7 +82,7 @@ namespace FCTaskProc
 					break;
 				case EGetInfoMode.GetPagesWithBarcodes:
 					de.saPagesWithBarcodes = new List<Tuple<int, List<string>>>();
-					foreach (Page p in pages.Where(p => Raster.Contains(p.type)))	// barcodes are read from images only
+					foreach (Page p in pages.Where(p => Raster.Contains(p.type) || p.type == EFileType.ftPdf))	// read from images and from PDF pages that are one image
 					{
 						var found = Barcodes(p, de.naAcceptableBarcodeFormats);
 						if (found.Count > 0)
