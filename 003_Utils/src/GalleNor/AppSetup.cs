@@ -1,4 +1,5 @@
 using System;
+using static System.String;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Utils

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Net;
 using System.IO;
+using SharpCompress.Archives;
 
 namespace Utils
 {

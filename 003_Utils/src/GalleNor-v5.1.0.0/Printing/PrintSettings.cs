@@ -113,15 +113,15 @@ namespace TaskProcessor.Communicator
                             ).HelpTooltip = Utils.Localization.T._("Split large print jobs containing docs with multiple copies into smaller parts. It may help reduce the spool file size and make printing faster");
                         break;
                     case "Collate":
-                        lst.AddListBox(group, "Print", "Collate", Utils.Localization.T._("Collate"), from.GetInt("Print", "Collate", 1), 1, Utils.LocalizedEnums.NamesOf(Utils.LocalizedEnums.GetNameOf_CollationMode)
+                        lst.AddListBox(group, "Print", "Collate", Utils.Localization.T._("Collate"), from.GetInt("Print", "Collate", 1), 1, Utils.LocalizedEnums.NamesOf<CollationMode>(Utils.LocalizedEnums.GetNameOf_CollationMode)
                             ).HelpTooltip = Utils.Localization.T._("Set the sorting of pages to page-by-page or document-by-document");
                         break;
                     case "DuplexMode":
-                        lst.AddListBox(group, "Print", "DuplexMode", Utils.Localization.T._("Duplex mode"), from.GetInt("Print", "DuplexMode", -1), -1, Utils.LocalizedEnums.NamesOf(Utils.LocalizedEnums.GetNameOf_DuplexMode)
+                        lst.AddListBox(group, "Print", "DuplexMode", Utils.Localization.T._("Duplex mode"), from.GetInt("Print", "DuplexMode", -1), -1, Utils.LocalizedEnums.NamesOf<DuplexMode>(Utils.LocalizedEnums.GetNameOf_DuplexMode)
                             ).HelpTooltip = Utils.Localization.T._("Enable duplex mode, i.e., printing on both sides of the paper. Long-edge or short-edge binding can be selected");
                         break;
                     case "ReverseOrder":
-                        lst.AddListBox(group, "Print", "ReverseOrder", Utils.Localization.T._("Page print order"), from.GetInt("Print", "ReverseOrder", 0), 0, Utils.LocalizedEnums.NamesOf(Utils.LocalizedEnums.GetNameOf_ReversePrintOrderMode)
+                        lst.AddListBox(group, "Print", "ReverseOrder", Utils.Localization.T._("Page print order"), from.GetInt("Print", "ReverseOrder", 0), 0, Utils.LocalizedEnums.NamesOf<ReversePrintOrderMode>(Utils.LocalizedEnums.GetNameOf_ReversePrintOrderMode)
                             ).HelpTooltip = Utils.Localization.T._("Set the print order of pages to direct or reverse. Selecting reverse order will print each multi-page document from the end to the beginning");
                         break;
                     case "FilePrintJobName":
@@ -147,7 +147,7 @@ namespace TaskProcessor.Communicator
                             ).HelpTooltip = Utils.Localization.T._("Bypasses standard printer formats and prints the document using its original page dimensions. Unlike using only the \"Page size based: Yes\" setting, this option prevents Print Conductor from forcing the document into a standard paper format (such as A4 or Letter) or selecting the \"closest match\", which can sometimes introduce slight scaling, shrinking, or unwanted margins. Instead, the software attempts to preserve a true 1:1 print scale.\r\nNote: This feature requires the \"Page size based\" setting to be enabled. Your printer or plotter must also support custom paper size definitions through its driver.\r\nExample:\r\nWhen printing to a plotter or roll printer, the width of the paper roll is fixed, while the length of each drawing may vary. Enabling this setting allows Print Conductor to automatically define the exact custom paper length required for every drawing in the batch. For example, if the roll width is 33 inches, individual drawings may require lengths ranging from 61 to 69 inches. Instead of scaling the drawings to fit a predefined paper size, the original size is preserved without scaling.");
                         break;
                     case "PageOrientation":
-                        lst.AddListBox(group, "Print", "PageOrientation", Utils.Localization.T._("Page orientation"), from.GetInt("Print", "PageOrientation", 3), 3, Utils.LocalizedEnums.NamesOf(Utils.LocalizedEnums.GetNameOf_PageOrientation)
+                        lst.AddListBox(group, "Print", "PageOrientation", Utils.Localization.T._("Page orientation"), from.GetInt("Print", "PageOrientation", 3), 3, Utils.LocalizedEnums.NamesOf<PageOrientation>(Utils.LocalizedEnums.GetNameOf_PageOrientation)
                             ).HelpTooltip = Utils.Localization.T._("Set orientation of pages to \"Portrait\" (vertical orientation), \"Landscape\" (horizontal orientation). Or, keep it the same as in the source document or as in the printer properties");
                         break;
                     case "AutoRotate":
@@ -155,7 +155,7 @@ namespace TaskProcessor.Communicator
                             ).HelpTooltip = Utils.Localization.T._("Auto-rotate pages automatically – clockwise or counterclockwise. The program will automatically detect the best page orientation for each document and rotate it to landscape or portrait");
                         break;
                     case "ColorMode":
-                        lst.AddListBox(group, "Print", "ColorMode", Utils.Localization.T._("Color mode"), from.GetInt("Print", "ColorMode", -1), -1, Utils.LocalizedEnums.NamesOf(Utils.LocalizedEnums.GetNameOf_PrinterColorMode)
+                        lst.AddListBox(group, "Print", "ColorMode", Utils.Localization.T._("Color mode"), from.GetInt("Print", "ColorMode", -1), -1, Utils.LocalizedEnums.NamesOf<PrinterColorMode>(Utils.LocalizedEnums.GetNameOf_PrinterColorMode)
                             ).HelpTooltip = Utils.Localization.T._("Set color or grayscale (black & white) printing. By default, it is set to \"As in printer\"");
                         break;
                     case "ColorModeForPages":
@@ -166,7 +166,7 @@ namespace TaskProcessor.Communicator
                             ).HelpTooltip = Utils.Localization.T._("To set up printing from different color mode, you can select different color modes for different page ranges");
                         break;
                     case "ResolutionID":
-                        lst.AddListBox(group, "Print", "ResolutionID", Utils.Localization.T._("Printer resolution"), from.GetInt("Print", "ResolutionID", -999), -999, Utils.LocalizedEnums.NamesOf(Utils.LocalizedEnums.GetNameOf_PrinterResolution)
+                        lst.AddListBox(group, "Print", "ResolutionID", Utils.Localization.T._("Printer resolution"), from.GetInt("Print", "ResolutionID", -999), -999, Utils.LocalizedEnums.NamesOf<Utils.PrinterResolution>(Utils.LocalizedEnums.GetNameOf_PrinterResolution)
                             ).HelpTooltip = Utils.Localization.T._("Change the print quality by selecting \"High\", \"Medium\", \"Low\", and \"Draft\" resolution modes supported by most printer models. By default, it is set to \"As in printer\"");
                         break;
                     case "ScaleMode":
@@ -239,7 +239,7 @@ namespace TaskProcessor.Communicator
                 canDialogResize = true
             };
             data.AddColumn(Utils.Controls.CustomTable_PickerControl.Data.ColumnType.TextBoxWithMacros, Utils.Localization.T._("Page range"), 32, Utils.MacrosWrapper.Get_PageRange_MacroList(false));
-            data.AddColumn(Utils.Controls.CustomTable_PickerControl.Data.ColumnType.ComboBox, Utils.Localization.T._("Color mode"), -1, null, Utils.LocalizedEnums.NamesOf(Utils.LocalizedEnums.GetNameOf_PrinterColorMode));
+            data.AddColumn(Utils.Controls.CustomTable_PickerControl.Data.ColumnType.ComboBox, Utils.Localization.T._("Color mode"), -1, null, Utils.LocalizedEnums.NamesOf<PrinterColorMode>(Utils.LocalizedEnums.GetNameOf_PrinterColorMode));
 
             var rows = Utils.IniFile_Extender.Get_StringIntPairsList(from, section, name);
             foreach (var r in rows) data.AddRow(new List<string>(2) { r.Item1, r.Item2.ToString() });
@@ -431,7 +431,7 @@ namespace TaskProcessor.Communicator
         public void Set_PrintAttachments_PIL(Utils.Controls.PropertyItemList lst, in Utils.IniFile from)
         {
             var gr_att = Utils.Localization.T._("Attachments");
-            lst.AddListBox(gr_att, "Print", "PrintAttachments", Utils.Localization.T._("Print attachments"), from.GetInt("Print", "PrintAttachments", (int)Utils.PrintAttachments.AfterMainDocument), (int)Utils.PrintAttachments.AfterMainDocument, Utils.LocalizedEnums.NamesOf(Utils.LocalizedEnums.GetNameOf_PrintAttachments)
+            lst.AddListBox(gr_att, "Print", "PrintAttachments", Utils.Localization.T._("Print attachments"), from.GetInt("Print", "PrintAttachments", (int)Utils.PrintAttachments.AfterMainDocument), (int)Utils.PrintAttachments.AfterMainDocument, Utils.LocalizedEnums.NamesOf<PrintAttachments>(Utils.LocalizedEnums.GetNameOf_PrintAttachments)
                 ).HelpTooltip = Utils.Localization.T._("Define how file attachments should be printed: after or before the main document, without the document, or ignored");
             lst.AddBool(gr_att, "Print", "AttachmentsInTheSamePrintJob", Utils.Localization.T._("In the same print job with document"), from.GetBool("Print", "AttachmentsInTheSamePrintJob", false), false
                 ).HelpTooltip = Utils.Localization.T._("Enable this setting if you want the attachments to be included in the same print job with the document. Otherwise, docs and attachments will be processed as separate print jobs");
@@ -568,7 +568,7 @@ namespace TaskProcessor.Communicator
             var coverInTheSamePrintJob = lst.AddBool(gr_sp, "Interface", "CoverInTheSamePrintJob", Utils.Localization.T._("In the same print job with document"), from.GetBool("Interface", "CoverInTheSamePrintJob", false), false
                 );
             coverInTheSamePrintJob.HelpTooltip = Utils.Localization.T._("Print service pages in the same print job as the document. Otherwise, service pages will be processed as separate print jobs");
-            lst.AddListBox(gr_sp, "Print", "CoverPageMode", Utils.Localization.T._("Cover page mode"), from.GetInt("Print", "CoverPageMode", (int)Utils.CoverPageMode.OneCoverForAllCopies), (int)Utils.CoverPageMode.OneCoverForAllCopies, Utils.LocalizedEnums.NamesOf(Utils.LocalizedEnums.GetNameOf_CoverPageMode)
+            lst.AddListBox(gr_sp, "Print", "CoverPageMode", Utils.Localization.T._("Cover page mode"), from.GetInt("Print", "CoverPageMode", (int)Utils.CoverPageMode.OneCoverForAllCopies), (int)Utils.CoverPageMode.OneCoverForAllCopies, Utils.LocalizedEnums.NamesOf<CoverPageMode>(Utils.LocalizedEnums.GetNameOf_CoverPageMode)
                 ).HelpTooltip = Utils.Localization.T._("Insert cover pages either between each document plus all its copies or between each copy");
             Utils.Controls.Tp_DataStructExtender.AddCoverPageTemplate(lst, gr_sp, "Interface", "CoverPageTemplate", Utils.Localization.T._("Cover page template"), from.GetString("Interface", "CoverPageTemplate", defaultCoverPageTemplate), defaultCoverPageTemplate, tpp.EnumCoverPages()?.ToList(), dialogParentWindow, coverPageDesignerBlueTheme: coverPageDesigner_BlueTheme
                 ).HelpTooltip = Utils.Localization.T._("Set a cover page template with various page layouts, or select your file to be used as a cover page");

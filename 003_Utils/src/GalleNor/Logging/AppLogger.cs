@@ -1,4 +1,5 @@
 using System;
+using static System.String;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -62,6 +63,7 @@ namespace Utils
 
         #region Include settings to app settings
 
+        public const string LogDelim                            = ": ";
         public const string en_Verbosity                        = "Verbosity";
         public const string en_ClearEvent                       = "ClearEvent";
         public const string en_SizeLimit                        = "SizeLimit";

@@ -19,6 +19,7 @@ using SharpCompress.Common.SevenZip;
 using SharpCompress.Archives.SevenZip;
 using SharpCompress.Crypto;
 using SharpCompress.Common.Zip;
+using ReaderOptions = SharpCompress.Readers.ReaderOptions;
 
 namespace Utils
 {

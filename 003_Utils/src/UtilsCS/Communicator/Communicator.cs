@@ -149,6 +149,16 @@ namespace TaskProcessor.Communicator
 			return rc;
 		}
 
+		// sends a test e-mail with the SMTP settings (the SMTP settings picker's "Send" button)
+		public RC SendEMail(in Tp_SMTPServerSettings smtp, out List<string> failedAttachments)
+		{
+			var ini = new IniFile();
+			ini.SetString("Query", "Verb", "SendEMail");
+			smtp.Set(ini, "Query");
+			failedAttachments = new List<string>();
+			return SendCommand(ini);
+		}
+
 		static IniFile NewQuery(string verb, string filepath, string archive)
 		{
 			var ini = new IniFile();
