@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -11,10 +12,10 @@ namespace Utils
 	// WPF helpers
 	public static partial class Func
 	{
-		/// <summary>Lets the current dispatcher process its pending (UI) work</summary>
+		/// <summary>Lets the dispatcher of this thread (if it has one) process its pending (UI) work</summary>
 		public static void DoEvents()
 		{
-			Dispatcher.CurrentDispatcher.Invoke(DispatcherPriority.Background, new Action(delegate { }));
+			Dispatcher.FromThread(Thread.CurrentThread)?.Invoke(DispatcherPriority.Background, new Action(delegate { }));
 		}
 
 		/// <summary>First element of the visual tree below parent (depth first) that matches</summary>
