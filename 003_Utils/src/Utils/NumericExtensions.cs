@@ -12,6 +12,11 @@ namespace Utils
 		public static bool IsMulOverflow_UInt(uint a, uint b) => (ulong)a * b > uint.MaxValue;
 
 		public static int Clamp(this int v, int min, int max) => v < min ? min : v > max ? max : v;
+		public static byte Clamp8Bit(this int v) => (byte)(v < 0 ? 0 : v > 0xFF ? 0xFF : v);
+		public static ushort Clamp16Bit(this int v) => (ushort)(v < 0 ? 0 : v > 0xFFFF ? 0xFFFF : v);
+
+		/// <summary>A sample of <paramref name="bits"/> bits brought to 8 bits (max stays max)</summary>
+		public static byte SmartClamp8Bit(this uint v, int bits) => bits >= 8 ? (byte)(v >> (bits - 8)) : (byte)(v * 0xFF / ((1u << bits) - 1));
 	}
 
 	/// <summary>CRC-32 (as zip/zlib) and Adler-32 checksums</summary>

@@ -216,7 +216,7 @@ namespace Utils
             #pragma warning disable
                 string GetListItemValues(List<string> values_source)
                 {
-                    if (IsNullOrEmpty(values_source))
+                    if (values_source.IsNullOrEmpty())
                         return "<Empty>";
                     var cnvrt = new List<string>();
                     foreach (var pair in values_source)
@@ -288,7 +288,7 @@ namespace Utils
             sb.Append($"Installed printers:{LogDelim}\n");
 
             if (!PrinterWrapper.TryEnumPrinters(NativeMethods.PrinterEnumFlags.PRINTER_ENUM_LOCAL | NativeMethods.PrinterEnumFlags.PRINTER_ENUM_CONNECTIONS, 4, out var prn_infos, out _)
-            ||  IsNullOrEmpty(prn_infos))
+            ||  prn_infos.IsNullOrEmpty())
             {
                 sb.Append("<<Span Background=\"Red\" Foreground=\"White\">>There are no printer(s) installed<</Span>>\n");
                 return;
