@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using FCTaskProc;
 using Utils;
 using static Utils.Archive;
-using Utils.Atomic;
 using TaskProcessor.Communicator;
 
 namespace TaskLauncher

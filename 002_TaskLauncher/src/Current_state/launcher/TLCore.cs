@@ -5,7 +5,6 @@ using Utils;
 using Utils.Gfx;
 using FCTaskProc;
 using TaskProcessor.Communicator;
-using TaskProcessor.TaskExceptions;
 
 namespace TaskLauncher
 {

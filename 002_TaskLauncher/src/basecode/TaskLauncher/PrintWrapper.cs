@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using Utils;
 using static TaskLauncher.TaskProcessor.Communicator.Tp_Data_Extensions;
-using static TaskProcessor.Communicator.Tp_Data_Extensions;
 
 namespace TaskLauncher
 {

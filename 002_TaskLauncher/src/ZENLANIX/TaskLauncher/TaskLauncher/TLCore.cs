@@ -9,11 +9,9 @@ using Utils;
 
 using FCTaskProc;
 
-using ExtToolsCommon;
 
 using TaskProcessor.Communicator;
 
-using ConvertFileWrapper;
 
 namespace TaskLauncher
 {

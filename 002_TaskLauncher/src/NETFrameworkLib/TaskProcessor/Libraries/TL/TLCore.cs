@@ -1,7 +1,6 @@
 using Utils;
 using System;
 using TaskProcessor.Communicator;
-using FCUtils;
 using System.IO;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -12,7 +11,6 @@ using System.Globalization;
 using System.Text;
 using FCTaskProc;
 using ITaskProc = FCTaskProc.ITaskProc;
-using IPrintProc = FCTaskProc.IPrintProc;
 using TaskProcessor;
 
 namespace TaskLauncher

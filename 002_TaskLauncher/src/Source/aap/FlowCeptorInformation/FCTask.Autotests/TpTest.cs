@@ -1,4 +1,3 @@
-using FCTask.Communicator;
 using static FCTaskProc.ITaskProc;
 using Utils;
 using System;
