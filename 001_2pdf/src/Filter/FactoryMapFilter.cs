@@ -26,6 +26,16 @@ namespace System.Filter {
 		{
 			return 0;
 		}
+		public enum Type {
+			Reponse
+		}
+		public Type Action;
+		public abstract RC AddOperSettings(int operId, IniFile ini);
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public bool Accepted()
+		{
+			return true;
+		}
 		static FactoryMapFilter()
 		{
 			pdf.Pages.ConfigWorkerPage.CalcAttr();

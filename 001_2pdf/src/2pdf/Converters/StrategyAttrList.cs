@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using ResurrectionState = Utils.FuzzyComparison.Condition;
 
 namespace System.Lists {
 	public partial class StrategyAttrList {

@@ -3,7 +3,7 @@ using pdf.Pages;
 using pdf.Strategies;
 
 namespace System.Shared {
-	internal class ConsumerBroadcaster : pdf.Strategies.SchemaConnectionStrategy {
+	internal class ConsumerBroadcaster() : pdf.Strategies.SchemaConnectionStrategy(null, 0, 0, false, false) {
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal bool PopProxy(out Utils.UserResourceShareMode ident, out Utils.UserResourceShareMode secondary, out bool serv, Utils.UserResourceShareMode reg2, Utils.UserResourceShareMode selection3, out string visitor4) {
 			ident = default(Utils.UserResourceShareMode);

@@ -46,7 +46,7 @@ namespace pdf.Resolver
 
         internal StructWorkerPage _Value;
 
-        internal WPFConsoleApp writer;
+        internal WPFConsole writer;
 
         internal readonly IssuerUtilsAuth _Worker;
 
@@ -153,13 +153,13 @@ namespace pdf.Resolver
         [MethodImpl(MethodImplOptions.NoInlining)]
         private RC PopTokenizer(string res, ScriptItem pred, StringBuilder role)
         {
-            return null;
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private RC PrintTokenizer(string item, ScriptItem reg, StringBuilder res)
         {
-            return null;
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -171,31 +171,31 @@ namespace pdf.Resolver
         [MethodImpl(MethodImplOptions.NoInlining)]
         public RC FindTokenizer(string[] info)
         {
-            return null;
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private RC ManageTokenizer(string[] value)
         {
-            return null;
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private RC RunTokenizer(string[] reference)
         {
-            return null;
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private RC StartTokenizer(string[] instance, int column_second, int c)
         {
-            return null;
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private RC ConcatTokenizer(string reference, string archive, int state, int counter2max, int col3start)
         {
-            return null;
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -219,7 +219,7 @@ namespace pdf.Resolver
         [MethodImpl(MethodImplOptions.NoInlining)]
         private RC InvokeTokenizer(string asset)
         {
-            return null;
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -267,7 +267,7 @@ namespace pdf.Resolver
         [MethodImpl(MethodImplOptions.NoInlining)]
         private RC DestroyTokenizer()
         {
-            return null;
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -312,14 +312,14 @@ namespace pdf.Resolver
         private RC WriteTokenizer(string def, out List<Broadcaster> ivk)
         {
             ivk = null;
-            return null;
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected internal virtual RC VerifyMock(FileSource spec, string token, FileType helper, out IniFile map2, IniFile info3 = null)
         {
             map2 = null;
-            return null;
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -378,7 +378,7 @@ namespace pdf.Resolver
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static RC CloneTokenizer(string item)
         {
-            return null;
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -570,7 +570,7 @@ namespace pdf.Resolver
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal RC SetupAttr(bool succeed, IEnumerable<Broadcaster> flist, Tp_PostProcessFilesAction ppfa) { return null; }
+            internal RC SetupAttr(bool succeed, IEnumerable<Broadcaster> flist, Tp_PostProcessFilesAction ppfa) { return 0; }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void MapAttr(string logFilepath, List<Broadcaster> filesList_InMemory)

@@ -9,6 +9,13 @@ namespace Utils
 	{
 		public string name;
 		public List<string> @params = new List<string> ();
+		public bool Accept;
+		public bool AllowStream;
+
+		public bool AllowStreaming ()
+		{
+			return AllowStream;
+		}
 	}
 
 	// Игнорируем регистр букв в именах команд и параметрах!

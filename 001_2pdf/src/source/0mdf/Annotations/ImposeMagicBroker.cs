@@ -1,7 +1,7 @@
 namespace System.Containers
 {
 
-    public class ListProxyContainer : pdf.Strategies.SchemaConnectionStrategy
+    public class ListProxyContainer() : pdf.Strategies.SchemaConnectionStrategy(null, 0, 0, false, false)
     {
 
         [Runtime.CompilerServices.MethodImpl(Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -1,0 +1,4 @@
+namespace pdf.Strategies {
+	public enum ReceiveErrorHandling {
+	}
+}
