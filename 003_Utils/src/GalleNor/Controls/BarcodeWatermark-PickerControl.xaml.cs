@@ -8,10 +8,10 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Utils.IO;
 using Utils.Localization;
 using Utils.Gfx;
 using TaskProcessor.Communicator;
+using BarcodeFormat = ZXing.BarcodeFormat;
 using static Utils.NativeMethods;
 using static Utils.Gfx.GfxExtensions;
 
@@ -252,7 +252,7 @@ namespace Utils.Controls {
 				IsEnabled = false;
 				try {
 					RC rc = CreateBarcodeAsPngFile(out string imageFilepath, out string detailedInfo, data);
-					if(rc == RC.OK) {
+					if(rc == RC.Ok) {
 						BitmapImage bmp = Func.BitmapImageFromFile(imageFilepath);
 						Preview_img.MaxWidth = PreviewColumnUsefulWidth();
 						Preview_img.MaxHeight = PreviewColumnUsefulHeight();
@@ -312,7 +312,7 @@ namespace Utils.Controls {
 				tpc.existingFileActions = backupEfa;
 				tpc.EditOperSettings = backupIni;
 
-				if(rc != RC.OK) {
+				if(rc != RC.Ok) {
 					try {
 						using(MemoryStream ms = new MemoryStream(tpc.MemoryLogAsString().ToUtf8ByteArray())) {
 							string detailedInfo = "";

@@ -10,7 +10,7 @@ using Utils.Localization;
 
 namespace Utils.Controls
 {
-	public static class Tp_DataStructExtender
+	public static partial class Tp_DataStructExtender
 	{
 		static public List<Tuple<string, int>> Dict2IniUIList(Dictionary<int, string> from, int? exclude)
 		{
@@ -90,7 +90,7 @@ namespace Utils.Controls
 					case FitMode.FitHeight: locName = T._("Fit height"); break;
 					case FitMode.FillInSize: locName = T._("Fill in rectangle"); break;
 					case FitMode.None_or_Stretch: names.Add(new Tuple<string,int>("---", -2)); locName = T._("Stretch (does not keep proportions)"); break;
-					default: Debug.Assert(false); break;
+					default: System.Diagnostics.Debug.Assert(false); break;
 				}
 				names.Add(new Tuple<string, int>(locName, (int) i));
 			}
@@ -157,7 +157,7 @@ namespace Utils.Controls
 					new Tuple<string, int>(T._("Username and SSH private key file"), 2) };
 			lst.AddListBox(groupName, section, "Authentication", T._("SFTP authentication"), (int) ftp.authentication, null, names);
 
-			lst.AddFilePicker(groupName, section, "KeyFile", T._("SFTP SSH Key filepath"), ftp.keyFile);
+			lst.AddFilePicker(groupName, section, "KeyFile", T._("SFTP SSH Key filepath"), ftp.keyFile, null, null);
 			lst.AddPasswordEdit(groupName, section, "KeyFilePassword", T._("SFTP Key file password"), ftp.keyFilePassword, null);
 
 			names = new List<Tuple<string, int>> { new Tuple<string, int>(T._("None"), 0), new Tuple<string, int>(T._("Implicit (port 990)"), 1), new Tuple<string, int>(T._("Explicit"), 2) };
@@ -190,7 +190,7 @@ namespace Utils.Controls
 			lst.AddListBox(groupName, section, "SslMode", T._("TLS/SSL mode"), (int) ims.sslMode, null, names);
 
 			lst.AddString(groupName, section, "Server", T._("Incoming server"), ims.server, null);
-			var names2 = new List<Tuple<string, int>> { new Tuple<string, int>(T._("Username and password"), 4), new Tuple<string, int>(T._("OAuth20"), (int)TaskProcessor.Communicator.Tp_IncomingEMailSettings.Authentication.OAuth20) };
+			var names2 = new List<Tuple<string, int>> { new Tuple<string, int>(T._("Username and password"), 4), new Tuple<string, int>(T._("OAuth20"), (int)TaskProcessor.Communicator.Authentication.OAuth20) };
 			lst.AddListBox(groupName, section, "Authentication", T._("Authentication"), (int) ims.authentication, null, names2);
 			lst.AddString(groupName, section, "UserName", T._("User name"), ims.userName, null);
 			lst.AddPasswordEdit(groupName, section, "Password", T._("Password"), ims.password, null);
@@ -229,7 +229,7 @@ namespace Utils.Controls
 		{
 			int def_Timeout = 1;
 			lst.AddString(groupName, section, "Server", T._("SMTP server"), smtp.server, null);
-			var names = new List<Tuple<string, int>> { new Tuple<string, int>(T._("None"), -1), new Tuple<string, int>(T._("Username and password"), 4), new Tuple<string, int>(T._("OAuth20"), (int)TaskProcessor.Communicator.Tp_SMTPServerSettings.SaslMechanism.OAuth20) };
+			var names = new List<Tuple<string, int>> { new Tuple<string, int>(T._("None"), -1), new Tuple<string, int>(T._("Username and password"), 4), new Tuple<string, int>(T._("OAuth20"), (int)TaskProcessor.Communicator.Authentication.OAuth20) };
 			lst.AddListBox(groupName, section, "Authentication", T._("Authentication"), (int)smtp.authentication, null, names);
 
 			lst.AddInt(groupName, section, "Port", T._("Port"), smtp.port, null);
@@ -257,7 +257,7 @@ namespace Utils.Controls
 			BoolItem bi = lst.AddBool(groupName, section, "Enabled".CapitalizeFirstLetter(), T._("Enabled"), plb.enabled, false);
 			bi.HelpTooltip = T._("Printer load balancing distributes the printing workload among two or more printers. When enabled, it automatically sends documents to the least busy printer. For systems with multiple printers, this feature efficiently manages sending print jobs across available devices. The system prioritizes printers as follows:\n\n• The least loaded printer\n• If printer load is equal, then each least loaded printer is chosen in turn sequentially \n\nTo apply printer load balancing, enable this feature and select a range of printers in the printer selection box on the program's main window.");
 			ItemBase f_algorithm = lst.AddListBox(groupName, section, "Algorithm".CapitalizeFirstLetter(), T._("Algorithm"), (int)plb.algorithm, (int)Tp_PrinterLoadBalancing.Algorithm.LeastLoadedPrinter,
-				new List<Tuple<string, int>> { new Tuple<string, int>("Sequential printing (Round robin)", (int)Tp_PrinterLoadBalancing.Algorithm.SequentialPrinting), new Tuple<string, int>("Least loaded printer", (int)Tp_PrinterLoadBalancing.Algorithm.LeastLoadedPrinter) });
+				new List<Tuple<string, int>> { new Tuple<string, int>("Sequential printing (Round robin)", (int)Tp_PrinterLoadBalancing.Algorithm.RoundRobin), new Tuple<string, int>("Least loaded printer", (int)Tp_PrinterLoadBalancing.Algorithm.LeastLoadedPrinter) });
 			f_algorithm.HelpTooltip = T._("Select the algorithm of \"Printer load balancing\" – how the printer will be selected: \"Round robin\", \"Least loaded printer\"");
 			bi.AddDependencyItem(f_algorithm);
 
@@ -329,7 +329,7 @@ namespace Utils.Controls
 		#region Cover page templates
 		/// <param name="parentWindow">Needed for dialog owner</param>
 		public static SelfModifyingListTextItem AddCoverPageTemplate(this PropertyItemList lst, string groupName, string section, string name, string displayName, string selectedValue, string defaultValue,
-			List<string> choices, Window parentWindow, string designerName, bool coverPageDesigner_BlueTheme)
+			List<string> choices, Window parentWindow, string designerName = null, bool coverPageDesignerBlueTheme = false)
 		{
 			return lst.AddSelfModifyingListBox(groupName, section, name, displayName,
 				lti =>
@@ -379,7 +379,7 @@ namespace Utils.Controls
 						case "cpd":
 							{
 								string filepath;
-								if (coverPageDesigner_BlueTheme)
+								if (coverPageDesignerBlueTheme)
 								{
 									var cpb = new Utils.Net.CoverPageDesignerBlueTheme(null, null) { Owner = parentWindow };
 									cpb.ShowDialog();

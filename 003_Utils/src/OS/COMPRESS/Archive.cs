@@ -19,6 +19,7 @@ using SharpCompress.Common.SevenZip;
 using SharpCompress.Archives.SevenZip;
 using SharpCompress.Crypto;
 using SharpCompress.Common.Zip;
+using ReaderOptions = SharpCompress.Readers.ReaderOptions;
 
 namespace Utils
 {
@@ -288,7 +289,7 @@ namespace Utils
                             switch (efp.efm)
                             {
                                 case ExistingFileMode.Skip:
-                                case ExistingFileMode.MakeFilenameUnique:
+                                case ExistingFileMode.CreateNewFile:
                                     if (FSExtensions.FileExists(resultFilepath2)) // such a file already exists => skip it
                                     {
                                         if (efp.efm == ExistingFileMode.Skip)

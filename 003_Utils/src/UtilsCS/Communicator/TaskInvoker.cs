@@ -4,13 +4,14 @@ using System.Linq;
 using System.Globalization;
 using System.Collections.Generic;
 using Utils;
+using Gfx = Utils.Gfx;
 using Utils.Controls;
 using static Utils.Controls.Tp_DataStructExtender;
-using static Utils.Localization;
+using Utils.Localization;
 
 namespace TaskProcessor.Communicator
 {
-	public class TaskInvoker : Communicator
+	public partial class TaskInvoker : Communicator
 	{
         #region Properties
 
@@ -33,7 +34,7 @@ namespace TaskProcessor.Communicator
 		internal List<string> extractIncludeMask = new List<string> { "*.*" };
 		internal List<string> extractExcludeMask;
 		public SortAttachments sortAttachments = SortAttachments.Name;
-		public UnknownAttachmentAction unknownAttachmentAction = UnknownAttachmentAction.SkipFile;
+		public UnknownAttachmentAction unknownAttachmentAction = UnknownAttachmentAction.Ignore;
 		public string placeholderPath = "Filename";
 		public List<string> insertPlaceholderInsteadOfAttachmentByMask;
 		public Tp_CopyAttachmentsByMask copyAttachmentsByMask = new Tp_CopyAttachmentsByMask();
@@ -375,8 +376,8 @@ namespace TaskProcessor.Communicator
 				{
 					needApp = appStatus.Item1;
 					rc = appStatus.Item2 == AppStatus.WrongVersion ?
-						RC.AppVersionNotSupported :
-						RC.AppNotFound;
+						RC.UnsupportedAppVersion :
+						RC.ApplicationIsNotInstalled;
 
 					break;
 				}
@@ -1373,7 +1374,7 @@ namespace TaskProcessor.Communicator
             subfolderExcludeMasks = ini.GetStringList(section, "SubfolderExcludeMasks", null);
             convertAttachments = (TreatAttachments)ini.GetInt(section, "ConvertAttachments", (int)TreatAttachments.Separate);
             grayscale = ini.GetBool(section, "Grayscale", false);
-            existingFileActions = (ExistingFileMode)ini.GetInt(section, "ExistingFileActions", (int)ExistingFileMode.Create);
+            existingFileActions = (ExistingFileMode)ini.GetInt(section, "ExistingFileActions", (int)ExistingFileMode.CreateNewFile);
             saveMetadata = ini
                 .GetIntList(section, "SaveMetadata")
                 ?.Cast<MetadataType>()
@@ -1625,14 +1626,14 @@ namespace TaskProcessor.Communicator
 			sortAttachments = (SortAttachments)ini.GetInt(section, "SortAttachments",         (int)SortAttachments.Name);
 			extractIncludeMask = ini.GetStringList(section, "ExtractIncludeMask", new List<string>{"*.*"});
 			extractExcludeMask = ini.GetStringList(section, "ExtractExcludeMask",         null);
-			unknownAttachmentAction    = (UnknownAttachmentAction)ini.GetInt(section, "UnknownAttachmentAction",     (int)UnknownAttachmentAction.SkipFile);
+			unknownAttachmentAction    = (UnknownAttachmentAction)ini.GetInt(section, "UnknownAttachmentAction",     (int)UnknownAttachmentAction.Ignore);
 			placeholderPath            = ini.GetString(section, "PlaceholderPath", "Filename");
 			insertPlaceholderInsteadOfAttachmentByMask = ini.GetStringList("Attachments", "insertPlaceholderInsteadOfAttachmentByMask", null);
 			copyAttachmentsByMask.Get(ini, "Attachments");
 
 			killHangingProcesses = ini.GetBool(section, "KillHangingProcesses", true);
 			useInternalEnginesWheneverPossible = ini.GetBool(section, "UseInternalEnginesWheneverPossible", false);
-			unresolvedMacros = (WhatToDoWithUnresolvedMacros)ini.GetInt(section, "UnresolvedMacros", (int)WhatToDoWithUnresolvedMacros.ContinueProcessing);
+			unresolvedMacros = (WhatToDoWithUnresolvedMacros)ini.GetInt(section, "UnresolvedMacros", (int)WhatToDoWithUnresolvedMacros.LeaveTheMacroName);
 		}
 
 

@@ -17,38 +17,6 @@ namespace TaskLauncher
 {
   partial class TLCore
   {
-    internal const string AppName = "TaskLauncher";
-
-    internal DateTime tm2;
-    internal DateTime tm3;
-    internal TPLog log;
-    internal CTaskProc tpImpl;
-    internal IntPtr thisHWND;
-    internal IntPtr ownerHWND;
-    internal bool terminating;
-    internal ITLApp tlapp;
-    internal ConsoleBase con;
-
-#region From config
-    internal string tempFolderPath;
-    private long leaksLimit;
-    private int restartAfterJobs;
-
-    internal bool IsStandalone
-    {
-      get;
-      set;
-    }
-#endregion From config
-
-    internal long processMemory0;
-
-#region Start state
-
-    internal DateTime tm1;
-    internal Utils.AppsInfo appInfo;
-#endregion
-
     [HandleProcessCorruptedStateExceptions]
     [System.Security.SecurityCritical]
     private void UnhandledException_Handler(Object sender, UnhandledExceptionEventArgs args)
@@ -58,7 +26,7 @@ namespace TaskLauncher
         var logRec = log.RedirectOutputTo(
           log.NewRec_Fatal("TL.An unhandled exception occurred. TaskLauncher crashed"));
 
-        log.TryAppendFromTPHelperLog(RC.S_FALSE, true, "TP Crash log:");
+        log.TryAppendFromTPHelperLog(RC.PluginTerminatedUnexpectedly, true, "TP Crash log:");
 
         var ex = args.ExceptionObject as Exception;
         if (ex != null)
@@ -69,8 +37,8 @@ namespace TaskLauncher
         if (!IsStandalone)
         {
           var answer = new IniFile();
-          answer.SetInt("Result", "Retcode", (int)RC.E_FAIL);
-          SendResultToOwner(answer.ToString(), RC.E_FAIL, true);
+          answer.SetInt("Result", "Retcode", (int)RC.PluginTerminatedUnexpectedly);
+          SendResultToOwner(answer.ToString(), RC.PluginTerminatedUnexpectedly, true);
         }
         if (tpImpl != null)
           tpImpl.Release();
@@ -115,7 +83,7 @@ namespace TaskLauncher
 
     private RC RunJob(string job, out string p_errorDetails)
     {
-      var retcode = RC.E_UNEXPECTED;
+      var retcode = RC.UndefinedError;
       string errorDetails = "";
       string retmsg = "";
       string debugMsg = "";
@@ -128,7 +96,7 @@ namespace TaskLauncher
       catch (Exception ex)
       {
         errorDetails += "\n" + ex;
-        retcode = RC.E_UNEXPECTED;
+        retcode = RC.UndefinedError;
       }
       finally
       {
@@ -144,7 +112,7 @@ namespace TaskLauncher
               answ.SetBlob("Result", "DebugMsg", debugMsg.ToUtf16ByteArray());
             retmsg = answ.ToString();
           }
-          else if ((retcode != RC.OK) && !errorDetails.IsNullOrEmpty())
+          else if ((retcode != RC.Ok) && !errorDetails.IsNullOrEmpty())
           {
             var answ = IniFile.FromString(retmsg) ?? new IniFile();
             if (answ.EntryExists("Result", "ErrorDetails"))
@@ -216,7 +184,7 @@ namespace TaskLauncher
             cbdata.SetFloat("Callback", "Pos", 0);
             break;
         }
-        SendResultToOwner(cbdata.ToString(), RC.PROGRESS, false);
+        SendResultToOwner(cbdata.ToString(), RC.NoErr_CallbackData, false);
       }
       return (!terminating);
     }
@@ -249,7 +217,7 @@ namespace TaskLauncher
           }
           else
             log.HelperLogPath = ini?.GetString("Settings", "LogFilePath_TP", "");
-          log.VerbosityLevel = ini?.GetEnum<IXLogger.Verbosity>("Settings", "LogVerbosity", IXLogger.Verbosity.Default) ?? IXLogger.Verbosity.Warning;
+          log.VerbosityLevel = ini?.GetEnum<IXLogger.Verbosity>("Settings", "LogVerbosity", IXLogger.Verbosity.Verbose) ?? IXLogger.Verbosity.Laconic;
 
           gs = new ITaskProc.CGlobalSettings()
           {
@@ -280,8 +248,8 @@ namespace TaskLauncher
           // готовим
           state = "Init() CTaskProc";
           tpImpl.Init(gs);
-          tpImpl.LoadingSettings.SetValue("PCL.GhostPCLPath", appInfo.GetAppInfo(AppId.GHOST_PCL)?.exePath);
-          tpImpl.LoadingSettings.SetValue("XPS.GhostXPSPath", appInfo.GetAppInfo(AppId.GHOST_XPS)?.exePath);
+          tpImpl.LoadingSettings.SetValue("PCL.GhostPCLPath", appInfo.GetAppInfo(AppId.GhostPCL)?.exePath);
+          tpImpl.LoadingSettings.SetValue("XPS.GhostXPSPath", appInfo.GetAppInfo(AppId.GhostXPS)?.exePath);
 
           // получим настройки инициализации
           state = "Get settings part2";
@@ -300,7 +268,7 @@ namespace TaskLauncher
           else
             tpImpl.LoadingSettings.SetValue("CAD.FontsFolders", null);
           tpImpl.LoadingSettings.SetValue("CAD.IVHelperPath", LongPath.Combine(AppContext.BaseDirectory, "IVHelper.exe"));
-          tpImpl.LoadingSettings.SetValue("KOMPAS.ExecutablePath", appInfo.GetAppInfo(AppId.KOMPAS_AUTOMATON)?.exePath);
+          tpImpl.LoadingSettings.SetValue("KOMPAS.ExecutablePath", appInfo.GetAppInfo(AppId.KOMPAS)?.exePath);
           tpImpl.LoadingSettings.SetValue("CAD.DRHelperPath", LongPath.Combine(AppContext.BaseDirectory, "DRHelper.exe"));
           state = "PostSetup";
           tlapp.SetBuildInfoText($"Config: {Win32.GetAssemblyTargetFramework()} {(IntPtr.Size == 8 ? "x64" : "x32")}, " +
@@ -334,14 +302,14 @@ namespace TaskLauncher
             if (!log.Setup(out devnull, out logPath))
             {
               errorDetails += txt;
-              return RC.E_CANT_CREATE_LOGFILE;
+              return RC.CantCreateLogFile;
             }
           }
 
           log.Trace(string.Concat("TL.Started=", tm1.ToString(@"yyyy-MM-dd HH:mm:ss.fff"),
             "\nTL.ctor-exit=", tm2.ToString(@"yyyy-MM-dd HH:mm:ss.fff"), "\nTL.SendMsg=", tm3.ToString(@"yyyy-MM-dd HH:mm:ss.fff")));
 
-          log.TryAppendFromTPHelperLog(RC.OK, true, "TL.TaskProc initialized! ");
+          log.TryAppendFromTPHelperLog(RC.Ok, true, "TL.TaskProc initialized! ");
         }
         catch (Exception ex)
         {
@@ -350,10 +318,10 @@ namespace TaskLauncher
               "\nTL.ctor-exit=" + tm2.ToString(@"yyyy-MM-dd HH:mm:ss.fff") +
               "\nTL.SendMsg=" + tm3.ToString(@"yyyy-MM-dd HH:mm:ss.fff");
           con.Error(errorDetails + "\n");
-          return RC.E_FAIL;
+          return RC.TaskProcInitFailed;
         }
       }
-      return RC.OK;
+      return RC.Ok;
     }
 
     private int InchToHundredthsOfInchI(decimal inches) => (int)(100 * inches + 0.5m);

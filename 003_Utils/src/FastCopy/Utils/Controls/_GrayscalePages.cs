@@ -18,11 +18,11 @@ namespace Utils.Controls {
 
 		public bool Grayscale {
 			get { return grayscaleData.pixelType != PixelType.MONO; }
-			set { grayscaleData.pixelType = (PixelType) (value ? PixelType.GRAYX8 : PixelType.MONO); }
+			set { grayscaleData.pixelType = (PixelType) (value ? PixelType.GRAY_8 : PixelType.MONO); }
 		}
 		public bool Mono {
 			get { return grayscaleData.pixelType == PixelType.MONO; }
-			set { grayscaleData.pixelType = (PixelType) (value ? PixelType.MONO : PixelType.GRAYX8); }
+			set { grayscaleData.pixelType = (PixelType) (value ? PixelType.MONO : PixelType.GRAY_8); }
 		}
 
 		public bool Dithering {
@@ -69,7 +69,7 @@ namespace Utils.Controls {
 			}
 		}
 
-		public override string Title => "".T("Page range:") + " " + (grayscaleData.pageRange.IsNullOrEmpty() ? "".T("All") : grayscaleData.pageRange);
+		public override string Title => T._("Page range:") + " " + (grayscaleData.pageRange.IsNullOrEmpty() ? T._("All") : grayscaleData.pageRange);
 		public override bool    IsDefault => defaultGrayscaleData?.Equals(grayscaleData) ?? true;
 
 		public override Tp_Base TpObj => grayscaleData;
