@@ -17,7 +17,7 @@ namespace TaskLauncher
 			{
 				filesList = null;
 
-				RC ret = RC.UnxError;
+				RC ret = RC.UndefinedError;
 
 				try
 				{
@@ -25,31 +25,30 @@ namespace TaskLauncher
 
 					switch (srcf)
 					{
-						case FileType.eftPDF:
+						case FileType.Pdf:
 							{
 								var iniHelperID = tlc.tpImpl.LoadingSettings.GetValue("PDF.ExtractAttachmentsHelperId");
 								if (iniHelperID is ITaskProc.EHelperID idValue) helperID = idValue;
 								else helperID = ITaskProc.EHelperID.ExtractAttachmentsPDFct2;
 							}
 							break;
-						case FileType.eftMSG_OUTLOOK:
-						case FileType.eftMSG_SMALLSOFT:
-						case FileType.eftRFC_EML:
+						case FileType.Msg:
+						case FileType.Eml:
 							{
 								var iniHelperID = tlc.tpImpl.LoadingSettings.GetValue("MsgExtractAttachmentsHelperId");
 								if (iniHelperID is ITaskProc.EHelperID idValue) helperID = idValue;
 								else helperID = ITaskProc.EHelperID.ExtractAttachmentsMSG;
 							}
 							break;
-						case FileType.eftZIP:
-						case FileType.eftRAR:
+						case FileType.Zip:
+						case FileType.Rar:
 							helperID = ITaskProc.EHelperID.ExtractFromArchive;
 							break;
-						case FileType.eftCAD_DWG:
+						case FileType.Dwg:
 							helperID = ITaskProc.EHelperID.ExtractPDFMetaData;
 							break;
 						default:
-							return RC.FileUnsupportedType;
+							return RC.FileFormatNotSupported;
 					}
 
 					var dataExchange = new ITaskProc.Extract_DataExchange(null)
@@ -94,7 +93,7 @@ namespace TaskLauncher
 				catch (Exception ex)
 				{
 					log.Error(string.Format("Extract error: \"{0}\"\n", ex));
-					ret = RC.PdfAttachmentExtractionFailed;
+					ret = RC.ExtractEmbeddedFileListError;
 				}
 				return ret;
 			}

@@ -4,7 +4,6 @@ using System.Windows;
 
 using Utils;
 using System.Drawing;
-using GalleNor.Converters;
 
 using System.Xml.Serialization;
 
@@ -15,7 +14,7 @@ namespace TaskProcessor.Communicator
         #region ====== implementation ====
         public bool enabled;
         public string   pageRange = "all";
-        public PageRangeSelection pageRangeSelection = PageRangeSelection.AllPages;
+        public PageRangeSelection pageRangeSelection = PageRangeSelection.All;
         public Position horPos = Position.super;
         public Position verPos = Position.super;
 
@@ -76,7 +75,7 @@ namespace TaskProcessor.Communicator
         /// This should be overridden to load additional settings
         /// Make sure to call to Tp_Base.Get in your override
         /// </summary>
-        public override void Get(IniFile ini, string section, string name)
+        public override void Get(IniFile ini, string section, string name = "")
         {
             base.Get(ini, section, name);
 
@@ -86,12 +85,12 @@ namespace TaskProcessor.Communicator
             backgroundColor = ini.GetUInt(section, "BackgroundColor", defBackgroundColor);
             rotationAngle = ini.GetInt(section, "RotationAngle");
             rotationClockwise = ini.GetBool(section, "RotationClockwise", true);
-            horPos = (Position)ini.GetInt(section, "HorPos", (int)Position.central);
-            verPos = (Position)ini.GetInt(section, "VerPos", (int)Position.central);
+            horPos = (Position)ini.GetInt(section, "HorPos", (int)Position.center);
+            verPos = (Position)ini.GetInt(section, "VerPos", (int)Position.center);
             horOffset = ini.GetFloat(section, "HorOffset");
             verOffset = ini.GetFloat(section, "VerOffset");
             boxWidth = ini.GetFloat(section, "Size");
-            units = (Measurement.Unit)ini.GetInt(section, "Units", (int)Measurement.Unit.Points);
+            units = (Measurement.Unit)ini.GetInt(section, "Units", (int)Measurement.Unit.Point_72i);
             zOrderForeground = ini.GetBool(section, "ZOrderForeground", true);
             url = ini.GetString(section, "Url", null);
             setOpacity = ini.GetBool(section, "SetOpacity");
@@ -108,14 +107,14 @@ namespace TaskProcessor.Communicator
         /// This should be overridden to save additional settings
         /// Make sure to call to Tp_Base.Set in your override
         /// </summary>
-        public override void Set(IniFile ini, string section, string name)
+        public override void Set(IniFile ini, string section, string name = "")
         {
             base.Set(ini, section, name);
 
             ini.SetBool(section, "Enabled", enabled);
             ini.SetString(section, "PageRange", pageRange);
             ini.SetInt(section, "PageRangeSelection", (int)pageRangeSelection);
-            ini.SetUInt(section, "BackgroundColor", backgroundColor, "{0:X8}");
+            ini.SetUInt(section, "BackgroundColor", backgroundColor, 0, "{0:X8}");
             ini.SetInt(section, "RotationAngle", rotationAngle);
             ini.SetBool(section, "RotationClockwise", rotationClockwise);
             ini.SetInt(section, "HorPos", (int)horPos);

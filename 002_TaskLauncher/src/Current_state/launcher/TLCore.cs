@@ -11,12 +11,6 @@ namespace TaskLauncher
 {
     internal partial class TLCore
     {
-        internal CTaskProc tpImpl;
-        internal HashSet<ITaskProc.EHelperID> disabledHelpers;
-        internal Dictionary<String, String> additionalExts;
-        internal AppsInfo appInfo;
-		public Boolean enableCustomScripts;
-
         private void SetLoadingSettings(IniFile ini)
         {
             tpImpl.LoadingSettings.SetValue("DOC.UpdateFields", ini.GetBool("LoadingSettings", "DOC.UpdateFields", false));
@@ -51,7 +45,7 @@ namespace TaskLauncher
             tpImpl.LoadingSettings.SetValue("CAD.LoadAsGrayscale", ini.GetBool("LoadingSettings", "CAD.LoadAsGrayscale", false));
             tpImpl.LoadingSettings.SetValue("CAD.CTBFilepath", ini.GetString("LoadingSettings", "CAD.CTBFilepath", null));
 
-            AppsInfo.AppItemInfo eDrawingsInfo = appInfo.GetAppInfo(AppId.ED567);
+            AppsInfo.AppItemInfo eDrawingsInfo = appInfo.GetAppInfo(AppId.EDrawings);
             if (eDrawingsInfo != null && !eDrawingsInfo.fullname.IsNullOrEmpty())
             {
                 String eDrawingsHelperPath = eDrawingsInfo.x64
