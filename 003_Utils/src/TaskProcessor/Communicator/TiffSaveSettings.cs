@@ -115,7 +115,7 @@ namespace TaskProcessor.Communicator
                 Tuple.Create("JPEG; rev 6.0+", 7), Tuple.Create("Packbits", 0x80_05), Tuple.Create("Flate", 8), Tuple.Create("JBIG", 0x87_65)
             };
             lst.AddListBox(g, section, "Compression", T._("Compression"), from.GetInt(section, "Compression", (int)TiffCompression.cmprsAuto), (int)TiffCompression.cmprsAuto, cmpValues);
-            lst.AddLongUpDown(g, section, "JpegQuality", T._("JPEG quality"), from.GetInt(section, "JpegQuality", 85), 85L, 25, 100, 1, unit: "{0}%");
+            lst.AddLongUpDown(g, section, "JpegQuality", T._("JPEG quality"), from.GetInt(section, "JpegQuality", 85), 85L, 25, 100, 1, format: "{0}%");
 
             var chromaSubsampling = new List<Tuple<string, int>>{
                 Tuple.Create("1:1:1 (11:11:11)", 0x11_11_1111),

@@ -34,7 +34,7 @@ namespace TaskProcessor.Communicator
         {
             base.Set_Format_PIL(lst, in from, section, g);
             lst.AddListBox(g, section, "CodePage", T._("Code page"),
-                                from.GetInt(section, "CodePage", 65001), def: 65001,
+                                from.GetInt(section, "CodePage", 65001), 65001,
                                 Tp_DataStructExtender.GetCodepagesList(true));
             lst.AddBool(g, section, "WriteBOM", T._("Write BOM"),
                 from.GetBool(section, "WriteBOM", true), true);

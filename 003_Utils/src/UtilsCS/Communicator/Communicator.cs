@@ -149,6 +149,16 @@ namespace TaskProcessor.Communicator
 			return rc;
 		}
 
+		// sends the message of the SMTP settings through TL's SendEMail verb (e.g. a test message of the SMTP picker)
+		public RC SendEMail(in Tp_SMTPServerSettings smtp, out List<string> failedAttachments)
+		{
+			failedAttachments = new List<string>();
+			var ini = new IniFile();
+			ini.SetString("Query", "Verb", "SendEMail");
+			smtp.Set(ini, "Query");
+			return SendCommand(ini);
+		}
+
 		static IniFile NewQuery(string verb, string filepath, string archive)
 		{
 			var ini = new IniFile();
