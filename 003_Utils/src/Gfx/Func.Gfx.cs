@@ -8,7 +8,7 @@ namespace Utils
 			return System.Windows.Media.Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
 		}
 
-		public static System.Windows.Media.Color ToWpfColor(uint argb) => ToColor(argb);
+		public static System.Windows.Media.Color ToWpfColor(this uint argb) => ToColor(argb);
 
 		public static uint ToUint(this System.Windows.Media.Color color)
 		{
@@ -17,6 +17,6 @@ namespace Utils
 
 		public static System.Windows.Media.SolidColorBrush ToSolidColorBrush(this uint argb) => new System.Windows.Media.SolidColorBrush(ToColor(argb));
 
-		public static System.Drawing.Color ToSystemDrawingColor(uint argb) => System.Drawing.Color.FromArgb((int)argb);
+		public static System.Drawing.Color ToSystemDrawingColor(this uint argb) => System.Drawing.Color.FromArgb((int)argb);
 	}
 }

@@ -149,13 +149,13 @@ namespace TaskProcessor.Communicator
 			return rc;
 		}
 
-		// sends the message of the SMTP settings through TL's SendEMail verb (e.g. a test message of the SMTP picker)
+		// sends a test e-mail with the SMTP settings (the SMTP settings picker's "Send" button)
 		public RC SendEMail(in Tp_SMTPServerSettings smtp, out List<string> failedAttachments)
 		{
-			failedAttachments = new List<string>();
 			var ini = new IniFile();
 			ini.SetString("Query", "Verb", "SendEMail");
 			smtp.Set(ini, "Query");
+			failedAttachments = new List<string>();
 			return SendCommand(ini);
 		}
 
