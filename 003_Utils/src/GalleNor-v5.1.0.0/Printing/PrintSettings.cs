@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using System.ServiceProcess;
 using System.Text;
 using System.Windows;
-using Utils;
 
 namespace TaskProcessor.Communicator
 {
