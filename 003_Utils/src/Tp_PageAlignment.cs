@@ -27,7 +27,7 @@ namespace TaskProcessor.Communicator
       return alignments.Count == 0;
     }
 
-    public static Tp_PageAlignment FromIni(IniFile ini, string section)
+    public static Tp_PageAlignment FromIni(IniFile ini, string section = "PageAlignment")
     {
       var pp = new Tp_PageAlignment();
       pp.Get(ini, section);

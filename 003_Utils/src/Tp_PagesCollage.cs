@@ -42,7 +42,7 @@ namespace TaskProcessor.Communicator
     public int BookletX { get { return bookletBinding == BookletBinding.Top ? 1 : 2; } }
     public int BookletY { get { return bookletBinding == BookletBinding.Top ? 2 : 1; } }
 
-    public static Tp_PagesCollage FromIni(IniFile ini, string section)
+    public static Tp_PagesCollage FromIni(IniFile ini, string section = "PagesCollage")
     {
       var pp = new Tp_PagesCollage();
       pp.Get(ini, section, "");

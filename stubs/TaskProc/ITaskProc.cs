@@ -250,9 +250,36 @@ namespace FCTaskProc
 			public CPerPageAction(object from = null) : base(from) { }
 			public string sPageRange = "all";
 		}
-		public class CPerPageWatermark : CPerPageAction { public CPerPageWatermark(object from = null) : base(from) { } }
-		public class CTextOnPageWatermark : CPerPageWatermark { public CTextOnPageWatermark(CTextOnPageWatermark from = null) : base(from) { } }
-		public class CBarcodeOnPageWatermark : CPerPageWatermark { public CBarcodeOnPageWatermark(CBarcodeOnPageWatermark from = null) : base(from) { } }
+		public class CPerPageWatermark : CPerPageAction
+		{
+			public CPerPageWatermark(object from = null) : base(from) { }
+			public EPageRangeSelection nPageRangeSelection;
+			public EHAlign nHorAlign;
+			public EVAlign nVerAlign;
+			public decimal horOffset, verOffset, boxWidth, imageSizePercent = -1;	// offsets and box width in units
+			public Measurement.Unit units = Measurement.Unit.Percent;
+			public int nRotationAngle, nOpacity = 100;	// degrees, clockwise when bRotationClockwise; percent
+			public bool bRotationClockwise = true, bIgnoreHardMargins, bForeground = true;
+			public uint backgroundColor = 0x00FFFFFF;	// ARGB
+			public string sUrl;
+		}
+		public class CTextOnPageWatermark : CPerPageWatermark
+		{
+			public CTextOnPageWatermark(CTextOnPageWatermark from = null) : base(from) { }
+			public string sTemplate;
+			public Tp_Font font = new Tp_Font();
+			public CPageMargins margins = new CPageMargins(0, 0, 0, 0);
+			public bool bEmbedFont, bTextWrap = true;
+		}
+		public class CBarcodeOnPageWatermark : CPerPageWatermark
+		{
+			public CBarcodeOnPageWatermark(CBarcodeOnPageWatermark from = null) : base(from) { }
+			public string sContents;
+			public int nFormat;	// ZXing.BarcodeFormat
+			public decimal width = 300, height = 300, margin;
+			public Tp_Font font = new Tp_Font();
+			public bool bPureBarcode, bGS1Format;
+		}
 		public class CImageFileOnPageWatermarkBase : CPerPageWatermark
 		{
 			public CImageFileOnPageWatermarkBase(object from = null) : base(from) { }
@@ -347,7 +374,16 @@ namespace FCTaskProc
 		#endregion
 
 		#region printing
-		public class CPagesCollage { public int nHorPagesOnTheSheet = 1, nVerPagesOnTheSheet = 1; }
+		public class CPagesCollage
+		{
+			public int nHorPagesOnTheSheet = 1, nVerPagesOnTheSheet = 1;
+			public bool bStartNextDocOnNewSheet = true, bDrawFrameRect = true, bBookletMode;
+			public decimal horSpace = 0.5M, verSpace = 0.5M;	// percent of the sheet
+			public uint frameRectColor = 0xff000000;	// ARGB
+			public CTextOnPageWatermark textWatermark;
+			public Tp_PagesCollage.PageOrder nPageOrder;
+			public Tp_PagesCollage.BookletBinding nBookletBinding;
+		}
 		public class CPrintSettings : CCopyable
 		{
 			public CPrintSettings(CPrintSettings from = null) : base(from) { }
@@ -368,6 +404,7 @@ namespace FCTaskProc
 			public decimal minColorPixelsQtyPercentThreshold = 0.3m, minColorChannelsDifferencePercentThreshold = 6m;
 			public Dictionary<string, int> TrayIDForPages;
 			public Dictionary<string, EPrinterColorMode> ColorModeForPages = new Dictionary<string, EPrinterColorMode>();
+			public Dictionary<string, Tuple<EHAlign, EVAlign>> AlignForPages;	// page range -> alignment
 			public CPagesCollage PagesCollage = new CPagesCollage();
 			public List<CPerPageWatermark> printInWatermarks;
 		}

@@ -17,7 +17,7 @@ namespace TaskLauncher {
 				return RC.InternalError;
 
 			FileType filetype = default(FileType);
-			fileInfo.GetFileType(filepath, ref filetype, false);
+			fileInfo.GetFileType(filepath, out filetype, false);
 			if(filetype != FileType.Png && filetype != FileType.Tiff && filetype != FileType.Jpeg &&
 			   filetype != FileType.Pdf) {
 				((IXLogger)log).Warning($"Watermark on {filetype} not supported yet");
@@ -133,7 +133,7 @@ namespace TaskLauncher {
 				((wmr.embedImage && !wmr.embeddedImageData.IsNullOrEmpty()) ? ((long)wmr.embeddedImageData.Length).ByteSize2ShortString() : "No"));
 
 			FileType filetype = default(FileType);
-			if(fileInfo.GetFileType(wmr.sImageFilePath, ref filetype, false) != RC.Ok) {
+			if(fileInfo.GetFileType(wmr.sImageFilePath, out filetype, false) != RC.Ok) {
 				((IXLogger)log).Error($"Unknown file type: \"{wmr.sImageFilePath}\"");
 				ClearWatermarkImage(wmr);
 				return false;
@@ -216,7 +216,7 @@ namespace TaskLauncher {
 					return RC.FileNotFound;
 
 				FileType filetype = default(FileType);
-				tlc.fileInfo.GetFileType(filepath, ref filetype, false);
+				tlc.fileInfo.GetFileType(filepath, out filetype, false);
 				if(filetype == FileType.Unknown || (!FilesInfo.IsArchive(filetype) && !FilesInfo.CanHasAttachments(filetype)))
 					return RC.FileFormatNotSupported;
 
@@ -255,7 +255,7 @@ namespace TaskLauncher {
 						extractedFiles = fileInOutDirEntry.extra;
 				}
 				else
-					rc = Archive.ExtractFilesByMaskTo(filepath, strOutFolder, ref extractedFiles, extParams);
+					rc = Archive.ExtractFilesByMaskTo(filepath, strOutFolder, out extractedFiles, extParams);
 
 				if(extractedFiles.IsNullOrEmpty()) {
 					FSExtensions.DeleteFolder(strOutFolder);
@@ -270,7 +270,7 @@ namespace TaskLauncher {
 				RC rc = RC.Ok;
 				FileType filetype = default(FileType);
 
-				tlc.fileInfo.GetFileType(file.path, ref filetype, false);
+				tlc.fileInfo.GetFileType(file.path, out filetype, false);
 
 				if(FilesInfo.CanHasAttachments(filetype)) {
 					List<Archive.Entry> filesList;
@@ -292,10 +292,10 @@ namespace TaskLauncher {
 						if(file.extra == null)
 							file.extra = new List<Archive.Entry>();
 
-						tlc.fileInfo.GetFileType(af.path, ref filetype, false);
+						tlc.fileInfo.GetFileType(af.path, out filetype, false);
 						if(FilesInfo.IsArchive(filetype)) { // and extract archives inside
 							rc = Archive.ExtractFilesByMaskTo(af.path, LongPath.GetDirectoryName(af.path),
-								ref extractedFiles, param);
+								out extractedFiles, param);
 							if(rc != RC.Ok)
 								return rc;
 
@@ -397,7 +397,7 @@ namespace TaskLauncher {
 				if(!inFolders.IsNullOrEmpty()) {
 					string src = strArchive, tmp = "";
 					foreach(var ext in inFolders) {
-						rc = Archive.ExtractFileToTemp(src, ext, tempFolderPath, ref tmp, 
+						rc = Archive.ExtractFileToTemp(src, ext, tempFolderPath, out tmp, 
 							new Archive.ExtractFileParam {
 								srcPwd = archiveSrcPwd
 							});
@@ -418,7 +418,7 @@ namespace TaskLauncher {
 
 				rc = !FilesInfo.IsArchive(strArchive) ?
 					ExtractFile(strArchive, ini.GetString("Query", "Filepath"), tempFolderPath, out filepathInArchive, extractParam) :
-					Archive.ExtractFileToTemp(strArchive, ini.GetString("Query", "Filepath"), tempFolderPath, ref filepathInArchive, extractParam);
+					Archive.ExtractFileToTemp(strArchive, ini.GetString("Query", "Filepath"), tempFolderPath, out filepathInArchive, extractParam);
 
 				if(!filepathInArchive.IsNullOrEmpty())
 					AddToGarbage(LongPath.GetDirectoryName(filepathInArchive));
@@ -454,8 +454,8 @@ namespace TaskLauncher {
 					return RC.Ok;
 				}
 				FileType ft = default(FileType);
-				if(fileInfo.GetFileType(ext, ref ft) != RC.Ok
-				   && fileInfo.GetFileType(filepath, ref ft, true) == RC.Ok) {
+				if(fileInfo.GetFileType(ext, out ft) != RC.Ok
+				   && fileInfo.GetFileType(filepath, out ft, true) == RC.Ok) {
 					string dir = FSExtensions.GetUniqueFolder(tempFolderPath, "defext");
 					AddToGarbage(dir);
 					if(!FSExtensions.CopyFile(filepath, dir = LongPath.Combine(dir, LongPath.GetFileName(filepath) + "." + ft)))

@@ -39,7 +39,7 @@ namespace TaskLauncher
 		private List<string> garbageFolders = null;
 		internal long processMemory0 = 0;
 		private static TLCore _tlc = null;
-		private Utils.WhatToDoWithUnresolvedMacros unresolvedMacros = Utils.WhatToDoWithUnresolvedMacros.Ignore;
+		private Utils.WhatToDoWithUnresolvedMacros unresolvedMacros = Utils.WhatToDoWithUnresolvedMacros.LeaveTheMacroName;
 		internal ConvertFileWrapper _cfw = null;
 		internal ExtractContentWrapper _ecw = null;
 		private FileInfoWrapper _fiwr = null;
@@ -75,7 +75,7 @@ namespace TaskLauncher
 				var _steps = new List<ITaskProc.CDataCallback.CGrain>();
 				_steps.Add(new ITaskProc.CDataCallback.CGrain() {
 					pid = ITaskProc.EProcID.ConvertFile,
-					duration = 1M,
+					duration = 1.0,
 					nActual = 0,
 					nTotal = fileList.Count,
 					bProgressIsValid = true
@@ -99,7 +99,7 @@ namespace TaskLauncher
 					if(!CallbackImpl(ref cd)) {
 						return Utils.RC.Cancel;
 					}
-					fileInfo.GetFileType(fpath, ref ft);
+					fileInfo.GetFileType(fpath, out ft);
 					if(Utils.FilesInfo.IsRaster(ft)) {
 						convertedFileList.Add(new Tp_ConvertedFile {
 							dstFilePath = fpath,
@@ -200,8 +200,8 @@ namespace TaskLauncher
 				if(fpath.IsNullOrEmpty()) {
 					break;
 				}
-				fileInfo.GetFileType(fpath, ref t);
-				if(hi.srcFilesList?.Contains(t) == true) {
+				fileInfo.GetFileType(fpath, out t);
+				if(hi.srcFilesList?.Contains((ITaskProc.EFileType)t) == true) {
 					filesList.Add(new ITaskProc.Combine_DataExchange.InputFileInfo() {
 						filepath = fpath
 					});
@@ -234,7 +234,7 @@ namespace TaskLauncher
 			}
 			if(rc == 0) {
 				con.Ok(" Ok \n");
-				log.TryAppendFromTPHelperLog_IfVerbose(rc);
+				log.TryAppendFromTPHelperLog_IfVerbose(rc, true);
 				ini.Clear();
 				ini.SetInt("Result", "Retcode", (int)rc);
 				ini.SetString("Result", "OutFile", de.saOutFilesList[0].m_sFileName);
@@ -587,8 +587,8 @@ namespace TaskLauncher
 				return;
 			}
 			Utils.FileType ft_src = default, ft_dst = default;
-			fileInfo.GetFileType("A." + from, ref ft_src);
-			fileInfo.GetFileType("A." + to, ref ft_dst);
+			fileInfo.GetFileType("A." + from, out ft_src);
+			fileInfo.GetFileType("A." + to, out ft_dst);
 			if (ft_src == Utils.FileType.Unknown)
 			{
 				con.Error($"Unknown file type \"{from}\"\n");
@@ -622,7 +622,7 @@ namespace TaskLauncher
 				return;
 			}
 			Utils.FileType ft_dst = default;
-			fileInfo.GetFileType("A." + to, ref ft_dst);
+			fileInfo.GetFileType("A." + to, out ft_dst);
 			con.Print($"dst: {ft_dst}\n");
 			if (ft_dst == Utils.FileType.Unknown)
 			{

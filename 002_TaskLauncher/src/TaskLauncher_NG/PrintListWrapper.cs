@@ -115,13 +115,13 @@ namespace TaskLauncher
                         }
                         var printDocumentOnFrontSideInDuplex = (PrintSettings.PrintDocumentOnFrontSideInDuplex)ini.GetInt(
                             "Query", "PrintDocumentOnFrontSideInDuplex", 0);
-                        if (printDocumentOnFrontSideInDuplex != PrintSettings.PrintDocumentOnFrontSideInDuplex.Default)
+                        if (printDocumentOnFrontSideInDuplex != PrintSettings.PrintDocumentOnFrontSideInDuplex.Disabled)
                         { // Apply the settings
-                            if (printDocumentOnFrontSideInDuplex == PrintSettings.PrintDocumentOnFrontSideInDuplex.PrintAll)
+                            if (printDocumentOnFrontSideInDuplex == PrintSettings.PrintDocumentOnFrontSideInDuplex.ForEachCopy)
                             { // Apply
                                 item.bStartPrintingOnFrontSide = true;
                             }
-                            else if ((printDocumentOnFrontSideInDuplex == PrintSettings.PrintDocumentOnFrontSideInDuplex.OnlyWhenCopiesMoreThan1) &&
+                            else if ((printDocumentOnFrontSideInDuplex == PrintSettings.PrintDocumentOnFrontSideInDuplex.ForFirstCopyOnly) &&
                                 (ini.GetInt(section, "Copy", -1) == 1))
                             {
                                 item.bStartPrintingOnFrontSide = true;
@@ -225,9 +225,9 @@ namespace TaskLauncher
                     int nCnt = 0;
                     foreach (var item in pl.itemsList)
                     {
-                        tlc.fileInfo.GetFileType(item.fileMacros["SrcFileName"], ref fileType, false);
+                        tlc.fileInfo.GetFileType(item.fileMacros["SrcFileName"], out fileType, false);
                         String t = $"F_{nCnt++}";
-                        ini.SetString("Result", t, item.sFilePath.GetDirectoryName().Combine(item.fileMacros["SrcFileName"]));
+                        ini.SetString("Result", t, LongPath.Combine(LongPath.GetDirectoryName(item.sFilePath), item.fileMacros["SrcFileName"]));
                         ini.SetInt("Result", t, (int)fileType, 1);
                         ini.SetInt("Result", t, item.nPrintedPages, 2);    // pages
                         ini.SetInt("Result", t, (int)item.printRetcode, 3); // retcode
@@ -374,9 +374,9 @@ namespace TaskLauncher
                     int nCnt = 0;
                     foreach (var item in pl.itemsList)
                     {
-                        tlc.fileInfo.GetFileType(item.fileMacros["SrcFileName"], ref fileType, false);
+                        tlc.fileInfo.GetFileType(item.fileMacros["SrcFileName"], out fileType, false);
                         String t = $"F_{nCnt++}";
-                        ini.SetString("Result", t, item.sFilePath.GetDirectoryName().Combine(item.fileMacros["SrcFileName"]));
+                        ini.SetString("Result", t, LongPath.Combine(LongPath.GetDirectoryName(item.sFilePath), item.fileMacros["SrcFileName"]));
                         ini.SetInt("Result", t, (int)fileType, 1);
                         ini.SetInt("Result", t, item.nPrintedPages, 2);    // pages
                         ini.SetInt("Result", t, (int)item.printRetcode, 3); // retcode

@@ -22,14 +22,14 @@ namespace TaskLauncher
             tpImpl.LoadingSettings.SetValue("DOC.MailMerge", ini.GetBool("LoadingSettings", "DOC.MailMerge", false));
             tpImpl.LoadingSettings.SetValue("DOC.MailMergeDataSource", ini.GetString("LoadingSettings", "DOC.MailMergeDataSource", ""));
 
-            tpImpl.LoadingSettings.SetValue("CAD.PrintModelView", (TaskInvoker.CadPrintModelView)ini.GetInt("LoadingSettings", "CAD.PrintModelView", (Int32)TaskInvoker.CadPrintModelView.Layout));
+            tpImpl.LoadingSettings.SetValue("CAD.PrintModelView", (TaskInvoker.CadPrintModelView)ini.GetInt("LoadingSettings", "CAD.PrintModelView", (Int32)TaskInvoker.CadPrintModelView.Print));
             tpImpl.LoadingSettings.SetValue("CAD.FontsToBold", ini.GetBool("LoadingSettings", "CAD.FontsToBold", false));
             tpImpl.LoadingSettings.SetValue("CAD.WhiteColorBlack", ini.GetBool("LoadingSettings", "CAD.WhiteColorBlack", false));
             tpImpl.LoadingSettings.SetValue("CAD.WorksheetName", ini.GetString("LoadingSettings", "CAD.WorksheetName", "*all*"));
             tpImpl.LoadingSettings.SetValue("CAD.SplitWorksheets", ini.GetBool("LoadingSettings", "CAD.SplitWorksheets", false));
             tpImpl.LoadingSettings.SetValue("CAD.DefaultLineWeight", ini.GetInt("LoadingSettings", "CAD.DefaultLineWeight", -1));
             tpImpl.LoadingSettings.SetValue("CAD.DisplayLineWeight", (ITaskProc.EDisplayLineWeight)ini.GetInt("LoadingSettings", "CAD.DisplayLineWeight", (Int32)ITaskProc.EDisplayLineWeight.Default));
-            tpImpl.LoadingSettings.SetValue("CAD.Preset", (TaskInvoker.CadPreset)ini.GetInt("LoadingSettings", "CAD.Preset", (Int32)TaskInvoker.CadPreset.Fast));
+            tpImpl.LoadingSettings.SetValue("CAD.Preset", (TaskInvoker.CadPreset)ini.GetInt("LoadingSettings", "CAD.Preset", (Int32)TaskInvoker.CadPreset.AutoCad));
             tpImpl.LoadingSettings.SetValue("CAD.SkipLayersWithoutPlotEnabledFlag", ini.GetBool("LoadingSettings", "CAD.SkipLayersWithoutPlotEnabledFlag", false));
 
 			Paper.PD paper = Paper.PD.FromIni(ini, "LoadingSettings", "CAD.PaperSizeLimit", "Default");
@@ -137,7 +137,7 @@ namespace TaskLauncher
 
             tpImpl.LoadingSettings.SetValue("eDrawings.ScaleMode", (ITaskProc.EScaleMode)ini.GetInt("LoadingSettings", "eDrawings.ScaleMode", (Int32)ITaskProc.EScaleMode.None_));
 
-            tpImpl.LoadingSettings.SetValue("ImageRaster.ColorProfileAction", (ColorProfileAction)ini.GetInt("LoadingSettings", "ImageRaster.ColorProfileAction", (Int32)ColorProfileAction.AssignSRGB));
+            tpImpl.LoadingSettings.SetValue("ImageRaster.ColorProfileAction", (ColorProfileAction)ini.GetInt("LoadingSettings", "ImageRaster.ColorProfileAction", (Int32)ColorProfileAction.IgnoreProfile));
             tpImpl.LoadingSettings.SetValue("RasterImageHelperId", (RasterImageHelperId)ini.GetInt("LoadingSettings", "RasterImageHelperId", (Int32)RasterImageHelperId.Pdfium));
 
             tpImpl.LoadingSettings.SetValue("RebexMHT2PDFHelperId", (ITaskProc.EHelperID)ini.GetInt("LoadingSettings", "RebexMHT2PDFHelperId", (Int32)ITaskProc.EHelperID.PdfConv32));
@@ -174,6 +174,13 @@ namespace TaskLauncher
                     }
                 }
             }
+        }
+
+        /// <summary>Page size (inches) of a LoadingSettings paper entry; -1 x -1 when "Default"</summary>
+        private ITaskProc.CPageSize GetPageSize(IniFile ini, String entryName)
+        {
+            Paper.PD pd = Paper.PD.FromIni(ini, "LoadingSettings", entryName, "Default");
+            return new ITaskProc.CPageSize() { width = pd.inchX, height = pd.inchY };
         }
     }
 }

@@ -33,6 +33,31 @@ namespace TaskLauncher
             tlc = TLCore.Instance;
             log = tlc.log;
         }
+
+        /// <summary>Print helpers able to print each file type (asked from the engine once)</summary>
+        internal Dictionary<FileType, List<HelperId>> FormatsAndHelpers
+        {
+            get
+            {
+                if (formatsAndHelpers == null)
+                {
+                    formatsAndHelpers = new Dictionary<FileType, List<HelperId>>();
+                    foreach (HelperId hid in Enum.GetValues(typeof(HelperId)))
+                    {
+                        var hi = new CHelperInfo { procedureID = EProcID.Print, checkInstalledApps = true };
+                        if (hid == HelperId.Unknown || tlc.tpImpl.GetHelperInfo((EHelperID)hid, ref hi) != RC.Ok || hi.srcFilesList == null)
+                            continue;
+                        foreach (var ft in hi.srcFilesList)
+                        {
+                            if (!formatsAndHelpers.TryGetValue((FileType)ft, out var helpers))
+                                formatsAndHelpers[(FileType)ft] = helpers = new List<HelperId>();
+                            helpers.Add(hid);
+                        }
+                    }
+                }
+                return formatsAndHelpers;
+            }
+        }
         bool? startNewPrintSession;
         //reset after each call
         bool GetStartNewPrintSession()
@@ -75,7 +100,7 @@ namespace TaskLauncher
             var ppo = global::TaskProcessor.Communicator.Tp_PrintServicePagesOnly.FromIni(ini, "Query");
             if (ppo.enabled && !ppo.allFormats && !ppo.selectedFormats.IsNullOrEmpty())
             {
-                if(tlc.fileInfo.GetFileType(initialSrcFilepath, ref srcFileType) == RC.Ok && !ppo.selectedFormats.Contains(srcFileType))
+                if(tlc.fileInfo.GetFileType(initialSrcFilepath, out srcFileType) == RC.Ok && !ppo.selectedFormats.Contains(srcFileType))
                     ppo.enabled = false;
             }
             CoverPageType servcpt = CoverPageType.ServicePage;
@@ -297,7 +322,7 @@ namespace TaskLauncher
                     else
                     {
                         FileType ft = default;
-                        if (tlc.fileInfo.GetFileType(ext, ref ft) == RC.Ok && ft != FileType.Ini)
+                        if (tlc.fileInfo.GetFileType(ext, out ft) == RC.Ok && ft != FileType.Ini)
                         {
                             //print attachment
                             return HandleRegularAttachedFile(coverfilepath, ref errorDetails);
@@ -368,7 +393,7 @@ namespace TaskLauncher
 
                 coverPath = LongPath.Combine(tlc.tempFolderPath, global::TaskProcessor.Communicator.Printer.MakeCoverFilename(LongPath.GetFileNameWithoutExtension(filepath), coverPageType, "pdf"));
                 Paper.PD paper = Paper.PD.FromIni(originalIni, "Query", "AdditionalPaperSize", "Default");
-                if (paper.format == Paper.Format.NotSet || paper.format == Paper.Format.Default)
+                if (paper.format == Paper.Format.Unknown || paper.format == Paper.Format.Default)
                     paper = Paper.GetDefaultPaperForRegion().Clone();
                 if (paper.format != Paper.Format.A4)
                     LongFile.WriteAllBytes(coverPath, Utils.Const.GetBlankPDF(paper.inchX, paper.inchY));
@@ -440,7 +465,7 @@ namespace TaskLauncher
 
         void SetCoverTrayByCoverType(CoverPageType coverPageType, IniFile to)
         {
-            var srcTrayId = SourceTrayId.SameAsDocument;
+            var srcTrayId = SourceTrayId.AsInDocument;
             switch (coverPageType)
             {
                 case CoverPageType.ServicePage:
@@ -459,7 +484,7 @@ namespace TaskLauncher
             	    srcTrayId = (SourceTrayId)originalIni.GetInt("Query", "AttachmentCoverTrayID", -3);
             	    break;
             }
-            if (srcTrayId == SourceTrayId.SameAsDocument)
+            if (srcTrayId == SourceTrayId.AsInDocument)
                 to.SetInt("Query", "SourceTrayID", originalIni.GetInt("Query", "SourceTrayID", -2));
             else
                 to.SetInt("Query", "SourceTrayID", (int)srcTrayId);
@@ -499,7 +524,7 @@ namespace TaskLauncher
                         if (rc != RC.Ok || tmpFileLst.IsNullOrEmpty())
                             return rc;
 
-                        if (ini.GetInt("Query", "UnknownAttachmentAction", 0) != (int)UnknownAttachmentAction.Keep_Original) {
+                        if (ini.GetInt("Query", "UnknownAttachmentAction", 0) != (int)UnknownAttachmentAction.TryToProcess) {
                             List<Utils.Archive.Entry> newTmpFileLst = new List<Utils.Archive.Entry>();
                             foreach (var f in tmpFileLst) {
                                 string correctExtension;
@@ -777,7 +802,7 @@ namespace TaskLauncher
                 if (filepath.IsNullOrEmpty())
                     return RC.InternalError;
 
-                tlc.fileInfo.GetFileType(filepath, ref srcFileType);
+                tlc.fileInfo.GetFileType(filepath, out srcFileType);
 
                 List<HelperId> hlpList;
                 bool autoSelectMostSuitableEngine;
@@ -1039,7 +1064,7 @@ namespace TaskLauncher
                 if (ini.GetBool("Query", "ThisIsAdditionalPage"))
                 {
                     Paper.PD paper = Paper.PD.FromIni(ini, "Query", "AdditionalPaperSize", "Default");
-                    if (paper.format == Paper.Format.NotSet || paper.format == Paper.Format.Default)
+                    if (paper.format == Paper.Format.Unknown || paper.format == Paper.Format.Default)
                         paper = Paper.GetDefaultPaperForRegion().Clone();
                     var pdfSettings = new global::TaskProcessor.Communicator.Pdf_SaveSettings { PageCreationWidth = paper.inchX, PageCreationHeight = paper.inchY };
                     pdfSettings.Set(cnv, pdfSettings.SectionName);
@@ -1121,7 +1146,7 @@ namespace TaskLauncher
                         continue;
                     }
                     var srctr = ini.GetInt("Query", "SourceTrayID", -2);
-                    if (srctr == (int)SourceTrayId.PrintJobLanguageDefined)
+                    if (srctr == (int)SourceTrayId.PageSizeBased)
                     {
                         if (!HasFeatureForFormat(hid, EProcID.SelectSrcTrayByPaperSize, fileType)) {
                             defered.Add(hid);
@@ -1131,7 +1156,7 @@ namespace TaskLauncher
                     }
                     else
                     {
-                        if (srctr != (int)SourceTrayId.PrinterDefault && srctr != printerSettings.DefaultPageSettings.PaperSource.RawKind && !HasFeatureForFormat(hid, EProcID.SelectSrcTray, fileType))
+                        if (srctr != (int)SourceTrayId.AsInPrinter && srctr != printerSettings.DefaultPageSettings.PaperSource.RawKind && !HasFeatureForFormat(hid, EProcID.SelectSrcTray, fileType))
                         {
                             defered.Add(hid);
                             log.Warning($"PrintHelper{suffix} \"{hid}\" postponed due to: SelectSrcTray\n");
@@ -1211,7 +1236,7 @@ namespace TaskLauncher
             var req = new CHelperInfo { procedureID = pid, checkInstalledApps = true };
             if (tlc.tpImpl.GetHelperInfo((EHelperID)hid, ref req) == RC.Ok)
             {
-                return req.srcFilesList?.Contains(ft) ?? false;
+                return req.srcFilesList?.Contains((EFileType)ft) ?? false;
             }
             return false;
         }
@@ -1506,7 +1531,7 @@ namespace TaskLauncher
                 if (filepath.IsNullOrEmpty())
                     return RC.InternalError;
                 FileType srcf = default;
-                tlc.fileInfo.GetFileType(filepath, ref srcf);
+                tlc.fileInfo.GetFileType(filepath, out srcf);
                 if (srcf == FileType.Doc || srcf == FileType.DocX)
                 {
                     GetInfo_DataExchange gi = new GetInfo_DataExchange(null)

@@ -6,6 +6,8 @@ namespace Utils
 	{
 		public Func<bool> IsDarkTheme = null;
 
+		public const uint White = 0xFFFFFFFF, Black = 0xFF000000;	// ARGB
+
 		public virtual void Cls () { }
 
 		public virtual void CR () { }

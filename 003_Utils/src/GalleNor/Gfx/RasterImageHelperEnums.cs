@@ -4,5 +4,6 @@ namespace Utils
     {
         GDIPlus,
         GP,
+        Pdfium,
     }
 }

@@ -25,7 +25,7 @@ namespace Utils
 		#endregion
 
 		#region (Get_StringIntPairsDict : IniFile에서 읽기, <string, int> pair들)
-		public static Dictionary<string, int> Get_StringIntPairsDict(this IniFile ini, string section, string name, Dictionary<string, int> dict)
+		public static Dictionary<string, int> Get_StringIntPairsDict(this IniFile ini, string section, string name, Dictionary<string, int> dict = null)
 		{
 			var ret = dict ?? new Dictionary<string, int>();
 			ret.Clear();
