@@ -96,7 +96,7 @@ namespace TaskLauncher
             {
                 this.cde = null;
                 FileType srcFileType = default;
-                RC rc = tlc.fileInfo.GetFileType(fd.m_sFileName, ref srcFileType, false);
+                RC rc = tlc.fileInfo.GetFileType(fd.m_sFileName, out srcFileType, false);
                 if (rc != RC.Ok)
                     return rc;
 
@@ -134,7 +134,7 @@ namespace TaskLauncher
             {
                 this.ocr = null;
                 FileType srcFileType = default;
-                RC rc = tlc.fileInfo.GetFileType(fd.m_sFileName, ref srcFileType, false);
+                RC rc = tlc.fileInfo.GetFileType(fd.m_sFileName, out srcFileType, false);
                 if (rc != RC.Ok)
                     return rc;
 
@@ -228,8 +228,8 @@ namespace TaskLauncher
                             {
                                 if (cini.GetBool(sn_FileReducingSettings, "PDF_MinSize", false))
                                     pdfss.bMinimumFileSize = true;
-                                Utils.FileFormat.PDF.Format pdff = (Utils.FileFormat.PDF.Format)cini.GetInt(sn_FileReducingSettings, "PDF_FileFormat", (int)Utils.FileFormat.PDF.Format.DefaultValue);
-                                if (pdff != Utils.FileFormat.PDF.Format.DefaultValue)
+                                Utils.FileFormat.PDF.Format pdff = (Utils.FileFormat.PDF.Format)cini.GetInt(sn_FileReducingSettings, "PDF_FileFormat", (int)Utils.FileFormat.PDF.Format.PDF_Regular);
+                                if (pdff != Utils.FileFormat.PDF.Format.PDF_Regular)
                                     pdfss.pdfFormat = pdff;
                             }
 
@@ -238,8 +238,8 @@ namespace TaskLauncher
                                 pdfss.filesForAttaching = pdfss.ps.filesForAttaching;
                                 pdfss.whatToDoWithExistingAttachments = pdfss.ps.whatToDoWithExistingAttachments;
                                 FileType mainDocType = default;
-                                if (pdfss.whatToDoWithExistingAttachments.action == Tp_WhatToDoWithExistingAttachments.Action.KeepMerge
-                                    && tlc.fileInfo.GetFileType(tlc.Cfw.mainDocFilepath, ref mainDocType, false) == RC.Ok && mainDocType != FileType.Pdf && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(tlc.Cfw.mainDocFilepath, cini) > 0)
+                                if (pdfss.whatToDoWithExistingAttachments.action == Tp_WhatToDoWithExistingAttachments.Action.Keep
+                                    && tlc.fileInfo.GetFileType(tlc.Cfw.mainDocFilepath, out mainDocType, false) == RC.Ok && mainDocType != FileType.Pdf && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(tlc.Cfw.mainDocFilepath, cini) > 0)
                                 {
                                     string tempAttFolder = FSExtensions.GetUniqueFolder(tlc.tempFolderPath, "att");
                                     (this._additionalTempFolders ?? (this._additionalTempFolders = new List<string>())).Add(tempAttFolder);
@@ -682,9 +682,9 @@ namespace TaskLauncher
                 combine = true;
             switch (ta)
             {
-                case TreatAttachments.TA_InsertNoRasterized:
-                case TreatAttachments.TA_InsertAfterMainRasterized:
-                case TreatAttachments.TA_InsertAfterMain:
+                case TreatAttachments.Combine:
+                case TreatAttachments.Combine_BeforeMainDocument:
+                case TreatAttachments.Combine_OnlyAttachments:
                     combine = true;
                     break;
             }
@@ -726,8 +726,8 @@ namespace TaskLauncher
                     copymw_extract = FillContainerInfoMacros_ForExtract(filepath, copyatts.outputFilenameTemplate, ini.GetStringList("Query", "SrcPwd", null));
                 }
 
-                UnknownAttachmentAction unksa = (UnknownAttachmentAction)ini.GetInt("Query", "UnknownAttachmentAction", (int)UnknownAttachmentAction.UAA_Show);
-                if (unksa != UnknownAttachmentAction.UAA_Delete)
+                UnknownAttachmentAction unksa = (UnknownAttachmentAction)ini.GetInt("Query", "UnknownAttachmentAction", (int)UnknownAttachmentAction.Ignore);
+                if (unksa != UnknownAttachmentAction.TryToProcess)
                 {
                     var atts_ = new List<Entry>();
                     foreach (Entry att in attachments)
@@ -787,7 +787,7 @@ namespace TaskLauncher
                         }
                         else
                         {
-                            if (unksa == UnknownAttachmentAction.UAA_Placeholder)
+                            if (unksa == UnknownAttachmentAction.ReplaceWithPlaceholder)
                             {
                                 if ((rc = CreatePlaceholder(att.path, out string ph)) != RC.Ok)
                                     return rc;
@@ -805,7 +805,7 @@ namespace TaskLauncher
                 }
 
                 int pagesCount = -1;
-                if (ta == TreatAttachments.TA_InsertAfterMainRasterized)
+                if (ta == TreatAttachments.Combine_BeforeMainDocument)
                     pagesCount = tlc.Fiwr.FastGetPagesCount(combineFile);
 
                 int j = 1;
@@ -818,12 +818,12 @@ namespace TaskLauncher
                         iniConv.SetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
                     switch (ta)
                     {
-                        case TreatAttachments.TA_InsertNoRasterized:
-                        case TreatAttachments.TA_InsertAfterMainRasterized:
-                        case TreatAttachments.TA_InsertAfterMain:
+                        case TreatAttachments.Combine:
+                        case TreatAttachments.Combine_BeforeMainDocument:
+                        case TreatAttachments.Combine_OnlyAttachments:
                             iniConv.SetInt(sn_OutFormat, "MultipageType", (int)EMultipageMode.EMM_COMBINE_TO_ONE_FILE);
                             iniConv.SetString(sn_OutFormat, "CombineFile", LongPath.GetFileName(combineFile));
-                            if (ta == TreatAttachments.TA_InsertAfterMainRasterized)
+                            if (ta == TreatAttachments.Combine_BeforeMainDocument)
                             {
                                 iniConv.SetInt(sn_OutFormat, "InsertTo", 0);
                                 if (attachment != attachments.First() && pagesCount != -1)
@@ -836,7 +836,7 @@ namespace TaskLauncher
                             PrepareIniForConvert(iniConv);
                             break;
                     }
-                    bool makeCallbackBeforeOpenNewFile = (j == 1 && fileExists_convert1 && combine && (ta == TreatAttachments.TA_Append));
+                    bool makeCallbackBeforeOpenNewFile = (j == 1 && fileExists_convert1 && combine && (ta == TreatAttachments.ConvertOnlyAttachments));
                     if (makeCallbackBeforeOpenNewFile)
                         iniConv.SetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_Overwrite);
                     iniConv.SetInt("MacrosInfo", "AttNo", j++);
@@ -897,7 +897,7 @@ namespace TaskLauncher
 
         RC ConvertDocumentWithOriginalAttachments(IniFile ini, string filepath, string mainDocument, int attCount, List<Tp_ConvertedFile> commonOutFilesList, ref string errorDetails)
         {
-            this.log.Info(string.Format("Found {0} attachment(s), Action=\"{1}\". Try to convert:\n", attCount, TreatAttachments.TA_MergeWithOriginal));
+            this.log.Info(string.Format("Found {0} attachment(s), Action=\"{1}\". Try to convert:\n", attCount, TreatAttachments.Convert_DocumentWithOriginalAttachments));
 
             FileType ff = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.Unknown);
             if (ff != FileType.Pdf)
@@ -1054,11 +1054,11 @@ namespace TaskLauncher
                     ini.SetBool(sn_OutFormat, "MinSize", false);
                 }
 
-                Utils.FileFormat.PDF.Format fileFormat = (Utils.FileFormat.PDF.Format)ini.GetInt(sn_OutFormat, "FileFormat", (int)Utils.FileFormat.PDF.Format.DefaultValue);
-                if (fileFormat != Utils.FileFormat.PDF.Format.DefaultValue)
+                Utils.FileFormat.PDF.Format fileFormat = (Utils.FileFormat.PDF.Format)ini.GetInt(sn_OutFormat, "FileFormat", (int)Utils.FileFormat.PDF.Format.PDF_Regular);
+                if (fileFormat != Utils.FileFormat.PDF.Format.PDF_Regular)
                 {
                     ini.SetInt(sn_FileReducingSettings, "PDF_FileFormat", (int)fileFormat);
-                    ini.SetInt(sn_OutFormat, "FileFormat", (int)Utils.FileFormat.PDF.Format.DefaultValue);
+                    ini.SetInt(sn_OutFormat, "FileFormat", (int)Utils.FileFormat.PDF.Format.PDF_Regular);
                 }
             }
         }
@@ -1071,10 +1071,10 @@ namespace TaskLauncher
             {
                 PrepareIniForConvert(ini);
                 mainDocFilepath = filepath;
-                TreatAttachments ta = (TreatAttachments)ini.GetInt("Query", "ConvertAttachments", (int)TreatAttachments.TA_UseDst);
+                TreatAttachments ta = (TreatAttachments)ini.GetInt("Query", "ConvertAttachments", (int)TreatAttachments.Separate);
                 FileType deff = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.Unknown);
                 string combineFile = "";
-                if (ta == TreatAttachments.TA_Append || ta == TreatAttachments.TA_InsertAfterMain)
+                if (ta == TreatAttachments.ConvertOnlyAttachments || ta == TreatAttachments.Combine_OnlyAttachments)
                 {
                     combineFile = LongPath.GetFileNameWithoutExtension(filepath) + "." + deff.ToString();
                     rc = RC.Ok;
@@ -1088,29 +1088,29 @@ namespace TaskLauncher
                         return rc;
                     combineFile = commonOutFilesList[0].dstFilePath;
                 }
-                if (ta == TreatAttachments.TA_NoAttachemnts)
+                if (ta == TreatAttachments.Ignore)
                     return RC.Ok;
                 switch (ta)
                 {
-                    case TreatAttachments.TA_InsertNoRasterized:
-                    case TreatAttachments.TA_InsertAfterMainRasterized:
-                    case TreatAttachments.TA_InsertAfterMain:
+                    case TreatAttachments.Combine:
+                    case TreatAttachments.Combine_BeforeMainDocument:
+                    case TreatAttachments.Combine_OnlyAttachments:
                         if (commonOutFilesList.Count > 1 || (deff != FileType.Pdf && deff != FileType.Tiff))
-                            ta = TreatAttachments.TA_UseDst;
+                            ta = TreatAttachments.Separate;
                         break;
                 }
 
                 FileType filetype = default;
-                tlc.fileInfo.GetFileType(filepath, ref filetype, false);
+                tlc.fileInfo.GetFileType(filepath, out filetype, false);
                 int numOfAttch = 0;
                 if (FilesInfo.CanHasAttachments(filetype) && ((numOfAttch = tlc.Fiwr.GetAttachmentsCount(filepath, ini)) > 0))
                 {
                     switch (ta)
                     {
-                        case TreatAttachments.TA_KeepOriginal:
+                        case TreatAttachments.Separate_DocumentAndAttachments_SaveAttachmentsAsIs:
                             rc = this.CopyAttachmentsAsIs(ini, filepath, numOfAttch, commonOutFilesList, ref errorDetails, out extractedFiles);
                             break;
-                        case TreatAttachments.TA_MergeWithOriginal:
+                        case TreatAttachments.Convert_DocumentWithOriginalAttachments:
                             rc = this.ConvertDocumentWithOriginalAttachments(ini, filepath, combineFile, numOfAttch, commonOutFilesList, ref errorDetails);
                             break;
                         default:
@@ -1149,7 +1149,7 @@ namespace TaskLauncher
                 bool otSet = false;
                 switch (ko.dateTimeSource)
                 {
-                    case Tp_KeepOriginalFileDateTime.DateTimeSource.LastModified:
+                    case Tp_KeepOriginalFileDateTime.DateTimeSource.File:
                         {
                             if (LongFile.TryGetLastWriteTime(this.mainDocFilepath, ref ot))
                                 otSet = true;
@@ -1157,10 +1157,10 @@ namespace TaskLauncher
                                 log.Error("Get original file time failed");
                         }
                         break;
-                    case Tp_KeepOriginalFileDateTime.DateTimeSource.EMail:
+                    case Tp_KeepOriginalFileDateTime.DateTimeSource.EMailDeliveredTime:
                         {
                             FileType srcf = default;
-                            if (tlc.fileInfo.GetFileType(filepath, ref srcf, false) != RC.Ok || !FilesInfo.IsEMail(srcf))
+                            if (tlc.fileInfo.GetFileType(filepath, out srcf, false) != RC.Ok || !FilesInfo.IsEMail(srcf))
                                 return;
                             string detail_ = "";
                             rc = tlc.GetFileMetadata(ini, out List<FileMetadataBase> mdlist, ref detail_);
@@ -1194,7 +1194,7 @@ namespace TaskLauncher
         public RC Convert1(IniFile ini, string filepath, ref string errorDetails, List<Tp_ConvertedFile> commonOutFilesList)
         {
             FileType i_srcFile = default;
-            RC rc = tlc.fileInfo.GetFileType(filepath, ref i_srcFile, false);
+            RC rc = tlc.fileInfo.GetFileType(filepath, out i_srcFile, false);
             if (rc != RC.Ok)
                 return rc;
             FileType i_dstFile = ini.GetFileType("Query", "OutFormat", tlc.fileInfo, 0, FileType.Unknown);
@@ -1486,7 +1486,7 @@ namespace TaskLauncher
                                 Utils.ProcId pid = default;
                                 foreach (string ek in ed)
                                 {
-                                    if (EditOperationsHelper.TryGetProcId(ek, ref pid) && pid == Utils.ProcId.PageResize)
+                                    if (EditOperationsHelper.TryGetProcId(ek, out pid) && pid == Utils.ProcId.PageResize)
                                         qc++;
                                 }
                                 if (ed.Count == qc)
@@ -2560,7 +2560,7 @@ namespace TaskLauncher
                         FileType dst = default;
                         if (types.Length >= 2)
                         {
-                            if (tlc.fileInfo.GetFileType("A." + types[0], ref src, false) == RC.Ok && tlc.fileInfo.GetFileType("A." + types[1], ref dst, false) == RC.Ok)
+                            if (tlc.fileInfo.GetFileType("A." + types[0], out src, false) == RC.Ok && tlc.fileInfo.GetFileType("A." + types[1], out dst, false) == RC.Ok)
                             {
                                 List<EHelperID> hids = new List<EHelperID>();
                                 int idx = 0;
@@ -2595,11 +2595,11 @@ namespace TaskLauncher
                 FileType mainDocType = default;
                 switch (a)
                 {
-                    case Tp_WhatToDoWithExistingAttachments.Action.KeepMerge:
-                        if (this.tlc.fileInfo.GetFileType(mainDocFilepath, ref mainDocType, false) == RC.Ok && mainDocType != FileType.Pdf && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(mainDocFilepath, ini) > 0)
+                    case Tp_WhatToDoWithExistingAttachments.Action.Keep:
+                        if (this.tlc.fileInfo.GetFileType(mainDocFilepath, out mainDocType, false) == RC.Ok && mainDocType != FileType.Pdf && FilesInfo.CanHasAttachments(mainDocType) && tlc.Fiwr.GetAttachmentsCount(mainDocFilepath, ini) > 0)
                             return true;
                         break;
-                    case Tp_WhatToDoWithExistingAttachments.Action.RemoveAll:
+                    case Tp_WhatToDoWithExistingAttachments.Action.DeleteAll:
                         return true;
                 }
             }
@@ -2674,7 +2674,7 @@ namespace TaskLauncher
             }
 
             FileType dstf_ext = default;
-            if (FilesInfo.TryGetFileType(filepath, ref dstf_ext, false) && (dstf_ext == FileType.Pdf))
+            if (FilesInfo.TryGetFileType(filepath, out dstf_ext, false) && (dstf_ext == FileType.Pdf))
             {
                 result = filepath;
                 return RC.Ok;
@@ -2686,7 +2686,7 @@ namespace TaskLauncher
             iniConv.SetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
             iniConv.CopyEntryFrom(cini, "Query", "RasterizationResolution");
             iniConv.CopyEntryFrom(cini, "Query", "SrcPwd");
-            iniConv.SetInt("Query", "ConvertAttachments", (int)TreatAttachments.TA_NoAttachemnts);
+            iniConv.SetInt("Query", "ConvertAttachments", (int)TreatAttachments.Ignore);
             iniConv.SetString("Query", "Filepath", filepath);     // ->Query/Filepath should appear after other keys!
             var commonOutFilesList = new List<Tp_ConvertedFile>();
             this.log.Info("TC2P.Convert2PDF \"" + filepath.ShortenPathUsingMacros() + "\"");

@@ -94,7 +94,7 @@ namespace TaskLauncher
             int pageRangeTotalPages = -1;
 
             FileType type = default;
-            tlc.fileInfo.GetFileType(filepath, ref type);
+            tlc.fileInfo.GetFileType(filepath, out type, false);
 
             bool pagesNumber_ExactButSlowly = ini.GetBool("Query", "PagesNumber_ExactButSlowly");
             bool pagesNumber_ConsiderEmbeddedFiles = ini.GetBool("Query", "PagesNumber_ConsiderEmbeddedFiles");
@@ -125,7 +125,7 @@ namespace TaskLauncher
                     Dictionary<FileType, List<HelperId>> formatsAndHelpers = null;
 
                     if (global::TaskProcessor.Communicator.HelperListWrapper.Get(ref ini, "FileInfo", "SetPagesCountHelper_", 
-                        tlc.fileInfo, ref formatsAndHelpers))
+                        tlc.fileInfo, out formatsAndHelpers))
                     {
                         if (formatsAndHelpers.ContainsKey(type))
                         {
@@ -302,7 +302,7 @@ namespace TaskLauncher
             RC rc = RC.UnknownOrDisabledHelper;
 
             FileType type = default;
-            tlc.fileInfo.GetFileType(filepath, ref type);
+            tlc.fileInfo.GetFileType(filepath, out type, false);
 
             string outFolderToDelete = null;
 
@@ -448,7 +448,7 @@ namespace TaskLauncher
             RC rc;
 
             FileType type = default;
-            rc = tlc.fileInfo.GetFileType(filepath, ref type);
+            rc = tlc.fileInfo.GetFileType(filepath, out type, false);
 
             if (rc != RC.Ok)
                 return rc;
@@ -612,7 +612,7 @@ namespace TaskLauncher
                 return RC.InvalidParameter;
 
             FileType type = default;
-            tlc.fileInfo.GetFileType(filepath, ref type);
+            tlc.fileInfo.GetFileType(filepath, out type, false);
 
             ITaskProc.GetInfo_DataExchange gidx = new ITaskProc.GetInfo_DataExchange()
             {
@@ -676,7 +676,7 @@ namespace TaskLauncher
             RC rc = RC.UnknownOrDisabledHelper;
 
             FileType type = default;
-            tlc.fileInfo.GetFileType(filepath, ref type);
+            tlc.fileInfo.GetFileType(filepath, out type, false);
 
             if (FilesInfo.CanHasAttachments(type) == false)
                 rc = RC.FileFormatNotSupported;
