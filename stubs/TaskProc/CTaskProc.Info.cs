@@ -405,6 +405,7 @@ namespace FCTaskProc
 						continue;
 					var mw = de.mw.Clone();
 					mw.srcFilepath = name;
+					mw.DataSource = de.sFile;
 					mw.dstFileExt = Path.GetExtension(name).TrimStart('.');
 					string template = mw.attachmentFileNameTemplate;
 					string outName = string.IsNullOrEmpty(template) ? name : ExpandMacro?.Invoke(template, mw) ?? mw.Expand(template);

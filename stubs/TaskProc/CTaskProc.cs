@@ -139,6 +139,8 @@ namespace FCTaskProc
 			MacrosWrapper mw = de.mw ?? (de.mw = new MacrosWrapper());
 			if (string.IsNullOrEmpty(mw.srcFilepath))
 				mw.srcFilepath = de.sFile;
+			if (string.IsNullOrEmpty(mw.DataSource))
+				mw.DataSource = de.sFile;
 			mw.dstFileExt = Ext(dst);
 			if (pages > 1)
 			{

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using Utils.Localization;
 
 namespace Utils {
@@ -136,6 +138,20 @@ namespace Utils {
 		public Func<string, string[], string> AdditionalMacroshandler;
 		public Func<string, string[], string> OnCustomProcessMacro;
 		public PreviewExpandMacro OnPreviewExpandMacro;
+		// the file the macros' data comes from (the container of an extracted file): read for e-mail fields, EXIF, barcodes
+		public string DataSource;
+		// values worked out once while expanding (e.g. by recognition), by macro
+		public Dictionary<string, string> TemporaryMacro = new Dictionary<string, string>();
+		// the attachments of the e-mail being processed, by name
+		public Dictionary<string, EMailAttachment> eMailAttachments;
+
+		public class EMailAttachment {
+			public string Name, ContentId;
+			public DateTime ReceiveDate = DateTime.MinValue;
+			public long Size = -1;
+			public uint Checksum;
+			public byte[] FileData;
+		}
 
 		public const string LocalDatePlaceholder = "*LocalDate*";
 		public const string LocalTimePlaceholder = "*LocalTime*";
@@ -148,6 +164,8 @@ namespace Utils {
 				outFileNameTemplate				= outFileNameTemplate,
 				attachmentFileNameTemplate		= attachmentFileNameTemplate,
 				srcFilepath						= srcFilepath,
+				DataSource						= DataSource,
+				eMailAttachments				= eMailAttachments,
 				dstFilename						= dstFilename,
 				dstFileExt						= dstFileExt,
 				worksheetName					= worksheetName,
@@ -743,6 +761,43 @@ namespace Utils {
 					macro == lw_Macro_MsgToName			? "MSG.ToName" :
 					macro == lw_Macro_MsgSubject		? "MSG.Subject" :
 					null;
+		}
+
+		// names of the macros that Expand knows
+		public List<string> GetKnownMacros () {
+			return typeof (MacrosWrapper).GetFields (BindingFlags.Public | BindingFlags.Static)
+				.Where (f => f.IsLiteral && f.Name.StartsWith ("Macro_")).Select (f => (string)f.GetValue (null)).ToList();
+		}
+
+		// the known macros that expand to some text now: name -> text
+		public Dictionary<string, string> GetNonEmptyMacros () {
+			var result = new Dictionary<string, string> ();
+			foreach (string name in GetKnownMacros()) {
+				string macro = "{" + name + "}";
+				string value = Expand (macro);
+				if (!value.IsNullOrEmpty() && value != macro)
+					result [name] = value;
+			}
+			return result;
+		}
+
+		// the e-mail message macros and their values
+		public Dictionary<string, string> GetEMailMsgMacros () {
+			return new Dictionary<string, string> {
+				[Macro_MsgDeliveryTime]	= msgDeliveryTime,
+				[Macro_MsgFromAddress]	= msgFromAddress,
+				[Macro_MsgFromName]		= msgFromName,
+				[Macro_MsgToAddress]	= msgToAddress,
+				[Macro_MsgCcAddress]	= msgCcAddress,
+				[Macro_MsgBccAddress]	= msgBccAddress,
+				[Macro_MsgToName]		= msgToName,
+				[Macro_MsgSubject]		= msgSubject,
+			};
+		}
+
+		// the e-mail attachments, by name
+		public Dictionary<string, EMailAttachment> GetEMailAttMacros () {
+			return eMailAttachments ?? new Dictionary<string, EMailAttachment> ();
 		}
 
 		public static Tuple<string, object>[] Get_OutFilepathTemplate_MacroList (bool usingTaskProc, bool hasListItem, bool hasUdmMacros) {
