@@ -11,6 +11,7 @@ using TaskProcessor.Communicator;
 using Utils;
 using static FCTaskProc.ITaskProc;
 using static Utils.Archive;
+using TaskLauncher.TaskProcessor.Communicator;
 
 namespace TaskLauncher
 {
@@ -115,6 +116,19 @@ namespace TaskLauncher
                 (cde.SaveSettings as CSaveSettings).nOverwriteExistingFile = (ExistingFileActions)this.cini.GetInt("Query", "ExistingFileActions", (int)ExistingFileActions.EFA_MakeUniqueName);
 
                 return this.applyEditOpers ? this.AddEditOpers(cde) : RC.Ok;
+            }
+            RC AddEditOpers(Convert_DataExchange cde)
+            {
+                // the job's watermarks (text, image, barcode) go to the engine as per-page actions;
+                // it reads the other edit operations from the job INI (jobIniFile)
+                EditOperationsHelper.EnumAllEditOperations(this.cini, delegate (Utils.ProcId pid, string section, int idx, Tp_Base data)
+                {
+                    CPerPageWatermark wm = (data as Tp_WatermarkBase)?.To_CPerPageWatermark((w, pr) => tlc.PrepareImageWatermark(w, pr), cde.mw);
+                    if (wm != null)
+                        cde.EditOperationsList.Add(wm);
+                    return true;
+                }, true, "EditOper_");
+                return RC.Ok;
             }
             RC Fill_Copy(CFileData fd)
             {

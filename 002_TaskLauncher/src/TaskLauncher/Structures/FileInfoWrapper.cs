@@ -23,6 +23,111 @@ namespace TaskLauncher
         } // FileInfoWrapper
         #endregion
 
+        #region FormatsAndHelpers_GetPagesCount
+        /// <summary>
+        /// The helpers that count pages, by format, in the engine's order; QuickPageCountHelper (convert to PDF, count its pages)
+        /// comes last for the formats that a helper converts to PDF.
+        /// </summary>
+        internal Dictionary<FileType, List<HelperId>> FormatsAndHelpers_GetPagesCount
+        {
+            get
+            {
+                if (formatsAndHelpers_GetPagesCount != null)
+                    return formatsAndHelpers_GetPagesCount;
+
+                var result = new Dictionary<FileType, List<HelperId>>();
+                var toPdf = new HashSet<FileType>();
+
+                foreach (ITaskProc.EHelperID hid in Enum.GetValues(typeof(ITaskProc.EHelperID)))
+                {
+                    if (hid == ITaskProc.EHelperID.Unknown || tlc.disabledHelpers.Contains(hid))
+                        continue;
+
+                    try
+                    {
+                        var hi = new ITaskProc.CHelperInfo { procedureID = ITaskProc.EProcID.procGetDocInfo, checkInstalledApps = true };
+
+                        if (tlc.tpImpl.GetHelperInfo(hid, ref hi) == RC.Ok && hi.getInfoMode != null && hi.getInfoMode.Contains(ITaskProc.EGetInfoMode.GetPagesCount))
+                        {
+                            foreach (FileType ft in hi.srcFilesList.Cast<FileType>())
+                            {
+                                if (!result.ContainsKey(ft))
+                                    result[ft] = new List<HelperId>();
+                                result[ft].Add((HelperId)hid);
+                            }
+                        }
+
+                        var ci = new ITaskProc.CHelperInfo { procedureID = ITaskProc.EProcID.procConvertFile, checkInstalledApps = true };
+
+                        if (tlc.tpImpl.GetHelperInfo(hid, ref ci) == RC.Ok && ci.dstFilesList.Contains(ITaskProc.EFileType.ftPdf))
+                            toPdf.UnionWith(ci.srcFilesList.Cast<FileType>());
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error($"{ex}");
+                    }
+                }
+
+                foreach (FileType ft in toPdf.Where(x => x != FileType.Pdf))
+                {
+                    if (!result.ContainsKey(ft))
+                        result[ft] = new List<HelperId>();
+                    result[ft].Add(QuickPageCountHelper);
+                }
+
+                return formatsAndHelpers_GetPagesCount = result;
+            }
+        } // FormatsAndHelpers_GetPagesCount
+        #endregion
+
+        #region GetArchivePwd
+        /// <summary>
+        /// Passwords of the current job's source (Query/SrcPwd): of the archive it is taken from and of the file itself.
+        /// </summary>
+        internal List<string> GetArchivePwd()
+        {
+            IniFile job = new IniFile();
+
+            if (tlc.currentJob.IsNullOrEmpty() || !job.LoadFromString(tlc.currentJob))
+                return null;
+
+            return job.GetStringList("Query", "SrcPwd");
+        } // GetArchivePwd
+        #endregion
+
+        #region GetExif
+        /// <summary>
+        /// EXIF values of an image file: the tags asked for that the file has. A GPS tag brings the whole position
+        /// (latitude, longitude and their references).
+        /// </summary>
+        internal Dictionary<ExifTagEnum, string> GetExif(string filepath, params ExifTagEnum[] tags)
+        {
+            var result = new Dictionary<ExifTagEnum, string>();
+
+            if (tags.Any(x => ExifEx.GpsPosition.Contains(x)))
+                tags = tags.Union(ExifEx.GpsPosition).ToArray();
+
+            try
+            {
+                using (var stream = LongFile.Open(filepath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+                using (var image = Image.FromStream(stream, false, false))
+                {
+                    foreach (ExifTagEnum tag in tags)
+                    {
+                        if (image.PropertyIdList.Contains((int)tag))
+                            result[tag] = ExifEx.ToText(image.GetPropertyItem((int)tag));
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                log.Error($"GetExif \"{filepath.ShortenPathUsingMacros()}\": {ex.Message}");
+            }
+
+            return result;
+        } // GetExif
+        #endregion
+
         #region FastGetPagesCount
         /// <summary>
         /// Get pages count as fast as possible, approximate result ok:
