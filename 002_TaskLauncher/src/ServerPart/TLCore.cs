@@ -20,7 +20,7 @@ namespace TaskLauncher
                 return;
 
             FileType dstFmt = default(FileType);
-            fileInfo.GetFileType("A." + to, ref dstFmt);
+            fileInfo.GetFileType("A." + to, out dstFmt);
             con.Print(string.Format("dst: {0}\n", dstFmt), uint.MaxValue);
             if (dstFmt == (FileType)(-1))
             {
@@ -31,7 +31,7 @@ namespace TaskLauncher
 
             var srcFmt = (FileType)(-1);
             if (from != null)
-                fileInfo.GetFileType("A." + from, ref srcFmt);
+                fileInfo.GetFileType("A." + from, out srcFmt);
 
             RC rc;
             List<Tuple<FileType, List<List<List<ConvertFileWrapper.Codec>>>>> allHelpers;
@@ -79,7 +79,7 @@ namespace TaskLauncher
                 return;
 
             FileType fmt = default(FileType);
-            fileInfo.GetFileType("A." + frm, ref fmt);
+            fileInfo.GetFileType("A." + frm, out fmt);
             con.Print(string.Format("format: {0}\n", fmt), uint.MaxValue);
             if (fmt == (FileType)(-1) && frm != "all")
             {
@@ -115,7 +115,7 @@ namespace TaskLauncher
                 return;
 
             FileType fmt = default(FileType);
-            fileInfo.GetFileType("A." + frm, ref fmt);
+            fileInfo.GetFileType("A." + frm, out fmt);
             con.Print(string.Format("format: {0}\n", fmt), uint.MaxValue);
             if (fmt == (FileType)(-1) && frm != "all")
             {

@@ -379,8 +379,8 @@ namespace TaskLauncher
                     ini.SetInt("Result", "MessagesCount", saOutFilesList?.Count ?? 0);
                     if (!saOutFilesList.IsNullOrEmpty())
                     {
-                        ini.SetStringEntriesList(saOutFilesList.Select(x => x.m_sFileName).ToList(), sectionName: "Query", keyPrefix: "F_");
-                        ini.SetStringEntriesList(saOutFilesList.Select(x => x.m_sMessageUniqueID).ToList(), sectionName: "Query", keyPrefix: "F_", entryOffset: 1);
+                        ini.SetStringEntriesList(saOutFilesList.Select(x => x.m_sFileName).ToList(), section: "Query", prefix: "F_");
+                        ini.SetStringEntriesList(saOutFilesList.Select(x => x.m_sMessageUniqueID).ToList(), section: "Query", prefix: "F_", index: 1);
                     }
                     result = ini.ToString();
                 }
@@ -424,7 +424,7 @@ namespace TaskLauncher
                     for (int i = 0; i < count; i++)
                     {
                         Tp_EMailPostProcess pp = Tp_EMailPostProcess.FromIni(ini, $"M_{i}");
-                        if (pp.action != Tp_IncomingEMailSettings.PostProcessAction.Delete)
+                        if (pp.action != Tp_IncomingEMailSettings.PostProcessAction.DeleteFromServer)
                             continue;
                         de.saMessageUniqueIDs.Add(pp.uid);
                     }
@@ -459,10 +459,10 @@ namespace TaskLauncher
                         if (pp.markAsRead) addAction.acts[ITaskProc.EMessageAction.MarkAsRead] = "";
 
                         // Move to recycle bin by default
-                        if (pp.action == Tp_IncomingEMailSettings.PostProcessAction.Delete)
+                        if (pp.action == Tp_IncomingEMailSettings.PostProcessAction.DeleteFromServer)
                             addAction.acts[ITaskProc.EMessageAction.MoveToRecycleBin] = "";
 
-                        else if (pp.action == Tp_IncomingEMailSettings.PostProcessAction.Move)
+                        else if (pp.action == Tp_IncomingEMailSettings.PostProcessAction.MoveToAnotherFolder)
                             addAction.acts[ITaskProc.EMessageAction.MoveToFolder] = pp.folder;
 
                         de.msgsActions.Add(addAction);

@@ -150,6 +150,8 @@ namespace TaskProcessor.Communicator
 		public string   body;
 		public bool     bodyInTextFormat;
 		public string   body_textOrHtmlFilepath;
+		public string   tokenHost;			// OAuth 2.0: host that issues the token
+		public bool     addTokenWhenAbsent;	// OAuth 2.0: sign in for a new token when the cache has none
 		public virtual string Def_Person => "";
 
 		public override bool IsDataFilledIn(out string details)
@@ -185,6 +187,8 @@ namespace TaskProcessor.Communicator
 			clientId			 = rhs.clientId;
 			clientSecretValue	 = rhs.clientSecretValue;
 			tenantId             = rhs.tenantId;
+			tokenHost            = rhs.tokenHost;
+			addTokenWhenAbsent   = rhs.addTokenWhenAbsent;
 			person 			     = rhs.person;
 			bcc                  = rhs.bcc;
 			fromAddress          = rhs.fromAddress;
@@ -210,6 +214,8 @@ namespace TaskProcessor.Communicator
 			clientId			 = ini.GetString(section, "ClientId");
 			clientSecretValue	 = ini.GetString(section, "ClientSecretValue");
 			tenantId 			 = ini.GetString(section, "TenantId");
+			tokenHost            = ini.GetString(section, "TokenHost");
+			addTokenWhenAbsent   = ini.GetBool(section, "AddTokenWhenAbsent", true);
 			person               = ini.GetString(section, "Person", Def_Person);
 			bcc                  = ini.GetString(section, "Bcc");
 			fromAddress          = ini.GetString(section, "FromAddress");
@@ -233,6 +239,8 @@ namespace TaskProcessor.Communicator
 			ini.SetString(section, "ClientId", clientId);
 			ini.SetString(section, "ClientSecretValue", clientSecretValue);
 			ini.SetString(section, "TenantId", tenantId);
+			ini.SetString(section, "TokenHost", tokenHost);
+			ini.SetBool(section, "AddTokenWhenAbsent", addTokenWhenAbsent);
 			ini.SetString(section, "Person", person);
 			ini.SetString(section, "Bcc", bcc);
 			ini.SetString(section, "FromAddress", fromAddress);

@@ -194,25 +194,25 @@ namespace TaskLauncher
             accessToken = default;
             errorDetails = default;
 
-            if (stg.authentication != global::TaskProcessor.Communicator.TP_AuthenticationMode.PlainWithOAuth2)
+            if (stg.authentication != global::TaskProcessor.Communicator.Authentication.OAuth20)
             {
                 return Utils.RC.Ok;
             }
 
-            TokenInfo_ByFields ti = TLApp.tokenMgr.Find(stg.t_host, stg.t_id, stg.t_tenant);
+            TokenInfo_ByFields ti = TLApp.tokenMgr.Find(stg.tokenHost, stg.clientId, stg.tenantId);
             if (ti.outData.tokenOrCode == null ||
                 ti.expiration < DateTime.UtcNow)
             {
                 // token is not found in cache or has expired
-                if (stg.t_addWhenAbsent)
+                if (stg.addTokenWhenAbsent)
                 {
                     // acquire new one and save in cache
 
                     var rc = TLApp.tokenMgr.Add(
-                        clientId_: stg.t_id,
+                        clientId_: stg.clientId,
                         clientSecret_: null,
-                        tokenHost_: stg.t_host,
-                        tenant_: stg.t_tenant,
+                        tokenHost_: stg.tokenHost,
+                        tenant_: stg.tenantId,
                         out ti,
                         out string errorDetails_ik);
                     if (rc != Utils.RC.Ok && rc != Utils.RC.TokenAlreadyExists)
@@ -559,7 +559,7 @@ namespace TaskLauncher
             }
 
             Utils.FileType type = default;
-            if (fileInfo.GetFileType(filepath, ref type, false).IsOK() &&
+            if (fileInfo.GetFileType(filepath, out type, false).IsOK() &&
                 !FilesInfo.CanBeMultipage(type))
             {
                 return RC.FileFormatNotSupported;
@@ -689,7 +689,7 @@ namespace TaskLauncher
             var itemsList = default(List<CFTPItemData>);
             try
             {
-                if (fts.type == Tp_FtpSettings.ProtocolType.SFTP)
+                if (fts.type == Tp_FtpSettings.ProtocolType.Sftp)
                 {
                     var ssfte = new SFTP_ItemsList_DataExchange
                     {

@@ -76,6 +76,19 @@ namespace Utils
 
 			return description.Flags;
         }
+		/// <summary>
+		/// Returns true if the code means success.
+		/// </summary>
+		public static bool IsOK(this RC rc) => rc == RC.Ok;
+		/// <summary>
+		/// Translates a failed code into the code of the failed step: result is Ok if rc is Ok, else rcIfFailed.
+		/// </summary>
+		/// <returns>Returns true if rc is Ok.</returns>
+		public static bool TR(RC rc, RC rcIfFailed, out RC result)
+		{
+			result = rc == RC.Ok ? RC.Ok : rcIfFailed;
+			return rc == RC.Ok;
+		}
 		#endregion /* Public Methods */
 		#region Private Methods
 		/// <summary>

@@ -26,11 +26,11 @@ namespace TaskLauncher {
 			Close();
 		}
 
-		internal bool TryAppendFromTPHelperLog_IfVerbose(RC rc, bool tpLogMustExists) {
+		internal bool TryAppendFromTPHelperLog_IfVerbose(RC rc, bool tpLogMustExists = true) {
 			return VerbosityLevel< Verbosity.Trace || TryAppendFromTPHelperLog(rc, tpLogMustExists);
 		}
 
-		internal bool TryAppendFromTPHelperLog(RC rc, bool tpLogMustExists, string titleText= null) {
+		internal bool TryAppendFromTPHelperLog(RC rc, bool tpLogMustExists = true, string titleText= null) {
 			bool result= false;
 			if( IsOpened ) {
 				string xmlBody, ex;

@@ -188,7 +188,7 @@ namespace TaskLauncher
                     return RC.InternalError;
                 }
 
-                if (ims.serverType == Tp_IncomingEMailSettings.ServerType.Pop ) // POP3 server
+                if (ims.serverType == Tp_IncomingEMailSettings.ServerType.POP3 ) // POP3 server
                 {
                     var dataExchange = new ITaskProc.POP3_CheckMailBoxSettings_DataExchange()
                     {

@@ -41,7 +41,7 @@ internal partial class TLCore
 			return Init_TaskProc(ini, ref errorDetails, ref debugMsg);
 		
 		// Отладка: запуск внешнего скрипта для отображения полученных параметров ini-файла задачи
-		if (ini.GetBool("Interface", "DbgDumpScript") is var wb && wb != null)
+		if (ini.GetBool("Interface", "DbgDumpScript", null) is var wb && wb != null)
 		{
 			var b = wb.Value;
 			this.dbgDumpScript = b;
@@ -288,7 +288,7 @@ internal partial class TLCore
 			var r = new IniFile();
 			r.SetInt("Result", "Retcode", 0);
 			r.SetInt("Result", "Files", commonOutFilesList.Count);
-			r.SetConvertedFileList(commonOutFilesList);
+			r.SetConvertedFileList(commonOutFilesList, "Result");
 			return r.ToString();
 	}
 
@@ -334,10 +334,10 @@ internal partial class TLCore
 			ext = this.additionalExts[ext];
 			wrongExtension = true;
 		}
-		var rc = this.fileInfo.GetFileType(ext, ref result);
+		var rc = this.fileInfo.GetFileType(ext, out result);
 		if (rc == Utils.RC.Ok)
 			return rc;
-		rc = this.fileInfo.GetFileType(filepath, ref result, true);
+		rc = this.fileInfo.GetFileType(filepath, out result, true);
 		if (rc == Utils.RC.Ok) {
 			wrongExtension = true;
 			return rc;
@@ -595,9 +595,9 @@ internal partial class TLCore
 		if (filepath.IsNullOrEmpty())
 			return false;
 		Utils.FileType fileType = default;
-		if (this.fileInfo.GetFileType(filepath, ref fileType, false) != Utils.RC.Ok)
+		if (this.fileInfo.GetFileType(filepath, out fileType, false) != Utils.RC.Ok)
 			return false;
-		if (fileType.IsEMail() && this.GetFileMetadata(filepath, in srcPwd, true, out var metadata) == Utils.RC.Ok
+		if (FilesInfo.IsEMail(fileType) && this.GetFileMetadata(filepath, in srcPwd, true, out var metadata) == Utils.RC.Ok
 			&& !metadata.IsNullOrEmpty() && metadata.Find((x) => x is ITaskProc.FileMetadataMSG) is ITaskProc.FileMetadataMSG msg && !msg.info.IsNullOrEmpty()) {
 			mrs.FillEMailMacrosFromDict(msg.info);
 			return true;
