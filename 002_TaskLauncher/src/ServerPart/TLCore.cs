@@ -413,7 +413,7 @@ namespace TaskLauncher
             ini2.SetString("Query", "Verb", "ConvertFile");
             ini2.SetString("Query", "OutFolder", tempFolder);
             ini2.SetFileType("Query", "OutFormat", fileInfo, FileType.Tiff);
-            ini2.SetInt("Query", "ExistingFileActions", (int)ExistingFileActions.ReplaceExisting);
+            ini2.SetInt("Query", "ExistingFileActions", (int)ITaskProc.ExistingFileActions.ReplaceExisting);
             ini2.SetString("Query", "Filepath", filepath);
             ini2.SetBool("Query", "SaveIccProfile", true);
             ini2.SetBool("OutFormat_Tiff", "LeaveSrcColorspaceAsIs", true);

@@ -249,7 +249,7 @@ namespace TaskLauncher
             }
         }
 
-        private long leaksLimit = 512 * SIZE.MB;
+        private long leaksLimit = 512L * 1024 * 1024;
         private int restartAfterJobs = 4096;
 
         public bool enableCustomScripts = true;

@@ -63,7 +63,7 @@ namespace TaskLauncher
           lpData = pinnedMem
         };
         NativeMethods.SetLastError(0);
-        var r = NativeMethods.SendMessage(ownerHWND, (uint)NativeMethods.WM.COPYDATA, thisHWND, ref cpdata);
+        var r = NativeMethods.SendMessage(ownerHWND, (uint)NativeMethods.WM_COPYDATA, thisHWND, ref cpdata);
         var err = OsError.GetLastError();
         if (r == IntPtr.Zero)
           log.Warning("TL.send data failed\n");
@@ -325,7 +325,7 @@ namespace TaskLauncher
     }
 
     private int InchToHundredthsOfInchI(decimal inches) => (int)(100 * inches + 0.5m);
-    private decimal MMToHundredthsOfInch(decimal mm) => 100 * Utils.Measurement.Convert(96, Utils.Measurement.Unit.Inch, mm, Utils.Measurement.Unit.Mm);
+    private decimal MMToHundredthsOfInch(decimal mm) => 100 * Utils.Measurement.Convert(96, Utils.Measurement.Unit.Inch, mm, Utils.Measurement.Unit.Millimeter);
     private decimal Inch2MM(decimal inch) => inch * 25.4m;
 
   }

@@ -75,7 +75,7 @@ namespace TaskLauncher
                         {
                             var crc = tpImpl.GetHelperInfo(derivered, ref ci);
                             if (crc == RC.Ok && ci.externalAppsIDs != null)
-                                foreach (ITaskProc.EAppID id in ci.externalAppsIDs)
+                                foreach (Utils.AppId id in ci.externalAppsIDs)
                                     appids.Add(id);
                         }
                         catch (Exception e)

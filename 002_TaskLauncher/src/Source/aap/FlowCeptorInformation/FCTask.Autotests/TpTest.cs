@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using TaskProcessor.Communicator;
+using BarcodeFormat = ZXing.BarcodeFormat;
 
 namespace TaskLauncher
 {
@@ -257,6 +258,64 @@ namespace TaskLauncher
 				dlog.Error2(e.ToString());
 				return RC.InvalidParameter;
 			}
+		}
+
+		// Converts every sample source file to every destination format; an edit operation (opid) is tested as
+		// a plain conversion without call-time data (see TestMethod)
+		private RC TestConvert(EHelperID hid, CHelperInfo de, EProcID opid)
+		{
+			foreach (EFileType ft in de.srcFilesList)
+			{
+				string file = GetSampleDocumentByType(ft);
+				if (file.IsNullOrEmpty())
+				{
+					dlog.Error($"Sample file for \"{ft}\" not found in \"{SampleFolder}\"");
+					continue;
+				}
+				foreach (EFileType ftd in de.dstFilesList)
+				{
+					CSaveSettings ss = GetSaveSettings(ftd);
+					if (ss == null)
+					{
+						dlog.Error($"Save settings for \"{ftd}\" missing");
+						break;
+					}
+
+					Convert_DataExchange cnv = new Convert_DataExchange()
+					{
+						sFile = file,
+						SaveSettings = ss,
+						helperID = hid,
+					};
+					cnv.mw.srcFilepath = cnv.sFile;
+					cnv.mw.outFileNameTemplate = $"{hid}.{opid}.{U(ft)}-to-{U(ftd)}" + "{*SrcFileMPageNo}.{*DstFileExt}";
+
+					ss.sPageRange = "all";
+					ss.sOutFolder = LongPath.Combine(OutFolder, "TestConvert");
+					ss.nOverwriteExistingFile = ExistingFileActions.Dot_Replace_File;
+					FSExtensions.DeleteFile(tlc.log.HelperLogPath);
+
+					RC rc = tlc.tpImpl.ConvertFile(ref cnv);
+
+					switch (rc)
+					{
+						case RC.Ok:
+							TryAppendFromTPHelperLog_Ok(U(ft) + $" -> " + U(ftd));
+							success++;
+							break;
+						case RC.ImpossibleOperation:
+							dlog.Warning($"{U(ft)} -> {U(ftd)}: {rc.GetDescription()}");
+							impossibleOperation++;
+							break;
+						default:
+							TryAppendFromTPHelperLog_Error($"{U(ft)} -> {U(ftd)}: {rc.GetDescription()}");
+							error++;
+							break;
+					}
+				}
+				Progress();
+			}
+			return RC.Ok;
 		}
 
 		private RC GetDocInfo(EHelperID hid, CHelperInfo de)
@@ -685,7 +744,7 @@ namespace TaskLauncher
 
 		private string GetSampleDocumentByType(EFileType ft)
 		{
-			string ext = tlc.fileInfo.GetFileExtensionByType(ft);
+			string ext = tlc.fileInfo.GetFileExtensionByType((FileType)ft);
 			string[] a = LongDirectory.GetFiles(SampleFolder, "file." + ext, SearchOption.TopDirectoryOnly);
 			if (a.Length == 0)				return null;
 			return a[0];
