@@ -615,5 +615,104 @@ internal partial class TLCore
 		return ret;
 	}
 
+	/// <summary>
+	/// Checks that the http server of [Query] Url (Tp_UploadToHttpSettings) answers, with its authentication and headers
+	/// </summary>
+	Utils.RC CheckHttpConnection(Utils.IniFile ini, ref string result, ref string errorDetails)
+	{
+		var s = Tp_UploadToHttpSettings.FromIni(ini, "Query");
+		if (!s.IsDataFilled)
+			return Utils.RC.InvalidParameter;
+
+		con.Print("Connecting: " + s.url + "\n", uint.MaxValue, 0xFF000000u);
+		var rc = Utils.RC.UndefinedError;
+		try {
+			using (var wc = NewHttpClient(s, ini))
+				wc.DownloadData(s.url);
+			rc = Utils.RC.Ok;
+		} catch (Exception e) {
+			rc = e is System.Net.WebException we && we.Response != null ? Utils.RC.HttpError : Utils.RC.ConnectFailed;
+			errorDetails += "\n" + e.Message;
+		}
+
+		if (rc == Utils.RC.Ok) {
+			con.Ok("Ok\n");
+			var r = new IniFile();
+			r.SetInt("Result", "Retcode", (int)rc);
+			result = r.ToString();
+		} else
+			con.Error(" Error: " + rc.GetDescription() + "\n" + errorDetails + "\n");
+		tlapp.ForceRefreshUI();
+		return rc;
+	}
+
+	/// <summary>
+	/// Posts the files of [Query] F_n (entry name, mime type, filepath) as multipart/form-data to [Query] Url
+	/// </summary>
+	Utils.RC UploadFilesToHttp(Utils.IniFile ini, ref string result, ref string errorDetails)
+	{
+		var s = Tp_UploadToHttpSettings.FromIni(ini, "Query");
+		if (!s.IsDataFilled)
+			return Utils.RC.InvalidParameter;
+		if (s.filesToUpload.IsNullOrEmpty())
+			return Utils.RC.FileListIsEmpty;
+
+		var rc = Utils.RC.UndefinedError;
+		try {
+			var boundary = "----" + Guid.NewGuid().ToString("N");
+			using (var body = new MemoryStream()) {
+				foreach (var f in s.filesToUpload) {
+					var name = f.Item1.IsNullOrEmpty() ? "file" : f.Item1;
+					var mime = f.Item2.IsNullOrEmpty() ? "application/octet-stream" : f.Item2;
+					var head = "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + name + "\"; filename=\"" + LongPath.GetFileName(f.Item3) +
+						"\"\r\nContent-Type: " + mime + "\r\n\r\n";
+					var bytes = Encoding.UTF8.GetBytes(head);
+					body.Write(bytes, 0, bytes.Length);
+					bytes = System.IO.File.ReadAllBytes(f.Item3);
+					body.Write(bytes, 0, bytes.Length);
+					body.Write(new byte[] { 13, 10 }, 0, 2);
+				}
+				var tail = Encoding.UTF8.GetBytes("--" + boundary + "--\r\n");
+				body.Write(tail, 0, tail.Length);
+
+				con.Print("Uploading " + s.filesToUpload.Count + " file(s) to: " + s.url + "\n", uint.MaxValue, 0xFF000000u);
+				using (var wc = NewHttpClient(s, ini)) {
+					wc.Headers[System.Net.HttpRequestHeader.ContentType] = "multipart/form-data; boundary=" + boundary;
+					wc.UploadData(s.url, "POST", body.ToArray());
+				}
+			}
+			rc = Utils.RC.Ok;
+		} catch (IOException e) {
+			rc = Utils.RC.FileIOError;
+			errorDetails += "\n" + e.Message;
+		} catch (Exception e) {
+			rc = e is System.Net.WebException we && we.Response != null ? Utils.RC.HttpError : Utils.RC.UploadFailed;
+			errorDetails += "\n" + e.Message;
+		}
+
+		if (rc == Utils.RC.Ok) {
+			con.Ok("Ok\n");
+			var r = new IniFile();
+			r.SetInt("Result", "Retcode", (int)rc);
+			r.SetInt("Result", "Files", s.filesToUpload.Count);
+			result = r.ToString();
+		} else
+			con.Error(" Error: " + rc.GetDescription() + "\n" + errorDetails + "\n");
+		tlapp.ForceRefreshUI();
+		return rc;
+	}
+
+	/// <summary>
+	/// WebClientEx with the timeout ([Query] Timeout), basic authentication and headers of the settings
+	/// </summary>
+	static WebClientEx NewHttpClient(Tp_UploadToHttpSettings s, Utils.IniFile ini)
+	{
+		var wc = new WebClientEx { timeout = ini.GetInt("Query", "Timeout", 300000) };
+		if (s.basicAuthentication)
+			wc.Headers[System.Net.HttpRequestHeader.Authorization] = "Basic " + System.Convert.ToBase64String(Encoding.UTF8.GetBytes(s.userName + ":" + s.password));
+		s.nameValuePairs?.ForEach(p => wc.Headers[p.Item1] = p.Item2);
+		return wc;
+	}
+
 }
 }
