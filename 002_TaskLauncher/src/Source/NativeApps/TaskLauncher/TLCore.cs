@@ -63,7 +63,7 @@ namespace TaskLauncher
           lpData = pinnedMem
         };
         NativeMethods.SetLastError(0);
-        var r = NativeMethods.SendMessage(ownerHWND, (uint)NativeMethods.WM_COPYDATA, thisHWND, ref cpdata);
+        var r = NativeMethods.SendMessage(ownerHWND, NativeMethods.WM_COPYDATA, thisHWND, ref cpdata);
         var err = OsError.GetLastError();
         if (r == IntPtr.Zero)
           log.Warning("TL.send data failed\n");
