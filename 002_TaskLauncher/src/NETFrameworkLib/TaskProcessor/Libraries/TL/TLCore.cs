@@ -425,6 +425,8 @@ internal partial class TLCore
 		var isOnCustomProcessMacro = mwr.OnCustomProcessMacro != null;
 		Func<string, string[], string> additionalMacrosHandler = null;
 		Func<string, string[], string> customProcessMacroHandler = null;
+		this.mInp = mwr.DataSource;
+		this.mOutFileExtension = "." + mwr.dstFileExt?.TrimStart('.').ToLowerInvariant();
 		try {
 			mwr.AdditionalMacroshandler += additionalMacrosHandler = (s, a) => {
 				string str = s.Substring(1);
@@ -482,7 +484,7 @@ internal partial class TLCore
 							kvp.Key + ".Name=" + kvp.Value.Name +
 							(kvp.Value.ReceiveDate == DateTime.MinValue ? "" : ", ReceiveDate=" + kvp.Value.ReceiveDate.ToString("s")) +
 							(kvp.Value.Size == -1 ? "" : ", Size=" + kvp.Value.Size.ToString()) +
-							(kvp.Value.Checksum == 0u ? "" : ", Checksum=CRC" + Checksums.Crc32(kvp.Value.FileData).ToString("x8")) +
+							(kvp.Value.Checksum == 0u ? "" : ", Checksum=CRC" + CRC.CRCUpdate(0, kvp.Value.FileData).ToString("x8")) +
 							(string.IsNullOrWhiteSpace(kvp.Value.ContentId) ? "" : ", ContentId=" + kvp.Value.ContentId) +
 							", Data=" + kvp.Value.FileData.ByteSize2ShortString())));
 						return "";
@@ -712,6 +714,166 @@ internal partial class TLCore
 			wc.Headers[System.Net.HttpRequestHeader.Authorization] = "Basic " + System.Convert.ToBase64String(Encoding.UTF8.GetBytes(s.userName + ":" + s.password));
 		s.nameValuePairs?.ForEach(p => wc.Headers[p.Item1] = p.Item2);
 		return wc;
+	}
+
+	// the file whose macros ExpandMacro expands now (MacrosWrapper.DataSource) and the extension of the output file (".pdf")
+	string mInp;
+	string mOutFileExtension;
+
+	SplitInfo _spia;
+	/// <summary>Barcodes of the file whose macros are expanded (mInp), read when first asked</summary>
+	SplitInfo spia => _spia ?? (_spia = new SplitInfo(this));
+
+	/// <summary>
+	/// Barcodes found on the pages of a file and the documents the file splits into: a document begins at a page whose
+	/// barcode differs from the barcode of the document before
+	/// </summary>
+	internal class SplitInfo
+	{
+		readonly TLCore tlc;
+		string file;											// the file the info is for
+		List<Tuple<int, List<string>>> blocks;					// page no, barcodes on it
+		string[] docBarcodes;									// every barcode value of the file, in page order
+		string[] splitBarcodes;									// the barcode of each document
+		int[] splitEndPages;									// the last page of each document
+		bool? hasQr;
+
+		internal SplitInfo(TLCore tlc) { this.tlc = tlc; }
+
+		internal void Cache(string file, List<Tuple<int, List<string>>> blocks, string[] docBarcodes, string[] splitBarcodes, int[] splitEndPages)
+		{
+			this.file = file;
+			this.blocks = blocks;
+			this.docBarcodes = docBarcodes;
+			this.splitBarcodes = splitBarcodes;
+			this.splitEndPages = splitEndPages;
+			this.hasQr = null;
+		}
+
+		// reads the barcodes of mInp unless they are known
+		bool Ensure(string macro)
+		{
+			if (blocks != null && file == tlc.mInp)
+				return true;
+			var targetfile = tlc.mInp ?? "";
+			var fblocks = tlc.LaunchRecognForFile(ref targetfile, out int pagesWithBarcodesCnt, pwd: tlc.Fiwr.GetArchivePwd(), splitBarcodes: true);
+			if (string.IsNullOrEmpty(targetfile)) {
+				((IXLogger)tlc.log).Error("Recognition call failed for: \"" + tlc.mInp + "\" (" + macro + ")");
+				return false;
+			}
+			tlc.CountBarcodesAndCacheStampInfo(targetfile, fblocks, pagesWithBarcodesCnt, out int _, out int _, out var _, out var _, out var _, out var _, out var _);
+			file = tlc.mInp;
+			return true;
+		}
+
+		/// <summary>Whether the file has barcodes, the number of its pages with barcodes, whether one of them is a QR code</summary>
+		internal void NumberOfBarcodesAndsplitAndQrPresent(string macro, out bool hasBarcode, out int pagesWithBarcodesCnt, out bool hasAnyQrBarcode)
+		{
+			hasBarcode = false;
+			pagesWithBarcodesCnt = 0;
+			hasAnyQrBarcode = false;
+			if (!Ensure(macro))
+				return;
+			pagesWithBarcodesCnt = blocks.Count;
+			hasBarcode = pagesWithBarcodesCnt > 0;
+			if (hasBarcode && macro == "HasQrBarcode" && hasQr == null) {
+				var targetfile = file;
+				tlc.LaunchRecognForFile(ref targetfile, out int qrPages, pwd: tlc.Fiwr.GetArchivePwd(), splitBarcodes: true,
+					formats: new List<int> { (int)ZXing.BarcodeFormat.QR_CODE });
+				hasQr = !string.IsNullOrEmpty(targetfile) && qrPages > 0;
+			}
+			hasAnyQrBarcode = hasQr == true;
+		}
+
+		/// <summary>The barcodes of the file (page order), the barcode and last page of each document it splits into</summary>
+		internal bool DetailedBarcodesAndSplit(string macro, out string[] sameBarcodes, out int[] endPage, out int docBarcodesCount, out List<Tuple<int, List<string>>> fblocks)
+		{
+			sameBarcodes = null;
+			endPage = null;
+			docBarcodesCount = 0;
+			fblocks = null;
+			if (!Ensure(macro))
+				return false;
+			sameBarcodes = docBarcodes;
+			endPage = splitEndPages;
+			docBarcodesCount = docBarcodes.Length;
+			fblocks = blocks;
+			return true;
+		}
+	}
+
+	/// <summary>
+	/// Reads the barcodes of the pages of targetfile (every page if splitBarcodes, else the first one) of the given formats (all if
+	/// null); targetfile becomes null if the reading failed
+	/// </summary>
+	/// <returns>Page no and the barcodes on it, for the pages that have barcodes</returns>
+	List<Tuple<int, List<string>>> LaunchRecognForFile(ref string targetfile, out int pagesWithBarcodesCnt, List<string> pwd, bool splitBarcodes, List<int> formats = null)
+	{
+		pagesWithBarcodesCnt = 0;
+		var de = new ITaskProc.GetInfo_DataExchange() {
+			sFile = targetfile,
+			nMode = ITaskProc.EGetInfoMode.GetPagesWithBarcodes,
+			sPageRange = splitBarcodes ? "all" : "1",
+			naAcceptableBarcodeFormats = formats,
+		};
+		pwd?.ForEach(p => de.saPassword.Add(p));
+		RC rc;
+		try {
+			rc = this.tpImpl.GetFileInfo(ref de);
+		} catch (Exception ex) {
+			((IXLogger)log).Error("Barcode recognition failed: " + ex.Message);
+			rc = Utils.RC.InternalError;
+		}
+		if (rc != Utils.RC.Ok) {
+			((IXLogger)log).Error("Barcode recognition of \"" + targetfile + "\": " + rc.GetDescription());
+			targetfile = null;
+			return null;
+		}
+		pagesWithBarcodesCnt = de.saPagesWithBarcodes.Count;
+		return de.saPagesWithBarcodes;
+	}
+
+	/// <summary>
+	/// Counts the barcodes that recognition found (fblocks) and splits the file into documents: a document begins at a page
+	/// whose first barcode differs from the barcode of the document before. Caches the result for the barcode macros (spia).
+	/// </summary>
+	void CountBarcodesAndCacheStampInfo(string targetfile, List<Tuple<int, List<string>>> fblocks, int pagesWithBarcodesCnt,
+		out int docBarcodesCount, out int trueDocBarcodesCount, out string[] docBarcodes, out int pagesCount,
+		out bool stampBlocksAreFound, out string[] SplitSameBarcodes, out int[] SplitSameBarcodes_EndPage)
+	{
+		fblocks = fblocks ?? new List<Tuple<int, List<string>>>();
+		docBarcodes = fblocks.SelectMany(b => b.Item2).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToArray();
+		docBarcodesCount = docBarcodes.Length;
+		stampBlocksAreFound = pagesWithBarcodesCnt > 0;
+
+		var de = new ITaskProc.GetInfo_DataExchange() { sFile = targetfile, nMode = ITaskProc.EGetInfoMode.GetPagesCount };
+		pagesCount = this.tpImpl.GetDocInfo(ref de) == Utils.RC.Ok ? de.nPages : (fblocks.Count == 0 ? 0 : fblocks.Max(b => b.Item1));
+
+		var barcodes = new List<string>();
+		var endPages = new List<int>();
+		foreach (var b in fblocks.Where(b => !b.Item2.IsNullOrEmpty()).OrderBy(b => b.Item1)) {
+			if (barcodes.Count > 0 && barcodes[barcodes.Count - 1] == b.Item2[0])
+				continue;
+			if (endPages.Count > 0)
+				endPages[endPages.Count - 1] = b.Item1 - 1;
+			barcodes.Add(b.Item2[0]);
+			endPages.Add(pagesCount);
+		}
+		SplitSameBarcodes = barcodes.ToArray();
+		SplitSameBarcodes_EndPage = endPages.ToArray();
+		trueDocBarcodesCount = SplitSameBarcodes.Length;
+		this.spia.Cache(targetfile, fblocks, docBarcodes, SplitSameBarcodes, SplitSameBarcodes_EndPage);
+	}
+
+	/// <summary>
+	/// {EXIF(tag1,tag2,tag3…)}: the value of the first of the tags that the file has (e.g. DateTimeOriginal, else CreateDate)
+	/// </summary>
+	string ExpandTextMacros(string macro, params string[] values)
+	{
+		var value = values.FirstOrDefault(v => !string.IsNullOrEmpty(v));
+		if (value == null)
+			((IXLogger)log).Warning("EXIF macro has no value: " + macro);
+		return value;
 	}
 
 }
