@@ -463,9 +463,9 @@ internal partial class TLCore
 							}
 							var withLower = ".pdf .docx .doc .tif .tiff .png .jpg .jpeg .jp2".Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 							if (withLower.Contains(this.mOutFileExtension))
-								return (sameBarcodes?[i - 1] ?? "").ToLowerInvariant().IsValidFilename(restrictPreprintedSymbols: true, true);
+								return (sameBarcodes?[i - 1] ?? "").ToLowerInvariant().MakeSafeFilename();
 
-							return (sameBarcodes?[i - 1] ?? "").IsValidFilename(restrictPreprintedSymbols: true, true)	;
+							return (sameBarcodes?[i - 1] ?? "").MakeSafeFilename()	;
 						} else {
 							((IXLogger)log).Warning("Barcode macro not fond: " + s);
 							return "";
