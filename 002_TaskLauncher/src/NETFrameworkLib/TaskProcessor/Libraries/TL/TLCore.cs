@@ -486,7 +486,7 @@ internal partial class TLCore
 							(kvp.Value.Size == -1 ? "" : ", Size=" + kvp.Value.Size.ToString()) +
 							(kvp.Value.Checksum == 0u ? "" : ", Checksum=CRC" + CRC.CRCUpdate(0, kvp.Value.FileData).ToString("x8")) +
 							(string.IsNullOrWhiteSpace(kvp.Value.ContentId) ? "" : ", ContentId=" + kvp.Value.ContentId) +
-							", Data=" + kvp.Value.FileData.ByteSize2ShortString())));
+							", Data=" + kvp.Value.FileData.LongLength.ByteSize2ShortString())));
 						return "";
 					}
 				} else {
