@@ -75,7 +75,7 @@ namespace TaskLauncher
                         {
                             var crc = tpImpl.GetHelperInfo(derivered, ref ci);
                             if (crc == RC.Ok && ci.externalAppsIDs != null)
-                                foreach (ITaskProc.EAppID id in ci.externalAppsIDs)
+                                foreach (Utils.AppId id in ci.externalAppsIDs)
                                     appids.Add(id);
                         }
                         catch (Exception e)
@@ -188,7 +188,7 @@ namespace TaskLauncher
                     return RC.InternalError;
                 }
 
-                if (ims.serverType == Tp_IncomingEMailSettings.ServerType.Pop ) // POP3 server
+                if (ims.serverType == Tp_IncomingEMailSettings.ServerType.POP3 ) // POP3 server
                 {
                     var dataExchange = new ITaskProc.POP3_CheckMailBoxSettings_DataExchange()
                     {

@@ -41,7 +41,7 @@ internal partial class TLCore
 			return Init_TaskProc(ini, ref errorDetails, ref debugMsg);
 		
 		// Отладка: запуск внешнего скрипта для отображения полученных параметров ini-файла задачи
-		if (ini.GetBool("Interface", "DbgDumpScript") is var wb && wb != null)
+		if (ini.GetBool("Interface", "DbgDumpScript", null) is var wb && wb != null)
 		{
 			var b = wb.Value;
 			this.dbgDumpScript = b;
@@ -288,7 +288,7 @@ internal partial class TLCore
 			var r = new IniFile();
 			r.SetInt("Result", "Retcode", 0);
 			r.SetInt("Result", "Files", commonOutFilesList.Count);
-			r.SetConvertedFileList(commonOutFilesList);
+			r.SetConvertedFileList(commonOutFilesList, "Result");
 			return r.ToString();
 	}
 
@@ -334,10 +334,10 @@ internal partial class TLCore
 			ext = this.additionalExts[ext];
 			wrongExtension = true;
 		}
-		var rc = this.fileInfo.GetFileType(ext, ref result);
+		var rc = this.fileInfo.GetFileType(ext, out result);
 		if (rc == Utils.RC.Ok)
 			return rc;
-		rc = this.fileInfo.GetFileType(filepath, ref result, true);
+		rc = this.fileInfo.GetFileType(filepath, out result, true);
 		if (rc == Utils.RC.Ok) {
 			wrongExtension = true;
 			return rc;
@@ -425,6 +425,8 @@ internal partial class TLCore
 		var isOnCustomProcessMacro = mwr.OnCustomProcessMacro != null;
 		Func<string, string[], string> additionalMacrosHandler = null;
 		Func<string, string[], string> customProcessMacroHandler = null;
+		this.mInp = mwr.DataSource;
+		this.mOutFileExtension = "." + mwr.dstFileExt?.TrimStart('.').ToLowerInvariant();
 		try {
 			mwr.AdditionalMacroshandler += additionalMacrosHandler = (s, a) => {
 				string str = s.Substring(1);
@@ -461,9 +463,9 @@ internal partial class TLCore
 							}
 							var withLower = ".pdf .docx .doc .tif .tiff .png .jpg .jpeg .jp2".Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 							if (withLower.Contains(this.mOutFileExtension))
-								return (sameBarcodes?[i - 1] ?? "").ToLowerInvariant().IsValidFilename(restrictPreprintedSymbols: true, true);
+								return (sameBarcodes?[i - 1] ?? "").ToLowerInvariant().MakeSafeFilename();
 
-							return (sameBarcodes?[i - 1] ?? "").IsValidFilename(restrictPreprintedSymbols: true, true)	;
+							return (sameBarcodes?[i - 1] ?? "").MakeSafeFilename()	;
 						} else {
 							((IXLogger)log).Warning("Barcode macro not fond: " + s);
 							return "";
@@ -482,9 +484,9 @@ internal partial class TLCore
 							kvp.Key + ".Name=" + kvp.Value.Name +
 							(kvp.Value.ReceiveDate == DateTime.MinValue ? "" : ", ReceiveDate=" + kvp.Value.ReceiveDate.ToString("s")) +
 							(kvp.Value.Size == -1 ? "" : ", Size=" + kvp.Value.Size.ToString()) +
-							(kvp.Value.Checksum == 0u ? "" : ", Checksum=CRC" + Checksums.Crc32(kvp.Value.FileData).ToString("x8")) +
+							(kvp.Value.Checksum == 0u ? "" : ", Checksum=CRC" + CRC.CRCUpdate(0, kvp.Value.FileData).ToString("x8")) +
 							(string.IsNullOrWhiteSpace(kvp.Value.ContentId) ? "" : ", ContentId=" + kvp.Value.ContentId) +
-							", Data=" + kvp.Value.FileData.ByteSize2ShortString())));
+							", Data=" + kvp.Value.FileData.LongLength.ByteSize2ShortString())));
 						return "";
 					}
 				} else {
@@ -595,9 +597,9 @@ internal partial class TLCore
 		if (filepath.IsNullOrEmpty())
 			return false;
 		Utils.FileType fileType = default;
-		if (this.fileInfo.GetFileType(filepath, ref fileType, false) != Utils.RC.Ok)
+		if (this.fileInfo.GetFileType(filepath, out fileType, false) != Utils.RC.Ok)
 			return false;
-		if (fileType.IsEMail() && this.GetFileMetadata(filepath, in srcPwd, true, out var metadata) == Utils.RC.Ok
+		if (FilesInfo.IsEMail(fileType) && this.GetFileMetadata(filepath, in srcPwd, true, out var metadata) == Utils.RC.Ok
 			&& !metadata.IsNullOrEmpty() && metadata.Find((x) => x is ITaskProc.FileMetadataMSG) is ITaskProc.FileMetadataMSG msg && !msg.info.IsNullOrEmpty()) {
 			mrs.FillEMailMacrosFromDict(msg.info);
 			return true;
@@ -613,6 +615,265 @@ internal partial class TLCore
 		if (ret == Utils.RC.Ok)
 			result = this.GetOutFilesAsString_IfSuccess(TheOriginalOutFilesList);
 		return ret;
+	}
+
+	/// <summary>
+	/// Checks that the http server of [Query] Url (Tp_UploadToHttpSettings) answers, with its authentication and headers
+	/// </summary>
+	Utils.RC CheckHttpConnection(Utils.IniFile ini, ref string result, ref string errorDetails)
+	{
+		var s = Tp_UploadToHttpSettings.FromIni(ini, "Query");
+		if (!s.IsDataFilled)
+			return Utils.RC.InvalidParameter;
+
+		con.Print("Connecting: " + s.url + "\n", uint.MaxValue, 0xFF000000u);
+		var rc = Utils.RC.UndefinedError;
+		try {
+			using (var wc = NewHttpClient(s, ini))
+				wc.DownloadData(s.url);
+			rc = Utils.RC.Ok;
+		} catch (Exception e) {
+			rc = e is System.Net.WebException we && we.Response != null ? Utils.RC.HttpError : Utils.RC.ConnectFailed;
+			errorDetails += "\n" + e.Message;
+		}
+
+		if (rc == Utils.RC.Ok) {
+			con.Ok("Ok\n");
+			var r = new IniFile();
+			r.SetInt("Result", "Retcode", (int)rc);
+			result = r.ToString();
+		} else
+			con.Error(" Error: " + rc.GetDescription() + "\n" + errorDetails + "\n");
+		tlapp.ForceRefreshUI();
+		return rc;
+	}
+
+	/// <summary>
+	/// Posts the files of [Query] F_n (entry name, mime type, filepath) as multipart/form-data to [Query] Url
+	/// </summary>
+	Utils.RC UploadFilesToHttp(Utils.IniFile ini, ref string result, ref string errorDetails)
+	{
+		var s = Tp_UploadToHttpSettings.FromIni(ini, "Query");
+		if (!s.IsDataFilled)
+			return Utils.RC.InvalidParameter;
+		if (s.filesToUpload.IsNullOrEmpty())
+			return Utils.RC.FileListIsEmpty;
+
+		var rc = Utils.RC.UndefinedError;
+		try {
+			var boundary = "----" + Guid.NewGuid().ToString("N");
+			using (var body = new MemoryStream()) {
+				foreach (var f in s.filesToUpload) {
+					var name = f.Item1.IsNullOrEmpty() ? "file" : f.Item1;
+					var mime = f.Item2.IsNullOrEmpty() ? "application/octet-stream" : f.Item2;
+					var head = "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + name + "\"; filename=\"" + LongPath.GetFileName(f.Item3) +
+						"\"\r\nContent-Type: " + mime + "\r\n\r\n";
+					var bytes = Encoding.UTF8.GetBytes(head);
+					body.Write(bytes, 0, bytes.Length);
+					bytes = System.IO.File.ReadAllBytes(f.Item3);
+					body.Write(bytes, 0, bytes.Length);
+					body.Write(new byte[] { 13, 10 }, 0, 2);
+				}
+				var tail = Encoding.UTF8.GetBytes("--" + boundary + "--\r\n");
+				body.Write(tail, 0, tail.Length);
+
+				con.Print("Uploading " + s.filesToUpload.Count + " file(s) to: " + s.url + "\n", uint.MaxValue, 0xFF000000u);
+				using (var wc = NewHttpClient(s, ini)) {
+					wc.Headers[System.Net.HttpRequestHeader.ContentType] = "multipart/form-data; boundary=" + boundary;
+					wc.UploadData(s.url, "POST", body.ToArray());
+				}
+			}
+			rc = Utils.RC.Ok;
+		} catch (IOException e) {
+			rc = Utils.RC.FileIOError;
+			errorDetails += "\n" + e.Message;
+		} catch (Exception e) {
+			rc = e is System.Net.WebException we && we.Response != null ? Utils.RC.HttpError : Utils.RC.UploadFailed;
+			errorDetails += "\n" + e.Message;
+		}
+
+		if (rc == Utils.RC.Ok) {
+			con.Ok("Ok\n");
+			var r = new IniFile();
+			r.SetInt("Result", "Retcode", (int)rc);
+			r.SetInt("Result", "Files", s.filesToUpload.Count);
+			result = r.ToString();
+		} else
+			con.Error(" Error: " + rc.GetDescription() + "\n" + errorDetails + "\n");
+		tlapp.ForceRefreshUI();
+		return rc;
+	}
+
+	/// <summary>
+	/// WebClientEx with the timeout ([Query] Timeout), basic authentication and headers of the settings
+	/// </summary>
+	static WebClientEx NewHttpClient(Tp_UploadToHttpSettings s, Utils.IniFile ini)
+	{
+		var wc = new WebClientEx { timeout = ini.GetInt("Query", "Timeout", 300000) };
+		if (s.basicAuthentication)
+			wc.Headers[System.Net.HttpRequestHeader.Authorization] = "Basic " + System.Convert.ToBase64String(Encoding.UTF8.GetBytes(s.userName + ":" + s.password));
+		s.nameValuePairs?.ForEach(p => wc.Headers[p.Item1] = p.Item2);
+		return wc;
+	}
+
+	// the file whose macros ExpandMacro expands now (MacrosWrapper.DataSource) and the extension of the output file (".pdf")
+	string mInp;
+	string mOutFileExtension;
+
+	SplitInfo _spia;
+	/// <summary>Barcodes of the file whose macros are expanded (mInp), read when first asked</summary>
+	SplitInfo spia => _spia ?? (_spia = new SplitInfo(this));
+
+	/// <summary>
+	/// Barcodes found on the pages of a file and the documents the file splits into: a document begins at a page whose
+	/// barcode differs from the barcode of the document before
+	/// </summary>
+	internal class SplitInfo
+	{
+		readonly TLCore tlc;
+		string file;											// the file the info is for
+		List<Tuple<int, List<string>>> blocks;					// page no, barcodes on it
+		string[] docBarcodes;									// every barcode value of the file, in page order
+		string[] splitBarcodes;									// the barcode of each document
+		int[] splitEndPages;									// the last page of each document
+		bool? hasQr;
+
+		internal SplitInfo(TLCore tlc) { this.tlc = tlc; }
+
+		internal void Cache(string file, List<Tuple<int, List<string>>> blocks, string[] docBarcodes, string[] splitBarcodes, int[] splitEndPages)
+		{
+			this.file = file;
+			this.blocks = blocks;
+			this.docBarcodes = docBarcodes;
+			this.splitBarcodes = splitBarcodes;
+			this.splitEndPages = splitEndPages;
+			this.hasQr = null;
+		}
+
+		// reads the barcodes of mInp unless they are known
+		bool Ensure(string macro)
+		{
+			if (blocks != null && file == tlc.mInp)
+				return true;
+			var targetfile = tlc.mInp ?? "";
+			var fblocks = tlc.LaunchRecognForFile(ref targetfile, out int pagesWithBarcodesCnt, pwd: tlc.Fiwr.GetArchivePwd(), splitBarcodes: true);
+			if (string.IsNullOrEmpty(targetfile)) {
+				((IXLogger)tlc.log).Error("Recognition call failed for: \"" + tlc.mInp + "\" (" + macro + ")");
+				return false;
+			}
+			tlc.CountBarcodesAndCacheStampInfo(targetfile, fblocks, pagesWithBarcodesCnt, out int _, out int _, out var _, out var _, out var _, out var _, out var _);
+			file = tlc.mInp;
+			return true;
+		}
+
+		/// <summary>Whether the file has barcodes, the number of its pages with barcodes, whether one of them is a QR code</summary>
+		internal void NumberOfBarcodesAndsplitAndQrPresent(string macro, out bool hasBarcode, out int pagesWithBarcodesCnt, out bool hasAnyQrBarcode)
+		{
+			hasBarcode = false;
+			pagesWithBarcodesCnt = 0;
+			hasAnyQrBarcode = false;
+			if (!Ensure(macro))
+				return;
+			pagesWithBarcodesCnt = blocks.Count;
+			hasBarcode = pagesWithBarcodesCnt > 0;
+			if (hasBarcode && macro == "HasQrBarcode" && hasQr == null) {
+				var targetfile = file;
+				tlc.LaunchRecognForFile(ref targetfile, out int qrPages, pwd: tlc.Fiwr.GetArchivePwd(), splitBarcodes: true,
+					formats: new List<int> { (int)ZXing.BarcodeFormat.QR_CODE });
+				hasQr = !string.IsNullOrEmpty(targetfile) && qrPages > 0;
+			}
+			hasAnyQrBarcode = hasQr == true;
+		}
+
+		/// <summary>The barcodes of the file (page order), the barcode and last page of each document it splits into</summary>
+		internal bool DetailedBarcodesAndSplit(string macro, out string[] sameBarcodes, out int[] endPage, out int docBarcodesCount, out List<Tuple<int, List<string>>> fblocks)
+		{
+			sameBarcodes = null;
+			endPage = null;
+			docBarcodesCount = 0;
+			fblocks = null;
+			if (!Ensure(macro))
+				return false;
+			sameBarcodes = docBarcodes;
+			endPage = splitEndPages;
+			docBarcodesCount = docBarcodes.Length;
+			fblocks = blocks;
+			return true;
+		}
+	}
+
+	/// <summary>
+	/// Reads the barcodes of the pages of targetfile (every page if splitBarcodes, else the first one) of the given formats (all if
+	/// null); targetfile becomes null if the reading failed
+	/// </summary>
+	/// <returns>Page no and the barcodes on it, for the pages that have barcodes</returns>
+	List<Tuple<int, List<string>>> LaunchRecognForFile(ref string targetfile, out int pagesWithBarcodesCnt, List<string> pwd, bool splitBarcodes, List<int> formats = null)
+	{
+		pagesWithBarcodesCnt = 0;
+		var de = new ITaskProc.GetInfo_DataExchange() {
+			sFile = targetfile,
+			nMode = ITaskProc.EGetInfoMode.GetPagesWithBarcodes,
+			sPageRange = splitBarcodes ? "all" : "1",
+			naAcceptableBarcodeFormats = formats,
+		};
+		pwd?.ForEach(p => de.saPassword.Add(p));
+		RC rc;
+		try {
+			rc = this.tpImpl.GetFileInfo(ref de);
+		} catch (Exception ex) {
+			((IXLogger)log).Error("Barcode recognition failed: " + ex.Message);
+			rc = Utils.RC.InternalError;
+		}
+		if (rc != Utils.RC.Ok) {
+			((IXLogger)log).Error("Barcode recognition of \"" + targetfile + "\": " + rc.GetDescription());
+			targetfile = null;
+			return null;
+		}
+		pagesWithBarcodesCnt = de.saPagesWithBarcodes.Count;
+		return de.saPagesWithBarcodes;
+	}
+
+	/// <summary>
+	/// Counts the barcodes that recognition found (fblocks) and splits the file into documents: a document begins at a page
+	/// whose first barcode differs from the barcode of the document before. Caches the result for the barcode macros (spia).
+	/// </summary>
+	void CountBarcodesAndCacheStampInfo(string targetfile, List<Tuple<int, List<string>>> fblocks, int pagesWithBarcodesCnt,
+		out int docBarcodesCount, out int trueDocBarcodesCount, out string[] docBarcodes, out int pagesCount,
+		out bool stampBlocksAreFound, out string[] SplitSameBarcodes, out int[] SplitSameBarcodes_EndPage)
+	{
+		fblocks = fblocks ?? new List<Tuple<int, List<string>>>();
+		docBarcodes = fblocks.SelectMany(b => b.Item2).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToArray();
+		docBarcodesCount = docBarcodes.Length;
+		stampBlocksAreFound = pagesWithBarcodesCnt > 0;
+
+		var de = new ITaskProc.GetInfo_DataExchange() { sFile = targetfile, nMode = ITaskProc.EGetInfoMode.GetPagesCount };
+		pagesCount = this.tpImpl.GetDocInfo(ref de) == Utils.RC.Ok ? de.nPages : (fblocks.Count == 0 ? 0 : fblocks.Max(b => b.Item1));
+
+		var barcodes = new List<string>();
+		var endPages = new List<int>();
+		foreach (var b in fblocks.Where(b => !b.Item2.IsNullOrEmpty()).OrderBy(b => b.Item1)) {
+			if (barcodes.Count > 0 && barcodes[barcodes.Count - 1] == b.Item2[0])
+				continue;
+			if (endPages.Count > 0)
+				endPages[endPages.Count - 1] = b.Item1 - 1;
+			barcodes.Add(b.Item2[0]);
+			endPages.Add(pagesCount);
+		}
+		SplitSameBarcodes = barcodes.ToArray();
+		SplitSameBarcodes_EndPage = endPages.ToArray();
+		trueDocBarcodesCount = SplitSameBarcodes.Length;
+		this.spia.Cache(targetfile, fblocks, docBarcodes, SplitSameBarcodes, SplitSameBarcodes_EndPage);
+	}
+
+	/// <summary>
+	/// {EXIF(tag1,tag2,tag3…)}: the value of the first of the tags that the file has (e.g. DateTimeOriginal, else CreateDate)
+	/// </summary>
+	string ExpandTextMacros(string macro, params string[] values)
+	{
+		var value = values.FirstOrDefault(v => !string.IsNullOrEmpty(v));
+		if (value == null)
+			((IXLogger)log).Warning("EXIF macro has no value: " + macro);
+		return value;
 	}
 
 }
