@@ -4,6 +4,10 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using Utils;
+using Xunit;
+
+// TLCore is one instance per process, as in the program: tests run one at a time
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TaskLauncher.Tests
 {
