@@ -1,0 +1,218 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Text;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using TaskProcessor.Communicator;
+using Utils;
+using Xunit;
+
+namespace TaskLauncher.Tests
+{
+	/// <summary>The information verbs (pages, colours, attachments, metadata, types, formats) and what all jobs share.</summary>
+	public class InfoVerbTests
+	{
+		/// <summary>A PDF whose pages draw the given content streams ("" for an empty page), with a title and one bookmark.</summary>
+		static string Pdf(string dir, params string[] pages)
+		{
+			var doc = new PdfDocument();
+			doc.Info.Title = "Tiny";
+			foreach (string content in pages)
+			{
+				PdfPage p = doc.AddPage();
+				p.Contents.CreateSingleContent().Stream.Value = Encoding.ASCII.GetBytes(content);
+			}
+			doc.Outlines.Add("Chapter 1", doc.Pages[0]);
+			string path = Path.Combine(dir, "doc.pdf");
+			doc.Save(path);
+			return path;
+		}
+
+		const string Red = "1 0 0 rg 0 0 200 200 re f", Grey = "0.5 0.5 0.5 rg 0 0 200 200 re f";
+
+		static string Png(string dir, string name, Color c, int w = 40, int h = 20)
+		{
+			string path = Path.Combine(dir, name);
+			using (var b = new Bitmap(w, h))
+			{
+				using (var g = Graphics.FromImage(b))
+					g.Clear(c);
+				b.Save(path, ImageFormat.Png);
+			}
+			return path;
+		}
+
+		static IniFile Job(string verb, string file, string more = "") => TLHost.Job($"[Query]\nVerb=\"{verb}\"\nFilepath=\"{file}\"\n{more}");
+
+		/// <summary>The client classes build a job and send it; this one hands what it would send to TLCore instead.</summary>
+		class Client : Printer
+		{
+			internal class Sent : Exception { internal string Ini; }
+			protected override void OnFillLoadingSettings(IniFile ini)
+			{
+				base.OnFillLoadingSettings(ini);
+				throw new Sent { Ini = ini.ToString() };
+			}
+			internal static IniFile Run(Action<Client> call)
+			{
+				try { call(new Client()); }
+				catch (Sent s) { return TLHost.Job(s.Ini); }
+				throw new InvalidOperationException("nothing sent");
+			}
+		}
+
+		[Fact]
+		public void Dbg()
+		{
+			TLHost.Start(); TLHost.Core.Init_Standalone();
+			var args = new object[] { "[Query]\nVerb=\"GetFileType\"\nFilepath=\"/tmp/x.png\"\n", "", "", "", false };
+			var rc = typeof(TLCore).GetMethod("Call_TaskProcessor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(TLHost.Core, args);
+			Assert.Equal("", rc + "|" + args[1] + "|" + args[2] + "|" + args[3]);
+		}
+
+		[Fact]
+		public void PagesCount()
+		{
+			string pdf = Pdf(TLHost.TempDir("pc"), "", "", "");
+			var r = Client.Run(c => c.GetPagesCount(pdf, null, out _, false));
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal(3, r.GetInt("Result", "PagesCount", -1));
+		}
+
+		[Fact]
+		public void ColorBWPagesCount()
+		{
+			var r = Job("ColorBWPagesCount", Pdf(TLHost.TempDir("cbw"), Red, Grey, ""));
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal(3, r.GetInt("Result", "PagesCount", -1));
+			Assert.Equal(1, r.GetInt("Result", "ColorPagesCount", -1));
+			Assert.Equal(2, r.GetInt("Result", "GrayPagesCount", -1));
+		}
+
+		[Fact]
+		public void NotEmptyPages()
+		{
+			string pdf = Pdf(TLHost.TempDir("nep"), "", Grey, "", Red);
+			var r = Client.Run(c => c.GetNotEmptyPages(pdf, null, "all", out _, out _, null));
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal("2,4", r.GetString("Result", "NotEmptyPages"));
+			Assert.Equal(4, r.GetInt("Result", "PagesCount", -1));
+		}
+
+		[Fact]
+		public void PagesWithBarcodes()
+		{
+			string dir = TLHost.TempDir("bc"), path = Path.Combine(dir, "qr.png");
+			var writer = new ZXing.BarcodeWriter { Format = ZXing.BarcodeFormat.QR_CODE, Options = { Width = 200, Height = 200 } };
+			using (Bitmap b = writer.Write("hello-42"))
+				b.Save(path, ImageFormat.Png);
+			var r = Job("PagesWithBarcodes", path);
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal(1, r.GetInt("P_0", "Page", -1));
+			Assert.Equal("hello-42", r.GetString("P_0", "Data"));
+		}
+
+		[Fact]
+		public void PageSizes()
+		{
+			var r = Job("PageSizes", Png(TLHost.TempDir("ps"), "a.png", Color.White, 40, 20));
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal(1, r.GetInt("Result", "PagesCount", -1));
+			Assert.Equal(0, r.GetInt("Result", "PageSize_0", -1));
+			Assert.Equal(40m, r.GetFloat("Result", "PageSize_0", 0, 1));
+			Assert.Equal(20m, r.GetFloat("Result", "PageSize_0", 0, 2));
+		}
+
+		[Fact]
+		public void PageColors()
+		{
+			var r = Job("PageColors", Pdf(TLHost.TempDir("pcol"), Grey, Red), "PageRange=\"2\"");
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal(1, r.GetInt("Result", "PagesCount", -1));
+			Assert.Equal(1, r.GetInt("Result", "PageColor_0", -1));
+			Assert.True(r.GetBool("Result", "PageColor_0", false, 1));
+		}
+
+		[Fact]
+		public void AttachmentsCount()
+		{
+			string eml = Path.Combine(TLHost.TempDir("att"), "a.eml");
+			File.WriteAllText(eml, "Subject: s\r\nContent-Type: multipart/mixed; boundary=\"b\"\r\n\r\n--b\r\nContent-Type: text/plain\r\n\r\nhi\r\n"
+				+ "--b\r\nContent-Disposition: attachment; filename=\"one.txt\"\r\n\r\none\r\n--b\r\nContent-Disposition: attachment; filename=\"two.txt\"\r\n\r\nseven\r\n--b--\r\n");
+			var r = Job("AttachmentsCount", eml, "GetAttachmentsFileList=1");
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal(2, r.GetInt("Result", "AttachmentsCount", -1));
+			Assert.Equal("two.txt", r.GetString("F_1", "Path"));
+			Assert.Equal("7", r.GetString("F_1", "Size"));
+		}
+
+		[Fact]
+		public void GetFileMetadata()
+		{
+			var r = Job("GetFileMetadata", Pdf(TLHost.TempDir("md"), ""));
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal(1, r.GetInt("Result", "Count", -1));
+			Assert.Equal("Tiny", r.GetString("PDF", "Title"));
+		}
+
+		[Fact]
+		public void GetFileBookmarkList()
+		{
+			var r = Job("GetFileBookmarkList", Pdf(TLHost.TempDir("bm"), "", ""));
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal(1, r.GetInt("Result", "Count", -1));
+			Assert.Equal("Chapter 1", r.GetString("Result", "Bookmark_0"));
+		}
+
+		/// <summary>By name, or with CheckBySign by the content: a PNG named .bmp.</summary>
+		[Theory]
+		[InlineData(false, FileType.Bmp)]
+		[InlineData(true, FileType.Png)]
+		public void GetFileType(bool bySign, FileType expected)
+		{
+			var r = Job("GetFileType", Png(TLHost.TempDir("ft"), "a.bmp", Color.Red), $"CheckBySign={(bySign ? 1 : 0)}");
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal((int)expected, r.GetInt("Result", "FileType", -1));
+		}
+
+		[Fact]
+		public void GetDocumentPreview()
+		{
+			string dir = TLHost.TempDir("prev"), pdf = Pdf(dir, Red, "");
+			var r = Client.Run(c => c.GetDocumentPreview(pdf, null, Path.Combine(dir, "out"), out _, null));
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			string png = r.GetString("Result", "Filepath");
+			Assert.Equal(Path.Combine(dir, "out", "Preview.png"), png);
+			using (var b = new Bitmap(png))
+				Assert.InRange(b.Height, 1122, 1123);
+		}
+
+		[Fact]
+		public void GetConversionsForFormat()
+		{
+			var r = Client.Run(c => { c.outFormats = new System.Collections.Generic.List<FileType> { FileType.Tiff }; c.FillConversionsList(); });
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			var f = Tp_SourceFileFormatSettings.FromIni(r, "SrcFormat_0", "F_0");
+			Assert.NotNull(f);
+		}
+
+		[Fact]
+		public void GetPrintFormats()
+		{
+			var r = Client.Run(c => c.FillPrintFormatsList());
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Contains(HelperId.Can2, r.GetEnumList<HelperId>("Result", "F_Pdf"));
+		}
+
+		[Fact]
+		public void GetResolvedPrintSettingsForFile()
+		{
+			string pdf = Pdf(TLHost.TempDir("rps"), "");
+			var r = Client.Run(c => c.GetResolvedPrintSettingsForFile(pdf, out _, out _));
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal((int)HelperId.Can2, r.GetInt("Result", "HelperId", -1));
+		}
+	}
+}
