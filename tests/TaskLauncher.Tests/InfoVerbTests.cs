@@ -22,7 +22,11 @@ namespace TaskLauncher.Tests
 			foreach (string content in pages)
 			{
 				PdfPage p = doc.AddPage();
-				p.Contents.CreateSingleContent().Stream.Value = Encoding.ASCII.GetBytes(content);
+				PdfContent c = p.Contents.AppendContent();
+				if (c.Stream == null)
+					c.CreateStream(Encoding.ASCII.GetBytes(content));
+				else
+					c.Stream.Value = Encoding.ASCII.GetBytes(content);
 			}
 			doc.Outlines.Add("Chapter 1", doc.Pages[0]);
 			string path = Path.Combine(dir, "doc.pdf");
@@ -58,18 +62,14 @@ namespace TaskLauncher.Tests
 			internal static IniFile Run(Action<Client> call)
 			{
 				try { call(new Client()); }
-				catch (Sent s) { return TLHost.Job(s.Ini); }
+				catch (Sent s)
+				{
+					var ini = IniFile.FromString(s.Ini);
+					ini.RemoveSection("LoadingSettings");	// SetLoadingSettings stops at ole32 CLSIDFromProgID (AppsInfo eDrawings) under Mono
+					return TLHost.Job(ini.ToString());
+				}
 				throw new InvalidOperationException("nothing sent");
 			}
-		}
-
-		[Fact]
-		public void Dbg()
-		{
-			TLHost.Start(); TLHost.Core.Init_Standalone();
-			var args = new object[] { "[Query]\nVerb=\"GetFileType\"\nFilepath=\"/tmp/x.png\"\n", "", "", "", false };
-			var rc = typeof(TLCore).GetMethod("Call_TaskProcessor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(TLHost.Core, args);
-			Assert.Equal("", rc + "|" + args[1] + "|" + args[2] + "|" + args[3]);
 		}
 
 		[Fact]
