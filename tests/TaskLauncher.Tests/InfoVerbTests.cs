@@ -91,14 +91,25 @@ namespace TaskLauncher.Tests
 			Assert.Equal(2, r.GetInt("Result", "GrayPagesCount", -1));
 		}
 
-		[Fact]
-		public void NotEmptyPages()
+		/// <summary>A page with 1% dark pixels is not empty under the default threshold (0.5%), empty under the client's 2%.</summary>
+		[Theory]
+		[InlineData(0.5, "1")]
+		[InlineData(2, "")]
+		public void NotEmptyPages(decimal pixelThreshold, string expected)
 		{
-			string pdf = Pdf(TLHost.TempDir("nep"), "", Grey, "", Red);
-			var r = Client.Run(c => c.GetNotEmptyPages(pdf, null, "all", out _, out _, null));
+			string png = Png(TLHost.TempDir("nep"), "a.png", Color.White, 100, 100);
+			using (var b = new Bitmap(png))
+			using (var copy = new Bitmap(b))
+			{
+				using (var g = Graphics.FromImage(copy))
+					g.FillRectangle(Brushes.Black, 0, 0, 10, 10);
+				b.Dispose();
+				copy.Save(png, ImageFormat.Png);
+			}
+			var r = Client.Run(c => { c.emptyPage_PixelThreshold = pixelThreshold; c.GetNotEmptyPages(png, null, "all", out _, out _, null); });
 			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
-			Assert.Equal("2,4", r.GetString("Result", "NotEmptyPages"));
-			Assert.Equal(4, r.GetInt("Result", "PagesCount", -1));
+			Assert.Equal(expected, r.GetString("Result", "NotEmptyPages"));
+			Assert.Equal(1, r.GetInt("Result", "PagesCount", -1));
 		}
 
 		[Fact]

@@ -558,7 +558,7 @@ namespace TaskLauncher
             if (rc != RC.Ok)
                 return rc;
 
-            string outFileToDelete = "";
+            string outFileToDelete = null;
 
             bool isPLAvailable = tlc.IsHelperPresent(ITaskProc.EProcID.Convert, ITaskProc.EHelperID.ProcessLauncher);
             ITaskProc.EHelperID helperId;
