@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Text;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
@@ -205,8 +206,11 @@ namespace TaskLauncher.Tests
 		{
 			var r = Client.Run(c => { c.outFormats = new System.Collections.Generic.List<FileType> { FileType.Tiff }; c.FillConversionsList(); });
 			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
-			var f = Tp_SourceFileFormatSettings.FromIni(r, "SrcFormat_0", "F_0");
-			Assert.NotNull(f);
+			var sources = new System.Collections.Generic.List<FileType>();
+			for (Tp_SourceFileFormatSettings f; (f = Tp_SourceFileFormatSettings.FromIni(r, "SrcFormat_0", $"F_{sources.Count}")) != null;)
+				sources.Add(f.format);
+			Assert.Contains(FileType.Png, sources);
+			Assert.Contains(FileType.Pdf, sources);
 		}
 
 		[Fact]
@@ -224,6 +228,50 @@ namespace TaskLauncher.Tests
 			var r = Client.Run(c => c.GetResolvedPrintSettingsForFile(pdf, out _, out _));
 			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
 			Assert.Equal((int)HelperId.Can2, r.GetInt("Result", "HelperId", -1));
+		}
+	
+		/// <summary>Job=A,B: A's output is B's input; only the last step writes to OutFolder.</summary>
+		[Fact]
+		public void JobChain()
+		{
+			string dir = TLHost.TempDir("chain"), png = Png(dir, "a.png", Color.Red), outDir = Path.Combine(dir, "out");
+			var r = TLHost.Job($"[Query]\nJob=\"A\",\"B\"\nFilepath=\"{png}\"\nOutFolder=\"{outDir}\"\n"
+				+ $"[A]\nVerb=\"ConvertFile\"\nOutFormat={(int)FileType.Pdf}\n[B]\nVerb=\"ConvertFile\"\nOutFormat={(int)FileType.Tiff}\n");
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal(1, r.GetInt("Result", "Files", -1));
+			Assert.Equal(Path.Combine(outDir, "a.tif"), r.GetString("Result", "F_0"));
+			Assert.Equal(new[] { "a.tif" }, Directory.GetFiles(outDir).Select(Path.GetFileName));
+		}
+
+		/// <summary>[Interface] RunCmd types a console command; the job, with no verb, answers Ok.</summary>
+		[Fact]
+		public void InterfaceRunsCommand()
+		{
+			var con = TLHost.Start();
+			con.Text.Clear();
+			var r = TLHost.Job("[Interface]\nRunCmd=\"help\"\n");
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Contains("run <script path>", con.Text.ToString());
+		}
+
+		/// <summary>A job with no known verb: unsupported, unless a settings section was all it carried.</summary>
+		[Theory]
+		[InlineData("[Query]\nVerb=\"NoSuchVerb\"\n", RC.UnsupportedFeature)]
+		[InlineData("[ConvertSettings]\nSetHelper_Png_Pdf=\"PdfSharp\"\n", RC.Ok)]
+		public void NoKnownVerb(string ini, RC expected)
+		{
+			Assert.Equal((int)expected, TLHost.Job(ini).GetInt("Result", "Retcode", -1));
+		}
+
+		/// <summary>A source file that is not there fails each information verb.</summary>
+		[Theory]
+		[InlineData("PagesCount", "x.pdf")]
+		[InlineData("AttachmentsCount", "x.eml")]
+		[InlineData("GetFileMetadata", "x.pdf")]
+		public void MissingSourceFile(string verb, string name)
+		{
+			var r = Job(verb, Path.Combine(TLHost.TempDir("miss2"), name));
+			Assert.Equal((int)RC.FileNotFound, r.GetInt("Result", "Retcode", -1));
 		}
 	}
 }
