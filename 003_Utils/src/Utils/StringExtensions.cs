@@ -33,7 +33,7 @@ namespace Utils
 			try { return Encoding.Unicode.GetString(bytes); }
 			catch { return onError; }
 		}
-		public static Stream ToStream(this string s) => new MemoryStream(s.ToUtf8ByteArray());
+		public static Stream ToStream(this string s) => new MemoryStream(Encoding.Unicode.GetBytes(s)); // IniFile/IniFileEx read Encoding.Unicode
 
 		public static string ToSafeXmlElementString(this string s) =>
 			s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;");
