@@ -63,7 +63,7 @@ namespace Utils.Gfx
                     errorDetails = errorDetails.AddNewLine($"Destination colorspace is not supported: {dstSCT}");
                 return RC.UnsupportedFeature;
             }
-            if (((srcSCT | dstSCT) & SampleColorType.INDEXED) != 0)
+            if (srcSCT == SampleColorType.INDEXED || dstSCT == SampleColorType.INDEXED)
             {
                 if (srcPalette.IsNullOrEmpty())
                 {
