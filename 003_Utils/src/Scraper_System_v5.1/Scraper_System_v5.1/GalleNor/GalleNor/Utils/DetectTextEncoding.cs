@@ -24,6 +24,8 @@ namespace Utils
             int octets = 0; // number of expected octets in character
             for (int i = 0; i < text.Length; i++)
             {
+                if (text[i] == 0)
+                    return false; // a NUL means UTF-16 or binary, not UTF-8 text
                 if (text[i] < 0x80)
                     continue;
                 if ((text[i] & 0xe0) == 0xc0)  //1 octets
