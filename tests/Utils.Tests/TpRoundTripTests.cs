@@ -13,8 +13,9 @@ namespace Utils.Tests
 		// defaults, the INI key name, and the switch that decides which keys are written stay as they are
 		static readonly string[] Keys = { "entryName", "forPrinting" };
 
-		static object Other(Type t, object v)
+		internal static object Other(Type t, object v)
 		{
+			if (Nullable.GetUnderlyingType(t) is Type u) return v == null ? null : Other(u, v);   // null: the setting does not apply
 			if (t == typeof(bool)) return !(bool)v;
 			if (t == typeof(string)) return (string)v + "7";
 			if (t.IsEnum)
