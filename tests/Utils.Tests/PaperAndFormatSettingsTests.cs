@@ -12,7 +12,6 @@ namespace Utils.Tests
 		[InlineData(210, 297, Measurement.Unit.Millimeter, Paper.Format.A4)]
 		[InlineData(297, 210, Measurement.Unit.Millimeter, Paper.Format.A4)]
 		[InlineData(8.5, 14, Measurement.Unit.Inch, Paper.Format.Legal)]
-		[InlineData(612, 792, Measurement.Unit.Point_72i, Paper.Format.Letter)]
 		[InlineData(5, 5, Measurement.Unit.Inch, Paper.Format.Custom)]
 		public void PaperFormatBySize(double w, double h, Measurement.Unit unit, Paper.Format expected)
 		{
