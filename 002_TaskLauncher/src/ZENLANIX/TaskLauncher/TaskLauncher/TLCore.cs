@@ -185,7 +185,7 @@ namespace TaskLauncher
 
                 if (TryGenerateOAuth20Token(ims, ref errorDetails, out var accessToken) != RC.Ok)
                 {
-                    return RC.InternalError;
+                    return RC.GenerateOAuth20AccessTokenFailed;
                 }
 
                 if (ims.serverType == Tp_IncomingEMailSettings.ServerType.POP3 ) // POP3 server
