@@ -56,11 +56,11 @@ namespace TaskLauncher.Tests
 
 		static RC Retcode(IniFile answer) => (RC)answer.GetInt("Result", "Retcode", -1);
 
-		static string Mail(string folder, string name, string subject, string from = "ann@example.com")
+		static string Mail(string folder, string name, string subject)
 		{
 			Directory.CreateDirectory(folder);
 			var path = Path.Combine(folder, name);
-			File.WriteAllText(path, $"From: {from}\r\nTo: bob@example.com\r\nSubject: {subject}\r\n\r\nBody of {subject}\r\n");
+			File.WriteAllText(path, $"From: ann@example.com\r\nTo: bob@example.com\r\nSubject: {subject}\r\n\r\nBody of {subject}\r\n");
 			return path;
 		}
 
