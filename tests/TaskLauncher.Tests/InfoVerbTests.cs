@@ -221,15 +221,23 @@ namespace TaskLauncher.Tests
 			Assert.Contains(HelperId.Can2, r.GetEnumList<HelperId>("Result", "F_Pdf"));
 		}
 
-		[Fact]
-		public void GetResolvedPrintSettingsForFile()
+		/// <summary>The engine the print settings pin for PDF (SetHelper_Pdf, "auto-select" off) reaches TL from the client's settings.</summary>
+		[Theory]
+		[InlineData("", true)]
+		[InlineData("SetHelper_Pdf=\"Can2\",0\n", false)]
+		public void GetResolvedPrintSettingsForFile(string setHelper, bool autoSelect)
 		{
 			string pdf = Pdf(TLHost.TempDir("rps"), "");
-			var r = Client.Run(c => c.GetResolvedPrintSettingsForFile(pdf, out _, out _));
+			var r = Client.Run(c =>
+			{
+				c.ps.Load(IniFile.FromString("[General]\nCanUseTaskLauncher=0\n[Query]\nCopies=1\n" + setHelper), "Query");
+				c.GetResolvedPrintSettingsForFile(pdf, out _, out _);
+			});
 			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
 			Assert.Equal((int)HelperId.Can2, r.GetInt("Result", "HelperId", -1));
+			Assert.Equal(autoSelect, r.GetBool("Result", "HelperId", !autoSelect, 1));
 		}
-	
+
 		/// <summary>Job=A,B: A's output is B's input; only the last step writes to OutFolder.</summary>
 		[Fact]
 		public void JobChain()
