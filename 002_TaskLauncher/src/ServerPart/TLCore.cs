@@ -20,7 +20,7 @@ namespace TaskLauncher
                 return;
 
             FileType dstFmt = default(FileType);
-            fileInfo.GetFileType("A." + to, out dstFmt);
+            fileInfo.GetFileType(to, out dstFmt);
             con.Print(string.Format("dst: {0}\n", dstFmt), uint.MaxValue);
             if (dstFmt == (FileType)(-1))
             {
@@ -31,7 +31,7 @@ namespace TaskLauncher
 
             var srcFmt = (FileType)(-1);
             if (from != null)
-                fileInfo.GetFileType("A." + from, out srcFmt);
+                fileInfo.GetFileType(from, out srcFmt);
 
             RC rc;
             List<Tuple<FileType, List<List<List<ConvertFileWrapper.Codec>>>>> allHelpers;
@@ -47,7 +47,7 @@ namespace TaskLauncher
                             helpers += item.Item2.Count > 1 && item2 == item.Item2.First() ? "\n{ " : "{ ";
                             foreach (var item3 in item2)
                             {
-                                var callback2 = "SetHelper_" + srcFmt.ToString() + "_" + dstFmt.ToString() + "=";
+                                var callback2 = "SetHelper_" + item.Item1.ToString() + "_" + dstFmt.ToString() + "=";
                                 helpers += "(";
                                 foreach (var item4 in item3)
                                 {
@@ -79,7 +79,7 @@ namespace TaskLauncher
                 return;
 
             FileType fmt = default(FileType);
-            fileInfo.GetFileType("A." + frm, out fmt);
+            fileInfo.GetFileType(frm, out fmt);
             con.Print(string.Format("format: {0}\n", fmt), uint.MaxValue);
             if (fmt == (FileType)(-1) && frm != "all")
             {
@@ -115,7 +115,7 @@ namespace TaskLauncher
                 return;
 
             FileType fmt = default(FileType);
-            fileInfo.GetFileType("A." + frm, out fmt);
+            fileInfo.GetFileType(frm, out fmt);
             con.Print(string.Format("format: {0}\n", fmt), uint.MaxValue);
             if (fmt == (FileType)(-1) && frm != "all")
             {

@@ -587,8 +587,8 @@ namespace TaskLauncher
 				return;
 			}
 			Utils.FileType ft_src = default, ft_dst = default;
-			fileInfo.GetFileType("A." + from, out ft_src);
-			fileInfo.GetFileType("A." + to, out ft_dst);
+			fileInfo.GetFileType(from, out ft_src);
+			fileInfo.GetFileType(to, out ft_dst);
 			if (ft_src == Utils.FileType.Unknown)
 			{
 				con.Error($"Unknown file type \"{from}\"\n");
@@ -622,7 +622,7 @@ namespace TaskLauncher
 				return;
 			}
 			Utils.FileType ft_dst = default;
-			fileInfo.GetFileType("A." + to, out ft_dst);
+			fileInfo.GetFileType(to, out ft_dst);
 			con.Print($"dst: {ft_dst}\n");
 			if (ft_dst == Utils.FileType.Unknown)
 			{
