@@ -99,7 +99,7 @@ namespace TaskLauncher
 					if(!CallbackImpl(ref cd)) {
 						return Utils.RC.Cancel;
 					}
-					fileInfo.GetFileType(fpath, out ft);
+					fileInfo.GetFileType(fpath, out ft, false);
 					if(Utils.FilesInfo.IsRaster(ft)) {
 						convertedFileList.Add(new Tp_ConvertedFile {
 							dstFilePath = fpath,
@@ -200,7 +200,7 @@ namespace TaskLauncher
 				if(fpath.IsNullOrEmpty()) {
 					break;
 				}
-				fileInfo.GetFileType(fpath, out t);
+				fileInfo.GetFileType(fpath, out t, false);
 				if(hi.srcFilesList?.Contains((ITaskProc.EFileType)t) == true) {
 					filesList.Add(new ITaskProc.Combine_DataExchange.InputFileInfo() {
 						filepath = fpath

@@ -950,7 +950,7 @@ namespace TaskProcessor.Communicator
             if (!ini.GetBool("General", "CanUseTaskLauncher", true))
             {
                 ini.EnumNames(section, /*startswith*/"SetHelper_")?.ForEach((string name) => {
-                    if (name.Length >= 12 && tpp.fileInfo.GetFileType("A." + name.Substring(10), out Utils.FileType t) == Utils.RC.Ok)
+                    if (name.Length >= 12 && tpp.fileInfo.GetFileType(name.Substring(10), out Utils.FileType t) == Utils.RC.Ok)
                     {
                         var choice = ini.GetEnum<Utils.HelperId>(section, name);
                         bool set = ini.GetBool(section, name, true, 1);
@@ -961,7 +961,7 @@ namespace TaskProcessor.Communicator
             else
             {
                 ini.EnumNames(section, /*startswith*/"SetHelper_")?.ForEach((string name) => {
-                    if (name.Length >= 12 && tpp.fileInfo.GetFileType("A." + name.Substring(10), out Utils.FileType t) == Utils.RC.Ok && tpp.AvailablePrintFormats.ContainsKey(t))
+                    if (name.Length >= 12 && tpp.fileInfo.GetFileType(name.Substring(10), out Utils.FileType t) == Utils.RC.Ok && tpp.AvailablePrintFormats.ContainsKey(t))
                     {
                         var choice = ini.GetEnum<Utils.HelperId>(section, name);
                         bool set = ini.GetBool(section, name, true, 1);
