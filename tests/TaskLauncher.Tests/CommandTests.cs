@@ -98,12 +98,12 @@ namespace TaskLauncher.Tests
 		}
 
 		[Theory]
-		[InlineData("ecPDFHelper32", "dh ecPDFHelper32: Helper disabled")]
+		[InlineData("helperAsposeSlidesConverter", "dh helperAsposeSlidesConverter: Helper disabled")]
 		[InlineData("NoSuchHelper", "Helper not found")]
 		public void DisableHelper(string name, string expected)
 		{
 			Assert.Contains(expected, TLHost.Cmd("dh " + name));
-			Assert.DoesNotContain(name, TLHost.Cmd("show-cnv-helpers pdf tiff"));
+			Assert.DoesNotContain(name, TLHost.Cmd("show-cnv-helpers pptx pdf"));
 		}
 
 		[Theory]
