@@ -99,7 +99,7 @@ namespace TaskLauncher
 					if(!CallbackImpl(ref cd)) {
 						return Utils.RC.Cancel;
 					}
-					fileInfo.GetFileType(fpath, out ft);
+					fileInfo.GetFileType(fpath, out ft, false);
 					if(Utils.FilesInfo.IsRaster(ft)) {
 						convertedFileList.Add(new Tp_ConvertedFile {
 							dstFilePath = fpath,
@@ -200,7 +200,7 @@ namespace TaskLauncher
 				if(fpath.IsNullOrEmpty()) {
 					break;
 				}
-				fileInfo.GetFileType(fpath, out t);
+				fileInfo.GetFileType(fpath, out t, false);
 				if(hi.srcFilesList?.Contains((ITaskProc.EFileType)t) == true) {
 					filesList.Add(new ITaskProc.Combine_DataExchange.InputFileInfo() {
 						filepath = fpath
@@ -587,8 +587,8 @@ namespace TaskLauncher
 				return;
 			}
 			Utils.FileType ft_src = default, ft_dst = default;
-			fileInfo.GetFileType("A." + from, out ft_src);
-			fileInfo.GetFileType("A." + to, out ft_dst);
+			fileInfo.GetFileType(from, out ft_src);
+			fileInfo.GetFileType(to, out ft_dst);
 			if (ft_src == Utils.FileType.Unknown)
 			{
 				con.Error($"Unknown file type \"{from}\"\n");
@@ -622,7 +622,7 @@ namespace TaskLauncher
 				return;
 			}
 			Utils.FileType ft_dst = default;
-			fileInfo.GetFileType("A." + to, out ft_dst);
+			fileInfo.GetFileType(to, out ft_dst);
 			con.Print($"dst: {ft_dst}\n");
 			if (ft_dst == Utils.FileType.Unknown)
 			{
