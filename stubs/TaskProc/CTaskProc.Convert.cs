@@ -153,7 +153,8 @@ namespace FCTaskProc
 				files = (de.saFilesList ?? new string[0]).ToList();
 			if (files.Count == 0)
 				return RC.FileListIsEmpty;
-			EFileType dst = TargetType(de.SaveSettings, EFileType.ftTiff);
+			// the helper makes its own format (TL passes TIFF save settings to both)
+			EFileType dst = de.helperID == EHelperID.Collage_FreeImage ? EFileType.ftPdf : TargetType(de.SaveSettings, EFileType.ftTiff);
 			return Join(de, files, dst, EProcID.CollagePages, (path, pages) =>
 			{
 				pages = pages.GroupBy(p => p.file).Select(x => x.First()).ToList();

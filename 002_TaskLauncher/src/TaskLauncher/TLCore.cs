@@ -99,7 +99,7 @@ namespace TaskLauncher
 					if(!CallbackImpl(ref cd)) {
 						return Utils.RC.Cancel;
 					}
-					fileInfo.GetFileType(fpath, out ft);
+					fileInfo.GetFileType(fpath, out ft, false);
 					if(Utils.FilesInfo.IsRaster(ft)) {
 						convertedFileList.Add(new Tp_ConvertedFile {
 							dstFilePath = fpath,
@@ -125,7 +125,7 @@ namespace TaskLauncher
 						sOutFolder = ini.GetString("Query", "OutFolder"),
 					},
 				};
-				de.mw.outFileNameTemplate = ini.GetString("Query", "OutFileNameTemplate", "Collaged.{*DFExt}");
+				de.mw.outFileNameTemplate = ini.GetString("Query", "OutFileNameTemplate", "Collaged.{*DstFileExt}");
 				if(buildMode == 0) {
 					// buildMode == 0: "Biulding per lines"
 					foreach(var cfe in convertedFileList) {
@@ -200,7 +200,7 @@ namespace TaskLauncher
 				if(fpath.IsNullOrEmpty()) {
 					break;
 				}
-				fileInfo.GetFileType(fpath, out t);
+				fileInfo.GetFileType(fpath, out t, false);
 				if(hi.srcFilesList?.Contains((ITaskProc.EFileType)t) == true) {
 					filesList.Add(new ITaskProc.Combine_DataExchange.InputFileInfo() {
 						filepath = fpath
@@ -222,7 +222,7 @@ namespace TaskLauncher
 					nOverwriteExistingFile = (ITaskProc.ExistingFileActions)ini.GetInt("Query", "ExistingFileActions"),
 				}
 			};
-			de.mw.outFileNameTemplate = ini.GetString("Query", "OutFileNameTemplate", "Combined.{*DFExt}");
+			de.mw.outFileNameTemplate = ini.GetString("Query", "OutFileNameTemplate", "Combined.{*DstFileExt}");
 			log.ClearTPHelperLog();
 			try {
 				rc = tpImpl.CombineFilesList(ref de);

@@ -100,7 +100,7 @@ namespace TaskLauncher
             var ppo = global::TaskProcessor.Communicator.Tp_PrintServicePagesOnly.FromIni(ini, "Query");
             if (ppo.enabled && !ppo.allFormats && !ppo.selectedFormats.IsNullOrEmpty())
             {
-                if(tlc.fileInfo.GetFileType(initialSrcFilepath, out srcFileType) == RC.Ok && !ppo.selectedFormats.Contains(srcFileType))
+                if(tlc.fileInfo.GetFileType(initialSrcFilepath, out srcFileType, false) == RC.Ok && !ppo.selectedFormats.Contains(srcFileType))
                     ppo.enabled = false;
             }
             CoverPageType servcpt = CoverPageType.ServicePage;
@@ -802,7 +802,7 @@ namespace TaskLauncher
                 if (filepath.IsNullOrEmpty())
                     return RC.InternalError;
 
-                tlc.fileInfo.GetFileType(filepath, out srcFileType);
+                tlc.fileInfo.GetFileType(filepath, out srcFileType, false);
 
                 List<HelperId> hlpList;
                 bool autoSelectMostSuitableEngine;
@@ -1531,7 +1531,7 @@ namespace TaskLauncher
                 if (filepath.IsNullOrEmpty())
                     return RC.InternalError;
                 FileType srcf = default;
-                tlc.fileInfo.GetFileType(filepath, out srcf);
+                tlc.fileInfo.GetFileType(filepath, out srcf, false);
                 if (srcf == FileType.Doc || srcf == FileType.DocX)
                 {
                     GetInfo_DataExchange gi = new GetInfo_DataExchange(null)

@@ -212,7 +212,7 @@ namespace TaskLauncher
           log.TPPath = ini?.GetString("Settings", "LogFilePath", "");
           if (log.TPPath.IsNullOrEmpty())
           {
-            log.TPPath = tempFolderPath + @"\tp_log.xml";
+            log.TPPath = LongPath.Combine(tempFolderPath, "tp_log.xml");
             log.HelperLogPath = log.TPPath + ".2.xml";
           }
           else
