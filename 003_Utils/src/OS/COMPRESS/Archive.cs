@@ -437,10 +437,11 @@ namespace Utils
 
                 archive = ArchiveFactory.Open(arcFilepath, readerOptions);
 
-                reader = archive.ExtractAllEntries();
+                // SharpCompress reads entry by entry only solid archives and 7z; the others the usual way (n == 0)
+                reader = archive.IsSolid || archive.Type == ArchiveType.SevenZip ? archive.ExtractAllEntries() : null;
 
                 int n = 0;
-                while (reader.MoveToNextEntry())
+                while (reader != null && reader.MoveToNextEntry())
                 {
                     n++;
 
