@@ -1,0 +1,101 @@
+using System.IO;
+using TaskProcessor.Communicator;
+using Utils;
+using Xunit;
+using static TaskLauncher.Tests.ConvertVerbTests;
+
+namespace TaskLauncher.Tests
+{
+	/// <summary>No printer device here: the jobs print to file ([PrintToFile] Enabled, Folder).</summary>
+	public class PrintVerbTests
+	{
+		static IniFile PrintQuery(string verb, string dir, params string[] files)
+		{
+			var q = new IniFile();
+			q.SetString("Query", "Verb", verb);
+			q.SetString("Query", "PrinterName", "Microsoft Print to PDF");
+			q.SetBool("PrintToFile", "Enabled", true);
+			q.SetString("PrintToFile", "Folder", Path.Combine(dir, "printed"));
+			if (files.Length == 1)
+				q.SetString("Query", "Filepath", files[0]);
+			q.SetInt("Query", "FileListItems", files.Length);
+			for (int i = 0; i < files.Length; i++)
+				q.SetString("F_" + i, "Path", files[i]);
+			return q;
+		}
+
+		/// <summary>A named printer stops at PrinterSettings.PrinterName (Mono's CUPS lookup, no device): here the chain is chosen, then no printer.</summary>
+		[Fact]
+		public void PrintFile_WithoutPrinterName()
+		{
+			var d = TLHost.TempDir("prn1");
+			var q = PrintQuery("PrintFile", d, Png(d));
+			q.RemoveEntry("Query", "PrinterName");
+			TLHost.Start().Text.Clear();
+			Assert.Equal((int)RC.InvalidPrinterName, TLHost.Job(q.ToString()).GetInt("Result", "Retcode"));
+			Assert.Contains("Helpers chain: \"Can2\"", TLHost.Start().Text.ToString());
+		}
+
+		[Fact]
+		public void PrintFileList_ToFile()
+		{
+			var d = TLHost.TempDir("prn2");
+			var r = Run(PrintQuery("PrintFileList", d, Png(d, "a.png"), Png(d, "b.png")));
+			Assert.Equal(0, r.GetInt("Result", "Retcode"));
+			Assert.NotEmpty(Directory.GetFiles(Path.Combine(d, "printed")));
+		}
+
+		[Fact]
+		public void PrintFileListAsCollage_ToFile()
+		{
+			var d = TLHost.TempDir("prn3");
+			var r = Run(PrintQuery("PrintFileListAsCollage", d, Png(d, "a.png"), Png(d, "b.png")));
+			Assert.Equal(0, r.GetInt("Result", "Retcode"));
+			Assert.NotEmpty(Directory.GetFiles(Path.Combine(d, "printed")));
+		}
+	}
+}
+
+namespace TaskLauncher.Tests
+{
+	/// <summary>The client (TaskInvoker/Printer) as it builds a job: the INI is caught before it is sent and run here.</summary>
+	internal class ClientCapture : Printer
+	{
+		internal class Sent : System.Exception { }
+		public IniFile Ini;
+		protected override void OnFillLoadingSettings(IniFile ini) { base.OnFillLoadingSettings(ini); Ini = ini.Clone(null); throw new Sent(); }
+
+		internal static IniFile Build(System.Action<ClientCapture> call, out ClientCapture c)
+		{
+			c = new ClientCapture();
+			try { call(c); } catch (Sent) { }
+			return c.Ini;
+		}
+	}
+
+	public class ClientJobTests
+	{
+		[Fact]
+		public void TaskInvoker_ConvertFile()
+		{
+			var d = TLHost.TempDir("cli1");
+			var ini = ClientCapture.Build(c => c.ConvertFile(new FileSource(Png(d), null, -1), d, FileType.Pdf, out _), out _);
+			var r = Run(ini);
+			Assert.Equal(0, r.GetInt("Result", "Retcode"));
+			Assert.True(File.Exists(Path.Combine(d, "a.pdf")));
+		}
+
+		[Fact]
+		public void Printer_PrintFileList()
+		{
+			var d = TLHost.TempDir("cli2");
+			var list = new IniFile();
+			list.SetInt("Query", "FileListItems", 1);
+			list.SetString("F_0", "Path", Png(d));
+			list.SetBool("PrintToFile", "Enabled", true);
+			list.SetString("PrintToFile", "Folder", d);
+			var ini = ClientCapture.Build(c => { c.ps.PrinterName = "P1"; c.PrintFileList(list, null, null); }, out _);
+			Assert.Equal(0, Run(ini).GetInt("Result", "Retcode"));
+		}
+	}
+}
