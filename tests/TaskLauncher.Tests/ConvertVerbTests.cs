@@ -26,7 +26,7 @@ namespace TaskLauncher.Tests
 			return q;
 		}
 
-		internal static IniFile Run(IniFile q) { var r = TLHost.Job(q.ToString()); var t = TLHost.Start().Text; System.Console.WriteLine((RC)r.GetInt("Result", "Retcode") + "\n" + r + "\nCON:" + t.ToString(System.Math.Max(0, t.Length - 1500), System.Math.Min(1500, t.Length))); t.Clear(); return r; }
+		internal static IniFile Run(IniFile q) => TLHost.Job(q.ToString());
 
 		/// <summary>A PDF of as many pages as PNGs named, combined by the stand-in.</summary>
 		internal static string Pdf(string dir, int pages = 1)

@@ -80,6 +80,10 @@ namespace TaskLauncher.Tests
 		{
 			var d = TLHost.TempDir("cli1");
 			var ini = ClientCapture.Build(c => c.ConvertFile(new FileSource(Png(d), null, -1), d, FileType.Pdf, out _), out _);
+			// [LoadingSettings] stops at ole32 (AppsInfo.GetAppInfo -> CLSIDFromProgID) under Mono; the rest runs
+			var e = Assert.ThrowsAny<System.Exception>(() => TLHost.Job(ini.ToString()));
+			Assert.IsType<System.DllNotFoundException>(e.InnerException);
+			ini.RemoveSection("LoadingSettings");
 			var r = Run(ini);
 			Assert.Equal(0, r.GetInt("Result", "Retcode"));
 			Assert.True(File.Exists(Path.Combine(d, "a.pdf")));
@@ -94,7 +98,9 @@ namespace TaskLauncher.Tests
 			list.SetString("F_0", "Path", Png(d));
 			list.SetBool("PrintToFile", "Enabled", true);
 			list.SetString("PrintToFile", "Folder", d);
-			var ini = ClientCapture.Build(c => { c.ps.PrinterName = "P1"; c.PrintFileList(list, null, null); }, out _);
+			list.SetString("Query", "PrinterName", "P1");	// ps.PrinterName stops at Mono's printer lookup (no device)
+			var ini = ClientCapture.Build(c => c.PrintFileList(list, null, null), out _);
+			ini.RemoveSection("LoadingSettings");
 			Assert.Equal(0, Run(ini).GetInt("Result", "Retcode"));
 		}
 	}
