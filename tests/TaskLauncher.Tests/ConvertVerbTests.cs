@@ -177,6 +177,7 @@ namespace TaskLauncher.Tests
 			var q = Query("AppendPDFToPDFViaAcrobat", src, null);
 			q.SetString("Query", "DstFilepath", dst);
 			Assert.Equal(0, Run(q).GetInt("Result", "Retcode"));
+			Assert.Equal(2, Run(Query("PagesCount", dst, null)).GetInt("Result", "PagesCount"));
 		}
 
 		static string Zip(string path, params (string name, string data)[] items)
@@ -215,6 +216,37 @@ namespace TaskLauncher.Tests
 			var r = Run(Query("ExtractContent", eml, Path.Combine(d, "out")));
 			Assert.Equal(0, r.GetInt("Result", "Retcode"));
 			Assert.Contains("att.txt", r.ToString());
+		}
+
+		[Fact]
+		public void ExtractContent_PdfEmbeddedFile()
+		{
+			var d = TLHost.TempDir("pdfatt");
+			var objs = new[] { "<</Type/Catalog/Pages 2 0 R/Names<</EmbeddedFiles<</Names[(att.txt) 4 0 R]>>>>>>", "<</Type/Pages/Kids[3 0 R]/Count 1>>",
+				"<</Type/Page/Parent 2 0 R/MediaBox[0 0 100 100]>>", "<</Type/Filespec/F(att.txt)/EF<</F 5 0 R>>>>", "<</Type/EmbeddedFile/Length 5>>stream\nhello\nendstream" };
+			var sb = new System.Text.StringBuilder("%PDF-1.4\n");
+			var offs = new int[objs.Length];
+			for (int i = 0; i < objs.Length; i++) { offs[i] = sb.Length; sb.Append($"{i + 1} 0 obj\n{objs[i]}\nendobj\n"); }
+			int xref = sb.Length;
+			sb.Append($"xref\n0 {objs.Length + 1}\n0000000000 65535 f \n");
+			foreach (var o in offs) sb.Append($"{o:D10} 00000 n \n");
+			sb.Append($"trailer\n<</Size {objs.Length + 1}/Root 1 0 R>>\nstartxref\n{xref}\n%%EOF\n");
+			var pdf = Path.Combine(d, "att.pdf");
+			File.WriteAllText(pdf, sb.ToString());
+			var r = Run(Query("ExtractContent", pdf, Path.Combine(d, "out")));
+			Assert.Equal(0, r.GetInt("Result", "Retcode"));
+			Assert.Contains("att.txt", r.ToString());
+		}
+
+		[Theory]
+		[InlineData(FileType.Pdf, "BEX_HELPER_ID_wasPdfRender")]
+		[InlineData(FileType.Jpeg, "helperAW_TiffEditor")]
+		public void ConvertFile_HelperChainChoice(FileType to, string helper)
+		{
+			var d = TLHost.TempDir("chain");
+			TLHost.Start().Text.Clear();
+			Run(Query("ConvertFile", Png(d), d, to));
+			Assert.Contains($"ConvertFile ({helper}, Png -> {to})", TLHost.Start().Text.ToString());
 		}
 
 		[Theory]

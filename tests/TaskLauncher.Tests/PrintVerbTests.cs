@@ -96,12 +96,16 @@ namespace TaskLauncher.Tests
 			var list = new IniFile();
 			list.SetInt("Query", "FileListItems", 1);
 			list.SetString("F_0", "Path", Png(d));
+			list.SetString("F_0", "SrcFilename", "a.png");	// as SinglePrintJob writes it
 			list.SetBool("PrintToFile", "Enabled", true);
 			list.SetString("PrintToFile", "Folder", d);
 			list.SetString("Query", "PrinterName", "P1");	// ps.PrinterName stops at Mono's printer lookup (no device)
 			var ini = ClientCapture.Build(c => c.PrintFileList(list, null, null), out _);
 			ini.RemoveSection("LoadingSettings");
-			Assert.Equal(0, Run(ini).GetInt("Result", "Retcode"));
+			var r = Run(ini);
+			Assert.Equal(Path.Combine(d, "a.png"), r.GetString("Result", "F_0"));
+			Assert.Equal((int)FileType.Png, r.GetInt("Result", "F_0", 0, 1));
+			Assert.Equal(1, r.GetInt("Result", "F_0", 0, 2));	// pages printed
 		}
 	}
 }
