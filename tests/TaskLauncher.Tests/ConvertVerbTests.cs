@@ -61,10 +61,10 @@ namespace TaskLauncher.Tests
 		}
 
 		[Theory]
-		[InlineData(1, "all", 2)]		// split: a file per page
-		[InlineData(2, "2", 1)]		// page range
-		[InlineData(3, "all", 1)]		// combine to the CombineFile
-		public void ConvertFile_MultipageModesAndRange(int multipage, string range, int files)
+		[InlineData(1, "all", 2, "doc-1.tif")]		// split: a file per page
+		[InlineData(2, "2", 1, "doc.tif")]			// page range
+		[InlineData(3, "all", 1, "Combined.tif")]	// combine: no CombineFile given, its default name
+		public void ConvertFile_MultipageModesAndRange(int multipage, string range, int files, string first)
 		{
 			var d = TLHost.TempDir("mp");
 			var q = Query("ConvertFile", Pdf(d, 2), Path.Combine(d, "out"), FileType.Tiff);
@@ -73,6 +73,7 @@ namespace TaskLauncher.Tests
 			var r = Run(q);
 			Assert.Equal(0, r.GetInt("Result", "Retcode"));
 			Assert.Equal(files, r.GetInt("Result", "Files"));
+			Assert.Equal(first, Path.GetFileName(r.GetString("Result", "F_0")));
 		}
 
 		[Theory]
@@ -109,6 +110,20 @@ namespace TaskLauncher.Tests
 			var q = Query("ConvertFile", Png(d), d);
 			new Tp_TextWatermark { template = "DRAFT" }.Set(q, EditOperationsHelper.MakeSectionName(0, ProcId.AddTextWatermark));
 			Assert.True(File.Exists(Run(q).GetString("Result", "F_0")));
+		}
+
+		[Fact]
+		public void JobChain_ConvertThenWatermark()
+		{
+			var d = TLHost.TempDir("chainjob");
+			var q = Query(null, Png(d), Path.Combine(d, "out"));
+			q.SetStringList("Query", "Job", new System.Collections.Generic.List<string> { "S1", "S2" });
+			q.SetString("S1", "Verb", "ConvertFile");
+			q.SetInt("S1", "OutFormat", (int)FileType.Pdf);
+			q.SetString("S2", "Verb", "AddWatermark");
+			new Tp_TextWatermark { template = "DRAFT" }.Set(q, "Watermark_1");
+			var r = Run(q);
+			Assert.Equal(Path.Combine(d, "out", "a.pdf"), r.GetString("Result", "F_0"));
 		}
 
 		[Fact]
