@@ -222,21 +222,27 @@ namespace TaskLauncher.Tests
 			Assert.Contains(b, names);
 		}
 
-		[Fact]
-		public void ExtractContent_EmlAttachment()
+		static string EmlWithAttachment(string d)
 		{
-			var d = TLHost.TempDir("eml");
 			var eml = Path.Combine(d, "m.eml");
 			File.WriteAllText(eml, "From: a@b.c\r\nSubject: s\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"XX\"\r\n\r\n--XX\r\nContent-Type: text/plain\r\n\r\nbody\r\n--XX\r\nContent-Type: text/plain; name=\"att.txt\"\r\nContent-Disposition: attachment; filename=\"att.txt\"\r\n\r\nhello\r\n--XX--\r\n");
-			var r = Run(Query("ExtractContent", eml, Path.Combine(d, "out")));
-			Assert.Equal(0, r.GetInt("Result", "Retcode"));
-			Assert.Contains("att.txt", r.ToString());
+			return eml;
 		}
 
-		[Fact]
-		public void ExtractContent_PdfEmbeddedFile()
+		static string MsgWithAttachment(string d)
 		{
-			var d = TLHost.TempDir("pdfatt");
+			var msg = Path.Combine(d, "m.msg");
+			using (var root = OpenMcdf.RootStorage.Create(msg)) {
+				var att = root.CreateStorage("__attach_version1.0_#00000000");
+				using (var s = att.CreateStream("__substg1.0_37010102")) s.Write(new byte[] { 104, 105 }, 0, 2);
+				var name = System.Text.Encoding.Unicode.GetBytes("att.txt");
+				using (var s = att.CreateStream("__substg1.0_3707001F")) s.Write(name, 0, name.Length);
+			}
+			return msg;
+		}
+
+		static string PdfWithAttachment(string d)
+		{
 			var objs = new[] { "<</Type/Catalog/Pages 2 0 R/Names<</EmbeddedFiles<</Names[(att.txt) 4 0 R]>>>>>>", "<</Type/Pages/Kids[3 0 R]/Count 1>>",
 				"<</Type/Page/Parent 2 0 R/MediaBox[0 0 100 100]>>", "<</Type/Filespec/F(att.txt)/EF<</F 5 0 R>>>>", "<</Type/EmbeddedFile/Length 5>>stream\nhello\nendstream" };
 			var sb = new System.Text.StringBuilder("%PDF-1.4\n");
@@ -248,7 +254,19 @@ namespace TaskLauncher.Tests
 			sb.Append($"trailer\n<</Size {objs.Length + 1}/Root 1 0 R>>\nstartxref\n{xref}\n%%EOF\n");
 			var pdf = Path.Combine(d, "att.pdf");
 			File.WriteAllText(pdf, sb.ToString());
-			var r = Run(Query("ExtractContent", pdf, Path.Combine(d, "out")));
+			return pdf;
+		}
+
+		/// <summary>Attachments through the engine: the container and its attachment are listed.</summary>
+		[Theory]
+		[InlineData("eml")]
+		[InlineData("msg")]
+		[InlineData("pdf")]
+		public void ExtractContent_Attachments(string kind)
+		{
+			var d = TLHost.TempDir("att" + kind);
+			var src = kind == "eml" ? EmlWithAttachment(d) : kind == "msg" ? MsgWithAttachment(d) : PdfWithAttachment(d);
+			var r = Run(Query("ExtractContent", src, Path.Combine(d, "out")));
 			Assert.Equal(0, r.GetInt("Result", "Retcode"));
 			Assert.Contains("att.txt", r.ToString());
 		}
