@@ -45,7 +45,7 @@ namespace TaskProcessor.Communicator
                 tpp.PrintServicePagesOnly.selectedFormats.Count > 0)
             {
                 // get file type of main document:
-                if (tpp.fileInfo.GetFileType(fs.filepath, out FileType srcFType) == RC.Ok)
+                if (tpp.fileInfo.GetFileType(fs.filepath, out FileType srcFType, false) == RC.Ok)
                 {
                     if (!tpp.PrintServicePagesOnly.selectedFormats.Contains(srcFType))
                         usePlaceholderForAllPages = false;
