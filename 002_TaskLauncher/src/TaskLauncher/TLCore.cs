@@ -125,7 +125,7 @@ namespace TaskLauncher
 						sOutFolder = ini.GetString("Query", "OutFolder"),
 					},
 				};
-				de.mw.outFileNameTemplate = ini.GetString("Query", "OutFileNameTemplate", "Collaged.{*DFExt}");
+				de.mw.outFileNameTemplate = ini.GetString("Query", "OutFileNameTemplate", "Collaged.{*DstFileExt}");
 				if(buildMode == 0) {
 					// buildMode == 0: "Biulding per lines"
 					foreach(var cfe in convertedFileList) {
@@ -222,7 +222,7 @@ namespace TaskLauncher
 					nOverwriteExistingFile = (ITaskProc.ExistingFileActions)ini.GetInt("Query", "ExistingFileActions"),
 				}
 			};
-			de.mw.outFileNameTemplate = ini.GetString("Query", "OutFileNameTemplate", "Combined.{*DFExt}");
+			de.mw.outFileNameTemplate = ini.GetString("Query", "OutFileNameTemplate", "Combined.{*DstFileExt}");
 			log.ClearTPHelperLog();
 			try {
 				rc = tpImpl.CombineFilesList(ref de);
