@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -191,13 +192,28 @@ namespace TaskLauncher.Tests
 			Assert.Contains("itestconf: Out folder: \"/tmp/o\"", TLHost.Cmd("itestconf"));
 		}
 
-		/// <summary>itest stops at the engine's loading settings: AppsInfo asks ole32 (CLSIDFromProgID) for the eDrawings CLSID.</summary>
+		/// <summary>The first job with [LoadingSettings] stops at ole32: AppsInfo asks CLSIDFromProgID for the eDrawings CLSID (TLHost.Start).</summary>
+		[Fact]
+		public void LoadingSettingsStopAtOle32()
+		{
+			TLHost.Start();
+			Assert.IsType<DllNotFoundException>(TLHost.LoadingSettingsStop);
+			Assert.Contains("ole32", TLHost.LoadingSettingsStop.Message);
+			Assert.Contains("TLCore.SetLoadingSettings", TLHost.LoadingSettingsStop.StackTrace);
+		}
+
+		/// <summary>itest stops at ole32 too, in its log's setup (DbgLog.Setup), and leaves the console callback off.</summary>
 		[Fact]
 		public void ItestStopsAtOle32()
 		{
-			var ex = Assert.Throws<DllNotFoundException>(() => TLHost.Cmd("itest"));
-			Assert.Contains("ole32", ex.Message);
-			Assert.Equal(-1, TLHost.Core.tpImpl.LoadingSettings.GetValue("DOC.MarkupMode"));
+			var flag = typeof(TLCore).GetField("disableConsoleCallback", BindingFlags.NonPublic | BindingFlags.Instance);
+			try {
+				var ex = Assert.Throws<DllNotFoundException>(() => TLHost.Cmd("itest"));
+				Assert.Contains("ole32", ex.Message);
+				Assert.Contains("DbgLog.Setup", ex.StackTrace);
+			} finally {
+				flag.SetValue(TLHost.Core, false);
+			}
 		}
 	}
 }

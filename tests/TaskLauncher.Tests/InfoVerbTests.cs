@@ -66,7 +66,6 @@ namespace TaskLauncher.Tests
 				catch (Sent s)
 				{
 					var ini = IniFile.FromString(s.Ini);
-					ini.RemoveSection("LoadingSettings");	// SetLoadingSettings stops at ole32 CLSIDFromProgID (AppsInfo eDrawings) under Mono
 					return TLHost.Job(ini.ToString());
 				}
 				throw new InvalidOperationException("nothing sent");

@@ -80,10 +80,6 @@ namespace TaskLauncher.Tests
 		{
 			var d = TLHost.TempDir("cli1");
 			var ini = ClientCapture.Build(c => c.ConvertFile(new FileSource(Png(d), null, -1), d, FileType.Pdf, out _), out _);
-			// [LoadingSettings] stops at ole32 (AppsInfo.GetAppInfo -> CLSIDFromProgID) under Mono; the rest runs
-			var e = Assert.ThrowsAny<System.Exception>(() => TLHost.Job(ini.ToString()));
-			Assert.IsType<System.DllNotFoundException>(e.InnerException);
-			ini.RemoveSection("LoadingSettings");
 			var r = Run(ini);
 			Assert.Equal(0, r.GetInt("Result", "Retcode"));
 			Assert.True(File.Exists(Path.Combine(d, "a.pdf")));
@@ -101,7 +97,6 @@ namespace TaskLauncher.Tests
 			list.SetString("PrintToFile", "Folder", d);
 			list.SetString("Query", "PrinterName", "P1");	// ps.PrinterName stops at Mono's printer lookup (no device)
 			var ini = ClientCapture.Build(c => c.PrintFileList(list, null, null), out _);
-			ini.RemoveSection("LoadingSettings");
 			var r = Run(ini);
 			Assert.Equal(Path.Combine(d, "a.png"), r.GetString("Result", "F_0"));
 			Assert.Equal((int)FileType.Png, r.GetInt("Result", "F_0", 0, 1));

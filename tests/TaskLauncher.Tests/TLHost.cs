@@ -49,6 +49,9 @@ namespace TaskLauncher.Tests
 					con = new TestConsole();
 					TLCore.Instance.Startup(new TestApp(), con);
 					TLCore.Instance.SetupMainWindow();
+					// Under Mono the first job with [LoadingSettings] stops at ole32 (AppsInfo asks CLSIDFromProgID for
+					// eDrawings' CLSID), once per process: it is made here, so that no test depends on the order they run in
+					LoadingSettingsStop = Record.Exception(() => Call("[LoadingSettings]\nDOC.MarkupMode=1\n", out _))?.InnerException;
 				}
 				return con;
 			}
@@ -65,18 +68,30 @@ namespace TaskLauncher.Tests
 			}
 		}
 
+		/// <summary>What the first job with [LoadingSettings] threw (see Start).</summary>
+		internal static Exception LoadingSettingsStop;
+
 		/// <summary>Runs a job INI as RunJob runs it (Call_TaskProcessor) and returns the answer INI that slave mode sends to the owner.</summary>
 		internal static IniFile Job(string jobIni)
 		{
 			Start();
 			TLCore.Instance.Init_Standalone();
 			lock (sync) {
-				var args = new object[] { jobIni, "", "", "", false };
-				var rc = (RC)typeof(TLCore).GetMethod("Call_TaskProcessor", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(TLCore.Instance, args);
-				var answer = IniFile.FromString((string)args[1]) ?? new IniFile();
+				var rc = Call(jobIni, out string result);
+				var answer = IniFile.FromString(result) ?? new IniFile();
 				if (!answer.EntryExists("Result", "Retcode"))
 					answer.SetInt("Result", "Retcode", (int)rc);
 				return answer;
+			}
+		}
+
+		static RC Call(string jobIni, out string result)
+		{
+			var args = new object[] { jobIni, "", "", "", false };
+			try {
+				return (RC)typeof(TLCore).GetMethod("Call_TaskProcessor", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(TLCore.Instance, args);
+			} finally {
+				result = (string)args[1];
 			}
 		}
 
