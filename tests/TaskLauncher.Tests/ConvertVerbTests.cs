@@ -222,6 +222,17 @@ namespace TaskLauncher.Tests
 			Assert.Contains(b, names);
 		}
 
+		[Fact]
+		public void ExtractContent_7z()
+		{
+			var d = TLHost.TempDir("ext7z");
+			File.WriteAllText(Path.Combine(d, "a.txt"), "x");
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("7z", "a in.7z a.txt") { WorkingDirectory = d, UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit();
+			var r = Run(Query("ExtractContent", Path.Combine(d, "in.7z"), Path.Combine(d, "out")));
+			Assert.Equal(1, r.GetInt("Result", "Files"));
+			Assert.Equal("x", File.ReadAllText(r.GetString("Result", "F_0")));
+		}
+
 		static string EmlWithAttachment(string d)
 		{
 			var eml = Path.Combine(d, "m.eml");
