@@ -51,5 +51,17 @@ namespace Utils.Tests
 			Assert.True(lst.TryReplaceItem("S", "C", copy[1]));
 			Assert.Equal(9, ((LongItem)lst[0]).Value);
 		}
+
+		[Fact]
+		public void DependentItemFollowsBool()
+		{
+			var lst = new PropertyItemList();
+			var on = lst.AddBool(null, "ZPL", "AutoSize", "Auto size", false, false);
+			var width = lst.AddFloat(null, "ZPL", "Width", "Width", 4, 4);
+			on.AddDependencyItemInverted(width);
+			Assert.True(width.Enabled);
+			on.Condition = true;
+			Assert.False(width.Enabled);
+		}
 	}
 }
