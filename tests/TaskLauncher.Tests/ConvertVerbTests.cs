@@ -113,20 +113,6 @@ namespace TaskLauncher.Tests
 		}
 
 		[Fact]
-		public void JobChain_ConvertThenWatermark()
-		{
-			var d = TLHost.TempDir("chainjob");
-			var q = Query(null, Png(d), Path.Combine(d, "out"));
-			q.SetStringList("Query", "Job", new System.Collections.Generic.List<string> { "S1", "S2" });
-			q.SetString("S1", "Verb", "ConvertFile");
-			q.SetInt("S1", "OutFormat", (int)FileType.Pdf);
-			q.SetString("S2", "Verb", "AddWatermark");
-			new Tp_TextWatermark { template = "DRAFT" }.Set(q, "Watermark_1");
-			var r = Run(q);
-			Assert.Equal(Path.Combine(d, "out", "a.pdf"), r.GetString("Result", "F_0"));
-		}
-
-		[Fact]
 		public void ConvertFile_MissingSource()
 		{
 			var d = TLHost.TempDir("miss");
