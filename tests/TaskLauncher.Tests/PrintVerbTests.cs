@@ -6,14 +6,16 @@ using static TaskLauncher.Tests.ConvertVerbTests;
 
 namespace TaskLauncher.Tests
 {
-	/// <summary>No printer device here: the jobs print to file ([PrintToFile] Enabled, Folder).</summary>
+	/// <summary>The printer is the CUPS queue that .ci/run adds (cups-pdf, see README); the jobs print to file too ([PrintToFile] Enabled, Folder).</summary>
 	public class PrintVerbTests
 	{
+		internal const string Queue = "Office";
+
 		static IniFile PrintQuery(string verb, string dir, params string[] files)
 		{
 			var q = new IniFile();
 			q.SetString("Query", "Verb", verb);
-			q.SetString("Query", "PrinterName", "Microsoft Print to PDF");
+			q.SetString("Query", "PrinterName", Queue);
 			q.SetBool("PrintToFile", "Enabled", true);
 			q.SetString("PrintToFile", "Folder", Path.Combine(dir, "printed"));
 			if (files.Length == 1)
@@ -24,7 +26,7 @@ namespace TaskLauncher.Tests
 			return q;
 		}
 
-		/// <summary>A named printer stops at PrinterSettings.PrinterName (Mono's CUPS lookup, no device): here the chain is chosen, then no printer.</summary>
+		/// <summary>No printer named: the chain is chosen, then no printer.</summary>
 		[Fact]
 		public void PrintFile_WithoutPrinterName()
 		{
@@ -34,6 +36,17 @@ namespace TaskLauncher.Tests
 			TLHost.Start().Text.Clear();
 			Assert.Equal((int)RC.InvalidPrinterName, TLHost.Job(q.ToString()).GetInt("Result", "Retcode"));
 			Assert.Contains("Helpers chain: \"Can2\"", TLHost.Start().Text.ToString());
+		}
+
+		[Fact]
+		public void PrintFile_ToPrinterQueue()
+		{
+			var d = TLHost.TempDir("prn4");
+			var r = Run(PrintQuery("PrintFile", d, Pdf(d, 3)));
+			Assert.Equal(0, r.GetInt("Result", "Retcode"));
+			Assert.Equal(1, r.GetInt("Result", "PrintedFiles"));
+			Assert.Equal(3, r.GetInt("F_0", "Pages"));
+			Assert.True(File.Exists(Path.Combine(d, "printed", "doc.prn")));
 		}
 
 		[Fact]
@@ -95,8 +108,7 @@ namespace TaskLauncher.Tests
 			list.SetString("F_0", "SrcFilename", "a.png");	// as SinglePrintJob writes it
 			list.SetBool("PrintToFile", "Enabled", true);
 			list.SetString("PrintToFile", "Folder", d);
-			list.SetString("Query", "PrinterName", "P1");	// ps.PrinterName stops at Mono's printer lookup (no device)
-			var ini = ClientCapture.Build(c => c.PrintFileList(list, null, null), out _);
+			var ini = ClientCapture.Build(c => { c.ps.PrinterName = PrintVerbTests.Queue; c.PrintFileList(list, null, null); }, out _);
 			var r = Run(ini);
 			Assert.Equal(Path.Combine(d, "a.png"), r.GetString("Result", "F_0"));
 			Assert.Equal((int)FileType.Png, r.GetInt("Result", "F_0", 0, 1));
