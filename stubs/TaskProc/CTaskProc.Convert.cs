@@ -23,10 +23,10 @@ namespace FCTaskProc
 	{
 		class Page { public string file; public EFileType type; public int index; public double w = 8.27, h = 11.69, dpi = 72; }	// size in inches
 
-		public RC ConvertFile(ref Convert_DataExchange de) => Convert(de, de.SaveSettings, de.EditOperationsList, EProcID.procConvertFile, de.SaveSettings?.sPageRange);
+		public RC ConvertFile(ref Convert_DataExchange de) => Logged(de, Convert(de, de.SaveSettings, de.EditOperationsList, EProcID.procConvertFile, de.SaveSettings?.sPageRange));
 
 		/// <summary>No OCR engine here: the pages are written as for a conversion.</summary>
-		public RC OCRFile(ref OCR_DataExchange de) => Convert(de, de.SaveSettings, null, EProcID.procOCRFile, de.sPageRange);
+		public RC OCRFile(ref OCR_DataExchange de) => Logged(de, Convert(de, de.SaveSettings, null, EProcID.procOCRFile, de.sPageRange));
 
 		static EFileType TargetType(CSaveSettings ss, EFileType src)
 		{
@@ -132,7 +132,7 @@ namespace FCTaskProc
 			}
 		}
 
-		public RC CombineFilesList(ref Combine_DataExchange de) => Combine(de);
+		public RC CombineFilesList(ref Combine_DataExchange de) => Logged(de, Combine(de));
 
 		RC Combine(Combine_DataExchange de)
 		{
@@ -144,7 +144,7 @@ namespace FCTaskProc
 		}
 
 		/// <summary>The inputs' first pages laid out in a grid on one sheet.</summary>
-		public RC CollageFilesList(ref Collage_DataExchange de) => Collage(de);
+		public RC CollageFilesList(ref Collage_DataExchange de) => Logged(de, Collage(de));
 
 		RC Collage(Collage_DataExchange de)
 		{

@@ -19,7 +19,7 @@ namespace FCTaskProc
 	{
 		public RC GetFileInfo(ref GetInfo_DataExchange de) => GetDocInfo(ref de);
 
-		public RC GetDocInfo(ref GetInfo_DataExchange de) => DocInfo(de);
+		public RC GetDocInfo(ref GetInfo_DataExchange de) => Logged(de, DocInfo(de));
 
 		RC DocInfo(GetInfo_DataExchange de)
 		{
@@ -385,7 +385,9 @@ namespace FCTaskProc
 			return list;
 		}
 
-		public RC ExtractEmbeddedFiles(ref Extract_DataExchange de)
+		public RC ExtractEmbeddedFiles(ref Extract_DataExchange de) => Logged(de, ExtractEmbeddedFiles(de));
+
+		RC ExtractEmbeddedFiles(Extract_DataExchange de)
 		{
 			if (!File.Exists(de.sFile ?? ""))
 				return RC.FileNotFound;
@@ -426,7 +428,7 @@ namespace FCTaskProc
 		#endregion
 
 		/// <summary>The rows of a spreadsheet written to an INI: one section F_n per row, keyed by the asked headers found in the first row.</summary>
-		public RC GetFilesList(ref GetList_DataExchange de) => FilesList(de);
+		public RC GetFilesList(ref GetList_DataExchange de) => Logged(de, FilesList(de));
 
 		RC FilesList(GetList_DataExchange de)
 		{

@@ -53,7 +53,9 @@ namespace FCTaskProc
 			Directory.GetDirectories(dir).OrderBy(d => d).Select(d => new CFTPItemData { sName = Path.GetFileName(d), nType = EFTPItemType.ecSubFolder, dtModified = Directory.GetLastWriteTime(d), subitemsList = recurse ? ListFolder(d, true) : null })
 			.Concat(Directory.GetFiles(dir).OrderBy(f => f).Select(f => new CFTPItemData { sName = Path.GetFileName(f), nType = EFTPItemType.ecFile, nSize = new FileInfo(f).Length, dtModified = File.GetLastWriteTime(f) })).ToList();
 
-		public RC GetFTPItemsList(ref FTP_ItemsList_DataExchange de)
+		public RC GetFTPItemsList(ref FTP_ItemsList_DataExchange de) => Logged(de, GetFTPItemsList(de));
+
+		RC GetFTPItemsList(FTP_ItemsList_DataExchange de)
 		{
 			RC rc = ServerFolder(de, de.sHostName, out string root);
 			if (rc != RC.Ok)
@@ -71,7 +73,9 @@ namespace FCTaskProc
 			return GetFTPItemsList(ref d);
 		}
 
-		public RC GetFTPItems(ref FTP_Items_DataExchange de)
+		public RC GetFTPItems(ref FTP_Items_DataExchange de) => Logged(de, GetFTPItems(de));
+
+		RC GetFTPItems(FTP_Items_DataExchange de)
 		{
 			RC rc = ServerFolder(de, de.sHostName, out string root);
 			if (rc != RC.Ok)
@@ -95,7 +99,9 @@ namespace FCTaskProc
 			return GetFTPItems(ref d);
 		}
 
-		public RC UploadFTPItems(ref FTP_UploadItems_DataExchange de)
+		public RC UploadFTPItems(ref FTP_UploadItems_DataExchange de) => Logged(de, UploadFTPItems(de));
+
+		RC UploadFTPItems(FTP_UploadItems_DataExchange de)
 		{
 			RC rc = ServerFolder(de, de.sHostName, out string root);
 			if (rc != RC.Ok)
@@ -147,7 +153,9 @@ namespace FCTaskProc
 			de.saOutFilesList.Add(new CMessageFileData { m_sFileName = path, m_nFileSize = fd.m_nFileSize, m_nLastModifiedTime = fd.m_nLastModifiedTime, srcFileName = fd.srcFileName, m_sMessageUniqueID = Path.GetFileName(file) });
 		}
 
-		public RC CheckPOP3MailBoxSettings(ref POP3_CheckMailBoxSettings_DataExchange de)
+		public RC CheckPOP3MailBoxSettings(ref POP3_CheckMailBoxSettings_DataExchange de) => Logged(de, CheckPOP3MailBoxSettings(de));
+
+		RC CheckPOP3MailBoxSettings(POP3_CheckMailBoxSettings_DataExchange de)
 		{
 			RC rc = ServerFolder(de, de.sHostName, out string root);
 			if (rc == RC.Ok)
@@ -155,7 +163,9 @@ namespace FCTaskProc
 			return rc;
 		}
 
-		public RC GetPOP3MessageInfoList(ref POP3_MessageInfoList_DataExchange de)
+		public RC GetPOP3MessageInfoList(ref POP3_MessageInfoList_DataExchange de) => Logged(de, GetPOP3MessageInfoList(de));
+
+		RC GetPOP3MessageInfoList(POP3_MessageInfoList_DataExchange de)
 		{
 			RC rc = ServerFolder(de, de.sHostName, out string root);
 			if (rc != RC.Ok)
@@ -166,7 +176,9 @@ namespace FCTaskProc
 			return RC.Ok;
 		}
 
-		public RC GetPOP3Messages(ref POP3_Messages_DataExchange de)
+		public RC GetPOP3Messages(ref POP3_Messages_DataExchange de) => Logged(de, GetPOP3Messages(de));
+
+		RC GetPOP3Messages(POP3_Messages_DataExchange de)
 		{
 			RC rc = ServerFolder(de, de.sHostName, out string root);
 			if (rc != RC.Ok)
@@ -186,7 +198,9 @@ namespace FCTaskProc
 			return RC.Ok;
 		}
 
-		public RC DeletePOP3Messages(ref POP3_MessagesDelete_DataExchange de)
+		public RC DeletePOP3Messages(ref POP3_MessagesDelete_DataExchange de) => Logged(de, DeletePOP3Messages(de));
+
+		RC DeletePOP3Messages(POP3_MessagesDelete_DataExchange de)
 		{
 			RC rc = ServerFolder(de, de.sHostName, out string root);
 			if (rc == RC.Ok)
@@ -207,7 +221,9 @@ namespace FCTaskProc
 			return rc;
 		}
 
-		public RC CheckIMAPConnection(ref IMAP_CheckConnection_DataExchange de)
+		public RC CheckIMAPConnection(ref IMAP_CheckConnection_DataExchange de) => Logged(de, CheckIMAPConnection(de));
+
+		RC CheckIMAPConnection(IMAP_CheckConnection_DataExchange de)
 		{
 			RC rc = ImapFolder(de, out string root, out string folder);
 			if (rc != RC.Ok)
@@ -221,7 +237,9 @@ namespace FCTaskProc
 			return RC.Ok;
 		}
 
-		public RC GetIMAPMessagesList(ref IMAP_MessagesList_DataExchange de)
+		public RC GetIMAPMessagesList(ref IMAP_MessagesList_DataExchange de) => Logged(de, GetIMAPMessagesList(de));
+
+		RC GetIMAPMessagesList(IMAP_MessagesList_DataExchange de)
 		{
 			RC rc = ImapFolder(de, out _, out string folder);
 			if (rc != RC.Ok)
@@ -244,7 +262,9 @@ namespace FCTaskProc
 			return RC.Ok;
 		}
 
-		public RC GetIMAPMessages(ref IMAP_Messages_DataExchange de)
+		public RC GetIMAPMessages(ref IMAP_Messages_DataExchange de) => Logged(de, GetIMAPMessages(de));
+
+		RC GetIMAPMessages(IMAP_Messages_DataExchange de)
 		{
 			RC rc = ImapFolder(de, out _, out string folder);
 			if (rc != RC.Ok)
@@ -263,7 +283,9 @@ namespace FCTaskProc
 			return RC.Ok;
 		}
 
-		public RC DoIMAPMessageActions(ref IMAP_MessagesActions_DataExchange de)
+		public RC DoIMAPMessageActions(ref IMAP_MessagesActions_DataExchange de) => Logged(de, DoIMAPMessageActions(de));
+
+		RC DoIMAPMessageActions(IMAP_MessagesActions_DataExchange de)
 		{
 			RC rc = ImapFolder(de, out string root, out string folder);
 			if (rc != RC.Ok)
@@ -286,10 +308,12 @@ namespace FCTaskProc
 			return RC.Ok;
 		}
 
-		public RC CheckSMTPConnection(ref SMTP_SendMessages_DataExchange de) => ServerFolder(de, de.sServerName, out _);
+		public RC CheckSMTPConnection(ref SMTP_SendMessages_DataExchange de) => Logged(de, ServerFolder(de, de.sServerName, out _));
 
 		/// <summary>Writes each message as a MIME .eml into the server folder.</summary>
-		public RC SendSMTPMessages(ref SMTP_SendMessages_DataExchange de)
+		public RC SendSMTPMessages(ref SMTP_SendMessages_DataExchange de) => Logged(de, SendSMTPMessages(de));
+
+		RC SendSMTPMessages(SMTP_SendMessages_DataExchange de)
 		{
 			RC rc = ServerFolder(de, de.sServerName, out string root);
 			if (rc != RC.Ok)

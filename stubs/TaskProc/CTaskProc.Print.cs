@@ -33,7 +33,9 @@ namespace FCTaskProc
 			return WritePages(ps.sPrintoutFilePath, TypeOf(ps.sPrintoutFilePath), pages, "", ps.rasterizationResolution, passwords);
 		}
 
-		public RC PrintFile(ref Print_DataExchange de)
+		public RC PrintFile(ref Print_DataExchange de) => Logged(de, PrintFile(de));
+
+		RC PrintFile(Print_DataExchange de)
 		{
 			CPrintSettings ps = de.PrintSettings;
 			if (ps == null || string.IsNullOrEmpty(ps.sPrinterName))
@@ -61,9 +63,9 @@ namespace FCTaskProc
 			}
 		}
 
-		public RC PrintFiles(ref PrintList_DataExchange de) => PrintList(de, de.CommonPrintSettings, de.itemsList);
+		public RC PrintFiles(ref PrintList_DataExchange de) => Logged(de, PrintList(de, de.CommonPrintSettings, de.itemsList));
 
-		public RC PrintFiles(ref CombineAndPrintList_DataExchange de) => PrintList(de, de.PrintSettings, de.itemsList);
+		public RC PrintFiles(ref CombineAndPrintList_DataExchange de) => Logged(de, PrintList(de, de.PrintSettings, de.itemsList));
 
 		/// <summary>One print job of the list's items; print-to-file writes them all to one file.</summary>
 		RC PrintList(CDataExchange de, CPrintSettings common, List<CListItemData> items)

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Utils;
 using static FCTaskProc.ITaskProc;
 
@@ -121,6 +122,23 @@ namespace FCTaskProc
 		}
 
 		static string Ext(EFileType ft) => filesInfo.GetFileExtensionByType((FileType)ft, ft.ToString().Substring(2).ToLowerInvariant());
+
+		/// <summary>The engine's record of a call, added to its log (m_sLogFilePath) that TaskLauncher reads after each call.</summary>
+		RC Logged(CDataExchange de, RC rc, [CallerMemberName] string call = null)
+		{
+			string path = m_DIHelper.m_gs?.m_sLogFilePath;
+			var log = new XmlLogger { Loc = FileLogger.Location.customFileLocation, DupFilenameMode = FileLogger.DuplicateFilenameMode.AppendToExistingLog };
+			if (string.IsNullOrEmpty(path) || !log.Open(path, out _, out _))
+				return rc;
+			string text = $"{call} {de.sFile}: {rc.GetDescription()}";
+			string details = de.lastError ?? de.loginErrorDetails;
+			if (rc == RC.Ok)
+				log.Ok(text);
+			else
+				log.Error(string.IsNullOrEmpty(details) ? text : $"{text} ({details})");
+			log.Close();
+			return rc;
+		}
 
 		/// <summary>Calls the job's progress callback; false: the caller cancelled.</summary>
 		bool Progress(CDataCallback.EProcStage ps, EProcID pid, int actual = 0, int total = 0)

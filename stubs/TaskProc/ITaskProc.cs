@@ -12,13 +12,16 @@ namespace FCTaskProc
 		public enum EHelperID
 		{
 			Unknown = -1, helperNull = Unknown, Invalid = Unknown, DefaultHelper = Unknown,
-			MSOffice = (int)HelperId.MSOffice, Can2 = (int)HelperId.Can2,	// the print helpers that Utils.HelperId names too: same values
+			// the helpers that Utils.HelperId names too (print and page-count helpers): same values
+			MSOffice = (int)HelperId.MSOffice, Can2 = (int)HelperId.Can2, PdfSharp = (int)HelperId.PdfSharp, MuPdf = (int)HelperId.MuPdf,
+			ProcessLauncher = (int)HelperId.ProcessLauncher, ExtractPDFMetaData = (int)HelperId.ExtractPDFMetaData,
+			BEX_HELPER_ID_wasPdfRender = (int)HelperId.BEX_HELPER_ID_wasPdfRender, ExtractAttachmentsMSG = (int)HelperId.ExtractAttachmentsMSG,
+			ENThumbnailer = (int)HelperId.ENThumbnailer, ExtractNotEmptyPages = (int)HelperId.ExtractNotEmptyPages,
 			BEX_HELPER_ID_apireMSOConverter = 100, BEX_HELPER_ID_apireTextConverter, BEX_HELPER_ID_aspHTML2Renderer, BEX_HELPER_ID_aspOCRAuto,
 			BEX_HELPER_ID_avlaPdfEditor, BEX_HELPER_ID_pdfmEmail2PdfConverter, BEX_HELPER_ID_pdfmPdf2PdfConverter, BEX_HELPER_ID_wasCellsConverter,
-			BEX_HELPER_ID_wasPdfRender, Collage_FCImgLib, Collage_FreeImage, ENThumbnailer, Excel, Excel2IniFile, ExtractAttachmentsMSG,
-			ExtractAttachmentsPDFct2, ExtractFromArchive, ExtractNotEmptyPages, ExtractPDFMetaData, FileList2Ini, HID_PDFCore, HTML2IniFile,
+			Collage_FCImgLib, Collage_FreeImage, Excel, Excel2IniFile, ExtractAttachmentsPDFct2, ExtractFromArchive, FileList2Ini, HID_PDFCore, HTML2IniFile,
 			HelperID_PrintCollagesOnePagePerJob, HelperID_PrintListOnePagePerJob, HelperID_TestFragmentOnePagePerJob, Merge_FreeImage,
-			MuPdf, PDF2PDFAcrobat, PdfConv32, PdfSharp, PrintFileList, ProcessLauncher, TesseractOcr, ecPDFHelper32, ec_Def_ImageHelper32,
+			PDF2PDFAcrobat, PdfConv32, PrintFileList, TesseractOcr, ecPDFHelper32, ec_Def_ImageHelper32,
 			helperAW_ImageConverter, helperAW_TiffEditor, helperAsposeCadConverter, helperAsposeCellsConverter, helperAsposeDiagramConverter,
 			helperAsposeNoteConverter, helperAsposeSlidesConverter, helperCadVectorizer, helperCdrConverter, helperChmConverter, helperDicomConverter,
 			helperDjvuConverter, helperDwg2DxfConverter, helperEbookConverter, helperEpubConverter, helperHtmlConverter, helperMailboxConverter,
@@ -30,15 +33,15 @@ namespace FCTaskProc
 		public enum EProcID
 		{
 			procDefault,
-			procConvertFile, ConvertFile = procConvertFile, Convert = procConvertFile, procConvert = procConvertFile,
-			procOCRFile, procOCR = procOCRFile,
+			procConvertFile,
+			procOCRFile,
 			procCopy,
-			procGetDocInfo, GetDocInfo = procGetDocInfo,
+			procGetDocInfo,
 			procExtractEmbeddedFiles,
-			procPrintFile, Print = procPrintFile,
+			procPrintFile,
 			procPrintFileList,
 			procCombineFileList,
-			procFileListToIni, Excel2IniFile = procFileListToIni,
+			procFileListToIni,
 			procAddFileMetadata, procAddListMetadata, procAddFileWatermark, procAddListWatermarks, procAppendFilesList, procPrependFilesList,
 			procDeleteFileMetadata, procDeleteListMetadata, procExcludeFilePages, procExcludeListPages, procExtractFilePages, procExtractListPages,
 			procInsertFilesList, procModifyFileMetadata, procModifyListMetadata, procDeleteFileWatermark, procDeleteListWatermarks,

@@ -70,7 +70,7 @@ namespace TaskLauncher.Tests
 		[InlineData("show-cnv-chains-for-format tiff", "SetHelper_Png_Tiff=\"")]
 		[InlineData("show-prn-helpers-for-format pdf", "Pdf: Helpers=Can2")]
 		[InlineData("show-prn-helpers-for-format all", "Xps: Helpers=Can2")]
-		[InlineData("show-getinfo-helpers-for-format pdf", "\tPdf: Helpers=")]
+		[InlineData("show-getinfo-helpers-for-format pdf", "\tPdf: Helpers=PdfSharp / MuPdf / ProcessLauncher / ExtractPDFMetaData / BEX_HELPER_ID_wasPdfRender\n")]
 		[InlineData("show-getinfo-helpers-for-format all", "\tDocX: Helpers=MSOffice")]
 		public void ShowHelpersForFormat(string cmd, string expected)
 		{
@@ -95,7 +95,7 @@ namespace TaskLauncher.Tests
 		public void HelpersListShowsProcedures()
 		{
 			var line = TLHost.Cmd("hl").Split('\n').Single(x => x.StartsWith("\"Merge_FreeImage\""));
-			Assert.Contains(" procCombineFileList", line);
+			Assert.Equal("\"Merge_FreeImage\"\t procConvertFile procCombineFileList", line);	// each procedure once
 		}
 
 		[Theory]
@@ -124,8 +124,8 @@ namespace TaskLauncher.Tests
 			Assert.Contains("dbgCallback=True", TLHost.Cmd("dbg-callback 1"));
 			var text = TLHost.Cmd($"run \"{job}\"");
 			TLHost.Cmd("dbg-callback 0");
-			Assert.Contains(", grains=1 [ConvertFile: 1]\n", text);
-			Assert.Contains("grain=1: ConvertFile, progressIsValid=True; unit=1 of 1\n", text);
+			Assert.Contains(", grains=1 [procConvertFile: 1]\n", text);
+			Assert.Contains("grain=1: procConvertFile, progressIsValid=True; unit=1 of 1\n", text);
 		}
 
 		[Fact]

@@ -268,6 +268,18 @@ namespace TaskLauncher.Tests
 			Assert.Contains("att.txt", r.ToString());
 		}
 
+		/// <summary>After the call TaskLauncher appends the engine's log (TPLog.HelperLogPath) to its own and prints it.</summary>
+		[Fact]
+		public void ExtractContent_AppendsEngineLog()
+		{
+			var d = TLHost.TempDir("tplog");
+			TLHost.Start().Text.Clear();
+			var r = Run(Query("ExtractContent", EmlWithAttachment(d), Path.Combine(d, "out")));
+			var text = TLHost.Start().Text.ToString();
+			Assert.DoesNotContain("Append from", r + text);
+			Assert.Contains("ExtractEmbeddedFiles " + Path.Combine(d, "out", "m.eml") + ": Ok", text);
+		}
+
 		[Theory]
 		[InlineData(FileType.Pdf, "BEX_HELPER_ID_wasPdfRender")]
 		[InlineData(FileType.Jpeg, "helperAW_TiffEditor")]

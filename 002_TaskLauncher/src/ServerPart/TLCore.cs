@@ -527,7 +527,7 @@ namespace TaskLauncher
             bool isExcelInstalled = false;
             var hinfo = new FCTaskProc.ITaskProc.CHelperInfo
             {
-                procedureID = FCTaskProc.ITaskProc.EProcID.Excel2IniFile,
+                procedureID = FCTaskProc.ITaskProc.EProcID.procFileListToIni,
                 checkInstalledApps = true
             };
             if (tpImpl.GetHelperInfo(FCTaskProc.ITaskProc.EHelperID.Excel2IniFile, ref hinfo) == RC.Ok)

@@ -74,7 +74,7 @@ namespace TaskLauncher
 				// Определить callback
 				var _steps = new List<ITaskProc.CDataCallback.CGrain>();
 				_steps.Add(new ITaskProc.CDataCallback.CGrain() {
-					pid = ITaskProc.EProcID.ConvertFile,
+					pid = ITaskProc.EProcID.procConvertFile,
 					duration = 1.0,
 					nActual = 0,
 					nTotal = fileList.Count,
@@ -183,7 +183,7 @@ namespace TaskLauncher
 			Utils.FileType t = default;
 			Utils.RC rc = Utils.RC.UndefinedError;
 			ITaskProc.CHelperInfo hi = new ITaskProc.CHelperInfo() {
-				procedureID = ITaskProc.EProcID.ConvertFile,
+				procedureID = ITaskProc.EProcID.procConvertFile,
 				checkInstalledApps = true,
 			};
 			try {
@@ -483,7 +483,7 @@ namespace TaskLauncher
 					bool __helperIsAvailable = false;
 					try
 					{
-						hi.procedureID = ITaskProc.EProcID.ConvertFile;
+						hi.procedureID = ITaskProc.EProcID.procConvertFile;
 						hi.checkInstalledApps = true;
 						if(Utils.RC.Ok == tpImpl.GetHelperInfo(hid, ref hi)) {
 							__helperIsAvailable = true;

@@ -32,7 +32,7 @@ namespace TaskLauncher
             private string _tempFolder;
             private List<string> _additionalTempFolders;
 
-            public EProcID procId = EProcID.procConvert;
+            public EProcID procId = EProcID.procConvertFile;
             public string convertDescription;
 
             public Codec(EHelperID helperId, CHelperInfo helperInfo)
@@ -79,13 +79,13 @@ namespace TaskLauncher
                 RC rc = RC.UnsupportedFeature;
                 switch (this.procId)
                 {
-                    case EProcID.procConvert:
+                    case EProcID.procConvertFile:
                         rc = Fill_Convert(fd, lastStepInChain);
                         break;
                     case EProcID.procCopy:
                         rc = Fill_Copy(fd);
                         break;
-                    case EProcID.procOCR:
+                    case EProcID.procOCRFile:
                         rc = Fill_OCR(fd);
                         break;
                     default:
@@ -378,7 +378,7 @@ namespace TaskLauncher
                 RC rc = RC.UnsupportedFeature;
                 switch (this.procId)
                 {
-                    case EProcID.procConvert:
+                    case EProcID.procConvertFile:
                         rc = Convert();
                         if (rc == RC.Ok)
                             outFilesList.AddRange(this.cde.saOutFilesList);
@@ -390,7 +390,7 @@ namespace TaskLauncher
                             outFilesList.AddRange(this.cde.saOutFilesList);
                         break;
 
-                    case EProcID.procOCR:
+                    case EProcID.procOCRFile:
                         rc = OCR();
                         if (rc == RC.Ok)
                             outFilesList.AddRange(this.ocr.saOutFilesList);
@@ -474,12 +474,12 @@ namespace TaskLauncher
                 CSaveSettings ss = null;
                 switch (this.procId)
                 {
-                    case EProcID.procConvert:
+                    case EProcID.procConvertFile:
                     case EProcID.procCopy:
                         ss = this.cde.SaveSettings as CSaveSettings;
                         break;
 
-                    case EProcID.procOCR:
+                    case EProcID.procOCRFile:
                         ss = this.ocr.SaveSettings as CSaveSettings;
                         break;
                 }
@@ -557,7 +557,7 @@ namespace TaskLauncher
                 return str;
             };
 
-            var cHelperInfo = new CHelperInfo { procedureID = EProcID.procConvert, };
+            var cHelperInfo = new CHelperInfo { procedureID = EProcID.procConvertFile, };
             foreach (EHelperID hid in Enum.GetValues(typeof(EHelperID)))
             {
                 if (hid == EHelperID.helperNull)
@@ -570,13 +570,13 @@ namespace TaskLauncher
                 try
                 {
                     // try to get info
-                    cHelperInfo.procedureID = EProcID.procConvert;
+                    cHelperInfo.procedureID = EProcID.procConvertFile;
                     cHelperInfo.uploadingFileToInternet = false;
                     rc = tlc.tpImpl.GetHelperInfo(hid, ref cHelperInfo);
 
                     if (rc == RC.UnsupportedFeature)
                     {
-                        cHelperInfo.procedureID = EProcID.procOCR;
+                        cHelperInfo.procedureID = EProcID.procOCRFile;
                         rc = tlc.tpImpl.GetHelperInfo(hid, ref cHelperInfo);
                     }
                 }
@@ -2386,7 +2386,7 @@ namespace TaskLauncher
             {
                 try
                 {
-                    var helperInfo = new CHelperInfo { procedureID = EProcID.procConvert, checkInstalledApps = false };
+                    var helperInfo = new CHelperInfo { procedureID = EProcID.procConvertFile, checkInstalledApps = false };
                     if ((this.tlc.tpImpl.GetHelperInfo(hid, ref helperInfo) == RC.Ok) && !helperInfo.externalAppsIDs.IsNullOrEmpty())
                     {
                         foreach (AppId appid in helperInfo.externalAppsIDs)
@@ -2430,13 +2430,13 @@ namespace TaskLauncher
                 {
                     case EHelperID.BEX_HELPER_ID_aspOCRAuto:
                     case EHelperID.helperQA_ImageConverter:
-                        ocr_id = this.tlc.IsHelperPresent(EProcID.procConvert, EHelperID.helperQA_ImageConverter) && (preferedOcrId == EHelperID.helperQA_ImageConverter) ? EHelperID.helperQA_ImageConverter : EHelperID.BEX_HELPER_ID_aspOCRAuto;
+                        ocr_id = this.tlc.IsHelperPresent(EProcID.procConvertFile, EHelperID.helperQA_ImageConverter) && (preferedOcrId == EHelperID.helperQA_ImageConverter) ? EHelperID.helperQA_ImageConverter : EHelperID.BEX_HELPER_ID_aspOCRAuto;
                         break;
                 }
             }
             if (this.AddCodec(lst_OCR, ocr_id, FileType.Pdf,FileType.Pdf))
             {
-                lst_OCR.ForEach(delegate (Codec x) { x.procId = EProcID.procOCR; });
+                lst_OCR.ForEach(delegate (Codec x) { x.procId = EProcID.procOCRFile; });
                 chain.Add(lst_OCR);
             }
 

@@ -560,7 +560,7 @@ namespace TaskLauncher
 
             string outFileToDelete = null;
 
-            bool isPLAvailable = tlc.IsHelperPresent(ITaskProc.EProcID.Convert, ITaskProc.EHelperID.ProcessLauncher);
+            bool isPLAvailable = tlc.IsHelperPresent(ITaskProc.EProcID.procConvertFile, ITaskProc.EHelperID.ProcessLauncher);
             ITaskProc.EHelperID helperId;
 
             if (FilesInfo.IsRaster(type))

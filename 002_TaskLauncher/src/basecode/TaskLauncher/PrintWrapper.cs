@@ -44,7 +44,7 @@ namespace TaskLauncher
                     formatsAndHelpers = new Dictionary<FileType, List<HelperId>>();
                     foreach (HelperId hid in Enum.GetValues(typeof(HelperId)))
                     {
-                        var hi = new CHelperInfo { procedureID = EProcID.Print, checkInstalledApps = true };
+                        var hi = new CHelperInfo { procedureID = EProcID.procPrintFile, checkInstalledApps = true };
                         if (hid == HelperId.Unknown || tlc.tpImpl.GetHelperInfo((EHelperID)hid, ref hi) != RC.Ok || hi.srcFilesList == null)
                             continue;
                         foreach (var ft in hi.srcFilesList)
@@ -1278,7 +1278,7 @@ namespace TaskLauncher
         {
             RC rc;
             HashSet<AppId> appIds = new HashSet<AppId>();
-            var r = new CHelperInfo { procedureID = EProcID.Print, checkInstalledApps = false };
+            var r = new CHelperInfo { procedureID = EProcID.procPrintFile, checkInstalledApps = false };
 
             foreach (EHelperID hid in Enum.GetValues(typeof(EHelperID)))
             {
@@ -1297,7 +1297,7 @@ namespace TaskLauncher
                     }
                     else if (rc == RC.UnsupportedFeature)
                     {
-                        var rp = new CHelperInfo { procedureID = EProcID.GetDocInfo, checkInstalledApps = false };
+                        var rp = new CHelperInfo { procedureID = EProcID.procGetDocInfo, checkInstalledApps = false };
                         rc = tlc.tpImpl.GetHelperInfo(hid, ref rp);
                         if (rc == RC.Ok)
                         {

@@ -14,6 +14,15 @@ namespace Utils
 		AdvRedactorPDF = 6,
 		MSOffice = 7,
 		Can2 = 8,
+		// helpers that count pages (FileInfoWrapper keeps the engine's page-count helpers as HelperId)
+		PdfSharp = 9,
+		MuPdf = 10,
+		ProcessLauncher = 11,
+		ExtractPDFMetaData = 12,
+		BEX_HELPER_ID_wasPdfRender = 13,
+		ExtractAttachmentsMSG = 14,
+		ENThumbnailer = 15,
+		ExtractNotEmptyPages = 16,
 	}
 
 	// edit operations; the name is part of the section name: [EditOper_<N>_<ProcId>]

@@ -66,7 +66,7 @@ namespace TaskLauncher
                 }
 
                 // Запрашиваем у FCTaskProc.dll/TaskProcessor.dll список применяемых внешних программ, чтобы в GUI иметь возможность проверить наличие хотя бы одной из них
-                var pid = ITaskProc.EProcID.ConvertFile;
+                var pid = ITaskProc.EProcID.procConvertFile;
                 var appids = new HashSet<Utils.AppId>();
                 var ci = new ITaskProc.CHelperInfo {procedureID = pid, checkInstalledApps = false};
                 foreach (ITaskProc.EHelperID derivered in Enum.GetValues(typeof(ITaskProc.EHelperID)))
