@@ -1,6 +1,7 @@
 // Stand-in for the document engine FCTaskProc (not part of this project): conversion, OCR, combining and collages.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -338,7 +339,44 @@ namespace FCTaskProc
 		#endregion
 
 		#region writing
-		/// <summary>The page drawn as a bitmap: an image frame as it is, a PDF page that draws one image as that image, any other page white.</summary>
+		static readonly Lazy<string> gsExe = new Lazy<string>(GhostScriptHelper.GetGhostScriptExePath);
+
+		/// <summary>A PDF page rendered by Ghostscript at dpi; null for other pages, or where Ghostscript is not installed or can't open the file.</summary>
+		static Bitmap Ghostscript(Page p, int dpi)
+		{
+			if (p.type != EFileType.ftPdf || p.file == null || gsExe.Value == null)
+				return null;
+			string png = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+			try
+			{
+				var psi = new ProcessStartInfo(gsExe.Value, $"-q -dNOPAUSE -dBATCH -dSAFER -sDEVICE=png16m -r{dpi} -dFirstPage={p.index + 1} -dLastPage={p.index + 1} \"-sOutputFile={png}\" \"{p.file}\"")
+					{ UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
+				using (Process gs = Process.Start(psi))
+				{
+					gs.StandardError.ReadToEnd();
+					gs.WaitForExit();
+					if (gs.ExitCode != 0 || !File.Exists(png))
+						return null;
+				}
+				using (Image img = OpenImage(png))
+				{
+					var b = new Bitmap(img);
+					b.SetResolution(dpi, dpi);
+					return b;
+				}
+			}
+			catch (Exception)
+			{
+				return null;
+			}
+			finally
+			{
+				File.Delete(png);
+			}
+		}
+
+		/// <summary>The page drawn as a bitmap: an image frame as it is, a PDF page as Ghostscript renders it, else (no Ghostscript, or it
+		/// can't open the file) a PDF page that draws one image as that image, any other page white.</summary>
 		static Bitmap Render(Page p, int dpi)
 		{
 			if (p.file != null && (p.type == EFileType.ftTiff || p.type == EFileType.ftPng || p.type == EFileType.ftJpeg || p.type == EFileType.ftBmp || p.type == EFileType.ftGif))
@@ -348,6 +386,8 @@ namespace FCTaskProc
 						img.SelectActiveFrame(FrameDimension.Page, p.index);
 					return new Bitmap(img);
 				}
+			if (Ghostscript(p, dpi) is Bitmap rendered)
+				return rendered;
 			var b = new Bitmap(Math.Max(1, Math.Min(10000, (int)(p.w * dpi))), Math.Max(1, Math.Min(10000, (int)(p.h * dpi))));
 			b.SetResolution(dpi, dpi);
 			using (var g = Graphics.FromImage(b))

@@ -82,7 +82,7 @@ namespace FCTaskProc
 					break;
 				case EGetInfoMode.GetPagesWithBarcodes:
 					de.saPagesWithBarcodes = new List<Tuple<int, List<string>>>();
-					foreach (Page p in pages.Where(p => Raster.Contains(p.type) || p.type == EFileType.ftPdf))	// read from images and from PDF pages that are one image
+					foreach (Page p in pages.Where(p => Raster.Contains(p.type) || p.type == EFileType.ftPdf))	// read from images and from PDF pages as Render draws them
 					{
 						var found = Barcodes(p, de.naAcceptableBarcodeFormats);
 						if (found.Count > 0)
@@ -158,12 +158,12 @@ namespace FCTaskProc
 			}
 		}
 
-		/// <summary>An image page: enough pixels whose channels differ. A PDF page: a chromatic colour operator, or such an image
-		/// (an image that cannot be decoded here counts as colour when its colour space is not grey).</summary>
+		/// <summary>An image page, or a PDF page that Ghostscript renders: enough pixels whose channels differ. Another PDF page: a chromatic colour
+		/// operator, or such an image (an image that cannot be decoded here counts as colour when its colour space is not grey).</summary>
 		static bool IsColor(Page p, decimal channelPercent, decimal pixelPercent)
 		{
-			if (Raster.Contains(p.type))
-				using (Bitmap b = Render(p, 72))
+			using (Bitmap b = Raster.Contains(p.type) ? Render(p, 72) : Ghostscript(p, 72))
+				if (b != null)
 					return PixelShare(b, Chromatic(channelPercent)) > pixelPercent;
 			if (p.type != EFileType.ftPdf)
 				return false;
@@ -177,11 +177,12 @@ namespace FCTaskProc
 			});
 		}
 
-		/// <summary>An image page: few enough dark pixels. A PDF page: nothing drawn but images that are such pages. Other pages count as not empty.</summary>
+		/// <summary>An image page, or a PDF page that Ghostscript renders: few enough dark pixels. Another PDF page: nothing drawn but images that are
+		/// such pages. Other pages count as not empty.</summary>
 		static bool IsEmpty(Page p, decimal channelPercent, decimal pixelPercent)
 		{
-			if (Raster.Contains(p.type))
-				using (Bitmap b = Render(p, 72))
+			using (Bitmap b = Raster.Contains(p.type) ? Render(p, 72) : Ghostscript(p, 72))
+				if (b != null)
 					return PixelShare(b, Dark(channelPercent)) <= pixelPercent;
 			if (p.type != EFileType.ftPdf)
 				return false;

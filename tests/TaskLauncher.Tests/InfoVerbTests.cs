@@ -197,7 +197,10 @@ namespace TaskLauncher.Tests
 			string png = r.GetString("Result", "Filepath");
 			Assert.Equal(Path.Combine(dir, "out", "Preview.png"), png);
 			using (var b = new Bitmap(png))
+			{
 				Assert.InRange(b.Height, 1122, 1123);
+				Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), b.GetPixel(10, b.Height - 10).ToArgb());	// the page's red box (Ghostscript)
+			}
 		}
 
 		[Fact]
