@@ -240,7 +240,7 @@ namespace TaskLauncher.Tests
 			Assert.Equal(autoSelect, r.GetBool("Result", "HelperId", !autoSelect, 1));
 		}
 
-		/// <summary>Job=A,B: A's output is B's input; only the last step writes to OutFolder.</summary>
+		/// <summary>Job=A,B: A's output is B's input; only the last step writes to OutFolder; every file A writes goes on to B.</summary>
 		[Fact]
 		public void JobChain()
 		{
@@ -251,6 +251,12 @@ namespace TaskLauncher.Tests
 			Assert.Equal(1, r.GetInt("Result", "Files", -1));
 			Assert.Equal(Path.Combine(outDir, "a.tif"), r.GetString("Result", "F_0"));
 			Assert.Equal(new[] { "a.tif" }, Directory.GetFiles(outDir).Select(Path.GetFileName));
+
+			// A splits a 2-page PDF into a TIFF a page: B converts both
+			r = TLHost.Job($"[Query]\nJob=\"A\",\"B\"\nFilepath=\"{Pdf(dir, Red, Grey)}\"\nOutFolder=\"{outDir}\"\n"
+				+ $"[A]\nVerb=\"ConvertFile\"\nOutFormat={(int)FileType.Tiff}\nMultipageType=1\n[B]\nVerb=\"ConvertFile\"\nOutFormat={(int)FileType.Pdf}\n");
+			Assert.Equal(0, r.GetInt("Result", "Retcode", -1));
+			Assert.Equal(2, r.GetInt("Result", "Files", -1));
 		}
 
 		/// <summary>[Interface] RunCmd types a console command; the job, with no verb, answers Ok.</summary>

@@ -127,6 +127,7 @@ internal partial class TLCore
 				var jobItemIni  = ini.Clone ( jobItem );
 				jobItemIni.RenameSection ( jobItem, "Query" );
 				jobItemIni.Add ( ini, "MacrosInfo" );
+				var nextConvFileList = new List<global::TaskProcessor.Communicator.Tp_ConvertedFile>();
 				foreach (var lastConvFile in LastConvFileList) {
 					jobItemIni.SetString ( "Query", "Filepath", lastConvFile.dstFilePath );
 					jobItemIni.CopyEntryFrom ( ini, "Query", "ExistingFileActions" );
@@ -165,10 +166,11 @@ internal partial class TLCore
 					}
 					if (ret != Utils.RC.Ok)
 						break;
-					LastConvFileList = newConvFileList;
+					nextConvFileList.AddRange(newConvFileList);
 				}
 				if (ret != Utils.RC.Ok)
 					break;
+				LastConvFileList = nextConvFileList;
 			}
 			if (ret == Utils.RC.Ok) {
 				result = this.GetOutFilesAsString_IfSuccess ( LastConvFileList );
@@ -417,9 +419,16 @@ internal partial class TLCore
 	}
 
 
+	static string GetExifValue(Dictionary<ExifTagEnum, string> exif, ExifTagEnum tag)
+	{
+		return exif.TryGetValue(tag, out var value) ? value : null;
+	}
+
+
 	string ExpandMacro(string template, Utils.MacrosWrapper mwr)
 	{
 		var exifDict = null as Dictionary<ExifTagEnum, string>;
+		var exifArgs = null as string;
 		var emailMetadataWasRead = false;
 		var isAdditionalMacroshandler = mwr.AdditionalMacroshandler != null;
 		var isOnCustomProcessMacro = mwr.OnCustomProcessMacro != null;
@@ -520,10 +529,11 @@ internal partial class TLCore
 					if (!emailMetadataWasRead && this.TryFillMacrosFromFile(mwr, mwr.DataSource, this.Fiwr.GetArchivePwd())) {
 						emailMetadataWasRead = true;
 					}
-					if (exifDict == null) {
+					if (exifDict == null || exifArgs != string.Join(",", args)) {
 						exifDict = new Dictionary<ExifTagEnum, string>();
+						exifArgs = string.Join(",", args);
 
-						var startIndex = args.Length == 0 ? 0 : 1;
+						var startIndex = args.Length <= 2 ? args.Length : 0;
 						var data = "";
 
 						if (args.Length == 1) {
@@ -543,9 +553,9 @@ internal partial class TLCore
 						if (args.Length == 0 || startIndex == 1) {
 							exifDict = this.Fiwr.GetExif(this.mInp, ExifEx.ExifFromDataMap[data]);
 						} else {
-							exifDict = this.Fiwr.GetExif(this.mInp, args.Length == 3 ? ExifEx.ExifFromDataMap[data] :
-							ExifEx.ExifFromDataMap[data], ExifTagEnum.DateTimeOriginal, ExifTagEnum.CreateDate, ExifTagEnum.GPSLatitude, ExifTagEnum.GPSLatitudeRef,
-							ExifTagEnum.GPSLongitude, ExifTagEnum.GPSLongitudeRef);
+							exifDict = this.Fiwr.GetExif(this.mInp, (args.Length == 2 ? new[] { data } : args).Where(a => ExifEx.ExifFromDataMap.ContainsKey(a)).Select(a => ExifEx.ExifFromDataMap[a])
+							.Concat(new[] { ExifTagEnum.DateTimeOriginal, ExifTagEnum.CreateDate, ExifTagEnum.GPSLatitude, ExifTagEnum.GPSLatitudeRef,
+							ExifTagEnum.GPSLongitude, ExifTagEnum.GPSLongitudeRef }).Distinct().ToArray());
 						}
 					}
 
@@ -554,22 +564,22 @@ internal partial class TLCore
 					}
 
 					if (args.Length == 1) {
-						return exifDict[ExifEx.ExifFromDataMap[args[0]]];
+						return GetExifValue(exifDict, ExifEx.ExifFromDataMap[args[0]]);
 					} else if (args.Length == 2) {
 						if (args[0] == "GPS" && args[1] == "LatLong" && exifDict.ContainsKey(ExifTagEnum.GPSLatitude) && exifDict.ContainsKey(ExifTagEnum.GPSLongitude) && exifDict.ContainsKey(ExifTagEnum.GPSLatitudeRef)) {
 							if (!TryConvertGpdDmsToDecimal(exifDict[ExifTagEnum.GPSLatitude], exifDict[ExifTagEnum.GPSLatitudeRef], out var latitudeValue, this.log))
 								return null;
-							if (!TryConvertGpdDmsToDecimal(exifDict[ExifTagEnum.GPSLongitude], exifDict[ExifTagEnum.GPSLongitudeRef], out var longitudeValue, this.log))
+							if (!TryConvertGpdDmsToDecimal(exifDict[ExifTagEnum.GPSLongitude], GetExifValue(exifDict, ExifTagEnum.GPSLongitudeRef), out var longitudeValue, this.log))
 								return null;
 							return $"{latitudeValue:0.########};{longitudeValue:0.########}";
 						}
-						return exifDict[ExifEx.ExifFromDataMap[args[0] + "_" + args[1]]];
+						return GetExifValue(exifDict, ExifEx.ExifFromDataMap[args[0] + "_" + args[1]]);
 					} else {
 						var data = "";
 						for (var i = 0; i < args.Length; i++) {
 							data += args[i];
 						}
-						return this.ExpandTextMacros(data, exifDict[ExifEx.ExifFromDataMap[args[0]]], exifDict[ExifEx.ExifFromDataMap[args[1]]], exifDict[ExifEx.ExifFromDataMap[args[2]]]);
+						return this.ExpandTextMacros(data, GetExifValue(exifDict, ExifEx.ExifFromDataMap[args[0]]), GetExifValue(exifDict, ExifEx.ExifFromDataMap[args[1]]), GetExifValue(exifDict, ExifEx.ExifFromDataMap[args[2]]));
 					}
 				}
 				return null;
