@@ -384,7 +384,11 @@ namespace TaskLauncher
                 gsProcess.BeginErrorReadLine();
                 gsProcess.WaitForExit(timeoutInMilliseconds);
                 if (!gsProcess.HasExited)
+                {
+                    try { gsProcess.Kill(); } catch (Exception exc) { err += exc; }
+                    gsProcess.WaitForExit();
                     return RC.ExeLaunchError;
+                }
 
                 var rc = gsProcess.ExitCode == 0 ? RC.Ok : RC.ExeLaunchError;
                 if (rc == RC.Ok)
