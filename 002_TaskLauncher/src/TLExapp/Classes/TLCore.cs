@@ -151,7 +151,7 @@ namespace TaskLauncher
         public RC ExtractContent(IniFile ini, ref string result, ref string errorDetails)
         {
             RC rc = ExtractContent(ini, out List<Entry> extractedFiles);
-            if (rc == RC.Ok)
+            if (rc == RC.Ok || rc == RC.AttachmentsWithDarkWatermarkFound)
             {
                 ini.Clear();
                 ini.SetInt("Result", "Retcode", (int)rc);
@@ -240,6 +240,10 @@ namespace TaskLauncher
                         System.Diagnostics.Debug.Assert(ti.outData.tokenOrCode != null);
                         accessToken = ti.outData.tokenOrCode;
                     }
+                    else
+                    {
+                        return Utils.RC.GenerateOAuth20AccessTokenFailed;
+                    }
                 }
                 else
                 {
@@ -309,7 +313,7 @@ namespace TaskLauncher
             ini.SetBool("Query", "ExtractAttachments", true);
 
             RC rc = ExtractContent(ini, out List<Entry> extractedFiles);
-            if (rc == RC.Ok)
+            if (rc == RC.Ok || rc == RC.AttachmentsWithDarkWatermarkFound)
             {
                 if (extractedFiles.IsNullOrEmpty())
                 {
