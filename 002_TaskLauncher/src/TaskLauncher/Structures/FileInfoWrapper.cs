@@ -574,7 +574,7 @@ namespace TaskLauncher
 
                     if (type != FileType.Pdf)
                     {
-                        rc = Convert2PDF_TIFF(FileType.Pdf, filepath, false, null, ref errorDetails, out outFileToDelete);
+                        rc = Convert2PDF_TIFF(FileType.Pdf, filepath, false, ini, ref errorDetails, out outFileToDelete);
 
                         if (rc != RC.Ok)
                             return rc;
@@ -586,7 +586,7 @@ namespace TaskLauncher
                 {
                     helperId = ITaskProc.EHelperID.ExtractNotEmptyPages;
 
-                    rc = Convert2PDF_TIFF(FileType.Tiff, filepath, false, null, ref errorDetails, out outFileToDelete);
+                    rc = Convert2PDF_TIFF(FileType.Tiff, filepath, false, ini, ref errorDetails, out outFileToDelete);
 
                     if (rc != RC.Ok)
                         return rc;
