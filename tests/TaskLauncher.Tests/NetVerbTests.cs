@@ -74,7 +74,9 @@ namespace TaskLauncher.Tests
 				var ini = Query("GetWebFile");
 				ini.SetString("Query", "Url", http.Url + "docs/a.txt");
 				ini.SetString("Query", "OutFolder", dir);
-				Assert.Equal(RC.Ok, Retcode(TLHost.Job(ini.ToString())));
+				var answer = TLHost.Job(ini.ToString());
+				Assert.Equal(RC.Ok, Retcode(answer));
+				Assert.Equal(Path.Combine(dir, "a.txt"), answer.GetString("Result", "F_0"));
 				Assert.Equal("hello", File.ReadAllText(Path.Combine(dir, "a.txt")));
 			}
 		}

@@ -182,6 +182,10 @@ namespace TaskLauncher {
 			string outfile;
 			if(wc.SaveFileToFolder(strOutFolder, strUrl, strUseragent, out outfile)) {
 				rc = RC.Ok;
+				var answ = new IniFile();
+				answ.SetInt("Result", "Retcode", (int)rc);
+				answ.SetString("Result", "F_0", outfile);
+				result = answ.ToString();
 				con.Ok(" Ok \n");
 			}
 			else {
@@ -458,7 +462,7 @@ namespace TaskLauncher {
 				   && fileInfo.GetFileType(filepath, out ft, true) == RC.Ok) {
 					string dir = FSExtensions.GetUniqueFolder(tempFolderPath, "defext");
 					AddToGarbage(dir);
-					if(!FSExtensions.CopyFile(filepath, dir = LongPath.Combine(dir, LongPath.GetFileName(filepath) + "." + ft)))
+					if(!FSExtensions.CopyFile(filepath, dir = LongPath.Combine(dir, LongPath.GetFileName(filepath) + "." + fileInfo.GetFileExtensionByType(ft))))
 						return RC.CopyFileFailed;
 					ini.SetString("Query", "Filepath", dir);
 					ini.SetString("Query", "OriginalFilepath", filepath);
