@@ -1034,6 +1034,8 @@ namespace TaskLauncher
                             break;
                         log.Warning($"TL.Error: {convRc.GetDescription()}\nTry another helper\n");
                     }
+                    if (convRc != RC.Ok)
+                        break;
                 }
                 printData.sFile = sourcePath;
                 return convRc;
