@@ -358,6 +358,7 @@ namespace TaskLauncher
             }
             catch (Exception ex)
             {
+                retCode = RC.InternalError;
                 errorDetails += "\n" + ex.Message;
 
                 log.TryAppendFromTPHelperLog(RC.InternalError, true, "TP exception log:");
