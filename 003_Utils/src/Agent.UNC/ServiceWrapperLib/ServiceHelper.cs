@@ -427,6 +427,14 @@ namespace Utils
 						errorDetails = OsError.GetErrorMessage(OsError.GetLastError());
 						return startType;
 					}
+
+					NativeMethods.LocalFree(ptr);
+					ptr = NativeMethods.LocalAlloc(NativeMethods.LMEM_FIXED, (IntPtr) (long) dummy);
+
+					if (! NativeMethods.QueryServiceConfig(hService, ptr, dummy, out dummy)) {
+						errorDetails = OsError.GetErrorMessage();
+						return startType;
+					}
 				}
 
 				var queryServiceConfig = (NativeMethods.QUERY_SERVICE_CONFIG) Marshal.PtrToStructure(ptr, typeof(NativeMethods.QUERY_SERVICE_CONFIG));
