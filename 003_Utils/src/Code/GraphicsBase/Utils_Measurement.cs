@@ -77,6 +77,9 @@ namespace Utils
                         case Unit.Centimeter: return value / 10.0m;
                         case Unit.Inch:       return value / 25.4m;
                         case Unit.Pixel:      return value / 25.4m * dpi;
+                        case Unit.Point_72i:  return value / 25.4m * 72;
+                        case Unit.Pica:       return value / 25.4m * 6;
+                        case Unit.Point_100i: return value / 25.4m * 100;
                     } break;
                 case Unit.Centimeter:
                     switch(to)
@@ -84,6 +87,9 @@ namespace Utils
                         case Unit.Millimeter: return value * 10.0m;
                         case Unit.Inch:       return value / 2.54m;
                         case Unit.Pixel:      return value / 2.54m * dpi;
+                        case Unit.Point_72i:  return value / 2.54m * 72;
+                        case Unit.Pica:       return value / 2.54m * 6;
+                        case Unit.Point_100i: return value / 2.54m * 100;
                     } break;
                 case Unit.Inch:
                     switch(to)
@@ -91,6 +97,9 @@ namespace Utils
                         case Unit.Millimeter: return value *  25.4m;
                         case Unit.Centimeter: return value * 2.54m;
                         case Unit.Pixel:      return value * dpi;
+                        case Unit.Point_72i:  return value * 72;
+                        case Unit.Pica:       return value * 6;
+                        case Unit.Point_100i: return value * 100;
                     } break;
                 case Unit.Pixel:
                     switch(to)
@@ -98,6 +107,9 @@ namespace Utils
                         case Unit.Millimeter: return value / dpi * 25.4m;
                         case Unit.Centimeter: return value / dpi * 2.54m;
                         case Unit.Inch:       return value / dpi;
+                        case Unit.Point_72i:  return value / dpi * 72;
+                        case Unit.Pica:       return value / dpi * 6;
+                        case Unit.Point_100i: return value / dpi * 100;
                     } break;
             }
             return value;
