@@ -14,6 +14,8 @@ namespace Utils.Tests
 			Assert.Equal("7,1-4", compact);
 			Assert.True(PageRangeWrapper.IsAllPages("1-10", 10));
 			Assert.Equal(10, PageRangeWrapper.CalculateTotalPages("", 10));
+			Assert.True(PageRangeWrapper.TryExpandPageRangeMacros("{odd},10-12", 12, out _, out idx));
+			Assert.Equal(new List<int> { 0, 2, 4, 6, 8, 10, 9, 10, 11 }, idx);
 		}
 
 		[Theory]

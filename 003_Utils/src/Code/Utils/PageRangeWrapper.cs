@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using T = Utils.Localization.T;
 using System.Diagnostics.CodeAnalysis;
+using System.Text.RegularExpressions;
 
 namespace Utils
 {
@@ -428,7 +429,7 @@ namespace Utils
             if (hasError)
                 return false;
 
-            to = to.Replace("-1", $"{totalPages}");
+            to = Regex.Replace(to, @"-1(?!\d)", $"{totalPages}");
 
             if (!FromStringToIndexes(to, totalPages, out pageIndexes, checkOutOfBouns))
                 return false;
