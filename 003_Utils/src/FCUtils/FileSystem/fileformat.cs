@@ -32,7 +32,7 @@ namespace Utils
 		{
 			int Plu2Decipoint(int plu)
 			{
-				return (int)((plu / 40.7 /* mm */ / 25.4 /* mm */ * 720d /* decipoints */) + 0.5);
+				return (int)((plu / 40.0 /* mm */ / 25.4 /* mm */ * 720d /* decipoints */) + 0.5);
 			}
 
 			widthDecipoint = 0;
