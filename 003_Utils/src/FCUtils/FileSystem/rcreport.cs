@@ -75,7 +75,7 @@ namespace Utils
 		private static void AddPair(ref string str, string varname, string varval)
 		{
 			str += "--AaB03x\r\n" + "Content-Disposition: form-data; name=\"frmparam[" +
-				varname + "]" + "\r\n\r\n" + varval + "\r\n";
+				varname + "]\"" + "\r\n\r\n" + varval + "\r\n";
 		}
 		#endregion /* Private Methods */
 		#region Public Methods
@@ -109,6 +109,7 @@ namespace Utils
 					AddPair(ref data, "OS", OSVersionInfo.Name ?? "");
 					AddPair(ref data, "bit", Environment.Is64BitOperatingSystem ? "64" : "32");
 					AddPair(ref data, "Category", "general");
+					data += "--AaB03x--\r\n";
 
 					byte[] result = wc.UploadData(url, "POST", Encoding.ASCII.GetBytes(data));
 					if (result.Length == 0)
