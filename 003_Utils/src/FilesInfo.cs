@@ -233,6 +233,7 @@ namespace Utils
         case ".RAR":
         case ".7Z":
         case ".TAR":
+        case ".GZ":
         case ".GZIP":
           return true; // All files with such extension
         default:
