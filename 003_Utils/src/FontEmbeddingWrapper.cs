@@ -24,7 +24,7 @@ namespace Utils
 			out byte[] buffer,
 			out string exactName)
 		{
-			if(!TryGetFontExactNameByFamilyName(familyName, true, true, out exactName))
+			if(!TryGetFontExactNameByFamilyName(familyName, bold, italic, out exactName))
 			{
 				exactName = familyName;
 			}
