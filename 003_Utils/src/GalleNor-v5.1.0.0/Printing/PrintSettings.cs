@@ -809,6 +809,7 @@ namespace TaskProcessor.Communicator
             PrintSettings ps = new PrintSettings(tpp)
             {
                 printAttachments = this.printAttachments,
+                printPlaceholderInsteadOfAttachmentMask = this.printPlaceholderInsteadOfAttachmentMask == null ? null : new List<string>(this.printPlaceholderInsteadOfAttachmentMask),
                 attachmentsInTheSamePrintJob = this.attachmentsInTheSamePrintJob,
                 colorMode = this.colorMode,
                 copies = this.copies,
