@@ -119,8 +119,10 @@ namespace Utils.Controls
                     break;
                 case ActualData.GetFromControls:
                     object val = TimeSpan_cbx.SelectedValue;
-                    if (val is int i)
-                        TimeSpanValue = TimeSpan.FromDays(i);
+                    if (val is ComboBoxItem ci)
+                        val = ci.Tag;
+                    if (val is TimeSpan ts)
+                        TimeSpanValue = ts;
                     if (DateTime_picker.SelectedDate != null)
                         BeforeDateValue = (DateTime)DateTime_picker.SelectedDate;
 
