@@ -59,11 +59,12 @@ namespace Utils.Controls
             if (strList.IsNullOrEmpty() || strList[0].IsNullOrEmpty() && strList.Length == 1) return "";
 
             var b = new StringBuilder();
+            int n = 0;
             if (quoted)
             {
                 foreach (var p in strList)
                 {
-                    if (p != strList.First()) b.Append("\n");
+                    if (n++ > 0) b.Append("\n");
                     if (p.IsNullOrEmpty()) b.Append("\"\"");
                     else
                     {
@@ -74,7 +75,7 @@ namespace Utils.Controls
             else
                 foreach (var p in strList)
                 {
-                    if (p != strList.First()) b.Append("\n");
+                    if (n++ > 0) b.Append("\n");
                     b.Append(p);
                 }
             return b.ToString();
