@@ -481,6 +481,13 @@ namespace Utils
                 }
 
 
+                if (string.IsNullOrEmpty(exePath) && !AppsInfo.IsMsOffice(type))
+                {
+                    status = AppStatus.NotInstalled;
+                    log?.Trace("Path not found. App not installed");
+                    return;
+                }
+
                 FileVersionInfo inf;
                 try
                 {
