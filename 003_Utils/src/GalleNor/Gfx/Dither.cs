@@ -55,7 +55,7 @@ namespace Utils.Gfx
             this.threshold = p_threshold;
             if (1 << dbpp != p_palSize)
                 return RC.InvalidParameter;
-            if (type == Dither.Type.FloydSteinberg)
+            if (type == Dither.Type.FloydSteinberg || this.dpt != PixelType.MONO)
             {
                 // alloc error buffer
                 if ((IntPtr)_err == IntPtr.Zero)
@@ -76,16 +76,16 @@ namespace Utils.Gfx
                         rangeTable[i + bayerSize] = (byte)i;
                         rangeTable[i + 2 * bayerSize] = 255;
                     }
-                    if (dpt != PixelType.MONO && dpt.PT_SampleColorType() == SampleColorType.GRAY)
-                    {
-                        int colorsm1 = this.palSize - 1;
-                        for (int i = 0; i < bayerSize; i++)
-                            grayLut[i] = (int)((double)(i * colorsm1) / 255.0d + 0.5d);
-                    }
                 }
                 else
                 {
                     NativeMethods.RtlZeroMemory((IntPtr)this._err, (UIntPtr)(ulong)(width * 2 * 3 * sizeof(int)));
+                }
+                if (dpt != PixelType.MONO && dpt.PT_SampleColorType() == SampleColorType.GRAY)
+                {
+                    int colorsm1 = this.palSize - 1;
+                    for (int i = 0; i < bayerSize; i++)
+                        grayLut[i] = (int)((double)(i * colorsm1) / 255.0d + 0.5d);
                 }
             }
             else if (type == Dither.Type.BayerMatrix4x4)
