@@ -55,6 +55,7 @@ namespace Utils.Gfx
                 {
                     Apply(pal256);
                 }
+                return RC.Ok;
             }
             else
             {
