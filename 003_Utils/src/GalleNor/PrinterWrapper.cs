@@ -374,10 +374,11 @@ namespace Utils
             uint _ReturnedSize = 0;
             uint _NumPrinters = 0;
 
-            return NativeMethods.EnumPrinters(
+            bool ret = NativeMethods.EnumPrinters(
                 NativeMethods.PrinterEnumFlags.PRINTER_ENUM_LOCAL | NativeMethods.PrinterEnumFlags.PRINTER_ENUM_CONNECTIONS,
                 null, 4, IntPtr.Zero, 0, ref _ReturnedSize, ref _NumPrinters
             );
+            return ret || _ReturnedSize > 0;
         }
 
         /// <summary>
