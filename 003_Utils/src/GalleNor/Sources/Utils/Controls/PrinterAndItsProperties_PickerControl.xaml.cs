@@ -66,8 +66,8 @@ namespace Utils.Controls
 			var result = PrinterWrapper.AdvancedPrinterPropertiesDialog(Window.GetWindow(this).GetWindowHandle(),
 				SelectPrinter_cbx.Text, ppr.devmode, out Boolean hasErrors, out String errorText, out Byte[] newDevmode);
 			if (hasErrors)
-				return;
-			if (result)
+				MessageBox.Show(Window.GetWindow(this), errorText);
+			else if (result)
 				ppr.devmode = newDevmode;
 			AfterCloseModalDialog();
 		}
