@@ -61,8 +61,8 @@ namespace Utils.Controls
 
 			string? prevFullId = FullId;
 			Region_cbx.Items.Clear();
-			var ri = new RegionInfo(CultureInfo.CreateSpecificCulture(new CultureInfo(LangId!).Name).Name);
-			Region_cbx.Items.Add(new ComboBoxItem { Content = "Default (" + ri.NativeName + ")", Tag = "" });
+			RegionInfo? ri = LangId.IsNullOrEmpty() ? null : new RegionInfo(CultureInfo.CreateSpecificCulture(new CultureInfo(LangId!).Name).Name);
+			Region_cbx.Items.Add(new ComboBoxItem { Content = ri == null ? "Default" : "Default (" + ri.NativeName + ")", Tag = "" });
 			Region_cbx.Items.Add(new Separator { Tag = "*" });
 			if (LangId.IsNullOrEmpty()) {
 				Region_cbx.SelectedValue = "";
