@@ -487,10 +487,12 @@ namespace Utils.Gfx
                     pixel.c1 = palette[n9].r;
                     pixel.c2 = palette[n9].g;
                     pixel.c3 = palette[n9].b;
+                    pixel.c4 = 255;
                     break;
                 case PixelType.MONO:
                     pix += (x >> 3);
                     pixel.c3 = pixel.c2 = pixel.c1 = ((((int)*pix) >> (7 - ((int)x & 7))) & 1) != 0 ? (ushort)65535 : (ushort)0;
+                    pixel.c4 = 65535;
                     break;
                 default:
                     return false;
@@ -583,7 +585,7 @@ namespace Utils.Gfx
                 dst->r = (byte)(((int)src->r * a + (int)dst->r * dalpha) / 255);
                 dst->g = (byte)(((int)src->g * a + (int)dst->g * dalpha) / 255);
                 dst->b = (byte)(((int)src->b * a + (int)dst->b * dalpha) / 255);
-                dst->a = (byte)((int)(dst->a + src->a).Clamp(0, 255));
+                dst->a = (byte)((int)(src->a + dalpha).Clamp(0, 255));
 
                 dst++; src++;
             }
