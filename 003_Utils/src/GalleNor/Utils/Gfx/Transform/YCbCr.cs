@@ -78,9 +78,9 @@ namespace Utils.Gfx
             RGB48 color;
             if (rgb2bgr)
             {
-                color.b = ((ushort)(bI << 4));
+                color.b = ((ushort)(rI << 4));
                 color.g = ((ushort)(gI << 4));
-                color.r = ((ushort)(rI << 4));
+                color.r = ((ushort)(bI << 4));
             }
             else
             {
@@ -114,9 +114,9 @@ namespace Utils.Gfx
             RGB24 color;
             if (rgb2bgr)
             {
-                color.b = ((byte)(bI >> 4));
+                color.b = ((byte)(rI >> 4));
                 color.g = ((byte)(gI >> 4));
-                color.r = ((byte)(rI >> 4));
+                color.r = ((byte)(bI >> 4));
             }
             else
             {
@@ -150,9 +150,9 @@ namespace Utils.Gfx
 
             if (rgb2bgr)
             {
-                pix.b = (byte)b;
+                pix.b = (byte)r;
                 pix.g = (byte)g;
-                pix.r = (byte)r;
+                pix.r = (byte)b;
             }
             else
             {
