@@ -554,13 +554,14 @@ namespace Utils {
 							return msgToName == null ? "" : forFilePath ? msgToName.MakeSafeFilename('_') : msgToName;
 
 						case string m when m == lw_Macro_MsgSubject:
-							if (msgSubject != null && forFilePath)
-								msgSubject = msgSubject.MakeSafeFilename('_');
+							string msgSubj = msgSubject;
+							if (msgSubj != null && forFilePath)
+								msgSubj = msgSubj.MakeSafeFilename('_');
 
 							if (isParam(ref parameters))
-								RegexpWrapper.TryApplyRegexp_FlagG (ref msgSubject, parameters[0], rexpDelimiterString);
+								RegexpWrapper.TryApplyRegexp_FlagG (ref msgSubj, parameters[0], rexpDelimiterString);
 
-							return msgSubject == null ? "" : msgSubject;
+							return msgSubj == null ? "" : msgSubj;
 
 						case string m when m == lw_Macro_UserName:
 							return Environment.UserName;
@@ -837,7 +838,7 @@ namespace Utils {
 					new Tuple<string, object> ("Hour".lngz(), "*Time(HH)"),
 					new Tuple<string, object> ("Minute".lngz(), "*Time(mm)"),
 					new Tuple<string, object> ("Second".lngz(), "*Time(ss)"),
-					new Tuple<string, object> ("Millisecond".lngz(), "*Time(ms)"),
+					new Tuple<string, object> ("Millisecond".lngz(), "*Time(fff)"),
 					null,
 					new Tuple<string, object> ("Source file last write date".lngz(), "*SrcFileDate"),
 					new Tuple<string, object> ("Source file last write time".lngz(), "*SrcFileTime"),
@@ -979,7 +980,7 @@ namespace Utils {
 					new Tuple<string, object> ("Hour".lngz(), "Time(HH)"),
 					new Tuple<string, object> ("Minute".lngz(), "Time(mm)"),
 					new Tuple<string, object> ("Second".lngz(), "Time(ss)"),
-					new Tuple<string, object> ("Millisecond".lngz(), "Time(ms)")
+					new Tuple<string, object> ("Millisecond".lngz(), "Time(fff)")
 				}),
 
 				null, new Tuple<string, object> ("Copies".lngz(), Macro_Copies)
