@@ -78,8 +78,13 @@ namespace Utils.Controls
           Rows = new ObservableCollection<TableRow>(),
           SetToIni = SetToIni,
           Title = Title,
+          TitleFontWeight = TitleFontWeight,
+          GetDefaultColumnValue = GetDefaultColumnValue,
+          tpObject = tpObject,
           additionalSettings = additionalSettings?.Clone(),
           helpText = helpText,
+          minWidth = minWidth,
+          canDialogResize = canDialogResize,
         };
 
         if (!Rows.IsNullOrEmpty())
