@@ -14,11 +14,11 @@ namespace Utils.Gfx
                 }
                 else if (src->a != 0)
                 {
-                    dst->c = (byte)(dst->c + (((*src).r - (255 - (int)dst->c)) * (int)(*src).a / 255));
-                    dst->m = (byte)(dst->m + (((*src).g - (255 - (int)dst->m)) * (int)(*src).a / 255));
-                    dst->y = (byte)(dst->y + (((*src).b - (255 - (int)dst->y)) * (int)(*src).a / 255));
+                    dst->c = (byte)(dst->c - (((*src).r - (255 - (int)dst->c)) * (int)(*src).a / 255));
+                    dst->m = (byte)(dst->m - (((*src).g - (255 - (int)dst->m)) * (int)(*src).a / 255));
+                    dst->y = (byte)(dst->y - (((*src).b - (255 - (int)dst->y)) * (int)(*src).a / 255));
                 }
-                dst->k = 255;
+                dst->k = 0;
                 ++dst;
                 ++src;
             }
