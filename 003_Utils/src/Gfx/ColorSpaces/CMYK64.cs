@@ -20,9 +20,9 @@ namespace Utils.Gfx
         {
             // k == 65535 is black; 0 - white
             int K = 65535 - k;
-            int r = (K * (65535 - c) / 65535) >> 8; // r = (1 - c) * (1 - k)
-            int g = (K * (65535 - m) / 65535) >> 8; // g = (1 - m) * (1 - k)
-            int b = (K * (65535 - y) / 65535) >> 8; // b = (1 - y) * (1 - k)
+            int r = (int)(((long)K * (65535 - c) / 65535) >> 8); // r = (1 - c) * (1 - k)
+            int g = (int)(((long)K * (65535 - m) / 65535) >> 8); // g = (1 - m) * (1 - k)
+            int b = (int)(((long)K * (65535 - y) / 65535) >> 8); // b = (1 - y) * (1 - k)
             return new RGBA32((byte)r, (byte)g, (byte)b, 255);
         }
     }
