@@ -126,8 +126,8 @@ namespace TaskProcessor.Communicator
             certFilepath = ini.GetString(section, "certFilepath", "");
             password = ini.GetEncryptedString(section, "password", "");
             certThumbprint = ini.GetString(section, "certThumbprint", "");
-            storeName = (System.Security.Cryptography.X509Certificates.StoreName)ini.GetInt(section, "storeName", 1);
-            storeLocation = (System.Security.Cryptography.X509Certificates.StoreLocation)ini.GetInt(section, "storeLocation", -1);
+            storeName = (System.Security.Cryptography.X509Certificates.StoreName)ini.GetInt(section, "storeName", (int)System.Security.Cryptography.X509Certificates.StoreName.My);
+            storeLocation = (System.Security.Cryptography.X509Certificates.StoreLocation)ini.GetInt(section, "storeLocation", (int)System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
             pin = ini.GetEncryptedString(section, "pin", "");
             horPos = (Position)ini.GetInt(section, "Position", 1);
             verPos = (Position)ini.GetInt(section, "Position", 1, 1);
