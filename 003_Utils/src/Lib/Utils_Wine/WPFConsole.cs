@@ -288,7 +288,7 @@ namespace Utils
 
 			Rep_btn.Click += (s,e)=>
 			{
-				if (cmd.Items.Count>0) runCmd( (cmd.Items[0] as string).Split(' ').ToList() );
+				if (cmd.Items.Count>0) runCmd( (cmd.Items[0] as string).Split('"').Select( (element,index) => index%2==0 ? element.Split(new char[]{' '}, StringSplitOptions.RemoveEmptyEntries): new string[] { element } ).SelectMany(element => element).ToList() );
 			};
 
 			Help_btn.Click += (s,e)=>
