@@ -134,7 +134,8 @@ namespace TaskProcessor.Communicator
                         ForceCloseProcess("Execute0");
                         return RC.ConnectFailed;
                     }
-                } while (!ReadyForWork);
+                } while ((int)NativeMethods.SendMessage(executorHWND, WM_CHECKCONNECTION, masterHWND, IntPtr.Zero)
+                    != EXECUTOR_CONNCHECK_OK);
                 log?.Ok($"TLC.Reload");
             }
 
@@ -393,6 +394,7 @@ namespace TaskProcessor.Communicator
                     if (retries > 40 * 1000)
                     {
                         log?.Error($"TLC. <-> TL 1-st connection timeout: {40 * 1000} msec");
+                        ForceCloseProcess("AttachProcess1");
                         return retcode = RC.ConnectFailed;
                     }
                 }
