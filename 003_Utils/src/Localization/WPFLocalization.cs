@@ -37,6 +37,7 @@ namespace Utils.Localization
                         cbx.SelectedIndex= index;
                     }
                 }
+                return true;
             }
             catch
             {
