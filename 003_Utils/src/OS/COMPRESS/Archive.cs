@@ -311,7 +311,7 @@ namespace Utils
                             using (var entryStream = entry.OpenEntryStream())
                             {
                                 byte[] dstArray = new byte[toSize];
-                                if (toSize != entryStream.Read(dstArray, 0, toSize))
+                                if (toSize != ReadFully(entryStream, dstArray, toSize))
                                     return RC.BadData;
 
                                 if (entry.Crc != 0L)
@@ -343,7 +343,7 @@ namespace Utils
                                         using (var entryStream = entry.OpenEntryStream())
                                         {
                                             byte[] ba = new byte[toSize];
-                                            entryStream.Read(ba, 0, toSize);
+                                            ReadFully(entryStream, ba, toSize);
                                             using (Stream outStream = LongFile.Open(resultFilepath2, FileMode.Create, FileAccess.Write, FileShare.None))
                                                 outStream.Write(ba, 0, toSize);
                                         }
@@ -450,6 +450,9 @@ namespace Utils
                         if (!IsMatchWithWildCards(reader.Entry.Key, param))
                             continue;
 
+                        if (!IsSafeEntryKey(reader.Entry.Key))
+                            continue;
+
                         string filepath = FSExtensions.AppendTrailingSlash(outFolder) + reader.Entry.Key;
 
                         if (FSExtensions.CreateFolder(LongPath.GetDirectoryName(filepath)) == false)
@@ -494,6 +497,9 @@ namespace Utils
                             continue;
 
                         if (!IsMatchWithWildCards(entry.Key, param))
+                            continue;
+
+                        if (!IsSafeEntryKey(entry.Key))
                             continue;
 
                         string filepath = FSExtensions.AppendTrailingSlash(outFolder) + entry.Key;
@@ -590,7 +596,7 @@ namespace Utils
                     using (var entryStream = entry.OpenEntryStream())
                     {
                         byte[] buffer = new byte[entry.Size];
-                        if ((int)entry.Size != entryStream.Read(buffer, 0, (int)entry.Size))
+                        if ((int)entry.Size != ReadFully(entryStream, buffer, (int)entry.Size))
                             throw new ArchiveException("Read() failed");
 
                         if (entries == null)
@@ -646,7 +652,7 @@ namespace Utils
                     using (var entryStream = entry.OpenEntryStream())
                     {
                         byte[] buffer = new byte[entry.Size];
-                        if ((int)entry.Size != entryStream.Read(buffer, 0, (int)entry.Size))
+                        if ((int)entry.Size != ReadFully(entryStream, buffer, (int)entry.Size))
                             throw new ArchiveException("Read() failed");
 
                         if (entries == null)
@@ -700,6 +706,9 @@ namespace Utils
                         string filepath = LongPath.Combine(outFolder, entry.Key);
                         if (LongPath.IsPathLong(filepath))
                         {
+                            if (!IsSafeEntryKey(entry.Key))
+                                throw new ExtractionException("Entry path is outside of the destination folder: " + entry.Key);
+
                             using (var entryStream = entry.OpenEntryStream())
                             {
                                 filepath = LongPathHelpers.GetWin32LongPath(filepath); // now add the \\?\
@@ -811,7 +820,7 @@ namespace Utils
             RC rc = RC.UndefinedError;
             try
             {
-                using (Stream stream = System.IO.File.OpenWrite(arcFilepath))
+                using (Stream stream = System.IO.File.Create(arcFilepath))
                 {
                     using (var writer = WriterFactory.Open(stream, ArchiveType.Zip, new WriterOptions(CompressionType.Deflate) { ArchiveEncoding = new ArchiveEncoding { Forced = Encoding.UTF8 } }))
                     {
@@ -1005,6 +1014,26 @@ namespace Utils
                 return RC.ArchiveFileError;
 
             return RC.BadDocumentFile;
+        }
+
+        private static int ReadFully(Stream stream, byte[] buffer, int count)
+        {
+            int total = 0;
+            while (total < count)
+            {
+                int read = stream.Read(buffer, total, count - total);
+                if (read == 0)
+                    break;
+                total += read;
+            }
+            return total;
+        }
+
+        private static bool IsSafeEntryKey(string key)
+        {
+            if (key.IndexOf(':') >= 0 || key.StartsWith("/") || key.StartsWith("\\"))
+                return false;
+            return !key.Split('/', '\\').Any(s => s == "..");
         }
 
         public static bool IsArchivePath(string path)
