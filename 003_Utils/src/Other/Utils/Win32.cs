@@ -174,8 +174,11 @@ namespace Utils
 
         #region OS user account
 
+        [DllImport("Wtsapi32.dll", EntryPoint = "WTSQuerySessionInformationW")]
+        private static extern bool WTSQuerySessionInformation(IntPtr hServer, int sessionId, int wtsInfoClass, out IntPtr ppBuffer, out uint pBytesReturned);
+
         [DllImport("Wtsapi32.dll")]
-        private static extern bool WTSQuerySessionInformation(IntPtr hServer, int sessionId, int wtsInfoClass, out string str, out uint pBytesReturned);
+        private static extern void WTSFreeMemory(IntPtr pMemory);
 
         /// <summary>
         /// Checks the current user is in the administrator group.
@@ -1065,7 +1068,7 @@ namespace Utils
             if (IntPtr.Size == 4)   //process can be executed in either 64 or 32 bit mode
                 return RegGetValue(hive, path, name, defaultValue, RegistryView.Default);
 
-            object r = RegGetValue(hive, path, name, defaultValue, RegistryView.Registry64);
+            object r = RegGetValue(hive, path, name, null, RegistryView.Registry64);
             if (r == null)  // We checked only 64-bit hive, and failed, now let's check the 32-bit view
                 r = RegGetValue(hive, path, name, defaultValue, RegistryView.Registry32);
             return r;
@@ -1952,8 +1955,17 @@ namespace Utils
             string name = Environment.GetEnvironmentVariable("SESSIONNAME");
             if (!name.IsNullOrEmpty()) return name;
 
-            if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.WinVista && WTSQuerySessionInformation(System.IntPtr.Zero, -1, 6, out name, out _)) // -1: current session; 6: WTSWinStationName
-                return name;
+            if (OSVersionInfo.VersionNumber >= OSVersionInfo.WinVersion.WinVista && WTSQuerySessionInformation(System.IntPtr.Zero, -1, 6, out IntPtr buffer, out _)) // -1: current session; 6: WTSWinStationName
+            {
+                try
+                {
+                    return Marshal.PtrToStringUni(buffer);
+                }
+                finally
+                {
+                    WTSFreeMemory(buffer);
+                }
+            }
             return "";
         }
         #endregion
