@@ -625,7 +625,7 @@ public class Printer : TaskInvoker
                 _availablePrintFormats[ft] = ini.GetEnumList<HelperId>("Result", key);
         }
 
-        _allPossibleApps = ini.GetEnumList<AppId>("Result", "AllPossibleApps")?.ToList();
+        _allPossibleApps = ini.GetEnumList<AppId>("Result", "AllPossibleApps")?.ToList() ?? new List<AppId>();
         if (_allPossibleApps != null)
         {
             foreach (var appItem in _allPossibleApps)
