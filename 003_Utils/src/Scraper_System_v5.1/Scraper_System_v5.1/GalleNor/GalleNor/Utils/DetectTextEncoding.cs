@@ -49,6 +49,21 @@ namespace Utils
         }
 
         /// <summary>
+        /// Length of the byte array without a trailing UTF-8 sequence that is cut off at its end
+        /// </summary>
+        private static int CompleteUTF8Length(byte[] text)
+        {
+            int k = text.Length;
+            while (k > 0 && text.Length - k < 5 && (text[k - 1] & 0xc0) == 0x80)
+                k--;
+            if (k == 0)
+                return text.Length;
+            byte b = text[k - 1];
+            int octets = (b & 0xe0) == 0xc0 ? 1 : (b & 0xf0) == 0xe0 ? 2 : (b & 0xf8) == 0xf0 ? 3 : (b & 0xfc) == 0xf8 ? 4 : (b & 0xfe) == 0xfc ? 5 : 0;
+            return octets > text.Length - k ? k - 1 : text.Length;
+        }
+
+        /// <summary>
         /// Check for newline characters to disambiguate between utf-16 be/le
         /// </summary>
         public static Encoding? CheckUTF16NewlineChars(byte[] text)
@@ -203,7 +218,10 @@ namespace Utils
                         if (bufSize != stream.Read(text, 0, (int)bufSize))
                             return @default;
 
-                        if (IsUTF8(text, out var ascii))
+                        var utf8Text = text;
+                        if (bufSize < stream.Length)
+                            Array.Resize(ref utf8Text, CompleteUTF8Length(text));
+                        if (IsUTF8(utf8Text, out var ascii))
                             return ascii ? Encoding.ASCII : Encoding.UTF8;
                         
                         if (CheckUTF16NewlineChars(text) is Encoding utf16no)
