@@ -87,7 +87,7 @@ namespace Utils
                 return false;
             for (int i = 0; i < list1.Count; i++)
             {
-                if (!list1[i].Equals(list2[i]))
+                if (!list1[i].Equals(list2[i], System.Collections.StructuralComparisons.StructuralEqualityComparer))
                     return false;
             }
             return true;
