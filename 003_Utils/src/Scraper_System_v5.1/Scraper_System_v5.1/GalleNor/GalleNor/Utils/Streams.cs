@@ -120,7 +120,12 @@ namespace Utils
         {
             var size = MarshalExtensions.SizeOf<T>();
             byte[] data = new byte[size];
-            _ = stream.Read(data, 0, size);
+            int read = 0;
+            int n;
+            while (read < size && (n = stream.Read(data, read, size - read)) > 0)
+                read += n;
+            if (read < size)
+                return default;
 
             T result = default;
 
