@@ -237,9 +237,10 @@ namespace TaskProcessor.Communicator
                 // apply separate settings to all files
                 if (!replacedByPlaceholder && separateSettings != null)
                 {
-                    separateSettings.RemoveEntry("Query", "PageRange");
-                    separateSettings.RenameSection("Query", currentSect);
-                    jobIni.Add(separateSettings, currentSect, true);
+                    var sepIni = separateSettings.Clone("Query");
+                    sepIni.RemoveEntry("Query", "PageRange");
+                    sepIni.RenameSection("Query", currentSect);
+                    jobIni.Add(sepIni, currentSect, true);
                     int additionalWatermarksMode = separateSettings.GetInt("AdditionalWatermarks", "additionalWatermarksMode", 0);
                     if (additionalWatermarksMode != 0)
                     {
@@ -264,8 +265,9 @@ namespace TaskProcessor.Communicator
                 // apply macros information to rasterize overlapping macros at add specific last page number
                 if (!replacedByPlaceholder && macrosInfo != null)
                 {
-                    macrosInfo.RenameSection("MacrosInfo", currentSect);
-                    jobIni.Add(macrosInfo, true);
+                    var macrosIni = macrosInfo.Clone();
+                    macrosIni.RenameSection("MacrosInfo", currentSect);
+                    jobIni.Add(macrosIni, true);
                     if (jobIni.GetBool("Settings", "M_ConsecutivePageNo") ||
                         jobIni.GetBool("Settings", "M_TotalPages"))
                     {
