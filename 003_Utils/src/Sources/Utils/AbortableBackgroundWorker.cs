@@ -19,6 +19,10 @@ namespace Utils
         e.Cancel = true; //We must set Cancel property to true!
         Thread.ResetAbort(); //Prevents ThreadAbortException propagation
       }
+      finally
+      {
+        workerThread = null!;
+      }
     }
 
     public void Abort()
