@@ -63,6 +63,7 @@ namespace Utils
             case "in": unit = Utils.Measurement.Unit.Inch; break;
             case "cm": unit = Utils.Measurement.Unit.Centimeter; break;
             case "mm": unit = Utils.Measurement.Unit.Millimeter; break;
+            default: return decimal.MinusOne;
           }
           result = Utils.Measurement.Convert(96, unit, result, Utils.Measurement.Unit.Inch);
         }
@@ -98,14 +99,14 @@ namespace Utils
         var xViewBox = xRoot.Attribute("viewBox");
         if (xViewBox != null && !xViewBox.Value.IsNullOrEmpty())
         {
-          var items = xViewBox.Value.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+          var items = xViewBox.Value.Split(new char[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
           if (items.Length == 4)
           {
             widthInches = GetInch(items[2]);
             heightInches = GetInch(items[3]);
             if (widthInches < decimal.Zero || heightInches < decimal.Zero) return false;
+            return true;
           }
-          return true;
         }
       }
       catch { }
