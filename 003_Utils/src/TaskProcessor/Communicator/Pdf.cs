@@ -141,7 +141,7 @@ namespace TaskProcessor.Communicator
                 NewFileBookmarksTitleTemplate = pss.NewFileBookmarksTitleTemplate;
                 BookmarkForSplit = pss.BookmarkForSplit.IsNullOrEmpty() ? null : pss.BookmarkForSplit.ToList();
                 UseAnnotationInsteadOfWatermark = pss.UseAnnotationInsteadOfWatermark;
-                Metadata = pss.Metadata;
+                Metadata = pss.Metadata?.ToList();
                 whatToDoWithExistingAttachments?.Assign(pss.whatToDoWithExistingAttachments);
                 filesForAttaching = pss.filesForAttaching.IsNullOrEmpty() ? null : pss.filesForAttaching.ToList();
             }
