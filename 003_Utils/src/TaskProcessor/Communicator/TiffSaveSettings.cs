@@ -74,7 +74,8 @@ namespace TaskProcessor.Communicator
             bool IsFaxCmprs() => Compression is TiffCompression.cmprsFAX_MH or TiffCompression.cmprsFAX_T4 or TiffCompression.cmprsFAX_T6;
             bool IsJpgCmprs() => Compression is TiffCompression.cmprsOJPEG or TiffCompression.cmprsJPEG;
             if (Compression == TiffCompression.cmprsAuto
-                || ((int)Compression < 1 || (int)Compression > 8) && Compression != TiffCompression.cmprsFlate)
+                || ((int)Compression < 1 || (int)Compression > 8) && Compression != TiffCompression.cmprsFlate
+                    && (int)Compression is not (0x80_03 or 0x80_05 or 0x87_65))
             {
                 Compression = PixelType == PixelType.MONO ? TiffCompression.cmprsFAX_T6 : TiffCompression.cmprsAdobeFlate;
                 return;
