@@ -44,6 +44,9 @@ namespace TaskProcessor.Communicator
                 Tp_Base rhsBase = rhs;
                 this.TpBaseAssign(rhsBase);
                 this.mode = rhs.mode;
+                this.splitStep = rhs.splitStep;
+                this.keyword = rhs.keyword;
+                this.enabledBarcodeIds = (int[])rhs.enabledBarcodeIds?.Clone();
             }
         }
 
