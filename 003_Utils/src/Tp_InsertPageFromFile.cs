@@ -73,7 +73,8 @@ namespace TaskProcessor.Communicator
       if (rhs == null)
         return false;
 
-      return pagesToInsert.Equals(rhs.pagesToInsert)
+      return pagesToInsert.Count == rhs.pagesToInsert.Count
+        && pagesToInsert.Zip(rhs.pagesToInsert, (a, b) => a.pageRange == b.pageRange && a.filepath == b.filepath).All(x => x)
         && insertAfter == rhs.insertAfter;
     }
   }
