@@ -86,7 +86,7 @@ namespace TaskProcessor.Communicator
       if (rhs == null)
         return false;
 
-      return alignments.Equals(rhs.alignments);
+      return alignments.SequenceEqual(rhs.alignments);
     }
   }
 }
