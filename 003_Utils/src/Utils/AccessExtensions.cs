@@ -68,7 +68,7 @@ namespace Utils
     static public bool IsMethodOverridden<T>(T obj, string methodName) where T : class
     {
       if (obj is null) throw new ArgumentNullException(nameof(obj));
-      var method = typeof(T).GetMethod(methodName,
+      var method = obj.GetType().GetMethod(methodName,
                                        BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
       if (method is null) return false;
       // Is it overridden?
