@@ -10,6 +10,7 @@ namespace Utils
       if (ptr != 0)
       {
         FixMemHelper.MemFree(ptr);
+        ptr = 0;
       }
     }
     public AutoPtr(nint ptr)
