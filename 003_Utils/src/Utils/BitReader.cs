@@ -45,6 +45,7 @@ namespace Utils
       this.length = length;
       bitsBuf = 0;
       bits = 0;
+      samplePos = bytesPerSample - 1;
     }
 
     public uint GetBits(int numBits)
