@@ -98,6 +98,7 @@ namespace Utils.Controls
             {
                 ListNames = src.ListNames.ToList();
                 ListValues = src.ListValues.ToList();
+                OnItemSelected = src.OnItemSelected;
                 SelectedText = src.SelectedText;
                 DefaultText = src.DefaultText;
                 ComboText = src.ComboText;
@@ -228,6 +229,7 @@ namespace Utils.Controls
                 OnFillList = src.OnFillList;
                 OnItemSelected = src.OnItemSelected;
                 OnSave = src.OnSave;
+                GetDisplayValue = src.GetDisplayValue;
                 ListNames = new ObservableCollection<object>(src.ListNames);
                 SelectedValue = src.SelectedValue;
                 DefaultValue = src.DefaultValue;
@@ -326,7 +328,7 @@ namespace Utils.Controls
                 OnChange = src.OnChange;
                 Condition = src.Condition;
                 DefaultValue = src.DefaultValue;
-                Text = src.Text;
+                Text = src._text;
                 InverseOnSave = src.InverseOnSave;
             }
         }
@@ -353,7 +355,7 @@ namespace Utils.Controls
                 item.OnPropertyChanged(null);
                 BoolItem bi;
                 if ((bi = item as BoolItem) != null)
-                    bi.OnChange?.Invoke(isCheckedAndEnabled && bi.Condition && bi.Enabled);
+                    bi.OnChange?.Invoke(bi.Condition && bi.Enabled);
             };
         }
     }
