@@ -115,7 +115,11 @@ namespace Utils.Gfx
         public static unsafe byte[] RGBA32_2_ByteArray(RGBA32[] pixels)
         {
             var ret = new byte[pixels.Length * sizeof(RGBA32)];
-            Buffer.BlockCopy(pixels, 0, ret, 0, ret.Length);
+            fixed (RGBA32* src = pixels)
+            fixed (byte* dst = ret)
+            {
+                Buffer.MemoryCopy(src, dst, ret.Length, ret.Length);
+            }
             return ret;
         }
 
@@ -172,7 +176,7 @@ namespace Utils.Gfx
 
                 case PixelType.GRAY_8:
                     {
-                        byte v = (byte)rgba.GetAverageIntensity();
+                        byte v = (byte)(rgba.GetAverageIntensity() >> 8);
                         for (long y = 0; y < fillHeight; y++)
                             for (long x = 0; x < fillWidth; x++)
                                 Rgb.SetPixel64((void*)((byte*)Scan0 + (y0 + y) * strd), width, 1, PixelType, GetStride(), x0 + x, 0, v);
@@ -406,6 +410,7 @@ namespace Utils.Gfx
                     rc = ConvertColorspace(out errorDetails, gpt, 8, 256, 32639, true, true, false, false, false);
                     if (rc != RC.Ok)
                     { return rc; }
+                    spp = BitsPerPixel;
                 }
             }
 
@@ -511,7 +516,7 @@ namespace Utils.Gfx
                     }
                 }
 
-                pxm = new CorePixmap(autoMem.Release(), dpt, width, height, stride, tempPal);
+                pxm = new CorePixmap(autoMem.Release(), dpt, width, height, dstLineBytes, tempPal);
                 return RC.Ok;
             }
             finally
@@ -603,7 +608,7 @@ namespace Utils.Gfx
                     dstScan0 += dstLineBytes;
                 }
 
-                return Set(autoMem.Release(), true, ppt, width, height, stride, palette, false);
+                return Set(autoMem.Release(), true, ppt, width, height, dstLineBytes, palette, false);
             }
             finally
             {
@@ -642,8 +647,8 @@ namespace Utils.Gfx
                 using (var pgmfile = new FileStream(filepath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read)) {
                     if (IsHDRI)
                     {
-                        /* Pf\n%d %d\n-1.000\n */
-                        byte[] hdr = string.Format("Pf\n{0} {1}\n-1.000\n", width, height).ToUtf8ByteArray();
+                        /* Pf or PF\n%d %d\n-1.000\n */
+                        byte[] hdr = string.Format(SamplesPerPixel == 1 ? "Pf\n{0} {1}\n-1.000\n" : "PF\n{0} {1}\n-1.000\n", width, height).ToUtf8ByteArray();
                         pgmfile.Write(hdr, 0, hdr.Length);
                         int bufSize = (int)BufferSize;
                         byte* ptr = (byte*)Scan0;
@@ -710,10 +715,11 @@ namespace Utils.Gfx
                             pgmfile.Write(hdr, 0, hdr.Length);
                             
                             byte[] swabLine = null;
-                            long linesize = GetStride();
+                            long linesize = GfxExtensions.GetLineBytes(width, BitsPerPixel, false);
+                            long srcStride = GetStride();
                             byte* srcScan0 = (byte*)Scan0;
 
-                            for (long y = 0; y < height; y++, srcScan0 += linesize)
+                            for (long y = 0; y < height; y++, srcScan0 += srcStride)
                             {
                                 if (BitsPerSample == 16)
                                 {
