@@ -75,6 +75,8 @@ namespace Utils.Controls
 			if (BindingOperations.GetBindingExpression(textBox, TextBox.TextProperty) != null)
 				return;
 
+			textBox.SetValue(DummyProperty, textBox.Text);
+
 			var fakeBinding = new Binding
 			{
 				Source = textBox,
