@@ -9,6 +9,7 @@ namespace System
 
 		public static string Replace(this string s, string oldValue, string? newValue, StringComparison comparison)
 		{
+			if (oldValue == "") throw new ArgumentException("String cannot be of zero length.", nameof(oldValue));
 			var sb = new Text.StringBuilder();
 			int pos = 0, i;
 			while ((i = s.IndexOf(oldValue, pos, comparison)) >= 0)
