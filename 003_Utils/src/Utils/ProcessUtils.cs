@@ -125,7 +125,7 @@ namespace Utils
 					
 					process.WaitForExit();
 					
-					if( !error.IsNullOrEmpty() )
+					if( !error.IsNullOrEmpty() && string.IsNullOrWhiteSpace(output) )
 					{
 						errorDetails = $"Error lsof: {error.Trim()}";
 						return false;
