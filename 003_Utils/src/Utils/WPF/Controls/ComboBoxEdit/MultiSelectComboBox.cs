@@ -66,8 +66,9 @@ namespace Utils.Controls
 				cb.Checked += (s, e) =>
 				{
 					if (SelectedItems == null)
-						SelectedItems = new Dictionary<string, object>();
-					SelectedItems[kv.Key] = kv.Value;
+						SelectedItems = new Dictionary<string, object> { [kv.Key] = kv.Value };
+					else
+						SelectedItems[kv.Key] = kv.Value;
 					Text = string.Join(", ", SelectedItems.Keys);
 				};
 				cb.Unchecked += (s, e) =>
