@@ -43,7 +43,11 @@ namespace Utils.Controls
 		public void ForceRefreshValue()
 		{
 			var m = number.Match(Text ?? "");
-			if (m.Success && decimal.TryParse(m.Value.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal v))
+			var nf = CultureInfo.CurrentCulture.NumberFormat;
+			var grouped = Regex.Match(Text ?? "", @"-?\d{1,3}(?:" + Regex.Escape(nf.NumberGroupSeparator) + @"\d{3})+(?:" + Regex.Escape(nf.NumberDecimalSeparator) + @"\d+)?");
+			if (m.Success && grouped.Success && grouped.Index == m.Index && decimal.TryParse(grouped.Value, NumberStyles.Number, CultureInfo.CurrentCulture, out decimal g))
+				Value = g;
+			else if (m.Success && decimal.TryParse(m.Value.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal v))
 				Value = v;
 			ShowValue();
 		}
