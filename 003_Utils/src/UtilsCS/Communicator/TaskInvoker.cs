@@ -242,7 +242,7 @@ namespace TaskProcessor.Communicator
 			base.Cleanup();
 			availableConversions.Clear();
 			needInstallApps.Clear();
-			allPossibleApps.Clear();
+			allPossibleApps?.Clear();
 		}
 
 		/////////////////////////////////////////
