@@ -279,6 +279,12 @@ namespace Utils.Controls
       {
         case ActualData.Save: _s_smtpData.Assign(smtpData); RegularViewFromSmtpData(); OnPropertyChanged(); break;
         case ActualData.Restore: smtpData.Assign(_s_smtpData); break;
+        case ActualData.GetFromControls:
+          if (isRegularView)
+            RegularViewToSmtpData();
+          else
+            smtpData.Get(ExtendedViewToIni(), "Settings", "");
+          break;
       }
     }    
     public override void OnOk()
