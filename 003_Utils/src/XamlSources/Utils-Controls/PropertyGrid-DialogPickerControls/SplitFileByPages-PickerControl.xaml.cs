@@ -147,7 +147,7 @@ namespace Utils.Controls
 
 					case SplitMode.ByBarcode:
 					{
-						var sel = GetSelectedBarcodes();
+						var sel = SelectedBarcodes;
 						main_s = $"{item.Content}: ";
 						if (sel.IsNullOrEmpty()) main_s += " All";
 						else { foreach (var it in sel) { main_s += $" {pp(it)}," ; } main_s = main_s.TrimEnd(','); }
