@@ -637,18 +637,19 @@ namespace Utils
 
         size = rawtext.Length;
         DateTime ft = DateTime.MinValue;
+        bool ftOk = false;
         long pos2 = 0;
         long logfileSize2 = 0;
         p.RawPrintAction(() =>
         {
-          p.Path.TryGetCreationTime(out ft);
+          ftOk = p.Path.TryGetCreationTime(out ft);
           pos2 = p._file.Position;
           p._file.Write(rawtext, 0, rawtext.Length);
           p._file.Flush();
           logfileSize2 = p._file.Length;
         });
         pos = pos2;
-        logfileTime = ft.ToFileTime();
+        logfileTime = ftOk ? ft.ToFileTime() : 0;
         logfileSize = logfileSize2;
       }
 
@@ -878,14 +879,16 @@ namespace Utils
 
     public virtual void PrintRecord(string text, string attr)
     {
-      if ( currRec != null )
+      bool added = false;
+      lock ( currRecLock )
       {
-        lock ( currRecLock )
+        if ( currRec != null )
         {
           currRec.Add(text, attr);
+          added = true;
         }
       }
-      else
+      if ( !added )
       {
         string txt1 =
                   "<R T=\"" + Base64.ToBase64StringUrlSafe(System.DateTime.Now.ToBinary()) + "\" A=\"" + attr + "\">" +
@@ -988,6 +991,12 @@ namespace Utils
 
     public override bool TryGetPart(long pos0, long pos1, long ftime, string targetFilepath)
     {
+      bool res = false;
+      ThreadSafeFileIOAction(() => { res = _TryGetPart(); });
+      return res;
+
+      bool _TryGetPart()
+      {
       StreamWriter sw = null;
       long _file_curPos = -1;
       try
@@ -1029,6 +1038,7 @@ namespace Utils
           sw.Close();
         if (_file_curPos != -1)
           this._file.Position = _file_curPos;
+      }
       }
     }
 
