@@ -49,7 +49,8 @@ namespace TaskProcessor.Communicator
                 resolution      = this.resolution,
                 jpegQuality     = this.jpegQuality,
                 useAntialiasing = this.useAntialiasing,
-                lossyEncoding   = this.lossyEncoding
+                lossyEncoding   = this.lossyEncoding,
+                entryName       = this.entryName
             };
         }
 
