@@ -144,5 +144,6 @@ public class CorePixmap
         this.scan0 = rhs.scan0;
 
         Rgb.Copy_RGBA32(rhs.palette, this.palette, 256);
+        this.pal16bit = (RGBA64[]?)rhs.pal16bit?.Clone();
     }
 }
