@@ -148,7 +148,9 @@ namespace Utils {
       string token = "";
       while (i < rootTag.Length) {
         // Skip space between attributes
-        if (rootTag[i] == ' ' && token[token.Length - 1] == '"') {
+        if (rootTag[i] == ' ' && token.Length == 0) {
+          // skip extra space
+        } else if (rootTag[i] == ' ' && token[token.Length - 1] == '"') {
           AddAttribute(token);
           token = "";
         } else
@@ -189,7 +191,9 @@ namespace Utils {
         string token = "";
         while (tokenPosition < tagcount) {
           // Skip space between attributes
-          if (tag[tokenPosition] == ' ' && token[token.Length - 1] == '"') {
+          if (tag[tokenPosition] == ' ' && token.Length == 0) {
+            // skip extra space
+          } else if (tag[tokenPosition] == ' ' && token[token.Length - 1] == '"') {
             AddAttribute(token);
             token = "";
           } else
@@ -246,7 +250,7 @@ namespace Utils {
     }
 
     private void AddAttribute(string token) {
-      for (int i = 0; i <= token.Length - 4; ++i) {
+      for (int i = 0; i <= token.Length - 3; ++i) {
         if (token[i] == '=' && token[i + 1] == '"' && token[token.Length - 1] == '"') {
           attr[token.Substring(0, i)] = token.Substring(i + 2, token.Length - 3 - i);
           return;
