@@ -133,13 +133,13 @@ namespace Utils.Controls
 							GridViewColumnTagData rd = ch.Tag as GridViewColumnTagData;
 							if(rd != null && rd.Uid == columnTagName
 									) {
-								if(pt.X > ww && pt.X < ww + col.Width)
+								if(pt.X > ww && pt.X < ww + col.ActualWidth)
 									return true;
 								else
 									break;
 							}
 						}
-						ww += col.Width;
+						ww += col.ActualWidth;
 					}
 				}
 			}
