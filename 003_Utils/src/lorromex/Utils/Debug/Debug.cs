@@ -101,6 +101,7 @@ namespace Utils.Debug
 			}
 			for(int i = 0; i < hideFromGC.Count; i++) {
 				if(filepath.IsPathEquals(hideFromGC[i].Name)) {
+					hideFromGC[i].Dispose();
 					hideFromGC.RemoveAt(i);
 					return true;
 				}
@@ -110,6 +111,7 @@ namespace Utils.Debug
 
 		public static void Clear()
 		{
+			hideFromGC?.ForEach(st => st.Dispose());
 			hideFromGC?.Clear();
 		}
 
