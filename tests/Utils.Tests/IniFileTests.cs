@@ -17,6 +17,8 @@ namespace Utils.Tests
 			ini.SetBlob("Settings", "Blob", new byte[] { 1, 2, 3, 200 });
 			ini.SetEncryptedString("Settings", "Psw", "секрет");
 			ini.SetEnum("Settings", "Cond", FuzzyComparison.Condition.GE);
+			ini.Add("Settings", "Copies", 2);	// a boxed int, as the collection initialiser keeps it
+			Assert.Equal(new[] { 2 }, ini.GetIntList("Settings", "Copies"));
 
 			var back = new IniFile();
 			Assert.True(back.LoadFromString(ini.ToString()));
@@ -34,7 +36,7 @@ namespace Utils.Tests
 		public void ReadsHandWrittenTextAndFile()
 		{
 			var ini = new IniFile();
-			Assert.True(ini.LoadFromString("; comment\n[Result]\nRetcode=0x10\nName=\"x, y\",\"z\"\nRatio=f2.5\nColor=#FF\nOn=1\n1bad=3\n"));
+			Assert.True(ini.LoadFromString("; comment\n[Result]\nRetcode=0x10\nName=\"x, y\",\"z\"\nRatio=f2.5\nColor=#FF\nOn=1\n1bad=3\nGap=,5\n"));
 			Assert.Equal(16, ini.GetInt("Result", "Retcode"));
 			Assert.Equal(new[] { "x, y", "z" }, ini.GetStringList("Result", "Name"));
 			Assert.Equal(2.5m, ini.GetFloat("Result", "Ratio"));

@@ -275,7 +275,7 @@ namespace Utils
 				var val = FindExisting( section, name, index );
 				if( val == null || val.type != Valuetype.Long ) break;
 
-				(list ?? (list = new List<int>())).Add( (int)(long)val.value );
+				(list ?? (list = new List<int>())).Add( (int)Convert.ToInt64( val.value ) );
 				index++;
 			}
 			return list;
@@ -290,7 +290,7 @@ namespace Utils
 				var val = FindExisting( section, name, index );
 				if( val == null || val.type != Valuetype.Long ) break;
 
-				(list ?? (list = new List<uint>())).Add( (uint)(long)val.value );
+				(list ?? (list = new List<uint>())).Add( (uint)Convert.ToInt64( val.value ) );
 				index++;
 			}
 			return list;
@@ -896,7 +896,7 @@ namespace Utils
 					return true;
 				}
 			}
-			return true;
+			return false;
 		}
 
 
@@ -1147,6 +1147,11 @@ namespace Utils
 
 			public void FromString( string from )
 			{
+				if( from.Length == 0 )
+				{
+					type = Valuetype.Unknown;
+					return;
+				}
 				var ch = from[0];
 				if( ch == '"' && from[from.Length - 1] == '"' )
 				{
