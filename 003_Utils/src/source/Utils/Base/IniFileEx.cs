@@ -349,7 +349,7 @@ namespace Utils
 				if (Enum.TryParse(n, ignoreCase: true, out T val))
 					return val;
 			// obsolete
-			return (T)(object)GetValue<int>(sectionPath, name, (int)(object)defValue, index);
+			return (T)Enum.ToObject(typeof(T), GetLong(sectionPath, name, Convert.ToInt64(defValue), index));
 		}
 
 		public T? GetEnum<T>(
@@ -532,7 +532,7 @@ namespace Utils
 			switch (Type.GetTypeCode(typeof(T))) {
 				case TypeCode.Boolean:							if (v.type != Valuetype.Boolean) return defValue; return (T)(object)v.bval;
 				case TypeCode.Int64:							if (v.type != Valuetype.Integer) return defValue; return (T)(object)v.ival;
-				case TypeCode.UInt64:							if (v.type != Valuetype.Integer) return defValue; return (T)(object)v.ival;
+				case TypeCode.UInt64:							if (v.type != Valuetype.Integer) return defValue; return (T)(object)(ulong)v.ival;
 				case TypeCode.Decimal:							if (v.type != Valuetype.Float)   return defValue; return (T)(object)v.dval;
 				case TypeCode.String:							if (v.type != Valuetype.String)  return defValue; return (T)(object)v.sval;
 				case TypeCode.Object: if (index != 0 || typeof(T).Name == "Byte[]") return defValue; return (T)v.oval;
@@ -1200,6 +1200,7 @@ namespace Utils
 				if (i == path.Length - 1)
 				{
 					s.Assign(src, existingEntries);
+					s.name = pp;
 					return true;
 				}
 				parent = s;
@@ -1239,7 +1240,7 @@ namespace Utils
 			for (int i = 0; ; ++i) {
 				if (!this.EntryExists(section, prefix + i.ToString(), index))
 					break;
-				var s = this.GetValue(section, prefix + i.ToString(), -1, index);
+				var s = this.GetInt(section, prefix + i.ToString(), -1, index);
 				(list ??= new List<int>()).Add(s);
 			}
 			return list;
@@ -1641,13 +1642,15 @@ namespace Utils
 					if (existingEntries == ExistingEntries.Overwrite)
 						if (entries.ContainsKey(e.Key))
 							entries.Remove(e.Key);
-					entries[e.Key] = Entry.Clone(e.Value);
+					if (existingEntries != ExistingEntries.Skip || !entries.ContainsKey(e.Key))
+						entries[e.Key] = Entry.Clone(e.Value);
 				}
 				foreach (var s in rhs.subsections) {
 					if (existingEntries == ExistingEntries.Overwrite)
 						if (subsections.ContainsKey(s.Key))
 							subsections.Remove(s.Key);
-					subsections[s.Key] = Clone(s.Value);
+					if (existingEntries != ExistingEntries.Skip || !subsections.ContainsKey(s.Key))
+						subsections[s.Key] = Clone(s.Value);
 				}
 				return false;
 			}
