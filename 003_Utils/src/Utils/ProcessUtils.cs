@@ -290,11 +290,11 @@ namespace Utils
 					if( locking.Count > 1 )
 					{
 						ret = $"{locking.Count} processes are locking the file \"{filepath}\": ";
-						foreach(var s in locking )
+						for( int i = 0; i < locking.Count; i++ )
 						{
-							if( s != locking.First() )
+							if( i > 0 )
 								ret += ", ";
-							ret += "\"" + s + "\"";
+							ret += "\"" + locking[i] + "\"";
 						}
 					}
 					else if( locking.Count == 1 )

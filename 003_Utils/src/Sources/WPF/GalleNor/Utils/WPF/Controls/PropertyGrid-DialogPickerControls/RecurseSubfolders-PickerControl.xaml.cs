@@ -87,7 +87,7 @@ namespace Utils.Controls
                     if (strs.IsNullOrEmpty() == false)
                     {
                         s += "; Exclude: ";
-                        strs.ForEach(s1 => s += "\"" + s1 + (s1 == strs.Last() ? "\"" : "\", "));
+                        s += "\"" + string.Join("\", \"", strs) + "\"";
                     }
                 }
                 return s;
