@@ -75,7 +75,7 @@ namespace TaskProcessor.Communicator
             bool IsJpgCmprs() => Compression is TiffCompression.cmprsOJPEG or TiffCompression.cmprsJPEG;
             if (Compression == TiffCompression.cmprsAuto
                 || ((int)Compression < 1 || (int)Compression > 8) && Compression != TiffCompression.cmprsFlate
-                    && (int)Compression is not (0x80_03 or 0x80_05 or 0x87_65))
+                    && Compression is not (TiffCompression.cmprsFAX_MH_WA or TiffCompression.cmprsPackbits or TiffCompression.cmprsJBIG))
             {
                 Compression = PixelType == PixelType.MONO ? TiffCompression.cmprsFAX_T6 : TiffCompression.cmprsAdobeFlate;
                 return;
