@@ -420,18 +420,18 @@ namespace Utils
 				var bytesNeeded = Marshal.SizeOf(typeof(NativeMethods.QUERY_SERVICE_CONFIG));
 				ptr = NativeMethods.LocalAlloc(NativeMethods.LMEM_FIXED, (IntPtr) bytesNeeded);
 
-				uint dummy;
+				uint bytesRequired;
 
-				if (! NativeMethods.QueryServiceConfig(hService, ptr, (uint) bytesNeeded, out dummy)) {
-					if (OsError.GetLastError() != NativeMethods.ERROR_INSUFFICIENT_BUFFER || dummy == 0) {
+				if (! NativeMethods.QueryServiceConfig(hService, ptr, (uint) bytesNeeded, out bytesRequired)) {
+					if (OsError.GetLastError() != NativeMethods.ERROR_INSUFFICIENT_BUFFER || bytesRequired == 0) {
 						errorDetails = OsError.GetErrorMessage(OsError.GetLastError());
 						return startType;
 					}
 
 					NativeMethods.LocalFree(ptr);
-					ptr = NativeMethods.LocalAlloc(NativeMethods.LMEM_FIXED, (IntPtr) (long) dummy);
+					ptr = NativeMethods.LocalAlloc(NativeMethods.LMEM_FIXED, (IntPtr) (long) bytesRequired);
 
-					if (! NativeMethods.QueryServiceConfig(hService, ptr, dummy, out dummy)) {
+					if (! NativeMethods.QueryServiceConfig(hService, ptr, bytesRequired, out bytesRequired)) {
 						errorDetails = OsError.GetErrorMessage();
 						return startType;
 					}
@@ -468,10 +468,10 @@ namespace Utils
 				var bytesNeeded = Marshal.SizeOf(typeof(NativeMethods.SERVICE_DELAYED_AUTO_START_INFO));
 				ptr = NativeMethods.LocalAlloc(NativeMethods.LMEM_FIXED, (IntPtr) bytesNeeded);
 
-				uint dummy;
+				uint bytesRequired;
 
-				if (! NativeMethods.QueryServiceConfig2(hService, NativeMethods.SERVICE_CONFIG_DELAYED_AUTO_START_INFO, ptr, (uint) bytesNeeded, out dummy)) {
-					if (OsError.GetLastError() != NativeMethods.ERROR_INSUFFICIENT_BUFFER || dummy == 0) {
+				if (! NativeMethods.QueryServiceConfig2(hService, NativeMethods.SERVICE_CONFIG_DELAYED_AUTO_START_INFO, ptr, (uint) bytesNeeded, out bytesRequired)) {
+					if (OsError.GetLastError() != NativeMethods.ERROR_INSUFFICIENT_BUFFER || bytesRequired == 0) {
 						errorDetails = OsError.GetErrorMessage(OsError.GetLastError());
 						return false;
 					}
