@@ -195,7 +195,7 @@ namespace TaskLauncher
       if (tpImpl == null)
       {
         ITaskProc.CGlobalSettings gs;
-        string devnull, logPath;
+        string setupError, logPath;
         List<string> l;
 
         state = "Get settings";
@@ -278,11 +278,11 @@ namespace TaskLauncher
 
           processMemory0 = GetProcessMemory();
 
-          if (!log.Setup(out devnull, out logPath))
+          if (!log.Setup(out setupError, out logPath))
           {
-            var txt = devnull.IsNullOrEmpty() ?
+            var txt = setupError.IsNullOrEmpty() ?
                 "TL.Can't create logfile: \"" + logPath + "\"" :
-                "TL.Can't create logfile\n" + devnull + "\nFilepath: \"" + logPath + "\"";
+                "TL.Can't create logfile\n" + setupError + "\nFilepath: \"" + logPath + "\"";
             if (logPath.FileExists())
             {
               txt += "\n\nTry to delete locked logfile\n";
@@ -299,7 +299,7 @@ namespace TaskLauncher
               else
                 txt += "Delete failed";
             }
-            if (!log.Setup(out devnull, out logPath))
+            if (!log.Setup(out setupError, out logPath))
             {
               errorDetails += txt;
               return RC.CantCreateLogFile;
