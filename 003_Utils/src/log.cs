@@ -100,10 +100,10 @@ namespace Utils
 		{
 			try
 			{
-				byte[] ddd = memlog.GetRawStreamBytes();
-				if (ddd != null)
+				byte[] rawLog = memlog.GetRawStreamBytes();
+				if (rawLog != null)
 				{
-					using (var ms = new MemoryStream(ddd))
+					using (var ms = new MemoryStream(rawLog))
 					{
 						log.RedirectOutputTo(rec);
 						rec.AddSublogXml(ms);
