@@ -132,33 +132,10 @@ namespace TaskProcessor.Communicator
 
     private static bool SamePages(Dictionary<string, List<PageToInsert>> a, Dictionary<string, List<PageToInsert>> b)
     {
-      if (ReferenceEquals(a, b))
-        return true;
-      if (a == null || b == null || a.Count != b.Count)
-        return false;
-      foreach (var kv in a)
-      {
-        List<PageToInsert> other;
-        if (!b.TryGetValue(kv.Key, out other))
-          return false;
-        if (ReferenceEquals(kv.Value, other))
-          continue;
-        if (kv.Value == null || other == null || kv.Value.Count != other.Count)
-          return false;
-        for (int i = 0; i < kv.Value.Count; i++)
-        {
-          var x = kv.Value[i];
-          var y = other[i];
-          if (ReferenceEquals(x, y))
-            continue;
-          if (x == null || y == null
-            || x.existingPageIndex != y.existingPageIndex
-            || x.pageWidthInches != y.pageWidthInches
-            || x.pageHeightInches != y.pageHeightInches)
-            return false;
-        }
-      }
-      return true;
+      return a.Count == b.Count
+        && a.All(kv => b.TryGetValue(kv.Key, out var other) && kv.Value.Count == other.Count
+          && kv.Value.Zip(other, (x, y) => x.existingPageIndex == y.existingPageIndex
+            && x.pageWidthInches == y.pageWidthInches && x.pageHeightInches == y.pageHeightInches).All(same => same));
     }
   }
 }
