@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Annotations;
 using System.Windows.Annotations.Storage;
@@ -52,9 +53,10 @@ namespace Utils.Controls
 
 		private bool showOnlyDiff = false;
 
+		// only the markup the loggers write (<<Bold>>, <<Span Background="…" Foreground="…">> and their ends) turns back into tags; other text stays escaped
 		private string RestoreFlowDocSyntax(string str)
 		{
-			return str.Replace("&lt;&lt;", "<").Replace("&gt;&gt;", ">");
+			return Regex.Replace(str, "&lt;&lt;(/?(?:Bold|Span)(?: (?:Background|Foreground)=&quot;#?\\w+&quot;)*)&gt;&gt;", m => "<" + m.Groups[1].Value.Replace("&quot;", "\"") + ">");
 		}
 
 		private void ShowDiffButton_Click(object sender, RoutedEventArgs e)
