@@ -198,7 +198,7 @@ namespace Utils.Controls
 
 			groupName = "OAuth20";
 			lst.AddString(groupName, section, "ClientId", T._("Client id"), ims.clientId, null);
-			lst.AddString(groupName, section, "ClientSecretValue", T._("Client secret value"), ims.clientSecretValue, null);
+			lst.AddPasswordEdit(groupName, section, "ClientSecretValue", T._("Client secret value"), ims.clientSecretValue, null);
 			lst.AddString(groupName, section, "TenantId", T._("Tenant id"), ims.tenantId, null);
 
 			groupName = T._("Input filter");
@@ -248,7 +248,7 @@ namespace Utils.Controls
 
 			groupName = "OAuth20";
 			lst.AddString(groupName, section, "ClientId", T._("Client id"), smtp.clientId, null);
-			lst.AddString(groupName, section, "ClientSecretValue", T._("Client secret value"), smtp.clientSecretValue, null);
+			lst.AddPasswordEdit(groupName, section, "ClientSecretValue", T._("Client secret value"), smtp.clientSecretValue, null);
 			lst.AddString(groupName, section, "TenantId", T._("Tenant id"), smtp.tenantId, null);
 		}
 

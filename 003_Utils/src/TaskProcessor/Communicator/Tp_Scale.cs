@@ -212,7 +212,7 @@ namespace TaskProcessor.Communicator
 			userName             = ini.GetString(section, "UserName");
 			password             = ini.GetEncryptedString(section, "Password");
 			clientId			 = ini.GetString(section, "ClientId");
-			clientSecretValue	 = ini.GetString(section, "ClientSecretValue");
+			clientSecretValue	 = ini.GetEncryptedString(section, "ClientSecretValue");
 			tenantId 			 = ini.GetString(section, "TenantId");
 			tokenHost            = ini.GetString(section, "TokenHost");
 			addTokenWhenAbsent   = ini.GetBool(section, "AddTokenWhenAbsent", true);
@@ -237,7 +237,7 @@ namespace TaskProcessor.Communicator
 			ini.SetString(section, "UserName", userName);
 			ini.SetEncryptedString(section, "Password", password);
 			ini.SetString(section, "ClientId", clientId);
-			ini.SetString(section, "ClientSecretValue", clientSecretValue);
+			ini.SetEncryptedString(section, "ClientSecretValue", clientSecretValue);
 			ini.SetString(section, "TenantId", tenantId);
 			ini.SetString(section, "TokenHost", tokenHost);
 			ini.SetBool(section, "AddTokenWhenAbsent", addTokenWhenAbsent);
@@ -399,7 +399,7 @@ namespace TaskProcessor.Communicator
 			userName				= ini.GetString(section, "UserName");
 			password				= ini.GetEncryptedString(section, "Password");
 			clientId				= ini.GetString(section, "ClientId");
-			clientSecretValue		= ini.GetString(section, "ClientSecretValue");
+			clientSecretValue		= ini.GetEncryptedString(section, "ClientSecretValue");
 			tenantId				= ini.GetString(section, "TenantId");
 			from					= ini.GetString(section, "From");
 			subject					= ini.GetString(section, "Subject");
@@ -431,7 +431,7 @@ namespace TaskProcessor.Communicator
 			ini.SetString(section, "UserName", userName);
 			ini.SetEncryptedString(section, "Password", password);
 			ini.SetString(section, "ClientId", clientId);
-			ini.SetString(section, "ClientSecretValue", clientSecretValue);
+			ini.SetEncryptedString(section, "ClientSecretValue", clientSecretValue);
 			ini.SetString(section, "TenantId", tenantId);
 			ini.SetString(section, "From", from);
 			ini.SetString(section, "Subject", subject);
