@@ -341,16 +341,14 @@ namespace Utils.Gfx
         public RC ConvertTo(MemoryPixmap to, out string errorDetails, PixelType dpt, int quantQuality = 8, int quantColors = 256,
             ushort alphaThreshold = 32639, bool minIsBlack = true, bool dither = true, bool grayscale = false, bool rgb2bgr = false, bool quantUseAlphaChannel = false)
         {
-            RC rc = InternalConvertColorspace(out CorePixmap pxm, out errorDetails, dpt,
-                quantQuality, quantColors, alphaThreshold,
-                minIsBlack, dither, grayscale, rgb2bgr, quantUseAlphaChannel);
+            // the target gets a copy and converts it: quantizing and HDRI conversion work in place, and the source must stay as it is
+            RC rc = to.Set(this, false, true);
+            to.pal16bit = pal16bit;
             if (rc != RC.Ok)
-                return rc;
+            { errorDetails = null; return rc; }
 
-            if (pxm != null)
-                return to.Set(pxm, true, false);
-            else
-                return to.Set(this, false, true);
+            return to.ConvertColorspace(out errorDetails, dpt, quantQuality, quantColors, alphaThreshold,
+                minIsBlack, dither, grayscale, rgb2bgr, quantUseAlphaChannel);
         }
 
         public RC ConvertColorspace(out string errorDetails, PixelType dpt, int quantQuality = 8, int quantColors = 256, 
