@@ -24,7 +24,7 @@ namespace Utils.Tests
 		}
 
 		[Fact]
-		public void LineConverterConvertsPixelFormats()
+		public unsafe void LineConverterConvertsPixelFormats()
 		{
 			var rgb = new byte[] { 255, 255, 255, 0, 0, 0, 128, 128, 128, 0, 0, 255 };
 			var g = Convert(rgb, PixelType.RGB_24, 4, PixelType.GRAY_8, 4);
@@ -36,6 +36,18 @@ namespace Utils.Tests
 			pal[0] = new RGBA32 { r = 10, g = 20, b = 30, a = 255 };
 			pal[1] = new RGBA32 { r = 200, g = 100, b = 0, a = 255 };
 			Assert.Equal(new byte[] { 200, 100, 0, 10, 20, 30 }, Convert(new byte[] { 1, 0 }, PixelType.INDEXED_8, 2, PixelType.RGB_24, 6, pal).Take(6));
+
+			fixed (byte* s = rgb)   // no row given: the converter's own row
+			{
+				var own = new LineConverter(s, 4, 1, rgb.Length, PixelType.RGB_24, null, PixelType.GRAY_8, 4, true, false).GetScanline(0, null);
+				Assert.Equal(new byte[] { 255, 0, 128 }, new[] { own[0], own[1], own[2] });
+			}
+			var white48 = new ushort[] { 65535, 65535, 65535 };   // 16-bit samples to the 12-bit RGBA_48, in gray
+			var rgba48 = new ushort[4];
+			fixed (ushort* s = white48)
+			fixed (ushort* d = rgba48)
+				new LineConverter((byte*)s, 1, 1, 6, PixelType.RGB_48, null, PixelType.RGBA_48, 8, true, false).GetScanline(0, (byte*)d);
+			Assert.Equal(new ushort[] { 4095, 4095, 4095, 4095 }, rgba48);
 		}
 
 		[Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace Utils.Gfx
 {
@@ -10,6 +11,7 @@ namespace Utils.Gfx
 
         unsafe byte* idx, src, cur, dst = null;
         byte[] _dst;
+        GCHandle _dstPin;   // holds _dst in place while dst points into it
         readonly byte[] redir = new byte[256];
         readonly RGBA32[] pal = new RGBA32[256];
         PixelType _dstPixelType;
@@ -30,6 +32,8 @@ namespace Utils.Gfx
         {
             InitFlags();
         }
+
+        ~LineConverter() { if (_dstPin.IsAllocated) _dstPin.Free(); }
 
         public unsafe LineConverter(byte* srcBits, long srcWidth, long srcHeight, long srcStride, PixelType srcPixelType, RGBA32[] srcPalette, PixelType dstPixelType, long dstStride, bool grayscale, bool dither)
         {
@@ -129,7 +133,13 @@ namespace Utils.Gfx
                             if (dstStride > 0) dlw = dstStride;
                             else dlw = width.GetLineBytes(dstBpp, dstStride == -1);
                             mlw = Math.Min(slw, dlw);
-                            if (src != null) _dst = new byte[dlw];
+                            if (src != null)
+                            {
+                                _dst = new byte[dlw];
+                                if (_dstPin.IsAllocated) _dstPin.Free();
+                                _dstPin = GCHandle.Alloc(_dst, GCHandleType.Pinned);
+                                dst = (byte*)_dstPin.AddrOfPinnedObject();
+                            }
                             bool forceCnv_X_to_RGB = swapRB || grayscale;
                             if (dstSCT == SampleColorType.GRAY)
                             {
@@ -965,7 +975,7 @@ namespace Utils.Gfx
             {
                 for (long i = 0; i < width; i++)
                 {
-                    *dst = dst[1] = dst[2] = (ushort)((*src).ToGrayscale(src[1], src[2]) << 4);
+                    *dst = dst[1] = dst[2] = (ushort)((*src).ToGrayscale(src[1], src[2]) >> 4);
                     dst[3] = 4095;
                     src += 3;
                     dst += 4;
