@@ -96,5 +96,33 @@ namespace Utils.Tests
 				.Select(f => $"{f.Name}: {f.GetValue(src)} -> {f.GetValue(dst)}").ToList();
 			Assert.Empty(lost);
 		}
+
+		[Fact]
+		public void SavingAgainDropsWhatWasRemovedAndHidesSecrets()
+		{
+			var ini = new IniFile();
+			var sub = new Tp_Sublist();
+			sub.selected.AddRange(new[] { Tuple.Create("a", (object)null), Tuple.Create("b", (object)null) });
+			sub.Set(ini, "S", "");
+			sub.selected.RemoveAt(1);
+			sub.Set(ini, "S", "");
+			var http = new Tp_UploadToHttpSettings();
+			http.AddPair("X-Old", "1");
+			http.Set(ini, "H");
+			http.nameValuePairs = null;
+			http.Set(ini, "H");
+			var mail = new Tp_IncomingEMailSettings { hasTheWords = new List<string> { "x", "y" }, clientSecretValue = "in-secret" };
+			mail.Set(ini, "M");
+			mail.hasTheWords = new List<string> { "x" };
+			mail.Set(ini, "M");
+			new Tp_SMTPServerSettings { clientSecretValue = "out-secret" }.Set(ini, "O");
+
+			var back = new Tp_Sublist();
+			back.Get(ini, "S", "");
+			Assert.Equal(new[] { "a" }, back.selected.Select(t => t.Item1));
+			Assert.Null(Tp_UploadToHttpSettings.FromIni(ini, "H").nameValuePairs);
+			Assert.Equal(new[] { "x" }, Tp_IncomingEMailSettings.FromIni(ini, "M").hasTheWords);
+			Assert.DoesNotContain("secret", ini.ToString());
+		}
 	}
 }

@@ -435,6 +435,7 @@ namespace TaskProcessor.Communicator
 			ini.SetString(section, "TenantId", tenantId);
 			ini.SetString(section, "From", from);
 			ini.SetString(section, "Subject", subject);
+			ini.RemoveEntries(section, "HasTheWords", "DoesntHaveWords");
 			ini.SetStringList(section, "HasTheWords", hasTheWords);
 			ini.SetStringList(section, "DoesntHaveWords", doesntHaveWords);
 			ini.SetInt(section, "Size", size);
@@ -671,6 +672,7 @@ namespace TaskProcessor.Communicator
 			ini.SetString(section, "UserName", userName);
 			ini.SetEncryptedString(section, "Password", password);
 			ini.SetString(section, "StartFolder", startFolder);
+			ini.RemoveEntries(section, "IncludeMask", "ExcludeMask");
 			ini.SetStringList(section, "IncludeMask", includeMasks);
 			ini.SetStringList(section, "ExcludeMask", excludeMasks);
 			ini.SetBool(section, "RecurseSubfolders", recurseSubFolders);

@@ -51,6 +51,7 @@ namespace TaskProcessor.Communicator
 
         public override void Set(IniFile ini, string section, string name)
         {
+            ini.RemoveEntry(section, entryName);
             for (int i = 0; i < selected.Count; i++)
                 ini.SetString(section, entryName, selected[i].Item1, i);
         }

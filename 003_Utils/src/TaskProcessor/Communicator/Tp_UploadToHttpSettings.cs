@@ -90,6 +90,7 @@ namespace TaskProcessor.Communicator
             }
             else ini.SetInt(section, "Files", 0);
 
+            ini.RemoveSection(section + ".Headers");
             if (!nameValuePairs.IsNullOrEmpty())
             {
                 section += ".Headers";

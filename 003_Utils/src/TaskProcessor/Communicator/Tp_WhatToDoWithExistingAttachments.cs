@@ -41,6 +41,7 @@ namespace TaskProcessor.Communicator
         public override void Set(IniFile ini, string section, string name = "")
         {
             ini.SetInt(section, ActionEntryName, (int)action);
+            ini.RemoveEntry(section, "Att_ListForDeleting");
             ini.SetStringList(section, "Att_ListForDeleting", listForDeleting);
         }
 
