@@ -876,7 +876,7 @@ namespace Utils
 
 		public void RemoveEntries( string section, params string[] names )
 		{
-			var sects = EnumSections( section );
+			var sects = section.IsNullOrEmpty() ? EnumSections() : new List<string> { section };	// none named: every section
 			if( sects == null ) return;
 			foreach( var sect in sects )
 				foreach( var name in names ) RemoveEntry( sect, name );

@@ -920,7 +920,7 @@ namespace Utils
 			if (paths.Length == 1 && !sectionPath.Contains('*'))
 			{
 				foreach (var pair in body) // no wildcards
-					if (pair.Key.StartsWith(sectionPath))
+					if (pair.Key == sectionPath)
 						result.Add(pair.Key);
 				return result;
 			}

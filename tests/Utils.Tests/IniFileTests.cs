@@ -30,6 +30,11 @@ namespace Utils.Tests
 			Assert.Equal(new byte[] { 1, 2, 3, 200 }, back.GetBlobRef("Settings", "Blob"));
 			Assert.Equal("секрет", back.GetEncryptedString("Settings", "Psw"));
 			Assert.Equal(FuzzyComparison.Condition.GE, back.GetEnum("Settings", "Cond", FuzzyComparison.Condition.EQ));
+
+			back.SetString("SettingsEx", "Psw", "kept");   // a section whose name starts like the one named
+			back.RemoveEntries("Settings", "Psw");
+			Assert.False(back.EntryExists("Settings", "Psw"));
+			Assert.Equal("kept", back.GetString("SettingsEx", "Psw"));
 		}
 
 		[Fact]
@@ -66,6 +71,10 @@ namespace Utils.Tests
 			Assert.Equal(3, back.GetInt("Job.Settings.Tray", "Id"));
 			Assert.Equal(new[] { "a.pdf", "b.pdf" }, back.GetStringList("Job", "Files"));
 			Assert.Equal(1, back.GetRootSectionCount());
+			back.SetString("Jobs", "Files", "c.pdf");
+			back.RemoveEntries("Job", "Files");
+			Assert.Null(back.GetStringList("Job", "Files"));
+			Assert.Equal("c.pdf", back.GetString("Jobs", "Files"));
 		}
 	}
 }
