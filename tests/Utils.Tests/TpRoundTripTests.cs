@@ -124,5 +124,15 @@ namespace Utils.Tests
 			Assert.Equal(new[] { "x" }, Tp_IncomingEMailSettings.FromIni(ini, "M").hasTheWords);
 			Assert.DoesNotContain("secret", ini.ToString());
 		}
+
+		[Fact]
+		public void WatermarkListCloneHasItsOwnWatermarks()
+		{
+			var wml = new Tp_WatermarkList();
+			wml.list.Add(new Tp_TextWatermark { template = "DRAFT" });
+			var copy = wml.Clone();
+			((Tp_TextWatermark)copy.list[0]).template = "FINAL";
+			Assert.Equal("DRAFT", ((Tp_TextWatermark)wml.list[0]).template);
+		}
 	}
 }

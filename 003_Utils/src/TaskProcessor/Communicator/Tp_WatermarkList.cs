@@ -31,7 +31,12 @@ namespace TaskProcessor.Communicator
     public virtual void Assign(Tp_WatermarkList rhs)
     {
       list.Clear();
-      list.AddRange(rhs.list);
+      foreach (var w in rhs.list)   // copies: a watermark edited in one list stays as it is in the other
+      {
+        var copy = (Tp_WatermarkBase)Activator.CreateInstance(w.GetType());
+        copy.Assign(w);
+        list.Add(copy);
+      }
     }
 
     public override void Get(IniFile ini, string section, string name = null)
