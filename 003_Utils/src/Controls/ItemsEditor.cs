@@ -217,7 +217,8 @@ namespace Utils.Controls
 
         public override void SaveToIni(IniFile ini)
         {
-            OnSave(ini, this);
+            if (OnSave != null) OnSave(ini, this);
+            else ini.SetString(Section, Name, SelectedValue?.ToString());
         }
 
         public override ItemBase Clone() { var clone = new SelfModifyingListTextItem(); clone.Assign(this); return clone; }
