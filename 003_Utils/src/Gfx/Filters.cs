@@ -54,6 +54,7 @@ namespace Utils.Gfx
                     .RGBA32_2_ByteArray(pixmap.Palette), PixelType.RGBA_32, 256, 1, 0, null))
                 {
                     Apply(pal256);
+                    unsafe { fixed (RGBA32* pal = pixmap.Palette) Buffer.MemoryCopy((void*)pal256.Scan0, pal, 256 * sizeof(RGBA32), 256 * sizeof(RGBA32)); }   // the corrected colours back into the pixmap's palette
                 }
                 return RC.Ok;
             }
