@@ -185,10 +185,13 @@ public class AdaptivePalette
 
     private unsafe void Clear()
     {
+        FixMemHelper.MemFree((IntPtr)cache);
         cache = null;
 
+        FixMemHelper.MemFree((IntPtr)error);
         error = null;
 
+        FixMemHelper.MemFree((IntPtr)row);
         row = null;
     }
 
@@ -1099,6 +1102,7 @@ public class AdaptivePalette
                 break;
         }
 
+        FixMemHelper.MemFree((IntPtr)row);   // a repeated set-up: the buffers of the one before go
         if ((row = (byte*)FixMemHelper.MemAlloc(GfxExtensions.GetLineBytes(width, 8, false))) == null)
         {
             return false;
@@ -1118,6 +1122,7 @@ public class AdaptivePalette
 
         if ((dither = p_dither))
         {
+            FixMemHelper.MemFree((IntPtr)error);
             if ((error = (ErrorPacket*)FixMemHelper.MemAlloc((width + 2 << 1)
                 * System.Runtime.InteropServices.Marshal.SizeOf(typeof(ErrorPacket)))) == null)
             {
